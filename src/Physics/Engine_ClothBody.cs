@@ -1,0 +1,1101 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using Godot;
+using Peldelix.Core;
+using Peldelix.Entities;
+using Peldelix.Host;
+using Peldelix.Level;
+
+namespace Peldelix.Physics;
+
+/// <summary>
+/// One solver per body <c>MeshInstance3D</c>: its cloth pieces share one transform and one skeleton.
+/// The pieces are packed into a patched copy of the body mesh (ClothPatch) that stands in for the
+/// surfaces they replace. Pieces either simulate here or draw the poses the guest states for them.
+/// </summary>
+[Tool, GlobalClass]
+public partial class Engine_ClothBody : MeshInstance3D
+{
+    public const string NodeName = "ClothBody";
+    public const string DistanceScaleKey = "cloth_distance_scale";
+    public static float? DistanceScaleOverride;
+
+    private static long _distanceScaleGeneration = -1;
+    private static float _cachedDistanceScale = 1;
+
+    /// <summary>Launcher setting: 1.0 keeps the stated distances, 0 leaves every body skinned, 2.0 doubles every range.</summary>
+    public static float ClothDistanceScale
+    {
+        get
+        {
+            if (DistanceScaleOverride.HasValue)
+                return Math.Clamp(DistanceScaleOverride.Value, 0, 10);
+            long generation = Engine_Switches.Generation;
+            if (generation == Volatile.Read(ref _distanceScaleGeneration))
+                return _cachedDistanceScale;
+            float scale;
+            try
+            {
+                scale = Math.Clamp(Engine_PeldelixConfig.Float(Engine_PeldelixConfig.Read(out _), DistanceScaleKey, 1), 0, 10);
+            }
+            catch (Exception)
+            {
+                // An unreadable config falls back to the stated distances rather than turning
+                // cloth off.
+                scale = 1;
+            }
+            _cachedDistanceScale = scale;
+            // The generation is published after the cached scale with a release write, so a reader
+            // whose volatile read sees the new generation also sees its scale.
+            Volatile.Write(ref _distanceScaleGeneration, generation);
+            return scale;
+        }
+    }
+
+    public const float DefaultMaxClothDistance = 20f;
+    public const float FadeStart = 0.85f;
+    public const float FrameDtClamp = 0.2f;
+    public const float SubstepRate = 20f;
+    public const float TeleportResetDistanceSquared = 1f;
+    public const int FarRefreshFrames = 4;
+    public const float SleepMoveSquared = 1e-8f;
+    public const int SleepAfterSteps = 60;
+    public const float WakeMoveSquared = 1e-8f;
+
+    /// <summary>The gravity handed to every instance.</summary>
+    public static readonly PhysVec4 GravityDown = new PhysVec4(0, -9.8f, 0, 0);
+
+    // Instrumentation for Describe, reset by each call.
+    private static long _solveTicks, _uploadTicks, _mainTicks;
+    /// <summary>
+    /// Updated with Interlocked because Solve, run through ClothSolveGate, adds to them as well.
+    /// </summary>
+    private static int _stepped, _slept, _frames, _lagged;
+
+    private static readonly List<WeakReference<Engine_ClothBody>> Registry = new();
+
+    private readonly List<ClothInstance> _instances = new();
+    private readonly List<ClothPiece> _pieces = new();
+
+    /// <summary>The patched mesh the pieces are packed into; null until bound.</summary>
+    private ClothPatch? _patch;
+
+    /// <summary>Currently drawn vertex positions per instance, world space, dense per piece like the buffers.</summary>
+    private readonly List<PhysVec4[]> _drawn = new();
+
+    /// <summary>The source mesh <see cref="_patch"/> was captured from.</summary>
+    private ArrayMesh? _source;
+
+    /// <summary>
+    /// The body skeleton this cloth pins to, shared by every piece of the body. Null when the body
+    /// has none.
+    /// </summary>
+    private Skeleton3D? _skeleton;
+
+    /// <summary>
+    /// Per used bone per instance: the inverse of the skeleton's global rest, used where the skin has
+    /// no bind pose. Cleared when the skeleton changes and rebuilt on the next palette fill.
+    /// </summary>
+    private readonly List<Transform3D[]> _inverseRest = new();
+
+    /// <summary>Per instance: the dense joint indices its collider/driver bones reference, so palette upload skips the rest.</summary>
+    private readonly List<int[]> _usedBones = new();
+
+    private ClothSolveGate? _solveGate;
+    private float _jobDt;
+    private bool _jobStepped;
+    private int _farFrames;
+    private bool _sleeping;
+    private PhysMat4 _sleptAt;
+    private Vector3 _sleptWind;
+    private UInt128 _appliedCollapse;
+    private long _lastSolveTicks;
+    private long _lastUploadTicks;
+
+    /// <summary>The box every cloth vertex stays inside, grown when cloth leaves it so culling never drops a body that is on screen.</summary>
+    private Aabb _bounds;
+
+    /// <summary>The cloth poses come from the guest instead of being simulated here.</summary>
+    private bool _stated;
+    private bool _castsOwnShadow;
+    private UInt128 _statedDrawn;
+    private readonly List<StatedPose> _statedPoses = new();
+    private bool _statedLogged;
+    private bool _unjoinedLogged;
+    private bool _skeletonChecked;
+    private Skin? _skin;
+
+    [Export]
+    public bool Simulate { get; set; } = true;
+
+    private sealed class StatedPose
+    {
+        public uint Model;
+        public uint Key;
+        public uint Sequence;
+        public bool Drawn;
+        public int PoseCount;
+        public PhysVec4 Min, Max;
+
+        /// <summary>
+        /// Four pose slots; Fetch never reads more poses than this.
+        /// </summary>
+        public readonly float[][] Poses = { Array.Empty<float>(), Array.Empty<float>(), Array.Empty<float>(), Array.Empty<float>() };
+        public readonly double[] Frames = new double[4];
+        /// <summary>
+        /// -1 marks the fraction and its pose pair as not yet computed for the current publish.
+        /// </summary>
+        public float Fraction = -1;
+        public int Older = -1, Newer = -1;
+        public PhysVec4[] Positions = Array.Empty<PhysVec4>();
+        public PhysVec4[] Normals = Array.Empty<PhysVec4>();
+        public PhysVec4[] Tangents = Array.Empty<PhysVec4>();
+    }
+    private static HostBridge.GuestClothPiece[] _statedRows = new HostBridge.GuestClothPiece[32];
+
+    public IReadOnlyList<ClothInstance> Instances => _instances;
+
+    /// <summary>How many cloth pieces are bound; 0 until bound.</summary>
+    public int PieceCount => _pieces.Count;
+
+    /// <summary>The body surfaces the cloth stands in for. 0 until bound.</summary>
+    public UInt128 DrivenMask => _patch?.DrivenMask ?? UInt128.Zero;
+
+    /// <summary>The mesh the solve was bound to.</summary>
+    public bool Bound(Mesh? mesh) => _source != null && ReferenceEquals(_source, mesh);
+    private static Godot.StringName? _entityAddressMeta;
+    private static Godot.StringName EntityAddressMeta => _entityAddressMeta ??= "entity_address";
+
+    /// <summary>
+    /// The stated distance scaled by the launcher knob (clamped to 0..10); 0 when either value is not
+    /// a positive finite number.
+    /// </summary>
+    public static float EffectiveMaxDistance(float statedDistance, float scale)
+    {
+        // Stated 20 m at scale 1.5 gives 30 m; a scale of 25 is held to 10, giving 200 m.
+        if (!float.IsFinite(statedDistance) || statedDistance <= 0 || !float.IsFinite(scale) || scale <= 0)
+            return 0;
+        return statedDistance * System.Math.Clamp(scale, 0f, 10f);
+    }
+
+    private static float StatedMaxDistance(MeshInstance3D parent)
+    {
+        // Entity address 0, or no address at all, uses the default 20 m range.
+        uint entity = parent.HasMeta(EntityAddressMeta)
+            ? (uint)parent.GetMeta(EntityAddressMeta).AsInt64()
+            : 0;
+        return entity != 0 && HostBridge.GetEntityClothDistance(entity, out float distance)
+            ? distance : DefaultMaxClothDistance;
+    }
+
+    // Per-view frustum planes, refreshed once per frame per camera and shared by every body.
+    private static readonly ulong[] _frustumFrame = { ulong.MaxValue, ulong.MaxValue };
+    private static readonly ulong[] _frustumCamera = new ulong[2];
+    private static readonly Plane[][] _frustum = { Array.Empty<Plane>(), Array.Empty<Plane>() };
+
+    private static Plane[] FrameFrustum(Camera3D camera, int view)
+    {
+        ulong frame = Engine.GetProcessFrames();
+        ulong camera_id = camera.GetInstanceId();
+        // The planes are rebuilt once per frame and camera for each of the two view slots; every
+        // body in that frame shares them.
+        if (frame != _frustumFrame[view] || camera_id != _frustumCamera[view])
+        {
+            // get_frustum allocates on every call and rebuilds six planes.
+            Godot.Collections.Array<Plane> planes = camera.GetFrustum();
+            // The array is reused unless the camera returns a different number of planes.
+            if (_frustum[view].Length != planes.Count)
+                _frustum[view] = new Plane[planes.Count];
+            for (int plane = 0; plane < planes.Count; plane++)
+                _frustum[view][plane] = planes[plane];
+            _frustumFrame[view] = frame;
+            _frustumCamera[view] = camera_id;
+        }
+        return _frustum[view];
+    }
+
+    /// <summary>
+    /// The LOD weight (1 = full cloth, 0 = inert skinned mesh) from every live render view: by
+    /// distance from the nearest camera, solid inside FadeStart x range, linear to 0 at the range.
+    /// <paramref name="inView"/> is false when the scale is 0, the body is past the range plus a 6 m
+    /// pad, or no view's frustum holds any instance's bounding sphere.
+    /// </summary>
+    private float FadeWeight(MeshInstance3D parent, out bool inView)
+    {
+        float scale = ClothDistanceScale;
+        if (scale <= 0)
+        {
+            inView = false;
+            return 0;
+        }
+        inView = true;
+        IReadOnlyList<Camera3D> cameras = Core.Engine_Views.Cameras(GetViewport()?.GetCamera3D());
+        // With no camera to measure from, the cloth stays at full weight and counts as in view.
+        if (cameras.Count == 0)
+            return 1;
+        float max_distance = EffectiveMaxDistance(StatedMaxDistance(parent), scale);
+        if (max_distance <= 0)
+        {
+            inView = false;
+            return 0;
+        }
+        Vector3 position = parent.GlobalPosition;
+        float nearest = float.MaxValue;
+        // At most as many views as there are frustum slots, two, are measured and tested.
+        int views = Math.Min(cameras.Count, _frustum.Length);
+        for (int view = 0; view < views; view++)
+            nearest = Math.Min(nearest, position.DistanceSquaredTo(cameras[view].GlobalPosition));
+
+        // Past the range plus a 6 m pad no view needs the cloth, so the frustum test below only runs
+        // near a camera.
+        float pad = max_distance + 6;
+        // Compared squared to skip a square root on far bodies: a 20 m range gives a 26 m pad and
+        // a 676 bound.
+        if (nearest >= pad * pad)
+        {
+            inView = false;
+            return 0;
+        }
+
+        float distance = Mathf.Sqrt(nearest);
+        inView = InView(cameras, views, parent);
+        if (!inView || distance >= max_distance)
+            return 0;
+        float solid = max_distance * FadeStart;
+        if (distance <= solid)
+            return 1;
+        // Linear between the solid radius and the range: at a 20 m range the solid radius is 17 m,
+        // so 18.5 m gives (20 - 18.5) / 3 = 0.5.
+        return (max_distance - distance) / (max_distance - solid);
+    }
+
+    /// <summary>
+    /// Whether any live view's frustum holds an instance's bounding sphere, moved by the parent's
+    /// transform and scaled by its average axis scale, with a 0.5 m minimum radius.
+    /// </summary>
+    private bool InView(IReadOnlyList<Camera3D> cameras, int views, MeshInstance3D parent)
+    {
+        Transform3D transform = parent.GlobalTransform;
+        // The basis scale length is the root of the summed squared axis scales, so dividing by the
+        // square root of 3 gives their root mean square: scales (1, 2, 2) have length 3, and 3 x
+        // 0.577 = 1.73 = sqrt((1 + 4 + 4) / 3).
+        float max_scale = transform.Basis.Scale.Length() * 0.57735026f; // root mean square of the axis scales
+        bool visible = false;
+        for (int view = 0; view < views; view++)
+        {
+            Plane[] planes = FrameFrustum(cameras[view], view);
+            foreach (ClothInstance instance in _instances)
+            {
+                PhysVec4 sphere = instance.BoundsSphere;
+                Vector3 center = transform * new Vector3(sphere.X, sphere.Y, sphere.Z);
+                // A 0.5 m floor keeps tiny or zero-scaled pieces from being culled too eagerly.
+                float radius = Mathf.Max(sphere.W * max_scale, 0.5f);
+                bool planes_see = true;
+                for (int plane = 0; plane < planes.Length; plane++)
+                    if (planes[plane].DistanceTo(center) > radius)
+                    {
+                        planes_see = false;
+                        break;
+                    }
+                if (planes_see)
+                    visible = true;
+            }
+        }
+        return visible;
+    }
+
+    //
+    // One-shot body binding and detach.
+    //
+
+    /// <summary>The cloth body under a mesh instance, or null.</summary>
+    public static Engine_ClothBody? Of(Node node) => node.GetNodeOrNull<Engine_ClothBody>(NodeName);
+
+    /// <summary>Removes and frees the cloth body under a mesh instance, clearing its cloth surfaces.</summary>
+    public static void Detach(MeshInstance3D node)
+    {
+        Engine_ClothBody? cloth_body = Of(node);
+        if (cloth_body == null)
+            return;
+        Engine_HiddenClusters.SetClothSurfaces(node, UInt128.Zero, false);
+        // Any solve still in flight is finished before the node leaves the tree and is freed.
+        cloth_body.Collect();
+        node.RemoveChild(cloth_body);
+        cloth_body.QueueFree();
+    }
+
+    /// <summary>
+    /// Binds the pieces of <paramref name="source"/> to this body: stated pieces only get pose slots,
+    /// the rest get a simulated instance each, packed and uploaded at once.
+    /// </summary>
+    private void Bind(ArrayMesh source, List<ClothPiece> pieces, ClothPatch patch, bool stated)
+    {
+        _source = source;
+        _patch = patch;
+        _stated = stated;
+        // These lists share one index per piece and are rebuilt together; stated bodies fill only
+        // _pieces and _statedPoses.
+        _pieces.Clear();
+        _instances.Clear();
+        _drawn.Clear();
+        _inverseRest.Clear();
+        _usedBones.Clear();
+        _statedPoses.Clear();
+        _statedDrawn = UInt128.Zero;
+
+        if (stated)
+        {
+            foreach (ClothPiece piece in pieces)
+            {
+                int vertex_count = piece.Asset.VertexCount;
+                _pieces.Add(piece);
+                _statedPoses.Add(new StatedPose
+                {
+                    Model = Engine_PropModelIndex.PathHash(piece.ModelPath),
+                    Positions = new PhysVec4[vertex_count],
+                    Normals = new PhysVec4[vertex_count],
+                    Tangents = new PhysVec4[vertex_count],
+                });
+            }
+            Mesh = patch.Built;
+            // A stated body starts hidden; it only shows once its poses are drawn.
+            Visible = false;
+            GD.Print($"[cloth] {source.ResourceName}: {_pieces.Count} piece(s) bound to the guest's own cloth "
+                + $"(no host solve), standing in for {PopCount(patch.DrivenMask)} body surface(s) while it draws them");
+            return;
+        }
+
+        foreach (ClothPiece piece in pieces)
+        {
+            ClothInstance instance = ClothInstance.Create();
+            instance.GravityDirWorld = GravityDown;
+            instance.Bind(piece.Asset);
+            _pieces.Add(piece);
+            _instances.Add(instance);
+            _drawn.Add(new PhysVec4[piece.Asset.VertexCount]);
+            _inverseRest.Add(Array.Empty<Transform3D>());
+            _usedBones.Add(UsedBones(piece.Asset));
+        }
+        Mesh = patch.Built;
+        // The first upload carries the packed initial pose, and the bounds are taken from it.
+        PackAll();
+        _patch.Upload();
+        ApplyBounds();
+        GD.Print($"[physics] {source.ResourceName}: {_instances.Count} cloth piece(s) bound, "
+            + $"standing in for {PopCount(patch.DrivenMask)} body surface(s)");
+    }
+
+    /// <summary>The sorted cloth bone indices the driver and colliders of an asset reference.</summary>
+    private static int[] UsedBones(ClothAsset asset)
+    {
+        HashSet<int> bones = new();
+        if (asset.Driver != null)
+        {
+            foreach (byte bone in asset.Driver.BoneIndices)
+                bones.Add(bone);
+        }
+        foreach (SphereCollider sphere in asset.Spheres)
+            if (sphere.BoneIndex >= 0)
+                bones.Add(sphere.BoneIndex);
+        foreach (PlaneCollider plane in asset.Planes)
+            if (plane.BoneIndex >= 0)
+                bones.Add(plane.BoneIndex);
+        foreach (CapsuleCollider capsule in asset.Capsules)
+            if (capsule.BoneIndex >= 0)
+                bones.Add(capsule.BoneIndex);
+        foreach (BoxCollider box in asset.Boxes)
+            if (box.BoneIndex >= 0)
+                bones.Add(box.BoneIndex);
+        // Sorting here is what lets FillPalette take the last entry as the highest bone; the set
+        // has already dropped duplicates and the -1 of colliders with no bone.
+        List<int> sorted = new(bones);
+        sorted.Sort();
+        return sorted.ToArray();
+    }
+
+    //
+    // _Ready / _ExitTree / _Process
+    //
+
+    public override void _Ready()
+    {
+        // LandAll and Describe walk the registry under this same lock; weak references keep freed
+        // bodies from being held alive.
+        lock (Registry)
+            Registry.Add(new WeakReference<Engine_ClothBody>(this));
+        SetProcess(true);
+    }
+
+    /// <summary>
+    /// Uploads, on the main thread, every body's solve step that finished since the last call
+    /// (ClothSolveGate.HasUnuploadedStep).
+    /// </summary>
+    public static void LandAll()
+    {
+        lock (Registry)
+        {
+            foreach (WeakReference<Engine_ClothBody> reference in Registry)
+            {
+                if (reference.TryGetTarget(out Engine_ClothBody? body) && GodotObject.IsInstanceValid(body))
+                    body.Land();
+            }
+        }
+    }
+
+    private void Land()
+    {
+        if (_solveGate is not { HasUnuploadedStep: true } || _patch == null)
+            return;
+
+        // Counted into laggedPerFrame when the gate reports the latest step unclaimed.
+        if (!_solveGate.IsLatestClaimed)
+        {
+            Interlocked.Increment(ref _lagged);
+        }
+        // The upload reads the packed mesh, so any step still writing it is finished first.
+        Collect();
+
+        // Only one upload is made per finished step.
+        if (!_solveGate.TryConsumeUpload())
+            return;
+
+        long upload_start = Stopwatch.GetTimestamp();
+        _patch.Upload();
+        ApplyBounds();
+        SyncCollapse();
+        _lastUploadTicks = Stopwatch.GetTimestamp() - upload_start;
+        Interlocked.Add(ref _uploadTicks, _lastUploadTicks);
+    }
+
+    public override void _ExitTree()
+    {
+        Collect();
+        // Drops this body along with any entries whose target was already collected.
+        lock (Registry)
+            Registry.RemoveAll(r => !r.TryGetTarget(out Engine_ClothBody? body) || ReferenceEquals(body, this));
+    }
+
+    /// <summary>
+    /// Finishes a pending solve step (ClothSolveGate.CompleteOrSteal); a failed solve is logged and
+    /// the skinned mesh kept.
+    /// </summary>
+    private void Collect()
+    {
+        if (_solveGate is not { HasPendingStep: true })
+            return;
+        try
+        {
+            _solveGate.CompleteOrSteal();
+        }
+        catch (Exception exc)
+        {
+            GD.PushError("[physics] cloth solve failed: " + exc.Message); // give up, keep the skinned mesh
+        }
+    }
+
+    public override void _Process(double delta)
+    {
+        long frame_start = Stopwatch.GetTimestamp();
+
+        // _stated: the guest supplies the poses; this side only draws them.
+        if (_stated)
+        {
+            if (_patch != null && GetParent() is MeshInstance3D stated_parent)
+                DrawStated(stated_parent);
+            return;
+        }
+
+        if (_patch == null || _instances.Count == 0 || GetParent() is not MeshInstance3D parent)
+        {
+            Collect(); // no fresh solve will swap the buffers under that job
+            return;
+        }
+
+        // A finished solve is uploaded first; a step still in flight skips this frame.
+        Land();
+        // The solve in flight reads the transforms, wind and palette written below, so they may
+        // only change once it has finished.
+        if (_solveGate is { HasPendingStep: true })
+            return;
+
+        if (!Bound(Peldelix.Entities.Engine_BodyVariants.SourceMesh(parent)))
+        {
+            // This mesh was replaced after capture, so the cloth asset no longer matches.
+            // Skip it rather than draw cloth onto the new mesh.
+            Visible = false;
+            return;
+        }
+
+        Visible = parent.IsVisibleInTree();
+        if (!Visible)
+            return;
+
+        EnsureSkeleton(parent);
+
+        // Graduated LOD: full cloth inside the fade range, linear fade to the skinned pose at the range.
+        bool candidate = true;
+        // With Simulate off the weight is 0 but the body still counts as a candidate, so it is
+        // refreshed on the faded schedule.
+        float lod_weight = Simulate ? FadeWeight(parent, out candidate) : 0;
+
+        // A faded body only refreshes every FarRefreshFrames frames, and not at all when it has no
+        // skeleton or is out of view.
+        bool bent = lod_weight > 0;
+        if (!bent)
+        {
+            if (_skeleton == null || !candidate)
+            {
+                Interlocked.Increment(ref _slept);
+                return;
+            }
+            // With FarRefreshFrames at 4, three frames return early and the fourth refreshes and
+            // restarts the count.
+            if (++_farFrames < FarRefreshFrames)
+                return;
+            _farFrames = 0;
+        }
+
+        PhysMat4 parent_world = Engine_PhysicsMatrix.FromTransform3D(parent.GlobalTransform);
+        Vector3 wind = Engine_Weather.WindWorld;
+
+        if (_sleeping)
+        {
+            if (!Woken(parent_world, wind))
+            {
+                Interlocked.Increment(ref _slept);
+                return;
+            }
+            _sleeping = false;
+        }
+
+        float frame_dt = Math.Clamp((float)delta, 0, FrameDtClamp);
+        // At least one substep even at a zero delta, so sub_dt never exceeds 1 / SubstepRate =
+        // 0.05 s: 0.016 s gives 1 step of 0.016 s, 0.1 s gives 2 steps of 0.05 s, and a 0.5 s
+        // hitch clamps to 0.2 s, giving 4 steps of 0.05 s.
+        float steps = MathF.Max(1, MathF.Ceiling(frame_dt * SubstepRate));
+        float sub_dt = frame_dt / steps;
+
+        for (int index = 0; index < _instances.Count; index++)
+        {
+            ClothInstance instance = _instances[index];
+            instance.LodWeight = lod_weight;
+            instance.WindDirWorld = PhysVec4.FromVector3(wind, 0);
+            // The previous transform is saved before the new one is written, since Solve compares
+            // the two for its teleport test.
+            instance.XformPrev = instance.XformCur;
+            instance.XformCur = parent_world;
+
+            FillPalette(index);
+        }
+
+        // A faded body still runs the solver with a zero step so its pose is repacked, but with
+        // _jobStepped false it can never fall asleep.
+        _jobDt = bent ? sub_dt : 0;
+        _jobStepped = bent;
+        (_solveGate ??= new ClothSolveGate(Solve)).Schedule();
+        Interlocked.Increment(ref _stepped);
+        Interlocked.Add(ref _mainTicks, Stopwatch.GetTimestamp() - frame_start);
+    }
+
+    //
+    // Stated poses: the guest's own cloth, fetched per publish. No host solve runs.
+    //
+
+    /// <summary>
+    /// Copies one publish's poses into the slot's buffers; drawing happens in DrawStated. False on a
+    /// publish with no usable pose, so the caller retries later rather than binding an empty answer.
+    /// </summary>
+    private static bool Fetch(StatedPose pose, in HostBridge.GuestClothPiece stated)
+    {
+        // Each pose takes 12 floats per vertex, so 500 vertices need 6000; buffers only grow and
+        // are reused across publishes.
+        int needed = stated.VertexCount * 12;
+        int poses_out = Math.Min(stated.PoseCount, pose.Poses.Length);
+        int count = 0;
+        for (int index = 0; index < poses_out; index++)
+        {
+            if (pose.Poses[index].Length < needed)
+                pose.Poses[index] = new float[needed];
+            int length = HostBridge.GetClothPieceVertices(stated.Key, index, pose.Poses[index], out double frame);
+            // A pose whose vertex count does not match ends the fetch; the poses read before it
+            // are kept.
+            if (length != stated.VertexCount)
+                break;
+            pose.Frames[index] = frame;
+            count++;
+        }
+        // With no pose read, key, sequence and counts keep their old values, so the next publish
+        // is tried again.
+        if (count == 0)
+            return false;
+        pose.PoseCount = count;
+        pose.Key = stated.Key;
+        pose.Sequence = stated.Sequence;
+        pose.Fraction = -1; // recomputed against the guest frame the next draw reads
+        pose.Older = -1;
+        pose.Newer = -1;
+        return true;
+    }
+
+    /// <summary>
+    /// Grows <see cref="CustomAabb"/> to cover the bounds of every drawn stated pose.
+    /// </summary>
+    private void ApplyStatedBounds()
+    {
+        bool any = false;
+        Vector3 union_min = Vector3.Zero;
+        Vector3 union_max = Vector3.Zero;
+        foreach (StatedPose pose in _statedPoses)
+        {
+            if (!pose.Drawn)
+                continue; // hidden pieces cannot extend a visible body's bounds
+            Vector3 lo = new(pose.Min.X, pose.Min.Y, pose.Min.Z);
+            Vector3 hi = new(pose.Max.X, pose.Max.Y, pose.Max.Z);
+            // Skips non-finite corners and inverted boxes whose minimum exceeds the maximum.
+            if (!lo.IsFinite() || !hi.IsFinite() || lo.X > hi.X)
+                continue;
+            union_min = any ? union_min.Min(lo) : lo;
+            union_max = any ? union_max.Max(hi) : hi;
+            any = true;
+        }
+        if (!any)
+            return;
+        // Each side is at least 0.01 m, so a flat pose still has a volume.
+        Aabb bounds = new(union_min, (union_max - union_min).Max(new Vector3(0.01f, 0.01f, 0.01f)));
+        // A zero size means no box has been set yet; a box that still holds the new one skips the
+        // CustomAabb write.
+        if (_bounds.Size != Vector3.Zero && _bounds.Encloses(bounds))
+            return;
+        // The new box replaces the old one with 0.25 m added on every side, so small motion stays
+        // inside and does not rewrite it each frame.
+        _bounds = bounds.Grow(0.25f);
+        CustomAabb = _bounds;
+    }
+
+    private void Solve()
+    {
+        long solve_start = Stopwatch.GetTimestamp();
+
+        // Allocated bytes of this solve, for the GC frame statistics.
+        long cloth_bytes0 = GC.GetAllocatedBytesForCurrentThread();
+
+        // Only a stepped body with no skeleton may fall asleep, once every instance has stayed
+        // still for SleepAfterSteps steps.
+        bool advance = _jobStepped && _skeleton == null;
+
+        for (int index = 0; index < _instances.Count; index++)
+        {
+            ClothInstance instance = _instances[index];
+            // Parent motion above the bound in one frame is a teleport: reset to the skinned pose.
+            PhysVec4 step = PhysVec4.Sub(in instance.XformCur.R3, in instance.XformPrev.R3);
+            // The row-3 difference of the current and previous transforms is over 1 m squared,
+            // e.g. a 1.2 m jump gives 1.44, so the cloth restarts from the skinned pose instead of
+            // whipping across the gap.
+            if (PhysVec4.MSum3(in step, in step).X > TeleportResetDistanceSquared)
+                instance.ResetToSkinned();
+            Engine_ClothSolver.TransformCollidersToWorld(instance);
+            Engine_ClothSolver.SimulateInstance(instance, _jobDt);
+
+            int collided = 0;
+            foreach (PhysVec4 flag in instance.CollidedFlags)
+                if (flag.X != 0)
+                    collided++;
+            instance.CollidedVertices = collided;
+
+            PhysVec4[] drawn = _drawn[index];
+            Engine_ClothSolver.DrawnPositions(instance, drawn);
+            Engine_ClothSolver.ComputeNormals(instance, drawn);
+            Engine_ClothSolver.ComputeTangents(instance, drawn);
+            _patch!.Pack(index, drawn, instance.VertexNormals, instance.Tangents);
+            // Sleep needs SleepAfterSteps consecutive still steps; any move above the threshold
+            // restarts the count at 0.
+            if (instance.LastMoveSquared < SleepMoveSquared)
+                instance.StillSteps++;
+            else instance.StillSteps = 0;
+            advance &= instance.StillSteps >= SleepAfterSteps;
+        }
+
+        if (advance)
+        {
+            _sleeping = true;
+            // Every instance got the same parent transform and wind this frame, so instance 0
+            // stands for the whole body when Woken compares later.
+            _sleptAt = _instances[0].XformCur;
+            _sleptWind = new Vector3(_instances[0].WindDirWorld.X, _instances[0].WindDirWorld.Y, _instances[0].WindDirWorld.Z);
+        }
+
+        _lastSolveTicks = Stopwatch.GetTimestamp() - solve_start;
+        Interlocked.Add(ref _solveTicks, _lastSolveTicks);
+
+        Core.Engine_GcFrames.Note(ref Core.Engine_GcFrames.ClothBytes,
+            System.GC.GetAllocatedBytesForCurrentThread() - cloth_bytes0);
+    }
+
+    /// <summary>The parent's transform or the wind moved since the body fell asleep, so it owes another step.</summary>
+    private bool Woken(in PhysMat4 world, Vector3 wind)
+    {
+        // The thresholds are squared, so 1e-8 means a change above 1e-4 in the wind or in any
+        // transform row wakes the body.
+        if (wind.DistanceSquaredTo(_sleptWind) > WakeMoveSquared)
+            return true;
+        for (int row = 0; row < 4; row++)
+        {
+            PhysVec4 delta = PhysVec4.Sub(world[row], _sleptAt[row]);
+            if (PhysVec4.MSum4(in delta, in delta).X > WakeMoveSquared)
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>Packs every instance's drawn pose into the mesh outside a solve.</summary>
+    private void PackAll()
+    {
+        for (int index = 0; index < _instances.Count; index++)
+        {
+            ClothInstance instance = _instances[index];
+            PhysVec4[] drawn = _drawn[index];
+            Engine_ClothSolver.DrawnPositions(instance, drawn);
+            Engine_ClothSolver.ComputeNormals(instance, drawn); // after the positions it derives, like the solve
+            Engine_ClothSolver.ComputeTangents(instance, drawn);
+            _patch!.Pack(index, drawn, instance.VertexNormals, instance.Tangents);
+        }
+    }
+
+    /// <summary>Grows <see cref="CustomAabb"/> to cover the bounds of every instance's drawn pose.</summary>
+    private void ApplyBounds()
+    {
+        bool any = false;
+        Vector3 union_min = Vector3.Zero;
+        Vector3 union_max = Vector3.Zero;
+        foreach (ClothInstance instance in _instances)
+        {
+            Vector3 lo = new(instance.BoundsMin.X, instance.BoundsMin.Y, instance.BoundsMin.Z);
+            Vector3 hi = new(instance.BoundsMax.X, instance.BoundsMax.Y, instance.BoundsMax.Z);
+            if (!lo.IsFinite() || !hi.IsFinite())
+                continue;
+            if (!any) { union_min = lo; union_max = hi; any = true; }
+            else { union_min = union_min.Min(lo); union_max = union_max.Max(hi); }
+        }
+        if (!any)
+            return;
+        Aabb bounds = new(union_min, (union_max - union_min).Max(new Vector3(0.01f, 0.01f, 0.01f)));
+        if (_bounds.Size != Vector3.Zero && _bounds.Encloses(bounds))
+            return;
+        _bounds = bounds.Grow(0.25f);
+        CustomAabb = _bounds;
+    }
+
+    //
+    // Skeleton and skinning palette
+    //
+
+    /// <summary>Looks the parent's skeleton up again at once.</summary>
+    public void RefreshSkeleton(MeshInstance3D parent)
+    {
+        _skeletonChecked = false;
+        EnsureSkeleton(parent);
+    }
+
+    private void EnsureSkeleton(MeshInstance3D parent)
+    {
+        if (_skeleton != null && GodotObject.IsInstanceValid(_skeleton))
+        {
+            using NodePath current = parent.Skeleton;
+            // The parent still points at the same live skeleton, so nothing needs looking up.
+            if (ReferenceEquals(current.IsEmpty ? null : parent.GetNodeOrNull<Skeleton3D>(current), _skeleton))
+                return;
+        }
+        // A body without a skeleton looks again only every 32nd frame.
+        if (_skeletonChecked && _skeleton == null && (Engine_FramePhases.FrameIndex & 31) != 0)
+            return;
+        _skeletonChecked = true;
+
+        using NodePath path = parent.Skeleton;
+        Skeleton3D? skeleton = path.IsEmpty ? null : parent.GetNodeOrNull<Skeleton3D>(path);
+        if (ReferenceEquals(skeleton, _skeleton))
+            return;
+        _skeleton = skeleton;
+        _skin = parent.Skin;
+        // Cached inverse rests belong to the old skeleton; emptying them makes the next palette
+        // fill rebuild them.
+        for (int index = 0; index < _inverseRest.Count; index++)
+            _inverseRest[index] = Array.Empty<Transform3D>();
+    }
+
+    /// <summary>Fills one instance's bone poses and skinning rows from the current skeleton pose.</summary>
+    private void FillPalette(int index)
+    {
+        ClothInstance instance = _instances[index];
+        ClothPiece piece = _pieces[index];
+        Skeleton3D? skeleton = _skeleton;
+        int[] used = _usedBones[index];
+        if (skeleton == null || used.Length == 0)
+        {
+            instance.BoneMatrices = Array.Empty<PhysVec4>();
+            instance.BonePoses = Array.Empty<PhysMat4>();
+            return;
+        }
+
+        // UsedBones returns the set sorted, so the last entry is the highest bone: used {2, 5, 9}
+        // sizes BonePoses to 10 and BoneMatrices to 30 rows.
+        int bone_count = used[used.Length - 1] + 1;
+        if (instance.BonePoses.Length != bone_count)
+        {
+            // Fresh arrays start as identity, so bone slots no collider or driver uses stay
+            // identity, never zero matrices.
+            instance.BonePoses = new PhysMat4[bone_count];
+            instance.BoneMatrices = new PhysVec4[bone_count * 3];
+            for (int bone = 0; bone < bone_count; bone++)
+            {
+                Engine_PhysicsMatrix.LoadIdentity(ref instance.BonePoses[bone]);
+                Engine_PhysicsMatrix.SkinRows(in instance.BonePoses[bone],
+                    out instance.BoneMatrices[bone * 3], out instance.BoneMatrices[bone * 3 + 1], out instance.BoneMatrices[bone * 3 + 2]);
+            }
+        }
+
+        Transform3D[] inverse_rest = _inverseRest[index];
+        if (inverse_rest.Length != bone_count)
+        {
+            inverse_rest = new Transform3D[bone_count];
+            foreach (int bone in used)
+            {
+                int skeleton_bone = SkeletonBone(piece, bone, skeleton);
+                inverse_rest[bone] = skeleton_bone >= 0 ? skeleton.GetBoneGlobalRest(skeleton_bone).AffineInverse() : Transform3D.Identity;
+            }
+            _inverseRest[index] = inverse_rest;
+        }
+
+        Skin? skin = _skin;
+        int bind_count = skin?.GetBindCount() ?? 0;
+        foreach (int bone in used)
+        {
+            int skeleton_bone = SkeletonBone(piece, bone, skeleton);
+            Transform3D pose = skeleton_bone >= 0 ? skeleton.GetBoneGlobalPose(skeleton_bone) : Transform3D.Identity;
+            // The skin's bind pose is used where one exists for this bone; otherwise the inverse
+            // global rest cached per instance stands in.
+            Transform3D bind = skeleton_bone >= 0 && skeleton_bone < bind_count ? skin!.GetBindPose(skeleton_bone) : inverse_rest[bone];
+            Transform3D skinning = skeleton_bone >= 0 ? pose * bind : Transform3D.Identity;
+            instance.BonePoses[bone] = Engine_PhysicsMatrix.FromTransform3D(pose);
+            PhysMat4 rows = Engine_PhysicsMatrix.FromTransform3D(skinning);
+            Engine_PhysicsMatrix.SkinRows(in rows,
+                out instance.BoneMatrices[bone * 3], out instance.BoneMatrices[bone * 3 + 1], out instance.BoneMatrices[bone * 3 + 2]);
+        }
+    }
+
+    /// <summary>The skeleton bone a cloth bone maps to, or -1 when it is outside the skeleton.</summary>
+    private static int SkeletonBone(ClothPiece piece, int clothBone, Skeleton3D skeleton)
+    {
+        int[] remap = piece.BoneRemap;
+        // Cloth bones past the remap table map to the skeleton bone of the same index.
+        int bone = clothBone < remap.Length ? remap[clothBone] : clothBone;
+        if (bone < 0 || bone >= skeleton.GetBoneCount())
+            return -1;
+        return bone;
+    }
+
+    /// <summary>
+    /// Collapses each cloth surface whose hidden body surfaces are all hidden on the parent, or whose
+    /// stated piece is not drawn; only surfaces whose state changed get a new override material.
+    /// </summary>
+    private void SyncCollapse()
+    {
+        if (_patch == null || GetParent() is not MeshInstance3D parent)
+            return;
+        UInt128 clusters = Engine_HiddenClusters.ClusterMask(parent);
+        UInt128 collapse = UInt128.Zero;
+        // Capped at 128 because each surface is one bit of a UInt128.
+        for (int surface = 0; surface < _patch.SurfaceCount && surface < _pieces.Count && surface < 128; surface++)
+        {
+            UInt128 hidden = _pieces[surface].HiddenSurfaces;
+            // A piece collapses only when every one of its hidden surfaces is hidden: hidden
+            // 0b0110 collapses under clusters 0b0111 but not 0b0100, and an empty mask never
+            // collapses this way.
+            if ((hidden != UInt128.Zero && (clusters & hidden) == hidden) || (_stated && !_statedPoses[surface].Drawn))
+                collapse |= UInt128.One << surface;
+        }
+        // Override materials are only touched for surfaces whose bit changed since the last apply.
+        if (collapse == _appliedCollapse)
+            return;
+        for (int surface = 0; surface < _patch.SurfaceCount && surface < _pieces.Count && surface < 128; surface++)
+        {
+            UInt128 bit = UInt128.One << surface;
+            if ((collapse & bit) != (_appliedCollapse & bit))
+                SetSurfaceOverrideMaterial(surface, (collapse & bit) != UInt128.Zero ? Engine_HiddenClusters.CollapsedMaterial : null);
+        }
+        _appliedCollapse = collapse;
+    }
+
+    /// <summary>Puts every simulated piece back on its skinned pose and uploads it.</summary>
+    public void ResetToSkinned()
+    {
+        if (_stated)
+            return;
+        // A pending solve is finished first so its result cannot overwrite the reset pose.
+        Collect();
+        foreach (ClothInstance instance in _instances)
+            instance.ResetToSkinned();
+        PackAll();
+        _patch?.Upload();
+        ApplyBounds();
+    }
+
+    /// <summary>Uploads the last finished step and stops processing.</summary>
+    public void Freeze()
+    {
+        Land();
+        _sleeping = true;
+        SetProcess(false);
+    }
+
+    //
+    // Diagnostics
+    //
+
+    private static int PopCount(UInt128 mask) =>
+        System.Numerics.BitOperations.PopCount((ulong)(mask & ulong.MaxValue)) +
+        System.Numerics.BitOperations.PopCount((ulong)(mask >> 64));
+
+    /// <summary>The per-body cloth cost plus the per-frame totals since the previous call, which starts a new window.</summary>
+    public static Dictionary<string, object> Describe()
+    {
+        List<Dictionary<string, object>> rows = new();
+        double ticks_to_ms = 1000.0 / Stopwatch.Frequency;
+        int sleeping = 0, vertices = 0;
+
+        lock (Registry)
+        {
+            foreach (WeakReference<Engine_ClothBody> reference in Registry)
+            {
+                if (!reference.TryGetTarget(out Engine_ClothBody? body) || !GodotObject.IsInstanceValid(body))
+                    continue;
+
+                int body_vertices = 0, collided = 0, iterations = 0;
+                float residual = 0, weight = 0;
+                List<string> mesh_names = new();
+                int stated_drawn = 0;
+                // Only stated bodies fill _statedPoses and only simulated ones fill _instances, so
+                // each body is counted by one of these loops.
+                for (int index = 0; index < body._statedPoses.Count; index++)
+                {
+                    body_vertices += body._pieces[index].Asset.VertexCount;
+                    stated_drawn += body._statedPoses[index].Drawn ? 1 : 0;
+                    string path = body._pieces[index].ModelPath;
+                    int slash = path.LastIndexOf('/');
+                    mesh_names.Add(slash < 0 ? path : path[(slash + 1)..]);
+                }
+                for (int index = 0; index < body._instances.Count; index++)
+                {
+                    ClothInstance instance = body._instances[index];
+                    body_vertices += instance.PosCur.Length;
+                    collided += instance.CollidedVertices;
+                    iterations = Math.Max(iterations, instance.RelaxIterations);
+                    residual = Math.Max(residual, instance.Residual);
+                    // Every instance of a body gets the same weight each frame, so the last one
+                    // stands for the body.
+                    weight = instance.LodWeight;
+                    string path = body._pieces[index].ModelPath;
+                    int slash = path.LastIndexOf('/');
+                    mesh_names.Add(slash < 0 ? path : path[(slash + 1)..]);
+                }
+                vertices += body_vertices;
+                if (body._sleeping)
+                    sleeping++;
+
+                rows.Add(new Dictionary<string, object>
+                {
+                    ["node"] = body.GetParent()?.Name.ToString() ?? string.Empty,
+                    ["models"] = mesh_names,
+                    ["pieces"] = body._pieces.Count,
+                    ["stated"] = body._stated,
+                    ["statedDrawn"] = stated_drawn,
+                    ["vertices"] = body_vertices,
+                    ["visible"] = body.Visible,
+                    ["rigged"] = body._skeleton != null,
+                    ["weight"] = weight,
+                    ["iterations"] = iterations,
+                    ["residual"] = residual,
+                    ["collided"] = collided,
+                    ["sleeping"] = body._sleeping,
+                    ["solveMs"] = body._lastSolveTicks * ticks_to_ms,
+                    ["uploadMs"] = body._lastUploadTicks * ticks_to_ms,
+                    ["position"] = body.GlobalPosition.ToString(),
+                    ["aabb"] = body._bounds.ToString(),
+                });
+            }
+        }
+
+        // At least 1, so two calls in the same frame do not divide by zero.
+        int frames = Math.Max(1, Engine.GetFramesDrawn() - _frames);
+        Dictionary<string, object> totals = new()
+        {
+            ["bodies"] = rows.Count,
+            ["sleeping"] = sleeping,
+            ["vertices"] = vertices,
+            ["framesSampled"] = frames,
+            ["solveMsPerFrame"] = (_solveTicks * ticks_to_ms) / frames,
+            ["uploadMsPerFrame"] = (_uploadTicks * ticks_to_ms) / frames,
+            ["mainPrepMsPerFrame"] = (_mainTicks * ticks_to_ms) / frames,
+            ["stepsPerFrame"] = _stepped / (double)frames,
+            ["sleptPerFrame"] = _slept / (double)frames,
+            ["laggedPerFrame"] = _lagged / (double)frames,
+            ["distanceScale"] = ClothDistanceScale,
+        };
+
+        // Totals are per window, not per process lifetime.
+        _solveTicks = _uploadTicks = _mainTicks = 0;
+        _stepped = _slept = _lagged = 0;
+        _frames = Engine.GetFramesDrawn();
+
+        return new Dictionary<string, object> { ["totals"] = totals, ["bodies"] = rows };
+    }
+
+    /// <summary>
+    /// One read-only Inspector line per bound piece, under a "Cloth" group.
+    /// </summary>
+    public override Godot.Collections.Array<Godot.Collections.Dictionary> _GetPropertyList()
+    {
+        var properties = new Godot.Collections.Array<Godot.Collections.Dictionary>();
+        if (_pieces.Count == 0)
+            return properties;
+        properties.Add(new Godot.Collections.Dictionary
+        {
+            ["name"] = "Cloth",
+            ["type"] = (int)Godot.Variant.Type.Nil,
+            ["usage"] = (int)Godot.PropertyUsageFlags.Group,
+            ["hint_string"] = string.Empty,
+        });
+        for (int index = 0; index < _pieces.Count; index++)
+            properties.Add(new Godot.Collections.Dictionary
+            {
+                ["name"] = "Piece " + (index + 1),
+                ["type"] = (int)Godot.Variant.Type.String,
+                ["usage"] = (int)(Godot.PropertyUsageFlags.ReadOnly | Godot.PropertyUsageFlags.Editor),
+            });
+        return properties;
+    }
+
+    public override Godot.Variant _Get(Godot.StringName property)
+    {
+        string name = (string)property;
+        // Pieces are numbered from 1; any other name or number out of range returns an empty
+        // Variant.
+        if (!name.StartsWith("Piece ", StringComparison.Ordinal) || !int.TryParse(name["Piece ".Length..], out int piece)
+                || piece < 1 || piece > _pieces.Count)
+            return default;
+        ClothAsset asset = _pieces[piece - 1].Asset;
+        if (_stated)
+        {
+            StatedPose stated_pose = _statedPoses[piece - 1];
+            return $"{asset.VertexCount} verts, record {_pieces[piece - 1].Record}, stated by the guest, "
+                + (stated_pose.Drawn
+                    ? $"drawn as cloth (publish {stated_pose.Sequence}, {stated_pose.PoseCount} pose(s), newest at guest frame {stated_pose.Frames[0]:0.00})"
+                    : "drawn skinned by the body");
+        }
+        ClothInstance instance = _instances[piece - 1];
+        return $"{asset.VertexCount} verts, {asset.EdgeCount} edges, sim [{asset.SimBegin}..{asset.SimEnd}), {asset.Spheres.Length}s/{asset.Planes.Length}p/{asset.Capsules.Length}c/{asset.Boxes.Length}b "
+            + $"colliders, {asset.WeldCount} welds, {instance.RelaxIterations} iter, "
+            + $"residual {instance.Residual:0.####}, fade {instance.LodWeight:0.00}";
+    }
+}

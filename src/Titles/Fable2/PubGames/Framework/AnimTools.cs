@@ -1,0 +1,12 @@
+namespace Peldelix.Titles.Fable2.PubGames.Framework;
+
+/// <summary>
+/// Receives the user data registered with it when an animation finishes.
+/// </summary>
+public delegate void PubEndCallback(object userData);
+
+/// <summary>
+/// time is the eased progress from 0 to 1. The return value replaces the done flag, so true ends
+/// the animation.
+/// </summary>
+public delegate bool PubAnimFunction(double time, object animationTarget, object animationData, bool done);

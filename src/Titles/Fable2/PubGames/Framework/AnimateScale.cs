@@ -1,0 +1,26 @@
+namespace Peldelix.Titles.Fable2.PubGames.Framework
+{
+  public sealed class AnimateScale : AnimateBase
+  {
+    public AnimateScale(double startX, double startY, double endX, double endY, object target, double time,
+      double delay, int animStyle) :
+      base(target, time, delay, animStyle)
+    {
+      _x0 = startX;
+      _y0 = startY;
+      // Deltas map progress 0..1 onto start..end. IAnimScale targets take precedence over a plain
+      // clip.
+      _x = endX - _x0;
+      _y = endY - _y0;
+    }
+
+    protected override bool Update(double dt, object callbackData, bool done)
+    {
+      ApplyXScale(dt * _x + _x0);
+      ApplyYScale(dt * _y + _y0);
+      return done;
+    }
+
+    private readonly double _x0, _y0, _x, _y;
+  }
+}

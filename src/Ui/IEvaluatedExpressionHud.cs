@@ -1,0 +1,19 @@
+namespace Peldelix.Ui;
+
+using System.Collections.Concurrent;
+using System.Numerics;
+using Peldelix.Titles.Fable2.PubGames;
+using Peldelix.Titles.Fable2.PubGames.Framework;
+
+// IEvaluatedExpressionHud
+public interface IEvaluatedExpressionHud {
+    Engine_HudValues Values { get; }
+    /// <summary>
+    /// ExpressionPip below may be null, so readers check it before using its frame and position.
+    /// </summary>
+    int ExpressionBand { get; set; }
+    (string Frame, float Position)? ExpressionPip { get; set; }
+    float PipLastPosition { get; set; }
+    ulong PipLastUsec { get; set; }
+    float PipDrawn { get; set; }
+}
