@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Lighting;
+using Environment = System.Environment;
 
 namespace Peldelix.AndroidRuntime;
 

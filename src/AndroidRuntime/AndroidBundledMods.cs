@@ -5,6 +5,7 @@ using System.IO.Compression;
 using Peldelix.Core;
 using Peldelix.Mods;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace Peldelix.AndroidRuntime;
 

@@ -9,6 +9,7 @@ using Peldelix.Core;
 using Peldelix.Models;
 
 using Godot;
+using Timer = System.Threading.Timer;
 
 namespace Peldelix.AndroidRuntime;
 

@@ -4,6 +4,7 @@ using Peldelix.Core;
 using Peldelix.Launcher.Core;
 using Peldelix.Launcher.Stfs;
 using Peldelix.Launcher.Xiso;
+using Environment = System.Environment;
 namespace Peldelix.AndroidRuntime;
 /// <summary>
 /// Prepares an install in a fresh "install-&lt;guid&gt;" directory under the private root, and

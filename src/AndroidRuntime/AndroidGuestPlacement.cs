@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using Godot;
 using Peldelix.Core;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.AndroidRuntime;
 

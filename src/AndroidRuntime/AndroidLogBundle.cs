@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Godot;
 using Peldelix.Save;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.AndroidRuntime;
 

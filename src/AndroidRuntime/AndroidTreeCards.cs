@@ -9,6 +9,7 @@ using Peldelix.Level;
 using Peldelix.Lighting;
 using Peldelix.Models;
 using Godot;
+using Environment = Godot.Environment;
 
 namespace Peldelix.AndroidRuntime;
 

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Godot;
 using Peldelix.Core;
+using Environment = System.Environment;
 
 namespace Peldelix.AndroidRuntime;
 

@@ -18,6 +18,7 @@ using Peldelix.Gdb;
 using Peldelix.Text;
 using Peldelix.Textures;
 using Peldelix.Video;
+using Environment = System.Environment;
 
 namespace Peldelix.Assets;
 

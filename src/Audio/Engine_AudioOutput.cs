@@ -2,6 +2,7 @@ using System;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Host;
+using FileAccess = Godot.FileAccess;
 
 namespace Peldelix.Audio
 {

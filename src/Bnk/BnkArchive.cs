@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Peldelix.Core;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Bnk;
 

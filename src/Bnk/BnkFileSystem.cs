@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Bnk
 {

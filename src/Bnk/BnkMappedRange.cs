@@ -1,5 +1,6 @@
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Bnk;
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using Godot;
+using Environment = System.Environment;
 
 namespace Peldelix.Core;
 

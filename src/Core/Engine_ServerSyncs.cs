@@ -6,6 +6,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using Godot;
 using Peldelix.Textures;
+using Environment = System.Environment;
 
 namespace Peldelix.Core;
 

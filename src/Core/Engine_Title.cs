@@ -1,3 +1,4 @@
+using Environment = System.Environment;
 namespace Peldelix.Core;
 
 using Peldelix.AndroidRuntime;

@@ -2,6 +2,7 @@ using System;
 using Godot;
 using Godot.NativeInterop;
 using Peldelix.Textures;
+using Environment = System.Environment;
 
 namespace Peldelix.Core;
 

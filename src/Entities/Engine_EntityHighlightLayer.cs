@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Lighting;
+using Environment = Godot.Environment;
 
 namespace Peldelix.Entities;
 

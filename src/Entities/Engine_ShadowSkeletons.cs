@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Peldelix.Core;
 using Godot;
+using Environment = System.Environment;
 
 namespace Peldelix.Entities
 {

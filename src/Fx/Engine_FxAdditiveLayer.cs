@@ -1,3 +1,4 @@
+using Environment = Godot.Environment;
 namespace Peldelix.Fx;
 
 using Godot;

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using Godot;
 using Peldelix.Core;
+using Environment = Godot.Environment;
 
 namespace Peldelix.Fx
 {

@@ -10,6 +10,7 @@ using Peldelix.Level;
 using Peldelix.Lighting;
 using Peldelix.Models;
 using Peldelix.Ui;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Game;
 

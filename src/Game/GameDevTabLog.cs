@@ -1,5 +1,6 @@
 using System.IO;
 using Godot;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Game;
 

@@ -7,6 +7,7 @@ using System.Text.Json;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Launcher.Core;
+using Environment = System.Environment;
 
 namespace Peldelix.Game;
 

@@ -14,6 +14,7 @@ using Peldelix.Level;
 using Peldelix.Lighting;
 using Peldelix.Models;
 using Peldelix.Ui;
+using Environment = System.Environment;
 
 namespace Peldelix.Game;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Peldelix.Core;
 using Peldelix.Level;
+using Environment = System.Environment;
 
 namespace Peldelix.Gdb;
 

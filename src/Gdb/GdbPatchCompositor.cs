@@ -7,6 +7,7 @@ using Peldelix.Core;
 using Peldelix.Mods;
 using Peldelix.Bnk;
 using Peldelix.Level;
+using Environment = System.Environment;
 
 namespace Peldelix.Gdb;
 

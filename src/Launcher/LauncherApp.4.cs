@@ -8,6 +8,7 @@ using Peldelix.Launcher.Updates;
 using Peldelix.Launcher.Recompile;
 using Peldelix.Game;
 using Godot;
+using Environment = System.Environment;
 
 namespace Peldelix.Launcher;
 

@@ -6,6 +6,7 @@ using Peldelix.AndroidRuntime;
 using Peldelix.Core;
 using Peldelix.Launcher.Core;
 using Peldelix.Launcher.Install;
+using Environment = System.Environment;
 
 namespace Peldelix.Launcher;
 

@@ -2,6 +2,8 @@ using Peldelix.Core;
 using Peldelix.Models;
 using System.Numerics;
 using System.Text;
+using Quaternion = System.Numerics.Quaternion;
+using Vector3 = System.Numerics.Vector3;
 
 namespace Peldelix.Level;
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Models;
+using Environment = System.Environment;
 
 namespace Peldelix.Level;
 

@@ -15,6 +15,7 @@ using Peldelix.Fx;
 using Peldelix.Game;
 using Peldelix.Lighting;
 using Peldelix.Models;
+using Environment = System.Environment;
 
 namespace Peldelix.Level
 {

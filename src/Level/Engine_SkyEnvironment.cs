@@ -7,6 +7,7 @@ using Peldelix.AndroidRuntime;
 using Peldelix.Core;
 using Peldelix.Models;
 using Peldelix.Textures;
+using Environment = System.Environment;
 
 namespace Peldelix.Level;
 

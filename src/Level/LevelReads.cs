@@ -1,3 +1,4 @@
+using Environment = System.Environment;
 namespace Peldelix.Level;
 
 using System;

@@ -10,6 +10,7 @@ using Peldelix.Core;
 using Peldelix.Level;
 using Peldelix.Models;
 using Godot;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Lighting;
 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using Godot;
 using Peldelix.Core;
+using Environment = System.Environment;
 
 namespace Peldelix.Lighting
 {

@@ -5,6 +5,7 @@ using Godot;
 
 using Peldelix.Core;
 using Peldelix.Level;
+using Environment = System.Environment;
 
 namespace Peldelix.Lighting;
 

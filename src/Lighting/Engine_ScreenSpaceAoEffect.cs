@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using Peldelix.Core;
+using FileAccess = Godot.FileAccess;
 
 namespace Peldelix.Lighting;
 

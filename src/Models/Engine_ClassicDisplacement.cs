@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Host;
+using Environment = Godot.Environment;
 
 namespace Peldelix.Models;
 

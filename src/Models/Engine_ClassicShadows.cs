@@ -1,6 +1,7 @@
 using System;
 using Godot;
 using Peldelix.Core;
+using Environment = Godot.Environment;
 
 namespace Peldelix.Models;
 

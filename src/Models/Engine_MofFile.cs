@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Numerics;
 using System.Text;
+using Vector3 = System.Numerics.Vector3;
 
 namespace Peldelix.Models;
 

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
+using FileAccess = System.IO.FileAccess;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace Peldelix.Mods;
 

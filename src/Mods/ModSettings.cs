@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Godot;
 using Peldelix.Host;
+using FileAccess = Godot.FileAccess;
 
 namespace Peldelix.Mods;
 

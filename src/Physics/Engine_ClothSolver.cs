@@ -1,6 +1,7 @@
 using System;
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using Vector4 = System.Numerics.Vector4;
 
 namespace Peldelix.Physics;
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Peldelix.Achievements;
 using Peldelix.Core;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Save;
 

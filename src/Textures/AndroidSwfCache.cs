@@ -1,3 +1,4 @@
+using FileAccess = System.IO.FileAccess;
 namespace Peldelix.Textures;
 using System.IO.Compression;
 /// <summary>

@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Peldelix.Bnk;
 using Peldelix.Core;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Textures;
 

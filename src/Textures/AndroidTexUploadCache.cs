@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using Godot;
 using Peldelix.Core;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Textures;
 

@@ -2,6 +2,7 @@ using Godot;
 using Peldelix.Core;
 using Peldelix.Launcher.Core;
 using Peldelix.Lighting;
+using Environment = System.Environment;
 
 namespace Peldelix.Textures;
 

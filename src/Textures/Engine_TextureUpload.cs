@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Godot;
 using Peldelix.Core;
+using Environment = System.Environment;
 
 namespace Peldelix.Textures;
 

@@ -1,4 +1,5 @@
 using Godot;
+using Environment = Godot.Environment;
 
 namespace Peldelix.Ui;
 

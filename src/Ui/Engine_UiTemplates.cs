@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Mods;
+using FileAccess = Godot.FileAccess;
 
 namespace Peldelix.Ui;
 

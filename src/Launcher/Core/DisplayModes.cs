@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Godot;
+using Environment = System.Environment;
 
 namespace Peldelix.Launcher.Core;
 

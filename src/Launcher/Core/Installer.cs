@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Environment = System.Environment;
 
 namespace Peldelix.Launcher.Core;
 

@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using Godot;
 using Peldelix.AndroidRuntime;
 using Peldelix.Core;
+using Environment = System.Environment;
 
 namespace Peldelix.Launcher.Core;
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 
 using Peldelix.Launcher.Stfs;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Launcher.Core;
 

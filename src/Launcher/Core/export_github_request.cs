@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Peldelix.Core;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace Peldelix.Launcher.Core;
 

@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Launcher.Core;
+using Environment = System.Environment;
 
 namespace Peldelix.Launcher.Editing;
 

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using Godot;
 using Peldelix.Launcher.Core;
+using Environment = System.Environment;
 
 namespace Peldelix.Launcher.Native;
 

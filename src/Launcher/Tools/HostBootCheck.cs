@@ -2,6 +2,7 @@ using System;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Host;
+using Environment = System.Environment;
 
 namespace Peldelix.Launcher.Tools
 {

@@ -7,6 +7,7 @@ using Peldelix.Core;
 using Peldelix.Host;
 using Peldelix.Models;
 using Peldelix.Textures;
+using Environment = Godot.Environment;
 
 namespace Peldelix.Launcher.Tools
 {

@@ -6,6 +6,8 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Peldelix.Launcher.Core;
+using FileAccess = System.IO.FileAccess;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace Peldelix.Launcher.Updates;
 

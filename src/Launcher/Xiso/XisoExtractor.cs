@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using FileAccess = System.IO.FileAccess;
 
 namespace Peldelix.Launcher.Xiso
 {

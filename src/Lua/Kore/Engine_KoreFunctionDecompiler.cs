@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using Peldelix.Lua.Kore;
 using static Peldelix.Lua.Kore.Engine_KoreAst;
 using static Peldelix.Lua.Kore.Engine_KoreOpcodes;
+using Environment = System.Environment;
 
 namespace Peldelix.Lua.Kore;
 

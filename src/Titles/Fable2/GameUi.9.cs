@@ -11,6 +11,7 @@ using Peldelix.Models;
 using Peldelix.Lighting;
 using Peldelix.Text;
 using Peldelix.Game;
+using Environment = System.Environment;
 
 namespace Peldelix.Titles.Fable2 {
 	/// <summary>

@@ -6,6 +6,7 @@ using Peldelix.Host;
 using Peldelix.Titles.Fable2;
 using static Peldelix.Ui.Engine_UiModel;
 using static Peldelix.Titles.Fable2.Engine_UiLiveAttributes;
+using Environment = System.Environment;
 
 namespace Peldelix.Titles.Fable2;
 

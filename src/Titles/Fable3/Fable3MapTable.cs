@@ -7,6 +7,7 @@ using Godot;
 using Peldelix.Host;
 using Peldelix.Level;
 using Peldelix.Models;
+using Environment = Godot.Environment;
 
 namespace Peldelix.Titles.Fable3;
 

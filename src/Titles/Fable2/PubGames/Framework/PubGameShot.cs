@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using Environment = System.Environment;
 
 namespace Peldelix.Titles.Fable2.PubGames.Framework;
 

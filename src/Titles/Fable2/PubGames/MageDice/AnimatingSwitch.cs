@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Peldelix.Titles.Fable2.PubGames.Framework;
+using Action = Peldelix.Titles.Fable2.PubGames.Framework.Action;
 
 namespace Peldelix.Titles.Fable2.PubGames.MageDice;
 
