@@ -95,6 +95,40 @@ public static partial class Engine_GcFrames
         _pauseAtStart = pause;
     }
 
+    /// <summary>
+    /// Records the runtime's latest collection once, with what was allocated since the one
+    /// recorded before it.
+    /// </summary>
+    private static void RecordCollection(long frame, long total)
+    {
+        var info = GC.GetGCMemoryInfo(GCKind.Any);
+        if (info.Index == _lastGcIndex) return;
+        double pauseMs = 0;
+        foreach (var duration in info.PauseDurations) pauseMs += duration.TotalMilliseconds;
+        var collection = new Collection
+        {
+            Index = info.Index,
+            Frame = frame,
+            Generation = info.Generation,
+            Compacted = info.Compacted,
+            Concurrent = info.Concurrent,
+            PauseMs = pauseMs,
+            PromotedKB = info.PromotedBytes / 1024.0,
+            Gen0BeforeKB = info.GenerationInfo.Length > 0 ? info.GenerationInfo[0].SizeBeforeBytes / 1024.0 : 0,
+            HeapMB = info.HeapSizeBytes / (1024.0 * 1024.0),
+            FragmentedMB = info.FragmentedBytes / (1024.0 * 1024.0),
+            MemoryLoadPercent = info.TotalAvailableMemoryBytes > 0 ? info.MemoryLoadBytes * 100.0 / info.TotalAvailableMemoryBytes : 0,
+            AllocatedSincePreviousKB = (total - _totalAtLastGc) / 1024.0,
+        };
+        lock (Gate)
+        {
+            Collections[_collectionCount % CollectionCapacity] = collection;
+            _collectionCount++;
+        }
+        _totalAtLastGc = total;
+        _lastGcIndex = info.Index;
+    }
+
     public static long LatestFrame
     {
         get

@@ -346,4 +346,7 @@ public sealed partial class Engine_PadRemap
     }
 
     private static readonly Engine_PadRemap[] Players = [new Engine_PadRemap(), new Engine_PadRemap()];
+
+    /// <summary>Player two's remap for 2, player one's for any other number.</summary>
+    public static Engine_PadRemap For(int player) => Players[player == 2 ? 1 : 0];
 }

@@ -21,7 +21,7 @@ public static class Engine_RdCalls
         // The using block disposes the Godot array once the call returns. KeepAlive holds the
         // managed uniforms reachable until the native call has finished with them.
         var array = ArrayOf(uniforms);
-        using (array)
+        using ((Godot.Collections.Array)array)
         {
             var result = rd.UniformSetCreate(array, shader, set);
             GC.KeepAlive(uniforms);
@@ -35,7 +35,7 @@ public static class Engine_RdCalls
     {
         // Same lifetime rule as UniformSet, for the cached set.
         var array = ArrayOf(uniforms);
-        using (array)
+        using ((Godot.Collections.Array)array)
         {
             var result = UniformSetCacheRD.GetCache(shader, set, array);
             GC.KeepAlive(uniforms);
@@ -52,7 +52,7 @@ public static class Engine_RdCalls
         var result = rd.TextureCreate(format, view, layers);
         if (data is not null)
         {
-            layers.Dispose();
+            ((Godot.Collections.Array)layers).Dispose();
         }
 
         // The arguments stay reachable until after the native call.
@@ -137,7 +137,7 @@ public static class Engine_RdCalls
     {
         var array = new Godot.Collections.Array<Rid>();
         // The attachment array is disposed after the framebuffer is created.
-        using (array)
+        using ((Godot.Collections.Array)array)
         {
             foreach (var t in textures)
             {

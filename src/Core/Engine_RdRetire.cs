@@ -30,7 +30,7 @@ namespace Peldelix.Core
             {
                 // The traced record goes now; the RID itself is freed once the frame window has passed.
                 Engine_TracedMemory.Free(TracedPool, rid.Id);
-                Pending.Add((rid, Engine.GetFramesDrawn() + Frames));
+                Pending.Add((rid, (ulong)Engine.GetFramesDrawn() + Frames));
             }
         }
 
@@ -38,7 +38,7 @@ namespace Peldelix.Core
         {
             if (Pending.Count == 0)
                 return;
-            var now = Engine.GetFramesDrawn();
+            var now = (ulong)Engine.GetFramesDrawn();
             var write = 0;
             for (var i = 0; i < Pending.Count; i++)
             {

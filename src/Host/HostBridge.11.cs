@@ -3,19 +3,11 @@ using static Godot.GD;
 using System;
 using System.Collections.Concurrent;
 using static Godot.Colors;
-using static Peldelix.Host.HostMath;
 
 
 namespace Peldelix.Host;
 
 public static partial class HostBridge {
-    /// <summary>
-    /// The world's icon-overlay state: whether it is enabled, how many icons are queued,
-    /// and which ones (types and entities).
-    /// </summary>
-    public readonly record struct WorldIcons(bool Enabled, bool IncomeIcons, int Queued,
-        uint[] Types, uint[] Entities, int Lit, uint Singles);
-
     /// <summary>
     /// What one world-space icon will show. `Slot` is -1 for none.
     /// </summary>
@@ -28,7 +20,7 @@ public static partial class HostBridge {
     /// One live FX instance for the inspector rows and how many of its particles are alive.
     /// `StatedColour` is `null` when none.
     /// </summary>
-    public readonly record struct ActiveFx(uint Instance, uint Handle, uint NameHash, bool Alive, bool Emitting,
+    public readonly partial record struct ActiveFx(uint Instance, uint Handle, uint NameHash, bool Alive, bool Emitting,
         bool Stale, uint LiveParticles, Vector3 Position, Vector3[] Rows, bool Root,
         float Intensity, float Scale, float Fade, uint Owner = 0, uint Attached = 0,
         bool HasGuestTwin = false, bool NamesEffect = false, Color? StatedColour = null,

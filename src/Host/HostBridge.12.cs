@@ -111,7 +111,7 @@ public static partial class HostBridge
             => ReaderConsumed >= WriteCursor && WriteCursor + bytes > ReaderConsumed;
     }
 
-    public readonly partial struct ActiveFx : IEquatable<ActiveFx>
+    public readonly partial record struct ActiveFx : IEquatable<ActiveFx>
     {
         /// <summary>
         /// Positional patterns and deconstructing assignments bind by this parameter order. Many

@@ -82,26 +82,6 @@ namespace Peldelix.Host
             }
         }
 
-        [StructLayout(LayoutKind.Sequential)]
-        public readonly partial record struct WorldMapRegion(
-            uint Count,
-            uint Index,
-            string Name,
-            string Distance,
-            string Travel,
-            string Fine,
-            string Owned,
-            string Chests,
-            string Digspots,
-            string Divespots,
-            string Gargoyles,
-            string SilverKeys,
-            string Merchants,
-            int Stars,
-            string LevelName = "",
-            uint LevelKey = 0u,
-            string Scenario = "");
-
         /// <summary>
         /// Sequential layout follows parameter order, so reordering parameters changes the layout.
         /// </summary>

@@ -2,34 +2,6 @@ namespace Peldelix.Host;
 
 public static partial class HostBridge
 {
-    /// Targeted character query: relationship flags and values for the targeted character.
-    public readonly partial record struct TargetedQuery
-    {
-        /// <summary>
-        /// Init-only, so each property is fixed once an object initializer ends, and a
-        /// with-expression gives a changed copy.
-        /// </summary>
-        public bool Button { get => hha; init => hha = value; }
-
-        public int SlideSet { get => hhb; init => hhb = value; }
-
-        public bool Divorce { get => hhc; init => hhc = value; }
-
-        /// <summary>
-        /// Set independently of Divorce, and returned whether or not that flag is true.
-        /// </summary>
-        public float DivorceValue { get => hhd; init => hhd = value; }
-
-        public bool Marry { get => hhe; init => hhe = value; }
-
-        /// <summary>
-        /// Set independently of Marry, as DivorceValue is of Divorce.
-        /// </summary>
-        public float MarryValue { get => hhf; init => hhf = value; }
-
-        public float Opinion { get => hhg; init => hhg = value; }
-    }
-
     /// Sale row: string keys plus days left and the multiplier.
     public readonly record struct Sale(uint NameKey, uint DescriptionKey, uint RegionKey, int DaysLeft, float Multiplier)
     {

@@ -1,4 +1,3 @@
-#if TOOLS
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -8,43 +7,6 @@ namespace Peldelix.Host
 {
 	public static partial class HostBridge
 	{
-		/// <summary>One save card.</summary>
-		public readonly partial struct SaveCard : IEquatable<SaveCard>
-		{
-			private bool PrintMembers(StringBuilder builder)
-			{
-				builder.Append("Index = ");
-				builder.Append(Index.ToString());
-				builder.Append(", Description = ");
-				builder.Append(Description);
-				return true;
-			}
-
-			public static bool operator !=(SaveCard left, SaveCard right) => !(left == right);
-
-			public static bool operator ==(SaveCard left, SaveCard right) => left.Equals(right);
-
-			public override int GetHashCode()
-			{
-				return EqualityComparer<int>.Default.GetHashCode(hif) * -1521134295
-					+ EqualityComparer<string>.Default.GetHashCode(hig);
-			}
-
-			public override bool Equals(object? obj) => obj is SaveCard other && Equals(other);
-
-			public bool Equals(SaveCard other)
-			{
-				return EqualityComparer<int>.Default.Equals(hif, other.hif)
-					&& EqualityComparer<string>.Default.Equals(hig, other.hig);
-			}
-
-			public void Deconstruct(out int Index, out string Description)
-			{
-				Index = this.Index;
-				Description = this.Description;
-			}
-		}
-
 		public readonly record struct LoadingScreen(uint Manager, uint Screen, float Fade, bool Requested, bool Done);
 		public readonly record struct LoadingArt(uint Type, uint Body, string Name);
 
@@ -104,4 +66,3 @@ namespace Peldelix.Host
 		}
 	}
 }
-#endif

@@ -673,7 +673,7 @@ public static partial class HostBridge
                 string[] slots = fields.Length >= 4 && fields[3].Length != 0
                     ? fields[3].Split(';', StringSplitOptions.RemoveEmptyEntries)
                     : Array.Empty<string>();
-                // Only the exact text "1" sets HideAll.
+                // Only the exact text "1" sets Body.
                 hides.Add(new GuestPartHides(part, fromSlot, fields[2] == "1", slots));
             }
         }
@@ -924,7 +924,7 @@ public static partial class HostBridge
             if (target >= 0)
             {
                 GuestTextureComposite composite = folded[target];
-                composite.Layers = layers;
+                composite = composite with { Layers = layers };
                 // The modified copy is stored back into the list. If GuestTextureComposite is a
                 // struct, setting Layers on the local alone would not change the list.
                 folded[target] = composite;
@@ -937,14 +937,5 @@ public static partial class HostBridge
             }
         }
         return folded.ToArray();
-    }
-
-    public sealed class GuestPartHides(uint part, int fromSlot, bool hideAll, string[] slots)
-    {
-        public uint Part { get; } = part;
-        public int FromSlot { get; } = fromSlot;
-        public bool HideAll { get; } = hideAll;
-        /// <summary>Empty when the guest named no slots.</summary>
-        public string[] Slots { get; } = slots;
     }
 }

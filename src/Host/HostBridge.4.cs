@@ -14,7 +14,6 @@ using System.Text.Json;
 using Godot;
 using Peldelix.Ui;
 using static Peldelix.Ui.Engine_UiModel;
-using TsValue = Peldelix.ThemeScript.TsValue;
 namespace Peldelix.Host;
 
 public static partial class HostBridge
@@ -617,7 +616,7 @@ public static partial class HostBridge
     {
         // The backlog is reported only in headless mode. In any other mode the unconsumed field is
         // not used and the method returns false.
-        if (TryQueryTimeBaseMode(-1, out int active, out ulong watchdog) && active == (int)TimeBaseMode.Headless)
+        if (TryQueryTimeBaseMode(-1, out int active, out ulong watchdog) && active == (int)TimeBaseMode.Driven)
         {
             UnpackTimeBaseWatchdog(watchdog, out _, out unconsumedSteps, out _);
             return true;
@@ -629,7 +628,7 @@ public static partial class HostBridge
     /// <summary>Begins a synchronous read window and reports whether a step is in flight; false where the active mode is not headless.</summary>
     public static bool TryBeginTimeBaseReadWindow(out bool stepInFlight)
     {
-        if (TryQueryTimeBaseMode(-2, out int active, out ulong watchdog) && active == (int)TimeBaseMode.Headless)
+        if (TryQueryTimeBaseMode(-2, out int active, out ulong watchdog) && active == (int)TimeBaseMode.Driven)
         {
             UnpackTimeBaseWatchdog(watchdog, out _, out _, out stepInFlight);
             return true;
@@ -688,6 +687,39 @@ public static partial class HostBridge
     {
         return isInGame && stepInFlight && publishedGuestFrame != 0 && lastQuiescentSampleUsec != 0
             && nowUsec >= lastQuiescentSampleUsec && nowUsec - lastQuiescentSampleUsec < maxDeferUsec;
+    }
+
+    /// <summary>
+    /// This frame's one sample of the guest, taken at frame start: opens the time base's read
+    /// window (closed again at frame end, or by granting steps), publishes the guest's
+    /// presentation frame to <see cref="Peldelix.Core.Engine_GuestFrame"/> and reads the simulation clock into
+    /// <see cref="LastSampledSimClock"/>. Without the guest-frame export the frame is synthesized
+    /// from the sim tick. While a step is in flight in game, the last quiescent clock reading is
+    /// kept for up to <see cref="MaxInFlightSampleDeferUsec"/>.
+    /// </summary>
+    public static void SampleGuestFrame()
+    {
+        if (TryGetAbiVersion() is null)
+            return;
+        TryBeginTimeBaseReadWindow(out bool stepInFlight);
+
+        uint frame = 0;
+        if (!_guestFrameExportMissing)
+        {
+            try { frame = PeldelixHostGetGuestFrame(); }
+            catch (EntryPointNotFoundException) { _guestFrameExportMissing = true; }
+        }
+        if (_guestFrameExportMissing)
+            frame = SyntheticGuestFrame();
+        Peldelix.Core.Engine_GuestFrame.Publish(frame);
+
+        ulong now = Time.GetTicksUsec();
+        if (ShouldDeferInFlightGuestSample(IsGuestUp && IsInGame, stepInFlight, frame, now,
+                _lastQuiescentSampleUsec, MaxInFlightSampleDeferUsec))
+            return;
+        LastSampledSimClock = SimClock();
+        if (!stepInFlight)
+            _lastQuiescentSampleUsec = now;
     }
 
     /// <summary>

@@ -225,14 +225,14 @@ namespace Peldelix.Host
             // ClothNotStated stands for "no menu known" whenever the bridge, the guest or the
             // export is unavailable.
             if (TryGetAbiVersion() is null || !IsGuestUp)
-                return Peldelix.Ui.Engine_UiModel.ClothNotStated;
+                return ClothNotStated;
             try
             {
                 return PeldelixHostGetMenuScreenId();
             }
             catch (EntryPointNotFoundException)
             {
-                return Peldelix.Ui.Engine_UiModel.ClothNotStated;
+                return ClothNotStated;
             }
         }
 

@@ -99,6 +99,13 @@ public static partial class HostBridge
         public List<GuestPostOp> Ops { get; init; } = Ops;
     }
 
+    /// <summary>
+    /// One engine clothing piece's render state, read by the guest while a downloaded
+    /// simulation core has nothing to read from GPU memory (the .NET host simulates
+    /// on the CPU and has no compute API through Godot).  <see cref="Drawn"/> piece
+    /// keys index cloth simulators like draw keys do; skinned simulate keys index
+    /// skinned part data.
+    /// </summary>
     public readonly partial record struct GuestClothPiece(
         uint Key,
         uint Model,

@@ -2,16 +2,6 @@ namespace Peldelix.Host;
 
 public static partial class HostBridge
 {
-    /// <summary>
-    /// One engine clothing piece's render state, read by the guest while a downloaded
-    /// simulation core has nothing to read from GPU memory (the .NET host simulates
-    /// on the CPU and has no compute API through Godot).  <see cref="Drawn"/> piece
-    /// keys index cloth simulators like draw keys do; skinned simulate keys index
-    /// skinned part data.
-    /// </summary>
-    public readonly partial record struct GuestClothPiece(uint Key, uint Model, int Slot, bool Skinned, bool Drawn, int VertexCount,
-        uint Sequence, int PoseCount);
-
     /// <summary>One snapshotted part attachment (see PeldelixHost::set_part_hides).</summary>
     public readonly record struct GuestPartHides(uint Hash, int Layer, bool Body, string[] Covers);
 

@@ -1,4 +1,3 @@
-#if TOOLS
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -197,11 +196,11 @@ namespace Peldelix.Host
 				try
 				{
 					var gcAt = GC.GetAllocatedBytesForCurrentThread();
-					var before = HostBridge.SimClock()?.Cycle ?? 0;
+					var before = HostBridge.SimClock()?.Phase ?? 0;
 					var started = Stopwatch.GetTimestamp();
 					var entities = HostBridge.GetEntities(list, out var unknown, out var unknownVtables);
 					LastWalkMs = Stopwatch.GetElapsedTime(started).TotalMilliseconds;
-					var after = HostBridge.SimClock()?.Cycle ?? 0;
+					var after = HostBridge.SimClock()?.Phase ?? 0;
 
 					// A walk is only torn when both endpoints were live: a clock
 					// of 0 means no clock was bound, so before == 0 or
@@ -240,4 +239,3 @@ namespace Peldelix.Host
 		}
 	}
 }
-#endif

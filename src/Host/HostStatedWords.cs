@@ -1,4 +1,3 @@
-#if TOOLS
 using System;
 using System.Collections.Generic;
 
@@ -143,4 +142,3 @@ namespace Peldelix.Host
 		}
 	}
 }
-#endif

@@ -37,6 +37,13 @@ public static partial class HostTracy
     const uint FileStride = 192;
     const uint TextStride = 160;
 
+    /// <summary>
+    /// True when peldelix_hostbridge is loaded at the ABI this wrapper was written against. The
+    /// answer is taken once: the library does not come or go while the process runs.
+    /// </summary>
+    static bool Up => _up ??= HostBridge.TryGetRawAbiVersion() == HostBridge.ExpectedAbiVersion;
+    static bool? _up;
+
     [DllImport(Library)] static extern int PeldelixHostTracyStart(long memoryLimitBytes, int systemTracing);
     [DllImport(Library)] static extern void PeldelixHostTracyStop();
     [DllImport(Library)] static extern void PeldelixHostTracyDiscard();

@@ -10,7 +10,7 @@ namespace Peldelix.Host;
 
 public static partial class HostBridge
 {
-    public readonly partial struct GuestAttachment
+    public readonly partial record struct GuestAttachment
     {
         public void Deconstruct(out uint Child, out uint Parent, out int Index, out uint Ticket, out string Dummy)
         {

@@ -509,7 +509,7 @@ public static partial class HostBridge
     /// cost is that the same hash may be decoded once per thread.
     /// </summary>
     [ThreadStatic]
-    private static Dictionary<uint, (byte[], string)>? _hudTextDecoded;
+    private static Dictionary<uint, (byte[] Bytes, string Text)>? _hudTextDecoded;
 
     [DllImport(Library, EntryPoint = "PeldelixHostSetControllerStateTracked")]
     private static extern void PeldelixHostSetControllerStateTracked(uint userIndex, int connected, uint buttons, uint leftTrigger, uint rightTrigger, int thumbLx, int thumbLy, int thumbRx, int thumbRy, ulong receiptToken);
