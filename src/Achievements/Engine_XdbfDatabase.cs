@@ -68,6 +68,9 @@ public sealed class Engine_XdbfDatabase
         return table.TryGetValue(id, out string value) ? value : string.Empty;
     }
 
+    /// <summary>Whether the database holds a string table (XSTR section) for the language.</summary>
+    public bool HasLanguage(uint language) => Find(SectionStringTable, language) is { } entry && Fits(entry);
+
     /// <summary>A title's image section by id, or null when missing.</summary>
     public byte[] Image(uint imageId)
     {

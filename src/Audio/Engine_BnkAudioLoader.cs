@@ -49,21 +49,21 @@ public partial class Engine_BnkAudioLoader : ResourceFormatLoader
     public override Variant _Load(string path, string originalPath, bool useSubThreads, int cacheMode)
     {
         if (!Recognises(path))
-            return Variant.CreateFrom(Error.FileUnrecognized);
+            return Variant.CreateFrom((int)Error.FileUnrecognized);
 
         var virtualPath = path.Substring(PathPrefix.Length);
         var bytes = _resolver?.Invoke(virtualPath);
         if (bytes == null)
         {
             GD.PushWarning($"[bnk] audio not found: {path}");
-            return Variant.CreateFrom(Error.FileNotFound);
+            return Variant.CreateFrom((int)Error.FileNotFound);
         }
 
         var stream = Engine_AudioStream.TryCreateStream(bytes, out var detail);
         if (stream == null)
         {
             GD.Print($"[bnk] {path}: {detail}");
-            return Variant.CreateFrom(Error.FileCorrupt);
+            return Variant.CreateFrom((int)Error.FileCorrupt);
         }
 
         // With no '/', LastIndexOf gives -1 and the whole path is kept; "sound/sei/SEI_SYSTEM.wav"

@@ -140,7 +140,7 @@ public sealed class BnkArchive : IDisposable
     /// Attach a separate-data archive's ".bnk.dat". The stream is owned from here on, and until it
     /// is attached the archive's entries are unreachable: ReadEntry* throws.
     /// </summary>
-    public void AttachData(Stream stream, BnkMappedRange range, bool ownsRange)
+    public void AttachData(Stream stream, BnkMappedRange range, bool ownsRange = false)
     {
         if (!DataIsSeparate)
         {

@@ -87,7 +87,7 @@ public partial class Engine_BnkGdbLoader : Godot.ResourceFormatLoader
 
     public override Variant _Load(string path, string originalPath, bool useSubThreads, int cacheMode)
     {
-        if (!Recognises(path)) return Variant.CreateFrom(Error.FileUnrecognized);
+        if (!Recognises(path)) return Variant.CreateFrom((int)Error.FileUnrecognized);
 
         byte[]? data;
         string innerPath;
@@ -106,14 +106,14 @@ public partial class Engine_BnkGdbLoader : Godot.ResourceFormatLoader
             catch (Exception ex)
             {
                 GD.PushWarning($"[gdb_loader] Failed to read {path}: {ex.Message}");
-                return Variant.CreateFrom(Error.FileCantOpen);
+                return Variant.CreateFrom((int)Error.FileCantOpen);
             }
         }
 
         if (data == null)
         {
             GD.PushWarning($"[bnk] database not found: {path}");
-            return Variant.CreateFrom(Error.FileNotFound);
+            return Variant.CreateFrom((int)Error.FileNotFound);
         }
 
         // A parse failure is logged with its reason and returned as FileCorrupt, which keeps it
@@ -122,7 +122,7 @@ public partial class Engine_BnkGdbLoader : Godot.ResourceFormatLoader
         if (db == null)
         {
             GD.Print($"[bnk] {path}: {reason}");
-            return Variant.CreateFrom(Error.FileCorrupt);
+            return Variant.CreateFrom((int)Error.FileCorrupt);
         }
 
         // The name is the last path segment, e.g. "data/a/common.gdb" gives "common.gdb". With no

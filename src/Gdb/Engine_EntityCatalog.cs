@@ -39,7 +39,7 @@ public static class Engine_EntityCatalog
 
         // The component is read through inheritance; zero and 0x811C9DC5 both count as no
         // component.
-        if (!multi.TryFindInherited(cursor, CreatureComponent, (int)GdbFieldType.Entity,
+        if (!multi.TryFindInherited(cursor, CreatureComponent, (int)GdbFieldType.Reference,
                 out _, out uint value, out _) ||
             value == 0 || value == 0x811C9DC5)
         {
@@ -80,7 +80,7 @@ public static class Engine_EntityCatalog
                 }
 
                 GdbCursor cursor = new GdbCursor(view, index);
-                if (!multi.TryFindInherited(cursor, CreatureComponent, (int)GdbFieldType.Entity,
+                if (!multi.TryFindInherited(cursor, CreatureComponent, (int)GdbFieldType.Reference,
                         out _, out uint component, out _) ||
                     component == 0 || component == 0x811C9DC5)
                 {

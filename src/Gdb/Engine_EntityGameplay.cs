@@ -130,7 +130,7 @@ public static class Engine_EntityGameplay
         foreach (var cursor in sources)
         {
             if (!multi.TryFindInherited(cursor, fieldHash,
-                    type: -1, out _, out uint value, out var type)) continue;
+                    expectedType: -1, out _, out uint value, out var type)) continue;
             if (type != GdbFieldType.String && type != GdbFieldType.Reference
                 && type != GdbFieldType.ResourceReference) continue;
             if (value == 0 || value == GdbDatabase.FnvOffsetBasis) continue;
@@ -147,7 +147,7 @@ public static class Engine_EntityGameplay
         value = string.Empty;
         foreach (var cursor in sources)
         {
-            if (!multi.TryFindInherited(cursor, fieldHash, type: -1,
+            if (!multi.TryFindInherited(cursor, fieldHash, expectedType: -1,
                     out _, out uint raw, out var type)) continue;
             // Any type not listed here, and a non-finite float, falls through the switch so the
             // next source is tried.

@@ -38,7 +38,7 @@ public static class Engine_GdbDrawSettings
         Walk(view, record, r =>
         {
             if (appearance < 0
-                && view.TryFindLocalRaw(r, 2813783894u, (int)GdbFieldType.Record, out uint raw, out _)
+                && view.TryFindLocalRaw(r, 2813783894u, (int)GdbFieldType.Reference, out uint raw, out _)
                 && view.TryLookup(raw, out int resolved))
             {
                 appearance = resolved;
@@ -66,7 +66,7 @@ public static class Engine_GdbDrawSettings
         uint lodModel = 0, shadowModel = 0;
         Walk(view, appearance, r =>
         {
-            if (!view.TryFindLocalRaw(r, 701452497u, (int)GdbFieldType.Record, out uint raw, out _)
+            if (!view.TryFindLocalRaw(r, 701452497u, (int)GdbFieldType.Reference, out uint raw, out _)
                 || !view.TryLookup(raw, out int style))
             {
                 return;
@@ -138,7 +138,7 @@ public static class Engine_GdbDrawSettings
         for (int current = record, guard = 0; guard < 64 && visited.Add(current); guard++)
         {
             visit(current);
-            if (!view.TryFindLocalRaw(current, 1600329685u, (int)GdbFieldType.Record, out uint raw, out _)
+            if (!view.TryFindLocalRaw(current, 1600329685u, (int)GdbFieldType.Reference, out uint raw, out _)
                 || raw == 0 || raw == 2166136261u || !view.TryLookup(raw, out current))
             {
                 return;

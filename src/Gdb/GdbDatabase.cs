@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Godot;
-using Peldelix.Engine;
-using Peldelix.Flatbuffers;
-using Peldelix.Formats;
 
 namespace Peldelix.Gdb;
 
@@ -15,6 +12,8 @@ namespace Peldelix.Gdb;
 public partial class GdbDatabase : Resource
 {
     public const int PreviewLimit = 200;
+    /// <summary>The FNV-1 hash of no bytes: a hash field holding it names nothing.</summary>
+    public const uint FnvOffsetBasis = 2166136261u;
 
     [Export] public string SourcePath { get; set; } = string.Empty;
     [Export] public int RecordCount { get; set; }

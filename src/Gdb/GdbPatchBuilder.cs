@@ -181,12 +181,12 @@ namespace Peldelix.Gdb
             // TryAdd keeps the first index when the base repeats an alias, so an overlay only
             // replaces that first occurrence.
             for (int i = 0; i < baseDb.Aliases.Count; i++)
-                aliasMap.TryAdd(baseDb.Aliases[i].alias, i);
+                aliasMap.TryAdd(baseDb.Aliases[i].From, i);
 
             foreach (var tuAlias in tuDb.Aliases)
             {
-                uint alias = tuAlias.alias;
-                uint sourceId = tuAlias.sourceId;
+                uint alias = tuAlias.From;
+                uint sourceId = tuAlias.To;
 
                 if (aliasMap.TryGetValue(alias, out int existingIdx))
                 {

@@ -62,6 +62,50 @@ public static partial class GdbTransformMath
         return YawScaleBasis(sin, cos, scale, scale, scale);
     }
 
+    /// <summary>
+    /// A turn about the up axis from its sine and cosine, with a scale per Godot axis. The stored
+    /// frame is mirrored into Godot's by the Y/Z swap, so a stored turn of +yaw is -yaw about
+    /// Godot's Y.
+    /// </summary>
+    public static Basis YawScaleBasis(float sin, float cos, float scaleX, float scaleY, float scaleZ) =>
+        new(new Vector3(cos, 0f, sin) * scaleX, new Vector3(0f, 1f, 0f) * scaleY, new Vector3(-sin, 0f, cos) * scaleZ);
+
+    /// <summary>
+    /// A stored quaternion (x, y, z, w) taken through the Y/Z swap: the axis swaps its Y and Z and
+    /// the turn reverses, so the Godot quaternion is (-x, -z, -y, w).
+    /// </summary>
+    public static Basis QuaternionBasis(float x, float y, float z, float w, float scale)
+    {
+        var rotation = new Quaternion(-x, -z, -y, w);
+        // A zero-length or non-finite quaternion falls back to no rotation.
+        rotation = rotation.IsFinite() && rotation.LengthSquared() > 1e-8f ? rotation.Normalized() : Quaternion.Identity;
+        return new Basis(rotation).Scaled(new Vector3(scale, scale, scale));
+    }
+
+    /// <summary>
+    /// A stored Euler triple: rotX turns about the stored up axis (the heading), rotY about the
+    /// stored Y, rotZ about the stored X, applied heading first. Through the Y/Z swap these are
+    /// turns of -rotX about Godot's Y, -rotY about Godot's Z and -rotZ about Godot's X.
+    /// </summary>
+    public static Basis RotationBasis(float rotX, float rotY, float rotZ, float scale) =>
+        Basis.FromEuler(new Vector3(-rotZ, -rotX, -rotY), EulerOrder.Yzx).Scaled(new Vector3(scale, scale, scale));
+
+    /// <summary>
+    /// The reverse of <see cref="BuildTransform"/> for an Euler placement: the stored position,
+    /// the Euler triple <see cref="RotationBasis"/> reads and the mean scale of the basis.
+    /// </summary>
+    public static void ExtractGdbTransform(Transform3D transform, out float x, out float y, out float z,
+        out float rotX, out float rotY, out float rotZ, out float scale)
+    {
+        (x, y, z) = ToFablePosition(transform.Origin);
+        Vector3 axes = transform.Basis.Scale;
+        scale = (axes.X + axes.Y + axes.Z) / 3f;
+        Vector3 euler = transform.Basis.Orthonormalized().GetEuler(EulerOrder.Yzx);
+        rotX = -euler.Y;
+        rotY = -euler.Z;
+        rotZ = -euler.X;
+    }
+
     private static Basis ToGodotBasis(ReadOnlySpan<float> m)
     {
         return new Basis(

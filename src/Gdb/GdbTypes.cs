@@ -51,13 +51,3 @@ public static class GdbHash
     public const uint InlineVec3SchemaRel = 1384u;
 }
 
-/// <summary>
-/// AlwaysOn is zero, so an unset state reads as AlwaysOn.
-/// </summary>
-public enum GdbSaveLoadState : byte
-{
-    AlwaysOn,
-    InitiallyOn,
-    InitiallyOff,
-    Unknown,
-}

@@ -331,9 +331,9 @@ public sealed class GdbView
     /// everything else carries no text.</summary>
     private string ResolveValueText(GdbFieldType type, uint raw) => type switch
     {
-        GdbFieldType.StringHash or GdbFieldType.Enum =>
+        GdbFieldType.String or GdbFieldType.Enum =>
             Names.TryGetValue(raw, out string? text) ? text : string.Empty,
-        GdbFieldType.Reference or GdbFieldType.RecordConcept =>
+        GdbFieldType.Reference or GdbFieldType.ResourceReference =>
             RecordNames.TryGetValue(raw, out string? record) ? record : string.Empty,
         _ => string.Empty,
     };

@@ -72,21 +72,21 @@ public partial class Engine_BnkVideoLoader : ResourceFormatLoader
     public override Variant _Load(string path, string originalPath, bool useSubThreads, int cacheMode)
     {
         if (!Recognises(path))
-            return Error.FileUnrecognized;
+            return (int)Error.FileUnrecognized;
 
         string virtualPath = path[PathPrefix.Length..];
         var data = ReadBytes(virtualPath);
         if (data == null)
         {
             GD.PushWarning($"[bnk] video not found: {path}");
-            return Error.FileNotFound;
+            return (int)Error.FileNotFound;
         }
 
         var video = Engine_BinkVideo.FromBytes(data, out var error);
         if (video == null)
         {
             GD.PushWarning($"[bnk] {path}: {error}");
-            return Error.FileCorrupt;
+            return (int)Error.FileCorrupt;
         }
 
         // Keeps the leaf after the last slash. With no slash, LastIndexOf gives -1 and the whole

@@ -21,7 +21,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler {
         // statement after it.
         for (int i = 0; i < stmts.Count; i++) {
             Stmt s = stmts[i];
-            if (s.Kind != StmtKind.LocalAssign && s.Kind != StmtKind.LocalFunction) {
+            if (s.Kind != StmtKind.Local && s.Kind != StmtKind.LocalFunction) {
                 continue;
             }
             // A local whose scope runs to or past this block's end needs no do block, because the

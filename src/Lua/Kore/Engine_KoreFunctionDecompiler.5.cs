@@ -826,7 +826,7 @@ namespace Peldelix.Lua.Kore
 
         Leaf MakeLeaf(int pc)
         {
-            qq state;
+            CallScope state;
             state.ins = _ins[pc];
 
             Leaf leaf = new Leaf();
@@ -868,7 +868,7 @@ namespace Peldelix.Lua.Kore
                 case Lua51Op.TEST:
                     leaf.Reg = state.ins.A;
                     leaf.Cond = RegExpr(state.ins.A, pc);
-                    cot(leaf.Cond, ref state);
+                    HintCallEndLine(leaf.Cond, ref state);
                     leaf.Cond.TestLine = state.ins.Line;
                     leaf.JumpWhenTrue = state.ins.C != 0;
                     break;

@@ -137,7 +137,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
         int falseTarget = 0;
         // The lenient gather may take in clauses that belong to a later construct. NormalizeChain
         // then aligns the targets before the chain is checked.
-        int end = GatherChain(pc, blockEnd, leaves, out trueTarget, out falseTarget, lenient: true);
+        int end = GatherChain(pc, blockEnd, leaves, out trueTarget, out falseTarget, allowValue: true);
         NormalizeChain(leaves, blockEnd, trueTarget);
         // cut the chain back until it is valid and re-gather it up to the first
         // clause that was cut off
@@ -154,7 +154,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
             // The register state from the first gather must be rolled back before the same
             // instructions are read again.
             RestoreSnapshot();
-            GatherChain(pc, restart, leaves, out trueTarget, out falseTarget, lenient: true);
+            GatherChain(pc, restart, leaves, out trueTarget, out falseTarget, allowValue: true);
             NormalizeChain(leaves, blockEnd, trueTarget);
         }
         // The gathers above are assumed to yield at least one leaf; an empty chain would fail
@@ -265,7 +265,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
                     int restart = leaves[earliestFallOut].Pc;
                     RestoreSnapshot();
                     // The strict gather is used here so the shortened chain is not grown again.
-                    GatherChain(pc, restart, leaves, out trueTarget, out falseTarget, lenient: false);
+                    GatherChain(pc, restart, leaves, out trueTarget, out falseTarget, allowValue: false);
                     NormalizeChain(leaves, blockEnd, trueTarget);
                     chainTarget = leaves[leaves.Count - 1].Target;
                     end = trueTarget;
@@ -306,7 +306,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
         if (firstForward > pc)
         {
             RestoreSnapshot();
-            end = GatherChain(pc, firstForward, leaves, out trueTarget, out falseTarget, lenient: false);
+            end = GatherChain(pc, firstForward, leaves, out trueTarget, out falseTarget, allowValue: false);
             foreach (ref var leaf in System.Runtime.InteropServices.CollectionsMarshal.AsSpan(leaves))
             {
                 // After this strict re-gather the targets are recomputed from each clause's own
