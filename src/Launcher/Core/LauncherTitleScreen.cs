@@ -5,18 +5,6 @@ using Peldelix.Core;
 namespace Peldelix.Launcher.Core;
 
 /// <summary>
-/// One launcher info tab mirrors a tab of the original title's native launcher.
-/// Patches and ChangeLog resolve to the existing bundled logs; BuiltIn
-/// carries the title's own copy (lore, website links, and so on).
-/// </summary>
-public enum LauncherInfoSource
-{
-    Patches,
-    ChangeLog,
-    BuiltIn
-}
-
-/// <summary>
 /// A single launcher info tab. Name is the tab label, Source selects the
 /// content, and Text is only used for BuiltIn tabs.
 /// </summary>
