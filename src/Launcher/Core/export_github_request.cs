@@ -94,6 +94,14 @@ public static class GitHubApi
         if (body is null)
             return null;
 
+        return ParseCommits(body);
+    }
+
+    /// <summary>
+    /// The commits of a commits API answer, or <c>null</c> when it is not a list of commits.
+    /// </summary>
+    public static List<GitCommit>? ParseCommits(string body)
+    {
         var commits = new List<GitCommit>();
         try
         {
@@ -154,6 +162,14 @@ public static class GitHubApi
         if (body is null)
             return null;
 
+        return ParseContributors(body);
+    }
+
+    /// <summary>
+    /// The contributors of a contributors API answer, or <c>null</c> when it is not a list.
+    /// </summary>
+    public static List<GitContributor>? ParseContributors(string body)
+    {
         var contributors = new List<GitContributor>();
         try
         {
