@@ -115,7 +115,7 @@ public static class DesktopSettingMetadata
 		// Godot-defined.
 		if (definition.Category == "Lighting")
 		{
-			return new SettingPresentation(SettingsTab.Graphics, "Lighting & Shadows (Fine-Tuning)", SettingTier.Advanced, RuntimeSettingsModel.FormatDisplayName(definition), Order: 850, IsContextRelevant: true);
+			return new SettingPresentation(SettingsTab.Graphics, "Lighting & Shadows (Fine-Tuning)", SettingTier.Advanced, RuntimeSettingsModel.FormatDisplayName(definition), Order: 850, HandledByLightingModal: true);
 		}
 
 		// Matched before the Godot-key test, so network settings from either category stay on
@@ -309,13 +309,13 @@ public static class DesktopSettingMetadata
 	/// </summary>
 	private static readonly Dictionary<string, SettingPresentation> Explicit = new(StringComparer.Ordinal)
 	{
-		["performance_preset"] = new SettingPresentation(SettingsTab.Graphics, "Presets", SettingTier.Essential, "Performance Preset", Description: "Overall rendering performance tier across upscaling, GI, shadows, fog, and LOD.", Order: 1, HeroSetting: true),
-		["graphics_preset"] = new SettingPresentation(SettingsTab.Graphics, "Presets", SettingTier.Essential, "Graphics Preset", Description: "Overall mobile rendering quality preset.", Order: 2, HeroSetting: true),
+		["performance_preset"] = new SettingPresentation(SettingsTab.Graphics, "Presets", SettingTier.Essential, "Performance Preset", Description: "Overall rendering performance tier across upscaling, GI, shadows, fog, and LOD.", Order: 1, HandledByHeroOrComposite: true),
+		["graphics_preset"] = new SettingPresentation(SettingsTab.Graphics, "Presets", SettingTier.Essential, "Graphics Preset", Description: "Overall mobile rendering quality preset.", Order: 2, HandledByHeroOrComposite: true),
 		["lighting_model"] = new SettingPresentation(SettingsTab.Graphics, "Presets", SettingTier.Advanced, "Lighting Pipeline", Description: "Modern PBR lighting or Classic 2008 shader lighting (set together by Look).", Order: 705),
 		["materials_modernized"] = new SettingPresentation(SettingsTab.Graphics, "Textures & Materials", SettingTier.Advanced, "Modernized Materials Master Switch", Description: "Master remaster material switch (set together by Look).", Order: 710),
 
-		["fullscreen"] = new SettingPresentation(SettingsTab.Display, "Window & Monitor", SettingTier.Essential, "Exclusive Fullscreen", Order: 10, HeroSetting: true),
-		["borderless"] = new SettingPresentation(SettingsTab.Display, "Window & Monitor", SettingTier.Essential, "Borderless Window", Order: 11, HeroSetting: true),
+		["fullscreen"] = new SettingPresentation(SettingsTab.Display, "Window & Monitor", SettingTier.Essential, "Exclusive Fullscreen", Order: 10, HandledByHeroOrComposite: true),
+		["borderless"] = new SettingPresentation(SettingsTab.Display, "Window & Monitor", SettingTier.Essential, "Borderless Window", Order: 11, HandledByHeroOrComposite: true),
 		["display_aspect"] = new SettingPresentation(SettingsTab.Display, "Window & Monitor", SettingTier.Essential, "Aspect Ratio", Description: "Filters the resolution list to match your display shape.", Order: 20),
 		["display_resolution"] = new SettingPresentation(SettingsTab.Display, "Window & Monitor", SettingTier.Essential, "Resolution", Description: "Windowed size, or Match Window to render natively at whatever size you resize the window to.", Order: 30),
 		["monitor"] = new SettingPresentation(SettingsTab.Display, "Window & Monitor", SettingTier.Essential, "Display Monitor", Description: "Which monitor fullscreen opens on (0 = primary display).", Range: new NumericRange(0.0, 7.0, 1.0), Order: 40),

@@ -8,5 +8,9 @@ public readonly record struct NumericRange(
     double Max,
     double Step,
     string Suffix = "",
-    string? ZeroLabel = null,
-    bool AllowGreater = false);
+    string? ZeroText = null,
+    bool AllowGreater = false)
+{
+    /// <summary>What a value of 0 is shown as, when 0 means something other than the number.</summary>
+    public string? ZeroLabel => ZeroText;
+}

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Peldelix.AndroidRuntime;
 using Peldelix.Core;
 
 namespace Peldelix.Launcher.Core;
@@ -14,7 +13,7 @@ namespace Peldelix.Launcher.Core;
 /// cvar. Values are handed around as strings keyed by cvar name; on write, a string-typed cvar is
 /// quoted and the others are written bare, as the settings tables type them.
 /// </summary>
-public static class RuntimeConfig
+public static partial class RuntimeConfig
 {
     /// <summary>The table definitions by name, for typing values on write. Mod bindings are all strings.</summary>
     private static readonly Lazy<Dictionary<string, RuntimeCVarDefinition>> Known = new(() =>
@@ -150,9 +149,6 @@ public static class RuntimeConfig
     public static bool IsDisplayCVar(string name)
         => name.StartsWith("display_", StringComparison.Ordinal)
            || name is "fullscreen" or "borderless" or "monitor" or "window_width" or "window_height" or "vsync" or "vsync_mode";
-
-    /// <summary>Whether the settings menu lists the row on this platform's menu.</summary>
-    public static bool ShouldShowCVar(RuntimeCVarDefinition definition) => AndroidLauncherSettings.Shows(definition.Name);
 
     private static string ParseValue(string text)
     {

@@ -10,10 +10,14 @@ namespace Peldelix.Launcher.Core
         string Section,
         SettingTier Tier,
         string Label,
-        string? Summary = null,
+        string? Description = null,
         NumericRange? Range = null,
         int Order = 1000,
         bool HandledByHeroOrComposite = false,
         bool HandledByLightingModal = false,
-        string? ContextualParentKey = null);
+        string? ContextualParentKey = null)
+    {
+        /// <summary>The setting's one-line description, as the settings panel and search read it.</summary>
+        public string? Summary { get => Description; init => Description = value; }
+    }
 }

@@ -44,7 +44,7 @@ public static class GameCodeBuild
     public static string BinDirectory => Engine_AppRoot.BinDirectory;
 
     /// <summary>The recompile bundle: the toolchain (zig/), the SDK headers (include/) and each title's folder.</summary>
-    public static string RecompileDirectory => Path.Combine(BinDirectory, "recompile");
+    public static string RecompileDirectory => Path.Combine(Engine_AppRoot.Path, "bin", "recompile");
 
     public static string GetTitleRecompileDirectory(Engine_Title title) => Path.Combine(RecompileDirectory, title.Folder);
 
