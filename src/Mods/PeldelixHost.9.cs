@@ -8,7 +8,6 @@ using Peldelix.Host;
 
 namespace Peldelix.Mods
 {
-[GlobalClass]
 public partial class PeldelixHost : Node
 {
 	/// <summary>
@@ -100,133 +99,6 @@ public partial class PeldelixHost : Node
 	/// concurrent dictionary allows lookups and adds from several threads without a lock.
 	/// </summary>
 	static readonly ConcurrentDictionary<string, Godot.Variant> FieldKeys = new(StringComparer.Ordinal);
-
-	protected void EmitSignalhand_holding_request(Godot.Collections.Dictionary e) => EmitSignal(SignalName.hand_holding_request, (Godot.Variant)e);
-
-	/// <summary>
-	/// Subscribers attach to the backing delegate. The paired EmitSignal method raises the signal
-	/// by its SignalName, and each event here carries one dictionary payload.
-	/// </summary>
-	public event interaction_startedEventHandler interaction_started { add => backing_interaction_started += value; remove => backing_interaction_started -= value; }
-	protected void EmitSignalinteraction_started(Godot.Collections.Dictionary e) => EmitSignal(SignalName.interaction_started, (Godot.Variant)e);
-
-	public event interaction_resultEventHandler interaction_result { add => backing_interaction_result += value; remove => backing_interaction_result -= value; }
-	protected void EmitSignalinteraction_result(Godot.Collections.Dictionary e) => EmitSignal(SignalName.interaction_result, (Godot.Variant)e);
-
-	public event interaction_modeEventHandler interaction_mode { add => backing_interaction_mode += value; remove => backing_interaction_mode -= value; }
-	protected void EmitSignalinteraction_mode(Godot.Collections.Dictionary e) => EmitSignal(SignalName.interaction_mode, (Godot.Variant)e);
-
-	public event relationship_stageEventHandler relationship_stage { add => backing_relationship_stage += value; remove => backing_relationship_stage -= value; }
-	protected void EmitSignalrelationship_stage(Godot.Collections.Dictionary e) => EmitSignal(SignalName.relationship_stage, (Godot.Variant)e);
-
-	public event dog_digEventHandler dog_dig { add => backing_dog_dig += value; remove => backing_dog_dig -= value; }
-	protected void EmitSignaldog_dig(Godot.Collections.Dictionary e) => EmitSignal(SignalName.dog_dig, (Godot.Variant)e);
-
-	public event dog_leadingEventHandler dog_leading { add => backing_dog_leading += value; remove => backing_dog_leading -= value; }
-	protected void EmitSignaldog_leading(Godot.Collections.Dictionary e) => EmitSignal(SignalName.dog_leading, (Godot.Variant)e);
-
-	public event dog_trick_learnedEventHandler dog_trick_learned { add => backing_dog_trick_learned += value; remove => backing_dog_trick_learned -= value; }
-	protected void EmitSignaldog_trick_learned(Godot.Collections.Dictionary e) => EmitSignal(SignalName.dog_trick_learned, (Godot.Variant)e);
-
-	public event dog_learnedEventHandler dog_learned { add => backing_dog_learned += value; remove => backing_dog_learned -= value; }
-	protected void EmitSignaldog_learned(Godot.Collections.Dictionary e) => EmitSignal(SignalName.dog_learned, (Godot.Variant)e);
-
-	public event dive_spot_usedEventHandler dive_spot_used { add => backing_dive_spot_used += value; remove => backing_dive_spot_used -= value; }
-	protected void EmitSignaldive_spot_used(Godot.Collections.Dictionary e) => EmitSignal(SignalName.dive_spot_used, (Godot.Variant)e);
-
-	public event vomitEventHandler vomit { add => backing_vomit += value; remove => backing_vomit -= value; }
-	protected void EmitSignalvomit(Godot.Collections.Dictionary e) => EmitSignal(SignalName.vomit, (Godot.Variant)e);
-
-	public event job_startedEventHandler job_started { add => backing_job_started += value; remove => backing_job_started -= value; }
-	protected void EmitSignaljob_started(Godot.Collections.Dictionary e) => EmitSignal(SignalName.job_started, (Godot.Variant)e);
-
-	public event job_levelEventHandler job_level { add => backing_job_level += value; remove => backing_job_level -= value; }
-	protected void EmitSignaljob_level(Godot.Collections.Dictionary e) => EmitSignal(SignalName.job_level, (Godot.Variant)e);
-
-	public event job_earningsEventHandler job_earnings { add => backing_job_earnings += value; remove => backing_job_earnings -= value; }
-	protected void EmitSignaljob_earnings(Godot.Collections.Dictionary e) => EmitSignal(SignalName.job_earnings, (Godot.Variant)e);
-
-	public event job_workedEventHandler job_worked { add => backing_job_worked += value; remove => backing_job_worked -= value; }
-	protected void EmitSignaljob_worked(Godot.Collections.Dictionary e) => EmitSignal(SignalName.job_worked, (Godot.Variant)e);
-
-	public event job_multiplierEventHandler job_multiplier { add => backing_job_multiplier += value; remove => backing_job_multiplier -= value; }
-	protected void EmitSignaljob_multiplier(Godot.Collections.Dictionary e) => EmitSignal(SignalName.job_multiplier, (Godot.Variant)e);
-
-	public event job_summaryEventHandler job_summary { add => backing_job_summary += value; remove => backing_job_summary -= value; }
-	protected void EmitSignaljob_summary(Godot.Collections.Dictionary e) => EmitSignal(SignalName.job_summary, (Godot.Variant)e);
-
-	public event guild_messageEventHandler guild_message { add => backing_guild_message += value; remove => backing_guild_message -= value; }
-	protected void EmitSignalguild_message(Godot.Collections.Dictionary e) => EmitSignal(SignalName.guild_message, (Godot.Variant)e);
-
-	public event title_changedEventHandler title_changed { add => backing_title_changed += value; remove => backing_title_changed -= value; }
-	protected void EmitSignaltitle_changed(Godot.Collections.Dictionary e) => EmitSignal(SignalName.title_changed, (Godot.Variant)e);
-
-	public event title_unlockedEventHandler title_unlocked { add => backing_title_unlocked += value; remove => backing_title_unlocked -= value; }
-	protected void EmitSignaltitle_unlocked(Godot.Collections.Dictionary e) => EmitSignal(SignalName.title_unlocked, (Godot.Variant)e);
-
-	public event chapter_progressEventHandler chapter_progress { add => backing_chapter_progress += value; remove => backing_chapter_progress -= value; }
-	protected void EmitSignalchapter_progress(Godot.Collections.Dictionary e) => EmitSignal(SignalName.chapter_progress, (Godot.Variant)e);
-
-	public event scar_addedEventHandler scar_added { add => backing_scar_added += value; remove => backing_scar_added -= value; }
-	protected void EmitSignalscar_added(Godot.Collections.Dictionary e) => EmitSignal(SignalName.scar_added, (Godot.Variant)e);
-
-	public event scar_removedEventHandler scar_removed { add => backing_scar_removed += value; remove => backing_scar_removed -= value; }
-	protected void EmitSignalscar_removed(Godot.Collections.Dictionary e) => EmitSignal(SignalName.scar_removed, (Godot.Variant)e);
-
-	public event age_changedEventHandler age_changed { add => backing_age_changed += value; remove => backing_age_changed -= value; }
-	protected void EmitSignalage_changed(Godot.Collections.Dictionary e) => EmitSignal(SignalName.age_changed, (Godot.Variant)e);
-
-	public event hero_stageEventHandler hero_stage { add => backing_hero_stage += value; remove => backing_hero_stage -= value; }
-	protected void EmitSignalhero_stage(Godot.Collections.Dictionary e) => EmitSignal(SignalName.hero_stage, (Godot.Variant)e);
-
-	public event clothing_wornEventHandler clothing_worn { add => backing_clothing_worn += value; remove => backing_clothing_worn -= value; }
-	protected void EmitSignalclothing_worn(Godot.Collections.Dictionary e) => EmitSignal(SignalName.clothing_worn, (Godot.Variant)e);
-
-	public event clothing_removedEventHandler clothing_removed { add => backing_clothing_removed += value; remove => backing_clothing_removed -= value; }
-	protected void EmitSignalclothing_removed(Godot.Collections.Dictionary e) => EmitSignal(SignalName.clothing_removed, (Godot.Variant)e);
-
-	public event clothing_dyedEventHandler clothing_dyed { add => backing_clothing_dyed += value; remove => backing_clothing_dyed -= value; }
-	protected void EmitSignalclothing_dyed(Godot.Collections.Dictionary e) => EmitSignal(SignalName.clothing_dyed, (Godot.Variant)e);
-
-	public event pub_game_startedEventHandler pub_game_started { add => backing_pub_game_started += value; remove => backing_pub_game_started -= value; }
-	protected void EmitSignalpub_game_started(Godot.Collections.Dictionary e) => EmitSignal(SignalName.pub_game_started, (Godot.Variant)e);
-
-	public event pub_game_finishedEventHandler pub_game_finished { add => backing_pub_game_finished += value; remove => backing_pub_game_finished -= value; }
-	protected void EmitSignalpub_game_finished(Godot.Collections.Dictionary e) => EmitSignal(SignalName.pub_game_finished, (Godot.Variant)e);
-
-	public event village_wealthEventHandler village_wealth { add => backing_village_wealth += value; remove => backing_village_wealth -= value; }
-	protected void EmitSignalvillage_wealth(Godot.Collections.Dictionary e) => EmitSignal(SignalName.village_wealth, (Godot.Variant)e);
-
-	public event gargoyle_destroyedEventHandler gargoyle_destroyed { add => backing_gargoyle_destroyed += value; remove => backing_gargoyle_destroyed -= value; }
-	protected void EmitSignalgargoyle_destroyed(Godot.Collections.Dictionary e) => EmitSignal(SignalName.gargoyle_destroyed, (Godot.Variant)e);
-
-	public event message_box_answeredEventHandler message_box_answered { add => backing_message_box_answered += value; remove => backing_message_box_answered -= value; }
-	/// <summary>
-	/// Unlike the dictionary events, this one carries two plain integers: the box id and the button
-	/// chosen.
-	/// </summary>
-	protected void EmitSignalmessage_box_answered(long id, long button) => EmitSignal(SignalName.message_box_answered, (Godot.Variant)id, (Godot.Variant)button);
-
-	public event notice_doneEventHandler notice_done { add => backing_notice_done += value; remove => backing_notice_done -= value; }
-	protected void EmitSignalnotice_done(long id, long outcome) => EmitSignal(SignalName.notice_done, (Godot.Variant)id, (Godot.Variant)outcome);
-
-	public event menu_box_answeredEventHandler menu_box_answered { add => backing_menu_box_answered += value; remove => backing_menu_box_answered -= value; }
-	protected void EmitSignalmenu_box_answered(long id, long option) => EmitSignal(SignalName.menu_box_answered, (Godot.Variant)id, (Godot.Variant)option);
-
-	public event save_writtenEventHandler save_written { add => backing_save_written += value; remove => backing_save_written -= value; }
-	protected void EmitSignalsave_written(Godot.Collections.Dictionary e) => EmitSignal(SignalName.save_written, (Godot.Variant)e);
-
-	public event mod_signalEventHandler mod_signal { add => backing_mod_signal += value; remove => backing_mod_signal -= value; }
-	protected void EmitSignalmod_signal(string mod, string name, string payload) => EmitSignal(SignalName.mod_signal, (Godot.Variant)mod, (Godot.Variant)name, (Godot.Variant)payload);
-
-	public event value_changedEventHandler value_changed { add => backing_value_changed += value; remove => backing_value_changed -= value; }
-	/// <summary>
-	/// The value is passed on as given, with no type check or conversion.
-	/// </summary>
-	protected void EmitSignalvalue_changed(string key, Godot.Variant value) => EmitSignal(SignalName.value_changed, (Godot.Variant)key, value);
-
-	public event setting_changedEventHandler setting_changed { add => backing_setting_changed += value; remove => backing_setting_changed -= value; }
-	protected void EmitSignalsetting_changed(string key, float value) => EmitSignal(SignalName.setting_changed, (Godot.Variant)key, (Godot.Variant)value);
 
 	// Numeric option from a script's options table, or the fallback when absent or not a number.
 	static float OptionFloat(Godot.Collections.Dictionary options, string key, float fallback)
@@ -356,10 +228,6 @@ public partial class PeldelixHost : Node
 				return new Vector3((float)a[0].AsDouble(), (float)a[1].AsDouble(), (float)a[2].AsDouble());
 		}
 		return fallback;
-	}
-
-	public new partial class MethodName : Godot.Node.MethodName
-	{
 	}
 }
 }

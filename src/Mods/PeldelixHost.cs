@@ -17,63 +17,12 @@ namespace Peldelix.Mods;
 [GlobalClass]
 public partial class PeldelixHost : Node
 {
-    /// <summary>The mod events this host declares as signals.</summary>
-    public static readonly string[] SignalNames =
-    {
-        "lua_ready",        "mod_event",        "hero_ready",       "hero_gone",
-        "reply",            "save_loaded",      "tick",             "game_action",
-        "ability_request",  "melee_swing",      "roll_can_start",   "roll_started",
-        "block",            "anim_event",       "hit",              "hit_landed",
-        "hit_response",     "spell_charge",     "spell_charge_level","spell_launch",
-        "spell_launched",   "spell_created",    "experience",       "entity_died",
-        "hero_downed",      "damage",           "level_loaded",     "level_unloading",
-        "game_saving",      "item_added",       "item_used",        "held_item",
-        "weapon_equipped",  "ability_level",    "gold",             "relation",
-        "input_action",     "quest_started",    "quest_ended",      "quest_objective",
-        "dialogue",         "entity_spawned",   "entity_removed",   "expression_started",
-        "renown",           "morality",         "purity",           "marriage",
-        "dog_trick",        "ranged_shot",      "status_effect",    "target_changed",
-        "opinion_deed",     "opinion_modified", "time_of_day",      "weather_theme",
-        "sleep_menu",       "travel",           "fast_travel",      "menu_opened",
-        "menu_closed",      "menu_screen",      "weather_region",   "sleep_chosen",
-        "slow_time",        "summoned",         "crime",            "achievement",
-        "collectable_taken","partner_consent",  "property_bought",  "property_sold",
-        "rent_paid",        "property_rented",  "property_condition","divorce",
-        "widowed",          "child_born",       "gift_given",       "gift_accepted",
-        "engaged",          "follow",           "furniture_upgraded","redecorating",
-        "household_budget", "tracked_stat",     "partnership",      "household_restored",
-        "dynamic_weather",  "mod_menu_row",     "mod_message_box",  "mod_notice",
-        "mod_menu_box",     "mod_ability",      "spell_pick",       "partner_message",
-        "look_at_button",   "vortex_started",   "vortex_ended",     "fireball_impact",
-        "paused",           "start_game",       "cutscene",         "health_changed",
-        "status_applying",  "lock_lost",        "attack_mode_changed","item_removed",
-        "expression_wheel", "spell_ended",      "spell_charge_ended","melee_swing_ended",
-        "action_move_interrupt","camera_changed","vortex_caught",    "appearance_changed",
-        "morph_changed",    "guild_seals",      "treasury",         "kingdom_decision",
-        "chest_opened",     "item_bought",      "item_sold",        "shop_price",
-        "dig_spot_dug",     "demon_door",       "drink",            "sanctuary",
-        "sanctuary_request","weapon_level_up",  "weapon_augment_unlocked","weapon_upgrade_ready",
-        "hand_holding",     "hand_holding_request","interaction_started","interaction_result",
-        "interaction_mode", "relationship_stage","dog_dig",         "dog_leading",
-        "dog_trick_learned","dog_learned",      "dive_spot_used",   "vomit",
-        "job_started",      "job_level",        "job_earnings",     "job_worked",
-        "job_multiplier",   "job_summary",      "guild_message",    "title_changed",
-        "title_unlocked",   "chapter_progress", "scar_added",       "scar_removed",
-        "age_changed",      "hero_stage",       "clothing_worn",    "clothing_removed",
-        "clothing_dyed",    "pub_game_started", "pub_game_finished","village_wealth",
-        "gargoyle_destroyed","message_box_answered","notice_done",  "menu_box_answered",
-        "save_written",
-    };
-
     public const string SingletonName = "PeldelixHost";
 
     public const int LuaReadyKind = 3;
     public const string ModEventSignal = "mod_event";
     private const int CutsceneKind = 100, CameraChangedKind = 112, PausedKind = 98,
         LevelUnloadingKind = 25, TickKind = 0, EntityRemovedKind = 40;
-
-    private static readonly ModEventMask HeroKinds =
-        ModEventMask.Of(LuaReadyKind, 7/*HERO_READY*/, 18/*HERO_GONE*/);
 
     private readonly ModEntityStore<Variant> _entityStore = new();
     private long _nextLuaCall;
@@ -190,11 +139,6 @@ public partial class PeldelixHost : Node
     // cancellable event. Every subscriber runs; their "cancel" answers are ORed,
     // and writable fields a handler changed are sent back as name=value pairs.
 
-    /// <summary>Guards <see cref="Verdicts"/>: kind -> subscriber callables.</summary>
-    private static readonly object VerdictLock = new();
-    private static readonly Dictionary<int, List<Callable>> Verdicts = new();
-    /// <summary>Kept in a field so the delegate handed to the native side stays alive.</summary>
-    private static readonly HostBridge.ModVerdictFn VerdictCallback = OnVerdict;
 
     /// <summary>
     /// This is true only on the thread that is running verdict subscribers, and only while they
@@ -389,26 +333,11 @@ public partial class PeldelixHost : Node
     /// 180000 ms is three minutes.
     /// </summary>
     private const ulong StagedTimeoutMs = 180000UL;
-    private static readonly object SnapshotLock = new();
-    private static string _currentSave;
     private static string _staged;
     private static ulong _stagedAt;
-    private static readonly string[] AppearanceInputs;
 
     /// <summary>
     /// Each thread gets its own builder, which is null until that thread first uses it.
     /// </summary>
     [System.ThreadStatic] private static StringBuilder _queryLine;
-
-    /// <summary>
-    /// Reusing these boxes means a parsed bool does not allocate a new object each time.
-    /// </summary>
-    private static readonly object BoxedTrue = true;
-    private static readonly object BoxedFalse = false;
-    private static readonly object[] BoxedSmall;
-    private static readonly string[] SharedTexts;
-    /// <summary>
-    /// A ConcurrentDictionary can be read and filled from several threads without a separate lock.
-    /// </summary>
-    private static readonly ConcurrentDictionary<string, Variant> FieldKeys = new();
 }
