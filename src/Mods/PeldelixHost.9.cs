@@ -101,7 +101,7 @@ public partial class PeldelixHost : Node
 	static readonly ConcurrentDictionary<string, Godot.Variant> FieldKeys = new(StringComparer.Ordinal);
 
 	// Numeric option from a script's options table, or the fallback when absent or not a number.
-	static float OptionFloat(Godot.Collections.Dictionary options, string key, float fallback)
+	static float Number(Godot.Collections.Dictionary options, string key, float fallback)
 	{
 		// Only Int and Float count as numbers. A bool, a numeric string or any other type yields
 		// the fallback. The narrowing to float turns a double past float range into infinity, so
@@ -146,7 +146,7 @@ public partial class PeldelixHost : Node
 
 	static double OptionDouble(Godot.Collections.Dictionary options, string name, double fallback)
 	{
-		// Same rule as OptionFloat, but the value stays a double, so large or precise numbers are
+		// Same rule as Number, but the value stays a double, so large or precise numbers are
 		// not narrowed.
 		if (options.TryGetValue(name, out var v) && (v.VariantType == Variant.Type.Int || v.VariantType == Variant.Type.Float))
 			return v.AsDouble();
@@ -200,7 +200,7 @@ public partial class PeldelixHost : Node
 
 	static float EffectFloat(Godot.Collections.Dictionary options, string key, float fallback)
 	{
-		// Same acceptance rule as OptionFloat: Int or Float, otherwise the fallback.
+		// Same acceptance rule as Number: Int or Float, otherwise the fallback.
 		if (options.TryGetValue(key, out var v) && (v.VariantType == Variant.Type.Int || v.VariantType == Variant.Type.Float))
 			return (float)v.AsDouble();
 		return fallback;
