@@ -1,5 +1,4 @@
 using System;
-using Peldelix.Mods.Lua;
 
 namespace Peldelix.Mods;
 
