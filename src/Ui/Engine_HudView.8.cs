@@ -8,8 +8,6 @@ public sealed partial class Engine_HudView : Node3D, IEvaluatedExpressionHud
 {
         private sealed record BoundWindow(Int32 Slot, Engine_UiTimeline.Window Window, Engine_HudValues.Handle? Value = null, Boolean Pulse = false, Int32 TimeOrdinal = -1);
 
-        private sealed record BoundTrack(BgfAnimation Animation, Node3D Node, Engine_UiTimeline.Target Target, Single Base, Engine_HudValues.Handle? Value, Boolean Pulse, Int32 TimeOrdinal);
-
         /// <summary>
         /// Per-element state for one drawn piece. Collections start empty so callers can add
         /// without null checks; nullable members stay null until assigned.

@@ -6,11 +6,11 @@ namespace Peldelix.Ui;
 /// </summary>
 public enum Engine_UiCommandOutcome
 {
-    // Done - the handler ran; Refused - it declined, with a reason;
-    // NotOurs - no verb answers the command, so the caller may ask elsewhere
+    // NotOurs - no verb answers the command, so the caller may ask elsewhere (the default, 0);
+    // Done - the handler ran; Refused - it declined, with a reason
+    NotOurs,
     Done,
-    Refused,
-    NotOurs
+    Refused
 }
 
 /// <summary>Where a command runs: the list and row it came from, and who pressed it</summary>

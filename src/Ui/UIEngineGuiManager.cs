@@ -4,10 +4,6 @@ using System.Numerics;
 using Peldelix.Titles.Fable2.PubGames;
 using Peldelix.Titles.Fable2.PubGames.Framework;
 
-// Engine_UiCommandHandler
-public delegate Engine_UiCommandResult Engine_UiCommandHandler(string argument, Engine_UiCommandContext context);
-
-public enum Engine_UiCommandOutcome { NotOurs, Done, Refused }
 public enum Engine_UiCommandList { FrontEnd, Pause, Screen, HostList, Revealed }
 
 public static class Engine_UiGuiConstants {
