@@ -295,12 +295,12 @@ public static class Engine_FxBank
         return t;
     }
 
-    public static FxVectorTimeline MakeVecTimeline(int index, IReadOnlyList<(float T, float X, float Y, float Z)> keys)
+    public static FxVectorTimeline MakeVecTimeline(int index, IReadOnlyList<(float T, float X, float Y, float Z)>? keys = null)
     {
         var def = XexConst.VecParamDefaults[index];
         var be = new XexVecTimeline();
         var t = new FxVectorTimeline { DefaultValue = new[] { def[0], def[1], def[2] }, Engine = be };
-        foreach (var (tm, x, y, z) in keys)
+        foreach (var (tm, x, y, z) in keys ?? [])
         {
             be.Keys.Add(new XexVecKey { TimeSecs = tm, X = x, Y = y, Z = z });
             t.Keys.Add((tm, x, y, z));

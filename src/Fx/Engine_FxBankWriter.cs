@@ -167,7 +167,7 @@ public static class Engine_FxBankWriter
                 uint wrapper = standard != null && standard.HadMarker ? standard.WrapperVersion : t.StdWrapper.Version;
                 bool layoutTail = shape switch
                 {
-                    XexEmitterShape.Sphere or XexEmitterShape.Cylinder
+                    XexEmitterShape.Sphere or XexEmitterShape.Disc
                         => e.SpawnRadius != DefaultSpawnRadius || e.ShapeFlagA || e.ShapeFlagB,
                     XexEmitterShape.Mesh => e.ShapeFlagA,
                     _ => false
@@ -195,7 +195,7 @@ public static class Engine_FxBankWriter
                     switch (shape)
                     {
                         case XexEmitterShape.Sphere:
-                        case XexEmitterShape.Cylinder:
+                        case XexEmitterShape.Disc:
                             // When the marker is off, this shape tail is omitted, which leaves the
                             // defaults implied.
                             w.F32(e.SpawnRadius);
