@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using ModelGeo;
 using Peldelix.Core;
 using Peldelix.Host;
 using Peldelix.Models;
