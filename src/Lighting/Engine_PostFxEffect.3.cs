@@ -394,7 +394,7 @@ public partial class Engine_PostFxEffect : CompositorEffect
         {
             _colourRoute = route;
             PublishRoute();
-            return route != Engine_PostFxModel.ColourRoute.Refused;
+            return route != Engine_PostFxModel.ColourRoute.Unusable;
         }
         RDTextureFormat format = _rd.TextureGetFormat(attachment);
         RenderingDevice.TextureUsageBits? resolveUsage = resolveAttachment.IsValid
@@ -825,10 +825,10 @@ public partial class Engine_PostFxEffect : CompositorEffect
             (_halfSize.X + 7) / 8,
             (_halfSize.Y + 7) / 8);
 
-        KeyedSet up = _volUpsampleSets[sourcePing];
-        if (!up.Matches(rd, colour, depth))
+        KeyedSet upsample = _volUpsampleSets[sourcePing];
+        if (!upsample.Matches(rd, colour, depth))
         {
-            up.Replace(
+            upsample.Replace(
                 rd,
                 colour,
                 depth,
@@ -856,7 +856,7 @@ public partial class Engine_PostFxEffect : CompositorEffect
         BitConverter.TryWriteBytes(upPush.Slice(44, 4), 0f);
         Dispatch(
             _volUpsamplePipeline,
-            up.Set,
+            upsample.Set,
             _pushShaftUpsample,
             (size.X + 7) / 8,
             (size.Y + 7) / 8);

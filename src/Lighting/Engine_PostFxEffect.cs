@@ -6,7 +6,6 @@ using Peldelix.Models;
 
 namespace Peldelix.Lighting;
 
-[Tool]
 public partial class Engine_PostFxEffect : CompositorEffect
 {
     // Copies the tone table from the state buffer into a one-row texture.
@@ -556,7 +555,7 @@ public partial class Engine_PostFxEffect : CompositorEffect
         pass.Set("ps_g_BloomRescaleFactor", 2f, 2f, 2f, 2f);
         // Bind fills _cTextures for every sampler the pass declares, so the span length comes from
         // the pass.
-        Bind(pass);
+        Bind(pass, _cHdr, _exposureRd);
         pass.Run(_rd, _bloom[0], _quarterSize, _stateBuffer, _cTextures.AsSpan(0, pass.Samplers.Count));
     }
 
