@@ -2,48 +2,6 @@ using System;
 
 namespace Peldelix.Level;
 
-public enum ToneMapParam
-{
-    TonemapLevel = 0,
-    BrightnessLevel = 1,
-    ContrastLevel = 2,
-    BlendLevel = 3,
-    BloomLevel = 4,
-    BloomThreshold = 5,
-    BloomSaturation = 6,
-    BloomPower = 7,
-    BloomLightLimit = 8,
-    BloomColorLimit = 9,
-    BloomColorLevel = 10,
-    BloomColorSaturation = 11,
-    BloomColorPower = 12,
-    BloomBlurLevel = 13,
-    BloomBlurSaturation = 14,
-    BloomBlurPower = 15,
-    VolumeBrightnessLevel = 16,
-    VolumeBrightnessSaturation = 17,
-    VolumeBrightnessPower = 18,
-    BsaBlurLevel = 19,
-    BsdBrightnessSaturation = 20,
-    BsdBrightnessPower = 21,
-    BsdThreshold = 22,
-    BsdSaturation = 23,
-    BsdPower = 24,
-    BsdLevel = 25,
-    BsdBlurLevel = 26,
-    BsdBlurSaturation = 27,
-    BsdBlurBrightness = 28,
-    GlowTap = 29,
-    GlowTapSaturation = 30,
-    GlowTapPowerFirst = 31,
-    GlowTapPowerSecond = 32,
-    GlowTapLevel = 33,
-    GlowFilterCenterColorLevel = 34,
-    GlowFilterCenterColorSaturation = 35,
-    GlowTapColorThreshold = 36,
-    GlowTapAlphaThreshold = 37,
-}
-
 /// <summary>
 /// One theme's worth of tone-map values: a present-flag and a live float per param.
 /// </summary>
@@ -51,9 +9,9 @@ public sealed class ToneMapTheme
 {
     /// <summary>
     /// Defaults and FieldHashes are indexed in enum order and must have exactly ParamCount (38)
-    /// entries. A param added after GlowTapAlphaThreshold needs this line and both tables updated.
+    /// entries. A param added before ToneMapParam.Count needs both tables updated.
     /// </summary>
-    public const int ParamCount = (int)ToneMapParam.GlowTapAlphaThreshold + 1;
+    public const int ParamCount = (int)ToneMapParam.Count;
     /// <summary>Seconds into the active timeline this theme was recorded at (-1 when not a real time of day).</summary>
     public float SourceTimeOfDay { get; set; } = -1f;
 

@@ -3,8 +3,6 @@ using System;
 using System.Linq;
 using Peldelix.Core;
 using Peldelix.Models;
-using Peldelix.Enums;
-using Peldelix.Actor;
 using Peldelix.AndroidRuntime;
 
 namespace Peldelix.Level

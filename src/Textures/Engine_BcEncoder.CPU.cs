@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Intrinsics;
 using Godot;
 using Peldelix.Core;
-using Peldelix.Modding;
 
 namespace Peldelix.Textures;
 

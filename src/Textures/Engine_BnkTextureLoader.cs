@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using Godot;
 using Peldelix.Core;
-using Peldelix.Modding;
 using Peldelix.Ui;
 
 namespace Peldelix.Textures;

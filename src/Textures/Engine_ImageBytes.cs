@@ -5,7 +5,6 @@ using System;
 using System.Linq;
 using Godot;
 using Peldelix.Core;
-using Peldelix.Modding;
 
 namespace Peldelix.Textures;
 
