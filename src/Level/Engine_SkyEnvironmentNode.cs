@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using Godot;
+using Peldelix.Lighting;
+
+namespace Peldelix.Level;
+
+/// <summary>
+/// The level's sky: the WorldEnvironment Engine_SkyEnvironment builds. It holds the sky theme and
+/// the time of day, evaluates the sky frame and the lighting frame at that time, and keeps the
+/// dome material and the sun in step when the time or the painted day sets move. The node in the
+/// tree is Current, the station entities and props light themselves from.
+/// </summary>
+public partial class Engine_SkyEnvironmentNode : WorldEnvironment
+{
+    public static Engine_SkyEnvironmentNode? Current { get; private set; }
+
+    /// <summary>The level's environment-theme chain the lighting is read from.</summary>
+    public List<byte[]> LightingGdbs { get; } = new();
+
+    public SkyTheme? Theme { get; private set; }
+
+    /// <summary>The lighting frame at the current time of day, null until first evaluated.</summary>
+    public LightingFrame? Lighting { get; private set; }
+
+    public DirectionalLight3D? Sun { get; set; }
+
+    public Engine_PaintedDaySets? Painted { get; set; }
+
+    public Engine_LandscapeGround? InteractionGround { get; set; }
+
+    private readonly SkyFrame _frame = new();
+    private float _timeOfDay = 12f;
+
+    /// <summary>Hours, 0 to 24. Setting it re-evaluates the sky and the lighting.</summary>
+    public float TimeOfDay
+    {
+        get => _timeOfDay;
+        set
+        {
+            float hours = float.IsFinite(value) ? Mathf.PosMod(value, 24f) : 12f;
+            if (hours == _timeOfDay && Lighting != null)
+                return;
+            _timeOfDay = hours;
+            Reevaluate(true);
+        }
+    }
+
+    /// <summary>Takes the theme and the day fraction the sky was built at.</summary>
+    public void Initialise(SkyTheme sky, float dayFraction, byte[]? levelGdb)
+    {
+        Theme = sky;
+        float t = float.IsFinite(dayFraction) ? dayFraction - MathF.Floor(dayFraction) : 0.5f;
+        _timeOfDay = t * 24f;
+        Engine_SkyFrame.EvaluateInto(sky, t, _frame);
+    }
+
+    public override void _EnterTree() => Current = this;
+
+    public override void _ExitTree()
+    {
+        if (Current == this)
+            Current = null;
+    }
+
+    public override void _Process(double delta)
+    {
+        if (Painted is not { Any: true } painted)
+            return;
+        Vector3? hero = GetViewport()?.GetCamera3D() is { } camera && GetParent() is Node3D region
+            ? region.GlobalTransform.AffineInverse() * camera.GlobalPosition
+            : null;
+        if (painted.Tick(hero, (float)delta) != 0f)
+            Reevaluate(false);
+    }
+
+    /// <summary>
+    /// Evaluates the sky frame and the lighting at the current time of day, folding in the painted
+    /// layers by their weights, and applies them to the dome material and the sun. With force
+    /// false nothing happens until the lighting has been evaluated once.
+    /// </summary>
+    public void Reevaluate(bool force)
+    {
+        if (Theme == null || (!force && Lighting == null))
+            return;
+        float t = _timeOfDay / 24f;
+        Engine_SkyFrame.EvaluateInto(Theme, t, _frame);
+        if (Environment?.Sky?.SkyMaterial is ShaderMaterial material)
+            Engine_SkyEnvironment.ApplyFrame(material, _frame, Theme);
+
+        if (LightingGdbs.Count == 0)
+            return;
+        if (!Engine_ThemeTimeline.TryExtractLightingBlended(LightingGdbs, t, out LightingTheme lighting))
+            return;
+        if (Painted != null)
+            foreach (var layer in Painted.Layers)
+                if (layer.Weight > 0f
+                    && Engine_ThemeTimeline.TryExtractLightingBlended(LightingGdbs, t, layer.Hash, out LightingTheme painted))
+                    lighting = Engine_LightingTheme.FoldPainted(lighting, painted, layer.Weight);
+
+        Lighting = Engine_LightingFrame.EvaluateInto(Theme, lighting, _frame, Lighting ?? new LightingFrame());
+        if (Sun != null && IsInstanceValid(Sun) && Sun.IsInsideTree())
+        {
+            Vector3 toSun = new(Lighting.SunDirection[0], Lighting.SunDirection[1], Lighting.SunDirection[2]);
+            if (toSun.LengthSquared() > 1e-8f)
+                Sun.LookAt(Sun.GlobalPosition - toSun, Mathf.Abs(toSun.Normalized().Y) > 0.999f ? Vector3.Forward : Vector3.Up);
+            Sun.LightColor = new Color(Lighting.SunColour[0], Lighting.SunColour[1], Lighting.SunColour[2]);
+            Sun.LightEnergy = Lighting.SunEnergy;
+            Sun.ShadowEnabled = Lighting.SunShadow;
+        }
+    }
+}
