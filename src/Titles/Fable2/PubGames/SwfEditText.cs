@@ -1,7 +1,5 @@
 namespace Peldelix.Titles.Fable2.PubGames;
 
-public enum SwfTextAlign { Left = 0, Right = 1, Center = 2, Justify = 3 }
-
 // A DefineEditText is a dynamic text field: font, size, colour and layout are stored
 // here, but the characters are whatever variable is bound at run time.
 public sealed class SwfEditText

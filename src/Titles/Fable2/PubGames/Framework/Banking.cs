@@ -3,15 +3,6 @@ using System.Linq;
 
 namespace Peldelix.Titles.Fable2.PubGames.Framework
 {
-  // ---- Defines the categories of chip acquisition the Banking class deals with.
-  public enum BankOption
-  {
-    QuickChips,
-    GetChips,
-    PayDebtWithGold,
-    CashOut,
-  };
-
   /// <summary>
   /// Tracks chips, gold and debt for player 0 relative to the last Snapshot, and applies bank
   /// operations to that player.

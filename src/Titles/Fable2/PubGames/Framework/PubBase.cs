@@ -7,11 +7,6 @@ using System.Text.Json;
 
 public delegate bool PubPredicateMethod(object callbackData);
 /// <summary>
-/// The end callback returns nothing, unlike the predicate, animation and timed-callback delegates.
-/// </summary>
-public delegate void PubEndCallback(object userData);
-public delegate bool PubAnimFunction(double dt, object target, object animData, bool done);
-/// <summary>
 /// The timed callback gets elapsed ticks, its own data and the blocked flag, and returns a bool
 /// result.
 /// </summary>

@@ -17,23 +17,3 @@ public sealed class PubGameHostLog : IPubGameHost
         Commands.Add(argument is null ? command : $"{command}:{argument}");
     }
 }
-
-/// <summary>
-/// The body the Pub Games send their audio commands to; each call is forwarded
-/// to the host as a named command.
-/// </summary>
-public sealed class Audio
-{
-    /// <summary>
-    /// Every command goes through this host; the class keeps no state of its own.
-    /// </summary>
-    private readonly IPubGameHost _host;
-
-    public Audio(IPubGameHost host) => _host = host;
-
-    // ScriptType.cs:2654-2657
-    public void PlaySound(string soundName) => _host.Command(nameof(PlaySound), soundName);
-
-    // ScriptType.cs:2663-2666
-    public void PauseLoopingSounds(bool pause) => _host.Command("PauseSound", pause ? "true" : "false");
-}

@@ -176,7 +176,7 @@ public partial class KeystoneHost : Node, IPubGameSession
 
         // Without a profile, a default one is built from StartingGold.
         PubGameSeed profile = Profile ?? PubGameSeed.Default(StartingGold);
-        IPubPlayer human = profile.CreateHuman(_keystone);
+        Player human = profile.CreateHuman(_keystone);
         // This throws if the profile creates a player of any other type.
         _human = (KeystonePlayer)human;
         // This runs after the settings and after the human exists, so the profile has the last
