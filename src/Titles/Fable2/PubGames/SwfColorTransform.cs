@@ -2,7 +2,7 @@ namespace Peldelix.Titles.Fable2.PubGames;
 
 // RGBA multiply plus add, used for tinting sprite instances. Channel values are the
 // raw 0..256 fixed-point range converted to a factor, exactly as the movie stores them.
-public readonly record struct SwfColorTransform(float RedMultiply, float GreenMultiply, float BlueMultiply, float AlphaMultiply,
+public record struct SwfColorTransform(float RedMultiply, float GreenMultiply, float BlueMultiply, float AlphaMultiply,
     int RedAdd, int GreenAdd, int BlueAdd, int AlphaAdd)
 {
     /// <summary>

@@ -98,7 +98,7 @@ public static class SwfShapeParser
             int fillBits = (int)reader.ReadUnsigned(4);
             int lineBits = (int)reader.ReadUnsigned(4);
 
-            ReadRecords(reader, shape, ref fillBits, ref lineBits, wideColor: true, extendedCounts: true, tagCode: tagCode);
+            ReadRecords(reader, shape, ref fillBits, ref lineBits, wideColor: true, extendedCounts: true, code: tagCode);
             return shape;
         }
         catch (Exception e)

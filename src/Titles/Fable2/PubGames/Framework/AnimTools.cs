@@ -10,3 +10,11 @@ public delegate void PubEndCallback(object userData);
 /// the animation.
 /// </summary>
 public delegate bool PubAnimFunction(double time, object animationTarget, object animationData, bool done);
+
+/// <summary>
+/// The animation style argument of the tweens: None is plain linear progress, no easing.
+/// </summary>
+public static class PubAnimParams
+{
+    public const int None = AnimateBase.StyleLinear;
+}

@@ -2,7 +2,7 @@ namespace Peldelix.Titles.Fable2.PubGames.Framework
 {
   public sealed class AnimateAlpha : AnimateBase
   {
-    public AnimateAlpha(double startAlpha, double endAlpha, object target, double time, double delay, int animStyle)
+    public AnimateAlpha(double startAlpha, double endAlpha, object target, double time, double delay = 0, int animStyle = StyleLinear)
       : base(target, time, delay, animStyle)
     {
       _a0 = startAlpha;

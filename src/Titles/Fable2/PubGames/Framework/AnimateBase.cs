@@ -30,7 +30,7 @@ public abstract class AnimateBase : Callback
 
   protected object Object { get; set; }
 
-  public void SetEndCallback(PubEndCallback endCallback, object endUserData)
+  public void SetEndCallback(PubEndCallback endCallback, object endUserData = null)
   {
     _callback = endCallback;
     _userData = endUserData;

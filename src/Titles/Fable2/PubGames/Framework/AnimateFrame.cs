@@ -4,7 +4,7 @@ namespace Peldelix.Titles.Fable2.PubGames.Framework
 {
   public sealed class AnimateFrame : AnimateBase
   {
-    public AnimateFrame(int startFrame, int endFrame, object target, double time, double delay, int animStyle) : 
+    public AnimateFrame(int startFrame, int endFrame, object target, double time, double delay = 0, int animStyle = StyleLinear) : 
       base(target, time, delay, animStyle)
     {
       _f0 = startFrame;

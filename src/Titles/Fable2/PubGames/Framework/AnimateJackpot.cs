@@ -4,7 +4,7 @@ namespace Peldelix.Titles.Fable2.PubGames.Framework
 {
   public sealed class AnimateJackpot : AnimateBase
   {
-    public AnimateJackpot(string locText, Localizer localizer, IPubClip root, double time, double delay, int animStyle) :
+    public AnimateJackpot(string locText, Localizer localizer, IPubClip root, double time, double delay = 0, int animStyle = StyleLinear) :
       base(null, time, delay, animStyle)
     {
       _locText = locText;

@@ -2,8 +2,8 @@ namespace Peldelix.Titles.Fable2.PubGames.Framework
 {
   public sealed class AnimatePos : AnimateBase
   {
-    public AnimatePos(double startX, double startY, double endX, double endY, object target, double time, double delay,
-      int animStyle) :
+    public AnimatePos(double startX, double startY, double endX, double endY, object target, double time, double delay = 0,
+      int animStyle = StyleLinear) :
         base(target, time, delay, animStyle)
     {
       _x0 = startX;

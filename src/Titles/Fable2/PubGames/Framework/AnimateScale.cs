@@ -3,7 +3,7 @@ namespace Peldelix.Titles.Fable2.PubGames.Framework
   public sealed class AnimateScale : AnimateBase
   {
     public AnimateScale(double startX, double startY, double endX, double endY, object target, double time,
-      double delay, int animStyle) :
+      double delay = 0, int animStyle = StyleLinear) :
       base(target, time, delay, animStyle)
     {
       _x0 = startX;

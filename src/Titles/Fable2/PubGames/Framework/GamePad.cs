@@ -154,3 +154,11 @@ public sealed class GamePad
   private bool _releasedLeftTrigger, _releasedRightTrigger;
   private double _thumbLX, _thumbLY, _thumbRX, _thumbRY;
 }
+
+/// <summary>
+/// Values of <see cref="GamePad.DPad"/>, the pad's direction bits: None when no direction is held.
+/// </summary>
+public static class DPadValue
+{
+  public const int None = 0;
+}

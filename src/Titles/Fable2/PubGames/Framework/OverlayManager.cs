@@ -490,7 +490,7 @@ public abstract class OverlayManager : Callback, IPubOverlayManager, IPubTutoria
 	{
 	}
 
-	public AnimatePulse PulseClip(IPubClip clip, double delay)
+	public AnimatePulse PulseClip(IPubClip clip, double delay = 0)
 	{
 		var callback = new AnimatePulse(clip, PulseTime, delay)
 		{
@@ -713,7 +713,7 @@ public abstract class OverlayManager : Callback, IPubOverlayManager, IPubTutoria
 		_forceQuickTipsTimer = 0;
 	}
 
-	private void DelayCallback(double delay, Action endCallback, bool blocking)
+	private void DelayCallback(double delay, System.Action endCallback, bool blocking)
 	{
 		_callbackManager.AddCallbackObject(new Delay(delay, _ => endCallback(), null, DialogGroup, blocking));
 	}
@@ -874,7 +874,7 @@ public abstract class OverlayManager : Callback, IPubOverlayManager, IPubTutoria
 	/// Starts fully transparent. The enable callback runs only when the fade ends, so no input is
 	/// taken mid-fade.
 	/// </summary>
-	private void FadeIn(IPubClip clip, Action enable)
+	private void FadeIn(IPubClip clip, System.Action enable)
 	{
 		clip.Alpha = 0;
 		ShowAnim(true, clip, DialogFadeTime).SetEndCallback(_ =>

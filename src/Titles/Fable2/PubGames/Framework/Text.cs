@@ -74,7 +74,7 @@ public sealed class Localizer
     /// <summary>
     /// An unknown id comes back unchanged and gets neither escape nor variable processing.
     /// </summary>
-    public string LocalizeString(string id, IReadOnlyDictionary<string, string>? variables)
+    public string LocalizeString(string id, IReadOnlyDictionary<string, string>? variables = null)
     {
         if (!_dictionary.TryGetValue(id, out FormattedText? text))
         {
@@ -113,7 +113,7 @@ public sealed class Localizer
         return text.Format;
     }
 
-    public void Localize(IPubClip target, string id, IReadOnlyDictionary<string, string>? variables)
+    public void Localize(IPubClip target, string id, IReadOnlyDictionary<string, string>? variables = null)
     {
         target.Text = LocalizeString(id, variables);
 

@@ -202,7 +202,7 @@ namespace Peldelix.Titles.Fable2.PubGames.MageDice
 			Wait.UntilFinished(TutorialScript);
 			var labels = TutorialLabels[_tutorialStage];
 			if (OverlayManager is OverlayManager om) {
-				om.ShowTutorial(labels.Title, labels.Body, labels.Button1, labels.Label1, labels.Button2, labels.Label2, skippable: true, blocker: TutorialScript);
+				om.ShowTutorial(labels.Title, labels.Body, labels.Button1, labels.Label1, labels.Button2, labels.Label2, fade: true, group: TutorialScript);
 				_tutorialClip = om.TutorialClip;
 			}
 			Wait.UntilFinished(TutorialScript);
