@@ -102,6 +102,39 @@ public static partial class Engine_HeapCensus
         return o;
     }
 
+    private static readonly string[] GenerationNames = ["gen0", "gen1", "gen2", "loh", "poh"];
+
+    /// <summary>
+    /// One collection's reading split by generation: the heap as a whole, then each generation's
+    /// size before and after the collection and what it left fragmented, in MB.
+    /// </summary>
+    private static Dictionary<string, object?> Split(GCMemoryInfo info)
+    {
+        var generations = new Dictionary<string, object?>();
+        var infos = info.GenerationInfo;
+        for (var i = 0; i < infos.Length && i < GenerationNames.Length; i++)
+        {
+            generations[GenerationNames[i]] = new Dictionary<string, object?>
+            {
+                ["beforeMB"] = Round(infos[i].SizeBeforeBytes),
+                ["afterMB"] = Round(infos[i].SizeAfterBytes),
+                ["fragmentedMB"] = Round(infos[i].FragmentationAfterBytes),
+            };
+        }
+
+        return new Dictionary<string, object?>
+        {
+            ["index"] = info.Index,
+            ["generation"] = info.Generation,
+            ["compacted"] = info.Compacted,
+            ["heapMB"] = Round(info.HeapSizeBytes),
+            ["fragmentedMB"] = Round(info.FragmentedBytes),
+            ["committedMB"] = Round(info.TotalCommittedBytes),
+            ["promotedMB"] = Round(info.PromotedBytes),
+            ["generations"] = generations,
+        };
+    }
+
     /// <summary>
     /// Megabytes to one decimal, e.g. 1,572,864 bytes gives 1.5.
     /// </summary>

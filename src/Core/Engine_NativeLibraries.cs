@@ -9,8 +9,8 @@ namespace Peldelix.Core;
 /// Resolves the program's native libraries for DllImport. A library is looked for in
 /// PELDELIX_NATIVE_DIR first, then, for the title's instance libraries (peldelix_hostbridge and
 /// the others the title supplies), in assets/bin/&lt;title&gt;/, then in assets/bin and the app
-/// root. On Android the libraries come from the package's native folder and are opened by their
-/// file name. A library found nowhere is left to the runtime's default search.
+/// root. On Android, and for a library found nowhere, the runtime's default search (the package's
+/// native folder, the system's library path) takes over.
 /// </summary>
 public static class Engine_NativeLibraries
 {
@@ -71,16 +71,10 @@ public static class Engine_NativeLibraries
         if (System.IO.Path.HasExtension(library) || library.Contains('/') || library.Contains('\\'))
             return IntPtr.Zero;
 
+        // On Android the package's native folder is the runtime's own search path, and where a
+        // library was mapped from is read from the process's memory map instead.
         if (Engine_Platform.IsAndroid)
-        {
-            string fileName = AndroidFileNameFor(library);
-            if (NativeLibrary.TryLoad(fileName, out IntPtr android))
-            {
-                Loaded[library] = fileName;
-                return android;
-            }
             return IntPtr.Zero;
-        }
 
         foreach (string directory in Directories(library))
         {
