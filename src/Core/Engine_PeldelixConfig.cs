@@ -330,17 +330,17 @@ namespace Peldelix.Core
             return parsed;
         }
 
-        public static bool Bool(IReadOnlyDictionary<string, string> values, string key, bool fallback)
+        public static bool Bool(IReadOnlyDictionary<string, string> values, string key, bool defaultValue = false)
         {
             if (!values.TryGetValue(key, out var raw))
-                return fallback;
+                return defaultValue;
             var text = raw.Trim().Trim('"');
-            // Only true/false in any case, or 1/0; "yes" gives the fallback.
+            // Only true/false in any case, or 1/0; "yes" gives the default.
             if (text.Equals("true", System.StringComparison.OrdinalIgnoreCase) || text == "1")
                 return true;
             if (text.Equals("false", System.StringComparison.OrdinalIgnoreCase) || text == "0")
                 return false;
-            return fallback;
+            return defaultValue;
         }
 
         public static string String(IReadOnlyDictionary<string, string> values, string key, string fallback)
