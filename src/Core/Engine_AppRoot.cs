@@ -95,8 +95,8 @@ public static class Engine_AppRoot
     }
 
     /// <summary>
-    /// Creates the folders of the layout, moves a pre-title-folder layout under the title folders
-    /// and makes sure there is a save profile to play from.
+    /// Creates the folders of the layout and moves a pre-title-folder layout under the title
+    /// folders.
     /// </summary>
     public static void EnsureLayout()
     {
@@ -106,8 +106,6 @@ public static class Engine_AppRoot
         foreach (string line in Engine_TitleLayout.MigrateLegacyLayout())
             if (!IsTestHost)
                 GD.Print("[layout] " + line);
-
-        Engine_SaveProfiles.Ensure(SavesDirectory);
     }
 
     private static string Resolve()

@@ -36,6 +36,8 @@ public sealed class CoreTests : IDisposable
         Assert.Equal(Path.Combine(_root, "assets"), Engine_AppRoot.AssetsDirectory);
         Assert.Equal(Path.Combine(_root, "assets", "bin"), Engine_AppRoot.BinDirectory);
         Assert.Equal(Path.Combine(_root, "assets", "saves"), Engine_AppRoot.SavesDirectory);
+        // With no profile yet, the saves go to the default profile's folder.
+        Assert.Equal(Path.Combine(_root, "assets", "saves", "Player"), Engine_AppRoot.SaveDirectory);
         Assert.Equal(Path.Combine(_root, "logs"), Engine_AppRoot.LogsDirectory);
         Assert.Equal(Path.Combine(_root, "cache"), Engine_AppRoot.CacheDirectory);
         Assert.Equal(Path.Combine(_root, "bundled_mods"), Engine_AppRoot.BundledModsDirectory);
@@ -57,7 +59,7 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
-    public void EnsureLayout_lays_down_the_folders_moves_loose_title_items_and_makes_a_profile()
+    public void EnsureLayout_lays_down_the_folders_and_moves_loose_title_items()
     {
         // A layout from before the title folders: Fable 2's game data loose under assets.
         string loose = Path.Combine(_root, "assets", "game");
@@ -71,9 +73,6 @@ public sealed class CoreTests : IDisposable
         Assert.True(Directory.Exists(Engine_AppRoot.CacheDirectory));
         Assert.False(Directory.Exists(loose));
         Assert.True(File.Exists(Path.Combine(_root, "assets", "Fable2", "game", "default.xex")));
-        // The active profile's folder exists under the saves root.
-        Assert.True(Directory.Exists(Engine_AppRoot.SaveDirectory));
-        Assert.StartsWith(Engine_AppRoot.SavesDirectory, Engine_AppRoot.SaveDirectory);
     }
 
     [Fact]
