@@ -42,8 +42,8 @@ namespace Peldelix.Gdb
                     if (string.IsNullOrWhiteSpace(layerPatch.LayerName))
                         continue;
 
-                    // A missing layer is created as Visible unless the patch names a load state.
-                    GdbSaveLayer target = merged.GetOrCreateLayer(layerPatch.LayerName, layerPatch.LoadOverride ?? GdbSaveLoadState.Visible);
+                    // A missing layer is created AlwaysOn unless the patch names a load state.
+                    GdbSaveLayer target = merged.GetOrCreateLayer(layerPatch.LayerName, layerPatch.LoadOverride ?? GdbSaveLoadState.AlwaysOn);
                     if (!string.IsNullOrWhiteSpace(layerPatch.LayerTag))
                         target.LayerTag = layerPatch.LayerTag;
                     // An Unknown override is ignored here. When a state is applied, every existing
