@@ -132,15 +132,17 @@ public static partial class RuntimeConfig
     }
 
     /// <summary>
-    /// "true" or "false" for the spellings the runtime reads as a bool (true/false in any case,
-    /// 1/0, quoted or not); any other value comes back trimmed and unquoted.
+    /// "true" or "false" for the bool words (true/false, yes/no, on/off in any case, 1/0, quoted or
+    /// not); any other value comes back trimmed and unquoted.
     /// </summary>
     public static string NormalizeBoolValue(string value)
     {
         string text = (value ?? string.Empty).Trim().Trim('"');
-        if (text.Equals("true", StringComparison.OrdinalIgnoreCase) || text == "1")
+        if (text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase)
+            || text.Equals("yes", StringComparison.OrdinalIgnoreCase) || text.Equals("on", StringComparison.OrdinalIgnoreCase))
             return "true";
-        if (text.Equals("false", StringComparison.OrdinalIgnoreCase) || text == "0")
+        if (text == "0" || text.Equals("false", StringComparison.OrdinalIgnoreCase)
+            || text.Equals("no", StringComparison.OrdinalIgnoreCase) || text.Equals("off", StringComparison.OrdinalIgnoreCase))
             return "false";
         return text;
     }
