@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Peldelix.Core;
 using Peldelix.Launcher.Core;
 using Peldelix.Mods;
+using Peldelix.Recompile;
 
 namespace Peldelix.Launcher.Recompile;
 
@@ -20,7 +21,9 @@ namespace Peldelix.Launcher.Recompile;
 /// toolchain (<see cref="Toolchain"/>) compiles that code, the title's own hooks
 /// (bin/recompile/&lt;title&gt;/hooks) and the enabled mods' native sources into the module under
 /// the title's bin folder. A build record beside the module states what it was built from, so
-/// <see cref="NeedsBuild"/> can tell when the install or the mods have moved on.
+/// <see cref="NeedsBuild"/> can tell when the install or the mods have moved on. Compiled objects
+/// are kept in the title's compile cache (<see cref="CompileCache"/>), so unchanged code is not
+/// compiled twice.
 /// </summary>
 public static class GameCodeBuild
 {
@@ -36,6 +39,7 @@ public static class GameCodeBuild
     private const long StatusTtlMs = 2000;
     private static readonly Dictionary<string, (bool Needs, string Detail, long Tick)> _status = new(StringComparer.Ordinal);
     private static readonly string[] SourceExtensions = { ".c", ".cc", ".cpp", ".cxx" };
+    private static readonly string[] CompileFlags = { "-O2", "-fPIC", "-g0" };
 
     /// <summary>When set, the compile uses every core; otherwise half, so the PC stays usable.</summary>
     public static bool UseAllCores { get; set; }
@@ -217,11 +221,22 @@ public static class GameCodeBuild
         if (units.Count == 0)
             return new Result(false, "The code generator produced no code.", false);
 
-        string objects = Path.Combine(Installer.GetCompileCacheDirectoryPath(title), "obj");
+        // Objects are kept in the title's compile cache by what they were compiled from, so code
+        // that generates the same again is not compiled again.
+        string cacheRoot = Installer.GetCompileCacheDirectoryPath(title);
+        string objects = Path.Combine(cacheRoot, "obj");
         if (Directory.Exists(objects))
             Directory.Delete(objects, true);
         Directory.CreateDirectory(objects);
-        string[] includes = { generated, Path.Combine(RecompileDirectory, "include"), GetTitleRecompileDirectory(title) };
+        string sdkInclude = Path.Combine(RecompileDirectory, "include");
+        string[] includes = { generated, sdkInclude, GetTitleRecompileDirectory(title) };
+        var cache = new CompileCache(Path.Combine(cacheRoot, "objects"), new[]
+        {
+            CompileInputRoot.DiskHashed("generated/", generated, false),
+            CompileInputRoot.DiskHashed("sdk/", sdkInclude, false),
+            CompileInputRoot.DiskHashed("title/", GetTitleRecompileDirectory(title), false),
+        }, Array.Empty<string>(), new[] { "generated/", "sdk/", "title/" },
+            "zig " + Toolchain.Version(toolchain) + "\n" + string.Join(" ", CompileFlags));
 
         int done = 0;
         string firstError = string.Empty;
@@ -236,22 +251,29 @@ public static class GameCodeBuild
                 return;
             }
             (string source, List<string> defines) = units[index];
-            string output = Path.Combine(objects, index.ToString("D5") + "_" + Path.GetFileNameWithoutExtension(source) + ".o");
-            var arguments = new List<string> { Path.GetExtension(source) == ".c" ? "cc" : "c++", "-c", "-O2", "-fPIC", "-g0" };
-            if (Path.GetExtension(source) != ".c")
-                arguments.Add("-std=c++20");
-            foreach (string include in includes)
-                arguments.Add("-I" + include);
-            arguments.AddRange(defines);
-            arguments.AddRange(new[] { "-o", output, source });
-            string error = RunTool(toolchain, arguments, control);
-            if (error.Length != 0)
+            string extra = string.Join(" ", defines);
+            string? cached = cache.Find(source, extra);
+            if (cached == null)
             {
-                Interlocked.CompareExchange(ref firstError, $"{Path.GetFileName(source)}: {error}", string.Empty);
-                state.Stop();
-                return;
+                string output = Path.Combine(objects, index.ToString("D5") + "_" + Path.GetFileNameWithoutExtension(source) + ".o");
+                var arguments = new List<string> { Path.GetExtension(source) == ".c" ? "cc" : "c++", "-c" };
+                arguments.AddRange(CompileFlags);
+                if (Path.GetExtension(source) != ".c")
+                    arguments.Add("-std=c++20");
+                foreach (string include in includes)
+                    arguments.Add("-I" + include);
+                arguments.AddRange(defines);
+                arguments.AddRange(new[] { "-MD", "-MF", output + ".d", "-o", output, source });
+                string error = RunTool(toolchain, arguments, control);
+                if (error.Length != 0)
+                {
+                    Interlocked.CompareExchange(ref firstError, $"{Path.GetFileName(source)}: {error}", string.Empty);
+                    state.Stop();
+                    return;
+                }
+                cached = cache.Store(source, output, File.ReadAllText(output + ".d"), false, extra);
             }
-            outputs[index] = output;
+            outputs[index] = cached;
             int count = Interlocked.Increment(ref done);
             progress(new Progress($"Compiling game code... {count}/{units.Count}", 0.95f * count / units.Count));
         });
@@ -271,6 +293,8 @@ public static class GameCodeBuild
         if (linkError.Length != 0)
             return new Result(false, linkError, false);
 
+        // Objects no build of the last three used are dropped.
+        cache.KeepOnlyUsed(3, 0L, null);
         inputs["built"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
         File.WriteAllLines(GetRecordPath(title), inputs.Select(pair => pair.Key + "=" + pair.Value));
         InvalidateStatus();
