@@ -7,6 +7,7 @@ using System.Text;
 using Peldelix.Core;
 using Peldelix.Launcher.Core;
 using Peldelix.Launcher.Updates;
+using Peldelix.Recompile;
 using Xunit;
 
 namespace Peldelix.Tests;
@@ -281,5 +282,39 @@ public sealed class LauncherCoreTests : IDisposable
         Assert.False(File.Exists(Path.Combine(ReleaseInstaller.WorkDirectory(_root), ReleaseInstaller.PlanName)));
         // Nothing is left half-done for the next start to undo.
         Assert.Equal(string.Empty, ReleaseInstaller.Recover(_root));
+    }
+    // ---- the compile cache the game-code build keeps ------------------------------------------------
+
+    [Fact]
+    public void CompileCache_reuses_an_object_until_something_it_read_changes()
+    {
+        string source = Path.Combine(_root, "src dir", "a.cpp");
+        string header = Path.Combine(_root, "src dir", "a.h");
+        Directory.CreateDirectory(Path.GetDirectoryName(source)!);
+        File.WriteAllText(source, "#include \"a.h\"\n");
+        File.WriteAllText(header, "int x;\n");
+        string built = Path.Combine(_root, "a.o");
+        File.WriteAllBytes(built, [1, 2, 3]);
+        // The dependency file as the compiler writes it: escaped spaces, a continued line.
+        string depfile = built + ": " + source.Replace(" ", "\\ ") + " \\\n  " + header.Replace(" ", "\\ ") + "\n";
+        Assert.Equal([source, header], CompileDepfile.Parse(depfile));
+
+        CompileCache Open() => new(Path.Combine(_root, "cache"),
+            [CompileInputRoot.DiskHashed("src/", Path.GetDirectoryName(source)!, true)], ["a.cpp", "a.h"], ["src/"], "zig 0.14 -O2");
+
+        CompileCache first = Open();
+        Assert.Null(first.Find(source, "-DA"));
+        string stored = first.Store(source, built, depfile, false, "-DA");
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(stored));
+
+        CompileCache second = Open();
+        Assert.Equal(stored, second.Find(source, "-DA"));
+        Assert.True(second.Complete);
+        Assert.Contains("a.h", second.TrackedInputs);
+        // Other defines are another compile.
+        Assert.Null(second.Find(source, "-DB"));
+
+        File.WriteAllText(header, "int y;\n");
+        Assert.Null(Open().Find(source, "-DA"));
     }
 }
