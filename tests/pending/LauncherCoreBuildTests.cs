@@ -1,0 +1,234 @@
+// PENDING: belongs in tests/Peldelix.Tests once Installer, InstallPipeline, GameCodeBuild, RuntimeConfig.Titles
+// and DesktopGraphicsPresets are in the build (they wait on RuntimeCVarsGodot's and Installer's
+// dependencies in other parts). Verified passing against those classes in the launcher-core branch.
+using System.Buffers.Binary;
+using System.Text;
+using Peldelix.Core;
+using Peldelix.Launcher.Core;
+using Peldelix.Launcher.Install;
+using Peldelix.Launcher.Recompile;
+using Xunit;
+
+namespace Peldelix.Tests;
+
+/// <summary>
+/// The launcher's install steps and settings on an app folder the test lays out: the game-data step
+/// refusing a disc that is not a supported pressing, the game-code status, uninstalling, and a
+/// title's settings written to its config and read back. The app root is pointed at the test's
+/// folder through PELDELIX_APP_ROOT, as the program reads it.
+/// </summary>
+[CollectionDefinition(nameof(LauncherCoreBuildTests), DisableParallelization = true)]
+public sealed class LauncherCoreBuildCollection;
+
+[Collection(nameof(LauncherCoreBuildTests))]
+public sealed class LauncherCoreBuildTests : IDisposable
+{
+    private const int Sector = 2048;
+    private readonly string _root = Directory.CreateTempSubdirectory("peldelix-app-").FullName;
+
+    public LauncherCoreBuildTests()
+    {
+        Environment.SetEnvironmentVariable(Engine_AppRoot.EnvironmentVariable, _root);
+        Engine_AppRoot.Invalidate();
+        Ini.LoadFromText("[Game]\nGamePath=assets/\n", Path.Combine(_root, "config.cfg"));
+        Engine_Title.Active = Engine_Title.Fable2;
+        Installer.InvalidateReinstallStepStatus();
+        GameCodeBuild.InvalidateStatus();
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable(Engine_AppRoot.EnvironmentVariable, null);
+        Engine_AppRoot.Invalidate();
+        Directory.Delete(_root, recursive: true);
+    }
+
+    private static readonly byte[] UsaEuropeMediaId =
+        [0xA5, 9, 0xA2, 0xD6, 0xD9, 0xE9, 0x98, 0x32, 0x7C, 0x39, 0x80, 0x33, 0x71, 0x6F, 10, 13];
+
+    /// <summary>A XEX2 head (see LauncherCoreTests): execution info or a delta descriptor, the media ID, zero digests.</summary>
+    private static byte[] XexHead(uint titleId, uint version, uint? patchedFrom = null)
+    {
+        var head = new byte[0x300];
+        Encoding.ASCII.GetBytes("XEX2").CopyTo(head, 0);
+        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(16), 0x100);
+        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(20), patchedFrom is null ? 1u : 2u);
+        if (patchedFrom is { } source)
+        {
+            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(24), 0x000005FF);
+            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(28), 0x40);
+            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(32), 0x000003FF);
+            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(36), 0x60);
+            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0x44), version);
+            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0x48), source);
+        }
+        else
+        {
+            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(24), 0x00040006);
+            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(28), 0x40);
+            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0x44), version);
+            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0x4C), titleId);
+        }
+        UsaEuropeMediaId.CopyTo(head, 0x100 + 0x140);
+        return head;
+    }
+
+    /// <summary>
+    /// An XDVDFS image: header at 0x10000, the root table at sector 33, one file per sector after it.
+    /// </summary>
+    private string WriteImage(params (string Name, byte[] Bytes)[] files)
+    {
+        var image = new byte[(34 + files.Length) * Sector];
+        var magic = Encoding.ASCII.GetBytes("MICROSOFT*XBOX*MEDIA");
+        magic.CopyTo(image, 0x10000);
+        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(0x10014), 33);
+        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(0x10018), Sector);
+        magic.CopyTo(image, 0x10000 + 2028);
+
+        int table = 33 * Sector;
+        image.AsSpan(table, Sector).Fill(0xFF);
+        int at = 0;
+        for (int i = 0; i < files.Length; i++)
+        {
+            (string name, byte[] bytes) = files[i];
+            int next = (at + 14 + name.Length + 3) & ~3;
+            BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(table + at), 0);
+            BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(table + at + 2), (ushort)(i + 1 < files.Length ? next / 4 : 0));
+            BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(table + at + 4), (uint)(34 + i));
+            BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(table + at + 8), (uint)bytes.Length);
+            image[table + at + 12] = 0x20;
+            image[table + at + 13] = (byte)name.Length;
+            Encoding.ASCII.GetBytes(name).CopyTo(image, table + at + 14);
+            bytes.CopyTo(image, (34 + i) * Sector);
+            at = next;
+        }
+
+        string path = Path.Combine(_root, "disc.iso");
+        File.WriteAllBytes(path, image);
+        return path;
+    }
+
+    [Fact]
+    public async Task InstallPipeline_refuses_a_disc_that_is_not_a_supported_pressing()
+    {
+        Engine_Title fable2 = Engine_Title.Fable2;
+        string iso = WriteImage(("default.xex", XexHead(fable2.TitleId, 26)), ("data.bnk", [1, 2, 3]));
+        string update = Path.Combine(_root, "update.xexp");
+        File.WriteAllBytes(update, XexHead(0, 282, patchedFrom: 26));
+        var log = new List<string>();
+
+        InstallPipeline.Outcome outcome = await new InstallPipeline().RunAsync(fable2,
+            [new InstallPipeline.Step(InstallPipeline.StepKind.GameData, iso, update)], log.Add);
+
+        Assert.False(outcome.Ok);
+        Assert.False(outcome.Stopped);
+        Assert.Equal(InstallPipeline.StepKind.GameData, outcome.FailedStep);
+        Assert.Contains("image digest", outcome.Error);
+        // Nothing counts as installed: the failure marker stands, the patch was not written.
+        string game = Installer.GetGameDataDirectoryPath(fable2);
+        Assert.False(File.Exists(Path.Combine(game, Installer.InstallOkFileName)));
+        Assert.Contains("image digest", File.ReadAllText(Path.Combine(game, Installer.InstallFailedFileName)));
+        Assert.False(File.Exists(Installer.GetGameMarkerPath(fable2)));
+        Assert.False(Installer.HasExtractedAssets(game, Installer.GetGameMarkerPath(fable2)));
+    }
+
+    [Fact]
+    public void GameCodeBuild_needs_a_build_until_the_module_matches_the_install()
+    {
+        Engine_Title fable2 = Engine_Title.Fable2;
+        string executable = Installer.GetGameExecutablePath(fable2);
+        Directory.CreateDirectory(Path.GetDirectoryName(executable)!);
+        File.WriteAllBytes(executable, XexHead(fable2.TitleId, 26));
+
+        Assert.True(GameCodeBuild.NeedsBuild(fable2, out string reason));
+        Assert.Contains("not been built", reason);
+
+        string module = GameCodeBuild.GetModulePath(fable2);
+        Directory.CreateDirectory(Path.GetDirectoryName(module)!);
+        File.WriteAllBytes(module, [0x7F, (byte)'E', (byte)'L', (byte)'F']);
+        Assert.True(GameCodeBuild.NeedsBuild(fable2, out reason));
+        Assert.Contains("without a record", reason);
+
+        // The record a finished build leaves: what it was built from.
+        var info = new FileInfo(executable);
+        File.WriteAllLines(GameCodeBuild.GetRecordPath(fable2),
+        [
+            "launcher=" + (typeof(GameCodeBuild).Assembly
+                .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
+                .OfType<System.Reflection.AssemblyInformationalVersionAttribute>().FirstOrDefault()?.InformationalVersion
+                ?? typeof(GameCodeBuild).Assembly.GetName().Version?.ToString()),
+            $"executable={info.Length}:{info.LastWriteTimeUtc.Ticks}",
+            "patch=",
+            "mods=",
+            "built=2026-02-03 04:05",
+        ]);
+        Assert.False(GameCodeBuild.NeedsBuild(fable2, out reason), reason);
+
+        // A reinstalled executable makes the module stale.
+        File.SetLastWriteTimeUtc(executable, info.LastWriteTimeUtc.AddMinutes(1));
+        Assert.True(GameCodeBuild.NeedsBuild(fable2, out reason));
+        Assert.Contains("executable changed", reason);
+    }
+
+    [Fact]
+    public void Installer_uninstalls_the_managed_folders_and_keeps_the_rest()
+    {
+        Engine_Title fable2 = Engine_Title.Fable2;
+        string[] managed =
+        [
+            Installer.GetGameDataDirectoryPath(fable2),
+            Installer.GetUpdateDirectoryPath(fable2),
+            Installer.GetCompileCacheDirectoryPath(fable2),
+            Installer.GetGeneratedCodeDirectoryPath(fable2),
+        ];
+        foreach (string folder in managed)
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "file.bin"), "x");
+        }
+        string kept = Path.Combine(Installer.GetInstallBasePath(fable2), "notes.txt");
+        File.WriteAllText(kept, "mine");
+
+        Assert.True(Installer.UninstallManagedFiles(fable2, out string log));
+
+        Assert.All(managed, folder => Assert.False(Directory.Exists(folder)));
+        Assert.True(File.Exists(kept));
+        Assert.Contains("removed successfully", log);
+        // A second uninstall finds nothing to remove.
+        Assert.False(Installer.UninstallManagedFiles(fable2, out log));
+        Assert.Equal(string.Empty, log);
+    }
+
+    [Fact]
+    public void RuntimeConfig_writes_a_title_config_from_the_tables_and_reads_it_back()
+    {
+        Engine_Title fable2 = Engine_Title.Fable2;
+        string config = Path.Combine(_root, fable2.ConfigFileName);
+
+        Assert.True(RuntimeConfig.EnsureDefaultsForTitle(fable2, config, out string error), error);
+        SortedDictionary<string, string> values = RuntimeConfig.ReadValues(config);
+        Assert.Equal("info", values["log_level"]);
+        Assert.Equal("1280", values["video_mode_width"]);
+        Assert.Equal(Installer.GetGameDataDirectoryPath(fable2), values["game_data_root"]);
+        string text = File.ReadAllText(config);
+        Assert.Contains("log_level = \"info\"", text);
+        Assert.Contains("vsync = true", text);
+
+        // A change and a preset, written and read back as the runtime reads them.
+        values["video_mode_width"] = "1920";
+        values["log_file"] = "C:\\logs\\peldelix \"one\".log";
+        Assert.True(DesktopGraphicsPresets.Apply(DesktopGraphicsPresets.High, values));
+        Assert.True(RuntimeConfig.WriteValuesForTitle(fable2, config, values, out error), error);
+
+        SortedDictionary<string, string> back = RuntimeConfig.ReadValues(config);
+        Assert.Equal(1920, Engine_PeldelixConfig.Int(back, "video_mode_width", 0));
+        Assert.True(Engine_PeldelixConfig.Bool(back, "vsync", false));
+        Assert.Equal("C:\\logs\\peldelix \"one\".log", Engine_PeldelixConfig.String(back, "log_file", string.Empty));
+        Assert.Equal(DesktopGraphicsPresets.High, DesktopGraphicsPresets.Current(back));
+
+        // A second look adds nothing: the file is left as it is.
+        DateTime written = File.GetLastWriteTimeUtc(config);
+        Assert.True(RuntimeConfig.EnsureDefaultsForTitle(fable2, config, out error), error);
+        Assert.Equal(written, File.GetLastWriteTimeUtc(config));
+    }
+}
