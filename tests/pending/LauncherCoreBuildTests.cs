@@ -1,6 +1,7 @@
 // PENDING: belongs in tests/Peldelix.Tests once Installer, InstallPipeline, GameCodeBuild, RuntimeConfig.Titles
 // and DesktopGraphicsPresets are in the build (they wait on RuntimeCVarsGodot's and Installer's
-// dependencies in other parts). Verified passing against those classes in the launcher-core branch.
+// dependencies in other parts). They pass in the launcher-core branch with plain stand-ins for the
+// other parts' missing classes (Engine_GameAssets, Engine_TexPrebuild, RuntimeCVarsGodot's inputs).
 using System.Buffers.Binary;
 using System.Text;
 using Peldelix.Core;
