@@ -11,7 +11,8 @@ public static class ModEventKind
     public const int HeroAssigned = 1;
     /// <summary>hero_gone: the hero a player had left.</summary>
     public const int HeroCleared = 2;
-    public const int SaveLoaded = ModSaveGate.SaveLoadedKind;
+    /// <summary>save_loaded (ModSaveGate.SaveLoadedKind).</summary>
+    public const int SaveLoaded = 4;
     /// <summary>level_loaded.</summary>
     public const int Loaded = 24;
     /// <summary>level_unloading: the game has started to unload the level.</summary>
@@ -23,7 +24,8 @@ public static class ModEventKind
     public const int ModSignal = 1002;
     /// <summary>A mod's menu rows message (Engine_UiModRows.Kind).</summary>
     public const int ModRowApplied = 1003;
-    public const int SaveWritten = ModSaveGate.SaveWrittenKind;
+    /// <summary>A save game was written (ModSaveGate.SaveWrittenKind).</summary>
+    public const int SaveWritten = 1004;
     /// <summary>The receive-items screen's state (Engine_UiReceiveItemsSurface.StateKind).</summary>
     public const int UiReceiveItemsSurface = 1006;
 }

@@ -25,6 +25,8 @@ public static partial class ModWheel
     public static int Page => _seats[0].Page;
     public static bool IsOpen(int player) => SeatOf(player).Open;
     public static int PageOf(int player) => SeatOf(player).Page;
+    // Player two has the second seat; every other player number reads player one's.
+    private static Seat SeatOf(int player) => _seats[player == 2 ? 1 : 0];
 
     /// <summary>
     /// The first player whose wheel is open, or 0 when no wheel is open.

@@ -15,7 +15,7 @@ namespace Peldelix.Mods;
 
 /// <summary>
 /// The one bridge a Godot mod script talks through. The runtime registers it as
-/// the "peldelix" singleton; the script calls it (or connects its signals). Nothing
+/// the "PeldelixHost" singleton; the script calls it (or connects its signals). Nothing
 /// here reaches past a file, a command, or a publish — so no save value moves
 /// even when a module sends it nonsense (DOCS/MODS.md, "Godot scripts").
 ///
