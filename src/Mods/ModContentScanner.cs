@@ -822,7 +822,7 @@ public static class ModContentScanner
             removeSubPaths.Add(tuSubPath);
         }
 
-        if (!F2ModPackage.IncrementalSync(pkgPath, saveEntries, removeSubPaths, null, null, enableMod: false))
+        if (!F2ModPackage.IncrementalSync(pkgPath, saveEntries, removeSubPaths, null, null))
         {
             error = "IncrementalSync failed to update package."; return false;
         }
@@ -885,7 +885,7 @@ public static class ModContentScanner
         }
 
         // Nothing is written unless a row was actually removed above.
-        if (!F2ModPackage.IncrementalSync(pkgPath, saveEntries, removeSubPaths, null, null, enableMod: false))
+        if (!F2ModPackage.IncrementalSync(pkgPath, saveEntries, removeSubPaths, null, null))
         {
             error = "IncrementalSync failed to update book.babel.csv."; return false;
         }

@@ -189,7 +189,7 @@ public static class ModSaveFilter
     public static string RestorePlayerStore(string text, IReadOnlyDictionary<string, string> held)
     {
         var entries = SaveSidecar.ParsePlayerStore(text);
-        var present = new HashSet<string>(entries.Select(l => l.key), StringComparer.Ordinal);
+        var present = new HashSet<string>(entries.Select(l => l.Key), StringComparer.Ordinal);
         foreach (var (key, expression) in held)
             if (!present.Contains(key)) entries.Add((key, expression));
         return SaveSidecar.PlayerStoreText(entries);

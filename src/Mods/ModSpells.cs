@@ -408,7 +408,7 @@ public static class ModSpells
     {
         // A re-apply replaces the previous spells entirely, so a package since removed
         // no longer injects its Lua into the next loader.
-        ModLua.ExtraInitSources.RemoveAll(entry => _labels.Contains(entry.Label));
+        ModLua.ExtraInitSources.RemoveAll(entry => _labels.Contains(entry.Name));
         // The set is cleared only after the removal above has used it to find the old sources.
         _labels.Clear();
         var report = new List<string>();
