@@ -39,3 +39,113 @@ public class ModGuideTests
         Assert.Equal(new[] { "mod-events", "setup", "setup-1" }, doc.Headings.Select(h => h.Anchor));
     }
 }
+
+public sealed class ModLoadOrderTests : IDisposable
+{
+    private readonly string _mods = Directory.CreateTempSubdirectory("peldelix-mods-").FullName;
+
+    public void Dispose() => Directory.Delete(_mods, recursive: true);
+
+    [Fact]
+    public void ReadsAndWritesLoadOrderToml()
+    {
+        File.WriteAllText(Path.Combine(_mods, ModLoadOrder.Filename),
+            "# order\n" +
+            "enabled = [\"textures\", \"shares\", \"../escape\"]\n" +
+            "order = [\"shares\", \"old-mod\", \"textures\"]\n" +
+            "[pins]\n" +
+            "\"/Sounds/BGM01.ogg\" = \"textures\"\n");
+
+        var order = ModLoadOrder.Read(_mods);
+        // Enabled follows the overall order; an unsafe folder name never enters it.
+        Assert.Equal(new[] { "shares", "textures" }, order.Enabled);
+        Assert.Equal(new[] { "shares", "old-mod", "textures" }, order.Order);
+        Assert.Equal("textures", order.Pins["sounds/bgm01.ogg"]);
+
+        order.RegisterMod("new-spells");
+        order.UnregisterMod("shares");
+        Assert.True(order.Write(_mods, out var error), error);
+
+        var again = ModLoadOrder.Read(_mods);
+        Assert.Equal(new[] { "textures", "new-spells" }, again.Enabled);
+        Assert.Equal(new[] { "old-mod", "textures", "new-spells" }, again.Order);
+        Assert.Equal("textures", again.Pins["sounds/bgm01.ogg"]);
+    }
+
+    [Fact]
+    public void LegacyEnabledListIsReadThenMovedAsideOnWrite()
+    {
+        File.WriteAllText(Path.Combine(_mods, ModLoadOrder.LegacyFilename), "# old list\nfirst\nsecond\n");
+
+        var order = ModLoadOrder.Read(_mods);
+        Assert.Equal(new[] { "first", "second" }, order.Enabled);
+        Assert.True(order.Write(_mods, out _));
+
+        Assert.False(File.Exists(Path.Combine(_mods, ModLoadOrder.LegacyFilename)));
+        Assert.True(File.Exists(Path.Combine(_mods, ModLoadOrder.MigratedLegacyFilename)));
+        Assert.Equal(new[] { "first", "second" }, ModLoadOrder.Read(_mods).Enabled);
+    }
+}
+
+public class ModDependenciesTests
+{
+    private static ModInstall Mod(string name, string version = "", string[]? requires = null, string[]? after = null)
+    {
+        var meta = new ModMetadata { Version = version };
+        foreach (var text in requires ?? []) meta.Requires.Add(ModRequirement.Parse(text)!);
+        meta.After.AddRange(after ?? []);
+        return new ModInstall { Name = name, Metadata = meta };
+    }
+
+    private static ModLoadOrder Order(string[] enabled, string[] order)
+    {
+        var result = new ModLoadOrder();
+        result.Enabled.AddRange(enabled);
+        result.Order.AddRange(order);
+        return result;
+    }
+
+    [Fact]
+    public void SortPutsEveryModAfterWhatItNeeds()
+    {
+        var installed = new[] { Mod("app", requires: ["lib >= 1.2"]), Mod("lib", "1.10"), Mod("skin", after: ["app"]), Mod("other") };
+        var order = Order(["skin", "app", "lib", "other"], ["skin", "app", "lib", "other"]);
+
+        Assert.True(ModDependencies.Sort(order, installed, out var cycle));
+        Assert.Equal(string.Empty, cycle);
+        Assert.Equal(new[] { "lib", "app", "skin", "other" }, order.Order);
+        Assert.Equal(new[] { "lib", "app", "skin", "other" }, order.Enabled);
+        // Sorted already: nothing moves.
+        Assert.False(ModDependencies.Sort(order, installed, out _));
+        Assert.Empty(ModDependencies.Check(order, installed));
+    }
+
+    [Fact]
+    public void CycleLeavesTheOrderAloneAndNamesIt()
+    {
+        var installed = new[] { Mod("a", after: ["b"]), Mod("b", requires: ["a"]) };
+        var order = Order(["a", "b"], ["a", "b"]);
+
+        Assert.False(ModDependencies.Sort(order, installed, out var cycle));
+        Assert.Equal("a -> b", cycle);
+        Assert.Equal(new[] { "a", "b" }, order.Order);
+    }
+
+    [Fact]
+    public void CheckReportsMissingDisabledAndTooOldDependencies()
+    {
+        var installed = new[]
+        {
+            Mod("app", requires: ["gone", "off", "lib >= 2.0"]), Mod("off"), Mod("lib", "1.9"),
+        };
+        var problems = ModDependencies.Check(Order(["app", "lib"], ["app", "lib", "off"]), installed);
+
+        Assert.Equal(new[]
+        {
+            "requires 'gone', which is not installed",
+            "requires 'off', which is disabled",
+            "requires 'lib' 2.0 or newer; 1.9 is installed",
+        }, problems.Select(p => p.Message));
+        Assert.All(problems, p => Assert.Equal("app", p.Mod));
+    }
+}
