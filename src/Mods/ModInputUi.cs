@@ -16,7 +16,7 @@ public static partial class ModInputUi
     public sealed record Row(ModInput.Action Action, Device Device)
     {
         /// <summary>The menu label (localized).</summary>
-        public string Label => ModText.Format(ModText.Word(Device == Device.Keyboard ? "PELDELIX_MOD_INPUT_KEY_ROW" : "PELDELIX_MOD_INPUT_PAD_ROW"), ModText.Game(Action.Label));
+        public string Label => ModText.Format(ModText.Word(Device == Device.Keyboard ? "PELDELIX_MOD_INPUT_KEY_ROW" : "PELDELIX_MOD_INPUT_PAD_ROW"), [ModText.Game(Action.Label)]);
 
         /// <summary>The settings key this row's bindings live under.</summary>
         public string SettingKey => Device == Device.Keyboard ? ModInput.KeySettingKey(Action) : ModInput.PadSettingKey(Action);
@@ -93,6 +93,21 @@ public static partial class ModInputUi
 
     /// <summary>Every selectable keyboard key; a candidate's index is its identity.</summary>
     public static readonly IReadOnlyList<Key> KeyCandidates = BuildKeyCandidates();
+
+    // Letters, digits, function keys, then the editing, modifier and arrow keys.
+    private static IReadOnlyList<Key> BuildKeyCandidates()
+    {
+        var keys = new List<Key>();
+        for (var key = Key.A; key <= Key.Z; key++) keys.Add(key);
+        for (var key = Key.Key0; key <= Key.Key9; key++) keys.Add(key);
+        for (var key = Key.F1; key <= Key.F12; key++) keys.Add(key);
+        keys.AddRange(new[]
+        {
+            Key.Space, Key.Tab, Key.Enter, Key.Backspace, Key.Shift, Key.Ctrl, Key.Alt,
+            Key.Up, Key.Down, Key.Left, Key.Right, Key.Insert, Key.Delete, Key.Home, Key.End, Key.Pageup, Key.Pagedown,
+        });
+        return keys;
+    }
 
     /// <summary>A key's display name; under the test host, digits read as their number and other keys by their enum name.</summary>
     public static string KeyName(Key key)

@@ -343,6 +343,32 @@ public static partial class ModRemount
 			}
 		}
 
+		// "Reload mods + Lua": the new mount's init.lua runs again in the game's Lua now, through
+		// the debug channel's Lua action, behind the reset that empties what the last run filled.
+		private static void RunLua(Report report)
+		{
+			var text = Read(Engine_GameAssets.Instance, ModLua.InitKey);
+			if (text.Length == 0)
+			{
+				report.LuaNote = "the new mount has no " + ModLua.InitKey;
+				return;
+			}
+			if (!HostBridge.IsGuestUp || !HostBridge.IsInGame)
+			{
+				report.LuaNote = "no game is running; init.lua runs at the next session";
+				return;
+			}
+			var chunk = LuaResetPrefix + text + LuaResetSuffix;
+			// The result sequence before queueing, so a fresh result can be told from a stale one.
+			report.LuaSeqBefore = HostBridge.DebugCallResult() is { } stale ? stale.Item1 : 0;
+			report.LuaBytes = Encoding.UTF8.GetByteCount(chunk);
+			report.LuaQueued = HostBridge.PostFrontEndAction("debug-lua:" + chunk) != 0;
+			if (!report.LuaQueued)
+			{
+				report.LuaNote = "the game did not take the Lua";
+			}
+		}
+
 		private static bool IsPresentationFile(string path)
 			=> path.EndsWith(".bgf", StringComparison.OrdinalIgnoreCase)
 				|| path.EndsWith(".fac", StringComparison.OrdinalIgnoreCase)

@@ -130,12 +130,12 @@ public partial class PeldelixHost {
         return list;
     }
     static long PlayFx(string name, Vector3 at, uint entity, GDictionary options) {
-        var tint = options.Option("tint", Vector3.One);
+        var tint = EffectVector(options, "tint", Vector3.One);
         // Looping is the default. Only a "loop" entry that is present and false turns it off.
         bool loop = !(options.TryGetValue("loop", out var shot) && !shot.AsBool());
-        return Engine_FxPlayer.Play(name, at, entity, options.Option("duration", 0f), options.Option("scale", 1f),
-            new(tint.X, tint.Y, tint.Z), options.Option("intensity", 1f), loop,
-            options.Option("offset", Vector3.Zero), options.TryGetValue("at", out var mount) && mount.VariantType is Variant.Type.String ? mount.AsString() : string.Empty);
+        return Engine_FxPlayer.Play(name, at, entity, EffectFloat(options, "duration", 0f), EffectFloat(options, "scale", 1f),
+            new(tint.X, tint.Y, tint.Z), EffectFloat(options, "intensity", 1f), loop,
+            EffectVector(options, "offset", Vector3.Zero), options.TryGetValue("at", out var mount) && mount.VariantType is Variant.Type.String ? mount.AsString() : string.Empty);
     }
     public static List<KeyValuePair<string, object>> ParseFieldsPlain(string fields) {
         // The number of '=' characters is an upper bound on the number of pairs.
@@ -207,7 +207,7 @@ public partial class PeldelixHost {
 
     public static GDictionary ParseFields(string fields) => ToDictionary(ParseFieldsPlain(fields));
 
-    static GDictionary ToDictionary(List<KeyValuePair<string, object>> fields) {
+    static GDictionary ToDictionary(IReadOnlyList<KeyValuePair<string, object>> fields) {
         var dictionary = new GDictionary();
         foreach (var (key, value) in fields) {
             Variant field = FieldValue(value);
