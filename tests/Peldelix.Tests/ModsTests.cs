@@ -149,3 +149,57 @@ public class ModDependenciesTests
         Assert.All(problems, p => Assert.Equal("app", p.Mod));
     }
 }
+
+public class ModApiCatalogueTests
+{
+    [Fact]
+    public void EventsAreNumberedByKindAndCarryTheirVerdictFields()
+    {
+        // Find takes either spelling; the kinds are the ones the host's records carry.
+        Assert.Same(ModApi.Find("hit"), ModApi.Find("Hit"));
+        Assert.Equal(ModEventKind.Tick, ModApi.Find("tick")!.Kind);
+        Assert.Equal(ModEventKind.HeroAssigned, ModApi.Find("hero_ready")!.Kind);
+        Assert.Equal(ModEventKind.SaveLoaded, ModApi.Find("save_loaded")!.Kind);
+        Assert.Equal(ModEventKind.Loaded, ModApi.Find("LevelLoaded")!.Kind);
+        Assert.Equal(ModEventKind.Unloading, ModApi.Find("level_unloading")!.Kind);
+        Assert.All(ModApi.Events.Select((e, i) => (e, i)), p => Assert.Equal(p.i, p.e.Kind));
+        Assert.True(ModApi.Events.Count <= ModEventMask.Capacity);
+        Assert.Null(ModApi.Find("no_such_event"));
+
+        var hit = ModApi.Find("hit")!;
+        Assert.Contains((hit.Kind, "damage"), ModApi.WritableFields);
+        Assert.DoesNotContain(ModApi.WritableFields, w => w.Field == "victim");
+        var lua = ModApi.LuaTemplate(hit);
+        Assert.StartsWith("Peldelix.on(\"hit\", function(e)\n", lua);
+        Assert.Contains("\t-- e.damage: ", lua);
+        Assert.Contains("\t-- return true  -- drops the hit entirely", lua);
+        Assert.DoesNotContain("return true", ModApi.LuaTemplate(ModApi.Find("tick")!));
+    }
+}
+
+public class ModLuaLaneTests
+{
+    [Fact]
+    public void AsksAndAnswersReadInTheLuaRuntimesEncoding()
+    {
+        // Peldelix._encode: 'n' number, 'b1'/'b0' bool, 's' string with \\ and \n escaped, '-' nil.
+        var ask = ModLuaLane.ParseAsk("7\nset_setting\nsmy.mod\\\\key\\nx\nn0.25\nb1\n-\nsmy_mod");
+        Assert.NotNull(ask);
+        Assert.Equal(7, ask!.Id);
+        Assert.Equal("set_setting", ask.What);
+        Assert.Equal(new object?[] { "my.mod\\key\nx", 0.25, true, null }, ask.Args);
+        Assert.Equal("my_mod", ask.Mod);
+        Assert.Null(ModLuaLane.ParseAsk("x\nset_setting\n-\n-\n-\n-\n-"));
+        Assert.Null(ModLuaLane.ParseAsk("7\nset_setting\n-"));
+
+        var answer = ModLuaLane.ParseAnswer("3\nb1\nn2\n-\n-\n-\n-");
+        Assert.Equal(new object?[] { 2.0 }, answer!.Values);
+        Assert.True(answer.Ok);
+        Assert.Empty(ModLuaLane.ParseAnswer("4\nb0\n-\n-\n-\n-\n-")!.Values);
+
+        Assert.Equal("Peldelix._host_reply(7, {[\"a\\\"b\"] = 1, [\"list\"] = {true, \"x\\ny\", }, })",
+            ModLuaLane.ReplyChunk(7, new SortedDictionary<string, object?> { ["a\"b"] = 1L, ["list"] = new List<object?> { true, "x\ny" } }));
+        Assert.Equal("Peldelix._host_values({{\"k\", 1.5, false}, {\"t\", \"v\", true}}, true)",
+            ModLuaLane.ValuesChunk(new List<(string, object, bool)> { ("k", 1.5, false), ("t", "v", true) }, true));
+    }
+}
