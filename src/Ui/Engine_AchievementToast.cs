@@ -243,7 +243,7 @@ public sealed partial class Engine_AchievementToast : Node3D
 		// The plate and the icon carry the opacity in their materials.
 		_panel.Fit(new Rect2(-_panelSize.X * 0.5f + 18f, -_panelSize.Y * 0.5f + 9f,
 			_panelSize.X - 36f, _panelSize.Y - 18f),
-			opacity: opacity);
+			0f, opacity);
 		if (_iconMaterial is not null)
 			_iconMaterial.AlbedoColor = new Color(1, 1, 1, opacity);
 
@@ -374,7 +374,7 @@ public sealed partial class Engine_AchievementToast : Node3D
 			node.MaterialOverride = null;
 			return;
 		}
-		Theme.Paint(node, text, pointSize, colour, boxWidth: boxWidth, wrap: wrap);
+		Theme.Paint(node, text, pointSize, colour, boxWidth: boxWidth, wrapMode: wrap ? 1 : 0);
 	}
 
 	readonly record struct Queued(uint AchievementId, string Name, string Description, uint Gamerscore, Texture2D? Icon);

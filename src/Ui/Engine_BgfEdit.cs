@@ -396,7 +396,7 @@ public static class Engine_BgfEdit
         doc.Elements = [.. elements];
         Engine_BgfWriter.Recount(doc);
         // Ownership shifted even where the records did not, so refresh it too.
-        doc.SlideState = doc.ComputeSlideState();
+        doc.SlideState = doc.ComputeSlideState(null);
     }
 
     private static void SetAttribute(BgfElement e, BgfAttribute value)
@@ -454,7 +454,7 @@ public static class Engine_BgfEdit
             ],
         };
         Engine_BgfWriter.Recount(doc);
-        doc.SlideState = doc.ComputeSlideState();
+        doc.SlideState = doc.ComputeSlideState(null);
         return doc;
     }
 

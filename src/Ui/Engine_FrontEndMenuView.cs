@@ -183,7 +183,7 @@ public partial class Engine_FrontEndMenuView : Node3D
             Theme = book ?? fallback,
             RowTemplate = row,
             Anchor = anchor,
-            CursorTemplate = book?.Art("MenuHighlight", 0, isRoot: true),
+            CursorTemplate = book?.Art("MenuHighlight", 0),
             CursorPose = cursorPose,
             Ratings = Engine_UiRowRating.Resolve(document),
         };
@@ -225,7 +225,7 @@ public partial class Engine_FrontEndMenuView : Node3D
     public void RedressFrom(Engine_UiTheme? book, bool bookLook, Engine_UiTheme fallback)
     {
         (Node3D? row, _, Transform3D? cursorPose) = DressingOf(book, bookLook);
-        Redress(book ?? fallback, row, book?.Art("MenuHighlight", 0, isRoot: true), cursorPose);
+        Redress(book ?? fallback, row, book?.Art("MenuHighlight", 0), cursorPose);
     }
 
     public void Redress(Engine_UiTheme? theme, Node3D? rowTemplate, Node3D? cursorTemplate, Transform3D? cursorPose)

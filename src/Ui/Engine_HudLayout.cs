@@ -69,7 +69,7 @@ public sealed class Engine_HudLayout
 	/// Strip names the direct children a piece must not draw because another
 	/// piece places them itself; null strips nothing.
 	/// </summary>
-	public readonly record struct Piece(string Id, string Art, Anchor Anchor, Vector2 Offset,
+	public record struct Piece(string Id, string Art, Anchor Anchor, Vector2 Offset,
 		string Value = "", Drive Driven = Drive.None, int ElementOrdinal = -1, bool Placed = true,
 		IReadOnlySet<string>? Strip = null, float Depth = 0f, bool LiveText = false,
 		Basis Ancestor = default);

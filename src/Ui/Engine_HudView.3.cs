@@ -605,7 +605,7 @@ public sealed partial class Engine_HudView : Node3D, Peldelix.Ui.IEvaluatedExpre
     }
 
     /// <summary>The held pip's binding and its angle in degrees; null while none is held.</summary>
-    public (string Id, float Degrees)? ExpressionPip { get; set; }
+    public (string Binding, float Degrees)? ExpressionPip { get; set; }
 
     public ulong PipLastUsec { get; set; }
 
@@ -673,7 +673,7 @@ public sealed partial class Engine_HudView : Node3D, Peldelix.Ui.IEvaluatedExpre
             if (node == null || !GodotObject.IsInstanceValid(node))
                 continue;
 
-            var drops = ExpressionPip is { } held && held.Id == name;
+            var drops = ExpressionPip is { } held && held.Binding == name;
             ref var rest = ref built.PipRest[i];
             // The first position seen becomes the rest position that swings are measured from.
             rest ??= node.Position;

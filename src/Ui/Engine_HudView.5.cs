@@ -35,7 +35,7 @@ namespace Peldelix.Ui {
                 // against what was asked for.
                 built.Tinted[ordinal] = colour;
                 if (Engine_UiElementTint.Tint(node, new Color(
-                    colour.Item1, colour.Item2, colour.Item3, colour.Item4), restoreText: true)) {
+                    colour.Item1, colour.Item2, colour.Item3, colour.Item4))) {
                     // Dropping the cached text makes the live-text pass in _Process see no shown
                     // entry and repaint the mesh text after the tint touched it.
                     built.ShownTexts.Remove(ordinal);
@@ -70,7 +70,7 @@ namespace Peldelix.Ui {
                 UiNode? document = Screen is { } current && ordinal >= 0
                     && ordinal < current.Nodes.Length ? current.Nodes[ordinal] : null;
                 if (node != null && GodotObject.IsInstanceValid(node)
-                    && Engine_UiElementTint.Restore(node, document, restoreText: true)) {
+                    && Engine_UiElementTint.Restore(node, document)) {
                     built.ShownTexts.Remove(ordinal);
                 }
             }
@@ -423,7 +423,7 @@ namespace Peldelix.Ui {
             if (_refreshed && !Engine_GuestFrame.Changed && !Values.Seeking
                 && ExpressionPip == _placedPip
                 && Window == _placedWindow && Seat == _placedSeat && frame == _placedFrame
-                && (Seat == Engine_UiSeats.Seat.Single
+                && (Seat == Engine_UiSeats.Seat.Whole
                     || Suppressed == _placedSuppressed && ExpressionPlayers == _placedExpression)) {
                 return;
             }

@@ -7,7 +7,7 @@ namespace Peldelix.Ui;
 /// <summary>
 /// The HUD's live pieces, each with the name the layout edit knows it by.
 /// </summary>
-public static class Engine_HudWidgets
+public static partial class Engine_HudWidgets
 {
     /// <summary>What names a piece, so drag, label, flyout and arrow agree.</summary>
     public const string Prefix = "widget.";

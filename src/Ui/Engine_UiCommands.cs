@@ -44,7 +44,7 @@ public static class Engine_UiCommands
 		string text = ((context.Menu.Length == 0) ? Engine_UiCommandSet.ListName(context.List) : (context.Menu + "/" + context.Row));
 		switch (result.Outcome)
 		{
-		// Only Refused warns. Unhandled and any other outcomes are not logged.
+		// Only Refused warns. NotOurs and any other outcomes are not logged.
 		default:
 			if (result.Outcome == Engine_UiCommandOutcome.Refused)
 			{
@@ -60,7 +60,7 @@ public static class Engine_UiCommands
 			GD.Print(string.Concat(parts));
 			break;
 		}
-		case Engine_UiCommandOutcome.Unhandled:
+		case Engine_UiCommandOutcome.NotOurs:
 			break;
 		}
 		return result;
@@ -68,7 +68,7 @@ public static class Engine_UiCommands
 
 	public static bool Run(string command, Engine_UiCommandList list)
 	{
-		// True only for Done; Refused and Unhandled both give false.
+		// True only for Done; Refused and NotOurs both give false.
 		return Run(command, new Engine_UiCommandContext(list, "", "", Engine_UiModMenus.MenuPlayer, "")).Outcome == Engine_UiCommandOutcome.Done;
 	}
 }

@@ -120,8 +120,7 @@ namespace Peldelix.Ui
             // A row-only context, then only sliders and hero are filled in; every other material
             // stays empty.
             var context = Row(screenId, row);
-            context.Sliders = sliders;
-            context.Hero = hero;
+            context = context with { Sliders = sliders, Hero = hero };
             IReadOnlyDictionary<string, Vector3> positions = Provider(screenId)?.Positions(context) ?? Engine_UiPageProviders.NoPositions;
             Engine_UiScreenTemplate authored = Engine_UiTemplates.Screen(screenId);
             // Without an authored stack position or page root, the provider's map is returned as
@@ -173,10 +172,7 @@ namespace Peldelix.Ui
             HostBridge.WorldMapRegion worldMap, bool hostRows, HostBridge.HeroVitals vitals = default, HostBridge.HeroDerived hero = default)
         {
             var context = Row(screenId, row);
-            context.WorldMap = worldMap;
-            context.HostRows = hostRows;
-            context.Vitals = vitals;
-            context.Hero = hero;
+            context = context with { WorldMap = worldMap, HostRows = hostRows, Vitals = vitals, Hero = hero };
             IReadOnlyDictionary<string, int> own = Provider(screenId)?.Slides(context) ?? Engine_UiPageProviders.NoSlides;
             // Unowned screens, or owned screens without host rows, keep the provider's slides
             // unchanged.

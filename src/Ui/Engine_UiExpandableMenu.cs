@@ -423,9 +423,9 @@ public sealed class Engine_UiExpandableMenu
         public bool Sourced;
         public Engine_UiMenuConstants.Emphasis Emphasis;
         /// <summary>
-        /// Setting true always picks ButtonStyle; any other emphasis reads as true.
+        /// Setting true always picks SuggestedMenuItem (the button style); any other emphasis reads as true.
         /// </summary>
-        public bool Emphasised { get => Emphasis != Engine_UiMenuConstants.Emphasis.None; set => Emphasis = value ? Engine_UiMenuConstants.Emphasis.ButtonStyle : Engine_UiMenuConstants.Emphasis.None; }
+        public bool Emphasised { get => Emphasis != Engine_UiMenuConstants.Emphasis.None; set => Emphasis = value ? Engine_UiMenuConstants.Emphasis.SuggestedMenuItem : Engine_UiMenuConstants.Emphasis.None; }
         public string Opens;
         public string Command;
         public bool HostOnly, FromMod;

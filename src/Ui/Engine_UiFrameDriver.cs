@@ -125,7 +125,7 @@ namespace Peldelix.Ui
 
                 // Only children that show anything take part in measurement.
                 var displayed = new List<UiNode>(state.Contents.Count);
-                foreach (var child in state.Contents)
+                foreach (UiNode child in state.Contents)
                 {
                     if (Displayed(child))
                     {

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Godot;
 using Peldelix.Core;
-using Peldelix.ModConfig;
-using Peldelix.Rendering;
 using Peldelix.Textures;
 
 namespace Peldelix.Ui;

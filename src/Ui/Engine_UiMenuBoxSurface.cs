@@ -132,7 +132,7 @@ namespace Peldelix.Ui
             if (option == -2)
             {
                 // The back bar — Cancel.
-                input.Back = true;
+                input = input with { Back = true };
             }
             else if (option >= 0 && option < _box.Count)
             {

@@ -474,11 +474,11 @@ public static class Engine_UiMenuEdit
         switch (KindOf(command))
         {
             case CommandKind.Opens:
-                return Engine_UiModMenuCommand.Parse(command!).Verb == Engine_UiModMenuCommand.Verb.Opens
+                return Engine_UiModMenuCommand.Parse(command!).Verb == Engine_UiModMenuVerb.Opens
                     ? string.Empty
                     : "Opens: names no menu";
             case CommandKind.Lua:
-                if (Engine_UiModMenuCommand.Parse(command!).Verb == Engine_UiModMenuCommand.Verb.Lua) return string.Empty;
+                if (Engine_UiModMenuCommand.Parse(command!).Verb == Engine_UiModMenuVerb.Lua) return string.Empty;
                 // Only the part before the first ':' after the prefix is reported, so "Mod:lua:
                 // :x" names no function.
                 string rest = command!["Mod:lua:".Length..];

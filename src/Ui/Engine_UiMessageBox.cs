@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Peldelix.Core;
 using Godot;
-using Peldelix.Ui.Hsh;
 namespace Peldelix.Ui;
 
 /// <summary>

@@ -55,9 +55,9 @@ public sealed class Engine_UiModMenuBox : Engine_UiMenuBoxDialog
         // A null cancel handler leaves the box with no way to cancel when it is not cancelable.
         ShowPage(_body, _cancelable ? Cancel : null, highlight);
         foreach (var row in Page(_options.Count, page, RowsPerPage))
-            if (row.Next) AddChoice(NextPageLabel, () => ShowPageOf(_page + 1, 0), nonMoving: true);
-            else if (row.Previous) AddChoice(PreviousPageLabel, () => ShowPageOf(_page - 1, 0), nonMoving: true);
-            else { int option = row.Option; AddChoice(_options[option], () => Answer(option), nonMoving: true); }
+            if (row.Next) AddChoice(NextPageLabel, () => ShowPageOf(_page + 1, 0));
+            else if (row.Previous) AddChoice(PreviousPageLabel, () => ShowPageOf(_page - 1, 0));
+            else { int option = row.Option; AddChoice(_options[option], () => Answer(option)); }
     }
 
     private void Answer(int option)

@@ -8,6 +8,8 @@ namespace Peldelix.Ui {
     // "Opens: <menu>" and "Mod:lua:<lua function>" — the two ways a row in a template menu
     // points outside itself — with nothing that touches Godot, so the difference between them,
     // and whether a Lua name is written like one, can be checked on its own.
+    public enum Engine_UiModMenuVerb { None, Opens, Lua }
+
     public static class Engine_UiModMenuCommand {
 
         /// <summary>
@@ -16,20 +18,18 @@ namespace Peldelix.Ui {
         public const string OpensPrefix = "Opens:";
         public const string LuaPrefix = "Mod:lua:";
 
-        public enum Verb { None, Opens, Lua }
-
         /// <summary>
         /// Argument is null when the Lua command has no second colon and "" when it has one with
         /// nothing after it; LuaCall passes the first as nil and the second as ''.
         /// </summary>
-        public readonly record struct Parsed(Verb Verb, string Menu, string Function, string Argument);
+        public readonly record struct Parsed(Engine_UiModMenuVerb Verb, string Menu, string Function, string Argument);
 
         /// <summary>
         /// Returned for null or empty input, an unknown prefix, a blank menu name or a badly
         /// written Lua name.
         /// </summary>
         public static readonly Parsed NotOurs =
-            new Parsed { Verb = Verb.None, Menu = "", Function = "", Argument = null };
+            new Parsed { Verb = Engine_UiModMenuVerb.None, Menu = "", Function = "", Argument = null };
 
         public static Parsed Parse(string command) {
             if (string.IsNullOrEmpty(command)) return NotOurs;
@@ -38,7 +38,7 @@ namespace Peldelix.Ui {
                 string menu = command.Substring(OpensPrefix.Length).Trim();
                 return menu.Length == 0
                     ? NotOurs
-                    : new Parsed { Verb = Verb.Opens, Menu = menu, Function = "" };
+                    : new Parsed { Verb = Engine_UiModMenuVerb.Opens, Menu = menu, Function = "" };
             }
             if (command.StartsWith(LuaPrefix, System.StringComparison.Ordinal)) {
                 string rest = command.Substring(LuaPrefix.Length);
@@ -48,7 +48,7 @@ namespace Peldelix.Ui {
                 string name = (colon < 0 ? rest : rest.Substring(0, colon)).Trim();
                 string arg = colon < 0 ? null : rest.Substring(colon + 1);
                 if (!IsLuaFunctionName(name)) return NotOurs;
-                return new Parsed { Verb = Verb.Lua, Menu = "", Function = name, Argument = arg };
+                return new Parsed { Verb = Engine_UiModMenuVerb.Lua, Menu = "", Function = name, Argument = arg };
             }
             return NotOurs;
         }

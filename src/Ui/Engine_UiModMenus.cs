@@ -178,7 +178,7 @@ namespace Peldelix.Ui {
             if (action == null) return false;
 
             var command = Engine_UiModMenuCommand.Parse(action);
-            bool ours = command.Verb != Engine_UiModMenuCommand.Verb.None;
+            bool ours = command.Verb != Engine_UiModMenuVerb.None;
             string mod = Engine_UiTemplates.MenuOwner(menuName, item.Name);
 
             // Handlers hear every command, including ones this class does not parse, before
@@ -208,7 +208,7 @@ namespace Peldelix.Ui {
             // A row command that no verb runs is reported once.
             if (item.Command is { Length: > 0 } commandString && Engine_UiCommands.Run(action,
                     new Engine_UiCommandContext(list, menuName, item.Name, player, mod) { View = view })
-                        .Outcome == Engine_UiCommandResult.OutcomeKind.Unknown)
+                        .Outcome == Engine_UiCommandOutcome.NotOurs)
                 GD.Print($"[mod-menus] '{menuName}/{item.Name}' names '{action}', which no verb runs");
             // The action is run only when the row has a command of its own. Either way, the press
             // counts as handled.
@@ -225,7 +225,7 @@ namespace Peldelix.Ui {
                 (_, context) => {
                     Engine_UiModMenuCommand.Parsed command =
                         Engine_UiModMenuCommand.Parse(context.Command);
-                    if (command.Verb != Engine_UiModMenuCommand.Verb.Opens)
+                    if (command.Verb != Engine_UiModMenuVerb.Opens)
                         return Engine_UiCommandResult.Refused("'Opens:' names no menu");
                     Engine_FrontEndMenuView view = context.View;
                     return Engine_UiCommandResult.From(view is { } && GodotObject.IsInstanceValid(view)
@@ -237,7 +237,7 @@ namespace Peldelix.Ui {
                 (_, context) => {
                     Engine_UiModMenuCommand.Parsed command =
                         Engine_UiModMenuCommand.Parse(context.Command);
-                    return command.Verb != Engine_UiModMenuCommand.Verb.Lua
+                    return command.Verb != Engine_UiModMenuVerb.Lua
                         ? Engine_UiCommandResult.Refused(
                             "'" + context.Command + "' does not name a Lua function: "
                             + "Mod:lua:<name or table.name>[:<arg>]")

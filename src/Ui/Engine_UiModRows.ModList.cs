@@ -111,12 +111,11 @@ public static class Engine_UiModRows
             // An empty label shows the row's name instead.
             var name = row.Label.Length != 0 ? row.Label : row.Name;
             rows.Add(new Engine_UiMenuSources.Row(
-                Name: row.Name, Label: label is null ? name : label(name), Tag: string.Empty,
-                FrontPopMs: 0, StallMs: 0, Family: 11, DoubleClickOpens: false,
+                Name: row.Name, Label: label is null ? name : label(name), Icon: string.Empty,
+                EventType: 0, Id: 0, Rating: 11, Committable: true,
                 Ghosted: row.Ghosted,
-                Command: string.IsNullOrEmpty(row.Command) ? null : row.Command, Icon: string.Empty, IconOff: string.Empty,
-                Predetermined: false, Unavailable: false, Recessed: true, Present: false, Emphasis: Engine_UiMenuConstants.Emphasis.None,
-                Scrape: false, Open: true, HideMs: 0));
+                Command: string.IsNullOrEmpty(row.Command) ? null : row.Command,
+                Emphasis: Engine_UiMenuConstants.Emphasis.None));
         }
         return rows;
     }

@@ -439,7 +439,7 @@ public static class Engine_UiNetworkSource
         {
             // Greetings are numbered from 1 in both the row name and the command, so greet1 is
             // Greetings[0].
-            rows.Add(Row($"host:greet{i + 1}", "Send: " + Engine_UiJoinRequests.Greetings[i].label, "Net:greet:" + (i + 1)));
+            rows.Add(Row($"host:greet{i + 1}", "Send: " + Engine_UiJoinRequests.Greetings[i].Title, "Net:greet:" + (i + 1)));
         }
 
         return rows;

@@ -156,7 +156,7 @@ public sealed partial class Engine_UiOwnedBook : Node3D
     /// <summary>
     /// The meter elements and their animation tracks: (element, name hash, tracks).
     /// </summary>
-    System.Collections.Generic.List<(int Ordinal, uint NameHash, System.Collections.Generic.List<(Peldelix.Core.BgfAnimation Track, Ui.Engine_UiTimeline.Target Target)> Tracks)> _meters;
+    System.Collections.Generic.List<(int Ordinal, uint NameHash, System.Collections.Generic.List<(BgfAnimation Track, Ui.Engine_UiTimeline.Target Target)> Tracks)> _meters;
 
     /// <summary>
     /// Godot creates script nodes through a parameterless constructor.
@@ -200,7 +200,7 @@ public sealed partial class Engine_UiOwnedBook : Node3D
         }
     }
 
-    List<(int Ordinal, uint NameHash, List<(Peldelix.Core.BgfAnimation Track, Ui.Engine_UiTimeline.Target Target)> Tracks)> Meters()
+    List<(int Ordinal, uint NameHash, List<(BgfAnimation Track, Ui.Engine_UiTimeline.Target Target)> Tracks)> Meters()
     {
         // Built once, when a document and its bindings are first available; until then it stays
         // null and callers skip.
@@ -2325,7 +2325,7 @@ public sealed partial class Engine_UiOwnedBook : Node3D
         return DocumentPath(Document.Nodes[ordinal]);
     }
 
-    public static string DocumentPath(Peldelix.Core.UiNode node)
+    public static string DocumentPath(UiNode node)
     {
         var parts = new List<string>();
         for (var current = node; current != null; current = current.Parent)

@@ -98,7 +98,7 @@ namespace Peldelix.Ui
         MeshInstance3D Label(string text, int size, Vector2 at, float width, int align = 0,
             Color? color = null, Node3D parent = null)
         {
-            MeshInstance3D label = _theme.Label(text, size, color ?? Ink, align, width: width);
+            MeshInstance3D label = _theme.Label(text, size, color ?? Ink, align, boxWidth: width);
             label.Position = new Vector3(at.X, at.Y, 10);
             (parent ?? _panel).AddChild(label);
             return label;
@@ -113,7 +113,7 @@ namespace Peldelix.Ui
                 throw new System.InvalidOperationException("The native Photo Mode button artwork is unavailable.");
             (parent ?? _panel).AddChild(new MeshInstance3D {
                 Mesh = new QuadMesh { Size = new Vector2(36, 36) },
-                MaterialOverride = Engine_UiTheme.IconMaterial(iconTexture),
+                MaterialOverride = Engine_UiTheme.IconMaterial(iconTexture, 1f),
                 Position = new Vector3(at.X + 18, at.Y, 10), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off
             });
             Label(text, 18, at + new Vector2(43, 0), width, parent: parent);
@@ -127,8 +127,8 @@ namespace Peldelix.Ui
             for (int row = 0; row < 8; row++)
             {
                 Color color = row == settings.Selected ? SelectedInk : Ink;
-                _theme.Paint(_names[row], Engine_PhotoMode.Settings[row], 19, color, width: 192);
-                _theme.Paint(_values[row], settings.Display(row), 18, color, 1, width: 126);
+                _theme.Paint(_names[row], Engine_PhotoMode.Settings[row], 19, color, boxWidth: 192);
+                _theme.Paint(_values[row], settings.Display(row), 18, color, 1, boxWidth: 126);
                 // Shrinks only long values: a 252-wide value gets scale 0.5. The Max of 1 keeps an
                 // empty value from dividing by zero.
                 _values[row].Scale = Vector3.One * Mathf.Min(1, 126 / Mathf.Max(_values[row].GetAabb().Size.X, 1));
@@ -160,7 +160,7 @@ namespace Peldelix.Ui
                 GamePhotoMode.PadComboOpens ? "<y_img> Hide UI     L3 + R3  Exit Photo Mode" : "<y_img> Hide UI     <b_img> Exit Photo Mode"
             ];
             // Every device list must hold at least as many rows as _help.
-            for (int row = 0; row < _help.Length; row++) _theme.Paint(_help[row], rows[row], 16, Ink, width: 368);
+            for (int row = 0; row < _help.Length; row++) _theme.Paint(_help[row], rows[row], 16, Ink, boxWidth: 368);
         }
 
         public void SetHelpOpen(bool open)
@@ -179,7 +179,7 @@ namespace Peldelix.Ui
             _helpDialog.Position = new Vector3(-Position.X, 0, 0);
         }
 
-        public void SetStatus(string text) => _theme.Paint(_status, text, 13, SelectedInk, 1, width: 380);
+        public void SetStatus(string text) => _theme.Paint(_status, text, 13, SelectedInk, 1, boxWidth: 380);
 
         // Native hit regions map mouse clicks to command rows instead of treating Photo Mode as a controller-only scene.
         public int ActionAt(Vector2 point)

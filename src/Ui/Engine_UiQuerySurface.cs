@@ -188,16 +188,16 @@ namespace Peldelix.Ui
             switch (View?.AnswerAt(at))
             {
                 case 1:
-                    input.Accept = true;
+                    input = input with { Accept = true };
                     break;
                 case -1:
                     if (_codes != null && _codes.Cancel == null && _codes.Alternate != null)
                     {
-                        input.Equip = true;
+                        input = input with { Equip = true };
                     }
                     else
                     {
-                        input.Back = true;
+                        input = input with { Back = true };
                     }
 
                     break;

@@ -31,6 +31,8 @@ public partial class Engine_UiReceiveItems : Node3D, IUiSurfaceView
     /// <summary>Canvas units the back text travels per wheel notch.</summary>
     private const float WheelUnitsPerNotch = 30f;
     public static readonly string[] Prompts = ["Action", "Info", "Done"];
+    /// <summary>The prompt a pointer hit names, by the input it stands for.</summary>
+    public const string Accept = "Action", Flip = "Info", Equip = "Done";
     /// <summary>
     /// Null means the arrow has not been set yet, so the first SetLimit call always writes its
     /// opacity.
@@ -130,7 +132,7 @@ public partial class Engine_UiReceiveItems : Node3D, IUiSurfaceView
         foreach (var (groupName, side) in new[] { (FrontName, 0), (BackName, 1) })
         {
             var node = book.ArtSourceNode(groupName, 0);
-            var clone = book.Art(groupName, 0, copyShaders: false, applyTransform: true);
+            var clone = book.Art(groupName, 0, keepAuthoredBasis: true, ownMaterials: false);
             if (node is null || clone is null) continue;
             clone.Transform = Engine_UiTheme.CanvasTransform(node);
             Engine_UiStatedPanel.CoverWindow(clone, groupName);

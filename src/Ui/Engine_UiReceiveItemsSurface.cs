@@ -210,9 +210,9 @@ public sealed class Engine_UiReceiveItemsSurface : Engine_UiModalSurface<Engine_
     protected override Engine_UiSurfaceInput Point(Engine_UiSurfaceInput input, Vector2 at) =>
         View?.PromptAt(at) switch
         {
-            nameof(Engine_UiReceiveItems.Accept) => input with { Accept = true },
-            nameof(Engine_UiReceiveItems.Flip) => input with { Flip = true },
-            nameof(Engine_UiReceiveItems.Equip) => input with { Equip = true },
+            Engine_UiReceiveItems.Accept => input with { Accept = true },
+            Engine_UiReceiveItems.Flip => input with { Flip = true },
+            Engine_UiReceiveItems.Equip => input with { Equip = true },
             _ => input,
         };
 

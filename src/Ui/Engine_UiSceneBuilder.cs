@@ -1526,6 +1526,23 @@ public sealed partial class Engine_UiSceneBuilder
     public static string NodeNameFor(string name) => SanitizeName(name);
 
     /// <summary>
+    /// A node name Godot keeps as it is: the characters a node name may not hold
+    /// (<c>. : @ / " %</c>) become '_', and an empty name becomes "_".
+    /// </summary>
+    private static string SanitizeName(string name)
+    {
+        if (name.Length == 0)
+        {
+            return "_";
+        }
+        return name.IndexOfAny(InvalidNameCharacters) < 0
+            ? name
+            : string.Join('_', name.Split(InvalidNameCharacters));
+    }
+
+    private static readonly char[] InvalidNameCharacters = { '.', ':', '@', '/', '"', '%' };
+
+    /// <summary>
     /// It starts disabled by default and draws only once SetViewportActive turns it on.
     /// </summary>
     public static SubViewport CreateCanvasViewport(

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Peldelix.Bgf;
 using Peldelix.Core;
 using Peldelix.Mods;
 using Peldelix.Textures;
@@ -517,7 +516,7 @@ public sealed class Engine_UiScreen
 	/// True for the element types that own a record in the spatial registry.
 	/// </summary>
 	public static bool IsSpatial(BgfElementType type) =>
-		type is BgfElementType.Model or BgfElementType.Clip or BgfElementType.Movie
+		type is BgfElementType.Node or BgfElementType.Camera or BgfElementType.Light
 			or BgfElementType.Text or BgfElementType.Component;
 
 	private static float Float(Engine_BgfDocument doc, int ordinal, BgfElement e, string attribute, float fallback)

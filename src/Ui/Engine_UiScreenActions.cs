@@ -45,7 +45,7 @@ public static class Engine_UiScreenActions
 		{
 			string key = command[SettingToggle.Length..];
 			item.StatedLabel = SettingLabel(key,
-				Engine_Switches.Flag(key) ? "true" : "false");
+				Engine_Switches.Flag(key, false) ? "true" : "false");
 		}
 		else if (command.StartsWith(SettingCycle, StringComparison.Ordinal)
 				 && SplitCycle(command, out string key2, out string[] values))

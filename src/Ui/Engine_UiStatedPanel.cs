@@ -82,7 +82,7 @@ public partial class Engine_UiStatedPanel : Node3D, IUiSurfaceView
         {
             // The transform is taken from the source node, not the clone.
             var source = book.ArtSourceNode(group, 0);
-            var node = book.Art(group, 0, guessSameName: false, placeByMetadata: true);
+            var node = book.Art(group, 0, keepAuthoredBasis: true);
             // A group absent from the book is skipped and not counted, which leaves HasShippedArt
             // false.
             if (source == null || node == null) continue;

@@ -19,6 +19,9 @@ public static partial class Engine_UiTextMesh
         /// <summary>The run's style code - decides whether this glyph is outlined.</summary>
         public readonly int Code;
 
+        /// <summary>True for an inline image cell.</summary>
+        public bool IsIcon => Icon != null;
+
         /// <summary>
         /// Code defaults to 0, which image cells keep; only text cells pass their run's code.
         /// </summary>

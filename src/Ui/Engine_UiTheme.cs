@@ -12,6 +12,12 @@ namespace Peldelix.Ui;
 /// </summary>
 public sealed class Engine_UiTheme
 {
+    /// <summary>A text block's alignment on one axis, as the text_halign/text_valign metadata stores it.</summary>
+    public enum Align { Start = 0, Center = 1, End = 2 }
+
+    /// <summary>How a text block wraps, as the text_wrap metadata stores it: 1 wraps to the box.</summary>
+    public enum WrapMode { None = 0, Glyph = 1 }
+
     public const string InlineIconName = "InlineIcon";
     private const string InlineIconMeta = "inline_icon";
     private static readonly Godot.StringName ClipRectName = "clip_rect";
@@ -399,6 +405,11 @@ public sealed class Engine_UiTheme
         Paint(label, display, pointSize, colour, horizontalAlign, verticalAlign, boxWidth, boxHeight, wrapMode);
         return label;
     }
+
+    /// <summary>As the int form, with the alignments and wrap named.</summary>
+    public bool Paint(Godot.MeshInstance3D label, string display, int pointSize, Godot.Color colour,
+        Align horizontalAlign, Align verticalAlign, float boxWidth, float boxHeight, WrapMode wrapMode)
+        => Paint(label, display, pointSize, colour, (int)horizontalAlign, (int)verticalAlign, boxWidth, boxHeight, (int)wrapMode);
 
     /// <summary>Rewrite a label node's text in place, inline icons included.
     /// Returns false when neither glyphs nor icons were built.</summary>

@@ -91,7 +91,7 @@ public sealed class Engine_UiWidescreen
         // Any other value type reads as 0 and so counts as absent.
         float value = attribute.Type switch
         {
-            BgfValueType.Int or BgfValueType.UInt => attribute.AsInt(),
+            BgfValueType.Int1 or BgfValueType.Int2 => attribute.AsInt(),
             BgfValueType.Float => attribute.AsFloat(),
             _ => 0f,
         };

@@ -9,10 +9,10 @@ using Peldelix.Titles.Fable2.PubGames.Framework;
 public interface IEvaluatedExpressionHud {
     Engine_HudValues Values { get; }
     /// <summary>
-    /// ExpressionPip below may be null, so readers check it before using its frame and position.
+    /// ExpressionPip below may be null, so readers check it before using its binding and degrees.
     /// </summary>
     int ExpressionBand { get; set; }
-    (string Frame, float Position)? ExpressionPip { get; set; }
+    (string Binding, float Degrees)? ExpressionPip { get; set; }
     float PipLastPosition { get; set; }
     ulong PipLastUsec { get; set; }
     float PipDrawn { get; set; }

@@ -1,0 +1,89 @@
+using System.IO;
+using System.Text;
+using Peldelix.Ui;
+using Xunit;
+
+namespace Peldelix.Tests;
+
+/// <summary>The UI document readers and writers, and the menu command parsing, on data the tests make.</summary>
+public class UiTests
+{
+    [Fact]
+    public void BsgDocument_WrittenByItsWriter_ParsesBackTheSameScene()
+    {
+        var document = new Engine_BsgDocument { BigEndian = true, Version = 2, MemoryExtra = new uint[] { 3, 0xDEADBEEF } };
+        document.Nodes = new[]
+        {
+            new BsgSceneNode { ParentIndex = -1, ObjectId = 0x1234, NodeType = 2, PositionX = 10f, PositionY = -5.5f, ScaleX = 2f, Opacity = 0.5f, LayerIndex = 3, ForceTranslucent = true },
+            new BsgSceneNode { ParentIndex = 0, ObjectId = 0x5678, NodeType = 1, RotationZ = 1.25f, MinX = -1f, MaxX = 1f },
+        };
+        document.Assets = new[] { new BsgAsset(0x1234, 4), new BsgAsset(0x5678, 9) };
+
+        byte[] bytes = Engine_BsgWriter.Write(document);
+        Engine_BsgDocument back = Engine_BsgDocument.Parse(bytes);
+
+        Assert.True(Engine_BsgWriter.Same(document, back, out string difference), difference);
+        Assert.Equal(2, back.Nodes.Length);
+        Assert.Equal(-5.5f, back.Nodes[0].PositionY);
+        Assert.True(back.Nodes[0].ForceTranslucent);
+        Assert.Equal(0x5678u, back.Assets[1].ObjectId);
+        Assert.Equal((byte)9, back.Assets[1].Type);
+    }
+
+    [Fact]
+    public void BsgDocument_WithoutTheMagic_IsRefused()
+    {
+        byte[] bytes = Engine_BsgWriter.Write(new Engine_BsgDocument { Version = 2 });
+        bytes[Engine_BsgDocument.MagicOffset] = (byte)'X';
+
+        Assert.ThrowsAny<InvalidDataException>(() => Engine_BsgDocument.Parse(bytes));
+    }
+
+    [Fact]
+    public void FacDocument_TypedRecords_WriteAndParseBack()
+    {
+        var document = new Engine_FacDocument();
+        document.Add(new FacUvRecord { StableId = 4, TextureHash = 0xCAFEF00D, Du = 0.5f, Dv = 0.25f, U0 = 0.125f, V0 = 0.5f, DetailMapMode = 1, R = 1f, G = 0.5f, B = 0f });
+        document.Add(new FacTextRecord { StableId = 9, Text = "Hello 100% world", WrapMode = 1, Size = 24, BoxWidth = 200f, BoxHeight = 40f, HorzAlign = 1, VertAlign = 2, Style = 3, R = 1f, G = 1f, B = 1f });
+        document.Add(new FacLightRecord { StableId = 2, R = 0.25f, G = 0.5f, B = 0.75f });
+
+        byte[] bytes = Engine_FacWriter.Write(document);
+        Engine_FacDocument back = Engine_FacDocument.Parse(bytes);
+
+        Assert.True(Engine_FacWriter.Same(document, back, out string difference), difference);
+        Assert.Equal(0xCAFEF00Du, back.Uv[0].TextureHash);
+        Assert.Equal("Hello 100% world", back.Text[0].Text);
+        Assert.Equal(24, back.Text[0].Size);
+        Assert.Equal(0.75f, back.Lights[0].B);
+    }
+
+    [Fact]
+    public void FacDocument_ReadFromText_WritesBackByteForByte()
+    {
+        // A LF file with an unknown record and no final line ending keeps all three traits.
+        string text = "LIGHT\n1\n0.5\n0.5\n0.5\n\nNOTE\nkept as it is";
+        Engine_FacDocument document = Engine_FacDocument.Parse(Encoding.ASCII.GetBytes(text));
+
+        Assert.Single(document.Lights);
+        Assert.Equal(text, Encoding.ASCII.GetString(Engine_FacWriter.Write(document)));
+    }
+
+    [Fact]
+    public void ModMenuCommand_Parse_TellsOpensFromLuaAndRefusesTheRest()
+    {
+        var opens = Engine_UiModMenuCommand.Parse("Opens:  Main ");
+        Assert.Equal(Engine_UiModMenuVerb.Opens, opens.Verb);
+        Assert.Equal("Main", opens.Menu);
+
+        var lua = Engine_UiModMenuCommand.Parse("Mod:lua:shop.buy: 3:x");
+        Assert.Equal(Engine_UiModMenuVerb.Lua, lua.Verb);
+        Assert.Equal("shop.buy", lua.Function);
+        Assert.Equal(" 3:x", lua.Argument);
+
+        Assert.Null(Engine_UiModMenuCommand.Parse("Mod:lua:shop").Argument);
+        Assert.Equal(Engine_UiModMenuVerb.None, Engine_UiModMenuCommand.Parse("Opens:   ").Verb);
+        Assert.Equal(Engine_UiModMenuVerb.None, Engine_UiModMenuCommand.Parse("Mod:lua:a..b").Verb);
+        Assert.Equal(Engine_UiModMenuVerb.None, Engine_UiModMenuCommand.Parse("Mod:lua:1a").Verb);
+        Assert.Equal(Engine_UiModMenuVerb.None, Engine_UiModMenuCommand.Parse("opens:Main").Verb);
+    }
+}
