@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Peldelix.Ui;
@@ -85,5 +86,50 @@ public class UiTests
         Assert.Equal(Engine_UiModMenuVerb.None, Engine_UiModMenuCommand.Parse("Mod:lua:a..b").Verb);
         Assert.Equal(Engine_UiModMenuVerb.None, Engine_UiModMenuCommand.Parse("Mod:lua:1a").Verb);
         Assert.Equal(Engine_UiModMenuVerb.None, Engine_UiModMenuCommand.Parse("opens:Main").Verb);
+    }
+
+    [Fact]
+    public void HudLayout_PlayerFile_EditedWrittenAndReadBack()
+    {
+        // The player's file as the game wrote it, with a key of the file's own beside the pieces.
+        string existing = """
+            { "pieces": { "health": { "anchor": [0, 0], "offset": [10, 20], "note": "kept" },
+                          "compass": { "anchor": [0.5, 0], "offset": [0, 5] } } }
+            """;
+        var loaded = Engine_HudModLayout.ParsePlayerFile(existing);
+        var edited = new Dictionary<string, Engine_HudModLayout.Move>(loaded)
+        {
+            ["health"] = new(1f, 1f, -40f, -30f),
+            ["money"] = new(1f, 0f, -8f, 8f),
+        };
+        edited.Remove("compass");
+
+        var changes = Engine_HudLayoutEdit.Diff(loaded, edited);
+        string written = Engine_HudLayoutEdit.Apply(existing, Engine_HudModLayout.PlayerSection, changes);
+        var back = Engine_HudModLayout.ParsePlayerFile(written);
+
+        Assert.Equal(new[] { "compass" }, changes.Removed);
+        Assert.Equal(2, back.Count);
+        Assert.True(Engine_HudLayoutEdit.Same(edited["health"], back["health"]));
+        Assert.True(Engine_HudLayoutEdit.Same(edited["money"], back["money"]));
+        Assert.Contains("\"note\": \"kept\"", written);
+        // The player's section is not a mod's table.
+        Assert.Empty(Engine_HudModLayout.ParseModFile(written));
+    }
+
+    [Fact]
+    public void HudLayout_ModFiles_LaterModWinsAndThePlayerWinsOverAll()
+    {
+        string first = """{ "layout": { "health": { "anchor": [0, 0], "offset": [1, 1] }, "bad": { "anchor": [0] , "offset": [0, 0] } } }""";
+        string second = """{ "layout": { "health": { "anchor": [1, 1], "offset": [2, 2] } } }""";
+
+        var composed = Engine_HudModLayout.Compose(new[] { ("first", first), ("second", second), ("broken", "{ not json") });
+        var resolved = Engine_HudModLayout.Resolve(composed, new Dictionary<string, Engine_HudModLayout.Move> { ["money"] = new(0f, 1f, 3f, 3f) });
+
+        Assert.False(composed.Moves.ContainsKey("bad"));
+        Assert.Equal(2f, composed.Moves["health"].OffsetX);
+        Assert.Equal(new Engine_HudModLayout.Conflict("health", "second", "first"), Assert.Single(composed.Conflicts));
+        Assert.Equal(3f, resolved["money"].OffsetY);
+        Assert.Equal(2, resolved.Count);
     }
 }
