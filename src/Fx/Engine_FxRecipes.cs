@@ -302,7 +302,7 @@ public static class Engine_FxRecipes
         if (recipe.Pieces is { Count: > 0 })
         {
             var pieces = Engine_FxPlayer.Attach(node, PiecesEffectName(recipe), Vector3.Zero, 1f, null,
-                intensity: 1f, depthTest: true, preview: true, effectName: "RecipePieces", bank: PiecesBank(recipe));
+                intensity: 1f, nodeName: "RecipePieces", bank: PiecesBank(recipe));
             if (pieces is not null) children.Add(pieces);
         }
 
@@ -342,8 +342,7 @@ public static class Engine_FxRecipes
                 var fx = Engine_FxPlayer.Attach(parent, attachment.Effect, position, scale,
                     tint: attachment.Tint ?? Colors.White,
                     intensity: attachment.FadeIn > 0f ? 0f : attachment.Intensity,
-                    depthTest: true, preview: attachment.Stagger <= 0f || ordinal == 0,
-                    effectName: $"Recipe_{attachment.Effect}_{tier}_{i}", bank: null);
+                    nodeName: $"Recipe_{attachment.Effect}_{tier}_{i}", bank: null);
                 if (fx is null) continue;
                 // With fadeIn the play starts at intensity 0 and is tweened to the attachment's
                 // intensity over fadeIn seconds, delayed as its stagger is.

@@ -26,7 +26,7 @@ public static class Engine_ParticleVertexLighting
         // A failing config read counts as off.
         try
         {
-            var on = Engine_PeldelixConfig.Bool(Engine_PeldelixConfig.Read(out _), Key);
+            var on = Engine_PeldelixConfig.Bool(Engine_PeldelixConfig.Read(out _), Key, false);
             if (on) GD.Print($"[fx] {Key}: the guest's particles and trails lit per vertex (relaunch to change)");
             return on;
         }

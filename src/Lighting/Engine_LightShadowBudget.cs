@@ -175,7 +175,7 @@ public partial class Engine_LightShadowBudget : Node
     static int ConfiguredLightBudget()
     {
         string _;
-        Dictionary<string, string> values = Peldelix.Core.Engine_PeldelixConfig.Read(out _);
+        IReadOnlyDictionary<string, string> values = Peldelix.Core.Engine_PeldelixConfig.Read(out _);
         // A negative placed_light_limit is clamped to 0, which means unlimited.
         return Math.Max(0, Peldelix.Core.Engine_PeldelixConfig.Int(values, "placed_light_limit", 0));
     }
@@ -187,7 +187,7 @@ public partial class Engine_LightShadowBudget : Node
     static int ConfiguredShadowLimit()
     {
         string _;
-        Dictionary<string, string> values = Peldelix.Core.Engine_PeldelixConfig.Read(out _);
+        IReadOnlyDictionary<string, string> values = Peldelix.Core.Engine_PeldelixConfig.Read(out _);
         return ParseShadowLimit(values);
     }
 

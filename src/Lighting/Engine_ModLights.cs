@@ -281,7 +281,7 @@ public static class Engine_ModLights
                 // A pending light keeps retrying each frame and is dropped once PendingSeconds of
                 // waiting add up without an Ok placement; at 60 frames a second that is about 120
                 // tries.
-                if (TryPlace(placed) != Engine_FxPlayer.Placing.Ok && placed.Waited >= PendingSeconds)
+                if (TryPlace(placed) != Engine_FxPlayer.Placing.Placed && placed.Waited >= PendingSeconds)
                 {
                     GD.PushWarning(placed.Request.Entity != 0u
                         ? $"[mods] light: id {id} dropped: entity handle {placed.Request.Entity} has no drawn node"
@@ -343,7 +343,7 @@ public static class Engine_ModLights
             new Vector3(request.OffsetX, request.OffsetY, request.OffsetZ),
             "ModLightHook_" + request.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
             out placed.Hook, out placed.Follows);
-        if (result != Engine_FxPlayer.Placing.Ok)
+        if (result != Engine_FxPlayer.Placing.Placed)
         {
             // A node that never got mounted is freed here, and Node stays null so the light still
             // reads as pending.
