@@ -657,9 +657,9 @@ public static class Engine_LevelShadowPrebuild {
                         lightsPerMap,
                         placedReach,
                         interiorReach,
-                        cancel: IsBackgroundBakeStale,
-                        startHeavy: true,
-                        sharedGpu: gpuSession);
+                        isCancelled: IsBackgroundBakeStale,
+                        liveGameplayPaced: true,
+                        gpuSession: gpuSession);
                     // A result that goes stale during the bake is neither written nor bound. Its
                     // texels are dropped at once.
                     if (!IsBackgroundBakeStale()) {
@@ -705,9 +705,9 @@ public static class Engine_LevelShadowPrebuild {
                         shadowWorldBuildingIds,
                         primaryTerrain,
                         read,
-                        cancel: IsBackgroundBakeStale,
-                        startHeavy: true,
-                        sharedGpu: gpuSession);
+                        isCancelled: IsBackgroundBakeStale,
+                        liveGameplayPaced: true,
+                        gpuSession: gpuSession);
                     // Join the deferred shadow write before binding.
                     if (pendingShadowWrite != null) {
                         try {

@@ -164,8 +164,8 @@ public partial class Engine_PostFxEffect : CompositorEffect
             && Engine_PostFxParams.RequiresSaturationMask(
                 _derived.SaturationMasked,
                 _derived.BrightnessMasked,
-                maskMode: true,
-                isEditor: false));
+                chainActive: true,
+                coverHeld: false));
         UpdateParams(dt, sunSources.SunDirection, camBasis, camProjection, bloom, rays, dof);
         _frameProjection = camProjection;
         _frameDof = dof;
