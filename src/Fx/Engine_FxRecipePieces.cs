@@ -10,18 +10,8 @@ namespace Peldelix.Fx;
 /// Piece textures are the art/fx/pfx_textures .tex files, and meshes are the
 /// .mdl files named by the piece.
 /// </summary>
-public static class Engine_FxRecipePieces
+public static partial class Engine_FxRecipePieces
 {
-    /// <summary>
-    /// One recipe piece. Kind picks the builder in Build, and a Blend of "mix" gives mix blending
-    /// while any other value gives additive.
-    /// </summary>
-    public sealed record Piece(
-        string Kind, string Texture, Color Colour, Color ColourEnd, float Height, float Radius,
-        float RadiusTop, float Rate, float Speed, float Size, float SizeEnd, int Count,
-        float Period, float Width, string Mesh, float Tilt, float Intensity,
-        string Blend = "add");
-
     private const string TextureFolder = "art/fx/pfx_textures/";
 
     /// <summary>
