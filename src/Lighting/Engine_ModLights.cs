@@ -207,9 +207,9 @@ public static class Engine_ModLights
     }
 
     /// Every mod light, in id order.
-    public static List<(uint Id, uint Entity, Color Colour, float Energy, float Range, Vector3 Position, float Cone, ValueTuple<Vector3> Forward)> All()
+    public static List<(uint Id, uint Entity, Color Colour, float Energy, float Range, Vector3 Position, float Cone, Vector3 Forward)> All()
     {
-        List<(uint, uint, Color, float, float, Vector3, float, ValueTuple<Vector3>)> lights = new(_lights.Count);
+        List<(uint, uint, Color, float, float, Vector3, float, Vector3)> lights = new(_lights.Count);
         foreach (KeyValuePair<uint, Placed> item in _lights)
         {
             uint id = item.Key;
@@ -230,7 +230,7 @@ public static class Engine_ModLights
             lights.Add((id, request.Entity, new Color(request.R, request.G, request.B, 1f),
                 request.Energy, request.Range, position,
                 request.IsSpot ? request.Cone : 0f,
-                new ValueTuple<Vector3>(direction)));
+                direction));
         }
         // Dictionary order is not guaranteed, so the list is sorted to keep the id order.
         lights.Sort((a, b) => a.Item1.CompareTo(b.Item1));
