@@ -796,24 +796,32 @@ public sealed class Engine_FxSystem
     }
 
     /// <summary>
-    /// The guest's keyframe tables (10 floats a key: colour RGBA, scale XY, global scale XY, time
-    /// and a spare) as the 20-entry colour, scale and global-scale tables; keys past the last
-    /// repeat it. The time goes in the scale's Z, multiplied by the key scale.
+    /// The guest's keyframe tables as the particle shaders take them. Each key is 10 floats:
+    /// colour RGBA, scale XY, self-illumination, start time, global scale XY. The scale table
+    /// carries (scale X, scale Y, self-illumination, start time times the key scale). Keys past
+    /// the record's count repeat the last key; with no keys the tables stay zero.
     /// </summary>
     public static void FillGuestKeyframeTables(float[] buffer, int at, int keys, float keyScale, Vector4[] colours, Vector4[] scales, Vector4[] globalScales)
     {
         for (int k = 0; k < colours.Length; k++)
         {
-            int key = Math.Min(k, Math.Max(keys - 1, 0));
-            int o = at + key * 10;
-            if (keys == 0 || o + 10 > buffer.Length)
+            if (k < keys)
             {
-                colours[k] = Vector4.One; scales[k] = new Vector4(1f, 1f, 0f, 0f); globalScales[k] = new Vector4(1f, 1f, 0f, 0f);
-                continue;
+                int o = at + k * 10;
+                colours[k] = new Vector4(buffer[o], buffer[o + 1], buffer[o + 2], buffer[o + 3]);
+                scales[k] = new Vector4(buffer[o + 4], buffer[o + 5], buffer[o + 6], buffer[o + 7] * keyScale);
+                globalScales[k] = new Vector4(buffer[o + 8], buffer[o + 9], 0f, 0f);
             }
-            colours[k] = new Vector4(buffer[o], buffer[o + 1], buffer[o + 2], buffer[o + 3]);
-            scales[k] = new Vector4(buffer[o + 4], buffer[o + 5], buffer[o + 8] * keyScale, 0f);
-            globalScales[k] = new Vector4(buffer[o + 6], buffer[o + 7], 0f, 0f);
+            else if (keys > 0)
+            {
+                colours[k] = colours[keys - 1];
+                scales[k] = scales[keys - 1];
+                globalScales[k] = globalScales[keys - 1];
+            }
+            else
+            {
+                colours[k] = scales[k] = globalScales[k] = Vector4.Zero;
+            }
         }
     }
 }
