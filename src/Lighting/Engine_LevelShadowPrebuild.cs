@@ -50,7 +50,7 @@ public static class Engine_LevelShadowPrebuild {
         }
 
         using BnkFileSystem? ownedBanks = mount == null
-            ? BnkFileSystem.Mount(gameDirectory, devMode: true)
+            ? BnkFileSystem.Mount(gameDirectory)
             : null;
         // Only a bank mounted here is disposed by the using declaration. A caller-supplied mount
         // stays open.
