@@ -84,7 +84,7 @@ public partial class Engine_BnkTerrainLoader : ResourceFormatLoader
         }
 
         var mesh = Engine_LevelMesh.ToArrayMesh(
-            Engine_GhfTerrain.BuildMesh(heights, computeTangents: true),
+            Engine_GhfTerrain.BuildMesh(heights, indices: true),
             name: "Terrain");
         // A path with no '/' gives LastIndexOf -1, so the whole virtual path becomes the name.
         var leaf = virtualPath[(virtualPath.LastIndexOf('/') + 1)..];

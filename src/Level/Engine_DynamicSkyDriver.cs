@@ -56,11 +56,11 @@ public sealed class Engine_DynamicSkyDriver
 	public Engine_DynamicSkyDriver()
 	{
 		_switchGeneration = Engine_Switches.Generation;
-		// A FollowTheme switch at construction leaves the PartlyCloudy start until a theme is
+		// A Theme switch at construction leaves the PartlyCloudy start until a theme is
 		// followed.
 		if (Engine_DynamicSky.TryParsePreset(Engine_DynamicSky.WeatherSwitch,
 				out DynamicWeatherPreset initialPreset)
-			&& initialPreset != DynamicWeatherPreset.FollowTheme)
+			&& initialPreset != DynamicWeatherPreset.Theme)
 			SetWeather(initialPreset, 0f);
 		// The most recently constructed driver replaces any earlier one here.
 		Current = this;
@@ -76,7 +76,7 @@ public sealed class Engine_DynamicSkyDriver
 
 	public void SetWeather(DynamicWeatherPreset preset, float seconds)
 	{
-		if (preset != DynamicWeatherPreset.FollowTheme)
+		if (preset != DynamicWeatherPreset.Theme)
 		{
 			DynamicWeatherState explicitTarget =
 				DynamicWeatherState.Of(preset);
@@ -149,7 +149,7 @@ public sealed class Engine_DynamicSkyDriver
 				&& Engine_DynamicSky.TryParsePreset(
 					Engine_DynamicSky.WeatherSwitch,
 					out DynamicWeatherPreset switchPreset)
-				&& switchPreset != DynamicWeatherPreset.FollowTheme)
+				&& switchPreset != DynamicWeatherPreset.Theme)
 				SetWeather(switchPreset, Engine_DynamicSky.BlendSeconds);
 		}
 

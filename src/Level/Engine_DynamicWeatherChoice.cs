@@ -91,15 +91,15 @@ public static class Engine_DynamicWeatherChoice
 			state.Cirrus = .1f;
 			return state;
 		}
-		// Unparsable tokens, "theme" among them, and Random fall back to the level theme.
-		if (!Engine_DynamicSky.TryParsePreset(token, out var preset) || preset == DynamicWeatherPreset.Random)
+		// Unparsable tokens and "theme" fall back to the level theme.
+		if (!Engine_DynamicSky.TryParsePreset(token, out var preset) || preset == DynamicWeatherPreset.Theme)
 			return DynamicWeatherState.FromTheme(theme);
 		return DynamicWeatherState.Of(preset);
 	}
 	static string Decide(float delta, ref float blend)
 	{
 		// The switch always wins: an explicit weather setting is a game-level choice.
-		if (Engine_DynamicSky.TryParsePreset(Engine_DynamicSky.WeatherSwitch, out var masked) && masked != DynamicWeatherPreset.Random)
+		if (Engine_DynamicSky.TryParsePreset(Engine_DynamicSky.WeatherSwitch, out var masked) && masked != DynamicWeatherPreset.Theme)
 			return masked.ToString();
 		switch (Rule.Mode)
 		{

@@ -113,7 +113,8 @@ public static class Engine_PropModelIndex
     private static void InvalidateLocked()
     {
         Version++;
-        _byPathHash = _byToken = _byCompactKey = null;
+        _byPathHash = null;
+        _byToken = _byCompactKey = null;
         _lowerPaths = null;
         _lowerPathCache = null;
     }

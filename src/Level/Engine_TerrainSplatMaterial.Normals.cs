@@ -84,7 +84,7 @@ public static partial class Engine_TerrainSplatMaterial
                 built[i] = image;
             });
         }
-        using var images = new Godot.Collections.Array<Image>();
+        var images = new Godot.Collections.Array<Image>();
         for (var i = 0; i < slices.Length; i++)
         {
             var source = built[owner[i]];
@@ -176,7 +176,7 @@ public static partial class Engine_TerrainSplatMaterial
             for (var i = 0; i < built.Length; i++)
                 if (built[i] is { } failed && failed.IsCompressed()) failed.Decompress();
 
-        using var images = new Godot.Collections.Array<Image>();
+        var images = new Godot.Collections.Array<Image>();
         foreach (var image in built)
         {
             if (image == null) return null;

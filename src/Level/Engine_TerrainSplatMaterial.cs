@@ -57,7 +57,7 @@ namespace Peldelix.Level
             var textures = stopwatch.ElapsedMilliseconds;
             stopwatch.Restart();
             if (!Engine_EhfSplat.TryBuild(parsed, materials, out var data, out error,
-                    buildNormals: normalsWanted))
+                    normalSlices: normalsWanted))
                 return false;
 
             var splat = stopwatch.ElapsedMilliseconds;
@@ -269,7 +269,7 @@ namespace Peldelix.Level
             }
             if (data == null) return (Array.Empty<byte>(), 0, 0);
 
-            var semantic = normalMap ? TexSemantic.Normal : TexSemantic.Colour;
+            var semantic = normalMap ? TexSemantic.Normal : TexSemantic.Albedo;
             var image = temporary.Own(Engine_TexImage.TryCreateImage(data, out var compressed, out var error));
             if (image == null) { GD.Print($"[terrain] {normalized}: {error}"); return (Array.Empty<byte>(), 0, 0); }
             var ready = temporary.Own(Engine_TexLibrary.EnhanceDecoded(data, image, semantic, compressed, normalized, gpu: true))
@@ -320,7 +320,7 @@ namespace Peldelix.Level
             // There are at most 32 planes, matching the 32 bits of the layer mask and the 32
             // material_params entries.
             var planes = Math.Min(data.MaterialCount, 32);
-            using var images = new Godot.Collections.Array<Image>();
+            var images = new Godot.Collections.Array<Image>();
             // One two-channel layer per material: its weight beside its cliff share.
             var packed = new byte[planes][];
             Parallel.For(0, planes, plane =>

@@ -272,7 +272,7 @@ public static class Engine_ClassicCasterCells
             var format = mesh.SurfaceGetFormat(surface);
             // A different stride would make every region write land at the wrong offset. The whole
             // build is dropped instead, and Swap then leaves the members casting alone.
-            if (RenderingServer.MeshSurfaceGetFormatVertexStride(format, vertices) != Stride) return null;
+            if (RenderingServer.MeshSurfaceGetFormatVertexStride((RenderingServer.ArrayFormat)format, vertices) != Stride) return null;
             surfaceOf[level] = surface;
         }
 

@@ -240,7 +240,7 @@ public static partial class Engine_ClassicLights
 	public static int SecondViewLights { get; private set; }
 	public static int ModLights { get; private set; }
 
-	public static (long, int) Counts => (_frames, _lights.Count);
+	public static (long Frames, int Culled) Counts => (_frames, _lights.Count);
 
 	// 530A60 width 66: first word is the entry count, then per entry the light index, the plane count and
 	// 16 planes of 4 floats. Spot_TestForFrustum, Point_TestForFrustum (74B67C), the two culls.
@@ -838,6 +838,25 @@ public static partial class Engine_ClassicLights
 			SetLane(block, SpotLightShadowMask + register, lane, stated.Mapped && !primaryShadow ? 1f : 0f);
 			SetLane(block, SpotCos + register, lane, stated.Cone.Cos);
 			SetLane(block, SpotFalloff + register, lane, stated.Cone.Falloff);
+		}
+
+		/// <summary>
+		/// Writes a selected group into a cleared block, slot by slot in group order, with the
+		/// primary light's direction in PrimaryLightDirection. Returns the group's block count.
+		/// </summary>
+		public static int PackGroup(Span<float> block, IReadOnlyList<Light> group, ReadOnlySpan<Stated> stated)
+		{
+			Clear(block);
+			int count = Math.Min(Math.Min(group.Count, MaxLights), stated.Length);
+			for (int slot = 0; slot < count; slot++)
+			{
+				PackSlot(block, group[slot], stated[slot], slot);
+				if (group[slot].Primary)
+				{
+					SetRegister(block, PrimaryLightDirection, -group[slot].Direction.X, -group[slot].Direction.Y, -group[slot].Direction.Z, 0f);
+				}
+			}
+			return BlockCount(group);
 		}
 
 		private static void SetRegister(Span<float> block, int register, float x, float y, float z, float w)

@@ -235,7 +235,7 @@ public static class Engine_ClassicPlacedLights
         // This scans the tree on every call rather than the cached fixtures, and reports
         // Godot-space positions.
         foreach (Node node in level.FindChildren(
-            "*", "Light3D", owned: true, includeInternal: false))
+            "*", "Light3D", owned: true))
         {
             if (node is not Light3D light || !light.HasMeta(Meta))
             {
@@ -300,7 +300,7 @@ public static class Engine_ClassicPlacedLights
     {
         _fixtures.Clear();
         foreach (Node node in level.FindChildren(
-            "*", "Light3D", owned: true, includeInternal: false))
+            "*", "Light3D", owned: true))
         {
             if (node is not Light3D light || !light.HasMeta(Meta))
             {

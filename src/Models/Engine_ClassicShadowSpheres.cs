@@ -129,14 +129,14 @@ public partial class Engine_ClassicShadowSpheres : Node
             _four[1] = position.Y;
             _four[2] = position.Z;
             _four[3] = radius;
-            Engine_ClassicConstants.SetRowBlock(selector: true, row, SphereRegister, _four);
+            Engine_ClassicConstants.SetRowBlock(pixel: true, row, SphereRegister, _four);
             _four[0] = _four[1] = _four[2] = _four[3] = 0.25f;
-            Engine_ClassicConstants.SetRowBlock(selector: true, row, ContrastRegister, _four);
+            Engine_ClassicConstants.SetRowBlock(pixel: true, row, ContrastRegister, _four);
             // Full strength up to one unit short of Reach, then fading to zero: distance 19.5
             // gives 0.5, distance 10 clamps to 1.
             float intensity = Mathf.Clamp(Reach - position.DistanceTo(eye), 0f, 1f);
             _four[0] = _four[1] = _four[2] = _four[3] = intensity;
-            Engine_ClassicConstants.SetRowBlock(selector: true, row, IntensityRegister, _four);
+            Engine_ClassicConstants.SetRowBlock(pixel: true, row, IntensityRegister, _four);
 
             // The mesh has radius 1, so scaling by radius gives the light's size; the position
             // goes from guest to Godot space.

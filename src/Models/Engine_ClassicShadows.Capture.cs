@@ -146,6 +146,21 @@ public partial class Engine_ClassicShadows
                 GD.PushError($"[classic] cascade capture did not initialise ({ShaderPath}); the sun shadow maps stay empty");
         }
 
+        /// <summary>
+        /// Shows the image a map mode names on the cascade's texture: "black" and "white" the
+        /// constant images, anything else the capture target. Only a change is bound.
+        /// </summary>
+        private void Bind(string mode)
+        {
+            if (mode == _bound)
+                return;
+            Rid rid = mode switch { "black" => _black, "white" => _white, _ => _target };
+            if (!rid.IsValid)
+                return;
+            _bound = mode;
+            Callable.From<Rid>(bound => _texture.TextureRdRid = bound).CallDeferred(rid);
+        }
+
         private void EnsureTarget(Vector2I size)
         {
             // Recreated only on first use or a size change; the old image is retired, not freed

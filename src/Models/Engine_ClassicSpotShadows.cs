@@ -291,6 +291,21 @@ public partial class Engine_ClassicSpotShadows : Node
                 _registers.AsSpan(16, 4));
     }
 
+    /// The frame's shared spot-shadow registers, which every unshadowed call
+    /// reads: no transform, and a 512-texel map on no layer.
+    public static void WriteFrameDefaults()
+    {
+        Array.Clear(_registers, 0, 16);
+        _registers[16] = 1f / MapSize;
+        _registers[17] = 1f / MapSize;
+        _registers[18] = -1f;
+        _registers[19] = MapSize;
+        Engine_ClassicConstants.SetFrame(true, Engine_ClassicRegisters.Ps.SpotLightShadowTransform,
+                _registers.AsSpan(0, 16));
+        Engine_ClassicConstants.SetFrame(true, Engine_ClassicRegisters.Ps.SpotShadowMapResolution,
+                _registers.AsSpan(16, 4));
+    }
+
     /// copies one register's block across the rows a pass does not own
     private static void CopyFrameRegisters(int row, int register, int count)
     {

@@ -84,6 +84,27 @@ public static partial class Engine_ClassicTheme
         return window[0].Hash;
     }
 
+    /// A slot's heaviest entries, heaviest first, as many as the window holds; the rest read
+    /// (0, 0). Entries without a hash or a positive weight are skipped.
+    public static void Pick(int slot, Span<(float Weight, uint Hash)> window)
+    {
+        window.Clear();
+        if ((uint) slot >= Slots) return;
+        int at = slot * SlotWords;
+        for (int i = 0; i < (SlotWords - 1) / 2; i++)
+        {
+            var entry = Element(at, i);
+            if (entry.Hash == 0 || !(entry.Weight > 0f)) continue;
+            for (int k = 0; k < window.Length; k++)
+            {
+                if (entry.Weight <= window[k].Weight) continue;
+                for (int m = window.Length - 1; m > k; m--) window[m] = window[m - 1];
+                window[k] = entry;
+                break;
+            }
+        }
+    }
+
     /// one of a slot's entries: its weight and its hash
     private static (float Weight, uint Hash) Element(int at, int i) =>
             (BitConverter.UInt32BitsToSingle(_words[at + 1 + i * 2]),

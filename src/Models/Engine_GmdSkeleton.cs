@@ -380,6 +380,15 @@ public sealed partial class Engine_GmdSkeleton
     /// <summary>Converts a game-space transform to Godot space.</summary>
     public static Transform3D ToGodotSpace(Transform3D game) => ToGodot(game);
 
+    /// <summary>Game (Z-up) to Godot (Y-up): the basis conjugated by ZUpToYUp, the origin rotated
+    /// by it.</summary>
+    private static Transform3D ToGodot(Transform3D game) =>
+        new(ZUpToYUp * game.Basis * ZUpToYUp.Inverse(), ZUpToYUp * game.Origin);
+
+    /// <summary>The inverse of ToGodot: a Godot-space transform back to game space.</summary>
+    public static Transform3D ToGameSpace(Transform3D godot) =>
+        new(ZUpToYUp.Inverse() * godot.Basis * ZUpToYUp, ZUpToYUp.Inverse() * godot.Origin);
+
     /// <summary>Accept only a plausible socket record directly after the nodes,
     /// at up to three 4-byte offsets: count 1-64 followed by a printable first
     /// name byte (x1..x8 case).</summary>

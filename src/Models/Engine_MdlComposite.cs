@@ -488,8 +488,8 @@ namespace Peldelix.Models
         /// </summary>
         private static string EyeBone(bool left)
         {
-            return Engine_TitleGame.Active.Rig.BoneName(left ? Peldelix.Animations.Engine_TitleRig.RigRole.BLeftEye :
-                Peldelix.Animations.Engine_TitleRig.RigRole.BRightEye);
+            return Engine_TitleGame.Active.Rig.BoneName(left ? Peldelix.Animations.Engine_TitleRig.RigRole.LeftEye :
+                Peldelix.Animations.Engine_TitleRig.RigRole.RightEye);
         }
 
         /// <summary>
@@ -599,6 +599,9 @@ namespace Peldelix.Models
                    !p.Contains("eyecase", StringComparison.Ordinal) &&
                    !p.Contains("eyelash", StringComparison.Ordinal);
         }
+
+        /// <summary>A game-space rest in mesh space: basis and origin turned as ToMeshSpace turns points.</summary>
+        private static Transform3D ToMeshSpace(Transform3D rest) => Engine_GmdSkeleton.ToGodotSpace(rest);
 
         private static Vector3 ToMeshSpace(Vector3 origin)
         {

@@ -449,12 +449,10 @@ public static class Engine_TexImage
         Error result = Engine_TextureUpload.CreateLayered(cube, array);
         if (result != Error.Ok)
         {
-            array.Dispose();
             error = $"Cubemap.CreateFromImages: {result}";
             return null;
         }
 
-        array.Dispose();
         return cube;
     }
 
