@@ -50,7 +50,7 @@ public static class AndroidAstcDiskCache
         var format = image.GetFormat();
         // Only images whose upload target is ASTC 4x4 use the disk; all others are prepared
         // without any file access.
-        if (Engine_TextureUpload.Policy.Target(format) != Image.Format.Astc4x4)
+        if (Engine_TextureUpload.Policy.Target(format) != Image.Format.Astc4X4)
             return Engine_TextureUpload.PrepareAhead(image);
 
         var w = image.GetWidth();
@@ -59,12 +59,12 @@ public static class AndroidAstcDiskCache
 
         // The entry must match the source size and mipmap flag; anything else counts as a miss.
         var hit = Engine_PreparedImageFile.TryRead(
-            path, w, h, (int)Image.Format.Astc4x4, image.HasMipmaps());
+            path, w, h, (int)Image.Format.Astc4X4, image.HasMipmaps());
         if (hit is not null)
         {
             var disk = new Image();
             disk.SetData(w, h, image.HasMipmaps(),
-                Image.Format.Astc4x4, hit);
+                Image.Format.Astc4X4, hit);
             // Bytes that do not form a valid image fall through to normal preparation and are
             // overwritten below.
             if (!disk.IsEmpty())
@@ -78,8 +78,8 @@ public static class AndroidAstcDiskCache
         var prepared = Engine_TextureUpload.PrepareAhead(image);
         // Stored only when preparation produced a new ASTC 4x4 image. A returned original is never
         // written.
-        if (prepared != image && prepared.GetFormat() == Image.Format.Astc4x4)
-            Engine_PreparedImageFile.TryWrite(path, w, h, (int)Image.Format.Astc4x4,
+        if (prepared != image && prepared.GetFormat() == Image.Format.Astc4X4)
+            Engine_PreparedImageFile.TryWrite(path, w, h, (int)Image.Format.Astc4X4,
                 image.HasMipmaps(), prepared.GetData());
         return prepared;
     }

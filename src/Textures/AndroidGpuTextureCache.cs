@@ -88,7 +88,7 @@ public static class AndroidGpuTextureContainer
                 || BinaryPrimitives.ReadUInt32LittleEndian(header[4..]) != 4u
                 || BinaryPrimitives.ReadUInt32LittleEndian(header[8..]) != (uint)expected.Width
                 || BinaryPrimitives.ReadUInt32LittleEndian(header[12..]) != (uint)expected.Height
-                || BinaryPrimitives.ReadUInt32LittleEndian(header[16..]) != (uint)Image.Format.Astc4x4
+                || BinaryPrimitives.ReadUInt32LittleEndian(header[16..]) != (uint)Image.Format.Astc4X4
                 || header[20] != (expected.Mipmaps ? 1 : 0)
                 || header[21] != (expected.HasAlpha ? 1 : 0)
                 || header[22] > 2
@@ -189,7 +189,7 @@ public static class AndroidGpuTextureCache
             }
 
             var image = Image.CreateFromData(
-                descriptor.Width, descriptor.Height, descriptor.Mipmaps, Image.Format.Astc4x4, payload);
+                descriptor.Width, descriptor.Height, descriptor.Mipmaps, Image.Format.Astc4X4, payload);
             if (image.IsEmpty())
             {
                 image.Dispose();

@@ -298,7 +298,7 @@ public static class Engine_TexLibrary
 			}
 			bool enhanced = false;
 			if (image is not null && source is not null && Engine_TexEnhance.Enabled &&
-				Engine_TexSemantic.For(semantic).Filter != Engine_UpscalePass.Filter.None)
+				Engine_TexSemantic.For(semantic).Filter != TexFilterClass.None)
 			{
 				var upgraded = EnhanceDecoded(source, image, semantic, hasAlpha, path, true, true);
 				if (upgraded is not null)
@@ -348,7 +348,7 @@ public static class Engine_TexLibrary
 	public static void RequestEnhanced(string virtualPath, TexSemantic semantic, TexPriority priority, Func<string, byte[]?> read)
 	{
 		if (!Engine_TexEnhance.Enabled || string.IsNullOrWhiteSpace(virtualPath)) return;
-		if (Engine_TexSemantic.For(semantic).Filter == Engine_UpscalePass.Filter.None) return;
+		if (Engine_TexSemantic.For(semantic).Filter == TexFilterClass.None) return;
 		var memKey = MemKey(Normalise(virtualPath), semantic);
 		lock (Gate)
 		{
@@ -629,7 +629,7 @@ public static class Engine_TexLibrary
 		if (!Engine.IsEditorHint() && Engine_TexEnhance.Enabled)
 		{
 			var backend = Engine_TexEnhance.Backend;
-			if (backend is not null && policy.Filter != Engine_UpscalePass.Filter.None)
+			if (backend is not null && policy.Filter != TexFilterClass.None)
 			{
 				byte[]? bytes = null;
 				try { bytes = read(path); }
@@ -658,7 +658,7 @@ public static class Engine_TexLibrary
 		if (image is null) return null;
 		baseSize = new Vector2I(Math.Max(image.GetWidth(), 1), Math.Max(image.GetHeight(), 1));
 		if (source is not null && !Engine.IsEditorHint() && Engine_TexEnhance.Enabled
-			&& policy.Filter != Engine_UpscalePass.Filter.None)
+			&& policy.Filter != TexFilterClass.None)
 		{
 			var upgraded = EnhanceDecoded(source, image, TexSemantic.Ui, hasAlpha, path, true, true);
 			if (upgraded is not null)
@@ -679,7 +679,7 @@ public static class Engine_TexLibrary
 	public static void TrackUi(string virtualPath, ImageTexture texture, Func<string, byte[]?> read, bool alreadyEnhanced = false)
 	{
 		if (!Engine_TexEnhance.Enabled || string.IsNullOrWhiteSpace(virtualPath)) return;
-		if (Engine_TexSemantic.For(TexSemantic.Ui).Filter == Engine_UpscalePass.Filter.None) return;
+		if (Engine_TexSemantic.For(TexSemantic.Ui).Filter == TexFilterClass.None) return;
 		var path = Normalise(virtualPath);
 		var memKey = MemKey(path, TexSemantic.Ui);
 		lock (Gate)
@@ -1674,7 +1674,7 @@ public static class Engine_TexLibrary
 		HalvePackedOrm(packed);
 		packed.GenerateMipmaps();
 		CompressOrReport(packed, false, "orm");
-		Engine_TexCache.Store(key, packed, height, TexCacheCost.Packed);
+		Engine_TexCache.Store(key, packed, height, TexCacheCost.Derived);
 		hasHeight = height;
 		return packed;
 	}

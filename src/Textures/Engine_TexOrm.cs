@@ -35,6 +35,65 @@ public static partial class Engine_TexOrm
     public static byte[] CavityFromTilingNormal(byte[] rgba, int width, int height, float strength)
         => CavityFromNormalBytes(rgba, width, height, strength, tiling: true);
 
+    /// <summary>
+    /// Cavity occlusion per texel from RGBA8 normal bytes: 255 is open, lower is occluded. A
+    /// texel darkens where the surface curves inward - where the solved height (when given, one
+    /// byte per texel) lies below its eight neighbours' mean, otherwise where the normal's slopes
+    /// converge (a positive divergence of the height gradient). Tiling maps wrap at the edges;
+    /// others clamp.
+    /// </summary>
+    private static byte[] CavityFromNormalBytes(byte[] rgba, int width, int height, float strength,
+        bool tiling = false, ReadOnlySpan<byte> solvedHeight = default)
+    {
+        int count = width * height;
+        var cavity = new byte[count];
+        if (count == 0 || rgba.Length < count * 4)
+        {
+            Array.Fill(cavity, (byte)255);
+            return cavity;
+        }
+        int Wrap(int v, int size) => tiling ? ((v % size) + size) % size : Math.Clamp(v, 0, size - 1);
+        bool useHeight = solvedHeight.Length >= count;
+        float[] gx = useHeight ? Array.Empty<float>() : new float[count];
+        float[] gy = useHeight ? Array.Empty<float>() : new float[count];
+        if (!useHeight)
+        {
+            for (int p = 0; p < count; p++)
+            {
+                float nx = Decode(rgba, p, 0), ny = Decode(rgba, p, 1);
+                float nz = MathF.Sqrt(Math.Max(1f - nx * nx - ny * ny, 0.04f));
+                gx[p] = -nx / nz;
+                gy[p] = -ny / nz;
+            }
+        }
+        for (int y = 0; y < height; y++)
+        {
+            for (int x = 0; x < width; x++)
+            {
+                int p = y * width + x;
+                float concave;
+                if (useHeight)
+                {
+                    float sum = 0f;
+                    for (int dy = -1; dy <= 1; dy++)
+                        for (int dx = -1; dx <= 1; dx++)
+                            if (dx != 0 || dy != 0)
+                                sum += solvedHeight[Wrap(y + dy, height) * width + Wrap(x + dx, width)];
+                    concave = (sum / 8f - solvedHeight[p]) / 255f * 8f;
+                }
+                else
+                {
+                    int left = y * width + Wrap(x - 1, width), right = y * width + Wrap(x + 1, width);
+                    int down = Wrap(y - 1, height) * width + x, up = Wrap(y + 1, height) * width + x;
+                    concave = (gx[right] - gx[left]) * 0.5f + (gy[up] - gy[down]) * 0.5f;
+                }
+                float open = 1f - strength * Math.Clamp(concave, 0f, 1f);
+                cavity[p] = (byte)Math.Clamp(MathF.Round(open * 255f), 0f, 255f);
+            }
+        }
+        return cavity;
+    }
+
     /// <summary>Saturation gate (max-min) times a luminance gate, scaled by strength.</summary>
     private static byte Metallic(float r, float g, float b, float strength)
     {
