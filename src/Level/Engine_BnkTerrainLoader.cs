@@ -85,7 +85,7 @@ public partial class Engine_BnkTerrainLoader : ResourceFormatLoader
 
         var mesh = Engine_LevelMesh.ToArrayMesh(
             Engine_GhfTerrain.BuildMesh(heights, indices: true),
-            name: "Terrain");
+            surfaceName: "Terrain");
         // A path with no '/' gives LastIndexOf -1, so the whole virtual path becomes the name.
         var leaf = virtualPath[(virtualPath.LastIndexOf('/') + 1)..];
         mesh.ResourceName = leaf;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Godot;
 using Peldelix.Host;
@@ -191,6 +192,64 @@ public static partial class Engine_ClassicRoofs
                 (Roofs[i], Roofs[0]) = (Roofs[0], Roofs[i]);
                 break;
             }
+        }
+    }
+
+    /// <summary>
+    /// Rebuilds a building's roofs when its node moved: each model box is taken to the guest's
+    /// world (model Z-up to the node's space, then Godot to guest: x negated, y and z swapped),
+    /// its top face becomes the footprint, counter-clockwise, and the highest corner the top.
+    /// Boxes whose footprint side is under MinSide or over MaxSide make no roof.
+    /// </summary>
+    static void EnsureCachedWorld(Building building)
+    {
+        Transform3D world = building.Node.GlobalTransform;
+        if (building.HasCachedWorld && building.CachedWorld.IsEqualApprox(world))
+        {
+            return;
+        }
+        building.CachedWorld = world;
+        building.HasCachedWorld = true;
+        building.CachedRoofs.Clear();
+        Span<Vector3> guest = stackalloc Vector3[8];
+        foreach ((Vector3 min, Vector3 max) in building.Boxes)
+        {
+            for (int i = 0; i < 8; i++)
+            {
+                // Model space is Z-up; the mesh stands in its node Y-up as (x, z, -y).
+                Vector3 model = new((i & 1) == 0 ? min.X : max.X, (i & 2) == 0 ? min.Y : max.Y, (i & 4) == 0 ? min.Z : max.Z);
+                Vector3 godot = world * new Vector3(model.X, model.Z, -model.Y);
+                guest[i] = new Vector3(-godot.X, godot.Z, godot.Y);
+            }
+            // Corners 4 to 7 are the model box's top face, in the order (min,min), (max,min),
+            // (min,max), (max,max); 4, 5, 7, 6 walks its outline.
+            Roof roof = new()
+            {
+                C0 = new Vector2(guest[4].X, guest[4].Y),
+                C1 = new Vector2(guest[5].X, guest[5].Y),
+                C2 = new Vector2(guest[7].X, guest[7].Y),
+                C3 = new Vector2(guest[6].X, guest[6].Y),
+            };
+            float sideA = roof.C0.DistanceTo(roof.C1), sideB = roof.C1.DistanceTo(roof.C2);
+            if (sideA < MinSide || sideB < MinSide || sideA > MaxSide || sideB > MaxSide)
+            {
+                continue;
+            }
+            // A mirrored world turns the outline clockwise; Contains needs it counter-clockwise.
+            if ((roof.C1 - roof.C0).Cross(roof.C2 - roof.C1) < 0)
+            {
+                (roof.C1, roof.C3) = (roof.C3, roof.C1);
+            }
+            Vector3 lo = guest[0], hi = guest[0];
+            for (int i = 1; i < 8; i++)
+            {
+                lo = lo.Min(guest[i]);
+                hi = hi.Max(guest[i]);
+            }
+            roof.Top = hi.Z;
+            roof.Min = lo;
+            roof.Max = hi;
+            building.CachedRoofs.Add((lo, hi, roof));
         }
     }
 

@@ -309,6 +309,21 @@ public partial class Engine_ClassicWeather : Node3D
         return true;
     }
 
+    /// <summary>Cuts the rain segments at every roof the last Engine_ClassicRoofs.Build collected
+    /// around the eye, in its order: the pieces under a roof start at the roof's top.</summary>
+    private int CutAtRoofs(Vector3 eye, int count)
+    {
+        Span<Vector2> corners = stackalloc Vector2[4];
+        foreach (var roof in Engine_ClassicRoofs.Roofs)
+        {
+            // Footprints run counter-clockwise (Engine_ClassicRoofs.Contains); CutAtRoof and
+            // Inside read an outline the other way round.
+            corners[0] = roof.C3; corners[1] = roof.C2; corners[2] = roof.C1; corners[3] = roof.C0;
+            count = CutAtRoof(corners, roof.Top, count);
+        }
+        return count;
+    }
+
     /// <summary>Splits the segments that cross one roof's outline and raises the bottom of the pieces
     /// inside it to the roof's top; segments left with no height are dropped.</summary>
     private int CutAtRoof(ReadOnlySpan<Vector2> corners, float top, int count)

@@ -272,7 +272,7 @@ namespace Peldelix.Level
             var semantic = normalMap ? TexSemantic.Normal : TexSemantic.Albedo;
             var image = temporary.Own(Engine_TexImage.TryCreateImage(data, out var compressed, out var error));
             if (image == null) { GD.Print($"[terrain] {normalized}: {error}"); return (Array.Empty<byte>(), 0, 0); }
-            var ready = temporary.Own(Engine_TexLibrary.EnhanceDecoded(data, image, semantic, compressed, normalized, gpu: true))
+            var ready = temporary.Own(Engine_TexLibrary.EnhanceDecoded(data, image, semantic, compressed, normalized, compress: true))
                 ?? image;
             return ToRgba(ready, normalized);
         }

@@ -99,7 +99,7 @@ namespace Peldelix.Level
             {
                 var loadStateMeta = container.HasMeta("gdb_layer_load") ? container.GetMeta("gdb_layer_load").AsString() : string.Empty;
                 var layerTag = container.HasMeta("gdb_layer_tag") ? container.GetMeta("gdb_layer_tag").AsString() : string.Empty;
-                var loadState = loadStateMeta.ParseLoadState();
+                var loadState = GdbSaveLoadStateExtensions.ParseLoadState(loadStateMeta);
 
                 // Layers with an unknown or unparsable load state are not captured.
                 // CompileSnapshots skips them as well.
@@ -130,8 +130,8 @@ namespace Peldelix.Level
                 var isNew = recordNode.HasMeta("gdb_is_new_placement") && recordNode.GetMeta("gdb_is_new_placement").AsBool();
 
                 var modelPath = LevelRecordMetadata.FindModelPath(recordNode);
-                // Nodes without category metadata count as Entity.
-                var cat = recordNode.HasMeta("gdb_node_category") ? (LevelNodeCategory)recordNode.GetMeta("gdb_node_category").AsByte() : LevelNodeCategory.Entity;
+                // Nodes without category metadata count as Prop, the zero category.
+                var cat = recordNode.HasMeta("gdb_node_category") ? (LevelNodeCategory)recordNode.GetMeta("gdb_node_category").AsByte() : LevelNodeCategory.Prop;
 
                 recordSnapshots.Add(new LevelSceneRecordSnapshot
                 {
@@ -766,11 +766,11 @@ namespace Peldelix.Level
             {
                 // Self-references are skipped because the record itself was already inspected in
                 // step 2.
-                if (rawField.Type == GdbFieldType.Reference && rawField.Raw != 0 &&
-                    view.TryLookup(rawField.Raw, out var ownerIndex) && ownerIndex != recordIndex &&
+                if (rawField.Type == GdbFieldType.Reference && rawField.RawValue != 0 &&
+                    view.TryLookup(rawField.RawValue, out var ownerIndex) && ownerIndex != recordIndex &&
                     TryInspectTransformOwner(view, ownerIndex, out posVecHash, out rotVecHash, out rotationIsScalarFloat))
                 {
-                    transformOwnerHash = rawField.Raw;
+                    transformOwnerHash = rawField.RawValue;
                     transformOwnerIndex = ownerIndex;
                     return true;
                 }
@@ -1047,7 +1047,7 @@ namespace Peldelix.Level
                     : (layerName.Equals("DefaultLayer", StringComparison.OrdinalIgnoreCase) ? "id_5A4CBED4" : $"id_{Engine_GameHash.Fnv1(layerName):X8}");
             }
 
-            loadState = loadStateMeta.ParseLoadState();
+            loadState = GdbSaveLoadStateExtensions.ParseLoadState(loadStateMeta);
         }
 
         /// <summary>
