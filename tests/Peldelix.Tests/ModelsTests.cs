@@ -1,5 +1,8 @@
+using System.Buffers;
+using System.Buffers.Binary;
 using Godot;
 using Peldelix.Models;
+using Peldelix.Textures;
 using Xunit;
 
 namespace Peldelix.Tests;
@@ -37,5 +40,77 @@ public class ModelsTests
         Assert.Equal(4, inside[1].Length);
         Assert.All(inside[1], ao => Assert.True(ao < 0.1f, $"inside ao {ao}"));
         Assert.All(outside[1], ao => Assert.True(ao > 0.9f, $"outside ao {ao}"));
+    }
+
+    // An 84-byte .tex header as the game writes it: big-endian, the version negated in the first word.
+    private static byte[] TexHeaderBytes(int width, int height, int pixelFormat, int codec)
+    {
+        var d = new byte[TexHeader.Size + 16];
+        void Put(int at, int value) => BinaryPrimitives.WriteInt32BigEndian(d.AsSpan(at, 4), value);
+        Put(0, -2);
+        Put(4, 16);
+        Put(8, 2);
+        Put(12, 0x10);
+        Put(16, width);
+        Put(20, height);
+        Put(24, pixelFormat);
+        Put(28, 3);
+        for (int i = 0; i < 3; i++) Put(32 + i * 4, 100 * i);
+        Put(80, codec);
+        return d;
+    }
+
+    [Fact]
+    public void TexHeaderReadsTheTextureLayout()
+    {
+        Assert.True(TexHeader.TryParse(TexHeaderBytes(70, 32, 35, 0), out var header, out string error), error);
+        Assert.Equal(2, header!.Version);
+        Assert.Equal((70, 32, 3), (header.Width, header.Height, header.LevelCount));
+        Assert.Equal(new[] { 0, 100, 200 }, header.LevelOffsets[..3]);
+        Assert.Equal(TexSurfaceFormat.Bc1, header.SurfaceFormat);
+        Assert.True(header.IsCube && header.IsCompressed);
+        // Width 70 rounds up to 18 blocks of four; codec 0 packs 8 bytes a block.
+        Assert.Equal((18, 8, 8), (header.BlocksWide, header.BlocksHigh, header.BlockStride));
+    }
+
+    [Fact]
+    public void TexHeaderRefusesMissingOrEmptyHeaders()
+    {
+        Assert.False(TexHeader.TryParse(new byte[TexHeader.Size], out _, out string none));
+        Assert.Equal("no .tex header", none);
+        Assert.False(TexHeader.TryParse(TexHeaderBytes(0, 32, 35, 0), out _, out string empty));
+        Assert.Contains("0x32", empty);
+    }
+
+    [Fact]
+    public void PreparedImageFileReturnsOnlyAMatchingEntry()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "peldelix-prepared-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            string path = Path.Combine(dir, "entry.bin");
+            byte[] payload = { 1, 2, 3, 4, 5, 6, 7, 8 };
+            Assert.True(Engine_PreparedImageFile.TryWrite(path, 4, 4, 35, true, payload));
+
+            Assert.Equal(payload, Engine_PreparedImageFile.TryRead(path, 4, 4, 35, true));
+            Assert.Null(Engine_PreparedImageFile.TryRead(path, 8, 4, 35, true));
+            Assert.Null(Engine_PreparedImageFile.TryRead(path, 4, 4, 36, true));
+            Assert.Null(Engine_PreparedImageFile.TryRead(path, 4, 4, 35, false));
+
+            Assert.True(Engine_PreparedImageFile.TryReadPooled(path, out int w, out int h, out int format, out bool mips,
+                out byte[] pooled, out int length));
+            Assert.Equal((4, 4, 35, true, 8), (w, h, format, mips, length));
+            Assert.Equal(payload, pooled.AsSpan(0, length).ToArray());
+            ArrayPool<byte>.Shared.Return(pooled);
+
+            // A cut-short entry and a missing one read as misses.
+            File.WriteAllBytes(path, File.ReadAllBytes(path)[..30]);
+            Assert.Null(Engine_PreparedImageFile.TryRead(path, 4, 4, 35, true));
+            Assert.Null(Engine_PreparedImageFile.TryRead(Path.Combine(dir, "none.bin"), 4, 4, 35, true));
+        }
+        finally
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
     }
 }
