@@ -1005,9 +1005,9 @@ public static class Engine_HeroTextureMorph
         {
             string path = Engine_TexPathIndex.Resolve(entry.MorphHash);
             if (path is null) continue;
-            // In sorted order the last Replace entry becomes the base. Blend entries keep their
+            // In sorted order the last Swap entry becomes the base. Blend entries keep their
             // relative order.
-            if (entry.Blend == TextureMorphBlend.Replace) basePath = path;
+            if (entry.Blend == TextureMorphBlend.Swap) basePath = path;
             else blended.Add((path, entry));
         }
         // Nothing blended and no replacement: the original stands.

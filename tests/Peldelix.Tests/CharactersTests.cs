@@ -1,0 +1,119 @@
+using System.Buffers.Binary;
+using Peldelix.Models;
+using Peldelix.Physics;
+using Xunit;
+
+namespace Peldelix.Tests;
+
+public class CharactersTests
+{
+    // A cloth block of two vertices joined by one edge: vertex 0 outside the simulated range
+    // (pinned), vertex 1 simulated with full force weight. Big-endian, as the model files are.
+    private static (byte[] Bytes, MdlClothBlock Block) TwoVertexCloth(float edgeRestLength)
+    {
+        var bytes = new byte[64];
+        void F32(int at, float v) => BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(at), BitConverter.SingleToInt32Bits(v));
+        // Rest positions at 16: (0,0,0) and (0.6,0,0.8) in file space.
+        F32(16 + 12, 0.6f);
+        F32(16 + 20, 0.8f);
+        // Per-vertex attributes at 40: the pinned vertex takes no force, the free one all of it.
+        bytes[40] = 0;
+        bytes[41] = 64;
+        // Edge (0, 1) at 44, its parameters at 48: rest length, stiffness, weight of each end.
+        BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(44), 0);
+        BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(46), 1);
+        F32(48, edgeRestLength);
+        F32(52, 1f);
+        F32(56, 0f);
+        F32(60, 1f);
+        var block = new MdlClothBlock
+        {
+            RecordIndex = 3,
+            SimVertexCount = 2,
+            SimBegin = 1,
+            SimEnd = 2,
+            EdgeCount = 1,
+            RestPosOffset = 16,
+            FlagOffset = 40,
+            EdgePairOffset = 44,
+            EdgeParamOffset = 48,
+            SimParams = new[] { 1f, 0f, 0f, 1f, 1f, 1f },
+        };
+        return (bytes, block);
+    }
+
+    [Fact]
+    public void ClothBuiltFromABlockHangsFromItsPinnedVertex()
+    {
+        var (bytes, block) = TwoVertexCloth(1f);
+        ClothAsset? asset = Engine_ClothBuilder.Build(bytes, block, "cloth.mdl");
+
+        Assert.NotNull(asset);
+        Assert.True(asset!.Simulates);
+        Assert.Equal(2, asset.VertexCount);
+        Assert.Equal(1, asset.EdgeCount);
+        Assert.Null(asset.Driver);
+        // File (x, y, z) becomes mesh (x, z, -y).
+        Assert.Equal(new PhysVec4(0.6f, 0.8f, 0f, 1f).V, asset.BindPos[1].V);
+
+        ClothInstance instance = ClothInstance.Create();
+        instance.Bind(asset);
+        PhysVec4 pinned = instance.PosCur[0];
+        PhysVec4 free = instance.PosCur[1];
+        for (int step = 0; step < 5; step++)
+            Engine_ClothSolver.SimulateInstance(instance, 1f / 20f);
+
+        Assert.Equal(pinned.V, instance.PosCur[0].V);
+        // Gravity pulls along -Z; the edge keeps the free vertex about its rest length away.
+        Assert.True(instance.PosCur[1].Z < free.Z - 0.05f, $"free vertex z {instance.PosCur[1].Z}");
+        float length = MathF.Sqrt(instance.PosCur[1].X * instance.PosCur[1].X + instance.PosCur[1].Y * instance.PosCur[1].Y + instance.PosCur[1].Z * instance.PosCur[1].Z);
+        Assert.InRange(length, 0.95f, 1.05f);
+    }
+
+    [Fact]
+    public void ClothEdgeParameterThatIsNotFiniteIsRebuiltFromTheRestLength()
+    {
+        var (bytes, block) = TwoVertexCloth(float.NaN);
+        ClothAsset? asset = Engine_ClothBuilder.Build(bytes, block, "cloth.mdl");
+
+        Assert.NotNull(asset);
+        Assert.Equal(1f, asset!.EdgeParams[0].X, 5);
+        Assert.Equal(new[] { 1f, 0.5f, 0.5f }, new[] { asset.EdgeParams[0].Y, asset.EdgeParams[0].Z, asset.EdgeParams[0].W });
+    }
+
+    [Fact]
+    public void ClothBlockWithoutRestPositionsBuildsNothing()
+    {
+        var (bytes, block) = TwoVertexCloth(1f);
+        block.RestPosOffset = 0;
+        Assert.Null(Engine_ClothBuilder.Build(bytes, block, "cloth.mdl"));
+    }
+
+    [Fact]
+    public void ClothSolveGateUploadsEachFinishedStepOnceAndSurfacesAFailedOne()
+    {
+        int runs = 0;
+        bool fail = false;
+        var gate = new ClothSolveGate(() =>
+        {
+            Interlocked.Increment(ref runs);
+            if (fail) throw new InvalidOperationException("solve failed");
+        });
+
+        gate.Schedule();
+        Assert.True(gate.HasPendingStep);
+        Assert.True(gate.HasUnuploadedStep);
+        gate.CompleteOrSteal();
+        Assert.False(gate.HasPendingStep);
+        Assert.True(gate.IsLatestClaimed);
+        Assert.True(gate.TryConsumeUpload());
+        Assert.False(gate.TryConsumeUpload());
+        Assert.Equal(1, Volatile.Read(ref runs));
+
+        fail = true;
+        gate.Schedule();
+        Assert.Throws<InvalidOperationException>(gate.CompleteOrSteal);
+        Assert.False(gate.TryConsumeUpload());
+        Assert.Equal(2, Volatile.Read(ref runs));
+    }
+}
