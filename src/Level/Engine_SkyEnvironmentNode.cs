@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using Peldelix.Host;
 using Peldelix.Lighting;
 
 namespace Peldelix.Level;
@@ -8,8 +9,9 @@ namespace Peldelix.Level;
 /// <summary>
 /// The level's sky: the WorldEnvironment Engine_SkyEnvironment builds. It holds the sky theme and
 /// the time of day, evaluates the sky frame and the lighting frame at that time, and keeps the
-/// dome material and the sun in step when the time or the painted day sets move. The node in the
-/// tree is Current, the station entities and props light themselves from.
+/// dome material and the sun in step when the time or the painted day sets move. While the game
+/// runs it follows the game's own clock. The node in the tree is Current, the station entities
+/// and props light themselves from.
 /// </summary>
 public partial class Engine_SkyEnvironmentNode : WorldEnvironment
 {
@@ -65,6 +67,14 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
 
     public override void _Process(double delta)
     {
+        // The game's clock moves the sky a game minute at a time; without a running game (the
+        // level viewer) the time stays where it was set.
+        if (HostBridge.TimeOfDay() is { } clock && float.IsFinite(clock.Fraction))
+        {
+            float hours = Mathf.PosMod(clock.Fraction, 1f) * 24f;
+            if (MathF.Abs(Mathf.Wrap(hours - _timeOfDay, -12f, 12f)) >= 1f / 60f)
+                TimeOfDay = hours;
+        }
         if (Painted is not { Any: true } painted)
             return;
         Vector3? hero = GetViewport()?.GetCamera3D() is { } camera && GetParent() is Node3D region
