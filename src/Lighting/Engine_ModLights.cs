@@ -207,9 +207,9 @@ public static class Engine_ModLights
     }
 
     /// Every mod light, in id order.
-    public static List<(uint Id, uint Entity, Color Colour, float Energy, float Range, Vector3 Position, float Cone, ValueTuple<Vector3> Forward)> All()
+    public static List<(uint Id, uint Entity, Color Colour, float Energy, float Range, Vector3 Position, float Cone, Vector3 Forward)> All()
     {
-        List<(uint, uint, Color, float, float, Vector3, float, ValueTuple<Vector3>)> lights = new(_lights.Count);
+        List<(uint, uint, Color, float, float, Vector3, float, Vector3)> lights = new(_lights.Count);
         foreach (KeyValuePair<uint, Placed> item in _lights)
         {
             uint id = item.Key;
@@ -230,7 +230,7 @@ public static class Engine_ModLights
             lights.Add((id, request.Entity, new Color(request.R, request.G, request.B, 1f),
                 request.Energy, request.Range, position,
                 request.IsSpot ? request.Cone : 0f,
-                new ValueTuple<Vector3>(direction)));
+                direction));
         }
         // Dictionary order is not guaranteed, so the list is sorted to keep the id order.
         lights.Sort((a, b) => a.Item1.CompareTo(b.Item1));
@@ -281,7 +281,7 @@ public static class Engine_ModLights
                 // A pending light keeps retrying each frame and is dropped once PendingSeconds of
                 // waiting add up without an Ok placement; at 60 frames a second that is about 120
                 // tries.
-                if (TryPlace(placed) != Engine_FxPlayer.Placing.Ok && placed.Waited >= PendingSeconds)
+                if (TryPlace(placed) != Engine_FxPlayer.Placing.Placed && placed.Waited >= PendingSeconds)
                 {
                     GD.PushWarning(placed.Request.Entity != 0u
                         ? $"[mods] light: id {id} dropped: entity handle {placed.Request.Entity} has no drawn node"
@@ -343,7 +343,7 @@ public static class Engine_ModLights
             new Vector3(request.OffsetX, request.OffsetY, request.OffsetZ),
             "ModLightHook_" + request.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
             out placed.Hook, out placed.Follows);
-        if (result != Engine_FxPlayer.Placing.Ok)
+        if (result != Engine_FxPlayer.Placing.Placed)
         {
             // A node that never got mounted is freed here, and Node stays null so the light still
             // reads as pending.
