@@ -415,11 +415,14 @@ namespace Peldelix.Models
             public bool AnyHit(Vector3 origin, Vector3 dir, float tMin, float tMax)
             {
                 Vector3 inv = new(1f / dir.X, 1f / dir.Y, 1f / dir.Z);
-                var stack = new Stack<int>();
-                stack.Push(0);
-                while (stack.Count > 0)
+                // Median splits keep the tree's depth near log2 of the triangle count, well
+                // under 128 even for the largest models.
+                Span<int> stack = stackalloc int[128];
+                int top = 0;
+                stack[top++] = 0;
+                while (top > 0)
                 {
-                    var node = _nodes[stack.Pop()];
+                    var node = _nodes[stack[--top]];
                     if (!HitsBox(node.Min, node.Max, origin, inv, tMax))
                         continue;
                     if (node.Left < 0)
@@ -432,8 +435,10 @@ namespace Peldelix.Models
                         }
                         continue;
                     }
-                    stack.Push(node.Left);
-                    stack.Push(node.Right);
+                    if (top + 2 > stack.Length)
+                        return false;
+                    stack[top++] = node.Left;
+                    stack[top++] = node.Right;
                 }
                 return false;
             }

@@ -21,7 +21,7 @@ public static class Engine_PreparedImageFile
     {
         if (width <= 0 || height <= 0 || payload.IsEmpty)
             return false;
-        string temp = path + "." + Environment.CurrentManagedThreadId + ".tmp";
+        string temp = path + "." + System.Environment.CurrentManagedThreadId + ".tmp";
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
