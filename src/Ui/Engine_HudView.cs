@@ -274,6 +274,21 @@ public sealed partial class Engine_HudView : Node3D, IEvaluatedExpressionHud
             : owner != Engine_UiSeats.Seat.PlayerTwo;
     }
 
+    /// <summary>
+    /// Whether this view builds a piece: every piece it could come to admit. What changes
+    /// while the view stands (the partner's pieces, the expression players, the wheel's
+    /// player) is left to <see cref="Admits"/>, which shows or hides the built piece.
+    /// </summary>
+    private bool Builds(Engine_HudLayout.Piece piece)
+    {
+        if (Seat == Engine_UiSeats.Seat.Whole) return true;
+        if (Engine_HudLayout.IsExpressionMeter(piece) || Engine_HudLayout.IsExpressionWheel(piece)) return true;
+        if (Engine_HudLayout.SharedOnSplit(piece) || Engine_HudLayout.EachPlayerOnSplit(piece)) return true;
+        var owner = Engine_HudLayout.OwnerOf(piece);
+        return Seat == Engine_UiSeats.Seat.PlayerTwo ? owner == Engine_UiSeats.Seat.PlayerOne
+            : owner != Engine_UiSeats.Seat.PlayerTwo;
+    }
+
     /// <summary>The frame pieces are drawn into: the window for the whole-screen
     /// view, the seat's half of it for a split-screen one.</summary>
     private Engine_UiSeats.Frame SeatFrame => Engine_UiSeats.Of(Window, Seat);
