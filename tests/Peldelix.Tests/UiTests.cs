@@ -132,4 +132,22 @@ public class UiTests
         Assert.Equal(3f, resolved["money"].OffsetY);
         Assert.Equal(2, resolved.Count);
     }
+
+    [Fact]
+    public void ModMenuCommand_RowLinesAndLuaCalls_KeepEachFieldWhole()
+    {
+        // The bridge reads the verb and nine fields, one token each, so spaces in names must not split them.
+        string line = Engine_UiModMenuCommand.RowCommandLine("My Menu", "Row One", 2, "", "Give Gold 5", "A");
+        string[] tokens = line.Split(' ');
+
+        Assert.Equal(Engine_UiModMenuCommand.RowCommandVerb, tokens[0]);
+        Assert.Equal(10, tokens.Length);
+        Assert.Equal(new[] { "2", "My_Menu", "Row_One", "-" }, tokens[1..5]);
+        Assert.Equal("Give Gold 5", Encoding.UTF8.GetString(System.Convert.FromBase64String(tokens[5])));
+
+        var parsed = Engine_UiModMenuCommand.Parse("Mod:lua:shop.buy:it's\\n");
+        string call = Engine_UiModMenuCommand.LuaCall(parsed, "m", "r", 1, "mod");
+        Assert.StartsWith("if Peldelix and Peldelix._menu_row then Peldelix._menu_row('shop.buy', 'it\\'s\\\\n', {", call);
+        Assert.Equal("'a\\009b'", Engine_UiModMenuCommand.LuaLiteral("a\tb"));
+    }
 }
