@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Peldelix.Ui;
 using Xunit;
@@ -149,5 +150,41 @@ public class UiTests
         string call = Engine_UiModMenuCommand.LuaCall(parsed, "m", "r", 1, "mod");
         Assert.StartsWith("if Peldelix and Peldelix._menu_row then Peldelix._menu_row('shop.buy', 'it\\'s\\\\n', {", call);
         Assert.Equal("'a\\009b'", Engine_UiModMenuCommand.LuaLiteral("a\tb"));
+    }
+
+    [Fact]
+    public void ExpandableMenu_SubmenusOpenCloseAndGhostAsTheMenuRulesSay()
+    {
+        var menu = new Engine_UiExpandableMenu();
+        var items = menu.SpawnButton("Items", "GUI_ITEMS", "", 301, -1, 0, 11, "Root");
+        menu.SpawnButton("Sword", "GUI_SWORD", "", 70, 1, 0, 11, "Items");
+        menu.SpawnButton("Shield", "GUI_SHIELD", "", 70, 2, 0, 11, "Items");
+        var empty = menu.SpawnButton("Trophies", "GUI_TROPHIES", "", 301, -1, 0, 11, "");
+        menu.SpawnButton("Quit", "GUI_QUIT", "", 5, 3, 0, 11, "NoSuchParent");
+        menu.UpdateAfterSpawning();
+        menu.UpdateAllGhosting();
+
+        // A closed submenu hides its rows; an empty submenu is ghosted; an unknown parent lands at the top.
+        Assert.Equal(new[] { "Items", "Trophies", "Quit" }, menu.Visible.Select(row => row.Name));
+        Assert.True(empty.IsGhosted);
+        Assert.False(items.IsGhosted);
+
+        // Opening a submenu shows its rows in place and moves the cursor onto the first of them.
+        menu.Highlight(1);
+        var fired = menu.Select();
+        Assert.Equal("Items", fired?.Name);
+        Assert.Equal(new[] { "Items", "Sword", "Shield", "Trophies", "Quit" }, menu.Visible.Select(row => row.Name));
+        Assert.Equal("Sword", menu.Highlighted.Name);
+
+        // Backing out closes the submenu and puts the cursor back on it; at the top there is nothing to close.
+        Assert.True(menu.CloseParent());
+        Assert.Equal("Items", menu.Highlighted.Name);
+        Assert.Equal(3, menu.Visible.Count);
+        Assert.False(menu.CloseParent());
+
+        // The ten-row window follows the cursor.
+        Assert.Equal((1, 8), Engine_UiExpandableMenu.Window(1, 20));
+        Assert.Equal((3, 12), Engine_UiExpandableMenu.Window(5, 20));
+        Assert.Equal((17, 20), Engine_UiExpandableMenu.Window(19, 20));
     }
 }
