@@ -6,10 +6,7 @@ using System.Linq;
 using System.Text.Json;
 using Godot;
 using Peldelix.Core;
-using Peldelix.Interface;
 using Peldelix.Models;
-using Peldelix.Presentation;
-using Peldelix.Scenes;
 namespace Peldelix.Game;
 public partial class GameDebugServer : Node
 {

@@ -9,7 +9,6 @@ using Peldelix.Gdb;
 using Peldelix.Host;
 using Peldelix.Models;
 using Peldelix.Textures;
-using Peldelix.Vfs;
 
 namespace Peldelix.Game;
 

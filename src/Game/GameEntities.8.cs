@@ -8,7 +8,6 @@ using Peldelix.Entities;
 using Peldelix.Models;
 using Math = System.Math;
 using Peldelix.Host;
-using Peldelix.Render;
 using Peldelix.Assets;
 
 namespace Peldelix.Game
@@ -22,16 +21,12 @@ namespace Peldelix.Game
 		bool _shuttingDown;
 		int _ticks = 0;
 		int _reports = 0;
-		string _unknownSignature = "";
 		int _inFlight = 0,
 			_lastUnknown = 0,
 			_postLoadScreenWalks = 0;
 		public double LastLoopMs { get; private set; }
 		int _costReports = 0;
 		readonly System.Text.StringBuilder _timeSections = new();
-		readonly Dictionary<string, int> _rowTicks = new(StringComparer.Ordinal);
-		readonly Dictionary<string, int> _rowCounts = new(StringComparer.Ordinal);
-		public string _rowOpen = "";
 		long _rowOpenFrom = 0;
 		public int _rigPropsHeld = 0;
 		public int _buildingsHeld = 0;
@@ -42,40 +37,18 @@ namespace Peldelix.Game
 		public const int a169TableFloats = 13,
 			a169FirstFloat = a169TableFloats + 3,
 			a169LastFloat = a169FirstFloat + a169TableFloats - 1;
-		int _guestBonesScratch = 0;
 		const float PoseCycleSeconds = 1.0f;
 		Camera3D _closeupCamera;
-		public void SimClockReport()
-		{
-			float simSeconds = (_simTickLast - _simClockStartMsec) / 1000.0f;
-			DrawText("clk",
-				(int)(_simTickLast - _simClockStartMsec) + "ms " + ((int)(_simTickLast - _simClockStartMsec) * 0.06f).ToString("0.#") + "F " + simSeconds.ToString("0.###") + "s");
-			DrawText("skp", _simStatesSkipped.ToString());
-			DrawText("rpt", _stateRepeats.ToString());
-			DrawText("jmp", _positionJumps.ToString() + " /" + _positionSamples.ToString());
-			// The worst jump is kept squared, so it is rooted before scaling by 1000.
-			DrawText("wjp", (_worstJump > 0 ? (Math.Sqrt(_worstJump) * 1000.0).ToString("0.0") : "0.0") + " mm");
-			DrawText("yaw", (_facingPairs > 0 ? _facingSum / (uint)_facingPairs : 0).ToString() + " pairs"
-				+ _facingBuckets[0].ToString() + "-" + _facingBuckets[1].ToString() + "-" + _facingBuckets[2].ToString()
-				+ "-" + _facingBuckets[3].ToString() + "-" + _facingBuckets[4].ToString() + "-" + _facingBuckets[5].ToString());
-			DrawText("cmp", _facingSamples.ToString() + " " + _facingBucketsComposite.ToString() + "-" + _facingBucketsNamed.ToString());
-			DrawText("pys", _poseYawSamples.ToString() + " " + (_poseYawSamples > 0 ? (_poseYawSum / (uint)_poseYawSamples).ToString() : "0")
-				+ " w" + (_poseYawWorst > 0 ? (System.Math.Sqrt(_poseYawWorst) * 180.0 / System.Math.PI).ToString("0.0") : "0.0"));
-		}
 		public override void _ExitTree()
 		{
 			_shuttingDown = true;
 		}
-		private float _lastFrameDelta;
 		const int GuestBoneFloat0 = 237;
 		bool _heroTraceLogged = false;
-		bool _feedTickApplied = false;
 		int _guestWalkElapsed = 0;
 		int _createFrom = 0;
 		int _createTicksThisFrame = 0;
 		Dictionary<string, ArrayMesh> _composites = new();
-		public ConcurrentQueue<Action> _completions = new();
-		Dictionary<string, int> _compositeFailures = new();
 
 		// Loads and assembles one composite off the main thread; the result is handed
 		// back through the retirement workers and applied on the main thread.
@@ -173,15 +146,8 @@ namespace Peldelix.Game
 		string _morphPreviewHero;
 		int _morphPreviewGeneration;
 		int _morphPreviewUntilTick;
-		public void ArmCloseup() => _closeup = true;
-		public byte[] CloseupImage() => _closeupResult;
 
 		public static bool IsFurnitureEntity(Peldelix.Host.HostBridge.GuestEntity e, int source) => (e.Flags & 0x200) == 0 && e.State == 0 && e.Frame == 0
 			&& !(source >= 0 && IsFurnitureModelPath(source >= 0 ? Engine_MdlComposite.ResolvedPath(PartPaths(source)) : "")) && Attach(e) == null;
-		/// <summary>
-		/// Null or empty paths are never furniture; the prefix match ignores case.
-		/// </summary>
-		public static bool IsFurnitureModelPath(string path) => !string.IsNullOrEmpty(path)
-			&& System.IO.Path.GetFileNameWithoutExtension(path).StartsWith("PAI", StringComparison.OrdinalIgnoreCase);
 	}
 }
