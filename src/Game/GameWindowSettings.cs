@@ -212,7 +212,6 @@ public readonly struct GameWindowSettings
         {
             "fsr" => Viewport.Scaling3DModeEnum.Fsr,
             "fsr2" => Viewport.Scaling3DModeEnum.Fsr2,
-            "nearest" => Viewport.Scaling3DModeEnum.Nearest,
             _ => Viewport.Scaling3DModeEnum.Bilinear
         };
         var viewport = ComputeViewport3DParameters(actualWindowSize);

@@ -43,7 +43,7 @@ public sealed class SinglePlayerControllerMailbox
     private readonly object _gate = new();
     private readonly Queue<PhysicalPhase> _phases = new();
     private PhysicalPhase? _active;
-    private Publication _latest = new(0, Stopwatch.GetTimestamp(), new GameControllerPacket());
+    private Publication _latest = new(0, Stopwatch.GetTimestamp(), new GameControllerPacket(0, false, 0u, 0u, 0u, 0, 0, 0, 0));
     private long? _epoch;
     private uint _publishedPhysical;
     private uint _settledPhysical;
