@@ -422,8 +422,8 @@ namespace Peldelix.Game
                     : "; the guest's bind agrees with it"));
             ReportUndrivenWeights(array, skeleton);
             var aabb = array.GetAabb();
-            var bindAabb = skeleton.Bounds(bind: true);
-            var liveAabb = skeleton.Bounds(bind: false);
+            var bindAabb = skeleton.Bounds(rest: true);
+            var liveAabb = skeleton.Bounds(rest: false);
             GD.Print($"    mesh aabb pos={aabb.Position} size={aabb.Size}");
             GD.Print($"    bind bones pos={bindAabb.Position} size={bindAabb.Size}");
             GD.Print($"    live bones pos={liveAabb.Position} size={liveAabb.Size}");
@@ -680,12 +680,14 @@ namespace Peldelix.Game
                 // A scale that is non-finite or at most 0.05 falls back to 1, the same floor used
                 // when the look was recorded.
                 float scale = float.IsFinite(visual.Scale) && visual.Scale > 0.05f ? visual.Scale : 1f;
-                var effective = visual;
-                effective.Alpha = 1f;
-                effective.CameraAlpha = 1f;
-                effective.Scale = scale;
-                effective.TintLanes = lanes;
-                effective.Flags = visual.Flags | 1u;
+                var effective = visual with
+                {
+                    Alpha = 1f,
+                    CameraAlpha = 1f,
+                    Scale = scale,
+                    TintLanes = lanes,
+                    Flags = visual.Flags | 1u,
+                };
                 return effective;
             }
 

@@ -396,7 +396,7 @@ public partial class GameEntities : Node3D
         }
 
         // Promotion needs 60 calls in a row and a written record for this very node, because its
-        // World transform places the batch entry.
+        // Drawn transform places the batch entry.
         int n = _still.GetValueOrDefault(entity.Address) + 1;
         _still[entity.Address] = n;
         if (n < 60 || !_written.TryGetValue(entity.Address, out var written) ||
@@ -417,7 +417,7 @@ public partial class GameEntities : Node3D
         uint layers = EntityLayers(in entity);
         // The node is hidden only if Promote accepts the entity. The count is not reset, so every
         // later call tries again.
-        if (_batches.Promote(entity.Address, am, layers, written.World,
+        if (_batches.Promote(entity.Address, am, layers, written.Drawn,
                 _drawRanges.GetValueOrDefault(entity.Address)))
         {
             node.Visible = false;
@@ -506,7 +506,7 @@ public partial class GameEntities : Node3D
             return;
         }
 
-        _skipIndex.Park(address, entity.UniqueId, Engine_EntitySkipIndex.Kind.PerInstance,
+        _skipIndex.Park(address, entity.UniqueId, Engine_EntitySkipIndex.Kind.Still,
             entity.RecordHash, ModelKeyFor(entity.ModelHash));
         _reparked++;
     }

@@ -422,7 +422,8 @@ public partial class GameEntities : Node3D
     report["morph"] = morphs;
 
     var partMorphs = new List<string>();
-    foreach (var partMorph in HostBridge.GetEntityPartMorphs(address, out var generation)) {
+    var entityPartMorphs = HostBridge.GetEntityPartMorphs(address, out var generation);
+    foreach (var partMorph in entityPartMorphs) {
       var targets = new List<string>();
       foreach (var (model, weight) in partMorph.Targets)
         targets.Add($"{model:X8}@{weight:0.000}");

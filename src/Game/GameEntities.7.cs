@@ -192,11 +192,11 @@ public partial class GameEntities : Node3D
     private readonly Dictionary<uint, ulong> _nodeUid = new();
     private readonly List<uint> _gone = new();
     private readonly Dictionary<uint, int> _stubReturns = new();
-    private readonly Dictionary<uint, (ulong Key, uint[] Parts)> _eyes = new();
-    private readonly Dictionary<uint, (uint HeadMesh, uint[] Parts, uint[] Textures)> _bodyAndEyes = new();
-    private readonly Dictionary<uint, (uint Mesh, HostBridge.GuestPartMorph[] Morphs)> _partMorphs = new();
-    private readonly Dictionary<uint, (uint Mesh, HostBridge.GuestTextureComposite[] Layers)> _textureLayers = new();
-    private readonly Dictionary<uint, (uint[] Parts, uint[] Sizes)> _multiMeshSplit = new();
+    private readonly Dictionary<uint, (ulong UniqueId, uint[] Eyes)> _eyes = new();
+    private readonly Dictionary<uint, (uint Model, uint[] Eyes, uint[] Combined)> _bodyAndEyes = new();
+    private readonly Dictionary<uint, (uint Generation, HostBridge.GuestPartMorph[] Morphs)> _partMorphs = new();
+    private readonly Dictionary<uint, (uint Generation, HostBridge.GuestTextureComposite[] Layers)> _textureLayers = new();
+    private readonly Dictionary<uint, (uint[] Body, uint[] Interior)> _multiMeshSplit = new();
     private readonly Dictionary<uint, Godot.Mesh> _interiorMeshesPending = new();
     private readonly Dictionary<uint, MeshInstance3D> _interiorNodes = new();
     private readonly Dictionary<uint, uint[]> _compositeParts = new();
@@ -218,7 +218,7 @@ public partial class GameEntities : Node3D
     // present and extents still empty.
     private readonly Dictionary<uint, int> _extentHeldStreak = new();
     // uid → node + transform written this walk.
-    private readonly Dictionary<uint, (MeshInstance3D, Transform3D)> _written = new();
+    private readonly Dictionary<uint, (MeshInstance3D Node, Transform3D Drawn)> _written = new();
     // Measured AABB per distinct shown mesh.
     private readonly Dictionary<ulong, Aabb> _meshAabbCache = new();
     private readonly Dictionary<uint, (MeshInstance3D Node, Aabb MeshData)> _entityAabbCache = new();

@@ -26,7 +26,7 @@ namespace Peldelix.Game
 			_postLoadScreenWalks = 0;
 		public double LastLoopMs { get; private set; }
 		int _costReports = 0;
-		readonly System.Text.StringBuilder _timeSections = new();
+		bool _timeSections;
 		long _rowOpenFrom = 0;
 		public int _rigPropsHeld = 0;
 		public int _buildingsHeld = 0;
@@ -42,10 +42,12 @@ namespace Peldelix.Game
 		public override void _ExitTree()
 		{
 			_shuttingDown = true;
+			if (Current == this) Current = null;
+			if (Instance == this) Instance = null;
 		}
 		const int GuestBoneFloat0 = 237;
 		bool _heroTraceLogged = false;
-		int _guestWalkElapsed = 0;
+		double _guestWalkElapsed = 0;
 		int _createFrom = 0;
 		int _createTicksThisFrame = 0;
 		Dictionary<string, ArrayMesh> _composites = new();
@@ -143,7 +145,7 @@ namespace Peldelix.Game
 
 		static string UnknownPlacementKey(Peldelix.Host.HostBridge.UnknownPlacement v) => $"0x{v.Vtable:X8}x{v.Entities}";
 
-		string _morphPreviewHero;
+		uint _morphPreviewHero;
 		int _morphPreviewGeneration;
 		int _morphPreviewUntilTick;
 
