@@ -200,7 +200,8 @@ public partial class GameDebugServer : Node
                     string wantName = root.TryGetProperty("match", out JsonElement mEl) ? mEl.GetString() ?? string.Empty : string.Empty;
                     string wantType = root.TryGetProperty("type", out JsonElement tEl) ? tEl.GetString() ?? string.Empty : string.Empty;
                     var objects = new List<Dictionary<string, object?>>();
-                    foreach (HostBridge.KernelObjectInfo obj in HostBridge.GetKernelObjects(out uint total))
+                    var kernelObjects = HostBridge.GetKernelObjects(out uint total);
+                    foreach (HostBridge.KernelObjectInfo obj in kernelObjects)
                     {
                         string typeName = obj.Type < KernelObjectTypes.Length ? KernelObjectTypes[obj.Type] : $"{obj.Type}";
                         if (wantType.Length != 0 && !typeName.Equals(wantType, StringComparison.OrdinalIgnoreCase))
@@ -1096,10 +1097,10 @@ public partial class GameDebugServer : Node
                 {
                     GetViewport().AnisotropicFilteringLevel = (int)anisoEl.GetInt32() switch
                     {
-                        >= 16 => Viewport.AnisotropicFiltering.Anisotropic16X,
-                        >= 8 => Viewport.AnisotropicFiltering.Anisotropic8X,
-                        >= 4 => Viewport.AnisotropicFiltering.Anisotropic4X,
-                        >= 2 => Viewport.AnisotropicFiltering.Anisotropic2X,
+                        >= 16 => Viewport.AnisotropicFiltering.Anisotropy16X,
+                        >= 8 => Viewport.AnisotropicFiltering.Anisotropy8X,
+                        >= 4 => Viewport.AnisotropicFiltering.Anisotropy4X,
+                        >= 2 => Viewport.AnisotropicFiltering.Anisotropy2X,
                         _ => Viewport.AnisotropicFiltering.Disabled,
                     };
                 }

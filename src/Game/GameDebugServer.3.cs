@@ -214,7 +214,8 @@ public partial class GameDebugServer : Node
         // Every menu row, each carrying its parent and every field the menu
         // source decoded, with the generation they were read at.
         var rows = new List<Dictionary<string, object>>();
-        foreach (var row in Engine_UiSource.Current.GetMenuRows(out var generation))
+        var menuRows = Engine_UiSource.Current.GetMenuRows(out var generation);
+        foreach (var row in menuRows)
         {
             rows.Add(new Dictionary<string, object>
             {

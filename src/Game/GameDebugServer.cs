@@ -42,7 +42,7 @@ public partial class GameDebugServer : Node
     {
         try
         {
-            System.Collections.Generic.Dictionary<string, string> keys = Peldelix.Core.Engine_PeldelixConfig.Read(out _);
+            System.Collections.Generic.IReadOnlyDictionary<string, string> keys = Peldelix.Core.Engine_PeldelixConfig.Read(out _);
             return keys.TryGetValue("debug_channel", out string value)
                 && string.Equals(value.Trim(), "true", System.StringComparison.OrdinalIgnoreCase);
         }

@@ -21,7 +21,7 @@ public partial class GameDevTabErrors : GameDevTab
     private readonly Label _summary = new();
     private readonly TextEdit _detail = new()
     {
-        Editable = false, CustomMinimumSize = new Vector2(0, 170), WrapMode = TextEdit.LineWrappingMode.Word,
+        Editable = false, CustomMinimumSize = new Vector2(0, 170), WrapMode = TextEdit.LineWrappingMode.Boundary,
     };
     private string _picked = string.Empty;
 

@@ -93,7 +93,7 @@ public partial class GameDevTabThreads : GameDevTab
             // The total is in units of one core, so it can pass 100 % on a multi-core host;
             // 1048576 bytes make one MB here.
             _summary.Text = $"host process: {rows.Count} threads, {totalPct:0} % of one core in total, "
-                + $"{Environment.ProcessorCount} logical cores   ·   working set {self.WorkingSet64 / 1048576.0:0} MB";
+                + $"{System.Environment.ProcessorCount} logical cores   ·   working set {self.WorkingSet64 / 1048576.0:0} MB";
         }
         _host.Show(rows);
 

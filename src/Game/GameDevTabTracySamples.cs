@@ -145,7 +145,7 @@ public partial class GameDevTabTracySamples : GameDevTab
     public override void Refresh()
     {
         HostTracy.Status status = HostTracy.GetStatus();
-        if (status.Capture == HostTracy.CaptureState.Idle)
+        if (status.Capture == HostTracy.CaptureState.None)
         {
             _summary.Text = "no capture — start one on the Tracy tab";
             _table.Show(new List<string[]>());

@@ -86,7 +86,7 @@ public partial class GameDevTabTracyZones : GameDevTab
 	public override void Refresh()
 	{
 		var status = HostTracy.GetStatus();
-		if (status.Capture == HostTracy.CaptureState.NoCapture)
+		if (status.Capture == HostTracy.CaptureState.None)
 		{
 			_summary.Text = "no capture — start one on the Tracy tab";
 			_table.Show([]);

@@ -131,7 +131,7 @@ public partial class GameDevTracyTimeline : Control
     public string ThreadName(ulong id) => id switch
     {
         0 => "idle",
-        HostTracy.ContextSwitchesOtherProcesses => "other processes",
+        HostTracy.OtherProcessThread => "other processes",
         _ => _threadNames.TryGetValue(id, out var name) ? name : $"thread {id}",
     };
 
@@ -265,7 +265,7 @@ public partial class GameDevTracyTimeline : Control
             var (x0, x1) = Clip(row.Intervals.Start[i], row.Intervals.End[i]);
             var thread = row.Intervals.Value[i];
             // Other processes share one grey. Threads are coloured by name.
-            var colour = thread == HostTracy.ContextSwitchesOtherProcesses
+            var colour = thread == HostTracy.OtherProcessThread
                 ? new Color(0.4f, 0.4f, 0.4f, 0.7f)
                 : HashColour(ThreadName(thread));
             if (row == _hoverRow && i == _hoverIndex)

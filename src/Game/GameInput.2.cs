@@ -286,7 +286,7 @@ public partial class GameInput : Node
         {
             // The Godot array holds native memory and is disposed on every path, including the
             // empty one.
-            joypads.Dispose();
+            ((Godot.Collections.Array)joypads).Dispose();
         }
     }
 

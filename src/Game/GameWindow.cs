@@ -680,10 +680,10 @@ public partial class GameWindow : Node
         // filtering off.
         view.AnisotropicFilteringLevel = settings.Anisotropic switch
         {
-            >= 16 => Godot.Viewport.AnisotropicFiltering.X16,
-            >= 8 => Godot.Viewport.AnisotropicFiltering.X8,
-            >= 4 => Godot.Viewport.AnisotropicFiltering.X4,
-            >= 2 => Godot.Viewport.AnisotropicFiltering.X2,
+            >= 16 => Godot.Viewport.AnisotropicFiltering.Anisotropy16X,
+            >= 8 => Godot.Viewport.AnisotropicFiltering.Anisotropy8X,
+            >= 4 => Godot.Viewport.AnisotropicFiltering.Anisotropy4X,
+            >= 2 => Godot.Viewport.AnisotropicFiltering.Anisotropy2X,
             _ => Godot.Viewport.AnisotropicFiltering.Disabled,
         };
         view.UseDebanding = settings.Debanding;
