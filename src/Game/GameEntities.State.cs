@@ -163,6 +163,16 @@ public partial class GameEntities
     {
         Current = this;
         Instance = this;
+        // The entities come up with the level: the models built while it loads are counted until
+        // the load cover is released (ReportLoadBuilds).
+        Engine_LoadEntityBuilds.Collecting = true;
+    }
+
+    /// <summary>Ends the count of the level load's model builds and reports it.</summary>
+    public void ReportLoadBuilds()
+    {
+        Engine_LoadEntityBuilds.Collecting = false;
+        GD.Print("[game-entities] level load builds: " + Engine_LoadEntityBuilds.Take());
     }
 
     /// <summary>Opens the due row of a still entity whose recheck came due.</summary>
