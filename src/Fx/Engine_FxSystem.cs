@@ -698,8 +698,9 @@ public sealed class Engine_FxSystem
             b.Motion.Add(motion.X); b.Motion.Add(motion.Y); b.Motion.Add(motion.Z); b.Motion.Add(motion.W);
             b.Colours.Add(colour.R); b.Colours.Add(colour.G); b.Colours.Add(colour.B); b.Colours.Add(colour.A);
         }
-        b.Indices.Add(at); b.Indices.Add(at + 1); b.Indices.Add(at + 2);
-        b.Indices.Add(at); b.Indices.Add(at + 2); b.Indices.Add(at + 3);
+        // Godot's front faces wind clockwise.
+        b.Indices.Add(at); b.Indices.Add(at + 2); b.Indices.Add(at + 1);
+        b.Indices.Add(at); b.Indices.Add(at + 3); b.Indices.Add(at + 2);
     }
 
     // A trail: quads along the particle's last positions, facing the eye.
@@ -722,8 +723,8 @@ public sealed class Engine_FxSystem
                 b.Motion.Add(motion.X); b.Motion.Add(motion.Y); b.Motion.Add(motion.Z); b.Motion.Add(motion.W);
                 b.Colours.Add(colour.R); b.Colours.Add(colour.G); b.Colours.Add(colour.B); b.Colours.Add(colour.A * (1f - (float)i / (points.Length - 1)));
             }
-            b.Indices.Add(at); b.Indices.Add(at + 1); b.Indices.Add(at + 2);
-            b.Indices.Add(at); b.Indices.Add(at + 2); b.Indices.Add(at + 3);
+            b.Indices.Add(at); b.Indices.Add(at + 2); b.Indices.Add(at + 1);
+            b.Indices.Add(at); b.Indices.Add(at + 3); b.Indices.Add(at + 2);
         }
     }
 
