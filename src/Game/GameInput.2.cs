@@ -573,7 +573,7 @@ public partial class GameInput : Node
     static int _attackModeStated;
     static readonly Dictionary<string, List<BoundInput>> _bindings = new();
     static readonly Dictionary<string, KeyContext> _contexts = new();
-    static readonly Engine_PlayButtons PlayButtons = new();
+    static readonly Engine_PlayButtons PlayButtons = new((int)MouseButton.Xbutton2 + 1);
     static readonly MouseButton[] BindableButtons =
     {
         MouseButton.Left, MouseButton.Right, MouseButton.Middle, MouseButton.Xbutton1, MouseButton.Xbutton2,
