@@ -149,7 +149,5 @@ namespace Peldelix.Game
 		int _morphPreviewGeneration;
 		int _morphPreviewUntilTick;
 
-		public static bool IsFurnitureEntity(Peldelix.Host.HostBridge.GuestEntity e, int source) => (e.Flags & 0x200) == 0 && e.State == 0 && e.Frame == 0
-			&& !(source >= 0 && IsFurnitureModelPath(source >= 0 ? Engine_MdlComposite.ResolvedPath(PartPaths(source)) : "")) && Attach(e) == null;
 	}
 }
