@@ -500,7 +500,8 @@ public partial class GameDebugServer : Node
                         HostBridge.PostModCommand(line);
                         return Ok(new Dictionary<string, object?> { ["posted"] = line });
                     }
-                    Peldelix.Mods.ModHostQueries.Ask("time_of_day", string.Empty, value => _lastTimeOfDay = value);
+                    Peldelix.Mods.ModHostQueries.Ask("time_of_day", string.Empty, value => _lastTimeOfDay =
+                        value.TryGetValue("hours", out object? hours) && hours is not null ? Convert.ToDouble(hours) : null);
                     return Ok(new Dictionary<string, object?> { ["hours"] = _lastTimeOfDay });
                 }
             case "call-result":
