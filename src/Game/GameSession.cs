@@ -291,7 +291,7 @@ public partial class GameSession : Node
                         var result = Engine_TexPrebuild.RunOrm(ormDirectory,
                             progress => _ormStatus = progress.Total == 0 ? "Preparing materials..."
                                 : $"Preparing materials... {progress.Done:N0} of {progress.Total:N0}",
-                            reuseBanks: banks);
+                            mount: banks);
                         GD.Print($"[game] orm sweep: {result.Built} built, "
                             + $"{result.Failed} failed of {result.Total}");
 
@@ -303,7 +303,7 @@ public partial class GameSession : Node
                                 progress => _ormStatus = progress.Total == 0
                                     ? "Enhancing textures..."
                                     : $"Enhancing textures... {progress.Done:N0} of {progress.Total:N0}",
-                                reuseBanks: banks);
+                                mount: banks);
                             GD.Print($"[game] texture sweep: {sweep.Built} prepared, "
                                 + $"{sweep.Failed} failed of {sweep.Total}");
 
@@ -311,7 +311,7 @@ public partial class GameSession : Node
                                 progress => _ormStatus = progress.Total == 0
                                     ? "Preparing terrain..."
                                     : $"Preparing terrain... {progress.Done:N0} of {progress.Total:N0}",
-                                reuseBanks: banks);
+                                mount: banks);
                             GD.Print(
                                 $"[game] terrain sweep: {terrain.Built} enhanced, " +
                                 $"{terrain.Failed} unreadable of {terrain.Total}");

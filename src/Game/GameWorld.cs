@@ -735,7 +735,7 @@ public partial class GameWorld : Node3D
     /// newest observations by the playhead, so the camera and the party are
     /// judged by one clock.
     /// </summary>
-    private readonly Engine_TickTimeline _cameraLine = new(keepHistory: true);
+    private readonly Engine_TickTimeline _cameraLine = new(stillWhenUnchanged: true);
 
     /// <summary>
     /// Release the host's aim on every path that leaves the world; the
