@@ -203,3 +203,57 @@ public class ModLuaLaneTests
             ModLuaLane.ValuesChunk(new List<(string, object, bool)> { ("k", 1.5, false), ("t", "v", true) }, true));
     }
 }
+
+public sealed class ModBundledTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("peldelix-bundled-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [Fact]
+    public void FolderModBecomesAPackageOnceAndIsLeftAloneAfterAnEdit()
+    {
+        var source = Path.Combine(_root, "bundled_mods");
+        var mods = Path.Combine(_root, "mods");
+        var tree = Directory.CreateDirectory(Path.Combine(source, "spells-plus")).FullName;
+        File.WriteAllText(Path.Combine(tree, "mod.toml"), "title = \"Spells Plus\"\nversion = \"1.2\"\nrequires = [\"core >= 1.0\"]\n");
+        File.WriteAllText(Path.Combine(tree, "README.md"), "not shipped");
+        Directory.CreateDirectory(Path.Combine(tree, "mod"));
+        File.WriteAllText(Path.Combine(tree, "mod", "init.lua"), "Peldelix.log('hi')\n");
+        // A folder without mod.toml is not a mod.
+        Directory.CreateDirectory(Path.Combine(source, "not-a-mod"));
+
+        var lines = ModBundled.Install(source, mods, ".f2mod");
+        Assert.Equal(new[] { "spells-plus: installed (1 file(s)) — enable it in the Mods panel" }, lines);
+        var package = Path.Combine(mods, "spells-plus.f2mod");
+        Assert.True(F2ModPackage.TryOpen(package, out var opened, out var error), error);
+        using (opened)
+        {
+            Assert.Equal(new[] { "mod/init.lua" }, opened!.Entries.Select(e => e.Path));
+            Assert.Equal("Peldelix.log('hi')\n", System.Text.Encoding.UTF8.GetString(opened.ReadEntryBytes(opened.Entries[0])));
+            Assert.Equal("Spells Plus", opened.Metadata.Title);
+            Assert.Equal("core >= 1.0", opened.Metadata.Requires.Single().ToString());
+        }
+        var install = ModWorkspace.DiscoverModInstalls(mods, ".f2mod").Single();
+        Assert.Equal(("spells-plus", "1.2"), (install.Name, install.Metadata.Version));
+
+        Assert.Equal(new[] { "spells-plus: current" }, ModBundled.Install(source, mods, ".f2mod"));
+        // Once the player changed the package, a newer bundled version does not overwrite it.
+        File.AppendAllText(package, "x");
+        File.WriteAllText(Path.Combine(tree, "mod", "init.lua"), "Peldelix.log('v2')\n");
+        Assert.Equal(new[] { "spells-plus: edited since it was installed — left alone" }, ModBundled.Install(source, mods, ".f2mod"));
+    }
+
+    [Fact]
+    public void BrokenPackagesAreRefused()
+    {
+        var bad = Path.Combine(_root, "bad.f2mod");
+        File.WriteAllBytes(bad, new byte[64]);
+        Assert.False(F2ModPackage.TryOpen(bad, out _, out var error));
+        Assert.StartsWith("Invalid magic", error);
+        File.WriteAllBytes(bad, new byte[8]);
+        Assert.False(F2ModPackage.TryOpen(bad, out _, out error));
+        Assert.Equal("Package file is truncated.", error);
+        Assert.Empty(ModWorkspace.DiscoverModInstalls(_root, ".f2mod"));
+    }
+}
