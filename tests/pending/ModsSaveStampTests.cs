@@ -36,7 +36,7 @@ public class ModSaveStampTests
         Assert.Equal(new[] { "quests" }, diff.Missing.Select(m => m.Name));
         Assert.Equal(new[] { "armour" }, diff.Changed.Select(c => c.Saved.Name));
         Assert.Equal(new[] { "weather" }, diff.Added.Select(m => m.Name));
-        Assert.Equal(new HashSet<uint> { 0x1234, 0x5678 }, diff.MissingRecords());
+        Assert.Equal(new uint[] { 0x1234, 0x5678 }, diff.MissingRecords().OrderBy(id => id));
         Assert.Equal(new[] { "quests." }, diff.MissingKeys());
         Assert.True(ModSaveStamp.Compare(ModSaveStamp.Build(now, records), now).Same);
     }
