@@ -82,9 +82,9 @@ public sealed class ModManifest
             return;
         }
 
-        // A .gdb.csv merges into its database's .gdb.tu, as GdbPatchCompositor.PatchSubPathOf reads it.
-        var tu = normalized.EndsWith(".gdb.csv", StringComparison.Ordinal) ? normalized[..^"csv".Length] + "tu" : normalized;
-        var entry = tu.EndsWith(".gdb.tu", StringComparison.Ordinal)
+        // A .gdb.csv merges into its database's .gdb.tu.
+        var tu = Peldelix.Gdb.GdbPatchCompositor.PatchSubPathOf(normalized);
+        var entry = tu.Length != 0
             ? new ResolvedEntry { Path = tu, Kind = ResolvedEntry.KindTu }
             : normalized.EndsWith(".babel.csv", StringComparison.Ordinal)
                 ? new ResolvedEntry { Path = normalized[..^".csv".Length], Kind = ResolvedEntry.KindRows }
