@@ -1,4 +1,7 @@
 using System.Buffers.Binary;
+using Peldelix.Core;
+using Peldelix.Equipment;
+using Peldelix.Gdb;
 using Peldelix.Models;
 using Peldelix.Physics;
 using Xunit;
@@ -115,5 +118,73 @@ public class CharactersTests
         Assert.Throws<InvalidOperationException>(gate.CompleteOrSteal);
         Assert.False(gate.TryConsumeUpload());
         Assert.Equal(2, Volatile.Read(ref runs));
+    }
+
+    // A database holding one sword (an item: inventory, shop and weapon components, a static
+    // mesh) and one plain record that is no item.
+    private static GdbMulti SwordDatabase(out uint sword, out uint rock)
+    {
+        var db = new GdbPatchDatabase();
+        sword = Engine_GameHash.Fnv1("OBJECT_SWORD_IRON");
+        rock = Engine_GameHash.Fnv1("OBJECT_ROCK");
+        uint inventory = Engine_GameHash.Fnv1("OBJECT_SWORD_IRON_INVENTORY");
+        uint shop = Engine_GameHash.Fnv1("OBJECT_SWORD_IRON_SHOP");
+        uint weapon = Engine_GameHash.Fnv1("OBJECT_SWORD_IRON_WEAPON");
+        uint mesh = Engine_GameHash.Fnv1("OBJECT_SWORD_IRON_MESH");
+        uint nameTag = Engine_GameHash.Fnv1("TEXT_SWORD_IRON");
+        uint model = Engine_GameHash.Fnv1("art/weapons/sword_iron.mdl");
+        GdbPatchEntry Entry(uint id, params (string Field, GdbFieldType Type, uint Value)[] fields)
+        {
+            var entry = new GdbPatchEntry(id);
+            foreach (var (field, type, value) in fields)
+                entry.Properties.Add(new GdbPatchProperty(Engine_GameHash.Fnv1(field), type, value));
+            db.Entries.Add(entry);
+            return entry;
+        }
+        Entry(sword,
+            ("InventoryItemComponent", GdbFieldType.Reference, inventory),
+            ("ShopItemComponent", GdbFieldType.Reference, shop),
+            ("WeaponComponent", GdbFieldType.Reference, weapon),
+            ("GraphicAppearanceStaticMeshComponent", GdbFieldType.Reference, mesh));
+        Entry(inventory,
+            ("NameTag", GdbFieldType.String, nameTag),
+            ("Rating", GdbFieldType.Int, 3),
+            ("Category", GdbFieldType.Enum, 1));
+        Entry(shop, ("BasePrice", GdbFieldType.Int, 250));
+        Entry(weapon,
+            ("WeaponType", GdbFieldType.Enum, 2),
+            ("DamageMultiplier", GdbFieldType.Float, (uint)BitConverter.SingleToInt32Bits(12.5f)));
+        Entry(mesh, ("ModelFile", GdbFieldType.String, model));
+        Entry(rock, ("Radius", GdbFieldType.Float, (uint)BitConverter.SingleToInt32Bits(1f)));
+        foreach (var name in new[] { "OBJECT_SWORD_IRON", "OBJECT_ROCK", "TEXT_SWORD_IRON", "art/weapons/sword_iron.mdl" })
+            db.FileName(Engine_GameHash.Fnv1(name), name);
+        return GdbMulti.Build(new[] { GdbWriter.Serialize(db) });
+    }
+
+    [Fact]
+    public void ItemDetailsAreReadFromAnItemRecordsComponents()
+    {
+        GdbMulti multi = SwordDatabase(out uint sword, out uint rock);
+
+        ItemDetail? detail = Engine_ItemDetails.BuildOne(multi, sword);
+
+        Assert.NotNull(detail);
+        Assert.Equal("OBJECT_SWORD_IRON", detail!.InternalName);
+        Assert.Equal("TEXT_SWORD_IRON", detail.NameTagName);
+        Assert.Equal(Engine_GameHash.Fnv1("TEXT_SWORD_IRON"), detail.NameTag);
+        Assert.True(detail.HasInventoryItem);
+        Assert.Equal(Engine_GameHash.Fnv1("OBJECT_SWORD_IRON_INVENTORY"), detail.InventoryComponentHash);
+        Assert.Equal(3, detail.Rating);
+        Assert.Equal(1, detail.Category);
+        Assert.Equal(250, detail.BasePrice);
+        Assert.Equal(2, detail.WeaponType);
+        Assert.Equal(12.5f, detail.DamageMultiplier);
+        Assert.Equal(1f, detail.AttackSpeedMultiplier);
+        Assert.Equal("art/weapons/sword_iron.mdl", detail.ModelPath);
+        Assert.False(detail.IsMoney);
+
+        Assert.Null(Engine_ItemDetails.BuildOne(multi, rock));
+        Assert.Equal(new[] { sword }, Engine_ItemDetails.Build(multi).Select(d => d.RecordHash));
+        Assert.Equal(sword, Engine_ItemDetails.DetailForRecord(multi, Engine_GameHash.Fnv1("OBJECT_SWORD_IRON_INVENTORY"))?.RecordHash);
     }
 }
