@@ -157,7 +157,7 @@ public partial class Engine_LocomotionAnimator : Node3D
             VelocityMagnitude, VelocityAngle,
             0f, MaxSpeed, delta, TargetFacingAngle,
             (LocomotionStance)live.Stance, (LocomotionConfinement)live.Confinement,
-            (LocomotionCombatState)live.CombatState);
+            (LocomotionCombatState)live.CombatState, IsChild: false, IsLooking: false);
         return _machine.Update(in input);
     }
 

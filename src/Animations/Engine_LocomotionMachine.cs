@@ -136,8 +136,8 @@ public sealed class Engine_LocomotionMachine
         {
             // (1) A candidate with no transition type of its own is passed over while the current state
             // has one and still passes its own test.
-            if (candidate.TransitionType == LocomotionTransition.Normal
-                && current.TransitionType != LocomotionTransition.Normal
+            if (candidate.TransitionType == LocomotionTransition.Null
+                && current.TransitionType != LocomotionTransition.Null
                 && currentPasses)
             {
                 continue;
@@ -168,7 +168,7 @@ public sealed class Engine_LocomotionMachine
         }
 
         // (3) No candidate was entered; the outcome tells whether the current state still passes its test.
-        LastOutcome = currentPasses ? LocomotionOutcome.Revalidated : LocomotionOutcome.Unchanged;
+        LastOutcome = currentPasses ? LocomotionOutcome.Revalidated : LocomotionOutcome.Held;
 
         return Current;
     }
@@ -251,10 +251,10 @@ public sealed class Engine_LocomotionMachine
             return false;
         }
 
-        if (state.Confinement != LocomotionConfinement.NONE)
+        if (state.Confinement != LocomotionConfinement.None)
         {
             // An exact match needs the whole flag value to be equal; otherwise one shared flag is
-            // enough. A state whose confinement is NONE skips this check.
+            // enough. A state whose confinement is None skips this check.
             var confined = state.ExactConfinement
                 ? input.Confinement == state.Confinement
                 : (input.Confinement & state.Confinement) != 0;
@@ -267,7 +267,7 @@ public sealed class Engine_LocomotionMachine
 
         // A state with combat state None accepts any combat state, and one with the Neutral stance
         // accepts any stance.
-        if (state.CombatState != LocomotionCombatState.None && state.CombatState != input.CombatState)
+        if (state.CombatState != LocomotionCombatState.Null && state.CombatState != input.CombatState)
         {
             return false;
         }

@@ -288,7 +288,7 @@ public static class Engine_CorpsePolicy {
             if (cursor.View.TryFindLocalRaw(
                     cursor.Record,
                     hash,
-                    Peldelix.Gdb.GdbFieldType.Record,
+                    (int)Peldelix.Gdb.GdbFieldType.Reference,
                     out _,
                     out _)) {
                 return true;
@@ -330,7 +330,7 @@ public static class Engine_CorpsePolicy {
             if (!cursor.View.TryFindLocalRaw(
                     cursor.Record,
                     1600329685u,
-                    Peldelix.Gdb.GdbFieldType.Record,
+                    (int)Peldelix.Gdb.GdbFieldType.Reference,
                     out uint nextParent,
                     out _)
                 || nextParent == walkHash) {
