@@ -673,6 +673,26 @@ public sealed partial class Engine_DisarticulatedRig
     }
 
     /// <summary>
+    /// Writes each bone's pose into the entity's model space. While reassembling, a bone with a
+    /// finite guest world position is drawn toward it by ReassemblyBlend.
+    /// </summary>
+    private void WriteModelPoses(Transform3D entityWorld, ReadOnlySpan<Vector3> guestWorldBones, int guestValidCount)
+    {
+        Transform3D toModel = entityWorld.AffineInverse();
+        for (int i = 0; i < BoneCount; i++)
+        {
+            ref BoneBody b = ref _bodies[i];
+            Vector3 position = b.Position;
+            if (IsReassembling && i < guestValidCount && i < guestWorldBones.Length && guestWorldBones[i].IsFinite())
+            {
+                position = position.Lerp(guestWorldBones[i], ReassemblyBlend);
+            }
+
+            _modelPoses[i] = toModel * new Transform3D(new Basis(b.Rotation), position);
+        }
+    }
+
+    /// <summary>
     /// Radius is chosen by name substring, and the first matching group wins. Null or empty names
     /// get 0.07, and names that match nothing get 0.06.
     /// </summary>
