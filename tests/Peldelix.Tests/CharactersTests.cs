@@ -187,4 +187,28 @@ public class CharactersTests
         Assert.Equal(new[] { sword }, Engine_ItemDetails.Build(multi).Select(d => d.RecordHash));
         Assert.Equal(sword, Engine_ItemDetails.DetailForRecord(multi, Engine_GameHash.Fnv1("OBJECT_SWORD_IRON_INVENTORY"))?.RecordHash);
     }
+
+    [Fact]
+    public void DisarticulatedBonesFallInTheEntitysModelSpace()
+    {
+        var world = new Godot.Transform3D(Godot.Basis.Identity, new Godot.Vector3(10f, 0f, 0f));
+        var rest = new[]
+        {
+            new Godot.Transform3D(Godot.Basis.Identity, new Godot.Vector3(0f, 1f, 0f)),
+            new Godot.Transform3D(Godot.Basis.Identity, new Godot.Vector3(0f, 1.5f, 0f)),
+        };
+        var rig = new Engine_DisarticulatedRig();
+        rig.Initialize(world, new[] { "Pelvis", "Head" }, rest, new[] { -1, 0 }, null, Godot.Vector3.Zero, 7);
+        Assert.Equal(1.5f, rig.ModelPoses[1].Origin.Y, 3);
+
+        for (int step = 0; step < 60; step++)
+            rig.Step(1f / 60f, world, null, default, 0);
+
+        for (int bone = 0; bone < 2; bone++)
+        {
+            Godot.Vector3 at = rig.ModelPoses[bone].Origin;
+            Assert.True(at.Y < rest[bone].Origin.Y, $"bone {bone} at {at}");
+            Assert.True(MathF.Abs(at.X) < 5f, $"bone {bone} at {at}");
+        }
+    }
 }
