@@ -94,8 +94,8 @@ public sealed partial class GameLaunchDock : VBoxContainer
                 // default.
                 return new TitleCardState(
                     title, TitleCardActionKind.None, "Working…", statusLine,
-                    primaryEnabled: false, compactButtonFont: true, showRunAsAdminOption: false,
-                    badge, badgeTip, cardProgressFraction: frac);
+                    PrimaryEnabled: false, CompactButtonFont: true, ShowRunAsAdminOption: false,
+                    badge, badgeTip, CardProgressFraction: frac);
             }
 
             // pipelineTitle cannot be null here, because the null case returned above.
@@ -103,7 +103,7 @@ public sealed partial class GameLaunchDock : VBoxContainer
             return new TitleCardState(
                 title, TitleCardActionKind.None, busyLabel,
                 "Busy (" + pipelineTitle.Name + ")",
-                primaryEnabled: false, compactButtonFont: false, showRunAsAdminOption: false,
+                PrimaryEnabled: false, CompactButtonFont: false, ShowRunAsAdminOption: false,
                 badge, badgeTip);
         }
 
@@ -112,7 +112,7 @@ public sealed partial class GameLaunchDock : VBoxContainer
             return new TitleCardState(
                 title, TitleCardActionKind.None, "Downloading…",
                 downloadLabel.Length > 0 ? downloadLabel : "Downloading runtime…",
-                primaryEnabled: false, compactButtonFont: true, showRunAsAdminOption: false,
+                PrimaryEnabled: false, CompactButtonFont: true, ShowRunAsAdminOption: false,
                 badge, badgeTip);
         }
 
@@ -128,7 +128,7 @@ public sealed partial class GameLaunchDock : VBoxContainer
                 TitleCardActionKind.None,
                 thisTitle ? "Running" : (assetsExist ? "Play" : "Install"),
                 thisTitle ? "Game session active" : runningGameTitle!.Name + " is running",
-                primaryEnabled: false, compactButtonFont: false, showRunAsAdminOption: false,
+                PrimaryEnabled: false, CompactButtonFont: false, ShowRunAsAdminOption: false,
                 badge, badgeTip);
         }
 
@@ -136,7 +136,7 @@ public sealed partial class GameLaunchDock : VBoxContainer
         {
             return new TitleCardState(
                 title, TitleCardActionKind.Install, "Install", "Not installed",
-                primaryEnabled: true, compactButtonFont: false, showRunAsAdminOption: false,
+                PrimaryEnabled: true, CompactButtonFont: false, ShowRunAsAdminOption: false,
                 badge, badgeTip);
         }
 
@@ -144,7 +144,7 @@ public sealed partial class GameLaunchDock : VBoxContainer
         {
             return new TitleCardState(
                 title, TitleCardActionKind.None, "Unavailable", "Runtime not built",
-                primaryEnabled: false, compactButtonFont: true, showRunAsAdminOption: false,
+                PrimaryEnabled: false, CompactButtonFont: true, ShowRunAsAdminOption: false,
                 badge, badgeTip);
         }
 
@@ -153,7 +153,7 @@ public sealed partial class GameLaunchDock : VBoxContainer
             return new TitleCardState(
                 title, TitleCardActionKind.BuildGameCode, "Build Code",
                 needsBuildReason.Length > 0 ? needsBuildReason : "Code build required",
-                primaryEnabled: true, compactButtonFont: true, showRunAsAdminOption: false,
+                PrimaryEnabled: true, CompactButtonFont: true, ShowRunAsAdminOption: false,
                 badge, badgeTip);
         }
 
@@ -163,7 +163,7 @@ public sealed partial class GameLaunchDock : VBoxContainer
         {
             return new TitleCardState(
                 title, TitleCardActionKind.DownloadRuntime, "Download", "Runtime download needed",
-                primaryEnabled: true, compactButtonFont: true, showRunAsAdminOption: false,
+                PrimaryEnabled: true, CompactButtonFont: true, ShowRunAsAdminOption: false,
                 badge, badgeTip);
         }
 
@@ -171,7 +171,7 @@ public sealed partial class GameLaunchDock : VBoxContainer
         {
             return new TitleCardState(
                 title, TitleCardActionKind.None, "Unavailable", "Missing runtime files",
-                primaryEnabled: false, compactButtonFont: true, showRunAsAdminOption: false,
+                PrimaryEnabled: false, CompactButtonFont: true, ShowRunAsAdminOption: false,
                 badge, badgeTip);
         }
 
@@ -181,7 +181,7 @@ public sealed partial class GameLaunchDock : VBoxContainer
         {
             return new TitleCardState(
                 title, TitleCardActionKind.DownloadRuntime, "Update", "Runtime update available",
-                primaryEnabled: true, compactButtonFont: true, showRunAsAdminOption: false,
+                PrimaryEnabled: true, CompactButtonFont: true, ShowRunAsAdminOption: false,
                 badge, badgeTip);
         }
 
@@ -189,7 +189,7 @@ public sealed partial class GameLaunchDock : VBoxContainer
         // Windows.
         return new TitleCardState(
             title, TitleCardActionKind.Play, "Play", "Ready to play",
-            primaryEnabled: true, compactButtonFont: false, showRunAsAdminOption: OperatingSystem.IsWindows(),
+            PrimaryEnabled: true, CompactButtonFont: false, ShowRunAsAdminOption: OperatingSystem.IsWindows(),
             badge, badgeTip);
     }
 

@@ -21,7 +21,7 @@ public partial class LauncherApp : Control
     /// </summary>
     private void ExecutePrimaryForTitle(
         Engine_Title title,
-        bool forceElevated)
+        bool elevate)
     {
         // Unsaved panel edits are written before anything reads the title's config or starts a
         // process.
@@ -49,7 +49,7 @@ public partial class LauncherApp : Control
             return;
         }
 
-        if(forceElevated)
+        if(elevate)
         {
             StartGame(title, true);
             return;

@@ -1,4 +1,5 @@
 using Godot;
+using Peldelix.AndroidRuntime;
 
 namespace Peldelix.Launcher
 {
@@ -8,35 +9,29 @@ namespace Peldelix.Launcher
         /// <summary>
         /// Read-only view of _phone, so code outside this class can check it but not change it.
         /// </summary>
-        public bool AndroidInstalling => _phone;
+        public bool AndroidInstalling => _phone?.IsInstalling == true;
 
-        private bool _phone;
+        private AndroidPhoneLauncher _phone;
         /// <summary>
         /// All three strings start null until assigned, so any read that can come before assignment
         /// must handle null.
         /// </summary>
         private string _apkBundle, _phoneContainer, _phoneScope;
-        private Label _phoneStatus;
         private bool _skippingLauncher;
-        private bool _commitsLoading;
         private bool _commitsLoaded;
-        private bool _contributorsLoading;
         private bool _contributorsLoaded;
-        private string _infoBodyMadeFrom;
         /// <summary>
-        /// Starts as QuickStart, so that mode is what gets read if nothing has assigned this field
+        /// Starts as Windowed, so that mode is what gets read if nothing has assigned this field
         /// yet.
         /// </summary>
-        private GameLauncher.LauncherMode _launcherModeBeforePlay = GameLauncher.LauncherMode.QuickStart;
+        private DisplayServer.WindowMode _launcherModeBeforePlay = DisplayServer.WindowMode.Windowed;
         private bool _standingDownForGame;
-        private string _updateError;
-        private bool _recoveredUpdate;
-        private bool _fileCheckFault;
-        private FontFile _font;
+        private Font _font;
         private TextureRect _background, _backgroundNext;
 
         // -- Menu bar
-        private Control _menuBar, _headerCol, _wordmark;
+        private Control _menuBar, _headerCol;
+        private RichTextLabel _wordmark;
         private MenuButton _gameMenu, _fileMenu, _aboutMenu;
 
         // -- Warning banner
@@ -48,7 +43,8 @@ namespace Peldelix.Launcher
         private Button _primaryButton;
         private Control _buildControls;
         private Button _pauseBuildButton, _stopBuildButton;
-        private Control _progressTrack, _progressClip, _progressFill;
+        private Control _progressClip;
+        private TextureRect _progressTrack, _progressFill;
         private Label _artCredit;
 
         // -- Info drawer
@@ -59,36 +55,33 @@ namespace Peldelix.Launcher
         private Control _settingsDrawer;
         private Button _settingsClose;
         private Label _settingsTitle;
-        private Control _settingsTabs;
+        private TabBar _settingsTabs;
         private Button _infoTab, _settingsTab;
 
         private Label _infoTitle;
-        private Control _infoTabs;
+        private TabBar _infoTabs;
         private RichTextLabel _infoBody;
         private ScrollContainer _bodyScroll;
 
         // -- Drawer pages
-        private Control _settingsPanel, _moddingPanel;
-        private Control _reinstallPanel, _savesPanel;
+        private SettingsPanel _settingsPanel;
+        private ModdingPanel _moddingPanel;
+        private ReinstallPanel _reinstallPanel;
+        private SavesPanel _savesPanel;
 
         // -- Update notifications (Settings tab red dot, flashing edge dot)
-        private Control _updatePanel;
+        private UpdatePanel _updatePanel;
         private Control _updateTabDot, _updateEdgeDot;
 
         // -- Launch dock
-        private Control _launchDock;
+        private GameLaunchDock _launchDock;
         private bool _lastPipelineStripVisible, _lastGameRunning;
 
-        /// <summary>
-        /// Starts at Metrics.MenuBarH, but as a field it can later hold a different height than the
-        /// constant.
-        /// </summary>
-        private float _menuBarHeight = Metrics.MenuBarH;
         private bool _gameAssetsSignalsBound;
         private Vector2 _drawerBasePos, _actionBasePos, _warningBasePos;
         private Vector2 _settingsDrawerBasePos;
 
-        private int _autoPressAge;
+        private double _autoPressAge;
 
         private bool _unattendedHalted;
     }

@@ -365,11 +365,11 @@ public partial class LauncherApp : Control
         return box;
     }
 
-    static StyleBoxFlat ButtonFace(Color bg, Color border, Color? glow = null, int glowSize = 10)
+    static StyleBoxFlat ButtonFace(Color bg, Color border, Color? glow = null, int glowSize = 10, int cornerRadius = 6)
     {
         var box = new StyleBoxFlat { BgColor = bg, BorderColor = border };
         box.SetBorderWidthAll(1);
-        box.SetCornerRadiusAll(6);
+        box.SetCornerRadiusAll(cornerRadius);
         box.ContentMarginLeft = 24f;
         box.ContentMarginRight = 24f;
         box.ContentMarginTop = 12f;

@@ -41,10 +41,10 @@ namespace Peldelix.Launcher
         /// <summary>
         /// Show one line of a status instead of a table of entries.
         /// </summary>
-        public static void WriteNotice(RichTextLabel body, string headline, string detail, bool failed)
+        public static void WriteNotice(RichTextLabel body, string headline, string detail, bool isError = false)
         {
             Begin(body);
-            body.PushColor(failed ? LauncherTokens.Crimson : LauncherTokens.SepiaInk);
+            body.PushColor(isError ? LauncherTokens.Crimson : LauncherTokens.SepiaInk);
             body.AddText(headline);
             body.Pop();
             // An empty detail leaves the headline on its own.
