@@ -79,13 +79,13 @@ public partial class ReinstallPanel : VBoxContainer
         // selector does not raise TitleSelected, whose handler calls back into SetTitle.
         if (_selectedTitle == title)
         {
-            _scopeSelector?.SetSelectedTitle(title, emitEvent: false);
+            _scopeSelector?.SetSelectedTitle(title, notify: false);
             _scopeSelector?.Refresh();
             return;
         }
 
         _selectedTitle = title;
-        _scopeSelector?.SetSelectedTitle(title, emitEvent: false);
+        _scopeSelector?.SetSelectedTitle(title, notify: false);
         // Before Build has run there are no rows to update. Afterwards the page refreshes with the
         // busy and game-running flags from the last Refresh, so a title change cannot re-enable
         // buttons that a running task disabled.

@@ -13,7 +13,7 @@ namespace Peldelix.Launcher.Tools
     /// transforms from the authored .gmd: the file transform, the bind of the
     /// node it hangs off, and the resolved relative transform.
     /// </summary>
-    public class AttachProbe : Node
+    public partial class AttachProbe : Node
     {
         private BnkFileSystem _banks;
 

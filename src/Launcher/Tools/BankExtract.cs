@@ -12,7 +12,7 @@ namespace Peldelix.Launcher.Tools
     //   PELDELIX_EXTRACT=xxx.drm PELDELIX_EXTRACT_TO=/tmp/x.drm dotnet run -- --tool extract
     // Or, to extract EVERY entry whose path contains the term into the dir:
     //   PELDELIX_EXTRACT_ALL=1 PELDELIX_EXTRACT=datpc/ch_ PELDELIX_EXTRACT_TO=/tmp/ch dotnet run -- --tool extract
-    public class BankExtract : Node
+    public partial class BankExtract : Node
     {
         public override void _Ready()
         {

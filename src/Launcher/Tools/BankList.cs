@@ -11,7 +11,7 @@ namespace Peldelix.Launcher.Tools
     // discover where language/encounter/flow text lives:
     //   dotnet run -- --tool bank-list
     //   PELDELIX_LIST=txtpc/ dotnet run -- --tool bank-list
-    public class BankList : Node
+    public partial class BankList : Node
     {
         public override void _Ready()
         {

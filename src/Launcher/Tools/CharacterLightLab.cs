@@ -3,7 +3,6 @@ using Godot;
 using Peldelix.Bnk;
 using Peldelix.Core;
 using Peldelix.Models;
-using Peldelix.Rendering;
 
 namespace Peldelix.Launcher.Tools
 {

@@ -200,9 +200,9 @@ public partial class LevelViewer : Node3D
                         lit |= m.HasMeta("xenos_group_variant");
                     }
                     string kind = gi is MultiMeshInstance3D ? "batch:" + fam : fam;
-                    Bump(kind + " surfaces", 1);
-                    Bump(kind + " passes", passes);
-                    if (lit) Bump(kind + " lit surfaces", 1);
+                    CountKind(kind + " surfaces", 1, ref textured);
+                    CountKind(kind + " passes", passes, ref textured);
+                    if (lit) CountKind(kind + " lit surfaces", 1, ref textured);
                 }
             }
             GD.Print("[level-viewer] main-view census: "
@@ -517,17 +517,18 @@ public partial class LevelViewer : Node3D
             if (OS.GetEnvironment("PELDELIX_LEVEL_UNBOUND").Length > 0)
             {
                 // The report's collections are recreated each time, so a run starts from empty.
-                unbound = new Dictionary<string, HashSet<string>>();
-                visited = [];
+                var unbound = new Dictionary<string, HashSet<string>>();
+                var visited = new HashSet<ulong>();
+                var kinds = new Dictionary<string, List<string>>();
                 foreach (Node node in GetTree().Root.FindChildren("*", nameof(GeometryInstance3D), true, false))
                 {
-                    CensusMaterial(((GeometryInstance3D)node).MaterialOverride);
+                    ScanMaterial(((GeometryInstance3D)node).MaterialOverride, ref visited, ref unbound, ref kinds);
                     if (node is MeshInstance3D instance && instance.Mesh is { } mesh)
                         for (int i = 0; i < mesh.GetSurfaceCount(); i++)
-                            CensusMaterial(instance.GetActiveMaterial(i));
+                            ScanMaterial(instance.GetActiveMaterial(i), ref visited, ref unbound, ref kinds);
                     else if (node is MultiMeshInstance3D multi && multi.Multimesh?.Mesh is { } multiMesh)
                         for (int i = 0; i < multiMesh.GetSurfaceCount(); i++)
-                            CensusMaterial(multiMesh.SurfaceGetMaterial(i));
+                            ScanMaterial(multiMesh.SurfaceGetMaterial(i), ref visited, ref unbound, ref kinds);
                 }
                 foreach (KeyValuePair<string, HashSet<string>> found in unbound.OrderBy(p => p.Key))
                     GD.Print($"[level-viewer] unbound {found.Key}: {found.Value.Count} shader pair(s), e.g. {string.Join(" | ", found.Value.Take(4))}");
@@ -541,9 +542,9 @@ public partial class LevelViewer : Node3D
                     {
                         for (int i = 0; i < perMesh.GetSurfaceCount(); i++)
                         {
-                            string kind = Classify(perNode.GetActiveMaterial(i));
+                            string kind = ShaderKey(perNode.GetActiveMaterial(i));
                             if (kind != "classic")
-                                Record(kind, node, $"{perMesh.ResourceName} s{i}");
+                                WalkKinds(kind, node, $"{perMesh.ResourceName} s{i}", ref kinds);
                         }
                         continue;
                     }
@@ -552,16 +553,16 @@ public partial class LevelViewer : Node3D
                         // A MultiMesh is listed with its visible instance count.
                         for (int i = 0; i < batchMesh.GetSurfaceCount(); i++)
                         {
-                            string kind = Classify(batch.MaterialOverride ?? batchMesh.SurfaceGetMaterial(i));
+                            string kind = ShaderKey(batch.MaterialOverride ?? batchMesh.SurfaceGetMaterial(i));
                             if (kind != "classic")
-                                Record(kind, node, $"{batchMesh.ResourceName} s{i} x{batch.Multimesh.VisibleInstanceCount}");
+                                WalkKinds(kind, node, $"{batchMesh.ResourceName} s{i} x{batch.Multimesh.VisibleInstanceCount}", ref kinds);
                         }
                         continue;
                     }
                     // Mesh and MultiMesh nodes without a mesh are skipped. Any other
                     // GeometryInstance3D is recorded under its class name.
                     if (node is MeshInstance3D || node is MultiMeshInstance3D) continue;
-                    Record($"{node.GetClass()} {Classify(node.MaterialOverride)}", node, "");
+                    WalkKinds($"{node.GetClass()} {ShaderKey(node.MaterialOverride)}", node, "", ref kinds);
                 }
                 foreach (KeyValuePair<string, List<string>> found in kinds.OrderByDescending(p => p.Value.Count))
                     GD.Print($"[level-viewer] census {found.Key}: {found.Value.Count}, e.g. {string.Join(" | ", found.Value.Take(6))}");

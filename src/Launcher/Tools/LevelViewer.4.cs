@@ -69,7 +69,7 @@ public partial class LevelViewer : Node3D
 		{
 			for (int x = 0; x < cw; x += 4)
 			{
-				float v = CascadeSample(x, y, craw, cw);
+				float v = SampleFloat(x, y, craw, cw);
 				mean += v; max = MathF.Max(max, v);
 				if (v > 0) covered++;
 			}
@@ -83,7 +83,7 @@ public partial class LevelViewer : Node3D
 			{
 				// Each texel is divided by the max so the image spans the full grey range. A max
 				// of 0 writes an all-black image instead of dividing by zero.
-				float v = max > 0f ? CascadeSample(x, y, craw, cw) / max : 0f;
+				float v = max > 0f ? SampleFloat(x, y, craw, cw) / max : 0f;
 				cimg.SetPixel(x, y, new Color(v, v, v));
 			}
 		}
@@ -124,12 +124,12 @@ public partial class LevelViewer : Node3D
 			// Godot world to classic axes: x is negated and y and z swap, so Godot (1, 2, 3)
 			// becomes classic (-1, 3, 2, 1).
 			var wcg = new Vector4(-wcu.X, wcu.Z, wcu.Y, 1f);
-			float wcx = Clip(0, rows, wcg), wcy = Clip(1, rows, wcg), wcw = Clip(2, rows, wcg), wcz = Clip(3, rows, wcg);
+			float wcx = RowDot(0, rows, wcg), wcy = RowDot(1, rows, wcg), wcw = RowDot(2, rows, wcg), wcz = RowDot(3, rows, wcg);
 			// Row 3 is the divisor, and rows 0 and 1 give the cascade uv. Row 2 gives the depth
 			// that is compared against the stored map value.
 			float bu = wcx / wcz, bv = wcy / wcz, bz = wcw / wcz;
 			int su = (int)(bu * cw), sv = (int)(bv * ch);
-			float mapped = su >= 0 && sv >= 0 && su < cw && sv < ch ? CascadeSample(su, sv, craw, cw) : float.NaN;
+			float mapped = su >= 0 && sv >= 0 && su < cw && sv < ch ? SampleFloat(su, sv, craw, cw) : float.NaN;
 			// Godot's own projection is divided by the cascade width for comparison with bu and
 			// bv.
 			var puv = csm.CascadeCamera(0).UnprojectPosition(wcu) / cw;
@@ -428,7 +428,7 @@ public partial class LevelViewer : Node3D
 		var seen = new HashSet<ulong>();
 		var declares = new Dictionary<ulong, bool>();
 		int set = 0;
-		void Set(Material? m) => SetUniformOn(m, uniform, value, seen, declares, ref set);
+		void Set(Material? m) => SetUniform(m, ref seen, ref declares, uniform, value, ref set);
 		foreach (Node node in GetTree().Root.FindChildren("*", "GeometryInstance3D", true, false))
 		{
 			if (node is not GeometryInstance3D g)

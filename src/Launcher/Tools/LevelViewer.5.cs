@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Runtime.Intrinsics;
 using Godot;
 using Peldelix.Core;
-using Peldelix.Launcher.Paths;
 using Peldelix.Models;
 
 
