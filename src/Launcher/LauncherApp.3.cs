@@ -365,10 +365,10 @@ public partial class LauncherApp : Control
             var ctrl = _pipeline.Control;
             _launchDock.UpdateStates(
                 states,
-                stripBusy: stripBusy,
-                stripLabel: stripLabel,
-                stripFraction: stripFrac,
-                buildUiVisible: ctrl != null,
+                showPipelineStrip: stripBusy,
+                pipelineSummary: stripLabel,
+                pipelineFraction: stripFrac,
+                showBuildControls: ctrl != null,
                 isPaused: ctrl?.IsPaused == true,
                 isStopping: ctrl?.IsStopping == true);
             if (stripBusy != _lastPipelineStripVisible)

@@ -768,7 +768,7 @@ namespace Peldelix.Launcher
             var results = _model.SearchAll(query, _model.ShowDeveloperSettings);
             // The count is of definitions, not sections. Example: one match reads "1 setting
             // matches", three read "3 settings match".
-            int total = results.Sum(r => r.Definitions.Count);
+            int total = results.Sum(r => r.items.Count);
             _searchBannerLabel.Text = total > 0
                 ? $"{total} {(total == 1 ? "setting matches" : "settings match")} \"{query}\""
                 : $"No settings match \"{query}\"";
@@ -2188,15 +2188,15 @@ namespace Peldelix.Launcher
 
             List<string> tokens;
             // A mod binding with an empty value means "use the mod's default". The slots then show
-            // the default hint parsed from the description, and mouse tokens are not accepted.
+            // the default hint parsed from the description.
             if (isModBinding && string.IsNullOrEmpty(current.Trim()))
             {
                 var hint = KeybindingSlotHelper.ExtractModDefaultHint(definition.Description);
-                tokens = string.IsNullOrEmpty(hint) ? new List<string>() : KeybindingSlotHelper.ParseTokens(hint, string.Empty, acceptMouse: false);
+                tokens = string.IsNullOrEmpty(hint) ? new List<string>() : KeybindingSlotHelper.ParseTokens(hint, string.Empty, isModBinding: false);
             }
             else
             {
-                tokens = KeybindingSlotHelper.ParseTokens(normalized, definition.DefaultValue, acceptMouse: isModBinding);
+                tokens = KeybindingSlotHelper.ParseTokens(normalized, definition.DefaultValue, isModBinding: isModBinding);
             }
 
             // Only two slots are shown. Extra tokens are counted into the second caption. Example:

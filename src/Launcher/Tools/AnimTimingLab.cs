@@ -94,25 +94,25 @@ public partial class AnimTimingLab : Node
         var stampIdealMirror = new Engine_StampRing(PoseSlots);
         var posesIdeal = new double[PoseSlots];
 
-        var clipOldPlayhead = new Engine_PairPlayhead(2 * StepUsec, extendIntoGap: false, fallbackToLastRun: false, allowLateLookbehind: false);
+        var clipOldPlayhead = new Engine_PairPlayhead(2 * StepUsec, carry: false);
         double clipOldStart = 0;
         double clipOldEnd = 0;
         uint clipOldLast = 0;
 
-        var poseOldPlayhead = new Engine_PairPlayhead(StepUsec, extendIntoGap: false, fallbackToLastRun: false, allowLateLookbehind: false);
+        var poseOldPlayhead = new Engine_PairPlayhead(StepUsec, carry: false);
         var stampTimeMirror = new Engine_StampRing(2);
         double poseOldStart = 0;
         double poseOldEnd = 0;
         int stampsPushed = 0;
 
-        var bodyPlayhead = new Engine_PairPlayhead(2 * StepUsec, extendIntoGap: true, fallbackToLastRun: false, allowLateLookbehind: false);
+        var bodyPlayhead = new Engine_PairPlayhead(2 * StepUsec, carry: true);
         double bodyStart = 0;
         double bodyEnd = 0;
         double lastBodySeconds = double.NaN;
         uint bodyLast = 0;
 
         // facing load: the steered body reads its position through this timeline
-        var clockTimeline = new Engine_TickTimeline(nearestClamp: true);
+        var clockTimeline = new Engine_TickTimeline();
         double accumulator = 0;
 
         double nowUsec = 1e6;

@@ -163,8 +163,8 @@ public partial class LevelViewer : Node3D
     int _reportPeriod;
     long _frames;
     bool _fogOff;
-    private readonly System.Collections.Generic.List<(Vector3 position, float yawDeg, float rightM, float upM)>
-        _tourSpots = new();
+    private System.Collections.Generic.List<(Vector3 position, float yawDeg, float rightM, float upM)>?
+        _tourSpots;
     private byte[]? _maskBytes;
 
     int _landscapePrinted;

@@ -35,7 +35,7 @@ public partial class SunCheck : Node
     }
 
     using BnkFileSystem fs = BnkFileSystem.Mount(
-      data, deferContent: true);
+      data);
     // Unset or empty keeps every level; otherwise names are filtered by case-insensitive
     // substring.
     string want = OS.GetEnvironment("PELDELIX_SUN_LEVEL");

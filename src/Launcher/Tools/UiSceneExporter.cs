@@ -238,4 +238,19 @@ public partial class UiSceneExporter : Node
 
     private static byte[] Read(BnkFileSystem banks, string virtualPath)
         => banks.TryGetFile(virtualPath, out BnkFile f) ? f.ReadAllBytes() : null;
+
+    /// <summary>
+    /// A texture's game path as a file path below the texture folder: its folders kept with
+    /// forward slashes, its extension dropped, no segment that climbs out of the folder, and no
+    /// character a file name may not hold.
+    /// </summary>
+    private static string SanitizeAssetPath(string path)
+    {
+        char[] invalid = Path.GetInvalidFileNameChars().Append(':').ToArray();
+        IEnumerable<string> segments = path.Replace('\\', '/')
+            .Split('/', StringSplitOptions.RemoveEmptyEntries)
+            .Where(segment => segment != "." && segment != "..")
+            .Select(segment => string.Join('_', segment.Split(invalid)));
+        return Path.ChangeExtension(string.Join('/', segments), null);
+    }
 }
