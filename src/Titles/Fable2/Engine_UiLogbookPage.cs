@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Fable2Bridge;
+using static Peldelix.Titles.Fable2.Fable2Bridge;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Gdb;

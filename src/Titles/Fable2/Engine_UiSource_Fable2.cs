@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Peldelix.Host;
-using Peldelix.Screens.Components.Fable2;
-using Peldelix.Titles.Fable2.UI;
 using Peldelix.Ui;
 
 namespace Peldelix.Titles.Fable2
@@ -197,7 +195,7 @@ namespace Peldelix.Titles.Fable2
 
         public override List<Engine_UiModel.GuiNativeCall> TakeGuiNativeCalls() => HostBridge.TakeGuiNativeCalls();
 
-        public override (ulong Value, uint Measure, uint Aux) GuiNativeCounters() => HostBridge.GuiNativeCounters();
+        public override (ulong Calls, uint Ids, uint Bytes) GuiNativeCounters() => HostBridge.GuiNativeCounters();
 
         #endregion
 

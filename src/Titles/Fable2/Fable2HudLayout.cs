@@ -67,7 +67,7 @@ public sealed class Fable2HudLayout : Engine_HudTitleLayout
 
     public override IReadOnlyList<Engine_HudLayout.GroupSubtree> Groups => GroupSubtrees;
 
-    public override IReadOnlyDictionary<string, (Engine_HudLayout.Anchor Anchor, Vector2 Xy)>
+    public override IReadOnlyDictionary<string, (Engine_HudLayout.Anchor Anchor, Vector2 Shift)>
         Arrangement => Placements;
 
     public override bool AddsWidgets => true;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Godot;
 using Peldelix.Core;
-using Peldelix.Gfx;
 using Peldelix.Ui;
 using Peldelix.Gdb;
 using Peldelix.Host;

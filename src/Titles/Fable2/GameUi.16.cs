@@ -567,7 +567,7 @@ namespace Peldelix.Titles.Fable2
                 bool overlay = slot.Name == "AchievementToast";
                 // The toast and any unsplit view use the whole window. Only a split view divides
                 // the widgets between the two seats.
-                Engine_UiSeats.Frame seat = Engine_UiSeats.Of(window, overlay || !split ? Engine_UiSeats.Seat.Whole : slot.SeatTwo ? Engine_UiSeats.Seat.Two : Engine_UiSeats.Seat.One);
+                Engine_UiSeats.Frame seat = Engine_UiSeats.Of(window, overlay || !split ? Engine_UiSeats.Seat.Whole : slot.SeatTwo ? Engine_UiSeats.Seat.PlayerTwo : Engine_UiSeats.Seat.PlayerOne);
                 Vector2 extent = seat.Extent;
                 Engine_HudWidgets.Widget spec = Engine_HudWidgets.Find(widget);
                 // without a layout record the widget sits at its own declared home

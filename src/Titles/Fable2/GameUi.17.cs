@@ -466,7 +466,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
             Button = act.Button,
             View = view,
         };
-        if (Engine_UiCommands.Run(act.Command, ctx).Outcome == Engine_CommandOutcome.NotHandled)
+        if (Engine_UiCommands.Run(act.Command, ctx).Outcome == Engine_UiCommandOutcome.NotOurs)
             GD.Print($"[row-actions] '{menuName}/{row.Name}' {act.Button} names '{act.Command}', which no verb runs");
         _rowActionPrompt?.Hide();
         return true;

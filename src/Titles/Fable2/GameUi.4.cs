@@ -2,16 +2,12 @@ using Godot;
 using Peldelix.AndroidRuntime;
 using Peldelix.Audio;
 using Peldelix.Core;
-using Peldelix.Engine;
 using Peldelix.Game;
-using Peldelix.Gui;
 using Peldelix.Host;
-using Peldelix.RuntimeDiagnostics;
 using Peldelix.Text;
 using Peldelix.Textures;
 using Peldelix.Ui;
 using static Peldelix.Ui.Engine_UiModel;
-using Peldelix.Ui.Layer;
 using System.Globalization;
 
 namespace Peldelix.Titles.Fable2;
@@ -327,7 +323,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         var split = Engine_Views.Split;
         if (_hud is not null && IsInstanceValid(_hud))
         {
-            _hud.Seat = split ? Engine_UiSeats.Seat.PlayerOne : Engine_UiSeats.Seat.Full;
+            _hud.Seat = split ? Engine_UiSeats.Seat.PlayerOne : Engine_UiSeats.Seat.Whole;
             _hud.HidesPartner = CoopSession.Side != default && !CoopSession.LocalCoop;
             _hud.LocalPlayerTwo = CoopSession.IsClient && !CoopSession.LocalCoop;
             if (split)

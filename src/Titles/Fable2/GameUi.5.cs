@@ -7,7 +7,6 @@ using Peldelix.Core;
 using Peldelix.Game;
 using Peldelix.Host;
 using Peldelix.Lighting;
-using Peldelix.Menus;
 using Peldelix.Mods;
 using Peldelix.Ui;
 
@@ -271,7 +270,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         var one = _spriteViews[0];
         one.Camera = two ? guest : windowCamera;
         one.Viewport = two ? (Vector2)Engine_Views.FirstViewport.Size : window;
-        one.Frame = Engine_UiSeats.Of(window, two ? Engine_UiSeats.Seat.PlayerOne : Engine_UiSeats.Seat.WholeScreen);
+        one.Frame = Engine_UiSeats.Of(window, two ? Engine_UiSeats.Seat.PlayerOne : Engine_UiSeats.Seat.Whole);
         one.TestSight = true;
         var test = _spriteViews[1];
         test.Camera = two ? Engine_Views.Second : null;

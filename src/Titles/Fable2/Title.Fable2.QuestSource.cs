@@ -204,8 +204,8 @@ public static class Engine_UiQuestSource
             // Primary outranks Active. With the trail overridden, a primary entry shows as Active
             // if it is active, and as plain otherwise.
             Engine_UiMenuConstants.Emphasis emphasis =
-                entry.Primary && !trailOverridden ? Engine_UiMenuConstants.Emphasis.Primary
-                : entry.Active ? Engine_UiMenuConstants.Emphasis.Active
+                entry.Primary && !trailOverridden ? Engine_UiMenuConstants.Emphasis.PrimaryQuest
+                : entry.Active ? Engine_UiMenuConstants.Emphasis.ActiveQuest
                 : Engine_UiMenuConstants.Emphasis.None;
             // The row id shows the record in hex and the SELECT action in decimal: record 42 gives
             // "Quest:0000002A" and "Quest:select:42".
