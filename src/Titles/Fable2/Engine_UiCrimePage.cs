@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using Peldelix.Text;
-using Fable2Bridge = Peldelix.Host.HostBridge;
+using Peldelix.Host;
 
 namespace Peldelix.Titles.Fable2;
 
@@ -13,7 +13,7 @@ public static class Engine_UiCrimePage
     private const string FineAmountTag = "GUI_SCREEN_CRIME_FINE_AMOUNT";
     private const string BrokenParoleTag = "TEXT_AI_CRIME_THREE_STRIKES_BROKEN_PAROLE";
 
-    public static IReadOnlyDictionary<string, string> Values(Fable2Bridge.CrimeScreen crime, Engine_BabelDatabase strings)
+    public static IReadOnlyDictionary<string, string> Values(HostBridge.CrimeScreen crime, Engine_BabelDatabase strings)
     {
         // All three keys are always present, so an unknown crime blanks every page.
         var values = new Dictionary<string, string>(3)

@@ -10,6 +10,9 @@ public static partial class Fable2Bridge
 
     public readonly partial record struct PlayerTwoHud
     {
+        private readonly string? ffs = Title;
+        private readonly string[]? fft = Icons;
+
         public string? Title
         {
             get { return ffs; }

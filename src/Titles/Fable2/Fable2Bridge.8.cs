@@ -4,6 +4,8 @@ public static partial class Fable2Bridge
 {
     public readonly partial record struct FamilyDetails
     {
+        private readonly string fhb, fhc, fhd, fhe, fhf, fhg, fhh, fhi, fhj;
+
         /// <summary>
         /// These properties are init-only, so a value changes only through a new instance or a with
         /// expression.
