@@ -443,6 +443,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         // The press is consumed before the pending-queue check, so a press made while presses are
         // still playing is lost.
         Engine_UiPointer.TakeLeft();
+        var pointer = new PointerScope { book = book, at = at };
         if (_coopPresses.Count != 0)
             return;
 
@@ -458,13 +459,13 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
                 }
             }
 
-            if (CircleCell(book, at, "Foreground.LeftPage.buttons.AcceptGroup", 6f))
+            if (PointerOver("Foreground.LeftPage.buttons.AcceptGroup", 6f, ref pointer))
             {
                 _coopPresses.Enqueue(0x1000u);
                 return;
             }
 
-            if (CircleCell(book, at, "Foreground.LeftPage.buttons.CancelGroup", 6f))
+            if (PointerOver("Foreground.LeftPage.buttons.CancelGroup", 6f, ref pointer))
                 _coopPresses.Enqueue(0x2000u);
             return;
         }
@@ -478,7 +479,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
             ("Foreground.RightPage.ProfileSelector.Buttons.icon_button_x", 0x4000u),
             ("Foreground.RightPage.ProfileSelector.Buttons.Title2", 0x4000u)
         })
-            if (CircleCell(book, at, path, 6f))
+            if (PointerOver(path, 6f, ref pointer))
             {
                 _coopPresses.Enqueue(button);
                 return;
@@ -489,10 +490,10 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         {
             string box = $"Foreground.RightPage.Pickbox.pickbox{pickbox + 1}.grp";
             // Arrows take a wider hit radius, 10 against 6, and are tested before the frame.
-            int arrow = CircleCell(book, at, box + ".arrowleft", 10f) ? -1
-                : CircleCell(book, at, box + ".arrowright", 10f) ? 1
+            int arrow = PointerOver(box + ".arrowleft", 10f, ref pointer) ? -1
+                : PointerOver(box + ".arrowright", 10f, ref pointer) ? 1
                 : 0;
-            if (arrow != 0 || CircleCell(book, at, box + ".frame", 6f))
+            if (arrow != 0 || PointerOver(box + ".frame", 6f, ref pointer))
             {
                 // Focus moves first. With focus on 0, a hit on pickbox 3 queues two 0x2 presses,
                 // then the arrow press if one was hit.

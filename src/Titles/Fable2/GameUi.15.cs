@@ -63,11 +63,11 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         _guiNatives.Register("AddItemRewardToEpilogueScreen", call =>
             _screens.AddEpilogueReward(Engine_UiGuiText.Resolve(call.Argument(0).Text, _presentation?.Strings)));
 
-        _guiNatives.Register("TurnOnNextEpisode", call =>
+        _guiNatives.Register("TurnOnNextEpisode", call => { var episode = new CallScope { call = call };
             _screens.ShowEpisode(
-                EpisodeText(call, 0), EpisodeText(call, 1), EpisodeText(call, 2), EpisodeText(call, 3), EpisodeText(call, 4),
+                ArgumentString(0, ref episode), ArgumentString(1, ref episode), ArgumentString(2, ref episode), ArgumentString(3, ref episode), ArgumentString(4, ref episode),
                 call.Argument(4).Text, call.Argument(5).Text,
-                Engine_UiGuiText.Resolve("GUI_SCREEN_EPISODE_DONT_BUY", _presentation?.Strings)));
+                Engine_UiGuiText.Resolve("GUI_SCREEN_EPISODE_DONT_BUY", _presentation?.Strings)); });
         _guiNatives.Register("TurnOffNextEpisode", _ => _screens.HideEpisode());
         _guiNatives.Register("SetLoadingScreenTextTagGroupName", call => _screens.SetLoadingTipGroup(call.Argument(0).Text));
 

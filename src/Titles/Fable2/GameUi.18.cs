@@ -775,7 +775,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, Peldelix.Game.IGameTit
 		return Engine_UiGuiText.Resolve(scope.table.FieldText(field, fallback), _presentation?.Strings);
 	}
 
-	private void AskMovie(Engine_UiModel.GuiNativeCall call, bool gendered, bool localised, bool sound)
+	private void PlayMovie(Engine_UiModel.GuiNativeCall call, bool gendered, bool localised, bool sound)
 	{
 		// A movie with an empty name is dropped before it is stated or logged.
 		string movie = call.Argument(0).Text;
@@ -798,7 +798,19 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, Peldelix.Game.IGameTit
 		return Engine_UiGuiText.Resolve(scope.call.Argument(index).Text, _presentation?.Strings);
 	}
 
-	private void StateHudFade(Engine_UiModel.GuiNativeCall call, int slide)
+	/// <summary>
+	/// What the helpers above read from their callers by ref: the guest's root box, the pressed
+	/// book and canvas point, a call's argument table, and the call itself.
+	/// </summary>
+	struct SlowDialScope { public float guestWidth, guestHeight; }
+
+	struct PointerScope { public Engine_UiOwnedBook book; public Vector2 at; }
+
+	struct FieldScope { public Engine_UiModel.GuiNativeArgument table; }
+
+	struct CallScope { public Engine_UiModel.GuiNativeCall call; }
+
+	private void FadeElement(Engine_UiModel.GuiNativeCall call, int slide)
 	{
 		// An empty key is ignored. Other keys are hashed with FNV-1, so the same text always
 		// addresses the same fade entry. Nothing happens while _hud is null.

@@ -64,7 +64,8 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         float guestHeight = (got == 2) && (box[1] != 0) ? (float)box[1] : 720f;
         // The seat number indexes the sprite view: 0 for player one, 1 for player two.
         view.UnitsPerGuestPixel = _spriteViews[seat].Frame.UnitsPerGuestPixel(guestHeight);
-        view.Feed(new Engine_HudSlowTimeDial.Dial( Swap( m[3] ), Window( m, 0, guestWidth, guestHeight ), Window( m, 1, guestWidth, guestHeight ) ));
+        var dial = new SlowDialScope { guestWidth = guestWidth, guestHeight = guestHeight };
+        view.Feed(new Engine_HudSlowTimeDial.Dial( WordFloat( m[3] ), ReadDialSegment( m, 0, ref dial ), ReadDialSegment( m, 1, ref dial ) ));
     }
 
     /// <summary>
@@ -307,6 +308,26 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         ParkTree(_reticuleTwo, seatsParked);
         ParkTree(_slowTimeDialTwo, seatsParked);
         return two;
+    }
+
+    /// <summary>
+    /// Seats one sprite layer in a frame at its depth; a layer not built (or freed) is skipped.
+    /// </summary>
+    private static void SeatPlacement(Node3D layer, Engine_UiSeats.Frame frame, float depth)
+    {
+        if (layer != null && GodotObject.IsInstanceValid(layer))
+            layer.Transform = frame.Transform(depth);
+    }
+
+    /// <summary>
+    /// Stands a layer and its subtree down (hidden, not processed) or back on duty.
+    /// </summary>
+    private static void ParkTree(Node3D layer, bool onDuty)
+    {
+        if (layer == null || !GodotObject.IsInstanceValid(layer))
+            return;
+        layer.Visible = onDuty;
+        layer.ProcessMode = onDuty ? Node.ProcessModeEnum.Inherit : Node.ProcessModeEnum.Disabled;
     }
 
     private System.Nullable<Engine_HudWorldSprites.Placed> PlaceWorldSprite(Vector3 guest, uint entity)

@@ -378,9 +378,10 @@ public partial class GameUi
         _guiNatives.Register("DisplayInfoBoxParams", call =>
         {
             var table = call.Argument(0);
+            var fields = new FieldScope { table = table };
             _boxes.InfoBoxParams(
                 table.FieldText("Name", "unnamed"),
-                table.Fields == null ? string.Empty : LocalisedField(table, "Title", string.Empty),
+                table.Fields == null ? string.Empty : FieldString("Title", string.Empty, ref fields),
                 table.FieldNumber("LifeTime", -1f),
                 Localise(call, 1),
                 (int)table.FieldNumber("DisplayBoxStyle", 0f),
@@ -390,8 +391,8 @@ public partial class GameUi
                     table.FieldBoolean("IsHoldAButtonReduceDialogue", false),
                     table.FieldBoolean("ShowYButton", true),
                     table.FieldBoolean("IsHoldYButton", false),
-                    LocalisedField(table, "AcceptText", "GUI_DIALOG_ACCEPT"),
-                    LocalisedField(table, "HelpText", "GUI_DIALOG_HELP")));
+                    FieldString("AcceptText", "GUI_DIALOG_ACCEPT", ref fields),
+                    FieldString("HelpText", "GUI_DIALOG_HELP", ref fields)));
         });
         _guiNatives.Observe("DisplayMenuBox", "fills the menu box's rows; its populate states the box when it opens (@MenuBox.Open)");
         _guiNatives.Observe("DisplayUncancelableMenuBox", "fills the menu box's rows; its populate states the box when it opens (@MenuBox.Open)");
