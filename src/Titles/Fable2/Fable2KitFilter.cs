@@ -50,7 +50,7 @@ public static class Fable2KitFilter
         var keptInst = new Dictionary<int, Engine_SaveHero.InventoryInstance>();
         for (var i = 0; i < hero.Inventory.Count; i++)
         {
-            if (records.Contains(hero.Inventory[i].item))
+            if (records.Contains(hero.Inventory[i].Item))
             {
                 cleared++;
                 continue;
