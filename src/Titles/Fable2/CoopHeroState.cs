@@ -461,6 +461,94 @@ public static partial class CoopHeroState
     }
 
     /// <summary>
+    /// The copy <see cref="Deserialize"/> reads: the magic, the version, the flags (female, has
+    /// looks, known), the name, the hero's numbers and lists, the dog, then the looks block.
+    /// Each list is cut to what its count field can hold.
+    /// </summary>
+    public static byte[] Serialize(in CoopHeroKit.Kit kit, uint version)
+    {
+        using var ms = new MemoryStream();
+        using var w = new BinaryWriter(ms, Encoding.UTF8, leaveOpen: true);
+        static void Text(BinaryWriter w, byte[] bytes)
+        {
+            var length = Math.Min(bytes.Length, byte.MaxValue);
+            w.Write((byte)length);
+            w.Write(bytes, 0, length);
+        }
+        w.Write(Magic);
+        w.Write(version);
+        w.Write((byte)((kit.Female ? 1 : 0) | (kit.Strength >= 0f ? 2 : 0) | (kit.Known ? 4 : 0)));
+        Text(w, NameBytes(kit.Name ?? string.Empty));
+        w.Write(kit.Face);
+        w.Write(kit.Fat);
+        w.Write(kit.Height);
+        w.Write(kit.Tan);
+        w.Write(kit.Strength);
+        w.Write(kit.Skill);
+        w.Write(kit.Will);
+        w.Write(kit.Morality);
+        w.Write(kit.Purity);
+        w.Write(kit.Money);
+        w.Write(kit.Renown);
+        var abilities = kit.AbilityLevels ?? Array.Empty<int>();
+        w.Write((byte)Math.Min(abilities.Length, byte.MaxValue));
+        for (var i = 0; i < Math.Min(abilities.Length, byte.MaxValue); i++) w.Write(abilities[i]);
+        foreach (var list in new[] { kit.Experience ?? Array.Empty<float>(), kit.TotalExperience ?? Array.Empty<float>() })
+        {
+            w.Write((byte)Math.Min(list.Length, byte.MaxValue));
+            for (var i = 0; i < Math.Min(list.Length, byte.MaxValue); i++) w.Write(list[i]);
+        }
+        w.Write(kit.MeleeId);
+        w.Write(kit.RangedId);
+        var worn = kit.Worn ?? Array.Empty<uint>();
+        w.Write((ushort)Math.Min(worn.Length, ushort.MaxValue));
+        for (var i = 0; i < Math.Min(worn.Length, ushort.MaxValue); i++) w.Write(worn[i]);
+        var inventory = kit.Inventory ?? Array.Empty<(uint Record, int Count)>();
+        w.Write((ushort)Math.Min(inventory.Length, ushort.MaxValue));
+        for (var i = 0; i < Math.Min(inventory.Length, ushort.MaxValue); i++)
+        {
+            w.Write(inventory[i].Record);
+            w.Write((ushort)Math.Clamp(inventory[i].Count, 0, ushort.MaxValue));
+        }
+        w.Write(kit.DogDefinition);
+        w.Write((byte)Math.Clamp(kit.DogSearching, 0, byte.MaxValue));
+        w.Write((byte)Math.Clamp(kit.DogCombat, 0, byte.MaxValue));
+        var tricks = kit.DogTricks ?? Array.Empty<string>();
+        w.Write((byte)Math.Min(tricks.Length, byte.MaxValue));
+        for (var i = 0; i < Math.Min(tricks.Length, byte.MaxValue); i++) Text(w, Encoding.UTF8.GetBytes(tricks[i] ?? string.Empty));
+        var dogWorn = kit.DogWorn ?? Array.Empty<uint>();
+        w.Write((byte)Math.Min(dogWorn.Length, byte.MaxValue));
+        for (var i = 0; i < Math.Min(dogWorn.Length, byte.MaxValue); i++) w.Write(dogWorn[i]);
+        Text(w, Encoding.UTF8.GetBytes(kit.DogName ?? string.Empty));
+        w.Write(LooksMagic);
+        var dyes = kit.WornDyes ?? Array.Empty<Fable2Bridge.WornDye>();
+        w.Write((ushort)Math.Min(dyes.Length, ushort.MaxValue));
+        for (var i = 0; i < Math.Min(dyes.Length, ushort.MaxValue); i++)
+        {
+            w.Write(dyes[i].Record);
+            w.Write((byte)((dyes[i].Primary is null ? 0 : 1) | (dyes[i].Secondary is null ? 0 : 2)));
+            foreach (var slot in new[] { dyes[i].Primary, dyes[i].Secondary })
+            {
+                if (slot is not { } dye) continue;
+                w.Write(dye.Red);
+                w.Write(dye.Green);
+                w.Write(dye.Blue);
+                w.Write(dye.Brightness);
+            }
+        }
+        var scars = kit.Scars ?? Array.Empty<Fable2Bridge.Scar>();
+        w.Write((byte)Math.Min(scars.Length, byte.MaxValue));
+        for (var i = 0; i < Math.Min(scars.Length, byte.MaxValue); i++)
+        {
+            w.Write(scars[i].Area);
+            w.Write(scars[i].Record);
+            w.Write((byte)(scars[i].Permanent ? 1 : 0));
+        }
+        w.Flush();
+        return ms.ToArray();
+    }
+
+    /// <summary>
     /// The name as UTF-8, cut on a character boundary rather than at 48 bytes flat: a
     /// naive cut leaves a lone lead byte, and the name round-trips ruined.
     /// </summary>
