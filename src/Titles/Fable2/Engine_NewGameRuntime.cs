@@ -56,7 +56,7 @@ public static class Engine_NewGameRuntime
         {
             if (_mount == null)
                 throw new InvalidOperationException("The installed game is not mounted yet.");
-            if (selection.Start == StartAction.NormalBoot)
+            if (selection.Start == NewGameStart.Childhood)
                 throw new InvalidOperationException("Choose a skip option.");
             var save = Engine_NewGameCatalog.Validate(Engine_NewGameCatalog.Scan(SaveRoots()), selection);
             var live = BuildScript(selection, save?.Hero, live: true);

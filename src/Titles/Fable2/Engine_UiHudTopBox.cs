@@ -82,7 +82,7 @@ public static class Engine_UiHudTopBox
 		// The fade fires only on a change of state, not on every publish.
 		if (up != _wasUp)
 		{
-			values.StateFade(Engine_GameHash.Fnv1("TopBox"), up ? HudFade.In : HudFade.Out);
+			values.StateFade(Engine_GameHash.Fnv1("TopBox"), up ? 1 : 2);
 			_wasUp = up;
 		}
 
