@@ -553,10 +553,10 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, Peldelix.Game.IGameTit
 	/// tinted by the guest's reticule colour each refresh.
 	/// </summary>
 	static readonly Engine_HudReticule.Style ReticuleLook = new(
-		Wedges: 4, Divergence: 18, Radius: 8, CellWidth: 12, CellHeight: 12,
-		Spreads: [0f, 0.7853982f],
-		Alpha: 0.8f,
-		Texture: (uint mode) => mode == 0 ? "art\\gui\\persistant\\targeta.tex"
+		Petals: 4, RadiusSpan: 18, RadiusBase: 8, SizeSpan: 12, SizeBase: 12,
+		Phase: [0f, 0.7853982f],
+		Clamp: 0.8f,
+		ArtFor: (uint mode) => mode == 0 ? "art\\gui\\persistant\\targeta.tex"
 			: mode <= 2 ? "art\\gui\\persistant\\targetb.tex"
 			: "art\\gui\\persistant\\target.tex");
 
