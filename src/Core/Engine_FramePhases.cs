@@ -483,7 +483,7 @@ public static class Engine_FramePhases
     /// Unlike Scope, this never updates allocation averages, so phases recorded only here report 0
     /// KB.
     /// </summary>
-    private static void Record(string name, double ms)
+    public static void Record(string name, double ms)
     {
         using (Gate.Hold())
         {

@@ -19,7 +19,7 @@ public static partial class HostTracy
     /// <summary>
     /// Native bridge sentinel for work recorded on another process' thread.
     /// </summary>
-    public const ulong OtherProcessThread = uint.MaxValue - 1;
+    public const ulong ContextSwitchesOtherProcesses = uint.MaxValue - 1;
     /// <summary>
     /// Requested guest sample frequency.
     /// </summary>
@@ -555,7 +555,10 @@ public static partial class HostTracy
         return result;
     }
 
-    public readonly record struct PlotInfo(int Index, string Name, byte Type, byte Format,
+    /// <summary>How a plot's values read: the bridge's format byte, 0 to 3.</summary>
+    public enum PlotFormat : byte { Number, Bytes, Percent, Watts }
+
+    public readonly record struct PlotInfo(int Index, string Name, byte Type, PlotFormat Format,
         ulong Count, double Min, double Max);
 
     public static List<PlotInfo> Plots()
@@ -572,7 +575,7 @@ public static partial class HostTracy
         var zoneMax = new double[max];
         var n = PeldelixHostTracyGetPlots(max, names, NameStride, type, format, count, min, zoneMax);
         for (var i = 0; i < n; i++)
-            result.Add(new(i, Slot(names, i, NameStride), type[i], format[i], count[i], min[i], zoneMax[i]));
+            result.Add(new(i, Slot(names, i, NameStride), type[i], (PlotFormat)format[i], count[i], min[i], zoneMax[i]));
         return result;
     }
 

@@ -145,6 +145,9 @@ public static class NetBridge
         catch (EntryPointNotFoundException) { return false; }
     }
 
+    /// <summary>Whether the network node is up: the bridge answers with a signed-in identity.</summary>
+    public static bool Available => Self() is not null;
+
     /// <summary>The signed-in identity, or null while sign-in is still pending.</summary>
     public static Identity? Self()
     {
