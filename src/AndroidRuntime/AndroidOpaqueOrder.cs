@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Godot;
 using Peldelix.Core;
 using Peldelix.Models;
-using Peldelix.Widgets;
 
 namespace Peldelix.AndroidRuntime;
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Godot;
-using Peldelix.Widgets;
 
 namespace Peldelix.AndroidRuntime;
 

@@ -8,7 +8,6 @@ using Peldelix.Host;
 using Peldelix.Models;
 using Peldelix.Ui;
 
-using static Peldelix.Render.ExtensionsSingleton;
 
 namespace Peldelix.AndroidRuntime;
 

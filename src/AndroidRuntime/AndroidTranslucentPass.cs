@@ -5,7 +5,6 @@ using Godot;
 
 using Peldelix.Core;
 using Peldelix.Models;
-using Peldelix.Render;
 
 namespace Peldelix.AndroidRuntime;
 
