@@ -110,6 +110,27 @@ public static partial class Engine_AnimSkeleton
         skeleton.SetBonePoseScale(bone, rest.Basis.Scale);
     }
 
+    /// <summary>
+    /// An MDL bone transform (quaternion in 0-3, translation in 4-6, scale in 7-9) as a Y-up rest.
+    /// Rejected when it is shorter than that, or its quaternion or translation is degenerate or
+    /// not finite; a bad scale becomes 1 through SafeScale.
+    /// </summary>
+    private static bool TryBuildRest(float[] transform, out Transform3D rest)
+    {
+        rest = Transform3D.Identity;
+        if (transform == null || transform.Length < 10)
+            return false;
+        var rotation = new Quaternion(transform[0], transform[1], transform[2], transform[3]);
+        var origin = new Vector3(transform[4], transform[5], transform[6]);
+        float lengthSquared = rotation.LengthSquared();
+        if (!float.IsFinite(lengthSquared) || lengthSquared <= 1e-8f || !origin.IsFinite())
+            return false;
+        var scale = new Vector3(SafeScale(transform[7]), SafeScale(transform[8]), SafeScale(transform[9]));
+        Basis game = new Basis(rotation.Normalized()) * Basis.FromScale(scale);
+        rest = new Transform3D(ZUpToYUp * game * ZUpToYUp.Inverse(), ToYUp(origin));
+        return true;
+    }
+
     private static float SafeScale(float value)
     {
         // A non-finite scale, or one within 1e-6 of zero, becomes 1.
