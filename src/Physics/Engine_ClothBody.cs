@@ -327,6 +327,38 @@ public partial class Engine_ClothBody : MeshInstance3D
     }
 
     /// <summary>
+    /// Puts the cloth of <paramref name="modelPaths"/> that <paramref name="mesh"/> draws under a cloth
+    /// body of <paramref name="node"/>. A body already bound to the mesh is kept; any other is
+    /// detached first, and none is made when the mesh carries no capturable cloth. The guest's own
+    /// poses are drawn instead of a host solve while the guest states them.
+    /// </summary>
+    public static Engine_ClothBody? Attach(MeshInstance3D node, Mesh? mesh, IReadOnlyList<string> modelPaths)
+    {
+        Engine_ClothBody? existing = Of(node);
+        if (existing != null && existing.Bound(mesh))
+            return existing;
+        Detach(node);
+        if (mesh is not ArrayMesh source || modelPaths.Count == 0)
+            return null;
+
+        List<ClothPiece> pieces = Engine_ClothPieces.ForMesh(modelPaths, source, Engine_PropStreamer.Resolve);
+        // Capture makes a surface only for capturable pieces, so only those get a piece index.
+        pieces.RemoveAll(piece => !ClothPatch.Capturable(piece));
+        if (pieces.Count == 0 || ClothPatch.Capture(pieces) is not { } patch)
+            return null;
+
+        Engine_ClothBody body = new() { Name = NodeName };
+        node.AddChild(body);
+        body.Bind(source, pieces, patch, HostBridge.ClothStated);
+        Engine_HiddenClusters.SetClothSurfaces(node, patch.DrivenMask, body._castsOwnShadow);
+        return body;
+    }
+
+    /// <inheritdoc cref="Attach(MeshInstance3D, Mesh?, IReadOnlyList{string})"/>
+    public static Engine_ClothBody? Attach(MeshInstance3D node, Mesh? mesh, string modelPath) =>
+        Attach(node, mesh, new[] { modelPath });
+
+    /// <summary>
     /// Binds the pieces of <paramref name="source"/> to this body: stated pieces only get pose slots,
     /// the rest get a simulated instance each, packed and uploaded at once.
     /// </summary>
@@ -637,6 +669,89 @@ public partial class Engine_ClothBody : MeshInstance3D
         pose.Older = -1;
         pose.Newer = -1;
         return true;
+    }
+
+    /// <summary>
+    /// Draws the poses the guest states for this body's pieces: each piece is joined to the guest
+    /// row of its model and record, a new publish is fetched, and the two poses around the draw tick
+    /// are blended, packed and uploaded. The body shows while any piece is drawn.
+    /// </summary>
+    private void DrawStated(MeshInstance3D parent)
+    {
+        uint entity = parent.HasMeta(EntityAddressMeta)
+            ? (uint)parent.GetMeta(EntityAddressMeta).AsInt64()
+            : 0;
+        int rows = HostBridge.GetEntityClothPieces(entity, _statedRows);
+        double draw_tick = Engine_DrawnFrame.DrawTick;
+        Span<double> stamps = stackalloc double[4];
+        UInt128 drawn = UInt128.Zero;
+        bool packed = false;
+
+        for (int index = 0; index < _statedPoses.Count && index < 128; index++)
+        {
+            StatedPose pose = _statedPoses[index];
+            ClothPiece piece = _pieces[index];
+            int row = -1;
+            for (int candidate = 0; candidate < rows; candidate++)
+            {
+                HostBridge.GuestClothPiece stated_row = _statedRows[candidate];
+                if (stated_row.Model == pose.Model
+                    && Engine_ClothStated.Record(stated_row.Skinned, stated_row.Slot, piece.RigidRecords) == piece.Record)
+                {
+                    row = candidate;
+                    break;
+                }
+            }
+            if (row < 0)
+            {
+                if (!_unjoinedLogged && rows > 0)
+                {
+                    _unjoinedLogged = true;
+                    GD.Print($"[cloth] {piece.ModelPath}: record {piece.Record} has no row among the guest's {rows} stated piece(s)");
+                }
+                pose.Drawn = false;
+                continue;
+            }
+
+            HostBridge.GuestClothPiece stated = _statedRows[row];
+            // A failed fetch keeps the previous publish, which is drawn while the guest still draws
+            // the piece.
+            if ((stated.Key != pose.Key || stated.Sequence != pose.Sequence) && stated.Drawn)
+                Fetch(pose, in stated);
+            pose.Drawn = stated.Drawn && pose.PoseCount > 0;
+            if (!pose.Drawn)
+                continue;
+            drawn |= UInt128.One << index;
+
+            for (int slot = 0; slot < pose.PoseCount; slot++)
+                stamps[slot] = pose.Frames[slot];
+            var (older, newer, fraction) = Engine_ClothStated.Locate(stamps[..pose.PoseCount], draw_tick);
+            if (older == pose.Older && newer == pose.Newer && fraction == pose.Fraction)
+                continue;
+            pose.Older = older;
+            pose.Newer = newer;
+            pose.Fraction = fraction;
+            (pose.Min, pose.Max) = Engine_ClothStated.Blend(pose.Poses[older], pose.Poses[newer], fraction,
+                piece.Asset.VertexCount, pose.Positions, pose.Normals, pose.Tangents);
+            _patch!.Pack(index, pose.Positions, pose.Normals, pose.Tangents);
+            packed = true;
+        }
+
+        bool shown_changed = drawn != _statedDrawn;
+        _statedDrawn = drawn;
+        if (packed)
+        {
+            _patch!.Upload();
+            ApplyStatedBounds();
+        }
+        if (packed || shown_changed)
+            SyncCollapse();
+        Visible = drawn != UInt128.Zero && parent.IsVisibleInTree();
+        if (drawn != UInt128.Zero && !_statedLogged)
+        {
+            _statedLogged = true;
+            GD.Print($"[cloth] {parent.Name}: drawing {PopCount(drawn)} of {_statedPoses.Count} stated piece(s)");
+        }
     }
 
     /// <summary>
