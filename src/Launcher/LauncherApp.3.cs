@@ -339,18 +339,16 @@ public partial class LauncherApp : Control
                 states[t] = GameLaunchDock.EvaluateCardState(
                     title: t,
                     assetsExist: assetsExist,
-                    runtimeExists: runtimeExists,
-                    needsGameCodeBuild: needsBuild,
-                    updateDisplayVersion: displayVersion,
-                    anyInstalledBuild: hasInstalledBuild,
-                    androidHandoffPending: false,
-                    androidInstallOk: false,
-                    updateInProgress: updateInProgress,
-                    updateProgressLabel: updateProgressLabel,
+                    titleRuntimeExists: runtimeExists,
+                    needsBuild: needsBuild,
+                    needsBuildReason: displayVersion,
+                    installedBuildExists: hasInstalledBuild,
+                    downloadInProgress: updateInProgress,
+                    downloadLabel: updateProgressLabel,
                     gameRunning: gameRunning,
-                    runningTitle: _launch.RunningTitle,
+                    runningGameTitle: _launch.RunningTitle,
                     pipelineRunning: pipelineRunning,
-                    pipelineActiveTitle: _pipeline.ActiveTitle,
+                    pipelineTitle: _pipeline.ActiveTitle,
                     pipelineLabel: phaseLabel,
                     pipelineStatus: phaseStatus,
                     pipelineFraction: pipelineFraction);
@@ -367,10 +365,10 @@ public partial class LauncherApp : Control
             var ctrl = _pipeline.Control;
             _launchDock.UpdateStates(
                 states,
-                stripBusy: stripBusy,
-                stripLabel: stripLabel,
-                stripFraction: stripFrac,
-                buildUiVisible: ctrl != null,
+                showPipelineStrip: stripBusy,
+                pipelineSummary: stripLabel,
+                pipelineFraction: stripFrac,
+                showBuildControls: ctrl != null,
                 isPaused: ctrl?.IsPaused == true,
                 isStopping: ctrl?.IsStopping == true);
             if (stripBusy != _lastPipelineStripVisible)
