@@ -553,10 +553,10 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, Peldelix.Game.IGameTit
 	/// tinted by the guest's reticule colour each refresh.
 	/// </summary>
 	static readonly Engine_HudReticule.Style ReticuleLook = new(
-		Wedges: 4, Divergence: 18, Radius: 8, CellWidth: 12, CellHeight: 12,
-		Spreads: [0f, 0.7853982f],
-		Alpha: 0.8f,
-		Texture: (uint mode) => mode == 0 ? "art\\gui\\persistant\\targeta.tex"
+		Petals: 4, RadiusSpan: 18, RadiusBase: 8, SizeSpan: 12, SizeBase: 12,
+		Phase: [0f, 0.7853982f],
+		Clamp: 0.8f,
+		ArtFor: (uint mode) => mode == 0 ? "art\\gui\\persistant\\targeta.tex"
 			: mode <= 2 ? "art\\gui\\persistant\\targetb.tex"
 			: "art\\gui\\persistant\\target.tex");
 
@@ -775,7 +775,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, Peldelix.Game.IGameTit
 		return Engine_UiGuiText.Resolve(scope.table.FieldText(field, fallback), _presentation?.Strings);
 	}
 
-	private void AskMovie(Engine_UiModel.GuiNativeCall call, bool gendered, bool localised, bool sound)
+	private void PlayMovie(Engine_UiModel.GuiNativeCall call, bool gendered, bool localised, bool sound)
 	{
 		// A movie with an empty name is dropped before it is stated or logged.
 		string movie = call.Argument(0).Text;
@@ -798,7 +798,19 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, Peldelix.Game.IGameTit
 		return Engine_UiGuiText.Resolve(scope.call.Argument(index).Text, _presentation?.Strings);
 	}
 
-	private void StateHudFade(Engine_UiModel.GuiNativeCall call, int slide)
+	/// <summary>
+	/// What the helpers above read from their callers by ref: the guest's root box, the pressed
+	/// book and canvas point, a call's argument table, and the call itself.
+	/// </summary>
+	struct SlowDialScope { public float guestWidth, guestHeight; }
+
+	struct PointerScope { public Engine_UiOwnedBook book; public Vector2 at; }
+
+	struct FieldScope { public Engine_UiModel.GuiNativeArgument table; }
+
+	struct CallScope { public Engine_UiModel.GuiNativeCall call; }
+
+	private void FadeElement(Engine_UiModel.GuiNativeCall call, int slide)
 	{
 		// An empty key is ignored. Other keys are hashed with FNV-1, so the same text always
 		// addresses the same fade entry. Nothing happens while _hud is null.
