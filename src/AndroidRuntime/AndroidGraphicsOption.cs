@@ -4,6 +4,6 @@ namespace Peldelix.AndroidRuntime;
 /// </summary>
 public sealed record AndroidGraphicsOption(string Key, string Name, AndroidGraphicsImpact Impact, string About, string[] Steps, Func<double, string> Show)
 {
-    public IReadOnlyList<(string Button, string[] Steps)> Linked { get; init; } = Array.Empty<(string, string[])>();
+    public IReadOnlyList<(string Key, string[] Values)> Linked { get; init; } = Array.Empty<(string, string[])>();
     public string? Needs { get; init; }
 }

@@ -88,7 +88,7 @@ public static class AndroidLogBundle
 
         try
         {
-            string downloads = OS.GetSystemDir(OS.SystemDir.Downloads, shared: true);
+            string downloads = OS.GetSystemDir(OS.SystemDir.Downloads, sharedStorage: true);
             if (string.IsNullOrWhiteSpace(downloads))
                 return noun + " not saved: this phone has no Download folder.";
 

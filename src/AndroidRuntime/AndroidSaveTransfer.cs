@@ -194,7 +194,7 @@ public static class AndroidSaveTransfer
             var source_ = Path.Combine(work, "profile");
             if (inspection.Legacy)
                 SaveMigration.MigrateInto(source_, [new SaveMigration.Source(staging,
-                    "imported", true, Fable2.TitleId, false)],
+                    "imported", true, Engine_Title.Fable2.TitleId, false)],
                     saveRoot, DateTime.Now);
 
             // Only a save that holds more than the launcher's own files is

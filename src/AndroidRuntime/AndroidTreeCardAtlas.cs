@@ -21,6 +21,8 @@ public partial class AndroidTreeCardAtlas : CompositorEffect
 	const int MipmapRegions = 4;
 	const int MosaicMip = 128;
 	const int MosaicColumns = 8;
+	// AndroidTreeCards reads the mosaic under these names.
+	public const int Columns = MosaicColumns, CellSize = MosaicMip;
 
 	public Texture2Drd Texture { get; } = new();
 
