@@ -385,8 +385,8 @@ public static class CoopHeroKit
             DogTricks: [.. save.DogTricks.ConvertAll(id => RecordName?.Invoke(id) ?? string.Empty).FindAll(trick => trick.Length != 0)],
             DogWorn: [.. save.DogWorn],
             DogName: save.DogName,
-            WornDyes: [.. save.WornDyes.ConvertAll(dye => new Fable2Bridge.WornDye(dye.Slot, SlotOf(dye.Head), SlotOf(dye.Tail)))],
-            Scars: [.. save.Scars.ConvertAll(scar => new Fable2Bridge.Scar(scar.Slot, scar.Record, scar.Decal))]);
+            WornDyes: [.. save.WornDyes.ConvertAll(dye => new Fable2Bridge.WornDye(dye.Item, SlotOf(dye.Primary), SlotOf(dye.Secondary)))],
+            Scars: [.. save.Scars.ConvertAll(scar => new Fable2Bridge.Scar(scar.Item, scar.Scar, scar.Permanent))]);
         GD.Print(
             $"[coop-kit] chosen save '{name}' read: {save.Worn.Count} worn, {save.Inventory.Count} inventory record(s), melee '{Name(save.Melee)}' (0x{save.Melee:X8}), " +
             $"ranged '{Name(save.Ranged)}' (0x{save.Ranged:X8}), " +
