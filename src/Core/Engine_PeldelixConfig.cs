@@ -330,7 +330,7 @@ namespace Peldelix.Core
             return parsed;
         }
 
-        public static bool Bool(IReadOnlyDictionary<string, string> values, string key, bool defaultValue = false)
+        public static bool Bool(this IReadOnlyDictionary<string, string> values, string key, bool defaultValue = false)
         {
             if (!values.TryGetValue(key, out var raw))
                 return defaultValue;
@@ -343,7 +343,7 @@ namespace Peldelix.Core
             return defaultValue;
         }
 
-        public static string String(IReadOnlyDictionary<string, string> values, string key, string fallback)
+        public static string String(this IReadOnlyDictionary<string, string> values, string key, string fallback)
         {
             // A value that is only whitespace or quotes gives the fallback.
             if (!values.TryGetValue(key, out var raw) || raw.Trim().Trim('"').Length <= 0)

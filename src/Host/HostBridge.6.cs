@@ -128,7 +128,7 @@ namespace Peldelix.Host
                 PeldelixHostTraceGpuPasses(packedNames, nameStride, cpuTimes, gpuNs, (uint)count);
         }
 
-        public static (uint Start, uint Size, uint Link, uint Region)? HeapLookup(uint addr) =>
+        public static (uint HeapBase, uint HeapSize, uint PageSize, uint Protect)? HeapLookup(uint addr) =>
             TryGetAbiVersion() is null || !IsGuestUp
             ? null
             : (PeldelixHostHeapLookup(addr, out uint start, out uint size,
