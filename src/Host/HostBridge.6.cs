@@ -87,7 +87,7 @@ namespace Peldelix.Host
             catch (EntryPointNotFoundException e) { WatchdogMissing(e); }
         }
 
-        public static (uint Frame, string Phase, double StalledMs, bool Fired)? HangReport()
+        public static (uint Count, string LastPath, double LastStallSeconds, bool Stalled)? HangReport()
         {
             if (!WatchdogReady)
                 return null;
@@ -198,7 +198,7 @@ namespace Peldelix.Host
             catch (EntryPointNotFoundException) { return null; }
         }
 
-        public static (ulong Id, uint Kind, ulong Result, string? Message)? DebugCallResult()
+        public static (ulong Seq, uint Addr, ulong R3, string? Note)? DebugCallResult()
         {
             if (TryGetAbiVersion() is null)
                 return null;
