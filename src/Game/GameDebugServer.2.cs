@@ -200,7 +200,8 @@ public partial class GameDebugServer : Node
                     string wantName = root.TryGetProperty("match", out JsonElement mEl) ? mEl.GetString() ?? string.Empty : string.Empty;
                     string wantType = root.TryGetProperty("type", out JsonElement tEl) ? tEl.GetString() ?? string.Empty : string.Empty;
                     var objects = new List<Dictionary<string, object?>>();
-                    foreach (HostBridge.KernelObjectInfo obj in HostBridge.GetKernelObjects(out uint total))
+                    var kernelObjects = HostBridge.GetKernelObjects(out uint total);
+                    foreach (HostBridge.KernelObjectInfo obj in kernelObjects)
                     {
                         string typeName = obj.Type < KernelObjectTypes.Length ? KernelObjectTypes[obj.Type] : $"{obj.Type}";
                         if (wantType.Length != 0 && !typeName.Equals(wantType, StringComparison.OrdinalIgnoreCase))
@@ -499,7 +500,8 @@ public partial class GameDebugServer : Node
                         HostBridge.PostModCommand(line);
                         return Ok(new Dictionary<string, object?> { ["posted"] = line });
                     }
-                    Peldelix.Mods.ModHostQueries.Ask("time_of_day", string.Empty, value => _lastTimeOfDay = value);
+                    Peldelix.Mods.ModHostQueries.Ask("time_of_day", string.Empty, value => _lastTimeOfDay =
+                        value.TryGetValue("hours", out object? hours) && hours is not null ? Convert.ToDouble(hours) : null);
                     return Ok(new Dictionary<string, object?> { ["hours"] = _lastTimeOfDay });
                 }
             case "call-result":
@@ -1096,10 +1098,10 @@ public partial class GameDebugServer : Node
                 {
                     GetViewport().AnisotropicFilteringLevel = (int)anisoEl.GetInt32() switch
                     {
-                        >= 16 => Viewport.AnisotropicFiltering.Anisotropic16X,
-                        >= 8 => Viewport.AnisotropicFiltering.Anisotropic8X,
-                        >= 4 => Viewport.AnisotropicFiltering.Anisotropic4X,
-                        >= 2 => Viewport.AnisotropicFiltering.Anisotropic2X,
+                        >= 16 => Viewport.AnisotropicFiltering.Anisotropy16X,
+                        >= 8 => Viewport.AnisotropicFiltering.Anisotropy8X,
+                        >= 4 => Viewport.AnisotropicFiltering.Anisotropy4X,
+                        >= 2 => Viewport.AnisotropicFiltering.Anisotropy2X,
                         _ => Viewport.AnisotropicFiltering.Disabled,
                     };
                 }

@@ -9,7 +9,6 @@ using Peldelix.Gdb;
 using Peldelix.Host;
 using Peldelix.Models;
 using Peldelix.Textures;
-using Peldelix.Vfs;
 
 namespace Peldelix.Game;
 
@@ -423,7 +422,8 @@ public partial class GameEntities : Node3D
     report["morph"] = morphs;
 
     var partMorphs = new List<string>();
-    foreach (var partMorph in HostBridge.GetEntityPartMorphs(address, out var generation)) {
+    var entityPartMorphs = HostBridge.GetEntityPartMorphs(address, out var generation);
+    foreach (var partMorph in entityPartMorphs) {
       var targets = new List<string>();
       foreach (var (model, weight) in partMorph.Targets)
         targets.Add($"{model:X8}@{weight:0.000}");
