@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text;
 using Peldelix.Ui;
-using Peldelix.Ui.Engine_UiModel;
+using static Peldelix.Ui.Engine_UiModel;
 
 namespace Peldelix.Titles.Fable3;
 

@@ -1,6 +1,6 @@
 using System.Globalization;
 using Peldelix.Ui;
-using Peldelix.Ui.Engine_UiModel;
+using static Peldelix.Ui.Engine_UiModel;
 
 namespace Peldelix.Titles.Fable3;
 

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using Peldelix.Ui.Engine_UiBindings;
-using Peldelix.Ui.Engine_UiModel;
+using static Peldelix.Ui.Engine_UiBindings;
+using static Peldelix.Ui.Engine_UiModel;
 
 namespace Peldelix.Titles.Fable3;
 

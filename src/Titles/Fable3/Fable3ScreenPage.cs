@@ -13,12 +13,12 @@ namespace Peldelix.Titles.Fable3;
 /// <param name="Query">The open query box, if any.</param>
 public readonly record struct Fable3ScreenPage(
     string Title,
-    System.Collections.Generic.IReadOnlyList<Row> Rows,
+    System.Collections.Generic.IReadOnlyList<Fable3ScreenPage.Row> Rows,
     int Selected,
     string Description,
-    System.Collections.Generic.IReadOnlyList<Prompt> Prompts,
+    System.Collections.Generic.IReadOnlyList<Fable3ScreenPage.Prompt> Prompts,
     bool Cursor,
-    QueryBox? Query = null)
+    Fable3ScreenPage.QueryBox? Query = null)
 {
     /// <summary>
     /// The closed page: no heading, rows, selection, prompts or cursor.

@@ -144,7 +144,7 @@ public sealed class Fable3Title : Engine_TitleGame
     private CanvasItem? _hud;
     private CanvasItem? _statedScreen;
 
-    public override System.Nullable<(string Package, string AssetsBank)> PackedShaderBanks =>
+    public override (string Normal, string VertexShader)? PackedShaderBanks =>
         ("shaders/shaders.sbk", "shaders/shadersrelease.sbk");
 
     public override void OnAssetsMounted(BnkFileSystem mounted) => Fable3CoreLua.Attach(mounted);

@@ -33,5 +33,5 @@ public sealed class Fable3UiSource : Engine_UiSource
     public override void SetAchievementUnlocks(uint[] ids, ulong[] unlockFiletimes) => HostBridge.SetAchievementUnlocks(ids, unlockFiletimes);
     public override uint GetAchievementsUiRequests() => HostBridge.GetAchievementsUiRequests();
     public override System.Collections.Generic.List<Engine_UiModel.GuiNativeCall> TakeGuiNativeCalls() => HostBridge.TakeGuiNativeCalls();
-    public override (ulong seq, uint tickCount, uint callbackCount) GuiNativeCounters() => HostBridge.GuiNativeCounters();
+    public override (ulong Calls, uint Ids, uint Bytes) GuiNativeCounters() => HostBridge.GuiNativeCounters();
 }
