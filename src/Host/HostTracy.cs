@@ -19,7 +19,7 @@ public static partial class HostTracy
     /// <summary>
     /// Native bridge sentinel for work recorded on another process' thread.
     /// </summary>
-    public const ulong ContextSwitchesOtherProcesses = uint.MaxValue - 1;
+    public const ulong OtherProcessThread = uint.MaxValue - 1;
     /// <summary>
     /// Requested guest sample frequency.
     /// </summary>
