@@ -77,15 +77,15 @@ public partial class Engine_ModernMist : Node3D
                 (drawn.Remap.W * drawn.Motion.Y) + (seconds * drawn.Motion.Z));
 
             dst[written++] = new Engine_VolumetricLightShafts.MistVolumeSnapshot(
-                MinCorner: corner0,
+                Min: corner0,
                 Extinction: drawn.Extinction,
-                MaxCorner: corner1,
-                SurfaceOffset: drawn.Flatten,
-                AlbedoTimesWeight: new Vector3(
+                Max: corner1,
+                Flatten: drawn.Flatten,
+                LinearAlbedo: new Vector3(
                     MathF.Max(drawn.Albedo.X, 0f),
                     MathF.Max(drawn.Albedo.Y, 0f),
                     MathF.Max(drawn.Albedo.Z, 0f)),
-                Remap352: remap);
+                NoiseScaleOffset: remap);
         }
 
         return written;

@@ -4,14 +4,34 @@ using System.Text.Json;
 namespace Peldelix.Level;
 
 /// <summary>
-/// The sky's costs (sky_radiance_lean): whether the sky's reflection map is kept lean. Only what
-/// the debug channel's render op calls stands here so far: reading its request, and the switch
-/// it flips live.
+/// The sky's costs (sky_radiance_lean): whether the sky's reflection map is kept lean, the
+/// debug channel's request reader and the switch it flips live.
 /// </summary>
 public static class Engine_SkyCosts
 {
     /// <summary>Whether the sky's reflection map is kept at its smallest size.</summary>
     public static bool RadianceLean { get; set; }
+
+    /// <summary>
+    /// Whether the lean map is held: lean is asked for and the game's own (classic) lighting draws,
+    /// under which nothing samples the sky's reflection map. Where something does sample it the
+    /// map keeps its size.
+    /// </summary>
+    public static bool LeanRadianceState
+    {
+        get
+        {
+            bool classic = Peldelix.Models.Engine_ClassicMaterial.Active;
+            LastInputs = $"lean={RadianceLean}, classic={classic}";
+            return RadianceLean && classic;
+        }
+    }
+
+    /// <summary>The inputs the last <see cref="LeanRadianceState"/> read was decided on.</summary>
+    public static string LastInputs { get; private set; } = string.Empty;
+
+    /// <summary>True only while the lean map is held, so nothing is known to read the radiance.</summary>
+    public static bool RadianceKnownUnread => LeanRadianceState;
 
     /// <summary>
     /// A boolean property of a request, or null when the request does not name it.
