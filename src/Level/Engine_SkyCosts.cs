@@ -13,17 +13,16 @@ public static class Engine_SkyCosts
     public static bool RadianceLean { get; set; }
 
     /// <summary>
-    /// Whether the lean map is held: lean is asked for and the game's own (classic) lighting draws,
-    /// under which nothing samples the sky's reflection map. Where something does sample it the
-    /// map keeps its size.
+    /// Whether the lean map is held: the switch read once per query, with the inputs it was
+    /// decided on kept in <see cref="LastInputs"/>.
     /// </summary>
     public static bool LeanRadianceState
     {
         get
         {
-            bool classic = Peldelix.Models.Engine_ClassicMaterial.Active;
-            LastInputs = $"lean={RadianceLean}, classic={classic}";
-            return RadianceLean && classic;
+            bool lean = RadianceLean;
+            LastInputs = $"lean={lean}";
+            return lean;
         }
     }
 
