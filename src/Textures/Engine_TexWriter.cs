@@ -46,7 +46,7 @@ public static class Engine_TexWriter
     /// </summary>
     public static bool TryWrite(byte[] rgba, int width, int height, TexSurfaceFormat format, out byte[] tex, out string error)
     {
-        tex = Array.Empty<byte>();
+        tex = System.Array.Empty<byte>();
         error = string.Empty;
         if (width <= 0 || height <= 0 || rgba.Length < width * height * 4)
         {
