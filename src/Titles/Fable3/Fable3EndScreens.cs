@@ -20,15 +20,15 @@ public static class Fable3EndScreens
     /// <summary>The epilogue document's def groups.</summary>
     public static readonly Engine_HudLayout.GroupSubtree[] EpilogueGroups =
     [
-        new("elements", "Epilogue"),
-        new("Buttons", "EpilogueButtons")
+        new("elements", "Epilogue", null, 0),
+        new("Buttons", "EpilogueButtons", null, 0)
     ];
 
     /// <summary>The credits document's def groups: text, logos and the fade overlay.</summary>
     public static readonly Engine_HudLayout.GroupSubtree[] CreditsGroups =
     [
-        new("Text", "CreditsText"),
-        new("credits_logos", "CreditsLogos"),
+        new("Text", "CreditsText", null, 0),
+        new("credits_logos", "CreditsLogos", null, 0),
         new("Fade", "CreditsFade", null, 0.5f)
     ];
 

@@ -35,7 +35,7 @@ public static class Fable3Glyphs
             return suffix switch
             {
                 // The complete art is drawn in front of the base.
-                "complete" or "complete_pressed" => new(button, Engine_UiKeyGlyphs.GlyphLayer.Whole, Foreground: true),
+                "complete" or "complete_pressed" => new(button, Engine_UiKeyGlyphs.GlyphLayer.Whole),
                 "orb" => new(button, Engine_UiKeyGlyphs.GlyphLayer.Whole),
                 "rim" or "text" or "orbt" or "back" or "textb" or "stick" or "start" or "trigger"
                     => new(button, Engine_UiKeyGlyphs.GlyphLayer.Overlay),

@@ -527,7 +527,7 @@ public partial class Fable3GuiNatives : Node
                     int increment = (int)call.Argument(8).Number;
                     // Every adjuster opened here gets suffix 0 and no wrap-around, whatever the
                     // push carries.
-                    box = Boxes.Adjuster(text, value, minimum, maximum, increment, suffix: 0, wrapAround: false);
+                    box = Boxes.Adjuster(text, minimum, maximum, increment, value, type: 0, showSign: false);
                     break;
                 }
             case "quest":

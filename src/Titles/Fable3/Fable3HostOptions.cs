@@ -135,7 +135,7 @@ public partial class Fable3HostOptions : Fable3ListScreen
         if (Engine_UiHostOptionsPage.Current is not { } page)
         {
             // X in the guest's Game Settings opens the settings hub.
-            if ((pressed & GameInput.PadButton.X) != 0 && Fable3Options.OffersControls)
+            if ((pressed & GameInput.PadX) != 0 && Fable3Options.OffersControls)
             {
                 // A page opened from the guest starts with nothing under it, so leaving it closes
                 // the menu.
@@ -172,12 +172,12 @@ public partial class Fable3HostOptions : Fable3ListScreen
             new("A", page is Fable3SettingsHub ? "Open" : "Save"),
             new("B", "Back"),
         ];
-        return new Fable3ScreenPage(page.Title, rows, selected: _cursor, prompts: prompts, scroll: true);
+        return new Fable3ScreenPage(page.Title, rows, _cursor, string.Empty, prompts, Cursor: true);
     }
 
     private void Drive(Engine_UiHostOptionsPage page, uint pressed, uint down, double delta)
     {
-        if ((pressed & GameInput.PadButton.A) != 0)
+        if ((pressed & GameInput.PadA) != 0)
         {
             // A failed commit keeps the page open with its values. Rows past the read values are
             // passed as 0.
@@ -189,7 +189,7 @@ public partial class Fable3HostOptions : Fable3ListScreen
             }
             return;
         }
-        if ((pressed & GameInput.PadButton.B) != 0)
+        if ((pressed & GameInput.PadB) != 0)
         {
             GD($"'{page.Title}' left unsaved");
             Leave();
@@ -199,12 +199,12 @@ public partial class Fable3HostOptions : Fable3ListScreen
         var pad = GameInput.Pad0;
         // Positive LeftY is up, which moves the cursor back. The first direction tested wins when
         // both are held.
-        var vertical = (down & GameInput.PadButton.DPadUp) != 0 || pad.LeftY > StickDeadZone
+        var vertical = (down & GameInput.PadUp) != 0 || pad.LeftY > StickDeadZone
             ? -1
-            : (down & GameInput.PadButton.DPadDown) != 0 || pad.LeftY < -StickDeadZone ? 1 : 0;
-        var steps = (down & GameInput.PadButton.DPadLeft) != 0 || pad.LeftX < -StickDeadZone
+            : (down & GameInput.PadDown) != 0 || pad.LeftY < -StickDeadZone ? 1 : 0;
+        var steps = (down & GameInput.PadLeft) != 0 || pad.LeftX < -StickDeadZone
             ? -1
-            : (down & GameInput.PadButton.DPadRight) != 0 || pad.LeftX > StickDeadZone ? 1 : 0;
+            : (down & GameInput.PadRight) != 0 || pad.LeftX > StickDeadZone ? 1 : 0;
 
         // Vertical is doubled so that up (-2) and left (-1) count as different held steps.
         // Vertical beats horizontal when both are held.

@@ -162,17 +162,17 @@ public sealed class Fable3Input : GameTitleInput
         // HoldUntilReleased therefore waits for the first publish that gets past them, and _held
         // is not narrowed while they return.
         if (Fable3Boxes.FollowModWheel(ModPlayer(pad), ref guest, WorldHasInput))
-            return new(new(pad, connected), guest.Buttons, 0, 0);
+            return new(new(pad, connected, 0u, 0u, 0u, 0, 0, 0, 0), guest.Buttons, 0, 0);
 
         // An open mod screen in game owns the pad; only bit 4 passes through.
         if (Peldelix.Mods.ModScreen.Owned && HostBridge.IsInGame)
-            return new(new(pad, connected, guest.Buttons & 16u),
+            return new(new(pad, connected, guest.Buttons & 16u, 0u, 0u, 0, 0, 0, 0),
                 guest.Buttons, 0, 0);
 
         // While any of these overlays is up the pad publishes nothing. Buttons held then are
         // masked only if a hold was already pending.
         if (Fable3Keyboard.IsOpen || Fable3HostOptions.IsOpen || Fable3Boxes.PeldelixUp || Fable3Boxes.ModMenuUp)
-            return new(new(pad, connected), guest.Buttons, 0, 0);
+            return new(new(pad, connected, 0u, 0u, 0u, 0, 0, 0, 0), guest.Buttons, 0, 0);
 
         // The hold (HoldUntilReleased): buttons down when it began stay masked until they come up.
         if (_holdNext[pad]) {

@@ -73,7 +73,7 @@ public abstract partial class Fable3ListScreen : Fable3Canvas
 
     protected override void ThemeChanged()
     {
-        _view.Redress(Theme);
+        _view.Redress(Theme, null, null, null);
         // Forces the next frame to rebuild the menu items against the new theme.
         _shown = string.Empty;
         QueueRedraw();

@@ -96,8 +96,8 @@ public static class Fable3LuaContracts {
         // Given even when the bar has never run, so a layer statement can come with no bar
         // statements.
         if (presentation.LayerOpacity is { } opacity) {
-            yield return new Fable3HudStatements.Statement("Layer", Opacity: opacity,
-                Refresh: presentation.LayerStamp);
+            yield return new Fable3HudStatements.Statement("Layer", null, opacity, null, null,
+                presentation.LayerStamp);
         }
 
         var bar = presentation.Bar;
@@ -109,14 +109,14 @@ public static class Fable3LuaContracts {
         }
 
         if (bar.BarSlide is { } slide) {
-            yield return new Fable3HudStatements.Statement("Layer.Bar", Index: slide,
-                Refresh: stamp);
+            yield return new Fable3HudStatements.Statement("Layer.Bar", slide, null, null, null,
+                stamp);
         }
 
         if (bar.Background is { } background &&
             slideNamed("Layer.Bar.Elements.HitHighlights", background) is { } frame) {
-            yield return new Fable3HudStatements.Statement("Layer.Bar.Elements.HitHighlights", Index: frame,
-                Refresh: stamp);
+            yield return new Fable3HudStatements.Statement("Layer.Bar.Elements.HitHighlights", frame, null, null, null,
+                stamp);
         }
 
         // Every button, every redraw, in its declaration order. An element
@@ -132,8 +132,8 @@ public static class Fable3LuaContracts {
             var path = "Layer.Bar.Elements.Buttons." + Fable3MiniGameBar.TemplateName(element.Colour);
 
             if (element.Opacity is { } alpha) {
-                yield return new Fable3HudStatements.Statement(path, Opacity: alpha,
-                    Refresh: stamp);
+                yield return new Fable3HudStatements.Statement(path, null, alpha, null, null,
+                    stamp);
             }
         }
     }

@@ -112,7 +112,7 @@ public partial class Fable3Options : Fable3ListScreen
         }
 
         // A question is only shown while the query word is nonzero.
-        var query = words[QueryWord] == 0 ? null : Query(words[0]);
+        var query = words[Fable3OptionsState.QueryWord] == 0 ? null : Query(words[0]);
 
         OffersControls = (query == null
             && snapshot.Page is 3 or 4);

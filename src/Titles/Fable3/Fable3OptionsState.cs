@@ -106,7 +106,7 @@ public static class Fable3OptionsState
         }
         var snapshot = Fable3OptionsModel.Parse(model, new[] { gamma, music, sfx, voice });
         // Words too short to hold the load word count as loading through the game.
-        snapshot.CanLoad = words.Length <= CanLoadWord || words[CanLoadWord] != 0;
+        snapshot = snapshot with { CanLoad = words.Length <= CanLoadWord || words[CanLoadWord] != 0 };
         return snapshot;
     }
 }

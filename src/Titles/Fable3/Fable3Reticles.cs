@@ -26,15 +26,15 @@ namespace Peldelix.Titles.Fable3
         static readonly uint[] Words = new uint[2];
 
         public static readonly Engine_HudReticule.Style Look = new Engine_HudReticule.Style(
-            Family: 1,
-            TimePhase: 0f,
-            TimeAmp: 0f,
-            Extent: 8f,
-            ScaleExtent: 8f,
-            FadeRadius: new float[] { 0f, 0f },
-            Pulse: null,
+            Petals: 1,
+            RadiusSpan: 0f,
+            RadiusBase: 0f,
+            SizeSpan: 8f,
+            SizeBase: 8f,
+            Phase: new float[] { 0f, 0f },
+            Clamp: null,
             // modes 0..2: the "-a" art; the rest: the plain art
-            ArtPath: static mode => mode <= 2 ? "art\\gui\\persistant\\targeta.tex" : "art\\gui\\persistant\\target.tex");
+            ArtFor: static mode => mode <= 2 ? "art\\gui\\persistant\\targeta.tex" : "art\\gui\\persistant\\target.tex");
 
         [DllImport("peldelix_hostbridge", EntryPoint = "PeldelixHostGetFable3Reticle")]
         static extern uint PeldelixHostGetFable3Reticle(

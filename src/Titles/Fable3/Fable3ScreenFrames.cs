@@ -72,7 +72,7 @@ namespace Peldelix.Titles.Fable3
                         $"Frame_{frame.Document}",
                         Anchor.Centre, 0, false, frame.Parent, true);
                 yield return new Fable3HudDocument(frame.Document, artwork,
-                    claimArt: false, retained: true);
+                    layouts: false, groupsOnly: true);
             }
         }
 
@@ -130,10 +130,10 @@ namespace Peldelix.Titles.Fable3
             }
 
             // Scene is always stated at slide 1 alongside the owner's slide.
-            yield return new Fable3HudStatements.Statement("Scene", 1,
-                ForceTexture: _stamp);
+            yield return new Fable3HudStatements.Statement("Scene", 1, null, null, null,
+                _stamp);
             yield return new Fable3HudStatements.Statement(
-                frame.SlideOwner, slide, ForceTexture: _stamp);
+                frame.SlideOwner, slide, null, null, null, _stamp);
         }
 
         public static void Gate(Fable3HudDocument document)
