@@ -251,7 +251,8 @@ public partial class GameWindow : Node
         {
             return;
         }
-        if (!DisplayServer.HasFeature(DisplayServer.Feature.HdrOutput))
+        // HDR output is called by name: the 4.6 API has no such members, so an engine without them draws SDR.
+        if (!ClassDB.ClassHasMethod("DisplayServer", "window_is_hdr_output_enabled"))
         {
             GD.Print("[game] hdr: this display server has no HDR output; drawing SDR");
             return;
@@ -259,16 +260,22 @@ public partial class GameWindow : Node
         // A value of 0 or less leaves the display's own luminance untouched.
         if (settings.HdrReferenceNits > 0)
         {
-            DisplayServer.WindowSetHdrOutputReferenceLuminance(settings.HdrReferenceNits);
+            DisplayServer.Singleton.Call("window_set_hdr_output_reference_luminance", settings.HdrReferenceNits);
         }
         if (settings.HdrPeakNits > 0)
         {
-            DisplayServer.WindowSetHdrOutputMaxLuminance(settings.HdrPeakNits);
+            DisplayServer.Singleton.Call("window_set_hdr_output_max_luminance", settings.HdrPeakNits);
         }
-        root.HdrOutputRequested = true;
-        root.OutputMaxLinearValueChanged += _ => FollowHeadroom(root, settings);
+        root.Set("hdr_output_requested", true);
+        root.Connect("output_max_linear_value_changed", Callable.From((float _) => FollowHeadroom(root, settings)));
         FollowHeadroom(root, settings);
     }
+
+    /// <summary>The window's output headroom; 1 where the engine has no HDR output.</summary>
+    private static float OutputMaxLinearValue(Godot.Window root) =>
+        root.HasMethod("get_output_max_linear_value")
+            ? root.Call("get_output_max_linear_value").AsSingle()
+            : 1f;
 
     /// <summary>
     /// The headroom follows the DISPLAY: publish it to the post effects and
@@ -277,11 +284,11 @@ public partial class GameWindow : Node
     private static void FollowHeadroom(Godot.Window root, GameWindowSettings settings)
     {
         // Clamped to 1 so an SDR or unknown display never pushes the headroom below plain white.
-        float headroom = Mathf.Max(root.GetOutputMaxLinearValue(), 1f);
+        float headroom = Mathf.Max(OutputMaxLinearValue(root), 1f);
         Engine_PostFxParams.OutputHeadroom = headroom;
         // The boost lifts the guest's AUTHORED emission above the clamp so
         // bloom has source light to spread instead of re-clipping at white.
-        bool hdrActive = DisplayServer.WindowIsHdrOutputEnabled()
+        bool hdrActive = DisplayServer.Singleton.Call("window_is_hdr_output_enabled").AsBool()
             && headroom > 1.001f;
         // Worked example: a headroom of 3.0 gives a boost of 1 + 0.375 × 2 = 1.75; SDR keeps it at
         // 1.
@@ -292,8 +299,8 @@ public partial class GameWindow : Node
         try { RenderingServer.GlobalShaderParameterSet("fable_emission_boost", boost); }
         catch { }
         GD.Print(hdrActive
-            ? $"[game] hdr: on, white {DisplayServer.WindowGetHdrOutputCurrentReferenceLuminance():0} nits, " +
-              $"peak {DisplayServer.WindowGetHdrOutputCurrentMaxLuminance():0} nits, " +
+            ? $"[game] hdr: on, white {DisplayServer.Singleton.Call("window_get_hdr_output_current_reference_luminance").AsSingle():0} nits, " +
+              $"peak {DisplayServer.Singleton.Call("window_get_hdr_output_current_max_luminance").AsSingle():0} nits, " +
               $"headroom {headroom:0.00}x, emission boost {boost:0.00}x"
             : "[game] hdr: requested, but HDR output is not active " +
               "(screen is SDR, or rendering driver does not support HDR output on this platform)");
@@ -417,7 +424,7 @@ public partial class GameWindow : Node
         // Unless the window draws HDR to a display with headroom, convert
         // these formats from linear to sRGB for the PNG.
         Godot.Window window = GetWindow();
-        if (window == null || !window.UseHdr2D || window.GetOutputMaxLinearValue() <= 1.001f)
+        if (window == null || !window.UseHdr2D || OutputMaxLinearValue(window) <= 1.001f)
         {
             Image.Format format = image.GetFormat();
             // These formats are treated as linear and converted, so the PNG looks like the screen.

@@ -341,6 +341,9 @@ public static class Engine_UiModel
         None = 0,
         Title = 1,
         MainMenu = 2,
+        /// <summary>The front-end loop runs with no screen active.</summary>
+        Looping = 3,
+        Unknown = 4,
     }
 
     public readonly record struct FrontEndModel(
