@@ -143,6 +143,13 @@ public static class Engine_UiKeyGlyphs
     /// <summary>Publishes the decoded pixels of <paramref name="texture"/>.</summary>
     public static void RegisterSourceImage(Texture2D texture, Image image) => _sourceImages.AddOrUpdate(texture, image);
 
+    /// <summary>Whether the glyphs read the pixels of the texture at <paramref name="virtualPath"/>: the pad atlas and the button art they redraw.</summary>
+    public static bool NeedsSourceImage(string virtualPath)
+    {
+        string path = virtualPath.Replace('\\', '/').ToLowerInvariant();
+        return path.EndsWith("art/gui/persistant/abyx.tex", StringComparison.Ordinal) || ArtFor(path) != null;
+    }
+
     /// <summary>The pixels behind a texture: the published image, else read back from the rendering server.</summary>
     private static Image SourceImageOf(Texture2D texture)
     {
