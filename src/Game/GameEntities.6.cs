@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using Peldelix.Animations;
+using Peldelix.Core;
 using Peldelix.Entities;
 using Peldelix.Host;
 using Peldelix.Level;
@@ -167,6 +169,22 @@ public partial class GameEntities : Node3D
             node.IsVisibleInTree() && _skeletons.TryGetValue(hero, out var rig) &&
             GodotObject.IsInstanceValid(rig.Node) &&
             _heroFeet.TryRead(rig.Node, node.GlobalPosition, out feet);
+    }
+
+    /// <summary>The world position of the hero's head bone, under the same checks as <see cref="TryHeroFeet"/>.</summary>
+    public bool TryHeroHeadPosition(out Vector3 head)
+    {
+        head = default;
+        uint hero = _principals.Item1;
+        if (hero == 0 || !IsInsideTree() || !IsVisibleInTree() ||
+            !_nodes.TryGetValue(hero, out var node) || !GodotObject.IsInstanceValid(node) ||
+            !node.IsVisibleInTree() || !_skeletons.TryGetValue(hero, out var rig) ||
+            !GodotObject.IsInstanceValid(rig.Node))
+            return false;
+        int bone = Engine_TitleGame.Active.Rig.Bone(rig.Node, Engine_TitleRig.RigRole.Head);
+        if (bone < 0) return false;
+        head = rig.Node.GlobalTransform * rig.Node.GetBoneGlobalPose(bone).Origin;
+        return true;
     }
 
     public List<string> DescribeLooks(Vector3 eye, int take)

@@ -380,6 +380,18 @@ public partial class GameEntities : Node3D
     }
 
     /// <summary>
+    /// A guest point on an entity, mapped from the entity's stated pose to its drawn one (see
+    /// <see cref="MapAttachedTargetTransform"/>); the plain converted point when it has no live node.
+    /// </summary>
+    public Vector3 WorldAnchorFor(uint address, Vector3 guest)
+    {
+        Vector3 anchor = GameWorld.GuestToGodot(guest);
+        return TryGetStatedAndDrawnTransform(address, out var stated, out var drawn)
+            ? MapAttachedTargetTransform(stated, drawn, new Transform3D(Basis.Identity, anchor)).Origin
+            : anchor;
+    }
+
+    /// <summary>
     /// The attached child's model path and whether it is furniture, memoized
     /// per child and re-resolved when its node, its mesh or the prop index
     /// version changes.
