@@ -221,4 +221,36 @@ public partial class GameEntities
         if (NodeFor(address) is not { } node) return null;
         return node.GetAabb().End.Y * node.GlobalTransform.Basis.Scale.Y;
     }
+
+    /// <summary>The mesh, world pose and visibility layers an entity is drawn with, for the decorate
+    /// ghost and picking; false when it has no live node in the tree or no mesh.</summary>
+    public bool TryDecorationGeometry(uint address, out Mesh mesh, out Transform3D pose, out uint layers)
+    {
+        if (NodeFor(address) is { Mesh: { } drawn } node && node.IsInsideTree())
+        {
+            mesh = drawn;
+            pose = node.GlobalTransform;
+            layers = node.Layers;
+            return true;
+        }
+        mesh = null;
+        pose = Transform3D.Identity;
+        layers = 0;
+        return false;
+    }
+
+    /// <summary>A building's interior child (see SyncInteriorMesh): its mesh and world pose.</summary>
+    public bool TryDecorationInterior(uint building, out Mesh mesh, out Transform3D transform)
+    {
+        if (_interiorNodes.TryGetValue(building, out var interior) && IsInstanceValid(interior)
+            && interior.IsInsideTree() && interior.Mesh is { } drawn)
+        {
+            mesh = drawn;
+            transform = interior.GlobalTransform;
+            return true;
+        }
+        mesh = null;
+        transform = Transform3D.Identity;
+        return false;
+    }
 }
