@@ -337,7 +337,7 @@ public sealed class Fable2Title : Engine_TitleGame
 
     public override bool IsFrontEndPresentation(string presentation) => Engine_UiFrontEndScreens.Is(presentation);
 
-    public override (bool Play, string Hold) FrontEndOpenGuard(Engine_FrontEndMenu menu, Engine_UiExpandableMenu.Item item)
+    public override (bool Yield, string? Reason) FrontEndOpenGuard(Engine_FrontEndMenu menu, Engine_UiExpandableMenu.Item item)
         => Fable2FrontEndRoot.OpenGuard(menu, item);
 
     /// <summary>
