@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using Peldelix.Core;
 using Peldelix.Launcher.Core;
 using Peldelix.Launcher.Xiso;
 using Xunit;
@@ -8,8 +9,8 @@ namespace Peldelix.Tests;
 
 /// <summary>
 /// Installing from a disc image and reading a title-update package, on small images the tests write.
-/// Neither image is one of the supported pressings: the ownership check (SupportedGame) sits in the
-/// callers and is not reached here.
+/// Neither image is one of the supported pressings: the ownership check (SupportedGame), which the
+/// installers apply before extracting, refuses both.
 /// </summary>
 public sealed class InstallTests : IDisposable
 {
@@ -50,7 +51,7 @@ public sealed class InstallTests : IDisposable
     /// <summary>
     /// Header at 0x10000 (sector 32), root table at sector 33, "data" table at 34, file bytes at 35 and 36.
     /// </summary>
-    private string WriteImage(string rootFirstName, byte[] readme, byte[] nested)
+    private string WriteImage(string rootFirstName, byte[] readme, byte[] nested, string readmeName = "readme.txt")
     {
         var image = new byte[37 * Sector];
         var magic = Encoding.ASCII.GetBytes("MICROSOFT*XBOX*MEDIA");
@@ -59,9 +60,9 @@ public sealed class InstallTests : IDisposable
         BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(0x10018), Sector);
         magic.CopyTo(image, 0x10000 + 2028);
 
-        // Root: rootFirstName (a directory) whose right child is readme.txt.
+        // Root: rootFirstName (a directory) whose right child is the readme.
         Table(new XisoEntry(rootFirstName, 34, Sector, true),
-              new XisoEntry("readme.txt", 35, (uint)readme.Length, false)).CopyTo(image, 33 * Sector);
+              new XisoEntry(readmeName, 35, (uint)readme.Length, false)).CopyTo(image, 33 * Sector);
         Table(new XisoEntry("level.bin", 36, (uint)nested.Length, false)).CopyTo(image, 34 * Sector);
         readme.CopyTo(image, 35 * Sector);
         nested.CopyTo(image, 36 * Sector);
@@ -87,6 +88,19 @@ public sealed class InstallTests : IDisposable
         Assert.Equal(readme, File.ReadAllBytes(Path.Combine(destination, "readme.txt")));
         Assert.Equal(nested, File.ReadAllBytes(Path.Combine(destination, "data", "level.bin")));
         Assert.Equal((2, 2), reports[^1]);
+    }
+
+    [Fact]
+    public void The_ownership_check_refuses_a_disc_that_is_not_a_supported_pressing()
+    {
+        var xex = WritePatch();
+        BinaryPrimitives.WriteUInt32BigEndian(xex.AsSpan(24), 0x00040006); // execution info: a base executable
+        var iso = WriteImage("data", xex, new byte[4], "default.xex");
+
+        Assert.True(XisoExtractor.TryReadRootFileHead(iso, "default.xex", 65536, out var head, out var error), error);
+        Assert.True(TitleUpdate.TryReadExecutable(head, out var executable, out error), error);
+        Assert.False(SupportedGame.IsExecutable(Engine_Title.Fable2, executable, out error));
+        Assert.Contains("is not Fable 2", error);
     }
 
     [Fact]
@@ -193,6 +207,15 @@ public sealed class InstallTests : IDisposable
         disc.Version = 5;
         disc.MediaId[0] ^= 1;
         Assert.False(update.AppliesTo(disc, out error));
+        Assert.Contains("different pressing", error);
+    }
+
+    [Fact]
+    public void The_ownership_check_refuses_a_title_update_for_another_pressing()
+    {
+        Assert.True(TitleUpdate.TryLoad(WritePackage(WritePatch(), Array.Empty<byte>()), out var update, out var error), error);
+
+        Assert.False(SupportedGame.IsTitleUpdate(Engine_Title.Fable2, update.Identity, out error));
         Assert.Contains("different pressing", error);
     }
 
