@@ -844,64 +844,7 @@ public partial class GameEntities : Node3D
         // The job is marked and counted before queuing, and the completion undoes both.
         _compositeJobs.Add(key);
         _inFlight++;
-        _retirementWorkers.TryQueue(() =>
-        {
-            ArrayMesh mesh = null;
-            Exception failure = null;
-            try
-            {
-                Func<string, List<(string Model, float Weight)>> statedFor = name =>
-                {
-                    // IndexOf finds the first matching path, so repeated paths share that entry's
-                    // targets.
-                    int index = paths.IndexOf(name);
-                    if (targets == null || index < 0)
-                    {
-                        return null;
-                    }
-
-                    return targets.TryGetValue((uint)hashes[index], out var list) ? list : null;
-                };
-                Dictionary<string, PreloadedPart> preloaded = PreloadParts(paths, statedFor);
-                mesh = Engine_CompositeMesh.Build(
-                    () => Engine_RenderingServer.Load(paths, hashes, layers,
-                                                      targets == null ? null : statedFor,
-                                                      preloaded.ToDictionary(
-                                                          entry => entry.Key,
-                                                          entry => entry.Value.Mesh,
-                                                          StringComparer.Ordinal),
-                                                      false, tan),
-                    "entity:" + key);
-            }
-            catch (Exception caught)
-            {
-                failure = caught;
-            }
-
-            // The result is applied through _completions rather than on the worker.
-            _retirementWorkers.TryPublish(() => _completions.Enqueue(() =>
-            {
-                // Bookkeeping is released before the device check, so _inFlight stays balanced
-                // even when the result is discarded.
-                _compositeJobs.Remove(key);
-                _inFlight--;
-                if (Engine_RdHealth.IsDeviceLost)
-                {
-                    return;
-                }
-
-                if (failure != null)
-                {
-                    GD.PushWarning(
-                        "[game-entities] composite build failed (" + failure.GetType().Name + "): " +
-                        failure.Message);
-                }
-                else if (mesh != null && mesh.GetSurfaceCount() != 0)
-                {
-                    _composed[key] = mesh;
-                }
-            }));
-        }, null);
+        _retirementWorkers.TryQueue(() => BuildCompositeMesh(key, paths, hashes, targets, tan, layers), null);
     }
 
     /// <summary>The mesh for a model hash: cached, already resident, or queued for a load.</summary>

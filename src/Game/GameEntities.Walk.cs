@@ -1,0 +1,334 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using Godot;
+using Peldelix.Core;
+using Peldelix.Entities;
+using Peldelix.Host;
+
+namespace Peldelix.Game;
+
+/// <summary>
+/// The per-frame entity walk: reads the guest's entities, creates, updates and parks their nodes,
+/// and times the walk by rows and sections.
+/// </summary>
+public partial class GameEntities
+{
+    // The period, in walks, at which a still entity's reading is checked again.
+    private const int ReconcileTicks = 30;
+
+    // The tag a parked building carries in the skip index.
+    private const int BuildingTag = 1;
+
+    private void entities_processBody(double delta)
+    {
+        long walkStart = Stopwatch.GetTimestamp();
+        // Work finished off the main thread is applied first, so the walk sees its meshes.
+        while (_completions.TryDequeue(out var completion)) completion();
+        if (_shuttingDown || !HostEntityWalk.TryTake(out var walk) || walk.Entities == null)
+        {
+            ApplyDrawn();
+            return;
+        }
+        _ticks++;
+        _timeSections = Engine_FramePhases.Enabled;
+        _stillTicksThisWalk = Math.Max(1, ReconcileTicks * StillReconcileScale);
+        _tickCompletedThisWalk = walk.AfterTick != walk.BeforeTick || walk.AfterTick == 0;
+        _farRigHz = FarRigPoseHz;
+        _farRigFromSeconds = _farRigToSeconds;
+        _farRigToSeconds = _guestWalkElapsed;
+        float walkDelta = (float)_guestWalkElapsed;
+        _guestWalkElapsed = 0;
+        if (HostBridge.IsInGame && HostBridge.WorldIsActive()) _walkedWhileWorldActive = true;
+        SampleSimClock();
+        ReadPoseViews();
+        BeginRowTiming();
+        _rigPropsHeld = 0;
+        _buildingsHeld = 0;
+        _reparked = 0;
+        _offscreenDeferredThisWalk = 0;
+        Array.Clear(_rigPropMiss);
+        _awaitingCreate = 0;
+        _createTicksThisFrame = 0;
+        uint hero = HostBridge.HeroEntityAddress();
+        _principals = (hero, hero, 0, 0, hero, 0, 0, 0);
+        var title = Engine_TitleGame.Active;
+        if (walk.Unknown != (uint)_lastUnknown)
+        {
+            _lastUnknown = (int)walk.Unknown;
+            _lastUnknownVtables = walk.UnknownVtables ?? Array.Empty<HostBridge.UnknownPlacement>();
+            var keys = new List<string>(_lastUnknownVtables.Length);
+            foreach (var unknown in _lastUnknownVtables) keys.Add(UnknownPlacementKey(unknown));
+            _unknownSignature = string.Join(",", keys);
+        }
+        // Batches turned off give their entities back to their own nodes.
+        if (!Engine_EntityBatches.Enabled && _batches != null) UnbatchAll();
+        _seen.Clear();
+        _attached.Clear();
+        _drawnRecords.Clear();
+        _drawnKeys.Clear();
+        if (SkipIndexEnabled) _skipIndex.BeginWalk();
+        Engine_EntityAppearance.BeginWalk();
+        long prologueTicks = Stopwatch.GetTimestamp() - walkStart;
+        long skipTicks = 0, clipTicks = 0;
+        int posed = 0, posedWritten = 0, pastPrologue = 0;
+        var createBudget = EntityCreateBudgetMs > 0
+            ? (long)(EntityCreateBudgetMs * Stopwatch.Frequency / 1000.0) : long.MaxValue;
+        long createSpent = 0;
+        int created = 0;
+        Transform3D toWorld = GlobalTransform;
+        ulong nowMs = Time.GetTicksMsec();
+
+        var entities = walk.Entities;
+        for (int row = 0; row < entities.Count; row++)
+        {
+            var entity = entities[row];
+            uint address = entity.Address;
+            if (address == 0 || !IsUsablePlacement(entity.Position)) continue;
+            _guestPlacements[address] = (ToGodot(entity.Position), entity.Rotation);
+
+            // An unchanged entity the skip index still holds is not walked again.
+            long skipFrom = SectionClock();
+            if (SkipIndexEnabled && !entity.Changed
+                && _skipIndex.TryFind(address, entity.UniqueId, row, out var kind, out int tag)
+                && HeldThisWalk(address, kind, tag))
+            {
+                _skipIndex.Take();
+                SkipIndexHits++;
+                SkipIndexHeld++;
+                if (kind == Engine_EntitySkipIndex.Kind.RigProp) _rigPropsHeld++;
+                else if (tag == BuildingTag) _buildingsHeld++;
+                if (_timeSections) skipTicks += Stopwatch.GetTimestamp() - skipFrom;
+                continue;
+            }
+            if (_timeSections) skipTicks += Stopwatch.GetTimestamp() - skipFrom;
+            pastPrologue++;
+            _seen.Add(address);
+            OpenRow(in entity, SectionClock());
+
+            ObserveCorpseLiveness(in entity, walkDelta);
+            var look = ResolveEffectiveAppearance(in entity, title, out var corpseTrack);
+
+            // The node is created once its mesh is there, within the frame's creation budget.
+            bool multiRoute = entity.ModelHash == 0;
+            Mesh mesh = ResolveMesh(in entity, multiRoute, out bool hasParts);
+            if (!_nodes.TryGetValue(address, out var node) || !GodotObject.IsInstanceValid(node))
+            {
+                if (mesh == null)
+                {
+                    if (!hasParts && entity.ModelHash == 0) _nothingToDraw[address] = entity.UniqueId;
+                    else _awaitingCreate++;
+                    CloseRow();
+                    continue;
+                }
+                if (created >= MaxCreationsPerFrame || createSpent > createBudget)
+                {
+                    _awaitingCreate++;
+                    _creationsDeferred++;
+                    CloseRow();
+                    continue;
+                }
+                long createFrom = Stopwatch.GetTimestamp();
+                node = CreateNode(in entity, mesh);
+                createSpent += Stopwatch.GetTimestamp() - createFrom;
+                created++;
+            }
+            else if (mesh != null && _nodeMesh.GetValueOrDefault(address) != mesh)
+            {
+                ShowMesh(address, node, mesh);
+            }
+            _nothingToDraw.Remove(address);
+            _nodeUid[address] = entity.UniqueId;
+            _lastModelHash[address] = entity.ModelHash;
+            if (multiRoute) SyncInteriorMesh(in entity, node, _adoptions.ContainsKey(address));
+
+            bool principal = IsPrincipal(address);
+            Engine_EntityAppearance.Apply(node, in look, principal);
+            _lastLook[address] = look;
+            uint layers = EntityLayers(in entity);
+            if (_entityLayers.GetValueOrDefault(address) != layers)
+            {
+                _entityLayers[address] = layers;
+                node.Layers = layers;
+            }
+            RefreshEntityLightZone(address, out uint previousZone);
+            if (previousZone != _entityLightZone.GetValueOrDefault(address) || !_relit.Contains(address))
+            {
+                RelightEntity(node);
+                _relit.Add(address);
+            }
+
+            // The stated pose is smoothed, scaled by the look and placed.
+            var stated = PlacementOf(entity);
+            Transform3D drawn = Engine_EntityAppearance.Scaled(Drawn(entity, stated), in look);
+            _skeletons.TryGetValue(address, out var rig);
+            if (corpseTrack != null && rig != null && !_pendingCrumble.ContainsKey(address)
+                && entity.Changed)
+                TryCapturePendingCrumble(address, entity.UniqueId, toWorld * drawn, rig,
+                    ComputeInheritedVelocity(in entity));
+            if (_attachments.ParentOf(address) != 0) _attached.Add((address, node, drawn));
+            else Place(address, node, drawn);
+            if (IsHero(address))
+            {
+                HeroPosition = (toWorld * drawn).Origin;
+                HeroGuestPosition = entity.Position;
+                HeroGuestRotation = entity.Rotation;
+                SampleFacing(address, node, entity.Rotation);
+            }
+
+            // Rigs are posed at full rate in view and at the far-rig rate out of it.
+            if (rig != null)
+            {
+                long clipFrom = SectionClock();
+                ulong sinceWrite = nowMs - _boneWriteAskedMs.GetValueOrDefault(address);
+                if (principal || InViewForRepose(address, toWorld, nowMs)
+                    || FarRigPosesThisStep(address, sinceWrite))
+                {
+                    var animator = ClipAnimatorFor(address, rig);
+                    if (!animator.IsCharacterRig) DriveLocomotion(address, node, rig);
+                    _animating.Add(address);
+                    _boneWriteAskedMs[address] = nowMs;
+                    posed++;
+                    if (_written.TryGetValue(address, out var written) && written.Node == node) posedWritten++;
+                    if (!principal) FarRigsWritten++;
+                }
+                else
+                {
+                    FarRigsHeld++;
+                    _offscreenDeferred.Add(address);
+                    _offscreenDeferredThisWalk++;
+                }
+                StateVisibleExtent(address, node, rig);
+                if (_timeSections) clipTicks += Stopwatch.GetTimestamp() - clipFrom;
+            }
+            else
+            {
+                StateDrawRange(address, node);
+                bool perInstance = NoteStill(in entity, node, _nodeMesh.GetValueOrDefault(address),
+                    _adoptions.ContainsKey(address));
+                if (!entity.Changed && (perInstance || _batches?.Contains(address) == true)
+                    && SkipIndexEnabled)
+                    ParkAsNextWalk(in entity, node, multiRoute);
+            }
+            CloseRow();
+        }
+
+        _lastEntities = entities;
+        _lastCount = entities.Count;
+        if (SkipIndexEnabled) _skipIndex.EndWalk();
+        Retire();
+        RetryRigs();
+        if (_dirtyPlaceHides) FillDrawnPlaces();
+        _reconciledOnce = true;
+        if (!HostBridge.IsLoadScreenActive) _postLoadScreenWalks++;
+        long drawnFrom = Stopwatch.GetTimestamp();
+        ApplyDrawn(fromWalk: true);
+        long drawnTicks = Stopwatch.GetTimestamp() - drawnFrom;
+        double toMs = 1000.0 / Stopwatch.Frequency;
+        LastLoopMs = (Stopwatch.GetTimestamp() - walkStart) * toMs;
+        if (_timeSections)
+            RecordSections(prologueTicks, skipTicks, clipTicks, drawnTicks,
+                LastLoopMs - (prologueTicks + skipTicks + clipTicks + drawnTicks) * toMs, toMs);
+        PublishRowCounts(entities.Count, posed, posedWritten, pastPrologue);
+    }
+
+    /// <summary>The mesh an entity shows: its covering parts, its model parts or its model hash.</summary>
+    private Mesh ResolveMesh(in HostBridge.GuestEntity entity, bool multiRoute, out bool hasParts)
+    {
+        if (multiRoute) return ResolveMultiMesh(entity.Address, out hasParts);
+        uint[] eyes = EyesOf(entity.Address, entity.UniqueId);
+        if (eyes.Length != 0)
+        {
+            _compositeParts[entity.Address] = BodyAndEyes(entity.Address, entity.ModelHash, eyes);
+            return ResolveComposite(entity.Address, out hasParts);
+        }
+        Mesh composite = ResolveComposite(entity.Address, out hasParts);
+        if (hasParts) return composite;
+        hasParts = entity.ModelHash != 0;
+        return hasParts ? Resolve(entity.ModelHash) : null;
+    }
+
+    /// <summary>A new node for an entity, rigged when its mesh carries a rig.</summary>
+    private MeshInstance3D CreateNode(in HostBridge.GuestEntity entity, Mesh mesh)
+    {
+        uint address = entity.Address;
+        var node = new MeshInstance3D { Name = $"Entity_{address:X8}" };
+        node.SetMeta(MetaEntityModel, entity.ModelHash);
+        node.SetMeta(MetaEntityRecord, entity.RecordHash);
+        AddChild(node);
+        _nodes[address] = node;
+        ShowMesh(address, node, mesh);
+        LightEntity(node);
+        if (TryRig(address, node, mesh))
+        {
+            if (_skeletons.TryGetValue(address, out var rig)) ReportRig(mesh, rig);
+            TryStartPendingCrumble(address, node, mesh, GlobalTransform, entity.ModelHash, entity.UniqueId);
+        }
+        else
+        {
+            _unrigged.Add(address);
+            if (Engine_MdlRig.TryFrom(mesh) != null) _awaitingRig.Add(address);
+        }
+        return node;
+    }
+
+    private void ShowMesh(uint address, MeshInstance3D node, Mesh mesh)
+    {
+        node.Mesh = mesh;
+        _nodeMesh[address] = mesh;
+        _skipIndex.Invalidate(address);
+        AndroidEntityProps.ApplyVisibilityRange(node, mesh);
+    }
+
+    /// <summary>The walks between two checks of a held entity's kind.</summary>
+    private int RecheckFor(Engine_EntitySkipIndex.Kind kind, int tag) =>
+        Math.Max(1, kind == Engine_EntitySkipIndex.Kind.RigProp
+            ? Engine_EntitySkipIndex.RigPropRecheckTicks
+            : Engine_EntitySkipIndex.RecheckTicks(kind, ReconcileTicks, StillReconcileScale));
+
+    /// <summary>Whether a held kind still holds when its recheck comes due: only an adopted body,
+    /// which its twin owns, is held through it; any other is walked again.</summary>
+    private bool HeldDue(Engine_EntitySkipIndex.Kind kind)
+    {
+        if (kind == Engine_EntitySkipIndex.Kind.RigProp) _rigPropMiss[3]++;
+        return kind == Engine_EntitySkipIndex.Kind.Adopted;
+    }
+
+    /// <summary>Whether what the entity was parked as is still so.</summary>
+    private bool HoldsKind(uint address, Engine_EntitySkipIndex.Kind kind, int tag)
+    {
+        switch (kind)
+        {
+            case Engine_EntitySkipIndex.Kind.Nothing:
+                return _nothingToDraw.ContainsKey(address);
+            case Engine_EntitySkipIndex.Kind.Adopted:
+                return _adoptions.ContainsKey(address);
+            case Engine_EntitySkipIndex.Kind.Batched:
+                return _batches?.Contains(address) == true;
+            case Engine_EntitySkipIndex.Kind.RigProp:
+                if (!HoldRigProps) return false;
+                if (!_skeletons.ContainsKey(address)) { _rigPropMiss[0]++; return false; }
+                if (_movers.Contains(address)) { _rigPropMiss[1]++; return false; }
+                return true;
+            default:
+                if (tag == BuildingTag && !HoldBuildings) return false;
+                return _nodes.TryGetValue(address, out var node) && GodotObject.IsInstanceValid(node)
+                    && !_movers.Contains(address);
+        }
+    }
+
+    /// <summary>Parks a still building, whose parts its covering names, for the next walk.</summary>
+    private void ParkHeldBuilding(in HostBridge.GuestEntity entity)
+    {
+        string[] keys = null;
+        if (_multiMeshSplit.TryGetValue(entity.Address, out var split))
+        {
+            var parts = new List<string>(split.Body.Length + split.Interior.Length);
+            foreach (uint part in split.Body) parts.Add(ModelKeyFor(part));
+            foreach (uint part in split.Interior) parts.Add(ModelKeyFor(part));
+            keys = parts.ToArray();
+        }
+        _skipIndex.Park(entity.Address, entity.UniqueId, Engine_EntitySkipIndex.Kind.Still,
+            entity.RecordHash, null, keys, BuildingTag);
+    }
+}
