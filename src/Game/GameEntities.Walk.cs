@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Godot;
+using Peldelix.AndroidRuntime;
 using Peldelix.Core;
 using Peldelix.Entities;
 using Peldelix.Host;
+using Peldelix.Models;
 
 namespace Peldelix.Game;
 
@@ -31,7 +33,8 @@ public partial class GameEntities
             return;
         }
         _ticks++;
-        _timeSections = Engine_FramePhases.Enabled;
+        // Sections are timed only while a profiler takes the frame's zones.
+        _timeSections = Engine_FramePhases.ZoneBegin != null;
         _stillTicksThisWalk = Math.Max(1, ReconcileTicks * StillReconcileScale);
         _tickCompletedThisWalk = walk.AfterTick != walk.BeforeTick || walk.AfterTick == 0;
         _farRigHz = FarRigPoseHz;
@@ -203,12 +206,12 @@ public partial class GameEntities
             }
             else
             {
-                StateDrawRange(address, node);
-                bool perInstance = NoteStill(in entity, node, _nodeMesh.GetValueOrDefault(address),
+                // The draw range is stamped on a new node and again when its recheck comes due.
+                if (!_drawRanges.ContainsKey(address) || Due(address, _stillTicksThisWalk))
+                    StateDrawRange(address, node);
+                NoteStill(in entity, node, _nodeMesh.GetValueOrDefault(address),
                     _adoptions.ContainsKey(address));
-                if (!entity.Changed && (perInstance || _batches?.Contains(address) == true)
-                    && SkipIndexEnabled)
-                    ParkAsNextWalk(in entity, node, multiRoute);
+                if (!entity.Changed && SkipIndexEnabled) ParkAsNextWalk(in entity, node, multiRoute);
             }
             CloseRow();
         }
@@ -220,7 +223,7 @@ public partial class GameEntities
         RetryRigs();
         if (_dirtyPlaceHides) FillDrawnPlaces();
         _reconciledOnce = true;
-        if (!HostBridge.IsLoadScreenActive) _postLoadScreenWalks++;
+        if (!Engine_ServerSyncs.LoadCoverActive) _postLoadScreenWalks++;
         long drawnFrom = Stopwatch.GetTimestamp();
         ApplyDrawn(fromWalk: true);
         long drawnTicks = Stopwatch.GetTimestamp() - drawnFrom;
