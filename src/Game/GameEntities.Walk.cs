@@ -22,6 +22,9 @@ public partial class GameEntities
     // The tag a parked building carries in the skip index.
     private const int BuildingTag = 1;
 
+    // The guest tick the last walk was taken at.
+    private uint _lastWalkTick;
+
     private void entities_processBody(double delta)
     {
         long walkStart = Stopwatch.GetTimestamp();
@@ -36,10 +39,13 @@ public partial class GameEntities
         // Sections are timed only while a profiler takes the frame's zones.
         _timeSections = Engine_FramePhases.ZoneBegin != null;
         _stillTicksThisWalk = Math.Max(1, ReconcileTicks * StillReconcileScale);
-        _tickCompletedThisWalk = walk.AfterTick != walk.BeforeTick || walk.AfterTick == 0;
+        // A walk ran its tick when the guest's clock moved on since the last walk.
+        uint walkTick = walk.AfterTick != 0 ? walk.AfterTick : HostBridge.SimTick;
+        _tickCompletedThisWalk = walkTick != _lastWalkTick;
+        _lastWalkTick = walkTick;
         _farRigHz = FarRigPoseHz;
         _farRigFromSeconds = _farRigToSeconds;
-        _farRigToSeconds = _guestWalkElapsed;
+        _farRigToSeconds = Time.GetTicksMsec() / 1000.0;
         float walkDelta = (float)_guestWalkElapsed;
         _guestWalkElapsed = 0;
         if (HostBridge.IsInGame && HostBridge.WorldIsActive()) _walkedWhileWorldActive = true;
@@ -52,6 +58,10 @@ public partial class GameEntities
         _offscreenDeferredThisWalk = 0;
         Array.Clear(_rigPropMiss);
         _awaitingCreate = 0;
+        _awaitingBuild = 0;
+        _awaitingStub = 0;
+        _dynamicCasterAddresses.Clear();
+        _dynamicCasterPositions.Clear();
         _createTicksThisFrame = 0;
         uint hero = HostBridge.HeroEntityAddress();
         _principals = (hero, hero, 0, 0, hero, 0, 0, 0);
@@ -106,7 +116,6 @@ public partial class GameEntities
             }
             if (_timeSections) skipTicks += Stopwatch.GetTimestamp() - skipFrom;
             pastPrologue++;
-            _seen.Add(address);
             OpenRow(in entity, SectionClock());
 
             ObserveCorpseLiveness(in entity, walkDelta);
@@ -117,10 +126,17 @@ public partial class GameEntities
             Mesh mesh = ResolveMesh(in entity, multiRoute, out bool hasParts);
             if (!_nodes.TryGetValue(address, out var node) || !GodotObject.IsInstanceValid(node))
             {
+                // A mesh still building is counted by its build; an entity with nothing to draw is
+                // parked as such until its recheck.
                 if (mesh == null)
                 {
-                    if (!hasParts && entity.ModelHash == 0) _nothingToDraw[address] = entity.UniqueId;
-                    else _awaitingCreate++;
+                    if (!hasParts)
+                    {
+                        _nothingToDraw[address] = entity.UniqueId;
+                        if (SkipIndexEnabled && !entity.Changed)
+                            _skipIndex.Park(address, entity.UniqueId, Engine_EntitySkipIndex.Kind.Nothing,
+                                entity.RecordHash, null);
+                    }
                     CloseRow();
                     continue;
                 }
@@ -140,6 +156,8 @@ public partial class GameEntities
             {
                 ShowMesh(address, node, mesh);
             }
+            // Every seen address has a node, which Retire's count relies on.
+            _seen.Add(address);
             _nothingToDraw.Remove(address);
             _nodeUid[address] = entity.UniqueId;
             _lastModelHash[address] = entity.ModelHash;
@@ -171,6 +189,11 @@ public partial class GameEntities
                     ComputeInheritedVelocity(in entity));
             if (_attachments.ParentOf(address) != 0) _attached.Add((address, node, drawn));
             else Place(address, node, drawn);
+            if (IsDynamicShadowEntity(address))
+            {
+                _dynamicCasterAddresses.Add(address);
+                _dynamicCasterPositions.Add((toWorld * drawn).Origin);
+            }
             if (IsHero(address))
             {
                 HeroPosition = (toWorld * drawn).Origin;
@@ -247,8 +270,11 @@ public partial class GameEntities
         }
         Mesh composite = ResolveComposite(entity.Address, out hasParts);
         if (hasParts) return composite;
-        hasParts = entity.ModelHash != 0;
-        return hasParts ? Resolve(entity.ModelHash) : null;
+        if (entity.ModelHash == 0) return null;
+        // A hash that resolves to nothing is cached as null; any other null is a load under way.
+        Mesh model = Resolve(entity.ModelHash);
+        hasParts = model != null || !_meshes.ContainsKey(entity.ModelHash);
+        return model;
     }
 
     /// <summary>A new node for an entity, rigged when its mesh carries a rig.</summary>
