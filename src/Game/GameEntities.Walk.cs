@@ -102,9 +102,11 @@ public partial class GameEntities
 
             // An unchanged entity the skip index still holds is not walked again.
             long skipFrom = SectionClock();
-            if (SkipIndexEnabled && !entity.Changed
-                && _skipIndex.TryFind(address, entity.UniqueId, row, out var kind, out int tag)
-                && HeldThisWalk(address, kind, tag))
+            Engine_EntitySkipIndex.Kind kind = default;
+            int tag = 0;
+            bool indexed = SkipIndexEnabled
+                && _skipIndex.TryFind(address, entity.UniqueId, row, out kind, out tag);
+            if (indexed && !entity.Changed && HeldThisWalk(address, kind, tag))
             {
                 _skipIndex.Take();
                 SkipIndexHits++;
@@ -114,6 +116,7 @@ public partial class GameEntities
                 if (_timeSections) skipTicks += Stopwatch.GetTimestamp() - skipFrom;
                 continue;
             }
+            if (indexed && kind == Engine_EntitySkipIndex.Kind.RigProp && entity.Changed) _rigPropMiss[2]++;
             if (_timeSections) skipTicks += Stopwatch.GetTimestamp() - skipFrom;
             pastPrologue++;
             OpenRow(in entity, SectionClock());
@@ -225,6 +228,20 @@ public partial class GameEntities
                     _offscreenDeferredThisWalk++;
                 }
                 StateVisibleExtent(address, node, rig);
+                // A settled rig prop that did not change is held until its recheck.
+                if (SkipIndexEnabled && HoldRigProps && !principal
+                    && _clipAnimators.TryGetValue(address, out var clip) && !clip.IsCharacterRig)
+                {
+                    if (!indexed) _rigPropMiss[0]++;
+                    if (_movers.Contains(address)) _rigPropMiss[1]++;
+                    else if (!clip.IsSettled) _rigPropMiss[3]++;
+                    else if (!entity.Changed)
+                    {
+                        _skipIndex.Park(address, entity.UniqueId, Engine_EntitySkipIndex.Kind.RigProp,
+                            entity.RecordHash, ModelKeyFor(entity.ModelHash));
+                        _reparked++;
+                    }
+                }
                 if (_timeSections) clipTicks += Stopwatch.GetTimestamp() - clipFrom;
             }
             else
@@ -317,11 +334,7 @@ public partial class GameEntities
 
     /// <summary>Whether a held kind still holds when its recheck comes due: only an adopted body,
     /// which its twin owns, is held through it; any other is walked again.</summary>
-    private bool HeldDue(Engine_EntitySkipIndex.Kind kind)
-    {
-        if (kind == Engine_EntitySkipIndex.Kind.RigProp) _rigPropMiss[3]++;
-        return kind == Engine_EntitySkipIndex.Kind.Adopted;
-    }
+    private bool HeldDue(Engine_EntitySkipIndex.Kind kind) => kind == Engine_EntitySkipIndex.Kind.Adopted;
 
     /// <summary>Whether what the entity was parked as is still so.</summary>
     private bool HoldsKind(uint address, Engine_EntitySkipIndex.Kind kind, int tag)
@@ -336,9 +349,7 @@ public partial class GameEntities
                 return _batches?.Contains(address) == true;
             case Engine_EntitySkipIndex.Kind.RigProp:
                 if (!HoldRigProps) return false;
-                if (!_skeletons.ContainsKey(address)) { _rigPropMiss[0]++; return false; }
-                if (_movers.Contains(address)) { _rigPropMiss[1]++; return false; }
-                return true;
+                return _skeletons.ContainsKey(address) && !_movers.Contains(address);
             default:
                 if (tag == BuildingTag && !HoldBuildings) return false;
                 return _nodes.TryGetValue(address, out var node) && GodotObject.IsInstanceValid(node)
