@@ -106,10 +106,10 @@ public partial class GameEntities
             int tag = 0;
             bool indexed = SkipIndexEnabled
                 && _skipIndex.TryFind(address, entity.UniqueId, row, out kind, out tag);
+            if (indexed) SkipIndexHits++;
             if (indexed && !entity.Changed && HeldThisWalk(address, kind, tag))
             {
                 _skipIndex.Take();
-                SkipIndexHits++;
                 SkipIndexHeld++;
                 if (kind == Engine_EntitySkipIndex.Kind.RigProp) _rigPropsHeld++;
                 else if (tag == BuildingTag) _buildingsHeld++;
