@@ -44,7 +44,7 @@ public sealed class Engine_NewGameDialog : Engine_UiMenuBoxDialog
 
 	public void ShowWorking()
 	{
-		ShowPage("Starting adulthood...");
+		ShowPage("Starting adulthood...", null);
 		AddChoice("Please wait", () => { }, false);
 	}
 

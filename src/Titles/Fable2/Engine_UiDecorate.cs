@@ -112,7 +112,7 @@ public partial class Engine_UiDecorate : Node3D
         AddChild(button);
         _actions[action - SelectAction] = button;
         if (Engine_UiTextMarkup.Find(tag) is { } marker && _theme.Textures?.Invoke($"{marker.Texture}.tex") is { } art)
-            button.AddChild(new MeshInstance3D { Mesh = new QuadMesh { Size = new(30, 30) }, MaterialOverride = Ui.Engine_UiTheme.IconMaterial(art), Position = new(15, 0, 10), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
+            button.AddChild(new MeshInstance3D { Mesh = new QuadMesh { Size = new(30, 30) }, MaterialOverride = Ui.Engine_UiTheme.IconMaterial(art, 1f), Position = new(15, 0, 10), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
         _hits[action] = new(at.X - 3, at.Y - 18, width + 36, 36);
         return Label(text, 16, new(36, 0), width, parent: button);
     }

@@ -162,7 +162,7 @@ public sealed class Engine_UiHudStand
 
 	// Timed meter: a fader binding that is not a layout meter.
 	public static bool PlaysMeter(Engine_UiBindings.Binding binding) =>
-		binding.Kind == Engine_UiBindings.Kind.SetFader && !Engine_UiBindings.IsLayoutMeter(binding.Name);
+		binding.Kind == Engine_UiBindings.Kind.SlideFader && !Engine_UiBindings.IsLayoutMeter(binding.Name);
 
 	void Timed(long now)
 	{

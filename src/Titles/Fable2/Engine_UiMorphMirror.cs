@@ -92,7 +92,7 @@ public partial class Engine_UiMorphMirror : Node3D
         var texture = _theme.Textures?.Invoke(marker.Texture + ".tex")
             ?? throw new InvalidOperationException("The native mirror button artwork is unavailable.");
         AddChild(new MeshInstance3D { Mesh = new QuadMesh { Size = new Vector2(36, 36) },
-            MaterialOverride = Engine_UiTheme.IconMaterial(texture), Position = new Vector3(at.X + 18, at.Y, 10), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
+            MaterialOverride = Engine_UiTheme.IconMaterial(texture, 1f), Position = new Vector3(at.X + 18, at.Y, 10), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
         Label(this, text, 18, at + new Vector2(43, 0), 130);
         // The box covers the 36-wide icon and the label to its right.
         _hits[action] = new Rect2(at.X - 3, at.Y - 19, 175, 38);

@@ -236,7 +236,7 @@ public sealed class Engine_UiSpellAssignSet
                     return;
                 }
                 _wheel.Transform = hudSeat.IsWhole ? Godot.Transform3D.Identity
-                    : hudSeat.Transform();
+                    : hudSeat.Transform(0f);
                 _wheelSeated = !hudSeat.IsWhole;
                 return;
             }

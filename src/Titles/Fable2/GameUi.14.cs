@@ -47,8 +47,8 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
             // Only answer 0 acts. Any other answer sends nothing and posts no outcome.
             if (answer != 0) return;
             bool sent = NetBridge.PeerAction(peer, offer == Engine_UiGamerCard.Offer.Join
-                ? NetBridge.Act.Pair
-                : NetBridge.Act.Kick);
+                ? NetBridge.Act.Join
+                : NetBridge.Act.Invite);
             GD.Print($"[coop-notice] gamer card {offer} {who}: {(sent ? "sent" : "refused by the node")}");
             _coopNotices.Tell(Engine_UiGamerCard.Outcome(offer, who, sent));
         }, Engine_UiGamerCard.Accept(offer), null, "gamercard:" + peer);

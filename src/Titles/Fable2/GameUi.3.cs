@@ -114,7 +114,7 @@ namespace Peldelix.Titles.Fable2
                         Engine_UiOptionsPending.Leave();
                     }
                     // When ScreenPageOpen is true, the open-options check is skipped.
-                    if (this.ScreenPageOpen(stated.ScreenId, id, drawn) || Engine_UiHostOptionsPage.Open)
+                    if (ScreenPageOpen(stated.ScreenId, id, drawn) || Engine_UiHostOptionsPage.Open)
                     {
                         // An open options detail page wins; the list view
                         // only shows while the host options page is open.
@@ -178,7 +178,7 @@ namespace Peldelix.Titles.Fable2
                         Fable2Input.ScreenMenuOwnsInput = true;
                         var ownedBook = this._books.Book(stated.ScreenId);
                         if (ownedBook != null) { _screenLevel.Pointer(ownedBook, delta); }
-                        _screenLevel.Drive(this.SurfaceInput(delta));
+                        _screenLevel.Drive(SurfaceInput(delta));
                         return true;
                     }
                     Engine_UiOptionsPending.Leave();
@@ -210,7 +210,7 @@ namespace Peldelix.Titles.Fable2
                             _spells.FollowBlade(bladeBook);
                             _spells.BladePointer(bladeBook, delta);
                         }
-                        _spells.DriveBlade(this.SurfaceInput(delta));
+                        _spells.DriveBlade(SurfaceInput(delta));
                         return true;
                     }
 
@@ -477,7 +477,7 @@ namespace Peldelix.Titles.Fable2
                             var turnBook = this._books.Book(stated.ScreenId);
                             if (turnBook != null)
                             {
-                                int clicked = this.PageArrowClicked(turnBook);
+                                int clicked = PageArrowClicked(turnBook);
                                 if (clicked != 0)
                                 {
                                     turn = clicked;
@@ -507,10 +507,10 @@ namespace Peldelix.Titles.Fable2
                             + $"ScreenAction({tabAction}) — queue depth {tabDepth}");
                         return true;
                     }
-                    this.PointerPage(this._books.Book(stated.ScreenId));
+                    PointerPage(this._books.Book(stated.ScreenId));
                     this.SwallowOverPages(this._books.Book(stated.ScreenId));
 
-                    if (Fable2Input.MenuAcceptPressed || this.PointerList(_screenMenuView))
+                    if (Fable2Input.MenuAcceptPressed || PointerList(_screenMenuView))
                     {
                         var acceptView = _screenMenuView;
                         // Mod menus get first claim on accept, before the list's own commit.
@@ -534,7 +534,7 @@ namespace Peldelix.Titles.Fable2
                         {
                             if (nested)
                             {
-                                this.Cue(false, "select");
+                                Cue(false, "select");
                             }
                             if ((Engine_UiDyeFlow.Active || Engine_UiAugmentFlow.Active) != flowWasActive)
                             {
@@ -561,7 +561,7 @@ namespace Peldelix.Titles.Fable2
                         // flow, and only then forward to the game as action 37.
                         if (backMenu != null && backMenu.Collapse())
                         {
-                            this.Cue(false, "cancel");
+                            Cue(false, "cancel");
                             _screenMenuView?.Refresh();
                             Godot.GD.Print($"[game-ui] screen {stated.ScreenId}: B collapsed one level — "
                                 + $"cursor {backMenu.Script.CurrentHighlightIdx}/{backMenu.Script.Visible.Count}");

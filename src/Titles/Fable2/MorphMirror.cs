@@ -438,7 +438,7 @@ public static class Engine_MorphMirrorRuntime {
         // The mirror entity is added to the level save under its hashed name, and its layer is
         // forced to load.
         patch.UpsertEntity(EntityName, Record, EntityName, null);
-        patch.GetOrCreateLayer(EntityName).LoadOverride = GdbSaveLoadState.Load;
+        patch.GetOrCreateLayer(EntityName).LoadOverride = GdbSaveLoadState.AlwaysOn;
         return SaveMapCompositor.ApplyPatchesToSaveBytes(source, [patch]);
     }
 
