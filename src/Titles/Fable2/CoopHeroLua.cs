@@ -30,6 +30,6 @@ public static partial class CoopHeroLua
         }
 
         var bytes = Encoding.UTF8.GetBytes(source);
-        mounted.AddVirtualFile(key, key, bytes.Length, () => bytes, modId: "Peldelix");
+        mounted.AddVirtualFile(key, key, bytes.Length, () => bytes, sourceMod: "Peldelix");
     }
 }

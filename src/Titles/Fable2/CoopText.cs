@@ -76,7 +76,7 @@ public static class CoopText
                 // trigger the text-bank invalidation below.
                 if (Engine_KeyedFileCache.TryRead(dest, cacheKey, out var hit))
                 {
-                    mounted.AddVirtualFile(key, "<peldelix-coop:" + key + ">", hit.Length, () => hit, modId: "Peldelix");
+                    mounted.AddVirtualFile(key, "<peldelix-coop:" + key + ">", hit.Length, () => hit, sourceMod: "Peldelix");
                     replaced++;
                     continue;
                 }
@@ -101,7 +101,7 @@ public static class CoopText
 
                 var bytes = result.Bytes;
                 Engine_KeyedFileCache.Write(dest, cacheKey, bytes);
-                mounted.AddVirtualFile(key, "<peldelix-coop:" + key + ">", bytes.Length, () => bytes, modId: "Peldelix");
+                mounted.AddVirtualFile(key, "<peldelix-coop:" + key + ">", bytes.Length, () => bytes, sourceMod: "Peldelix");
                 replaced += result.Applied;
             }
 

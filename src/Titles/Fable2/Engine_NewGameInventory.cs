@@ -31,10 +31,10 @@ public sealed class Engine_NewGameInventory
         _rebuild = rebuild;
         // Every alias hash is reserved up front, so a generated hash never matches one already in
         // use.
-        var references = database.Views.SelectMany(v => v.AliasPairs()).Select(p => p.hash).ToHashSet();
+        var references = database.Views.SelectMany(v => v.AliasPairs()).Select(p => p.Alias).ToHashSet();
         // Templates are named in ascending order, so suffix clashes resolve the same way on every
         // run and names stay stable.
-        foreach (var template in database.Views.SelectMany(v => v.AliasPairs()).Select(p => p.record).Distinct().Order())
+        foreach (var template in database.Views.SelectMany(v => v.AliasPairs()).Select(p => p.Target).Distinct().Order())
         {
             // A template missing from the database gets no name, and RecordName returns null for
             // it.

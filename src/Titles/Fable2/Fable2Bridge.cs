@@ -322,7 +322,7 @@ public static partial class Fable2Bridge
     /// state and writes generation through out. Both are 0 when there is no ABI version or the
     /// guest is down.
     /// </summary>
-    public static (uint, ulong) GetNewGameState()
+    public static (uint generation, ulong state) GetNewGameState()
     {
         if (HostBridge.TryGetAbiVersion() == null || !HostBridge.IsGuestUp) return (0u, 0UL);
         var post = PeldelixHostGetNewGameState(out var generation);

@@ -63,23 +63,23 @@ public sealed class Fable2Title : Engine_TitleGame
         GD.Print("[game] the UI reads the live guest now (Engine_UiSource -> HostUiSource)");
         session.AddChild(
             new GameDecorate { Name = "DecorateMode" },
-            internalMode: Node.InternalMode.Disabled);
+            @internal: Node.InternalMode.Disabled);
         session.AddChild(
             new GameCharacterMorphs { Name = "CharacterMorphs" },
-            internalMode: Node.InternalMode.Disabled);
+            @internal: Node.InternalMode.Disabled);
         session.AddChild(
             new GameMorphMirror { Name = "MorphMirrorInteraction" },
-            internalMode: Node.InternalMode.Disabled);
+            @internal: Node.InternalMode.Disabled);
         session.AddChild(
             new GameGoldenCock { Name = "GoldenCockInteraction", HoldGuest = holdGuest },
-            internalMode: Node.InternalMode.Disabled);
+            @internal: Node.InternalMode.Disabled);
         session.AddChild(
             new GameGoldenCockCollision { Name = "GoldenCockCollision" },
-            internalMode: Node.InternalMode.Disabled);
+            @internal: Node.InternalMode.Disabled);
         // The node is kept so Step can poll it. A second call replaces the reference with the
         // newer node.
         _pubGames = new GamePubGames { Name = nameof(GamePubGames) };
-        session.AddChild(_pubGames, internalMode: Node.InternalMode.Disabled);
+        session.AddChild(_pubGames, @internal: Node.InternalMode.Disabled);
     }
 
     GamePubGames _pubGames;

@@ -1077,7 +1077,7 @@ public partial class GameDecorate : Node
     private void RefreshRotation()
     {
         if (_ui == null || !HasSelection) return;
-        _ui.ShowRotation(new(Engine_DecorateControls.RotationDegrees(_tilt.X, _tiltOrigin.X), Engine_DecorateControls.RotationDegrees(_rotation, _rotationOrigin), Engine_DecorateControls.RotationDegrees(_tilt.Y, _tiltOrigin.Y)));
+        _ui.ShowRotation(new Vector3(Engine_DecorateControls.RotationDegrees(_tilt.X, _tiltOrigin.X), Engine_DecorateControls.RotationDegrees(_rotation, _rotationOrigin), Engine_DecorateControls.RotationDegrees(_tilt.Y, _tiltOrigin.Y)));
         if (_editingRotation) _ui.ShowRotation(_rotationEntry, true, _editAxis);
     }
 

@@ -117,7 +117,7 @@ public partial class GameMorphMirror : Node
         if (_poll <= 0)
         {
             _poll = .1;
-            uint generation = Fable2Bridge.GetNewGameState().Game_UID;
+            uint generation = Fable2Bridge.GetNewGameState().generation;
             // A new game generation closes any open menu.
             if (_generation != generation)
             {

@@ -531,7 +531,7 @@ namespace Peldelix.Titles.Fable2
             {
                 if (uint.TryParse(message.Substring(EstateAckPrefix.Length), NumberStyles.Integer,
                         CultureInfo.InvariantCulture, out var seq))
-                    _estateOut.RemoveAll(entry => entry.Seq <= seq);
+                    _estateOut.RemoveAll(entry => entry.Ticket <= seq);
                 return true;
             }
             return false;

@@ -457,7 +457,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
             return false;
         string ownCommand = RowOwnCommand(row);
         // When the hook consumes the row, the command does not run and the prompt stays shown.
-        if (Engine_UiModMenus.RaiseRow(menuName, row.Name, player, act.Mod, ownCommand, act.Button).Consumed)
+        if (Engine_UiModMenus.RaiseRow(menuName, row.Name, player, act.Mod, ownCommand, act.Button).cancelled)
             return true;                               // the hook decided
         var ctx = new Engine_UiCommandContext(list, menuName, row.Name, player, act.Mod)
         {

@@ -528,7 +528,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         // side changed. Local co-op ending counts only when none of these hold.
         string? lost = _coopPhaseSeen == CoopSession.Phase.PeerJoined && CoopSession.State != CoopSession.Phase.PeerJoined
             ? "the peer is gone"
-            : _coopPhaseSeen != CoopSession.Phase.Off && CoopSession.State == CoopSession.Phase.Off ? "the session ended"
+            : _coopPhaseSeen != CoopSession.Phase.Solo && CoopSession.State == CoopSession.Phase.Solo ? "the session ended"
             : _coopSideSeen != CoopSession.Side ? $"the side changed ({_coopSideSeen} → {CoopSession.Side})" : null;
         // Given the phase from the last tick, before _coopPhaseSeen is moved to the current one.
         TellCoopTransitions(_coopPhaseSeen);

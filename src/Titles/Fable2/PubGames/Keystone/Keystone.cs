@@ -998,7 +998,7 @@ namespace Peldelix.Titles.Fable2.PubGames.Keystone
             }
         }
 
-        private void BetOnStones(double ticks)
+        internal void BetOnStones(double ticks)
         {
             if (!Bet(true, ticks)) return;
 
@@ -1059,7 +1059,7 @@ namespace Peldelix.Titles.Fable2.PubGames.Keystone
             ResetAnimationSpeed();
         }
 
-        private void BetOnInside(double ticks)
+        internal void BetOnInside(double ticks)
         {
             if (!Bet(false, ticks)) return;
 
@@ -1239,7 +1239,7 @@ namespace Peldelix.Titles.Fable2.PubGames.Keystone
             ResetAnimationSpeed();
         }
 
-        private void WaitForContinue(double ticks)
+        internal void WaitForContinue(double ticks)
         {
             var pad = Pad;
             var human = GetHumanPlayer();
