@@ -70,7 +70,7 @@ public static class CoopText
                 // The result is a pure function of the source bytes and this logic:
                 // the source is the patch's only input; HenchmanKeys and the Relabel
                 // rules are the logic version.
-                var cacheKey = Engine_KeyedFileCache.Key(CacheFormat, typeof(CoopText), data);
+                var cacheKey = Engine_KeyedFileCache.Key(CacheFormat, typeof(CoopText), [data]);
                 var dest = Path.Combine(Engine_Title.Fable2.CacheDirectory, "coop-text", dir + ".bin");
                 // A hit counts as one replacement whatever its row count, which is enough to
                 // trigger the text-bank invalidation below.

@@ -209,7 +209,7 @@ namespace Peldelix.Titles.Fable2
 
         // The Stats page's rows, from the logbook screen's template.
         private static IReadOnlyList<(int Field, string Key)> StatRows =>
-            Engine_UiTemplates.Screen(LogbookScreenId)?.StatFields ?? Array.Empty<(int, string)>();
+            Engine_UiTemplates.Screen(LogbookScreenId)?.StatFields ?? [];
 
         /// <summary>
         /// The pages' texts: the hero pages, the stats overridden by the orb view when one is

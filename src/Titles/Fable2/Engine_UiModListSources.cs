@@ -118,7 +118,7 @@ public static class Engine_UiModListSources
                         record, Int(fields, "n" + k), Int(fields, "c" + k),
                         Int(fields, "v" + k) != 0, 0u));
             }
-            var next = Int(fields, "next"), total = Int(fields, "total");
+            int next = Int(fields, "next"), total = Int(fields, "total");
             // Paging continues only while next moves forward and stays below total, so a host
             // repeating an offset cannot loop. For example, pages at offset 0, then 50, then 100,
             // with total 120, stop when next reaches 150.

@@ -401,7 +401,7 @@ namespace Peldelix.Titles.Fable2 {
 				if (open.Drive(Fable2Input.MenuDirection,
 						Fable2Input.MenuAcceptPressed || PointerList(open.View),
 						Fable2Input.MenuBackPressed,
-						Fable2Input.MenuFlipPressed, delta)) {
+						Fable2Input.MenuFlipPressed, delta, 0f)) {
 					ReportMenuView(open.View);
 				}
 				// Closing the book gives the list back its visibility on the same frame.

@@ -34,7 +34,7 @@ public static class PubGameInput
         // The board click needs the focus gate, a free pointer and a held left button all at once.
         PubGameInput.Sample sample = PubGameInput.FromPad(GameInput.Pad0, devices
             && Peldelix.Ui.Engine_UiPointer.Free
-            && Input.IsMouseButtonPressed(MouseButton.Left));
+            && Godot.Input.IsMouseButtonPressed(MouseButton.Left));
         return sample;
     }
 
