@@ -171,8 +171,8 @@ public static class Engine_UiAbilityPage
 
         // The chosen tags are written back because Description reads ability.DescriptionTag and
         // the name below reads ability.NameTag.
-        ability.NameTag = nameTag;
-        ability.DescriptionTag = descriptionTag;
+        ability = ability with { NameTag = nameTag };
+        ability = ability with { DescriptionTag = descriptionTag };
 
         // The record's name comes first; the row's label stands in when it has none.
         string strengthName = Babel(strings, ability.NameTag);

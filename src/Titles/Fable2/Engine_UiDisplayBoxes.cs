@@ -155,7 +155,7 @@ public static class Engine_UiDisplayBoxes
     {
         var menu = new Engine_UiStatedBoxes.MenuBox(address, model, card);
         // A card that is shown again keeps the gamer name it already had.
-        if (card && Menu is { } previous && previous.Address == address) menu.GamerName = previous.GamerName;
+        if (card && Menu is { } previous && previous.Address == address) menu = menu with { GamerName = previous.GamerName };
         // Opening always replaces the previous menu; there is only ever one.
         Menu = menu;
         ++Generation;

@@ -100,7 +100,7 @@ public static partial class Engine_UiInventorySource
             {
                 // The emphasis is written back to the list at the same index.
                 var row = rows[index];
-                row.Emphasised = true;
+                row = row with { Emphasised = true };
                 rows[index] = row;
             }
             else if (heldId != 0u && TryWeaponType(heldId, out var heldType) && WeaponClass((int)heldType) == wanted)

@@ -146,7 +146,7 @@ public static partial class Engine_UiInventorySource
             var plain = record;
             // A count of 1 keeps the "xN" suffix out of a name cached per record while the count
             // changes.
-            plain.Count = 1;
+            plain = plain with { Count = 1 };
             name = LabelOf(plain, NameTagOf(record));
         }
         // A label that is still the bare tag gets one more try in the text banks.

@@ -18,7 +18,7 @@ public partial class GameUi
     bool DriveGoldenCockMenu(double delta)
     {
         // A game golden-cock menu takes precedence over a mod menu box when both are open.
-        Engine_UiMenuBoxDialog? menu = GameGoldenCock.ActiveMenu ?? Engine_UiModMenuBox.Active;
+        var menu = (Engine_UiMenuBoxDialog?)GameGoldenCock.ActiveMenu ?? Engine_UiModMenuBox.Active;
         if (menu == null)
         {
             _goldenCockView?.Hide();
