@@ -340,7 +340,7 @@ namespace Peldelix.Titles.Fable2
                             ? stated
                             : slot.TitleOrdinal < 0 || slot.TitleOrdinal >= texts.Count
                                 ? string.Empty
-                                : Engine_HudView.LiveTextToPaint(string.Empty, texts[slot.TitleOrdinal], slot.Title?.Display);
+                                : Engine_HudView.LiveTextToPaint(string.Empty, texts[slot.TitleOrdinal], slot.Title?.Display, null);
                 var colour = slot.Title != null
                     ? new Color(slot.Title.R, slot.Title.G, slot.Title.B, 1)
                     : new Color(1f, 0.8784314f, 0.5019608f, 1);
