@@ -70,13 +70,13 @@ public static class CoopText
                 // The result is a pure function of the source bytes and this logic:
                 // the source is the patch's only input; HenchmanKeys and the Relabel
                 // rules are the logic version.
-                var cacheKey = Engine_KeyedFileCache.Key(CacheFormat, typeof(CoopText), data);
+                var cacheKey = Engine_KeyedFileCache.Key(CacheFormat, typeof(CoopText), [data]);
                 var dest = Path.Combine(Engine_Title.Fable2.CacheDirectory, "coop-text", dir + ".bin");
                 // A hit counts as one replacement whatever its row count, which is enough to
                 // trigger the text-bank invalidation below.
                 if (Engine_KeyedFileCache.TryRead(dest, cacheKey, out var hit))
                 {
-                    mounted.AddVirtualFile(key, "<peldelix-coop:" + key + ">", hit.Length, () => hit, modId: "Peldelix");
+                    mounted.AddVirtualFile(key, "<peldelix-coop:" + key + ">", hit.Length, () => hit, sourceMod: "Peldelix");
                     replaced++;
                     continue;
                 }
@@ -101,7 +101,7 @@ public static class CoopText
 
                 var bytes = result.Bytes;
                 Engine_KeyedFileCache.Write(dest, cacheKey, bytes);
-                mounted.AddVirtualFile(key, "<peldelix-coop:" + key + ">", bytes.Length, () => bytes, modId: "Peldelix");
+                mounted.AddVirtualFile(key, "<peldelix-coop:" + key + ">", bytes.Length, () => bytes, sourceMod: "Peldelix");
                 replaced += result.Applied;
             }
 
