@@ -728,7 +728,7 @@ public partial class AndroidDiagnosticButtons : CanvasLayer
 
 		// The rebuild panel sits inside the graphics panel, so it only counts while it
 		// is actually shown in the tree.
-		if (_rebuild is { IsVisibleInTree: true })
+		if (_rebuild != null && _rebuild.IsVisibleInTree())
 		{
 			into.Add(_rebuild.GetGlobalRect());
 		}

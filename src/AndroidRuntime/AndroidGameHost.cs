@@ -1106,13 +1106,13 @@ public partial class AndroidGameHost : Node3D
 		// Rounds down to the nearest supported level. For example, 6 maps to X4 and 20 maps to
 		// X16; 1, 0 or negative values disable filtering.
 		var level = clamped >= 16
-			? Viewport.AnisotropicFiltering.X16
+			? Viewport.AnisotropicFiltering.Anisotropy16X
 			: clamped >= 8
-				? Viewport.AnisotropicFiltering.X8
+				? Viewport.AnisotropicFiltering.Anisotropy8X
 				: clamped >= 4
-					? Viewport.AnisotropicFiltering.X4
+					? Viewport.AnisotropicFiltering.Anisotropy4X
 					: clamped >= 2
-						? Viewport.AnisotropicFiltering.X2
+						? Viewport.AnisotropicFiltering.Anisotropy2X
 						: Viewport.AnisotropicFiltering.Disabled;
 		if (viewport.AnisotropicFilteringLevel != level)
 		{

@@ -32,6 +32,11 @@ public static partial class Engine_AnimSkeleton
         return ZUpToYUp * position;
     }
 
+    public static Quaternion ToYUp(Quaternion rotation)
+    {
+        return ZUpToYUpRotation * rotation * ZUpToYUpRotation.Inverse();
+    }
+
     public static Skeleton3D Build(MdlInfo info)
     {
         // Returns null when there are no bones, so callers must handle a missing skeleton.

@@ -47,7 +47,7 @@ public sealed class Engine_CorpseManager
         float scale = float.IsFinite(visualOnly.Scale) && visualOnly.Scale > 0.05f ? visualOnly.Scale : 1f;
         // Alpha is pinned to 1 here. Fading later overrides only Alpha on this stored look.
         HostBridge.EntityAppearance retainedLook = visualOnly with { Alpha = 1f, CameraAlpha = 1f, Scale = scale, TintLanes = tint, Flags = visualOnly.Flags | 1u};
-        Engine_EntityAppearance.Apply(node, in retainedLook);
+        Engine_EntityAppearance.Apply(node, in retainedLook, principal: false);
         node.Visible = true;
         // Without shatter, per-frame shadow skeleton updates stop and the pose is placed once now.
         // With shatter, this happens in Step when it finishes.
@@ -176,7 +176,7 @@ public sealed class Engine_CorpseManager
             }
             float alpha = Math.Clamp(1f - progress, 0f, 1f);
             HostBridge.EntityAppearance faded = corpse.HeldLook with { Alpha = alpha };
-            Engine_EntityAppearance.Apply(corpse.Node, in faded);
+            Engine_EntityAppearance.Apply(corpse.Node, in faded, principal: false);
             if (!corpse.ShadowDropped && alpha < 0.35f)
             {
                 DropShadow(corpse);

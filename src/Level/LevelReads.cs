@@ -136,7 +136,7 @@ public sealed class LevelReads
             raw,
             android ? 256L * 1024 * 1024 : 512L * 1024 * 1024,
             64L * 1024 * 1024,
-            android ? 2 : Math.Min(Math.Max(2, Environment.ProcessorCount - 1), 8),
+            android ? 2 : Math.Min(Math.Max(2, System.Environment.ProcessorCount - 1), 8),
             android ? 2 : 0)
     {
     }

@@ -68,8 +68,8 @@ public sealed class Chain
     {
         foreach (GdbField field in _views[daySet.Db].Fields(daySet.Index))
         {
-            if (field.Type is not (GdbFieldType.Record or GdbFieldType.RecordLink
-                or GdbFieldType.RecordLinkAlt))
+            if (field.Type is not (GdbFieldType.Reference
+                or GdbFieldType.ResourceReference))
             {
                 continue;
             }
@@ -131,8 +131,8 @@ public sealed class Chain
 
         foreach (GdbField field in _views[daySet.Db].Fields(daySet.Index))
         {
-            if (field.Type is not (GdbFieldType.Record or GdbFieldType.RecordLink
-                or GdbFieldType.RecordLinkAlt))
+            if (field.Type is not (GdbFieldType.Reference
+                or GdbFieldType.ResourceReference))
             {
                 continue;
             }
@@ -210,8 +210,8 @@ public sealed class Chain
                 {
                     foreach (GdbField f in _views[daySet.Db].Fields(daySet.Index))
                     {
-                        if (f.Type is not (GdbFieldType.Record or GdbFieldType.RecordLink
-                            or GdbFieldType.RecordLinkAlt))
+                        if (f.Type is not (GdbFieldType.Reference
+                            or GdbFieldType.ResourceReference))
                         {
                             continue;
                         }
@@ -246,8 +246,8 @@ public sealed class Chain
                 {
                     foreach (GdbField f in _views[daySet.Db].Fields(daySet.Index))
                     {
-                        if (f.Type is not (GdbFieldType.Record or GdbFieldType.RecordLink
-                            or GdbFieldType.RecordLinkAlt))
+                        if (f.Type is not (GdbFieldType.Reference
+                            or GdbFieldType.ResourceReference))
                         {
                             continue;
                         }
@@ -477,8 +477,8 @@ public sealed class Chain
             return default;
         }
 
-        return field.Type is GdbFieldType.Record or GdbFieldType.RecordLink
-            or GdbFieldType.RecordLinkAlt
+        return field.Type is GdbFieldType.Reference
+            or GdbFieldType.ResourceReference
                 ? LookupFirst(field.Raw)
                 : default;
     }
@@ -493,7 +493,7 @@ public sealed class Chain
     public bool ReadFloat(RecordRef record, uint fieldHash, out float value)
     {
         value = 0f;
-        if (!FindField(record, fieldHash, (byte)GdbFieldType.Float32, out GdbField field))
+        if (!FindField(record, fieldHash, (byte)GdbFieldType.Float, out GdbField field))
         {
             return false;
         }

@@ -105,7 +105,7 @@ public partial class Engine_ClassicImpostorMips : CompositorEffect
                 0,
                 (uint)m,
                 1,
-                RenderingDevice.TextureSliceType._2D);
+                RenderingDevice.TextureSliceType.Slice2D);
         }
 
         _targetSize = size;

@@ -253,7 +253,7 @@ public static class AndroidTextureRefresh
 	{
 		if (UpdatesInPlace(
 			unconverted,
-			texture.GetWidth(), texture.GetHeight(), texture.GetFormat(), texture.HasMipmaps(),
+			texture.GetWidth(), texture.GetHeight(), texture.GetFormat(), texture.GetImage().HasMipmaps(),
 			prepared.GetWidth(), prepared.GetHeight(), prepared.GetFormat(), prepared.HasMipmaps()))
 		{
 			texture.Update(prepared);

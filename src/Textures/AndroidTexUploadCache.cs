@@ -281,7 +281,7 @@ public static class AndroidTexUploadCache
         var encoded = ArrayPool<byte>.Shared.Rent(AndroidTexLz4.Bound(raw.Length));
         // Write to a per-thread temp file, then move it into place, so a reader never opens a
         // half-written entry.
-        var temp = $"{job.Path}.{Environment.CurrentManagedThreadId}.tmp";
+        var temp = $"{job.Path}.{System.Environment.CurrentManagedThreadId}.tmp";
         try
         {
             var storedLength = AndroidTexLz4.Encode(raw, encoded, table);

@@ -194,7 +194,7 @@ public static class Engine_TextureUpload
                 currentWidth,
                 currentHeight,
                 texture.GetFormat(),
-                texture.HasMipmaps(),
+                texture.GetImage().HasMipmaps(),
                 width,
                 height,
                 format,
