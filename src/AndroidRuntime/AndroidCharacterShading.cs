@@ -152,7 +152,7 @@ namespace Peldelix.AndroidRuntime
             return new Process
             {
                 NoTangentFrame = Engine_ShaderVariant.NormalMapsOn != Engine_ShaderVariant.NormalMapPath.Direct &&
-                    Engine_ShaderVariant.NormalMapsOn != Engine_ShaderVariant.NormalMapPath.None,
+                    Engine_ShaderVariant.NormalMapsOn != Engine_ShaderVariant.NormalMapPath.Off,
                 PropFragmentWorld = lean.PropFragmentWorld || lean.FragmentWorld,
                 NearGroundAo = processDefines.Contains("FABLE_LITE_NEAR_GROUND_AO"),
                 GroundAoLive = (processDefines.Contains("FABLE_LITE_NEAR_GROUND_AO") ||

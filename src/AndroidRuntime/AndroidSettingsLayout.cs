@@ -76,7 +76,7 @@ public static class AndroidSettingsLayout
         {
             // Any knob not on the curated list drops to Advanced, including phone-only knobs.
             present = present with { Tier = AndroidLauncherSettings.PlayerFacing.Contains(name)
-                ? SettingTier.Recommended : SettingTier.Advanced };
+                ? SettingTier.Essential : SettingTier.Advanced };
         }
         // Both widgets take their bounds from this range: on Android it is
         // widened so every value the phone presets write fits.

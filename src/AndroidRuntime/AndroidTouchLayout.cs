@@ -72,7 +72,7 @@ public static class AndroidTouchLayout
         {
             controls.Add(SettingsDPad(size, u));
             controls.Add(new TouchControl("Look", TouchControlKind.Look, new Rect2(Vector2.Zero, size),
-                background: false, 0, TouchTrigger.None, "", "", Slate, steersMovement: false));
+                Round: false, 0, TouchTrigger.None, "", "", Slate, Steers: false));
             return controls;
         }
 
@@ -216,8 +216,8 @@ public static class AndroidTouchLayout
             float cap = Mathf.Min(Mathf.Max(worldSlotR * 2.2f, 82f * k), options.Position.Y - gap - worldSlotC.Y);
             Vector2 hmm = new(cap, cap);
             controls.Add(new TouchControl("DPad", TouchControlKind.DPad, new Rect2(worldSlotC - hmm, hmm * 2f),
-                background: true, bits: 0u, trigger: TouchTrigger.None,
-                label: "", caption: "", color: Slate, steersMovement: false, true));
+                Round: true, Bits: 0u, Trigger: TouchTrigger.None,
+                Label: "", Caption: "", Color: Slate, Steers: false, true));
         }
         else
         {
@@ -226,8 +226,8 @@ public static class AndroidTouchLayout
             // DPadClearance above the Options pill.
             Vector2 centre = new(20f * u + reach, options.Position.Y - DPadClearance * u - reach);
             controls.Add(new TouchControl("DPad", TouchControlKind.DPad, new Rect2(centre - new Vector2(reach, reach), new Vector2(reach * 2f, reach * 2f)),
-                background: true, bits: 0u, trigger: TouchTrigger.None,
-                label: "", caption: "", color: Slate, steersMovement: false));
+                Round: true, Bits: 0u, Trigger: TouchTrigger.None,
+                Label: "", Caption: "", Color: Slate, Steers: false));
         }
 
         // Mod areas go after the D-pad and before the sticks.
@@ -240,11 +240,11 @@ public static class AndroidTouchLayout
             // 108 px, below the pill row, which ends at 70 px.
             float reach = h * 0.15f;
             controls.Add(new TouchControl("Stick", TouchControlKind.Stick, new Rect2(0, reach, w * 0.45f, h - reach),
-                background: false, bits: 0u, trigger: TouchTrigger.None,
-                label: "", caption: "", color: Slate, steersMovement: false));
+                Round: false, Bits: 0u, Trigger: TouchTrigger.None,
+                Label: "", Caption: "", Color: Slate, Steers: false));
             controls.Add(new TouchControl("Look", TouchControlKind.Look, new Rect2(0, 0, w, h),
-                background: false, bits: 0u, trigger: TouchTrigger.None,
-                label: "", caption: "", color: Slate, steersMovement: false));
+                Round: false, Bits: 0u, Trigger: TouchTrigger.None,
+                Label: "", Caption: "", Color: Slate, Steers: false));
         }
         return controls;
 
@@ -270,8 +270,8 @@ public static class AndroidTouchLayout
         // Its right edge is 20u from the screen edge and its top is 82u down (14 + 48 + 20).
         Vector2 centre = new(size.X - 20f * u - pad, 14f * u + 48f * u + 20f * u + pad);
         return new TouchControl("DPad", TouchControlKind.DPad, new Rect2(centre - new Vector2(pad, pad), new Vector2(pad * 2f, pad * 2f)),
-            background: true, bits: 0u, trigger: TouchTrigger.None,
-            label: "", caption: "", color: Slate, steersMovement: false);
+            Round: true, Bits: 0u, Trigger: TouchTrigger.None,
+            Label: "", Caption: "", Color: Slate, Steers: false);
     }
 
     // Every learned spell as a circle in a centred row at 42% height, with a
@@ -306,8 +306,8 @@ public static class AndroidTouchLayout
         }
         // Added after the spells, full screen.
         controls.Add(new TouchControl(SpellsClose, TouchControlKind.Action, new Rect2(Vector2.Zero, size),
-            background: false, bits: 0u, trigger: TouchTrigger.None,
-            label: "", caption: "", color: Slate, steersMovement: false));
+            Round: false, Bits: 0u, Trigger: TouchTrigger.None,
+            Label: "", Caption: "", Color: Slate, Steers: false));
         return controls;
     }
 
@@ -328,11 +328,11 @@ public static class AndroidTouchLayout
         }
         float clear = h * 0.15f;
         controls.Add(new TouchControl("Stick", TouchControlKind.Stick, new Rect2(0, clear, w * 0.45f, h - clear),
-            background: false, bits: 0u, trigger: TouchTrigger.None,
-            label: "", caption: "", color: Slate, steersMovement: false));
+            Round: false, Bits: 0u, Trigger: TouchTrigger.None,
+            Label: "", Caption: "", Color: Slate, Steers: false));
         controls.Add(new TouchControl("Look", TouchControlKind.Look, new Rect2(0, 0, w, h),
-            background: false, bits: 0u, trigger: TouchTrigger.None,
-            label: "", caption: "", color: Slate, steersMovement: false));
+            Round: false, Bits: 0u, Trigger: TouchTrigger.None,
+            Label: "", Caption: "", Color: Slate, Steers: false));
         return controls;
     }
 
@@ -399,11 +399,11 @@ public static class AndroidTouchLayout
 
         float clear = h * 0.15f;
         controls.Add(new TouchControl("Stick", TouchControlKind.Stick, new Rect2(0, clear, w * 0.45f, h - clear),
-            background: false, bits: 0u, trigger: TouchTrigger.None,
-            label: "", caption: "", color: Slate, steersMovement: false));
+            Round: false, Bits: 0u, Trigger: TouchTrigger.None,
+            Label: "", Caption: "", Color: Slate, Steers: false));
         controls.Add(new TouchControl("Look", TouchControlKind.Look, new Rect2(0, 0, w, h),
-            background: false, bits: 0u, trigger: TouchTrigger.None,
-            label: "", caption: "", color: Slate, steersMovement: false));
+            Round: false, Bits: 0u, Trigger: TouchTrigger.None,
+            Label: "", Caption: "", Color: Slate, Steers: false));
         return controls;
     }
 
@@ -437,17 +437,17 @@ public static class AndroidTouchLayout
         string label, string caption, Color color, bool steersMovement = false) =>
         new(id, TouchControlKind.Button,
             new Rect2(centre - new Vector2(radius, radius), new Vector2(radius * 2, radius * 2)),
-            background: true, bits, TouchTrigger.None, label, caption, color, steersMovement);
+            Round: true, bits, TouchTrigger.None, label, caption, color, steersMovement);
 
     private static TouchControl Round(string id, TouchControlKind kind, Vector2 centre, float radius,
         uint bits, TouchTrigger trigger, string label, string caption, Color color, bool steersMovement = false) =>
         new(id, kind,
             new Rect2(centre - new Vector2(radius, radius), new Vector2(radius * 2, radius * 2)),
-            background: true, bits, trigger, label, caption, color, steersMovement);
+            Round: true, bits, trigger, label, caption, color, steersMovement);
 
     private static TouchControl Pill(string id, TouchControlKind kind, Rect2 bounds, uint bits,
         TouchTrigger trigger = TouchTrigger.None, string label = "", string caption = "",
         Color? color = null, bool steersMovement = false) =>
-        new(id, kind, bounds, background: false, bits, trigger, label, caption,
+        new(id, kind, bounds, Round: false, bits, trigger, label, caption,
             color ?? Slate, steersMovement);
 }

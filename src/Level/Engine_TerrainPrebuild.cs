@@ -85,7 +85,7 @@ public static class Engine_TerrainPrebuild
             var writtenNow = false;
             try
             {
-                var semantic = item.Value ? TexSemantic.NormalMap : TexSemantic.Diffuse;
+                var semantic = item.Value ? TexSemantic.Normal : TexSemantic.Albedo;
                 success = Library.PrebuildTexture(item.Key, semantic,
                     path => Read(path) ?? Read("data/" + path));
                 writtenNow = success;

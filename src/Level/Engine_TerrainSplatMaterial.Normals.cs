@@ -92,7 +92,7 @@ public static partial class Engine_TerrainSplatMaterial
             images.Add(source);
         }
         var array = new Texture2DArray();
-        return Engine_TextureUpload.CreateLayered(array, images, sRgb: true) == Error.Ok ? array : null;
+        return Engine_TextureUpload.CreateLayered(array, images, world: true) == Error.Ok ? array : null;
     }
 
     internal static bool DetectsAlpha(ReadOnlySpan<byte> rgba)
@@ -184,6 +184,6 @@ public static partial class Engine_TerrainSplatMaterial
         }
         foreach (var flag in anyHeight) hasHeight |= flag;
         var array = new Texture2DArray();
-        return Engine_TextureUpload.CreateLayered(array, images, sRgb: true) == Error.Ok ? array : null;
+        return Engine_TextureUpload.CreateLayered(array, images, world: true) == Error.Ok ? array : null;
     }
 }

@@ -328,7 +328,7 @@ namespace Peldelix.Level
             foreach (var layer in packed)
                 images.Add(temporary.Own(Image.CreateFromData(data.WeightWidth, data.WeightHeight, false, Image.Format.Rg8, layer)));
             var array = new Texture2DArray();
-            return Engine_TextureUpload.CreateLayered(array, images, sRgb: true) == Error.Ok ? array : null;
+            return Engine_TextureUpload.CreateLayered(array, images, world: true) == Error.Ok ? array : null;
         }
 
         static ImageTexture BuildLayerMask(TerrainSplatData data)

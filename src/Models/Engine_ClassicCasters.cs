@@ -69,7 +69,7 @@ public static class Engine_ClassicCasters
     }
 
     /// <summary>The node moved: its copy takes the new transform.</summary>
-    public static void Moved(GeometryInstance3D node)
+    public static void Moved(Node3D node)
     {
         if (Casters.TryGetValue(node.GetInstanceId(), out var caster))
             Place(caster);

@@ -152,7 +152,7 @@ public static class AndroidTexUploadCache
     {
         hasAlpha = false;
         if (!File.Exists(path)) return null;
-        Span<byte> headerBytes = stackalloc byte[AndroidTexUploadHeader.Bytes];
+        Span<byte> headerBytes = stackalloc byte[AndroidTexUploadHeader.Size];
         using var file = File.OpenHandle(path, FileMode.Open, FileAccess.Read,
             FileShare.Read, FileOptions.None);
         // A different recipe means the entry came from another format version, engine version or
@@ -160,14 +160,14 @@ public static class AndroidTexUploadCache
         if (RandomAccess.Read(file, headerBytes, 0) != headerBytes.Length
             || !AndroidTexUploadHeader.TryRead(headerBytes, out var header)
             || header.Recipe != recipe
-            || RandomAccess.GetLength(file) != AndroidTexUploadHeader.Bytes + header.StoredLength)
+            || RandomAccess.GetLength(file) != AndroidTexUploadHeader.Size + header.StoredLength)
             return null;
         var stored = ArrayPool<byte>.Shared.Rent(header.StoredLength);
         var raw = header.Packed ? ArrayPool<byte>.Shared.Rent(header.Length) : null;
         try
         {
             var storedSpan = stored.AsSpan(0, header.StoredLength);
-            if (RandomAccess.Read(file, storedSpan, AndroidTexUploadHeader.Bytes)
+            if (RandomAccess.Read(file, storedSpan, AndroidTexUploadHeader.Size)
                 != storedSpan.Length
                 || AndroidTexUploadHeader.ChecksumOf(storedSpan) != header.Checksum)
                 return null;
@@ -290,7 +290,7 @@ public static class AndroidTexUploadCache
             // multiplication keeps raw.Length * 90 from overflowing int above about 23.8 MB.
             var packed = storedLength * (long)100 <= raw.Length * (long)PackedAtMost;
             var stored = packed ? (ReadOnlySpan<byte>)encoded.AsSpan(0, storedLength) : raw;
-            Span<byte> header = stackalloc byte[AndroidTexUploadHeader.Bytes];
+            Span<byte> header = stackalloc byte[AndroidTexUploadHeader.Size];
             new AndroidTexUploadHeader(job.Recipe, job.Image.GetWidth(), job.Image.GetHeight(),
                 (int)job.Image.GetFormat(), job.Image.HasMipmaps(), job.HasAlpha, packed,
                 raw.Length, stored.Length, AndroidTexUploadHeader.ChecksumOf(stored)).Write(header);
@@ -303,7 +303,7 @@ public static class AndroidTexUploadCache
             }
             File.Move(temp, job.Path, overwrite: true);
             Interlocked.Increment(ref _written);
-            Interlocked.Add(ref _bytesWritten, AndroidTexUploadHeader.Bytes + stored.Length);
+            Interlocked.Add(ref _bytesWritten, AndroidTexUploadHeader.Size + stored.Length);
         }
         catch
         {

@@ -132,7 +132,7 @@ public static class AndroidTextureUpload
         foreach (var image in images)
             if (positions.TryAdd(image, image)) unique.Add(image);
         var results = new Image[unique.Count];
-        using var prepared = new Array<Image>();
+        var prepared = new Array<Image>();
         try
         {
             // Each distinct image is prepared on the thread pool. Results are stored by their
