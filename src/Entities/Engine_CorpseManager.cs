@@ -93,7 +93,7 @@ public sealed class Engine_CorpseManager
             {
                 if (corpse.Rig is { } rig && GodotObject.IsInstanceValid(rig.Node))
                 {
-                    shatter.Step(frameDt, corpse.Node.GlobalTransform, sampleGround);
+                    shatter.Step(frameDt, corpse.Node.GlobalTransform, sampleGround, ReadOnlySpan<Vector3>.Empty, 0);
                     rig.ApplyModelSpacePoses(shatter.ModelPoses);
                     // Shatter ends when every part sleeps or after 10 s of its own time. The final
                     // pose is then placed once.
