@@ -28,7 +28,7 @@ public static partial class Engine_LevelShadowMaps
             while (top > 0)
             {
                 ref readonly Node node = ref _nodes[stack[--top]];
-                if (!RayHitsBox(origin, inverse, node.Min, node.Max, tMin, hitT)) continue;
+                if (!IntersectAabb(origin, inverse.X, inverse.Y, inverse.Z, node.Min, node.Max, tMin, hitT, out _)) continue;
                 if (node.Count > 0)
                 {
                     int end = node.LeftOrFirst + node.Count;
@@ -53,18 +53,6 @@ public static partial class Engine_LevelShadowMaps
             }
             if (!hit) hitT = 0f;
             return hit;
-        }
-
-        private static bool RayHitsBox(Vector3 origin, Vector3 inverse, Vector3 min, Vector3 max, float tMin, float tMax)
-        {
-            float tx1 = (min.X - origin.X) * inverse.X, tx2 = (max.X - origin.X) * inverse.X;
-            float near = MathF.Min(tx1, tx2), far = MathF.Max(tx1, tx2);
-            float ty1 = (min.Y - origin.Y) * inverse.Y, ty2 = (max.Y - origin.Y) * inverse.Y;
-            near = MathF.Max(near, MathF.Min(ty1, ty2)); far = MathF.Min(far, MathF.Max(ty1, ty2));
-            float tz1 = (min.Z - origin.Z) * inverse.Z, tz2 = (max.Z - origin.Z) * inverse.Z;
-            near = MathF.Max(near, MathF.Min(tz1, tz2)); far = MathF.Min(far, MathF.Max(tz1, tz2));
-            // A NaN slab (a ray along a face) leaves the comparisons false, which keeps the box.
-            return !(far < near) && !(far < tMin) && !(near > tMax);
         }
 
         // Möller–Trumbore.
