@@ -119,8 +119,8 @@ namespace Peldelix.AndroidRuntime
 
         public static Engine_ShaderSpecialisation.FoldScope FoldScopeFor(Engine_ShaderSpecialisation.FoldScope process, Levers levers)
         {
-            // Lite turns Prune into Const; every other scope passes through unchanged.
-            if (levers.Lite && process == Engine_ShaderSpecialisation.FoldScope.Prune)
+            // Lite turns All into Const; every other scope passes through unchanged.
+            if (levers.Lite && process == Engine_ShaderSpecialisation.FoldScope.All)
             {
                 return Engine_ShaderSpecialisation.FoldScope.Const;
             }

@@ -117,7 +117,7 @@ public sealed class AndroidTouchPad
         }
         // These contexts drop every latch. Other context changes drop only latches whose control
         // left the layout.
-        if (context == TouchContext.None || context is TouchContext.Keyboard or TouchContext.Photo or TouchContext.Decorate or TouchContext.Other or TouchContext.Mirror or TouchContext.Customize) _latched.Clear();
+        if (context == TouchContext.Hidden || context is TouchContext.Photo or TouchContext.Decorate or TouchContext.Mirror) _latched.Clear();
         _latched.RemoveWhere(id => Find(id) is null);
         foreach (var finger in _fingers.Values)
         {

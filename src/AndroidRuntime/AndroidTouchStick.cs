@@ -43,6 +43,23 @@ public partial class AndroidTouchStick : Node2D
 		_knobDrawn = _look.KnobOnly; DrawKnob(_knob, Vector2.Zero, _look);
 	}
 
+	/// <summary>Takes this frame's look and knob offset from the origin. The base redraws only
+	/// when its look changed; the knob moves by its node and redraws only when its own look
+	/// changed.</summary>
+	public void Follow(in TouchStickLook look, Vector2 knob)
+	{
+		_look = look;
+		if (look != _baseDrawn) QueueRedraw();
+		_knob.Visible = look.Origin != null;
+		if (look.Origin is not { } origin) return;
+		if (origin + knob != _knobAt)
+		{
+			_knobAt = origin + knob;
+			_knob.Position = _knobAt;
+		}
+		if (look.KnobOnly != _knobDrawn) _knob.QueueRedraw();
+	}
+
 	public static void DrawBase(CanvasItem on, Vector2 origin, in TouchStickLook look)
 	{
 		var trim = Engine_UiKeyGlyphs.TrimColour with { A = look.Alpha * 0.9f };

@@ -129,6 +129,21 @@ public static class AndroidTexSourceKeys
         return true;
     }
 
+    /// <summary>
+    ///     After a miss, records the base key of the bytes the ticket's file was read as
+    ///     (<paramref name="source"/>), so the next look serves that file from the cache without a read.
+    ///     A default ticket or a key that is not 64 lowercase hex digits records nothing.
+    /// </summary>
+    public static void Learn(in Ticket ticket, string key, byte[] source)
+    {
+        if (!ticket.Issued || !AndroidTexBaseKey.TryParse(System.Text.Encoding.ASCII.GetBytes(key), out var baseKey))
+        {
+            return;
+        }
+
+        Map().Set(ticket.Id, baseKey);
+    }
+
     private static AndroidTexSourceKeyMap? Identify(string path, Func<string, byte[]> read, out Ticket ticket)
     {
         ticket = default;

@@ -85,6 +85,8 @@ public partial class GameDecorate : Node
     public override void _Ready() => ProcessPriority = 100;
 
     public static Rect2? PanelRect => Active ? _panelRect : null;
+    /// <summary>True while the mode's panel is on screen: the UI is not hidden and its rect was laid out.</summary>
+    public static bool PanelShown => PanelRect != null;
     public static bool Placing => Active && _placing;
     /// <summary>
     /// Outside the mode a request clears the flag instead of queuing it.
