@@ -20,7 +20,7 @@ public static class AndroidRenderThread
 
     /// <summary>The thread model the engine runs: its start-up arguments or the project's thread model.</summary>
     private static bool Running => Engine_TextureUpload.ResolveIsSeparateRenderThread(
-        null,
+        string.Empty,
         System.Environment.GetCommandLineArgs(),
         OS.GetCmdlineArgs(),
         ProjectSettings.GetSetting("rendering/driver/threads/thread_model", 1).AsInt32());
