@@ -761,7 +761,7 @@ public partial class ModdingPanel : VBoxContainer
         if (_editorBusy) return;
         EditorReadiness readiness = EditorWorkspace.Readiness(_selectedTitle, out string details);
         // These states cannot be fixed from here, so only their details are shown.
-        if (readiness == EditorReadiness.Unsupported || readiness == EditorReadiness.NoSdk ||
+        if (readiness == EditorReadiness.NoGame || readiness == EditorReadiness.NoSdk ||
             readiness == EditorReadiness.NoDotnet)
         {
             _statusMessage = details;
@@ -1204,9 +1204,9 @@ public partial class ModdingPanel : VBoxContainer
         if (_editorButton == null) return;
         if (_editorBusy) { _editorButton.Text = "Installing Editor..."; _editorButton.Disabled = true; return; }
         EditorReadiness readiness = EditorWorkspace.Readiness(_selectedTitle, out string details);
-        // Only Unsupported and NoSdk disable the button; NoDotnet stays pressable so OnEditor can
+        // Only NoGame and NoSdk disable the button; NoDotnet stays pressable so OnEditor can
         // show the details.
-        _editorButton.Disabled = readiness == EditorReadiness.Unsupported
+        _editorButton.Disabled = readiness == EditorReadiness.NoGame
             || readiness == EditorReadiness.NoSdk;
         _editorButton.Text = readiness switch
         {

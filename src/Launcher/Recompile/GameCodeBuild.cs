@@ -11,6 +11,7 @@ using Peldelix.Core;
 using Peldelix.Launcher.Core;
 using Peldelix.Mods;
 using Peldelix.Recompile;
+using Environment = System.Environment;
 
 namespace Peldelix.Launcher.Recompile;
 
