@@ -238,7 +238,7 @@ public static class Engine_UiAbilitySource
         named = false;
         var globals = Engine_UiInventorySource.Globals;
         if (globals is null || !globals.TryLookup(Engine_GameHash.Fnv1(record), out var cursor) ||
-            !globals.TryFindInherited(cursor, GroupRecordsField, GdbFieldType.List, out _, out uint list, out var _) ||
+            !globals.TryFindInherited(cursor, GroupRecordsField, (int)GdbFieldType.Reference, out _, out uint list, out var _) ||
             !globals.TryLookup(list, out var listCursor))
         {
             // Without a group list the record itself is the label, and named stays false.
@@ -248,7 +248,7 @@ public static class Engine_UiAbilitySource
         // Counts Record1 onward up to the first gap, so levels ranges from 0 to 16.
         for (int i = 1; i <= 16; i++)
         {
-            if (!globals.TryFindInherited(listCursor, Engine_GameHash.Fnv1($"Record{i}"), GdbFieldType.String, out _, out _, out var _))
+            if (!globals.TryFindInherited(listCursor, Engine_GameHash.Fnv1($"Record{i}"), (int)GdbFieldType.ResourceReference, out _, out _, out var _))
             {
                 break;
             }
@@ -262,9 +262,9 @@ public static class Engine_UiAbilitySource
         // Names the next level to learn, or the last when maxed. With 3 levels, level 0 shows
         // Record1, level 2 shows Record3, and level 3 shows Record3 as maxed.
         int present = maxed ? levels : System.Math.Clamp(level + 1, 1, levels);
-        if (!globals.TryFindInherited(listCursor, Engine_GameHash.Fnv1($"Record{present}"), GdbFieldType.String, out _, out uint name, out _) ||
+        if (!globals.TryFindInherited(listCursor, Engine_GameHash.Fnv1($"Record{present}"), (int)GdbFieldType.ResourceReference, out _, out uint name, out _) ||
             !globals.TryLookup(name, out var nameCursor) ||
-            !globals.TryFindInherited(nameCursor, NameTextTagField, GdbFieldType.Ascii, out _, out uint tagField, out _) ||
+            !globals.TryFindInherited(nameCursor, NameTextTagField, (int)GdbFieldType.String, out _, out uint tagField, out _) ||
             nameCursor.View.Names.TryGetValue(tagField, out string? tagValue) is false || tagValue is null or { Length: 0 })
         {
             return record;

@@ -133,7 +133,7 @@ public static class Engine_UiFurniturePage
         // or field gives an empty text.
         if (record is not { } c) return string.Empty;
         return Engine_AbilityRecords.TryRef(multi, c, "InventoryItemComponent", out var item)
-            && multi.TryFindInherited(item, Engine_GameHash.Fnv1(field), (int)GdbFieldType.Text,
+            && multi.TryFindInherited(item, Engine_GameHash.Fnv1(field), (int)GdbFieldType.String,
                     out _, out var value, out _)
             && item.View.Names.TryGetValue(value, out var name) && name.Length > 0
             ? strings is { } worker && worker.TryGetString(name, out var text) && text.Length > 0 ? text : name

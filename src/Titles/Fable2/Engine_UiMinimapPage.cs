@@ -259,7 +259,7 @@ public static class Engine_UiMinimapPage
     {
         child = default;
         var nameHash = Engine_GameHash.Fnv1(name);
-        if (!gdb.TryFindInherited(table, nameHash, (byte)GdbFieldType.Object, out var obj, out var offset,
+        if (!gdb.TryFindInherited(table, nameHash, (byte)GdbFieldType.Reference, out var obj, out var offset,
                 out _))
         {
             return false;
@@ -297,8 +297,8 @@ public static class Engine_UiMinimapPage
             return float.IsFinite(value) ? value : fallback;
         }
 
-        if (gdb.TryFindInherited(record, field, (byte)GdbFieldType.Number, out _, out var number, out _) ||
-            gdb.TryFindInherited(record, field, (byte)GdbFieldType.Unsigned, out _, out number, out _))
+        if (gdb.TryFindInherited(record, field, (byte)GdbFieldType.Int, out _, out var number, out _) ||
+            gdb.TryFindInherited(record, field, (byte)GdbFieldType.Enum, out _, out number, out _))
         {
             // A whole number field is read as signed before widening, so a value past int.MaxValue
             // comes out negative.

@@ -130,13 +130,10 @@ namespace Peldelix.Titles.Fable2
 						  (wornCount == 1 ? "property" : "properties") + " — " +
 						  wornCost.ToString(CultureInfo.InvariantCulture) + " gold"
 						: "Repair all — nothing needs repairing",
-					icon: Icon,
-					valueColor: Engine_UiMenuConstants.ValueLabelColor,
-					quantity: 0,
-					showQuantity: false,
-					greyed: wornCount == 0,
-					activatable: wornCount != 0,
-					action: wornCount != 0 ? RepairAllAction : null));
+					Icon, EventType: 0, Id: 0u, Rating: Engine_UiMenuConstants.EmptyRatingSlide,
+					Committable: false,
+					Ghosted: wornCount == 0,
+					Command: wornCount != 0 ? RepairAllAction : null));
 			}
 
 			foreach (Property property in properties)
@@ -164,13 +161,10 @@ namespace Peldelix.Titles.Fable2
 					canRepair
 						? status + " — Repair " + property.RepairCost.ToString(CultureInfo.InvariantCulture) + " gold"
 						: status,
-					icon: Icon,
-					valueColor: Engine_UiMenuConstants.ValueLabelColor,
-					quantity: 0,
-					showQuantity: false,
-					greyed: !canRepair,
-					activatable: canRepair,
-					action: canRepair ? RepairAction + property.Uid.ToString("X16") : null));
+					Icon, EventType: 0, Id: 0u, Rating: Engine_UiMenuConstants.EmptyRatingSlide,
+					Committable: false,
+					Ghosted: !canRepair,
+					Command: canRepair ? RepairAction + property.Uid.ToString("X16") : null));
 			}
 
 			return rows;
@@ -179,12 +173,10 @@ namespace Peldelix.Titles.Fable2
 		private static Engine_UiMenuSources.Row PartnerRow(string verb, string label)
 		{
 			return new Engine_UiMenuSources.Row(PartnerAction + verb, label,
-				icon: Icon,
-				valueColor: Engine_UiMenuConstants.ValueLabelColor,
-				quantity: 0,
-				showQuantity: false,
-				greyed: false,
-				action: PartnerAction + verb);
+				Icon, EventType: 0, Id: 0u, Rating: Engine_UiMenuConstants.EmptyRatingSlide,
+				Committable: false,
+				Ghosted: false,
+				Command: PartnerAction + verb);
 		}
 
 		// The name a house is sold under, in the player's language, so the title, the
