@@ -1,6 +1,8 @@
 using System.IO.Compression;
 using System.Text;
+using System.Text.Json;
 using Peldelix.Core;
+using Peldelix.Mods;
 
 namespace Peldelix.AndroidRuntime;
 
@@ -19,6 +21,63 @@ public static class AndroidPhoneCompiler
     /// (bundle files, native compiler, title) it was built from.
     /// </summary>
     public sealed record Result(string Directory, string Module, string Sha256, string Bundle, string Mods, string Inputs);
+
+    /// <summary>
+    /// What a build is asked to do: the extracted compiler bundle, the native library folder, the
+    /// prepared game root, the folder new builds go in, the title, the compiled-object cache, the
+    /// compile workers (0 for the device's own count) and the hard mods to compile in (null when
+    /// the title has none).
+    /// </summary>
+    public sealed record Request(string Bundle, string Native, string GameRoot, string BuildParent, Engine_Title Title,
+        string ObjectCache, int Workers, IReadOnlyList<ModNativeSources>? HardMods);
+
+    /// <summary>
+    /// Compiles the game code on the phone. The compile runs through the native compiler library
+    /// (librefii_phone_bridge.so), whose compile entry point this code does not declare, so after
+    /// reading the bundle's bundle.json the build stops with that reason.
+    /// </summary>
+    public static async Task<Result> CompileAsync(Request request, Action<string> report, CancellationToken cancellation)
+    {
+        report("Reading the compiler bundle");
+        await Task.Run(() => ReadBundle(request.Bundle), cancellation);
+        cancellation.ThrowIfCancellationRequested();
+        throw new NotSupportedException(
+            "this build does not know the native compiler library's compile entry point, so the game code cannot be compiled on the phone");
+    }
+
+    /// <summary>
+    /// Checks a module already built on this phone instead of compiling: it must be an ARM64
+    /// shared library with the stated SHA-256, built by this bundle's version, in a completed
+    /// build folder. The result names it where it is.
+    /// </summary>
+    public static Task<Result> VerifyExistingAsync(Request request, string module, string sha256, string version,
+        Action<string> report, CancellationToken cancellation)
+        => Task.Run(() =>
+        {
+            report("Checking the compiler bundle");
+            BundleManifest manifest = ReadBundle(request.Bundle);
+            if (manifest.Version != version)
+                throw new InvalidDataException($"The game code was built by compiler bundle {version}; this APK carries {manifest.Version}");
+            report("Checking the game code already built");
+            byte[] bytes = File.ReadAllBytes(module);
+            ValidateModule(bytes);
+            string hash = Convert.ToHexString(Engine_Hash.Sha256(bytes)).ToLowerInvariant();
+            if (!string.Equals(hash, sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("The game code's SHA-256 differs from the one recorded for it");
+            string directory = Path.GetDirectoryName(Path.GetFullPath(module))!;
+            if (!File.Exists(Path.Combine(directory, "completed.json")))
+                throw new InvalidDataException("The game code's build folder never completed");
+            string bundle;
+            using (FileStream stream = File.OpenRead(Path.Combine(request.Bundle, "bundle.json")))
+                bundle = Convert.ToHexString(Engine_Hash.Sha256(stream)).ToLowerInvariant()[..32];
+            return new Result(directory, Path.GetFullPath(module), hash, bundle,
+                ModNative.HashSet(request.HardMods ?? []), Inputs(manifest, request.Native, request.Title));
+        }, cancellation);
+
+    /// <summary>The extracted bundle's bundle.json.</summary>
+    private static BundleManifest ReadBundle(string bundle) =>
+        JsonSerializer.Deserialize(File.ReadAllText(Path.Combine(bundle, "bundle.json")), AndroidJsonContext.Default.BundleManifest)
+        ?? throw new InvalidDataException("The compiler bundle's bundle.json is empty");
 
     /// <summary>
     /// The bundle's identity: the SHA-256 of its bundle.json, which names every file by hash.
