@@ -119,8 +119,9 @@ namespace Peldelix.AndroidRuntime
 
         public static Engine_ShaderSpecialisation.FoldScope FoldScopeFor(Engine_ShaderSpecialisation.FoldScope process, Levers levers)
         {
-            // Lite turns All into Const; every other scope passes through unchanged.
-            if (levers.Lite && process == Engine_ShaderSpecialisation.FoldScope.All)
+            // Lite turns Off, where every fold is pruned, into Const, so a character's fixed
+            // switches are built in; every other scope passes through unchanged.
+            if (levers.Lite && process == Engine_ShaderSpecialisation.FoldScope.Off)
             {
                 return Engine_ShaderSpecialisation.FoldScope.Const;
             }
