@@ -75,9 +75,22 @@ public static class AndroidPhoneCompiler
         }, cancellation);
 
     /// <summary>The extracted bundle's bundle.json.</summary>
-    private static BundleManifest ReadBundle(string bundle) =>
-        JsonSerializer.Deserialize(File.ReadAllText(Path.Combine(bundle, "bundle.json")), AndroidJsonContext.Default.BundleManifest)
-        ?? throw new InvalidDataException("The compiler bundle's bundle.json is empty");
+    private static BundleManifest ReadBundle(string bundle)
+    {
+        try
+        {
+            using JsonDocument document = JsonDocument.Parse(File.ReadAllText(Path.Combine(bundle, "bundle.json")));
+            JsonElement root = document.RootElement;
+            Dictionary<string, string> files = new(StringComparer.Ordinal);
+            foreach (JsonProperty file in root.GetProperty(nameof(BundleManifest.Files)).EnumerateObject())
+                files[file.Name] = file.Value.GetString() ?? "";
+            return new BundleManifest(root.GetProperty(nameof(BundleManifest.Version)).GetString() ?? "", files);
+        }
+        catch (Exception failure) when (failure is JsonException or KeyNotFoundException or InvalidOperationException)
+        {
+            throw new InvalidDataException("The compiler bundle's bundle.json is unreadable: " + failure.Message, failure);
+        }
+    }
 
     /// <summary>
     /// The bundle's identity: the SHA-256 of its bundle.json, which names every file by hash.
