@@ -131,7 +131,7 @@ public static class Engine_ClassicWater {
 			&& Engine_ClassicShaders.HasEntry(MistedFringeEntry)
 			? Pair(MistedCoreEntry, MistedFringeEntry) : null;
 
-		var mask = Engine_WaterMask.TryBuild(body, visible: true);
+		var mask = Engine_WaterMask.TryBuild(body, perTile: true);
 		var uvs = mesh.Uvs;
 		if (mask is { } built)
 		{

@@ -49,7 +49,7 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
     }
 
     /// <summary>Takes the theme and the day fraction the sky was built at.</summary>
-    public void Initialise(SkyTheme sky, float dayFraction, byte[]? levelGdb)
+    public void Initialise(SkyTheme sky, float dayFraction, string levelGdb)
     {
         Theme = sky;
         float t = float.IsFinite(dayFraction) ? dayFraction - MathF.Floor(dayFraction) : 0.5f;

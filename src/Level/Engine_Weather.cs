@@ -35,6 +35,36 @@ public static class Engine_Weather
         Math.Clamp(snowFallSpeed > WeatherGate && snowSize > WeatherGate ? (int)SnowBaseCount : 0,
                    0, MaxSnow);
 
+    /// <summary>
+    /// The level's weather node: room for MaxRain rain and MaxSnow snow quads, started at the
+    /// level theme's rain and snow and then driven by the guest's weather. Null when the shader
+    /// does not load.
+    /// </summary>
+    public static Engine_WeatherNode? Build(WeatherTheme weather, float windAngle, float windSpeed)
+    {
+        var shader = GD.Load<Shader>(ShaderPath);
+        if (shader == null)
+        {
+            GD.Print($"[weather] shader missing at {ShaderPath}");
+            return null;
+        }
+
+        var material = new ShaderMaterial { Shader = shader };
+        // The wind in the shader's plane, its direction times its speed.
+        material.SetShaderParameter("wind", new Vector2(MathF.Cos(windAngle), MathF.Sin(windAngle)) * windSpeed);
+        var node = new Engine_WeatherNode
+        {
+            Name = "Weather",
+            RainCapacity = MaxRain,
+            SnowCapacity = MaxSnow,
+            Mesh = BuildQuads(MaxRain, MaxSnow),
+            CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
+        };
+        node.Attach(material);
+        node.Apply(weather.RainDensity, weather.RainSize, weather.SnowFallSpeed, weather.SnowSize, "theme");
+        return node;
+    }
+
     private static ArrayMesh BuildQuads(int rain, int snow)
     {
         var total = rain + snow;

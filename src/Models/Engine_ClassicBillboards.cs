@@ -402,7 +402,7 @@ public partial class Engine_ClassicBillboards : Node
         var feed = Engine_ClassicFeed.RawFrame;
         var sunHandle = new Vector3(feed[8], feed[9], feed[10]);
         var ambient = Engine_ClassicFeed.GlobalAmbient;
-        var tint = Engine_ClassicWeather.ZoneColour;
+        var tint = Level.Engine_ClassicWeather.ZoneColour;
         var hostColour = new Vector3(
             MathF.Max(Engine_ClassicTheme.Param(192, 0), Engine_ClassicTheme.Param(193, 0)),
             MathF.Max(Engine_ClassicTheme.Param(192, 1), Engine_ClassicTheme.Param(193, 1)),
