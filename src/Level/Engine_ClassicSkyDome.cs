@@ -96,6 +96,94 @@ public partial class Engine_ClassicSkyDome : MeshInstance3D
     }
 
     /// <summary>
+    /// Per frame, for this dome's view camera: follows the theme's two sky overlays and their
+    /// blend, holds a constant row with the mist registers while the eye is inside a mist volume,
+    /// and, while a second view draws, keeps the first view's dome out of the second view.
+    /// </summary>
+    public void Pump(Camera3D camera)
+    {
+        // Without the SKYCOLOUR pair the dome has no material to feed.
+        if (_material is null || camera is null) { return; }
+
+        // The overlays follow the same slot and blend the modern sky reads; without live theme
+        // textures both come from the environment's overlay texture and the blend stays 0.
+        uint hash0, hash1;
+        float blend;
+        if (Engine_ClassicTheme.TexturesLive)
+        {
+            System.Span<(float Weight, uint Hash)> stages = stackalloc (float, uint)[2];
+            Engine_ClassicTheme.Pick(1, stages);
+            hash0 = stages[0].Hash;
+            hash1 = stages[1].Hash;
+            blend = stages[1].Weight;
+        }
+        else
+        {
+            SkyTheme theme = Engine_SkyEnvironmentNode.Current?.Theme;
+            hash0 = hash1 = theme is { HasSkyOverlayTexture: true } ? theme.SkyOverlayTextureHash : 0;
+            blend = 0f;
+        }
+        // Hash 0 is no overlay, the transparent texture the material starts with.
+        if (hash0 != _overlayHash)
+        {
+            _overlayHash = hash0;
+            _currentOverlay = hash0 == 0 ? null : Overlay(hash0);
+            _material.SetShaderParameter("ps_g_SkyOverlayTexture0", _currentOverlay ?? NoOverlay());
+        }
+        if (hash1 != _overlayHash1)
+        {
+            _overlayHash1 = hash1;
+            _currentOverlay1 = hash1 == 0 ? null : Overlay(hash1);
+            _material.SetShaderParameter("ps_g_SkyOverlayTexture1", _currentOverlay1 ?? NoOverlay());
+        }
+        // The -1 start makes the first pump write the blend.
+        if (blend != _overlayBlend)
+        {
+            _overlayBlend = blend;
+            _material.SetShaderParameter("ps_g_SkyOverlayTextureBlend", new Vector4(blend, blend, blend, blend));
+        }
+
+        // A row is held only while the eye is in a volume; without a free row the sky stays
+        // unmisted.
+        var mist = Engine_ClassicMist.VolumeFor(new Aabb(camera.GlobalPosition, Vector3.Zero));
+        if (mist is not null && _row == 0) { _row = Engine_ClassicConstants.AcquireRow(); }
+        if (mist is not null && _row != 0) { Engine_ClassicMist.WriteRegisters(mist, _row); }
+        bool inMist = mist is not null && _row != 0;
+        if (inMist != _inMist)
+        {
+            _inMist = inMist;
+            SetInstanceShaderParameter("xr_light_row", inMist ? _row : 0);
+            _material.SetShaderParameter("xr_booleans", (1u << 20) | (inMist ? MistBit : 0u));
+            if (!inMist)
+            {
+                Engine_ClassicConstants.ReleaseRow(_row);
+                _row = 0;
+            }
+        }
+        if (inMist)
+        {
+            _material.SetShaderParameter("ps_g_MistDensitySampler", mist!.Density64);
+            _material.SetShaderParameter("ps_g_MistHeightSampler", Engine_ClassicMist.FlatHeight);
+        }
+
+        // The first dome is seen by both split cameras; while the second view has its own dome,
+        // the first one draws in the first view only.
+        if (View == 0)
+        {
+            bool split = Engine_ClassicViews.Count > 1 && Second is not null;
+            if (split && _firstView is null)
+            {
+                _firstView = Engine_ClassicShaders.Compose(VertexEntry, PixelEntry, RenderMode, 0, FirstViewDepth);
+            }
+            Shader wanted = split && _firstView is not null ? _firstView : _shader;
+            if (_material.Shader != wanted) { _material.Shader = wanted; }
+        }
+    }
+
+    /// <summary>The booleans bit that turns mist on in the recipe's pixel shaders.</summary>
+    private const uint MistBit = 0x00020000;
+
+    /// <summary>
     /// Falls back to the transparent texture when there is no primary dome or it has no overlay.
     /// </summary>
     public static Texture2D CurrentOverlay => Instance?._currentOverlay ?? NoOverlay();
