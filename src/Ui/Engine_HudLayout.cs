@@ -77,7 +77,7 @@ public sealed class Engine_HudLayout
 	/// <summary>
 	/// A named node whose whole subtree is presented as one piece.
 	/// </summary>
-	public readonly record struct GroupSubtree(string Name, string Label, Anchor? Anchor, float Depth,
+	public readonly record struct GroupSubtree(string Name, string Label, Anchor? Anchor, float Depth = 0f,
 		bool AnchorFromContents = false, string? Parent = null, bool AnyNode = false);
 
 	private sealed record TitleRules(Engine_Title Title, Engine_HudTitleLayout Layout);

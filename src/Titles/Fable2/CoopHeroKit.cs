@@ -118,8 +118,8 @@ public static class CoopHeroKit
         // If the game gives no answer, the first worn item's flag is used, or male when nothing is
         // worn.
         bool female = Fable2Bridge.GetEntityFemale(entity) ?? (wornItems.Count > 0 && wornItems[0].Female);
-        // Only dyes in slots 0 and 1 are kept.
-        Fable2Bridge.WornDye[] wornDyes = [.. Fable2Bridge.GetEntityWornDyes(entity).FindAll(static dye => dye.Slot is 0 or 1)];
+        // Only items with a dye in slot 0 or 1 are kept, as the save's worn dyes leave undyed items out.
+        Fable2Bridge.WornDye[] wornDyes = [.. Fable2Bridge.GetEntityWornDyes(entity).FindAll(static dye => dye.Primary is not null || dye.Secondary is not null)];
         Fable2Bridge.Scar[] scars = [.. Fable2Bridge.GetEntityScars(entity)];
         uint[] worn = new uint[wornItems.Count];
         for (int i = 0; i < wornItems.Count; i++)

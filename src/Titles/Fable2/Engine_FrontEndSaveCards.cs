@@ -353,6 +353,23 @@ namespace Peldelix.Titles.Fable2
             return true;
         }
 
+        /// <summary>A held direction steps the cursor: a fresh press at once, then again after
+        /// EdgeLockout and every MoveLockout while held. Returns whether the cursor moved.</summary>
+        public bool Navigate(int direction, double delta)
+        {
+            // Releasing a side re-arms it, so the next press on that side steps at once.
+            if (direction >= 0) _lockLeft = 0.0;
+            if (direction <= 0) _lockRight = 0.0;
+            if (direction == 0) return false;
+            ref double lockout = ref direction < 0 ? ref _lockLeft : ref _lockRight;
+            // A held side's lock stays above zero until the step that spends it re-arms it.
+            bool fresh = lockout == 0.0;
+            lockout -= delta;
+            if (!fresh && lockout > 0.0) return false;
+            lockout = fresh ? EdgeLockout : MoveLockout;
+            return Move(direction < 0 ? -1 : 1);
+        }
+
         /// <summary>A fire input: returns the selected save index for the caller to load, or
         /// -1 when there is nothing to load.</summary>
         public int Activate()

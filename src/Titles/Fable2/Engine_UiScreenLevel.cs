@@ -53,6 +53,46 @@ public sealed class Engine_UiScreenLevel
         // Accept wins when Accept and Back arrive in the same frame.
         if (input.Accept) Post(36); else if (input.Back) Post(37);
     }
+    /// <summary>
+    /// The page's pointer surface: a click on a prompt sends its code, a press on a slider drags it
+    /// while the button is held, and a click on any other row walks the cursor to it.
+    /// </summary>
+    public void Pointer(Engine_UiOwnedBook book, double delta)
+    {
+        // A walk the guest has not caught up with yet goes on, a step per frame.
+        if (_walkTarget >= 0)
+            Walk();
+        if (Engine_UiPointer.Canvas is not { } at)
+            return;
+        if (_dragRow >= 0)
+        {
+            if (Input.IsMouseButtonPressed(MouseButton.Left) && Rows.TryGetValue(_page, out var held) && _dragRow < held.Length)
+            {
+                SetSlider(book, held[_dragRow], _dragRow, at);
+                return;
+            }
+            _dragRow = -1;
+        }
+        if (!Engine_UiPointer.TakeLeft())
+            return;
+        if (PromptAt(book, at) is { } code)
+        {
+            Post(code);
+            return;
+        }
+        if (!Rows.TryGetValue(_page, out var rows))
+            return;
+        int row = RowAt(book, rows, at);
+        if (row < 0)
+            return;
+        if (Engine_UiOptionsPending.SliderValue(row) is not null)
+        {
+            _dragRow = row;
+            SetSlider(book, rows[row], row, at);
+            return;
+        }
+        WalkTo(row);
+    }
     private void Follow(double delta)
     {
         string page = Engine_UiOptionsPending.Page;

@@ -679,14 +679,13 @@ public partial class FrontEndMenuCheck : Engine_UiPresentationHost
     /// </summary>
     private void ApplyAvailability(Engine_FrontEndMenu menu)
     {
-        // SaveSlotCount and Occupied both come from _saveCount, and a capacity of 6 matches the
+        // EnumeratedSaves and Count both come from _saveCount, and a limit of 6 matches the
         // six-save cap in OpenSaveCards.
         Fable2FrontEndRoot.ApplyAvailability(menu,
             new Engine_UiModel.FrontEndModel(_signedIn, 0, _languageCount,
-                DowngradeAllowed: 0, RestartNativeTitle: false, OptionsSupported: true,
-                ViewerRequestCount: 0, ViewerUpdateCalls: 0, OptionsDrawn: true, Reconciles: 0,
-                SaveSlotCount: (uint)_saveCount),
-            new Engine_UiModel.SaveState(SignedIn: _signedIn, Occupied: _saveCount, Capacity: 6));
+                LanguageIndex: 0, HasNewDownloadableContent: false, MenuIsUp: true, MenuState: 0, TitleState: 0,
+                CanPressA: true, LoadCardCursor: 0, EnumeratedSaves: (uint)_saveCount),
+            new Engine_UiModel.SaveState(SignedIn: _signedIn, Count: _saveCount, Limit: 6));
     }
 
     public override void _Process(double delta)

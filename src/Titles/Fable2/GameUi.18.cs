@@ -169,7 +169,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, Peldelix.Game.IGameTit
 	/// <summary>
 	/// The experience panel's number each seat last showed.
 	/// </summary>
-	readonly int[] _experienceShownTwo = new int[4];
+	readonly int[] _experienceShownTwo = [-1, -1, -1, -1];
 
 	readonly List<Engine_UiCreditsRoll.Line> _creditLines = [];
 	readonly List<string> _credits = [];

@@ -391,7 +391,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
                 Theme = theme,
                 RowTemplate = rowBlueprint,
                 Anchor = slot,
-                CursorTemplate = cursorTheme.Art("MenuHighlight", 0, copy: true),
+                CursorTemplate = cursorTheme.Art("MenuHighlight", 0, ownMaterials: true),
                 CursorPose = cursorPose,
                 Ratings = Engine_UiRowRating.Resolve(_presentation?.CurrentScreen)
             };
@@ -759,7 +759,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
                 StatedEndFades = () => StatedMenuEndFades(_pauseAddress),
                 Theme = pattern,
                 RowTemplate = blueprint,
-                CursorTemplate = pattern?.Art("MenuHighlight", 0, copy: true),
+                CursorTemplate = pattern?.Art("MenuHighlight", 0, ownMaterials: true),
                 CursorPose = cursorPose,
                 Ratings = Engine_UiRowRating.Resolve(_presentation.DocumentFor(PausePresentation)),
                 Visible = false

@@ -156,7 +156,7 @@ namespace Peldelix.Titles.Fable2
                                 Fable2Bridge.GetOptions(),
                                 detailSliders,
                                 providerBook.Book?.Strings,
-                                serialized: true);
+                                optionsPageOpen: true);
                             providerBook.HostPositions = Engine_UiDetailPages.Positions(
                                 stated.ScreenId, detailSliders, providerItem, default(HostBridge.HeroDerived));
                             providerBook.HostActive = Engine_UiDetailPages.Active(
@@ -270,15 +270,15 @@ namespace Peldelix.Titles.Fable2
                         _detailBook = detailBook;
                         var sliders = changed && Engine_UiDetailPages.NeedsOptionSliders(stated.ScreenId)
                             ? HostBridge.GetOptionSliders()
-                            : _detailSliders;
+                            : _detailSliders.GetValueOrDefault();
                         _detailSliders = sliders;
                         // The world map is read every frame, unlike vitals and hero, because
                         // DriveMinimap and the slides use it each time.
                         var worldMap = HostBridge.GetWorldMapRegion();
                         // When nothing changed, the cached vitals and hero are reused. They are
                         // still passed to Movie and DriveMinimap every frame.
-                        var vitals = changed ? HostBridge.GetHeroVitals() : _detailVitals;
-                        var hero = changed ? Fable2Bridge.GetHeroDerived() : _detailHero;
+                        var vitals = changed ? HostBridge.GetHeroVitals() : _detailVitals.GetValueOrDefault();
+                        var hero = changed ? Fable2Bridge.GetHeroDerived() : _detailHero.GetValueOrDefault();
                         _detailVitals = vitals;
                         _detailHero = hero;
                         if (changed)
@@ -294,7 +294,7 @@ namespace Peldelix.Titles.Fable2
                                 Fable2Bridge.GetOptions(),
                                 sliders,
                                 detailBook.Book?.Strings,
-                                serialized: false);
+                                optionsPageOpen: false);
                             detailBook.HostTextures = Engine_UiDetailPages.Textures(stated.ScreenId, detailItem);
                             detailBook.HostPositions = Engine_UiDetailPages.Positions(
                                 stated.ScreenId, sliders, detailItem, hero);

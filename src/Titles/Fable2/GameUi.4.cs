@@ -585,6 +585,71 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
     private static string ExperienceText(int value) =>
         value.ToString(CultureInfo.InvariantCulture);
 
+    /// <summary>
+    /// Seat two's experience panel shows player two's own pools while split local co-op runs;
+    /// otherwise its captions fall back to the first head's.
+    /// </summary>
+    private void DrivePlayerTwoExperience()
+    {
+        var clone = _hudTwo?.Values;
+        if (clone == null)
+        {
+            return;
+        }
+        CoopHeroKit.Kit kit = CoopHeroKit.Remote;
+        bool own = Engine_Views.Split && CoopSession.LocalCoop && kit.Known && kit.Experience != null;
+        for (int pool = 0; pool < ExperienceTexts.Length; pool++)
+        {
+            // A pool the kit lacks shows the first head's caption too; -1 marks a released caption.
+            int shown = own && pool < kit.Experience.Length ? (int)kit.Experience[pool] : -1;
+            if (shown == _experienceShownTwo[pool])
+            {
+                continue;
+            }
+            _experienceShownTwo[pool] = shown;
+            clone.Override(ExperienceTexts[pool], shown < 0 ? null : ExperienceText(shown));
+        }
+    }
+
+    /// <summary>
+    /// Feeds each seat's reticule. The lock itself (anchor, progress, colour, mode, counter) sits in
+    /// the guest object `@Reticule` names, whose layout this repository does not state, so no lock
+    /// is read: both reticules are fed nothing, and each newly held object is reported once.
+    /// </summary>
+    private void DriveReticule(bool guestFrame)
+    {
+        for (int seat = 0; seat < 2; seat++)
+        {
+            Engine_HudReticule? view = seat == 0 ? _reticule : _reticuleTwo;
+            if (view == null || !GodotObject.IsInstanceValid(view))
+            {
+                continue;
+            }
+            uint held = HostBridge.IsInGame ? _reticuleObject[seat] : 0u;
+            if (held != 0u && held != _lastReticuleObject[seat])
+            {
+                GD.Print($"[game-ui] reticule {seat + 1}: the guest holds object 0x{held:X8}, but the layout of its lock is not known — the reticule is not drawn");
+            }
+            _lastReticuleObject[seat] = held;
+            view.Feed(0, null);
+            view.Feed(1, null);
+        }
+    }
+
+    /// <summary>
+    /// `@Reticule`: a player's reticule, in the shape Fable3Reticles reads it — player, slot, the
+    /// object word in hex, and "1" while the reticule is up.
+    /// </summary>
+    private void OnReticule(GuiNativeCall call)
+    {
+        // Any player other than "0" is the second, so a stray value cannot index past the array.
+        int player = call.Argument(0).Text != "0" ? 1 : 0;
+        // A reticule that is down, or an object that is not hex, holds nothing.
+        _reticuleObject[player] = call.Argument(3).Text == "1"
+            && uint.TryParse(call.Argument(2).Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint held)
+            ? held : 0u;
+    }
+
     private void StartCreditsRoll(GuiNativeCall call)
     {
         _creditsOpenedMs = Time.GetTicksMsec();

@@ -301,6 +301,25 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         return 0f;
     }
 
+    /// <summary>The larger canvas side of the widest shown quad under a node. Hidden subtrees and
+    /// the preview object itself are no part of the panel.</summary>
+    private static void PanelExtent(Node node, ref float size)
+    {
+        foreach (Node child in node.GetChildren())
+        {
+            if (child is Engine_UiPreviewObject || child is Node3D { Visible: false })
+            {
+                continue;
+            }
+            if (child is MeshInstance3D { Mesh: not null } quad)
+            {
+                Vector3 extent = (quad.GlobalTransform * quad.GetAabb()).Size;
+                size = Mathf.Max(size, Mathf.Max(extent.X, extent.Y));
+            }
+            PanelExtent(child, ref size);
+        }
+    }
+
     private void ApplyMenuAvailability()
     {
         // Nothing is applied until both the menu and the front-end model exist.

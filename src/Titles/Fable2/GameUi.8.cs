@@ -194,8 +194,8 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         {
             if (Input.IsMouseButtonPressed(MouseButton.Left))
             {
-                // Off the track, the nullable's default value is used.
-                book.ScrollRegionTo(book.ScrollBarAt(canvasPoint, trackOnly: true).GetValueOrDefault());
+                // The drag follows the pointer past the arrows; with no bar, the nullable's default value is used.
+                book.ScrollRegionTo(book.ScrollBarAt(canvasPoint, anyHeight: true).GetValueOrDefault());
                 return;
             }
             _pageDrag = null;

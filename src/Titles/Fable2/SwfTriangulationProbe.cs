@@ -80,7 +80,7 @@ public partial class SwfTriangulationProbe : SceneTree
         SwfFile? file = SwfFile.TryLoad(System.IO.File.ReadAllBytes(entry.SwfPath), out string err);
         if (file is null) return;
         SwfDocument doc = SwfDocument.Build(file);
-        PubGameTextures textures = PubGameTextures.Build(set, entry, doc, imageLimit: 0);
+        PubGameTextures textures = PubGameTextures.Build(set, entry, doc, backgroundIndex: 0);
         SwfStage stage = new(doc, file.FrameSize, textures.Resolve);
 
         // A set, so a shape placed many times is triangulated once.

@@ -788,7 +788,7 @@ public static class Engine_SwfAssets
                 // When enhancement yields nothing, the decoded image itself is kept. Enhanced may
                 // then be the same object as Image.
                 bitmap.Enhanced = Engine_TexLibrary.EnhanceDecoded(
-                    source, image, TexSemantic.Ui, alpha, name, refreshAlpha: false, composited: false) ?? image;
+                    source, image, TexSemantic.Ui, alpha, name, compress: false, cacheOnly: false) ?? image;
             }
             return bitmap.Enhanced;
         }
