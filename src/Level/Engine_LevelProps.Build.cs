@@ -59,8 +59,9 @@ public static partial class Engine_LevelProps
     }
 
     /// <summary>
-    /// Builds the level's props. Null when the level has no parsable GDB or nothing resolved. The
-    /// snapshot carries what the static lighting bake needs from them.
+    /// Builds the level's props. Null when the level has no parsable GDB or nothing resolved. With
+    /// applyBakes the snapshot carries what the static lighting bake needs from them; otherwise
+    /// it is null and a bake reads the level again.
     /// </summary>
     public static Node3D? Build(LevelEntry level, Func<string, byte[]?> read, LightProbeField? probes,
         LightingFrame? lighting, LightmapContainer? lightmaps, EntityInspectData? inspect,
@@ -100,9 +101,9 @@ public static partial class Engine_LevelProps
         {
             PropModelClass modelClass = Engine_PropDrawRange.ClassOf(stated.ModelPath);
             stats.Blocks++;
-            // A lone instance, or one whose bake is applied by its key, stands as its own node:
-            // the streamer bakes single props only.
-            if (!stated.Foliage && (stated.Instances.Count == 1 || (applyBakes && lightmaps != null)))
+            // A lone instance, or one whose authored bake the streamer will apply by its key,
+            // stands as its own node: the streamer bakes single props only.
+            if (!stated.Foliage && (stated.Instances.Count == 1 || (lightmaps != null && !Engine_LightingFrame.ModernModel)))
             {
                 for (int i = 0; i < stated.Instances.Count; i++)
                 {
@@ -110,7 +111,7 @@ public static partial class Engine_LevelProps
                     var node = new MeshInstance3D { Name = NameOf(stated.ModelPath), Transform = stated.Transforms[i] };
                     node.SetMeta(Engine_PropStreamer.ModelPathMeta, stated.ModelPath);
                     // Kept as hex text: the key's high byte reads negative as an Int64.
-                    if (applyBakes && instance.Hash != 0)
+                    if (lightmaps != null && instance.Hash != 0)
                         node.SetMeta("bake_key", $"0x{instance.Hash:X16}");
                     if (instance.Casting == 0)
                         node.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
@@ -135,7 +136,9 @@ public static partial class Engine_LevelProps
         Engine_LevelFx.Spawn(container, collected.View, collected.Supplemental, collected.Placements,
             collected.ModelPaths, hosts, probes);
 
-        snapshot = Snapshot(collected, lightHosts, resolvedLights);
+        // The snapshot is taken only for a bake that will run off it.
+        if (applyBakes)
+            snapshot = Snapshot(collected, lightHosts, resolvedLights);
         if (container.GetChildCount() == 0)
         {
             container.QueueFree();
