@@ -53,6 +53,7 @@ public static partial class Engine_LevelProps
         public GdbView View = null!;
         public List<GdbView> Supplemental = null!;
         public List<GdbPlacement> Placements = null!;
+        public List<SaveEntity> SaveEntities = null!;
         public readonly List<PlacedProp> Props = new();
         public readonly Dictionary<uint, string> ModelPaths = new();
         public readonly List<StatedBlock> Blocks = new();
@@ -77,6 +78,23 @@ public static partial class Engine_LevelProps
         var container = new Engine_PropStreamer { Name = "Props" };
         // The streamer reads the level's bake container through this path.
         container.SetMeta("level_gdb", collected.GdbPath);
+        // The save layer of each record, and the layers that are always on, so copies can be
+        // gated by their layer.
+        var layerRecords = new List<long>();
+        var layerKeys = new List<long>();
+        var alwaysOn = new HashSet<long>();
+        foreach (SaveEntity entity in collected.SaveEntities)
+        {
+            if (entity.Record == 0 || entity.LayerHash == 0)
+                continue;
+            layerRecords.Add(entity.Record);
+            layerKeys.Add(entity.LayerHash);
+            if (entity.LayerAlwaysOn)
+                alwaysOn.Add(entity.LayerHash);
+        }
+        container.SetMeta("layer_records", layerRecords.ToArray());
+        container.SetMeta("layer_keys", layerKeys.ToArray());
+        container.SetMeta("layer_alwayson", new List<long>(alwaysOn).ToArray());
 
         var hosts = new Dictionary<uint, Node3D>();
         foreach (PlacedProp prop in collected.Props)
@@ -194,8 +212,11 @@ public static partial class Engine_LevelProps
             View = view,
             Supplemental = supplementalViews ?? LoadSupplementalViews(read),
         };
-        List<KeyValuePair<uint, string>> saveMap =
-            Engine_GdbSaveMap.Parse(read(Engine_LevelGdb.SiblingWithExtension(gdbPath, ".save"))!);
+        collected.SaveEntities = Engine_GdbSaveMap.ParseEntities(
+            read(Engine_LevelGdb.SiblingWithExtension(gdbPath, ".save"))!, out _);
+        var saveMap = new List<KeyValuePair<uint, string>>(collected.SaveEntities.Count);
+        foreach (SaveEntity entity in collected.SaveEntities)
+            saveMap.Add(new KeyValuePair<uint, string>(entity.Record, entity.Name));
         stats.SaveEntities = saveMap.Count;
         collected.Placements = Engine_GdbPlacements.Parse(view, saveMap);
 
