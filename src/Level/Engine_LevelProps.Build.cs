@@ -6,6 +6,7 @@ using Peldelix.Core;
 using Peldelix.Entities;
 using Peldelix.Gdb;
 using Peldelix.Lighting;
+using Peldelix.Models;
 
 namespace Peldelix.Level;
 
@@ -285,8 +286,56 @@ public static partial class Engine_LevelProps
                     stats.Companions++;
         }
 
+        CollectLayoutChildren(collected, placed, stats);
         CollectEngineLevel(level, read, collected, placed, stats);
         return collected;
+    }
+
+    /// <summary>
+    /// The doors, windows, signs and lamps a placed building shell lays out in its .gmd sidecar,
+    /// placed through the shell's transform. They carry no record of their own.
+    /// </summary>
+    private static void CollectLayoutChildren(Collected collected, HashSet<(string, Vector3I)> placed,
+        PropBuildStats stats)
+    {
+        int shells = collected.Props.Count;
+        for (int i = 0; i < shells; i++)
+        {
+            PlacedProp shell = collected.Props[i];
+            if (!Engine_GmdLayout.IsShellParent(shell.ModelPath))
+                continue;
+            byte[]? sidecar = Engine_BnkMeshLoader.ReadBytes(shell.ModelPath + ".gmd");
+            if (sidecar == null)
+            {
+                stats.GmdSidecarsMissing++;
+                continue;
+            }
+            stats.GmdSidecarsLoaded++;
+            foreach (GmdLayoutChild child in Engine_GmdLayout.Parse(sidecar))
+            {
+                string? path = LayoutChildPath(child);
+                if (path == null)
+                {
+                    stats.GmdChildrenMissing++;
+                    continue;
+                }
+                if (Engine_GmdLayout.ShouldEmit(child.AssetKey, path)
+                    && Place(collected, placed, path, shell.Transform * child.Local, null))
+                    stats.GmdChildren++;
+            }
+        }
+    }
+
+    /// <summary>A layout child's model: the game path its entry names, else the first model its key names.</summary>
+    private static string? LayoutChildPath(GmdLayoutChild child)
+    {
+        const string instance = "Layout.Instance.";
+        int at = child.RawPath.IndexOf(instance, StringComparison.OrdinalIgnoreCase);
+        string gamePath = at < 0 ? child.RawPath : child.RawPath[(at + instance.Length)..];
+        if (Engine_PropModelIndex.ResolveByPath(gamePath) is { } resolved)
+            return resolved;
+        IReadOnlyList<PropModelAsset> byKey = Engine_PropModelIndex.ByCompactKey(child.AssetKey);
+        return byKey.Count == 0 ? null : byKey[0].VirtualPath;
     }
 
     /// <summary>Adds one prop unless the same model already stands at the same spot.</summary>
