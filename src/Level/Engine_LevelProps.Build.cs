@@ -451,12 +451,15 @@ public static partial class Engine_LevelProps
             TransformFormat = MultiMesh.TransformFormatEnum.Transform3D,
             InstanceCount = transforms.Length,
         };
+        // One upload of every transform, twelve floats each.
+        var buffer = new float[transforms.Length * 12];
         var bounds = new Aabb(transforms[0].Origin, Vector3.Zero);
         for (int i = 0; i < transforms.Length; i++)
         {
-            batch.SetInstanceTransform(i, transforms[i]);
+            Engine_PropShadow.WriteSlot(buffer, i * 12, transforms[i]);
             bounds = bounds.Expand(transforms[i].Origin);
         }
+        batch.Buffer = buffer;
         Engine_PropShadow.RecordBuilt(batch, transforms);
         // The batch reaches as far as its farthest instance from its centre.
         Vector3 centre = bounds.GetCenter();
