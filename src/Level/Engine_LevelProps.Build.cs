@@ -112,7 +112,6 @@ public static partial class Engine_LevelProps
             }
             Engine_LevelBakedLighting.StoreProbeSample(node, prop.Transform.Origin, probes);
             container.AddChild(node);
-            stats.SingleInstances++;
             stats.Instances++;
         }
 
@@ -138,9 +137,9 @@ public static partial class Engine_LevelProps
                         PropRole.Main, false, 0f);
                     Engine_LevelBakedLighting.StoreProbeSample(node, stated.Transforms[i].Origin, probes);
                     container.AddChild(node);
-                    stats.SingleInstances++;
                     stats.Instances++;
                 }
+                stats.SingleInstances++;
                 continue;
             }
 
