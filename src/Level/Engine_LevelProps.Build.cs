@@ -219,6 +219,40 @@ public static partial class Engine_LevelProps
             saveMap.Add(new KeyValuePair<uint, string>(entity.Record, entity.Name));
         stats.SaveEntities = saveMap.Count;
         collected.Placements = Engine_GdbPlacements.Parse(view, saveMap);
+        var views = new List<GdbView>(collected.Supplemental.Count + 1) { view };
+        views.AddRange(collected.Supplemental);
+        GdbMulti multi = GdbMulti.Build(views);
+
+        // Save entities the level's own database does not place are looked up in the
+        // supplemental ones, split per model as Parse splits them.
+        var found = new HashSet<uint>();
+        foreach (GdbPlacement placement in collected.Placements)
+            found.Add(placement.Hash);
+        foreach (var (hash, name) in saveMap)
+        {
+            if (hash == 0 || found.Contains(hash))
+                continue;
+            foreach (GdbView extra in collected.Supplemental)
+            {
+                if (!Engine_GdbPlacements.TryLookupPlacement(extra, hash, name, name.Length > 0, out GdbPlacement? hit))
+                    continue;
+                stats.SupplementalHits++;
+                found.Add(hash);
+                if (hit!.ModelPathHashes.Count <= 1)
+                {
+                    collected.Placements.Add(hit);
+                    break;
+                }
+                foreach (uint modelHash in hit.ModelPathHashes)
+                {
+                    GdbPlacement copy = hit.Clone();
+                    copy.ModelPathHash = modelHash;
+                    copy.ModelPathHashes = new() { modelHash };
+                    collected.Placements.Add(copy);
+                }
+                break;
+            }
+        }
 
         Engine_TitleProps title = Engine_TitleGame.Active.Props;
         bool levelPlacesBase = title.PlacesSubstitutedBase(collected.Placements);
@@ -227,38 +261,69 @@ public static partial class Engine_LevelProps
         foreach (GdbPlacement placement in collected.Placements)
         {
             stats.Placements++;
+            // Creatures are the entities' to place.
+            if (Engine_EntityCatalog.TryDescribe(multi, placement.Hash, out _))
+            {
+                stats.RejectedCharacter++;
+                continue;
+            }
             if (placement.SkeletonFileHash != 0)
             {
-                // Skeletal records are the entities' to place.
                 stats.Skeletal++;
                 continue;
             }
 
-            string? modelPath;
-            if (placement.ModelPathHash == 0)
+            var modelHashes = new List<uint>(1);
+            string? shellPath = null;
+            if (placement.ModelPathHash != 0)
+            {
+                modelHashes.Add(placement.ModelPathHash);
+            }
+            else
             {
                 stats.NoModelHash++;
                 if (placement.StatesAppearance)
                     stats.NoModelHashWithAppearance++;
-                // A few shells are placed without a hash; the title names their model.
-                modelPath = title.NoHashShellModel(Engine_PropModelIndex.EntityKey(placement.EntityName)) is { } shell
-                    ? Engine_PropModelIndex.ResolveByPath(shell)
-                    : null;
-                if (modelPath == null)
-                    continue;
-                stats.Shells++;
+                // A template in another database may name the model the record inherits.
+                modelHashes = Engine_EntityModels.ForEntity(multi, placement.Hash);
+                if (modelHashes.Count != 0)
+                {
+                    stats.SupplementalModelFills++;
+                }
+                else
+                {
+                    // A few shells are placed without a hash; the title names their model.
+                    shellPath = title.NoHashShellModel(Engine_PropModelIndex.EntityKey(placement.EntityName)) is { } shell
+                        ? Engine_PropModelIndex.ResolveByPath(shell)
+                        : null;
+                    if (shellPath == null)
+                        continue;
+                    stats.Shells++;
+                }
             }
-            else
+
+            Transform3D transform = BuildTransform(placement);
+            if (shellPath != null)
+                PlaceModel(placement, shellPath, transform);
+            foreach (uint modelHash in modelHashes)
             {
-                modelPath = Engine_PropModelIndex.Resolve(placement.ModelPathHash);
+                string? modelPath = Engine_PropModelIndex.Resolve(modelHash);
                 if (modelPath == null)
                 {
                     stats.UnresolvedModel++;
                     continue;
                 }
+                PlaceModel(placement, modelPath, transform);
             }
+        }
 
-            Transform3D transform = BuildTransform(placement);
+        CollectLayoutChildren(collected, placed, stats);
+        CollectEngineLevel(level, read, collected, placed, stats);
+        return collected;
+
+        // One model of a record, with whatever the title's props seam swaps in or adds to it.
+        void PlaceModel(GdbPlacement placement, string modelPath, Transform3D transform)
+        {
             string? substitute = title.SubstituteModel(placement, placement.EntityName, modelPath, levelPlacesBase,
                 out string? companion);
             if (substitute != null && !title.RejectSubstitute(placement.EntityName, substitute))
@@ -275,7 +340,7 @@ public static partial class Engine_LevelProps
             if (!Place(collected, placed, modelPath, transform, placement))
             {
                 stats.DuplicateTransform++;
-                continue;
+                return;
             }
             collected.ModelPaths.TryAdd(placement.Hash, modelPath);
 
@@ -284,10 +349,6 @@ public static partial class Engine_LevelProps
                     && Place(collected, placed, partPath, transform, placement))
                     stats.Companions++;
         }
-
-        CollectLayoutChildren(collected, placed, stats);
-        CollectEngineLevel(level, read, collected, placed, stats);
-        return collected;
     }
 
     /// <summary>
