@@ -28,7 +28,7 @@ public static partial class Engine_LevelProps
     public static string? CompanionPath(string modelPath) =>
         Companions.TryGetValue(modelPath, out string? companion) ? companion : null;
 
-    /// <summary>One resolved prop: its model, where it stands, and the record that placed it (0 for none).</summary>
+    /// <summary>One resolved prop: its model, where it stands, and the record that placed it (null for none).</summary>
     private sealed class PlacedProp
     {
         public string ModelPath = string.Empty;
