@@ -358,6 +358,30 @@ public sealed partial class Engine_AnimDecoder
         }
     }
 
+    // Bone's transform at sample f composed from the root down (root ∘ ... ∘ bone), written into
+    // pq/pt. False when the parent chain leaves the parent table or the bone count, or loops.
+    private static bool ComposeToRoot(Engine_AnimDataFile.ClipHeader header, Block block, int bone,
+        int f, Span<float> pq, Span<float> pt)
+    {
+        // A chain longer than the bone count must revisit a bone.
+        Span<int> chain = header.BoneCount <= 256 ? stackalloc int[(int)header.BoneCount] : new int[header.BoneCount];
+        int length = 0;
+        for (int b = bone; b >= 0; b = header.Parents[b])
+        {
+            if (b >= header.Parents.Length || (uint)b >= header.BoneCount || length == chain.Length)
+                return false;
+            chain[length++] = b;
+        }
+        pq[0] = 0f; pq[1] = 0f; pq[2] = 0f; pq[3] = 1f;
+        pt[0] = 0f; pt[1] = 0f; pt[2] = 0f;
+        for (int i = length - 1; i >= 0; i--)
+        {
+            int o = (chain[i] * SamplesPerBlock + f) * FloatsPerBoneFrame;
+            Compose(pq, pt, block.Data.AsSpan(o, 4), block.Data.AsSpan(o + 4, 3));
+        }
+        return true;
+    }
+
     // result = parent ∘ child (translation = parentRot(childTrans) + parentTrans,
     // quaternion = parentQuat * childQuat), written back into pq/pt.
     internal static void Compose(Span<float> pq, Span<float> pt, ReadOnlySpan<float> cq, ReadOnlySpan<float> ct)

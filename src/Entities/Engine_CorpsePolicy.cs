@@ -358,6 +358,30 @@ public static class Engine_CorpsePolicy {
         float Age,
         bool FadingOut);
 
+    /// <summary>
+    /// The corpse to fade out next when over the cap: the oldest live one farther than
+    /// DistantEvictionRadiusMeters from the camera, else the oldest live one. Fading slots are
+    /// already leaving and are never chosen; -1 when every slot is fading.
+    /// </summary>
+    public static int SelectEvictionIndex(ReadOnlySpan<CorpseSlotSummary> slots, Godot.Vector3 cameraPos) {
+        float radiusSquared = DistantEvictionRadiusMeters * DistantEvictionRadiusMeters;
+        int distant = -1, any = -1;
+        for (int index = 0; index < slots.Length; index++) {
+            CorpseSlotSummary slot = slots[index];
+            if (slot.FadingOut) {
+                continue;
+            }
+            if (any < 0 || slot.Age > slots[any].Age) {
+                any = index;
+            }
+            if (slot.Position.DistanceSquaredTo(cameraPos) > radiusSquared
+                && (distant < 0 || slot.Age > slots[distant].Age)) {
+                distant = index;
+            }
+        }
+        return distant >= 0 ? distant : any;
+    }
+
     public readonly record struct CorpseCandidate(
         bool IsDeadCreature,
         bool HasSkeleton,
