@@ -116,7 +116,7 @@ public partial class Engine_HeroInstance : Engine_EntityInstance
       }
       // Runs after Mesh is assigned because the cloth attach reads the mesh just built.
       RefreshCloth();
-      this.ApplyInstanceLighting(Engine_SkyEnvironmentNode.Current?.Lighting);
+      Engine_LevelBakedLighting.ApplyInstanceLighting(this, Engine_SkyEnvironmentNode.Current?.Lighting);
       GetNodeOrNull<Engine_EntityAnimator>("Animator")?.Rebind();
     }
     // Metadata is written even when the composite fails, so the chosen state still persists with
