@@ -1,0 +1,26 @@
+using Godot;
+using Peldelix.Entities;
+using Xunit;
+
+namespace Peldelix.Tests;
+
+/// <summary>Entities: which retained corpse fades out first when the count is over the cap.</summary>
+public sealed class EntitiesCorpseTests
+{
+    [Fact]
+    public void EvictionTakesTheOldestDistantLiveCorpseElseTheOldestLiveOne()
+    {
+        var camera = Vector3.Zero;
+        Engine_CorpsePolicy.CorpseSlotSummary[] slots =
+        {
+            new(new Vector3(5, 0, 0), 40f, false),   // near, oldest live
+            new(new Vector3(30, 0, 0), 10f, false),  // distant
+            new(new Vector3(40, 0, 0), 20f, false),  // distant, older
+            new(new Vector3(50, 0, 0), 90f, true),   // already fading
+        };
+
+        Assert.Equal(2, Engine_CorpsePolicy.SelectEvictionIndex(slots, camera));
+        Assert.Equal(0, Engine_CorpsePolicy.SelectEvictionIndex(slots.AsSpan(0, 1), camera));
+        Assert.Equal(-1, Engine_CorpsePolicy.SelectEvictionIndex(slots.AsSpan(3, 1), camera));
+    }
+}
