@@ -19,7 +19,7 @@ public static class AndroidRestartNotes
     /// </summary>
     public static bool ChangesNeedRestart(
         IReadOnlyDictionary<string, string> stored, IEnumerable<(string Name, string Value)> writes)
-        => writes.Any(write => AppliesAtNextStart(write.Name) && !Same(ValueOf(stored, write.Name), write.Value));
+        => writes.Any(write => !Same(ValueOf(stored, write.Name), write.Value) && AppliesAtNextStart(write.Name));
 
     /// <summary>
     /// True when applying the preset to the stored values changes a setting that applies only at
