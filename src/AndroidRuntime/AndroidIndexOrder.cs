@@ -30,7 +30,7 @@ public static class AndroidIndexOrder
     private static bool? _enabled;
 
     /// <summary>True on Android when the config switch is on; read once per launch.</summary>
-    public static bool Enabled => _enabled ??= ReadEnabled();
+    private static bool Enabled => _enabled ??= ReadEnabled();
 
     private static bool ReadEnabled()
     {

@@ -15,7 +15,7 @@ public static class AndroidRenderThread
 {
     public const string Key = "android_render_thread";
 
-    public static bool Configured(IReadOnlyDictionary<string, string> values) =>
+    private static bool Configured(IReadOnlyDictionary<string, string> values) =>
         Engine_PeldelixConfig.Bool(values, Key, false);
 
     /// <summary>The thread model the engine runs: its start-up arguments or the project's thread model.</summary>
