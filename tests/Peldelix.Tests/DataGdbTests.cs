@@ -1,10 +1,11 @@
 using Godot;
+using Peldelix.Core;
 using Peldelix.Gdb;
 using Xunit;
 
 namespace Peldelix.Tests;
 
-/// <summary>The game database: placements read into transforms and written back.</summary>
+/// <summary>The game database: a written database read back, and placements read into transforms and written back.</summary>
 public class DataGdbTests
 {
     [Fact]
@@ -43,5 +44,43 @@ public class DataGdbTests
         Assert.Equal(0.3f, rotY, 4);
         Assert.Equal(-0.4f, rotZ, 4);
         Assert.Equal(1.5f, scale, 4);
+    }
+
+    [Fact]
+    public void WrittenDatabase_ReadsBackItsRecordsNamesFieldsAndAliases()
+    {
+        uint sword = Engine_GameHash.Fnv1("Sword"), axe = Engine_GameHash.Fnv1("Axe");
+        uint damage = Engine_GameHash.Fnv1("Damage"), reach = Engine_GameHash.Fnv1("Reach"), oldSword = Engine_GameHash.Fnv1("OldSword");
+        var database = new GdbPatchDatabase();
+        var swordEntry = new GdbPatchEntry(sword);
+        swordEntry.Properties.Add(new GdbPatchProperty(damage, GdbFieldType.Int, 10));
+        swordEntry.Properties.Add(new GdbPatchProperty(reach, GdbFieldType.Float, BitConverter.SingleToUInt32Bits(2.5f)));
+        var axeEntry = new GdbPatchEntry(axe);
+        axeEntry.Properties.Add(new GdbPatchProperty(damage, GdbFieldType.Int, 14));
+        database.Entries.Add(swordEntry);
+        database.Entries.Add(axeEntry);
+        database.Aliases.Add((oldSword, sword));
+        foreach (string name in new[] { "Sword", "Axe", "Damage", "Reach" })
+            database.Names[Engine_GameHash.Fnv1(name)] = name;
+
+        byte[] bytes = GdbWriter.Serialize(database);
+
+        Assert.True(GdbView.TryParse(bytes, out GdbView? view, out string error), error);
+        Assert.Equal(2, view!.RecordCount);
+        Assert.True(view.TryLookup(sword, out int swordIndex));
+        Assert.Equal("Sword", view.Names[sword]);
+        Assert.Equal(new[] { ("Damage", GdbFieldType.Int, 10u), ("Reach", GdbFieldType.Float, BitConverter.SingleToUInt32Bits(2.5f)) },
+            view.Fields(swordIndex).Select(field => (field.Name, field.Type, field.Raw)).OrderBy(field => field.Name));
+        Assert.True(view.TryFindLocalRaw(view.TryLookup(axe, out int axeIndex) ? axeIndex : -1, damage, -1, out uint axeDamage, out _));
+        Assert.Equal(14u, axeDamage);
+        // The old name reaches the entry through the alias table.
+        Assert.True(view.TryLookup(oldSword, out int aliased));
+        Assert.Equal(swordIndex, aliased);
+
+        // Bytes cut short of their declared regions are refused.
+        Assert.False(GdbView.TryParse(bytes[..(GdbView.HeaderSize + 8)], out _, out error));
+        Assert.Contains("run past the end", error);
+        Assert.False(GdbView.TryParse(bytes[..12], out _, out error));
+        Assert.Contains("too small", error);
     }
 }
