@@ -113,4 +113,73 @@ public class ModelsTests
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
     }
+
+    // A MeshFile of one LOD: a root bone, one mesh "body" with one material, one rigid record of
+    // one triangle. Big-endian, as the game's models are.
+    private static byte[] MeshFile(string diffuse)
+    {
+        var body = new List<byte>();
+        void U8(byte v) => body.Add(v);
+        void U32(uint v) { var w = new byte[4]; BinaryPrimitives.WriteUInt32BigEndian(w, v); body.AddRange(w); }
+        void F32(float v) => U32(BitConverter.SingleToUInt32Bits(v));
+        void Zero(int n) => body.AddRange(new byte[n]);
+        void Strz(string v) { body.AddRange(System.Text.Encoding.ASCII.GetBytes(v)); U8(0); }
+
+        Zero(32);
+        U32(1); Strz("root"); U32(0xFFFFFFFF);
+        U32(1); for (int i = 0; i < 11; i++) F32(i == 3 ? 1f : 0f);
+        Zero(40);
+        U32(1); U32(1); U32(0); U32(0); U32(0);           // meshes, rigid, skinned, leaf, tree
+        U8(0); U32(0);                                      // no lightmap pairs, no tags
+        for (int i = 0; i < 5; i++) U32(0);                 // descriptor: no tail blocks
+        U32(0); U32(0);                                     // no probes, no hide regions
+        U32(0); Strz("body"); F32(8f); F32(24f); U8(0);     // mesh header: specular min 8, range 24
+        for (int i = 0; i < 5; i++) F32(0f);
+        F32(0.5f); Zero(12);
+        U32(1); Strz(diffuse); for (int i = 0; i < 8; i++) Strz(""); F32(0f); F32(0f);
+        Strz("body"); U8(0); U32(0); U32(0); U32(0); U32(3); U32(3); // rigid record: 3 indices, 3 vertices
+        Zero(40);
+        U32(1); U32(0); U32(0); U8(0); U32(1); U32(0); for (int i = 0; i < 6; i++) F32(0f);
+        Zero(3 * 20);
+        for (int i = 0; i < 3; i++) { U8(0); U8((byte)i); }
+        U32(0);                                             // no cloth
+
+        var file = new byte[Engine_MdlEngine.BodyStart + body.Count];
+        System.Text.Encoding.ASCII.GetBytes("MeshFile").CopyTo(file, 0);
+        BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(8), 35);
+        BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(12), 88);
+        BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(56), 1);
+        BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(60), (uint)body.Count);
+        BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(72), BitConverter.SingleToUInt32Bits(150f));
+        body.CopyTo(file, Engine_MdlEngine.BodyStart);
+        return file;
+    }
+
+    [Fact]
+    public void ModelWithARewrittenTextureParsesBackWithItsMeshesAndBones()
+    {
+        byte[] original = MeshFile("art/body.tex");
+        var patch = new Dictionary<int, MdlMaterialTexturePatch> { [0] = new() { Diffuse = "mods/cool/body_red.tex" } };
+
+        Assert.True(Engine_MdlWriter.TryRewriteMaterialTextures(original, patch, out byte[] rewritten, out string error), error);
+
+        var info = new MdlInfo();
+        Assert.True(Engine_MdlEngine.TryParse(rewritten, info));
+        Assert.Equal((35u, 1u, 150f), (info.Version, info.LodCount, info.LodReference));
+        MdlBone root = Assert.Single(info.Bones);
+        Assert.Equal(("root", -1), (root.Name, root.ParentId));
+        MdlMesh mesh = Assert.Single(info.Meshes);
+        MdlMaterial material = Assert.Single(mesh.Materials);
+        Assert.Equal(("body", "mods/cool/body_red.tex", 32f), (mesh.Name, material.Diffuse, material.SpecularPowerMax));
+        MdlMeshBuffer buffer = Assert.Single(info.MeshBuffers);
+        Assert.Equal((3u, 3u, true), (buffer.VertexCount, buffer.FaceCount, buffer.IsEngineRigid));
+        Assert.Equal(1u, Assert.Single(buffer.SubMeshes).FaceCount);
+        // The longer path moved the LOD's stated size along with it.
+        Assert.Equal(info.LodSizes[0] + Engine_MdlEngine.BodyStart, (uint)rewritten.Length);
+
+        // A model cut short of its stated size, or of another version, does not parse.
+        Assert.False(Engine_MdlEngine.TryParse(rewritten[..^1], new MdlInfo()));
+        BinaryPrimitives.WriteUInt32BigEndian(rewritten.AsSpan(8), 37);
+        Assert.False(Engine_MdlEngine.TryParse(rewritten, new MdlInfo()));
+    }
 }
