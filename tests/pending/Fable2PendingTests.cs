@@ -62,9 +62,11 @@ public class Fable2PendingTests
         Assert.Equal(kit.AbilityLevels, back.AbilityLevels);
         Assert.Equal(kit.Worn, back.Worn);
         Assert.Equal(kit.Inventory, back.Inventory);
-        Assert.Equal((kit.Experience, kit.TotalExperience), (back.Experience, back.TotalExperience));
+        Assert.Equal(kit.Experience, back.Experience);
+        Assert.Equal(kit.TotalExperience, back.TotalExperience);
         Assert.Equal((0x99u, 2, 3, "Rex"), (back.DogDefinition, back.DogSearching, back.DogCombat, back.DogName));
-        Assert.Equal((kit.DogTricks, kit.DogWorn), (back.DogTricks, back.DogWorn));
+        Assert.Equal(kit.DogTricks, back.DogTricks);
+        Assert.Equal(kit.DogWorn, back.DogWorn);
         Assert.Equal(kit.WornDyes, back.WornDyes);
         Assert.Equal(kit.Scars, back.Scars);
 
