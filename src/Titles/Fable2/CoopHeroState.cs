@@ -396,8 +396,8 @@ public static partial class CoopHeroState
             var looks = ReadLooks(r);
             // When the following flag is clear, partner X goes in as -1 in place of the value
             // read; Y and Z pass through either way.
-            return (new CoopHeroKit.Kit(blade, female, heroMana, heroHealth, gold, following ? partnerX : -1f,
-                partnerY, partnerZ, worn, gang, inv, name, renown, morphs, tints, henchman, heroX, heroY, heroZ,
+            return (new CoopHeroKit.Kit(blade, female, heroMana, heroHealth, renown, following ? partnerX : -1f,
+                partnerY, partnerZ, worn, gang, inv, name, gold, morphs, tints, henchman, heroX, heroY, heroZ,
                 meleeId, rangedId, quest, hairStyle, facialHair, dyes, faces, place, looks.Worn, looks.Scars), version);
         }
 
