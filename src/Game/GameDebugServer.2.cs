@@ -1441,7 +1441,7 @@ public partial class GameDebugServer : Node
                     ["litSkipped"] = Engine_ClassicLitInstances.LastSkipped,
                     ["ambient"] = new float[] { Engine_ClassicFeed.GlobalAmbient.X, Engine_ClassicFeed.GlobalAmbient.Y, Engine_ClassicFeed.GlobalAmbient.Z },
                     // The constants banks' named rows: name, first row, row count.
-                    ["ps"] = Dom(true,
+                    ["ps"] = ReadClassicFrames(true,
                         ("ShadowRangeConstants", CharacterBones, 1), ("ShadowMapResolution", 13, 2),
                         ("FadeBeginDistanceAndRange", 15, 1), ("SimulationTime", 17, 1),
                         ("PerspectiveConstants", 18, 1), ("EyePosition", 19, 1),
@@ -1454,7 +1454,7 @@ public partial class GameDebugServer : Node
                         ("LightInvRadii", 96, 1), ("LightSpotDirections", 98, 1), ("LightSpotParameters", 105, 1),
                         ("LightPrimaryDirection", 109, 1), ("LightScreenSpaceShadowMask", 112, 1),
                         ("LightSpotShadowMask", 114, 1)),
-                    ["vs"] = Dom(false,
+                    ["vs"] = ReadClassicFrames(false,
                         ("AtmosphericAdditiveFactor", 8, 1), ("EyePosition", 9, 1), ("SimulationTime", 10, 1),
                         ("TreeConstants", 15, 3), ("LightmapFactorAndGamma", 18, 1),
                         ("AmbientLightReferenceDirection", 19, 1), ("GlobalAmbientAndBrightness", 54, 1),
@@ -2297,10 +2297,10 @@ public partial class GameDebugServer : Node
                 _debugPads |= 1 << padIndex;
                 _pressed = buttons;
                 _pressFrames = pressFrameCount < 1 ? 1 : pressFrameCount;
-                _stickLX = Don(root, "lx");
-                _stickLY = Don(root, "ly");
-                _stickRX = Don(root, "rx");
-                _stickRY = Don(root, "ry");
+                _stickLX = StickAxis(root, "lx");
+                _stickLY = StickAxis(root, "ly");
+                _stickRX = StickAxis(root, "rx");
+                _stickRY = StickAxis(root, "ry");
                 _trigL = (uint)(root.TryGetProperty("lt", out JsonElement lt) ? (int)(Mathf.Clamp((float)lt.GetDouble(), 0f, 1f) * 255f) : 0);
                 _trigR = (uint)(root.TryGetProperty("rt", out JsonElement rt) ? (int)(Mathf.Clamp((float)rt.GetDouble(), 0f, 1f) * 255f) : 0);
                 _stickFrames = (_stickLX != 0 || _stickLY != 0 || _stickRX != 0 || _stickRY != 0 || _trigL != 0 || _trigR != 0) ? _pressFrames : 0;

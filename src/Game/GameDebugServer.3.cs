@@ -80,11 +80,11 @@ public partial class GameDebugServer : Node
         }
         return new Dictionary<string, object>
         {
-            ["sunIntensity"] = doo(7),
-            ["glareIntensity"] = doo(100),
-            ["glareSize"] = doo(101),
-            ["discSize"] = doo(92),
-            ["discIntensity"] = doo(94),
+            ["sunIntensity"] = ClassicThemeParam(7),
+            ["glareIntensity"] = ClassicThemeParam(100),
+            ["glareSize"] = ClassicThemeParam(101),
+            ["discSize"] = ClassicThemeParam(92),
+            ["discIntensity"] = ClassicThemeParam(94),
             ["sunColour"] = new[] { sunColour.X, sunColour.Y, sunColour.Z },
             ["sunDirection"] = new[] { sun.X, sun.Y, sun.Z },
             ["facing"] = facing,
@@ -94,11 +94,11 @@ public partial class GameDebugServer : Node
             // intensity x facing squared x sun visibility squared.
             ["glareColour"] = new[]
             {
-                sunColour.X * doo(100) * facing * facing
+                sunColour.X * ClassicThemeParam(100) * facing * facing
                     * Math.Max(visibility[0], 0.0f) * Math.Max(visibility[0], 0.0f),
-                sunColour.Y * doo(100) * facing * facing
+                sunColour.Y * ClassicThemeParam(100) * facing * facing
                     * Math.Max(visibility[0], 0.0f) * Math.Max(visibility[0], 0.0f),
-                sunColour.Z * doo(100) * facing * facing
+                sunColour.Z * ClassicThemeParam(100) * facing * facing
                     * Math.Max(visibility[0], 0.0f) * Math.Max(visibility[0], 0.0f),
             },
             ["glareTexture"] = Engine_ClassicTheme.TopHash(5).ToString("X8"),

@@ -47,7 +47,7 @@ public partial class GameDebugServer : Node
     IsCharacterBody, CeilingSwitch);
   static string s_tracySavePath = string.Empty;
   internal static Dictionary<string, object?> ReadClassicFrames(bool pixel,
-    (string Slot, int Color, int Clut)[] list)
+    params (string Slot, int Color, int Clut)[] list)
   {
     Dictionary<string, object?> result = [];
     // Each key combines color and slot, so a repeated pair overwrites the earlier entry.

@@ -14,7 +14,7 @@ namespace Peldelix.Game;
 /// <summary>
 /// The debug server's helpers that its request pieces call: whether the guest is up, the parked
 /// waits, the deferred remount reply, the Tracy op, the shader diagnostics' publishing, and the
-/// small readers of request values and register rows.
+/// managed heap's report.
 /// </summary>
 public partial class GameDebugServer
 {
@@ -92,8 +92,9 @@ public partial class GameDebugServer
                 string path = root.TryGetProperty("path", out JsonElement pathEl) ? pathEl.GetString() ?? string.Empty : string.Empty;
                 if (path.Length == 0)
                     return new Dictionary<string, object?> { ["ok"] = false, ["error"] = "save needs 'path'" };
-                if (!HostTracy.Save(path))
-                    return new Dictionary<string, object?> { ["ok"] = false, ["error"] = $"tracy could not save {path}" };
+                // A capture can take long to write, so it is saved off the main thread; status tells how it went.
+                s_tracySavePath = path;
+                s_tracySave = System.Threading.Tasks.Task.Run(() => HostTracy.Save(path));
                 break;
             case "status":
                 break;
@@ -107,6 +108,8 @@ public partial class GameDebugServer
             ["frames"] = status.Frames, ["zones"] = status.Zones, ["samples"] = status.Samples,
             ["memoryBytes"] = status.MemoryBytes, ["memoryLimit"] = status.MemoryLimit,
             ["contextSwitches"] = status.ContextSwitches,
+            ["savePath"] = s_tracySavePath, ["saving"] = s_tracySave is { IsCompleted: false },
+            ["saved"] = s_tracySave is { IsCompletedSuccessfully: true } && s_tracySave.Result,
         };
     }
 
@@ -166,29 +169,5 @@ public partial class GameDebugServer
             ["latencyMode"] = GCSettings.LatencyMode.ToString(),
             ["generations"] = generations,
         };
-    }
-
-    /// <summary>A stick axis from a request, -1..1, as the pad's signed 16-bit value.</summary>
-    static int Don(JsonElement root, string name)
-        => root.TryGetProperty(name, out JsonElement axis) && axis.ValueKind == JsonValueKind.Number
-            ? (int)(Mathf.Clamp((float)axis.GetDouble(), -1f, 1f) * 32767f)
-            : 0;
-
-    /// <summary>The first lane of one of the theme's parameter registers.</summary>
-    static float doo(int index) => Engine_ClassicTheme.Param(index);
-
-    /// <summary>Named rows of the pixel (or vertex) constants bank as the frame holds them.</summary>
-    static Dictionary<string, object?> Dom(bool pixel, params (string Name, int Row, int Count)[] rows)
-    {
-        var bank = new Dictionary<string, object?>();
-        foreach (var (name, row, count) in rows)
-        {
-            bank[name] = new Dictionary<string, object?>
-            {
-                ["row"] = row, ["count"] = count,
-                ["values"] = Engine_ClassicConstants.ReadFrame(pixel, row, count),
-            };
-        }
-        return bank;
     }
 }

@@ -12,7 +12,7 @@ public partial class LauncherApp : Control
 	void ApplyStyles()
 	{
 		// _screen must be set before ApplyBackgrounds and ApplyWordmark, because both read it.
-		_screen = LauncherTitleScreen.For(Engine_Title.Fable2);
+		_screen = LauncherTitleScreen.Active;
 
 		ApplyBackgrounds();
 
@@ -401,7 +401,7 @@ public partial class LauncherApp : Control
 
 	void ApplyTitleScreen()
 	{
-		_screen = LauncherTitleScreen.For(Engine_Title.Fable2);
+		_screen = LauncherTitleScreen.Active;
 		ApplyWordmark();
 		// Deferred so the layout runs at idle time, after this method has applied the new wordmark
 		// and other changes.

@@ -46,6 +46,7 @@ public partial class LauncherApp : Control
                 return;
             case GameLauncher.LauncherMode.Tool:
                 Visible = false;
+                SetProcess(false);
                 Node tool = GameLauncher.CreateTool();
                 if (tool == null)
                 {
@@ -82,7 +83,8 @@ public partial class LauncherApp : Control
         ApplyStyles();
         WireMenus();
         WireTabs();
-        CallDeferred(MethodName.ReapplyWindowTitle);
+        if (!Engine.IsEditorHint())
+            CallDeferred(MethodName.ReapplyWindowTitle);
         // The base positions PlayEntrance slides to come from the layout.
         Resized += ApplyLayout;
         ApplyLayout();
