@@ -9,6 +9,7 @@ namespace Peldelix.Tests;
 /// Core: the title's config as the launcher writes it and the runtime reads it back, typed by
 /// the caller's fallback, and read again once an edit moves the file's write time.
 /// </summary>
+[Collection(nameof(Engine_AppRoot))]
 public sealed class CorePeldelixConfigTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-config-").FullName;

@@ -9,6 +9,7 @@ namespace Peldelix.Tests;
 /// Core: the program's folders from PELDELIX_APP_ROOT, the layout EnsureLayout lays down, the
 /// active title's choice by key, and the arrival fit coming to rest on a held sample.
 /// </summary>
+[Collection(nameof(Engine_AppRoot))]
 public sealed class CoreTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-core-").FullName;
@@ -122,3 +123,10 @@ public sealed class CoreTests : IDisposable
         }
     }
 }
+
+/// <summary>
+/// The tests that point PELDELIX_APP_ROOT at a folder of their own: the variable and the resolved
+/// root are the whole process's, so these tests run alone.
+/// </summary>
+[CollectionDefinition(nameof(Engine_AppRoot), DisableParallelization = true)]
+public sealed class AppRootCollection;
