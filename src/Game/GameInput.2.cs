@@ -564,7 +564,53 @@ public partial class GameInput : Node
 
     // ── the in-game keyboard rebinds ──────────────────────────────────────
 
-    public static readonly KeyAction[] DefaultKeyActions;
+    public static readonly KeyAction[] DefaultKeyActions =
+    [
+        new KeyAction("move_forward", "W", "Move forward (left stick up).") { Press = KeyPress.MoveForward },
+        new KeyAction("move_back", "S", "Move back (left stick down).") { Press = KeyPress.MoveBack },
+        new KeyAction("move_left", "A", "Move left (left stick left).") { Press = KeyPress.MoveLeft },
+        new KeyAction("move_right", "D", "Move right (left stick right).") { Press = KeyPress.MoveRight },
+        new KeyAction("sprint", "Shift", "Hold to sprint (A held).") { Press = KeyPress.A, When = KeyContext.Play },
+        new KeyAction("walk", "Alt", "Hold to walk: the stick at half deflection.") { Press = KeyPress.Walk },
+        new KeyAction("attack", "MouseLeft",
+            "Attack with the mode 1/2/3 picked: melee, magic or ranged. Hold to block, charge or aim.")
+            { Press = KeyPress.Attack, When = KeyContext.PlayNoChoice },
+        new KeyAction("melee_mode", "1", "Put the attack button on melee.")
+            { Press = KeyPress.MeleeMode, When = KeyContext.PlayNoChoice },
+        new KeyAction("magic_mode", "2", "Put the attack button on magic.")
+            { Press = KeyPress.MagicMode, When = KeyContext.PlayNoChoice },
+        new KeyAction("ranged_mode", "3", "Put the attack button on the ranged weapon.")
+            { Press = KeyPress.RangedMode, When = KeyContext.PlayNoChoice },
+        new KeyAction("melee", "F", "Melee directly, whatever the mode (X).") { Press = KeyPress.X },
+        new KeyAction("ranged", "R", "Ranged directly, whatever the mode (Y).") { Press = KeyPress.Y },
+        new KeyAction("magic", "C", "Magic directly, whatever the mode (B).") { Press = KeyPress.B, When = KeyContext.Play },
+        new KeyAction("target_lock", "MouseRight,T", "Hold to lock on to a target (left trigger).")
+            { Press = KeyPress.LeftTrigger },
+        new KeyAction("spells_menu", "", "Hold for the spell selection (right trigger).")
+            { Press = KeyPress.RightTrigger },
+        new KeyAction("interact", "E", "Interact, talk, pick up; accept in a menu (A).") { Press = KeyPress.A },
+        new KeyAction("expression_wheel", "", "Hold for the expression wheel (Back).") { Press = KeyPress.Back },
+        new KeyAction("first_person", "Ctrl", "Hold for the first-person view (left bumper).")
+            { Press = KeyPress.LeftShoulder, When = KeyContext.Play },
+        new KeyAction("camera_mode", "V", "Toggle the camera mode (right stick click).")
+            { Press = KeyPress.RightThumb, When = KeyContext.Play },
+        new KeyAction("photo_mode", "F11", "Open or close Photo Mode (L3 + R3 on controller).")
+            { Press = KeyPress.PhotoMode },
+        new KeyAction("pause", "Escape", "Pause (Start). Escape is back in menus.") { Press = KeyPress.Pause },
+        new KeyAction("back", "Escape", "Back out of a menu (B).") { Press = KeyPress.BackOut },
+        new KeyAction("item_up", "F1", "D-pad up: its item slot.") { Press = KeyPress.DpadUp, When = KeyContext.Play },
+        new KeyAction("item_down", "F3", "D-pad down: its item slot.") { Press = KeyPress.DpadDown, When = KeyContext.Play },
+        new KeyAction("item_left", "F2", "D-pad left: its item slot.") { Press = KeyPress.DpadLeft, When = KeyContext.Play },
+        new KeyAction("item_right", "F4", "D-pad right: its item slot.") { Press = KeyPress.DpadRight, When = KeyContext.Play },
+        new KeyAction("menu_up", "Up", "Menu up (D-pad up).") { Press = KeyPress.DpadUp, When = KeyContext.Menu },
+        new KeyAction("menu_down", "Down", "Menu down (D-pad down).") { Press = KeyPress.DpadDown, When = KeyContext.Menu },
+        new KeyAction("menu_left", "Left", "Menu left (D-pad left).") { Press = KeyPress.DpadLeft, When = KeyContext.Menu },
+        new KeyAction("menu_right", "Right", "Menu right (D-pad right).") { Press = KeyPress.DpadRight, When = KeyContext.Menu },
+        new KeyAction("tab_prev", "Minus,PageUp", "Previous tab in a menu (left bumper).")
+            { Press = KeyPress.LeftShoulder, When = KeyContext.Menu },
+        new KeyAction("tab_next", "Equal,PageDown", "Next tab in a menu (right bumper).")
+            { Press = KeyPress.RightShoulder },
+    ];
 
     /// <summary>The running title's key actions.</summary>
     public static KeyAction[] KeyActions => Engine_TitleGame.Active.Input.KeyActions;

@@ -106,4 +106,16 @@ public sealed class GameTests : IDisposable
         Assert.Equal(10.0, look.Outstanding);
         Assert.Equal((0.0, 0.0), look.Observe(30, 30, 20, 0, 0, 0, 1f, new Vector3(2f, 0f, 0f), 1, 0f, 0));
     }
+
+    [Fact]
+    public void Fable3KeyActionsAnswerToTheShellDefaultsOfTheirName()
+    {
+        GameInput.KeyAction[] fable3 = Peldelix.Titles.Fable3.Fable3Input.Instance.KeyActions;
+
+        // A Fable III config that stored a shell default's keys reads them as that action's default.
+        foreach (GameInput.KeyAction shell in GameInput.DefaultKeyActions)
+            foreach (GameInput.KeyAction action in fable3)
+                if (action.Name == shell.Name)
+                    Assert.True(action.IsDefault(shell.Defaults), shell.Name);
+    }
 }
