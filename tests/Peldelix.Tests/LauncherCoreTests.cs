@@ -17,6 +17,8 @@ namespace Peldelix.Tests;
 /// parsing and the self-update. Every image, archive and answer is written by the test; the update
 /// is served from 127.0.0.1.
 /// </summary>
+// The launcher's INI is one for the process: the classes that load or set it run one at a time.
+[Collection(nameof(LauncherCoreBuildTests))]
 public sealed class LauncherCoreTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-launcher-").FullName;

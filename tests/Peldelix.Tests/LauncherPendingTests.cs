@@ -8,6 +8,7 @@ namespace Peldelix.Tests;
 
 // Waits for GameChildProcess (src/Game), Installer and RuntimeConfig (src/Launcher/Core) to come into
 // the build; then these join tests/Peldelix.Tests/LauncherTests.cs.
+[Collection(nameof(LauncherCoreBuildTests))]
 public class LauncherPendingTests
 {
     private static readonly IReadOnlyDictionary<string, string> NoEnvironment = new Dictionary<string, string>();
