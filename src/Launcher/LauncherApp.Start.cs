@@ -58,11 +58,15 @@ public partial class LauncherApp : Control
                 return;
         }
 
-        BindNodes();
-        // The config comes first: the theme colours, the active title and the paths read it.
+        // The launcher's folder and the runtime's come first: the config and the installs are found under them.
+        LauncherPaths.OverrideLauncherDirectory = ResolveLauncherDirectory();
+        Platform.RuntimeDirectoryOverride = ResolveRuntimeDirectory();
+        // The config comes next: the theme colours, the active title, the paths and the panels
+        // BindNodes builds (the saves and update pages) read it.
         LoadLauncherConfig();
         LauncherTheme.Load();
         LoadActiveTitle();
+        BindNodes();
         // On a phone the install page stands in the settings column's Install tab; it must exist
         // before the styles, which look at _phone.
         if (OperatingSystem.IsAndroid())
