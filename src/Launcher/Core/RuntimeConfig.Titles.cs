@@ -24,8 +24,9 @@ public static partial class RuntimeConfig
 
     /// <summary>
     /// Makes sure <paramref name="title"/>'s config file exists and holds a value for each of its
-    /// settings: missing roots get the title's own folders, other missing settings their defaults.
-    /// Values already in the file are kept. The file is written only when something was added.
+    /// settings: missing roots get the title's own folders, the desktop graphics preset is seeded or
+    /// upgraded, other missing settings get their defaults.
+    /// Other values already in the file are kept. The file is written only when something changed.
     /// </summary>
     public static bool EnsureDefaultsForTitle(Engine_Title title, string path, out string error)
     {
@@ -40,6 +41,10 @@ public static partial class RuntimeConfig
 
         var before = new Dictionary<string, string>(values, StringComparer.Ordinal);
         PopulateDefaultRoots(values, title);
+        // A fresh profile starts on the recommended graphics preset, and one written under an older
+        // preset revision is brought up to this build's; the tables fill in the rest.
+        DesktopGraphicsPresets.ApplyInitialPresetOnce(values);
+        DesktopGraphicsPresets.Upgrade(values);
         foreach (RuntimeCVarDefinition definition in RuntimeCVarSet.For(title))
             values.TryAdd(definition.Name, definition.DefaultValue);
         bool changed = !File.Exists(path) || values.Count != before.Count
