@@ -82,6 +82,9 @@ public partial class GameEntities
         _drawnKeys.Clear();
         if (SkipIndexEnabled) _skipIndex.BeginWalk();
         Engine_EntityAppearance.BeginWalk();
+        Engine_EntityHighlight.BeginWalk();
+        Engine_EntitySkeleton.BeginFrame();
+        Engine_EntityHighlightLayer.Ensure(this);
         long prologueTicks = Stopwatch.GetTimestamp() - walkStart;
         long skipTicks = 0, clipTicks = 0;
         int posed = 0, posedWritten = 0, pastPrologue = 0;
@@ -168,6 +171,7 @@ public partial class GameEntities
 
             bool principal = IsPrincipal(address);
             Engine_EntityAppearance.Apply(node, in look, principal);
+            Engine_EntityHighlight.Apply(node, entity.Highlighted, entity.HighlightColour, entity.Highlight);
             _lastLook[address] = look;
             uint layers = EntityLayers(in entity);
             if (_entityLayers.GetValueOrDefault(address) != layers)
@@ -203,12 +207,18 @@ public partial class GameEntities
                 HeroGuestPosition = entity.Position;
                 HeroGuestRotation = entity.Rotation;
                 SampleFacing(address, node, entity.Rotation);
+                // The dx12 skip mask's hero bit hides the hero; clearing it gives back what the look draws.
+                node.Visible = !SkipHeroRendering && look.VisualOnly.Drawn(principal);
             }
 
             // Rigs are posed at full rate in view and at the far-rig rate out of it.
             if (rig != null)
             {
                 long clipFrom = SectionClock();
+                // Parts a mod hides (hide_part), and the head of a player who looks in first person.
+                Engine_HiddenPartModifier.EnsureFor(rig.Node, address);
+                int player = Engine_FirstPersonView.PlayerOf(address, _principals.Hero, _principals.Materialise);
+                if (player != 0) Engine_FirstPersonHead.Ensure(rig.Node, player);
                 ulong sinceWrite = nowMs - _boneWriteAskedMs.GetValueOrDefault(address);
                 if (principal || InViewForRepose(address, toWorld, nowMs)
                     || FarRigPosesThisStep(address, sinceWrite))

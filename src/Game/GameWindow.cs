@@ -349,6 +349,10 @@ public partial class GameWindow : Node
         {
             HostEntityWalk.Kick();
         }
+        else if (GameEntities.Current != null)
+        {
+            GameEntities.FeedFramesSkipped++;
+        }
         TraceFrontEnd();
         StepShots();
         ResolveMovieConceal();
