@@ -4,8 +4,6 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for Engine_BnkClothingLoader.cs (ClothingEntry, Engine_ClothingIndex) to come into the
-// build: it needs Engine_GameGdb (data), Engine_PropModelIndex (level) and Engine_MdlData (models).
 public class CharactersWardrobeTests
 {
     [Fact]

@@ -5,8 +5,6 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for GameWindowSettings (src/Game) and Engine_PeldelixConfig (src/Core) to come into the build;
-// then it joins tests/Peldelix.Tests/GameTests.cs.
 public sealed class GamePendingTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-window-").FullName;

@@ -4,8 +4,6 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for ModInstaller, ModValidate and ModTemplates to come into the build (they wait on
-// Engine_GameAssets, Engine_TitleGame and the Fx classes); move it into tests/Peldelix.Tests/ then.
 public sealed class ModInstallerTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-install-").FullName;

@@ -4,8 +4,6 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for ModSaveStamp, ModFingerprint and SaveSidecar to come into the build (they wait on
-// Engine_GameAssets and Engine_TitleGame); move it into tests/Peldelix.Tests/ then.
 public class ModSaveStampTests
 {
     [Fact]

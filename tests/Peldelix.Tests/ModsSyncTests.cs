@@ -3,8 +3,6 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for mod_sync.cs and ModFingerprint to come into the build (ModFingerprint waits on
-// Engine_GameAssets); move it into tests/Peldelix.Tests/ then.
 public class ModSyncTests
 {
     private static string Sha(char c) => new(c, 64);

@@ -6,8 +6,6 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for Engine_BgfDocument, Engine_BgfWriter and Engine_BgfData, Engine_UiCommandSet and
-// Engine_HudLayout (src/Ui) to come into the build; then these join tests/Peldelix.Tests/UiTests.cs.
 public class UiPendingTests
 {
     [Fact]
