@@ -67,6 +67,8 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
 
     public override void _Process(double delta)
     {
+        // A relight queued by a lighting config change advances 2 ms a frame.
+        Engine_LevelBakedLighting.PumpRefresh(2);
         // The game's clock moves the sky a game minute at a time; without a running game (the
         // level viewer) the time stays where it was set.
         if (HostBridge.TimeOfDay() is { } clock && float.IsFinite(clock.Fraction))
