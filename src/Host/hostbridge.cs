@@ -182,7 +182,7 @@ public static partial class HostBridge
     /// The field is readonly, so any code that locks on it always gets the same instance. A
     /// reassigned lock object would let two threads each hold "the lock" at once.
     /// </summary>
-    private static readonly object _entityWalkGate;
+    private static readonly object _entityWalkGate = new();
 
     private static uint[]? _unknownPairs;
 
@@ -222,7 +222,7 @@ public static partial class HostBridge
     /// </summary>
     public const uint AllPauseTabs = 508U;
 
-    private static readonly string[] MapMarkerTokens;
+    private static readonly string[] MapMarkerTokens = [];
 
     /// <summary>
     /// 4,096 uids at 8 bytes each take 32,768 bytes.
@@ -270,11 +270,11 @@ public static partial class HostBridge
 
     private static float[]? _playerCameraValues;
 
-    private static readonly float[] _holdPromptAt;
+    private static readonly float[] _holdPromptAt = new float[3];
 
-    private static readonly byte[] _holdPromptTitle;
+    private static readonly byte[] _holdPromptTitle = new byte[512];
 
-    private static readonly byte[] _promptTitles;
+    private static readonly byte[] _promptTitles = new byte[16384];
 
     private const int SpriteWords = 8;
 
@@ -287,19 +287,19 @@ public static partial class HostBridge
     /// readonly fixes only the reference. The contents are rewritten by each sprite read and shared
     /// by all threads, so anything kept past the next read has to be copied out.
     /// </summary>
-    private static readonly uint[] _spriteWords;
+    private static readonly uint[] _spriteWords = new uint[SpriteWords * MaxSprites];
 
-    private static readonly float[] _spriteValues;
+    private static readonly float[] _spriteValues = new float[6 * MaxSprites];
 
-    private static readonly byte[] _spriteText;
+    private static readonly byte[] _spriteText = new byte[65536];
 
     /// <summary>
     /// List&lt;T&gt; is not safe for concurrent changes. With one static list for every thread,
     /// filling it and reading it must not overlap.
     /// </summary>
-    private static readonly List<WorldSprite> _sprites;
+    private static readonly List<WorldSprite> _sprites = new();
 
-    private static readonly ByteStrings SpriteTexts;
+    private static readonly ByteStrings SpriteTexts = new(System.Text.Encoding.UTF8);
 
     [ThreadStatic]
     private static uint[]? _screenWords;
@@ -310,11 +310,11 @@ public static partial class HostBridge
     [ThreadStatic]
     private static Engine_UiModel.InGameScreens? _screenCache;
 
-    private static readonly uint[] CollectedKeysBuffer;
+    private static readonly uint[] CollectedKeysBuffer = new uint[MaxEntities * 2];
 
-    private static readonly byte[] PlayerStateBuffer;
+    private static readonly byte[] PlayerStateBuffer = new byte[4096];
 
-    private static readonly byte[] CoopInbox;
+    private static readonly byte[] CoopInbox = new byte[2048];
 
     private static int _timeBaseFrozenState;
 
@@ -342,9 +342,9 @@ public static partial class HostBridge
 
     private static uint[]? _activeFx;
 
-    private static readonly float[] _fxSpline;
+    private static readonly float[] _fxSpline = new float[32 * 3];
 
-    private static readonly List<Godot.Vector3[]> _rowSlots;
+    private static readonly List<Godot.Vector3[]> _rowSlots = new();
 
     private const uint ThemeStackMax = 16U;
 
