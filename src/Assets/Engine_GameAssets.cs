@@ -758,6 +758,9 @@ public partial class Engine_GameAssets : Node
         Engine_PropModelIndex.SetModelSource(EnumerateModelAssets);
         Engine_StreamingCandidates.SetHintSource(EnumerateStreamingHints);
         Engine_EntityIndex.SetResolver(ReadAllBytes);
+        Peldelix.Equipment.Engine_ItemIndex.SetResolver(ReadAllBytes);
+        Peldelix.Equipment.Engine_WeaponIndex.SetResolver(ReadAllBytes);
+        Peldelix.Equipment.Engine_ClothingIndex.SetResolver(ReadAllBytes);
         if (_entityLoader is null)
         {
             _entityLoader = new Engine_BnkEntityLoader();
