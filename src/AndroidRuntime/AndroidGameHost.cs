@@ -195,6 +195,8 @@ public partial class AndroidGameHost : Node3D
 		SetEnvironment("PELDELIX_APP_ROOT", runtime);
 		Engine_AppRoot.Invalidate();
 		Engine_AppRoot.EnsureLayout();
+		foreach (var line in AndroidBundledMods.Install(Engine_AppRoot.BundledModsDirectory, Engine_GameAssets.ModsRoot))
+			GD.Print("[mods] " + line);
 		SetEnvironment("PELDELIX_GAME_DATA", _options.GameRoot);
 		SetEnvironment("PELDELIX_MATERIALS_MODERNIZED", "0");
 		SetEnvironment("PELDELIX_TEX_UPSCALE", "0");

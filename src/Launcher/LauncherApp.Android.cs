@@ -23,7 +23,7 @@ public partial class LauncherApp : Control
     /// <summary>The phone's one card: what the primary button offers for the active title.</summary>
     private TitleCardState AndroidCard() =>
         AndroidLauncherDock.State(Engine_Title.Active, true, _phone.IsInstalling, _phone.HasPlayableInstall,
-            _phone.NeedsBuild, _phone.Status, 0f);
+            _phone.NeedsBuild, _phone.Status, AndroidLauncherProgress.Fraction(_phone.Status));
 
     private void RefreshAndroidState()
     {

@@ -1,9 +1,12 @@
 using System;
 using Godot;
 using Peldelix.AndroidRuntime;
+using Peldelix.Assets;
+using Peldelix.Core;
 using Peldelix.Game;
 using Peldelix.Launcher.Core;
 using Peldelix.Launcher.Updates;
+using Peldelix.Mods;
 
 namespace Peldelix.Launcher;
 
@@ -66,6 +69,11 @@ public partial class LauncherApp : Control
         LoadLauncherConfig();
         LauncherTheme.Load();
         LoadActiveTitle();
+        // The mods that ship with the program go into the active title's mods folder once; a mod
+        // already there under that name stays the player's. The phone's game host does this on its own root.
+        if (!OperatingSystem.IsAndroid())
+            foreach (string line in ModBundled.Install(Engine_AppRoot.BundledModsDirectory, Engine_GameAssets.ModsRoot, Engine_Title.Active.ModExtension))
+                GD.Print("[mods] " + line);
         BindNodes();
         // On a phone the install page stands in the settings column's Install tab; it must exist
         // before the styles, which look at _phone.
