@@ -145,7 +145,7 @@ public static class Engine_FxEffectJson
         bool open = false;
         for (int slot = 0; slot < e.Generic.Length; slot++)
         {
-            var keys = KeysOf(e.Generic[slot]);
+            var keys = Engine_FxBankWriter.KeysOf(e.Generic[slot]);
             if (keys.Count == 0) continue;
             if (!open) { w.WriteStartObject("params"); open = true; }
             w.WriteStartArray(ParamNames.TryGetValue(slot, out var name) ? name : "p" + slot);
@@ -157,7 +157,7 @@ public static class Engine_FxEffectJson
         var vectors = new[] { e.Vec0, e.Vec1, e.Vec2, e.LightColour };
         for (int i = 0; i < vectors.Length; i++)
         {
-            var keys = KeysOf(vectors[i]);
+            var keys = Engine_FxBankWriter.KeysOf(vectors[i]);
             if (keys.Count == 0) continue;
             if (!open) { w.WriteStartObject("vectors"); open = true; }
             w.WriteStartArray(VectorNames[i]);
@@ -170,17 +170,6 @@ public static class Engine_FxEffectJson
         if (open) w.WriteEndObject();
         w.WriteEndObject();
     }
-
-    // The keys a timeline carries: the engine's when it has some the preview dropped, as the bank writer reads them.
-    private static IReadOnlyList<(float T, float V)> KeysOf(FxTimeline t) =>
-        t.Engine.Keys.Count != 0 && (t.Keys.Count != 0 || !t.Engine.Present)
-            ? t.Engine.Keys.Select(k => (k.TimeSecs, k.Value)).ToList()
-            : t.Keys;
-
-    private static IReadOnlyList<(float T, float X, float Y, float Z)> KeysOf(FxVectorTimeline t) =>
-        t.Engine.Keys.Count != 0 && (t.Keys.Count != 0 || !t.Engine.Present)
-            ? t.Engine.Keys.Select(k => (k.TimeSecs, k.X, k.Y, k.Z)).ToList()
-            : t.Keys;
 
     // Writes every field that differs from a fresh instance's.
     private static void WriteFields(Utf8JsonWriter w, object model, object defaults, FieldInfo[] fields)
