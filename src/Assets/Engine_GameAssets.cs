@@ -95,6 +95,10 @@ public partial class Engine_GameAssets : Node
     private Engine_BnkEntityLoader? _entityLoader;
     private Engine_BnkFxLoader? _fxLoader;
     private Engine_BnkAudioLoader? _audioLoader;
+    private Engine_BnkGdbLoader? _gdbLoader;
+    private Peldelix.Equipment.Engine_BnkItemLoader? _itemLoader;
+    private Peldelix.Equipment.Engine_BnkWeaponLoader? _weaponLoader;
+    private Peldelix.Equipment.Engine_BnkClothingLoader? _clothingLoader;
 
     /// <summary>
     /// The bytes a size query just had to read, handed to the next read of the same file on
@@ -775,6 +779,26 @@ public partial class Engine_GameAssets : Node
         {
             _audioLoader = new Engine_BnkAudioLoader();
             ResourceLoader.AddResourceFormatLoader(_audioLoader);
+        }
+        if (_gdbLoader is null)
+        {
+            _gdbLoader = new Engine_BnkGdbLoader();
+            ResourceLoader.AddResourceFormatLoader(_gdbLoader);
+        }
+        if (_itemLoader is null)
+        {
+            _itemLoader = new Peldelix.Equipment.Engine_BnkItemLoader();
+            ResourceLoader.AddResourceFormatLoader(_itemLoader);
+        }
+        if (_weaponLoader is null)
+        {
+            _weaponLoader = new Peldelix.Equipment.Engine_BnkWeaponLoader();
+            ResourceLoader.AddResourceFormatLoader(_weaponLoader);
+        }
+        if (_clothingLoader is null)
+        {
+            _clothingLoader = new Peldelix.Equipment.Engine_BnkClothingLoader();
+            ResourceLoader.AddResourceFormatLoader(_clothingLoader);
         }
         Engine_TitleGame.Active.AddResourceLoaders();
     }

@@ -936,6 +936,8 @@ public partial class GameEntities : Node3D
             ResampleAdopted();
             Engine_FramePhases.Lap("ent.drawn.adopted", ref laps);
         }
+        // Twin edits queued off the half-rate beat land on it.
+        Peldelix.Level.Engine_PropShadow.FlushDeferred();
         // The shadow walk ends only after every placement of this frame.
         Engine_ShadowSkeletons.EndWalk();
         Engine_FramePhases.Lap("ent.drawn.shadows", ref laps);

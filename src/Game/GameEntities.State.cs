@@ -166,7 +166,15 @@ public partial class GameEntities
         // The entities come up with the level: the models built while it loads are counted until
         // the load cover is released (ReportLoadBuilds).
         Engine_LoadEntityBuilds.Collecting = true;
+        // The walk settings are read once, then follow the config's live changes.
+        if (_walkConfigHooked) return;
+        _walkConfigHooked = true;
+        foreach (string name in new[] { "entity_skip_index", "motion_arrival_fit", "entity_still_reconcile_scale",
+            "far_rig_pose_hz", "entity_create_budget_ms", "far_rig_pose_spread" }) ReloadWalkConfig(name);
+        Engine_PeldelixConfig.OnConfigChanged += (name, _) => ReloadWalkConfig(name);
     }
+
+    private static bool _walkConfigHooked;
 
     /// <summary>Ends the count of the level load's model builds and reports it.</summary>
     public void ReportLoadBuilds()
