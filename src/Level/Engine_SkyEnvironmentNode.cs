@@ -69,6 +69,8 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
     {
         // A relight queued by a lighting config change advances 2 ms a frame.
         Engine_LevelBakedLighting.PumpRefresh(2);
+        // SDFGI is Engine_GiRefresh's to switch on, around streamed geometry, once a frame.
+        Engine_GiRefresh.Tick(Environment, GetViewport()?.GetCamera3D(), delta);
         // The game's clock moves the sky a game minute at a time; without a running game (the
         // level viewer) the time stays where it was set.
         if (HostBridge.TimeOfDay() is { } clock && float.IsFinite(clock.Fraction))
