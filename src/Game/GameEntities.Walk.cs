@@ -76,6 +76,10 @@ public partial class GameEntities
         }
         // Batches turned off give their entities back to their own nodes.
         if (!Engine_EntityBatches.Enabled && _batches != null) UnbatchAll();
+        // Batches relight once a baked lighting change has landed.
+        _batches?.Refresh();
+        // The host's attachments this walk, so parts find their parents.
+        _attachments.Refresh();
         _seen.Clear();
         _attached.Clear();
         _drawnRecords.Clear();
