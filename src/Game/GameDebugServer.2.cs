@@ -870,11 +870,7 @@ public partial class GameDebugServer : Node
                 }
                 ShaderZeroWork.ApplyRequest(
                     root,
-                    (name, masked) =>
-                    {
-                        HostBridge.LastMaskWork = name;
-                        HostBridge.ShaderZeroSpecularMask = masked;
-                    });
+                    (name, masked) => Godot.RenderingServer.GlobalShaderParameterSet(name, masked));
                 if (surfacePacker is { } threshold)
                 {
                     GetViewport().MeshLodThreshold = threshold;

@@ -311,6 +311,7 @@ public partial class GameEntities
         var node = new MeshInstance3D { Name = $"Entity_{address:X8}" };
         node.SetMeta(MetaEntityModel, entity.ModelHash);
         node.SetMeta(MetaEntityRecord, entity.RecordHash);
+        node.SetMeta("entity_address", address);
         AddChild(node);
         _nodes[address] = node;
         ShowMesh(address, node, mesh);

@@ -72,11 +72,6 @@ public static partial class HostBridge
 
     private static bool _poseGateMissing;
 
-    /// <summary>The shader work switch the debug server last changed, and the value it took.</summary>
-    public static string? LastMaskWork { get; set; }
-
-    public static bool ShaderZeroSpecularMask { get; set; }
-
     /// <summary>Words per cloth piece.</summary>
     public const int ClothPieceWords = 8;
 
