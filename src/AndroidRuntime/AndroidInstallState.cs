@@ -5,14 +5,14 @@ namespace Peldelix.AndroidRuntime;
 
 /// <summary>
 /// What is installed in a title's folder: the prepared game files and the build compiled from
-/// them, kept in install-state.json. It also writes android-runtime.json when a build is played,
+/// them, kept in phone-installer-state.json. It also writes android-runtime.json when a build is played,
 /// and removes the install, build and toolchain folders nothing points at any more.
 /// </summary>
 public static class AndroidInstallState
 {
     public sealed record State(AndroidGameInstaller.Prepared? Game, AndroidPhoneCompiler.Result? Compiled);
 
-    private const string FileName = "install-state.json";
+    private const string FileName = "phone-installer-state.json";
     // A save is written here first and moved over the state, so a crash mid-write leaves the old state.
     private const string PendingName = FileName + ".new";
 

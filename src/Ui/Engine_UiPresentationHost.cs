@@ -185,6 +185,7 @@ public partial class Engine_UiPresentationHost : Node3D
         }
         if (MenuLayer.GetParent() == null)
         {
+            MenuLayer.AddToGroup(Engine_UiSeats.MenuLayerGroup);
             AddChild(MenuLayer);
         }
         Load();

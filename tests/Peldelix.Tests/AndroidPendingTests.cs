@@ -54,9 +54,9 @@ public sealed class AndroidPendingTests : IDisposable
         Assert.Null(loaded.Compiled);
 
         // A save cut short after its new file was written is finished; a torn one is dropped.
-        var pending = Path.Combine(_root, "install-state.json.new");
-        File.Copy(Path.Combine(_root, "install-state.json"), pending);
-        File.Delete(Path.Combine(_root, "install-state.json"));
+        var pending = Path.Combine(_root, "phone-installer-state.json.new");
+        File.Copy(Path.Combine(_root, "phone-installer-state.json"), pending);
+        File.Delete(Path.Combine(_root, "phone-installer-state.json"));
         AndroidInstallState.RecoverInterrupted(_root);
         Assert.Equal(game, AndroidInstallState.Load(_root).Game);
         File.WriteAllText(pending, "{ \"Game\": ");
