@@ -279,6 +279,7 @@ public partial class GameEntities
         long drawnTicks = Stopwatch.GetTimestamp() - drawnFrom;
         double toMs = 1000.0 / Stopwatch.Frequency;
         LastLoopMs = (Stopwatch.GetTimestamp() - walkStart) * toMs;
+        Engine_FramePhases.Record("ent.loop", LastLoopMs);
         if (_timeSections)
             RecordSections(prologueTicks, skipTicks, clipTicks, drawnTicks,
                 LastLoopMs - (prologueTicks + skipTicks + clipTicks + drawnTicks) * toMs, toMs);
