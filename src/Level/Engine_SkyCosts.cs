@@ -9,8 +9,14 @@ namespace Peldelix.Level;
 /// </summary>
 public static class Engine_SkyCosts
 {
+    private static bool? _radianceLean;
+
     /// <summary>Whether the sky's reflection map is kept at its smallest size.</summary>
-    public static bool RadianceLean { get; set; }
+    public static bool RadianceLean
+    {
+        get => _radianceLean ??= Peldelix.Core.Engine_Switches.Flag("sky_radiance_lean", false);
+        set => _radianceLean = value;
+    }
 
     /// <summary>
     /// Whether the lean map is held: the switch read once per query, with the inputs it was
