@@ -14,7 +14,8 @@ public static class AndroidHudRate
     /// last drawn frame's.</summary>
     private const float StillDot = 0.999f;
 
-    public static bool Enabled => Engine_Platform.IsAndroid;
+    /// <summary>On Android while the hud_half_rate setting is on (read live).</summary>
+    public static bool Enabled => Engine_Platform.IsAndroid && Engine_Switches.Flag("hud_half_rate", false);
 
     /// <summary>Whether this frame's redraw can be skipped; never two in a row.</summary>
     public static bool Skip(bool hudShowing, int lit, bool modPieces, float turn, bool skipped)
