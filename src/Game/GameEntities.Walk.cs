@@ -283,6 +283,7 @@ public partial class GameEntities
         long drawnTicks = Stopwatch.GetTimestamp() - drawnFrom;
         double toMs = 1000.0 / Stopwatch.Frequency;
         LastLoopMs = (Stopwatch.GetTimestamp() - walkStart) * toMs;
+        Engine_FramePhases.Record("ent.loop", LastLoopMs);
         if (_timeSections)
             RecordSections(prologueTicks, skipTicks, clipTicks, drawnTicks,
                 LastLoopMs - (prologueTicks + skipTicks + clipTicks + drawnTicks) * toMs, toMs);
@@ -315,6 +316,7 @@ public partial class GameEntities
         var node = new MeshInstance3D { Name = $"Entity_{address:X8}" };
         node.SetMeta(MetaEntityModel, entity.ModelHash);
         node.SetMeta(MetaEntityRecord, entity.RecordHash);
+        node.SetMeta("entity_address", address);
         AddChild(node);
         _nodes[address] = node;
         ShowMesh(address, node, mesh);
