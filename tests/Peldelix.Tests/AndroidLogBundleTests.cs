@@ -3,8 +3,8 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Values one piece writes and another reads, under the same name.
-public sealed class ScanNamesTests : IDisposable
+// The log bundle reads the install state the phone launcher saves.
+public sealed class AndroidLogBundleTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-names-").FullName;
 
