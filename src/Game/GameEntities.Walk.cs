@@ -105,6 +105,8 @@ public partial class GameEntities
             var entity = entities[row];
             uint address = entity.Address;
             if (address == 0 || !IsUsablePlacement(entity.Position)) continue;
+            // While the title restates entities (decorate's targets), each passes through its Appearance.
+            if (title.RestatesEntities) entity = title.Appearance(entity);
             _guestPlacements[address] = (ToGodot(entity.Position), entity.Rotation);
 
             // An unchanged entity the skip index still holds is not walked again.
@@ -125,6 +127,8 @@ public partial class GameEntities
             }
             if (indexed && kind == Engine_EntitySkipIndex.Kind.RigProp && entity.Changed) _rigPropMiss[2]++;
             if (_timeSections) skipTicks += Stopwatch.GetTimestamp() - skipFrom;
+            // A record the title claims (its golden cock, its mirror) is drawn by the title, not here.
+            if (title.ObserveEntity(in entity)) continue;
             pastPrologue++;
             OpenRow(in entity, SectionClock());
 
@@ -211,6 +215,7 @@ public partial class GameEntities
                 HeroGuestPosition = entity.Position;
                 HeroGuestRotation = entity.Rotation;
                 SampleFacing(address, node, entity.Rotation);
+                title.ObserveHero(entity, walkTick);
                 // The dx12 skip mask's hero bit hides the hero; clearing it gives back what the look draws.
                 node.Visible = !SkipHeroRendering && look.VisualOnly.Drawn(principal);
             }
