@@ -81,6 +81,7 @@ public partial class GameEntities
         // The host's attachments this walk, so parts find their parents.
         _attachments.Refresh();
         _seen.Clear();
+        _liveRecords.Clear();
         _attached.Clear();
         _drawnRecords.Clear();
         _drawnKeys.Clear();
@@ -103,6 +104,7 @@ public partial class GameEntities
         for (int row = 0; row < entities.Count; row++)
         {
             var entity = entities[row];
+            _liveRecords.Add(entity.RecordHash);
             uint address = entity.Address;
             if (address == 0 || !IsUsablePlacement(entity.Position)) continue;
             // While the title restates entities (decorate's targets), each passes through its Appearance.
@@ -163,6 +165,8 @@ public partial class GameEntities
                 }
                 long createFrom = Stopwatch.GetTimestamp();
                 node = CreateNode(in entity, mesh);
+                // The world has taken the record over: its static copies are hidden.
+                Twins?.Claim(entity.RecordHash);
                 createSpent += Stopwatch.GetTimestamp() - createFrom;
                 created++;
             }
@@ -172,6 +176,7 @@ public partial class GameEntities
             }
             // Every seen address has a node, which Retire's count relies on.
             _seen.Add(address);
+            _drawnRecords.Add(entity.RecordHash);
             _nothingToDraw.Remove(address);
             _nodeUid[address] = entity.UniqueId;
             _lastModelHash[address] = entity.ModelHash;
@@ -281,6 +286,14 @@ public partial class GameEntities
         Retire();
         RetryRigs();
         if (_dirtyPlaceHides) FillDrawnPlaces();
+        // The static twins are retired for the records drawn this walk, the held ones with them;
+        // without the host's layer report the layer gate is off.
+        _skipIndex.AddDrawn(_drawnRecords, _drawnKeys);
+        uint[] deactivated = HostBridge.GetDeactivatedLayers();
+        _deactivatedLayers.Clear();
+        if (deactivated != null) _deactivatedLayers.UnionWith(deactivated);
+        Twins?.Reconcile(_liveRecords, _drawnRecords, !HostBridge.EntitiesTruncated,
+            deactivated == null ? null : _deactivatedLayers.Contains);
         _reconciledOnce = true;
         if (!Engine_ServerSyncs.LoadCoverActive) _postLoadScreenWalks++;
         long drawnFrom = Stopwatch.GetTimestamp();
