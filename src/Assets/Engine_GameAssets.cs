@@ -760,6 +760,7 @@ public partial class Engine_GameAssets : Node
         Engine_Clouds.SetTexturePathSource(EnumerateTexturePaths);
         Engine_TexPathIndex.SetPathSource(EnumerateTexturePaths);
         Engine_PropModelIndex.SetModelSource(EnumerateModelAssets);
+        Engine_HeroCatalog.SetModelSource(() => EnumerateModelAssets().Select(model => model.VirtualPath));
         Engine_StreamingCandidates.SetHintSource(EnumerateStreamingHints);
         Engine_EntityIndex.SetResolver(ReadAllBytes);
         Peldelix.Equipment.Engine_ItemIndex.SetResolver(ReadAllBytes);

@@ -2358,6 +2358,7 @@ public partial class GameWorld : Node3D
             RemoveChild(_entities);
             _entities.QueueFree();
             _entities = null;
+            Engine_EntityAppearance.ForgetAll();
         }
         HostEntityWalk.Discard();
         HostBridge.ResetEntityWalkState();

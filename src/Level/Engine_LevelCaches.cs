@@ -11,8 +11,11 @@ public static class Engine_LevelCaches
     {
         // The global lightmap atlas binding goes first, so the atlas is not held past its textures.
         Peldelix.Lighting.Engine_LevelBakedLighting.ReleaseRegionReferences();
+        Peldelix.Lighting.Engine_LevelBakedLighting.ClearContainerCache();
         Peldelix.Hero.Engine_HeroTextureMorph.ReleaseRegionTextures();
         Peldelix.Textures.Engine_TexLibrary.Clear();
+        Engine_PropStreamer.TrimCacheForRegionSwap();
+        Peldelix.Models.Engine_MdlMaterial.TrimSharedCache();
         Peldelix.Fx.Engine_FxMeshTwins.ClearRegionCaches();
         Peldelix.Fx.FableFx.ClearRegionCaches();
     }
