@@ -79,6 +79,9 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
             if (MathF.Abs(Mathf.Wrap(hours - _timeOfDay, -12f, 12f)) >= 1f / 60f)
                 TimeOfDay = hours;
         }
+        // The post effect and its sun sources read this snapshot of the tone map, the sky and the frame.
+        Engine_PostFxParams.Publish(ToneMapNow(), Theme, _frame, GetViewport()?.GetCamera3D());
+        if (Engine_PostFxParams.SunSourcesRequested) Engine_PostFxSunSources.Ensure(this);
         if (Painted is not { Any: true } painted)
             return;
         Vector3? hero = GetViewport()?.GetCamera3D() is { } camera && GetParent() is Node3D region
@@ -86,6 +89,20 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
             : null;
         if (painted.Tick(hero, (float)delta) != 0f)
             Reevaluate(false);
+    }
+
+    private ToneMapTheme? _toneMap;
+    private float _toneMapHours = -1f;
+
+    /// <summary>The tone-map theme at the current time of day, extracted again only when the time moves.</summary>
+    private ToneMapTheme? ToneMapNow()
+    {
+        if (_toneMapHours != _timeOfDay && LightingGdbs.Count != 0)
+        {
+            _toneMapHours = _timeOfDay;
+            _toneMap = Engine_ThemeTimeline.TryExtractToneMapBlended(LightingGdbs, _timeOfDay / 24f, out ToneMapTheme toneMap) ? toneMap : null;
+        }
+        return _toneMap;
     }
 
     /// <summary>
