@@ -850,6 +850,7 @@ public static class Engine_LevelScene
                     sun.Owner = root;
                     if (worldEnvironment != null)
                         Engine_LevelLighting.ConfigureEnvironment(worldEnvironment.Environment, lightingFrame);
+                    Engine_LevelBakedLighting.PublishThemeLighting(lightingFrame);
                     if (worldEnvironment is Engine_SkyEnvironmentNode environmentNode)
                     {
                         environmentNode.LightingGdbs.AddRange(gdbs);

@@ -130,6 +130,7 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
                     lighting = Engine_LightingTheme.FoldPainted(lighting, painted, layer.Weight);
 
         Lighting = Engine_LightingFrame.EvaluateInto(Theme, lighting, _frame, Lighting ?? new LightingFrame());
+        Engine_LevelBakedLighting.PublishThemeLighting(Lighting);
         if (Sun != null && IsInstanceValid(Sun) && Sun.IsInsideTree())
         {
             Vector3 toSun = new(Lighting.SunDirection[0], Lighting.SunDirection[1], Lighting.SunDirection[2]);
