@@ -296,9 +296,18 @@ public static partial class Engine_LevelProps
                     shellPath = title.NoHashShellModel(Engine_PropModelIndex.EntityKey(placement.EntityName)) is { } shell
                         ? Engine_PropModelIndex.ResolveByPath(shell)
                         : null;
-                    if (shellPath == null)
+                    if (shellPath != null)
+                        stats.Shells++;
+                    // Else the title's curated model for the record's parent, or for its key.
+                    else if ((Engine_TitleGame.Active.CuratedModelForParent(placement.ParentHash)
+                                 ?? Engine_TitleGame.Active.CuratedModelForKey(Engine_PropModelIndex.EntityKey(placement.EntityName)))
+                             is { } curated && Engine_PropModelIndex.ResolveByPath(curated) is { } curatedPath)
+                    {
+                        shellPath = curatedPath;
+                        stats.CuratedMatched++;
+                    }
+                    else
                         continue;
-                    stats.Shells++;
                 }
             }
 
