@@ -62,6 +62,8 @@ public partial class Engine_WeatherNode : MeshInstance3D
         }
     }
 
+    public override void _ExitTree() => Engine_WeatherShelter.Reset();
+
     public override void _Process(double delta)
     {
         // Classic look hides the weather; _everApplied resets so the next
@@ -73,6 +75,7 @@ public partial class Engine_WeatherNode : MeshInstance3D
             return;
         }
         if (HostBridge.Weather() is not { } w) return;
+        Engine_WeatherShelter.Tick((float)delta);
         // Shelter uniforms are uploaded only when Engine_WeatherShelter.Version moves, not every
         // frame.
         if (_shelterVersion != Engine_WeatherShelter.Version && _material != null)
