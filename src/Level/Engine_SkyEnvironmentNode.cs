@@ -71,6 +71,7 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         Engine_LevelBakedLighting.PumpRefresh(2);
         // SDFGI is Engine_GiRefresh's to switch on, around streamed geometry, once a frame.
         Engine_GiRefresh.Tick(Environment, GetViewport()?.GetCamera3D(), delta);
+        Engine_WaterMaterial.AdvancePhases(GetParent()?.GetNodeOrNull<Node3D>(Engine_LevelScene.WaterNodePath), (float)delta);
         // The game's clock moves the sky a game minute at a time; without a running game (the
         // level viewer) the time stays where it was set.
         if (HostBridge.TimeOfDay() is { } clock && float.IsFinite(clock.Fraction))
@@ -104,6 +105,9 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
 
         if (LightingGdbs.Count == 0)
             return;
+        if (GetParent()?.GetNodeOrNull<Node3D>("Clouds") is { } clouds
+            && Engine_ThemeTimeline.TryExtractCloudsBlended(LightingGdbs, _frame.TimeOfDay, out CloudTheme cloudTheme))
+            Engine_Clouds.Update(clouds, cloudTheme, _frame.MainLightDirection, _frame.MainLightColour);
         if (!Engine_ThemeTimeline.TryExtractLightingBlended(LightingGdbs, t, out LightingTheme lighting))
             return;
         if (Painted != null)
