@@ -318,6 +318,7 @@ public partial class GameEntities : Node3D
                 Engine_HiddenClusters.Apply(interior, address);
             }
             Engine_ShadowProxy.Sync(interior);
+            Engine_ClassicRoofs.Track(address, node);
             return;
         }
         if (interior.Layers != layers)
@@ -340,6 +341,7 @@ public partial class GameEntities : Node3D
                 Engine_HiddenClusters.Apply(interior, address);
             }
             Engine_ShadowProxy.Sync(interior);
+            Engine_ClassicRoofs.Track(address, node);
             return;
         }
 
