@@ -272,6 +272,7 @@ public partial class GameEntities
 
         _lastEntities = entities;
         _lastCount = entities.Count;
+        Peldelix.Fx.Engine_FxRecipes.ApplyEntities(entities, entity => toWorld * PlacementOf(entity), this);
         if (SkipIndexEnabled) _skipIndex.EndWalk();
         Retire();
         RetryRigs();
