@@ -849,7 +849,11 @@ public static class Engine_LevelScene
                     root.AddChild(sun);
                     sun.Owner = root;
                     if (worldEnvironment != null)
+                    {
                         Engine_LevelLighting.ConfigureEnvironment(worldEnvironment.Environment, lightingFrame);
+                        AndroidModernAmbientFold.Publish(worldEnvironment.Environment);
+                        AndroidFableAmbientOff.Watch(worldEnvironment.Environment);
+                    }
                     if (worldEnvironment is Engine_SkyEnvironmentNode environmentNode)
                     {
                         environmentNode.LightingGdbs.AddRange(gdbs);
