@@ -849,15 +849,13 @@ public static class Engine_LevelScene
                     root.AddChild(sun);
                     sun.Owner = root;
                     if (worldEnvironment != null)
-                    {
                         Engine_LevelLighting.ConfigureEnvironment(worldEnvironment.Environment, lightingFrame);
-                        AndroidModernAmbientFold.Publish(worldEnvironment.Environment);
-                        AndroidFableAmbientOff.Watch(worldEnvironment.Environment);
-                    }
                     if (worldEnvironment is Engine_SkyEnvironmentNode environmentNode)
                     {
                         environmentNode.LightingGdbs.AddRange(gdbs);
                         environmentNode.Sun = sun;
+                        AndroidModernAmbientFold.Publish(environmentNode.Environment);
+                        AndroidFableAmbientOff.Watch(environmentNode.Environment);
                         // Painted day sets are attached only when a sky environment node exists.
                         // Reevaluate runs only when at least one set was loaded.
                         environmentNode.Painted = LoadPaintedDaySets(level, stated, source, gdbs);
