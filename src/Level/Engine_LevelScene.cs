@@ -855,6 +855,8 @@ public static class Engine_LevelScene
                     {
                         environmentNode.LightingGdbs.AddRange(gdbs);
                         environmentNode.Sun = sun;
+                        AndroidModernAmbientFold.Publish(environmentNode.Environment);
+                        AndroidFableAmbientOff.Watch(environmentNode.Environment);
                         // Painted day sets are attached only when a sky environment node exists.
                         // Reevaluate runs only when at least one set was loaded.
                         environmentNode.Painted = LoadPaintedDaySets(level, stated, source, gdbs);
