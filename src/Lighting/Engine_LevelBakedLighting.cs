@@ -314,6 +314,9 @@ public static class Engine_LevelBakedLighting
     {
         _ambientScale = null;
         _buildingInteriorAmbientScale = null;
+        var values = Engine_PeldelixConfig.Read(out _);
+        BakeWeight = Engine_PeldelixConfig.Float(values, "baked_light_weight", 0.45f);
+        DialProbeLitProps = values.Bool("prop_probe_bake_weight");
         // The generation is recorded so the next CheckGeneration does not repeat this reload.
         _checkedGen = Engine_Switches.Generation;
         Engine_LevelAmbientOcclusion.ReloadConfig();
@@ -799,9 +802,9 @@ public static class Engine_LevelBakedLighting
     private static readonly ConditionalWeakTable<ArrayMesh, SourceSurfaces> SurfaceCache = new();
 
     /// <summary>
-    /// Weight of the authored bake on probe-lit static props.
+    /// Weight of the authored bake on probe-lit static props (baked_light_weight).
     /// </summary>
-    public static float BakeWeight = 0.45f;
+    public static float BakeWeight = Engine_PeldelixConfig.Float(Engine_PeldelixConfig.Read(out _), "baked_light_weight", 0.45f);
     public static float InteriorBakeNow = 1f;
     public static float AuthoredBakeWeight
     {
@@ -822,7 +825,8 @@ public static class Engine_LevelBakedLighting
 
     /// <summary>Interior flag for the callers that know it (LightZones).</summary>
     public static float InteriorNow;
-    public static bool DialProbeLitProps;
+    /// <summary>Whether the bake weight also dials probe-lit static props (prop_probe_bake_weight).</summary>
+    public static bool DialProbeLitProps = Engine_PeldelixConfig.Read(out _).Bool("prop_probe_bake_weight");
     private static readonly object Marked = new();
     /// <summary>Level static placements.</summary>
     private static readonly ConditionalWeakTable<GeometryInstance3D, object> StaticProps = new();
