@@ -611,7 +611,7 @@ public partial class GameEntities : Node3D
             bool inReach = float.IsPositiveInfinity(reach) || distanceSq <= reach * reach;
             // View 0 is judged from the hero's zone and every other view from the second view's
             // zone.
-            bool occluded = IsBuildingOccluded(address, distanceSq, i == 0 ? _heroZone : _secondViewZone);
+            bool occluded = IsBuildingOccluded(address, distanceSq, i == 0 ? Engine_LightZones.HeroZone : SecondViewZone);
             if (inReach && !occluded)
             {
                 // Bit i marks view i.

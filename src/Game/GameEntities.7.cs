@@ -234,8 +234,6 @@ public partial class GameEntities : Node3D
     /// </summary>
     private readonly Peldelix.Animations.Engine_ClipAnimator.PoseBatch _poseBatch = new();
     private readonly List<(uint, MeshInstance3D, Engine_EntitySkeleton)> _afterPose = new();
-    private uint _heroZone = 1u;
-    private uint _secondViewZone = 1u;
     private readonly Dictionary<uint, uint> _entityLightZone = new();
     private readonly Dictionary<uint, uint> _entityLayers = new();
     // True only for a walk that ran its tick and poured the results.

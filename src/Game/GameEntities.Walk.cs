@@ -6,6 +6,7 @@ using Peldelix.AndroidRuntime;
 using Peldelix.Core;
 using Peldelix.Entities;
 using Peldelix.Host;
+using Peldelix.Lighting;
 using Peldelix.Models;
 
 namespace Peldelix.Game;
@@ -65,6 +66,8 @@ public partial class GameEntities
         _createTicksThisFrame = 0;
         uint hero = HostBridge.HeroEntityAddress();
         _principals = (hero, hero, 0, 0, hero, 0, 0, 0);
+        uint playerTwo = HostBridge.CoopPlayerEntities().Second;
+        if (playerTwo == 0) PlayerTwoPosition = null;
         var title = Engine_TitleGame.Active;
         if (walk.Unknown != (uint)_lastUnknown)
         {
@@ -219,10 +222,18 @@ public partial class GameEntities
                 HeroPosition = (toWorld * drawn).Origin;
                 HeroGuestPosition = entity.Position;
                 HeroGuestRotation = entity.Rotation;
+                // The hero's zone comes from the walk's own light-zone lookup; a zero answer keeps the known one.
+                if (_entityLightZone.GetValueOrDefault(address) is var heroZone and not 0) Engine_LightZones.HeroZone = heroZone;
                 SampleFacing(address, node, entity.Rotation);
                 title.ObserveHero(entity, walkTick);
                 // The dx12 skip mask's hero bit hides the hero; clearing it gives back what the look draws.
                 node.Visible = !SkipHeroRendering && look.VisualOnly.Drawn(principal);
+            }
+            else if (address == playerTwo)
+            {
+                // The second player's place and zone, which the second view is judged from.
+                PlayerTwoPosition = (toWorld * drawn).Origin;
+                if (_entityLightZone.GetValueOrDefault(address) is var secondZone and not 0) SecondViewZone = secondZone;
             }
 
             // Rigs are posed at full rate in view and at the far-rig rate out of it.

@@ -194,6 +194,7 @@ namespace Peldelix.Lighting
             // waiting. Only pumps that get past this check advance _frame.
             if (!Engine_GuestFrame.Changed && !interiorChanged && Pending.Count == 0 && _frame > 0) return;
             _lastInterior = Engine_LightingFrame.CurrentInterior;
+            Engine_LevelBakedLighting.InteriorNow = _lastInterior ? 1f : 0f;
             _frame++;
 
             // Without a tracked entity list, the hero's zone comes straight from the host.

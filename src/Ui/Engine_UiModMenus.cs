@@ -207,7 +207,7 @@ namespace Peldelix.Ui {
 
             // A row command that no verb runs is reported once.
             if (item.Command is { Length: > 0 } commandString && Engine_UiCommands.Run(action,
-                    new Engine_UiCommandContext(list, menuName, item.Name, player, mod) { View = view })
+                    new Engine_UiCommandContext(list, menuName, item.Name, player, mod) { View = view, RowEventType = item.EventType })
                         .Outcome == Engine_UiCommandOutcome.NotOurs)
                 GD.Print($"[mod-menus] '{menuName}/{item.Name}' names '{action}', which no verb runs");
             // The action is run only when the row has a command of its own. Either way, the press

@@ -463,6 +463,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         {
             Command = act.Command,
             RowCommand = ownCommand,
+            RowEventType = row.EventType,
             Button = act.Button,
             View = view,
         };
