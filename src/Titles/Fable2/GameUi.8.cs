@@ -194,8 +194,8 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         {
             if (Input.IsMouseButtonPressed(MouseButton.Left))
             {
-                // The drag follows the pointer past the arrows; with no bar, the nullable's default value is used.
-                book.ScrollRegionTo(book.ScrollBarAt(canvasPoint, anyHeight: true).GetValueOrDefault());
+                // Off the track, the nullable's default value is used.
+                book.ScrollRegionTo(book.ScrollBarAt(canvasPoint, anyHeight: false).GetValueOrDefault());
                 return;
             }
             _pageDrag = null;
