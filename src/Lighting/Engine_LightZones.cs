@@ -195,6 +195,7 @@ namespace Peldelix.Lighting
             if (!Engine_GuestFrame.Changed && !interiorChanged && Pending.Count == 0 && _frame > 0) return;
             _lastInterior = Engine_LightingFrame.CurrentInterior;
             Engine_LevelBakedLighting.InteriorNow = _lastInterior ? 1f : 0f;
+            Engine_LevelBakedLighting.InteriorBakeNow = _lastInterior ? Engine_LightingFrame.InteriorBakeScale : 1f;
             _frame++;
 
             // Without a tracked entity list, the hero's zone comes straight from the host.
