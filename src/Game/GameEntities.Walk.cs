@@ -65,8 +65,8 @@ public partial class GameEntities
         _dynamicCasterPositions.Clear();
         _createTicksThisFrame = 0;
         uint hero = HostBridge.HeroEntityAddress();
-        _principals = (hero, hero, 0, 0, hero, 0, 0, 0);
-        uint playerTwo = HostBridge.CoopPlayerEntities().Second;
+        var (playerOne, playerTwo) = HostBridge.CoopPlayerEntities();
+        _principals = (hero, hero, 0, 0, hero, playerOne, playerTwo, 0);
         if (playerTwo == 0) PlayerTwoPosition = null;
         var title = Engine_TitleGame.Active;
         if (walk.Unknown != (uint)_lastUnknown)
@@ -217,7 +217,7 @@ public partial class GameEntities
                 _dynamicCasterAddresses.Add(address);
                 _dynamicCasterPositions.Add((toWorld * drawn).Origin);
             }
-            if (IsHero(address))
+            if (address != 0 && address == hero)
             {
                 HeroPosition = (toWorld * drawn).Origin;
                 HeroGuestPosition = entity.Position;
