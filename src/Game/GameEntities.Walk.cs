@@ -242,7 +242,7 @@ public partial class GameEntities
                 long clipFrom = SectionClock();
                 // Parts a mod hides (hide_part), and the head of a player who looks in first person.
                 Engine_HiddenPartModifier.EnsureFor(rig.Node, address);
-                int player = Engine_FirstPersonView.PlayerOf(address, _principals.Hero, _principals.Materialise);
+                int player = Engine_FirstPersonView.PlayerOf(address, _principals.Hero, playerTwo);
                 if (player != 0) Engine_FirstPersonHead.Ensure(rig.Node, player);
                 ulong sinceWrite = nowMs - _boneWriteAskedMs.GetValueOrDefault(address);
                 if (principal || InViewForRepose(address, toWorld, nowMs)
