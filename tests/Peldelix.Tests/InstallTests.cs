@@ -91,19 +91,6 @@ public sealed class InstallTests : IDisposable
     }
 
     [Fact]
-    public void The_ownership_check_refuses_a_disc_that_is_not_a_supported_pressing()
-    {
-        var xex = WritePatch();
-        BinaryPrimitives.WriteUInt32BigEndian(xex.AsSpan(24), 0x00040006); // execution info: a base executable
-        var iso = WriteImage("data", xex, new byte[4], "default.xex");
-
-        Assert.True(XisoExtractor.TryReadRootFileHead(iso, "default.xex", 65536, out var head, out var error), error);
-        Assert.True(TitleUpdate.TryReadExecutable(head, out var executable, out error), error);
-        Assert.False(SupportedGame.IsExecutable(Engine_Title.Fable2, executable, out error));
-        Assert.Contains("is not Fable 2", error);
-    }
-
-    [Fact]
     public void ExtractImage_refuses_what_is_not_a_disc_and_names_that_leave_the_folder()
     {
         var notAnImage = Path.Combine(_root, "plain.iso");

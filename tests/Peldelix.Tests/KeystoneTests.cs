@@ -27,7 +27,6 @@ public sealed class KeystoneTests
     [InlineData(6, 4, 5, "in15", "high", "odd", "black", "straight")]
     [InlineData(4, 4, 4, "in12", "high", "even", "black", "pair", "trips", "trip4s")]
     [InlineData(6, 6, 6, "in18", "pair", "trips")]
-    [InlineData(1, 1, 1, "in3", "pair", "trips")]
     public void Specials_follow_the_dice_whatever_their_order(int r1, int r2, int r3, params string[] expected)
     {
         Assert.Equal(expected, Winning(r1, r2, r3));

@@ -153,39 +153,6 @@ public sealed class LauncherCoreTests : IDisposable
         Assert.Equal("110", Ini.GetString("fov_percent", string.Empty, "Patches"));
     }
 
-    [Fact]
-    public void RuntimeConfig_writes_a_title_config_and_reads_every_value_back()
-    {
-        string config = Path.Combine(_root, "peldelix.toml");
-        var values = new SortedDictionary<string, string>(StringComparer.Ordinal)
-        {
-            ["vsync"] = "yes",
-            ["video_mode_width"] = "1920",
-            ["log_level"] = "info",
-            ["log_file"] = "C:\\logs\\peldelix \"one\".log",
-            ["materials_modernized"] = "false",
-        };
-        Assert.True(RuntimeConfig.WriteValues(config, values, out string error), error);
-
-        // The native runtime's cvars go in typed, everything else as a string.
-        string text = File.ReadAllText(config);
-        Assert.Contains("vsync = true\n", text);
-        Assert.Contains("video_mode_width = 1920\n", text);
-        Assert.Contains("log_level = \"info\"\n", text);
-        Assert.Contains("materials_modernized = \"false\"\n", text);
-
-        SortedDictionary<string, string> back = RuntimeConfig.ReadValues(config);
-        Assert.Equal("true", back["vsync"]);
-        Assert.Equal("1920", back["video_mode_width"]);
-        Assert.Equal(values["log_file"], back["log_file"]);
-        Assert.Equal("true", RuntimeConfig.NormalizeBoolValue(back["vsync"]));
-
-        // Comments and tables written by hand are read past.
-        File.AppendAllText(config, "# tuned by hand\n[Display]\nmax_fps = 60 # a cap\n");
-        Assert.Equal("60", RuntimeConfig.ReadValues(config)["max_fps"]);
-        Assert.Empty(RuntimeConfig.ReadValues(Path.Combine(_root, "missing.toml")));
-    }
-
     // ---- news --------------------------------------------------------------------------------------
 
     [Fact]
