@@ -112,7 +112,7 @@ public partial class GameEntities
             if (address == 0 || !IsUsablePlacement(entity.Position)) continue;
             // While the title restates entities (decorate's targets), each passes through its Appearance.
             if (title.RestatesEntities) entity = title.Appearance(entity);
-            _guestPlacements[address] = (ToGodot(entity.Position), entity.Rotation);
+            _guestPlacements[address] = (entity.Position, entity.Rotation);
 
             // An unchanged entity the skip index still holds is not walked again.
             long skipFrom = SectionClock();
@@ -195,12 +195,6 @@ public partial class GameEntities
                 _entityLayers[address] = layers;
                 node.Layers = layers;
             }
-            RefreshEntityLightZone(address, out uint previousZone);
-            if (previousZone != _entityLightZone.GetValueOrDefault(address) || !_relit.Contains(address))
-            {
-                RelightEntity(node);
-                _relit.Add(address);
-            }
 
             // The stated pose is smoothed, scaled by the look and placed.
             var stated = PlacementOf(entity);
@@ -212,6 +206,13 @@ public partial class GameEntities
                     ComputeInheritedVelocity(in entity));
             if (_attachments.ParentOf(address) != 0) _attached.Add((address, node, drawn));
             else Place(address, node, drawn);
+            // Relit once placed: a new node still stands at the origin until Place.
+            RefreshEntityLightZone(address, out uint previousZone);
+            if (previousZone != _entityLightZone.GetValueOrDefault(address) || !_relit.Contains(address))
+            {
+                RelightEntity(node);
+                _relit.Add(address);
+            }
             if (IsDynamicShadowEntity(address))
             {
                 _dynamicCasterAddresses.Add(address);
