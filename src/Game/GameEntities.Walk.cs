@@ -298,7 +298,7 @@ public partial class GameEntities
         if (SkipIndexEnabled) _skipIndex.EndWalk();
         Retire();
         RetryRigs();
-        if (_dirtyPlaceHides) FillDrawnPlaces();
+        if (_dirtyPlaceHides) { FillDrawnPlaces(); _dirtyPlaceHides = false; }
         // The static twins are retired for the records drawn this walk, the held ones with them;
         // without the host's layer report the layer gate is off.
         _skipIndex.AddDrawn(_drawnRecords, _drawnKeys);
@@ -328,8 +328,15 @@ public partial class GameEntities
         uint[] eyes = EyesOf(entity.Address, entity.UniqueId);
         if (eyes.Length != 0)
         {
-            _compositeParts[entity.Address] = BodyAndEyes(entity.Address, entity.ModelHash, eyes);
-            return ResolveComposite(entity.Address, out hasParts);
+            // Composed from the body and eyes here: ResolveComposite, when due, fetches the parts
+            // again without the body.
+            uint address = entity.Address;
+            uint[] parts = _compositeParts[address] = BodyAndEyes(address, entity.ModelHash, eyes);
+            hasParts = true;
+            return ComposeParts(parts, TextureLayersOf(address), PartMorphsOf(address),
+                address == _principals.Scout ? Engine_TitleGame.Active.ManualTan(1)
+                    : address == _principals.Materialise ? Engine_TitleGame.Active.ManualTan(2) : 0.5f)
+                ?? _nodeMesh.GetValueOrDefault(address);
         }
         Mesh composite = ResolveComposite(entity.Address, out hasParts);
         if (hasParts) return composite;
