@@ -88,7 +88,8 @@ public partial class GameEntities
         _attached.Clear();
         _drawnRecords.Clear();
         _drawnKeys.Clear();
-        if (SkipIndexEnabled) _skipIndex.BeginWalk();
+        // Begun even while the index is off, so Retire never reads a past walk's owned hits.
+        _skipIndex.BeginWalk();
         Engine_EntityAppearance.BeginWalk();
         Engine_EntityHighlight.BeginWalk();
         Engine_EntitySkeleton.BeginFrame();
