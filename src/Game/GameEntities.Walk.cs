@@ -88,7 +88,8 @@ public partial class GameEntities
         _attached.Clear();
         _drawnRecords.Clear();
         _drawnKeys.Clear();
-        if (SkipIndexEnabled) _skipIndex.BeginWalk();
+        // Begun even while the index is off, so Retire never reads a past walk's owned hits.
+        _skipIndex.BeginWalk();
         Engine_EntityAppearance.BeginWalk();
         Engine_EntityHighlight.BeginWalk();
         Engine_EntitySkeleton.BeginFrame();
@@ -112,7 +113,7 @@ public partial class GameEntities
             if (address == 0 || !IsUsablePlacement(entity.Position)) continue;
             // While the title restates entities (decorate's targets), each passes through its Appearance.
             if (title.RestatesEntities) entity = title.Appearance(entity);
-            _guestPlacements[address] = (ToGodot(entity.Position), entity.Rotation);
+            _guestPlacements[address] = (entity.Position, entity.Rotation);
 
             // An unchanged entity the skip index still holds is not walked again.
             long skipFrom = SectionClock();
@@ -195,12 +196,6 @@ public partial class GameEntities
                 _entityLayers[address] = layers;
                 node.Layers = layers;
             }
-            RefreshEntityLightZone(address, out uint previousZone);
-            if (previousZone != _entityLightZone.GetValueOrDefault(address) || !_relit.Contains(address))
-            {
-                RelightEntity(node);
-                _relit.Add(address);
-            }
 
             // The stated pose is smoothed, scaled by the look and placed.
             var stated = PlacementOf(entity);
@@ -212,6 +207,13 @@ public partial class GameEntities
                     ComputeInheritedVelocity(in entity));
             if (_attachments.ParentOf(address) != 0) _attached.Add((address, node, drawn));
             else Place(address, node, drawn);
+            // Relit once placed: a new node still stands at the origin until Place.
+            RefreshEntityLightZone(address, out uint previousZone);
+            if (previousZone != _entityLightZone.GetValueOrDefault(address) || !_relit.Contains(address))
+            {
+                RelightEntity(node);
+                _relit.Add(address);
+            }
             if (IsDynamicShadowEntity(address))
             {
                 _dynamicCasterAddresses.Add(address);
@@ -297,7 +299,7 @@ public partial class GameEntities
         if (SkipIndexEnabled) _skipIndex.EndWalk();
         Retire();
         RetryRigs();
-        if (_dirtyPlaceHides) FillDrawnPlaces();
+        if (_dirtyPlaceHides) { FillDrawnPlaces(); _dirtyPlaceHides = false; }
         // The static twins are retired for the records drawn this walk, the held ones with them;
         // without the host's layer report the layer gate is off.
         _skipIndex.AddDrawn(_drawnRecords, _drawnKeys);
@@ -327,8 +329,15 @@ public partial class GameEntities
         uint[] eyes = EyesOf(entity.Address, entity.UniqueId);
         if (eyes.Length != 0)
         {
-            _compositeParts[entity.Address] = BodyAndEyes(entity.Address, entity.ModelHash, eyes);
-            return ResolveComposite(entity.Address, out hasParts);
+            // Composed from the body and eyes here: ResolveComposite, when due, fetches the parts
+            // again without the body.
+            uint address = entity.Address;
+            uint[] parts = _compositeParts[address] = BodyAndEyes(address, entity.ModelHash, eyes);
+            hasParts = true;
+            return ComposeParts(parts, TextureLayersOf(address), PartMorphsOf(address),
+                address == _principals.Scout ? Engine_TitleGame.Active.ManualTan(1)
+                    : address == _principals.Materialise ? Engine_TitleGame.Active.ManualTan(2) : 0.5f)
+                ?? _nodeMesh.GetValueOrDefault(address);
         }
         Mesh composite = ResolveComposite(entity.Address, out hasParts);
         if (hasParts) return composite;
