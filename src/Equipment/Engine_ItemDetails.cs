@@ -186,7 +186,7 @@ public static class Engine_ItemDetails
         if (TryComponent(multi, record, MoneyComponent, out GdbCursor money, out _))
         {
             detail.IsMoney = true;
-            detail.Money = Int(multi, money, "Amount", -1);
+            detail.Money = Int(multi, money, "Money", -1);
         }
 
         if (TryComponent(multi, record, WeaponComponent, out GdbCursor weapon, out uint weaponHash))
