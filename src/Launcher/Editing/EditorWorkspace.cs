@@ -185,8 +185,8 @@ public static class EditorWorkspace
                 os = null;
                 break;
         }
-        // For example, version "4.6.3" with Flavour "mono" on x64 Windows gives
-        // "Godot_v4.6.3_mono_win64.zip". Architectures other than x64 and Arm64 give null.
+        // For example, version "4.6.3-stable" with Flavour "mono" on x64 Windows gives
+        // "Godot_v4.6.3-stable_mono_win64.zip". Architectures other than x64 and Arm64 give null.
         return os == null ? null : $"Godot_v{version}_{pins.Flavour}_{os}.zip";
     }
 
