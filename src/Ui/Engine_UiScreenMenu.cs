@@ -104,7 +104,7 @@ public sealed class Engine_UiScreenMenu
             return false;
         }
         RowId(row, out uint id);
-        return Engine_UiSource.Current.MenuEvent(fired.Name, fired.EventType, id) == 0;
+        return Engine_UiSource.Current.MenuEvent(fired.Name, fired.EventType, id) != 0;
     }
 
     /// <summary>Closes the submenu the cursor is in; false at the top level.</summary>
