@@ -187,4 +187,40 @@ public class UiTests
         Assert.Equal((3, 12), Engine_UiExpandableMenu.Window(5, 20));
         Assert.Equal((17, 20), Engine_UiExpandableMenu.Window(19, 20));
     }
+
+    private sealed class PostingSource(uint answer) : Engine_UiSource
+    {
+        public string Posted = string.Empty;
+
+        public override uint MenuEvent(string name, int eventType, uint id)
+        {
+            Posted = $"{name}:{eventType}:{id}";
+            return answer;
+        }
+    }
+
+    [Fact]
+    public void ScreenMenu_Commit_IsTrueOnlyWhenTheGameQueuedTheRowsEvent()
+    {
+        var standing = Engine_UiSource.Current;
+        try
+        {
+            foreach (var (answer, committed) in new[] { (1u, true), (0u, false) })
+            {
+                var source = new PostingSource(answer);
+                Engine_UiSource.Current = source;
+                var list = new Engine_UiScreenMenu();
+                list.Script.SpawnButton("Quit", "GUI_QUIT", "", 5, 3, 0, 11, "");
+                list.Script.UpdateAfterSpawning();
+                list.Script.Highlight(1);
+
+                Assert.Equal(committed, list.Commit());
+                Assert.Equal("Quit:5:3", source.Posted);
+            }
+        }
+        finally
+        {
+            Engine_UiSource.Current = standing;
+        }
+    }
 }
