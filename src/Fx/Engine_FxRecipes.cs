@@ -342,6 +342,7 @@ public static class Engine_FxRecipes
                 var fx = Engine_FxPlayer.Attach(parent, attachment.Effect, position, scale,
                     tint: attachment.Tint ?? Colors.White,
                     intensity: attachment.FadeIn > 0f ? 0f : attachment.Intensity,
+                    playing: attachment.Stagger <= 0f || ordinal == 0,
                     nodeName: $"Recipe_{attachment.Effect}_{tier}_{i}", bank: null);
                 if (fx is null) continue;
                 // With fadeIn the play starts at intensity 0 and is tweened to the attachment's

@@ -112,7 +112,7 @@ public static class Engine_UiModRows
             var name = row.Label.Length != 0 ? row.Label : row.Name;
             rows.Add(new Engine_UiMenuSources.Row(
                 Name: row.Name, Label: label is null ? name : label(name), Icon: string.Empty,
-                EventType: 0, Id: 0, Rating: 11, Committable: true,
+                EventType: 0, Id: 0, Rating: 11, Committable: false,
                 Ghosted: row.Ghosted,
                 Command: string.IsNullOrEmpty(row.Command) ? null : row.Command,
                 Emphasis: Engine_UiMenuConstants.Emphasis.None));
