@@ -728,7 +728,7 @@ public partial class GameDecorate : Node
         // quarter of the way.
         if (_collisionEnabled && _acceptedPreview)
         {
-            float limit = _collision.LimitMovement(_ghost, _ghostSource * _ghostOffset, _selectedUid != 0, _interior, _ghostOffset, _acceptedPiece, _acceptedAngles, _piece, Angles, objects: false);
+            float limit = _collision.LimitMovement(_ghost, _ghostSource * _ghostOffset, _selectedUid != 0, _interior, _ghostOffset, _acceptedPiece, _acceptedAngles, _piece, Angles, objects: true);
             if (limit < 1)
             {
                 limited = _collision.MovementBlocked;
@@ -744,7 +744,7 @@ public partial class GameDecorate : Node
                 _piece = _acceptedPiece.Lerp(_piece, limit);
                 Angles = Engine_DecorateControls.InterpolateAngles(_acceptedAngles, Angles, limit);
                 if (limited)
-                    _piece = _collision.Slide(_ghost, _ghostSource * _ghostOffset, _selectedUid != 0, _interior, _ghostOffset, _piece, Angles, originalPiece, objects: false);
+                    _piece = _collision.Slide(_ghost, _ghostSource * _ghostOffset, _selectedUid != 0, _interior, _ghostOffset, _piece, Angles, originalPiece, objects: true);
                 _dragReady = false;
             }
             // The accepted pose advances to the limited result, so the next check starts from
