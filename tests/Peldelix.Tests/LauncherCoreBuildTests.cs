@@ -44,35 +44,9 @@ public sealed class LauncherCoreBuildTests : IDisposable
         Directory.Delete(_root, recursive: true);
     }
 
-    private static readonly byte[] UsaEuropeMediaId =
-        [0xA5, 9, 0xA2, 0xD6, 0xD9, 0xE9, 0x98, 0x32, 0x7C, 0x39, 0x80, 0x33, 0x71, 0x6F, 10, 13];
-
-    /// <summary>A XEX2 head (see LauncherCoreTests): execution info or a delta descriptor, the media ID, zero digests.</summary>
-    private static byte[] XexHead(uint titleId, uint version, uint? patchedFrom = null)
-    {
-        var head = new byte[0x300];
-        Encoding.ASCII.GetBytes("XEX2").CopyTo(head, 0);
-        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(16), 0x100);
-        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(20), patchedFrom is null ? 1u : 2u);
-        if (patchedFrom is { } source)
-        {
-            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(24), 0x000005FF);
-            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(28), 0x40);
-            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(32), 0x000003FF);
-            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(36), 0x60);
-            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0x44), version);
-            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0x48), source);
-        }
-        else
-        {
-            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(24), 0x00040006);
-            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(28), 0x40);
-            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0x44), version);
-            BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0x4C), titleId);
-        }
-        UsaEuropeMediaId.CopyTo(head, 0x100 + 0x140);
-        return head;
-    }
+    /// <summary>A XEX2 head of the supported pressing (LauncherCoreTests builds it).</summary>
+    private static byte[] XexHead(uint titleId, uint version, uint? patchedFrom = null) =>
+        LauncherCoreTests.XexHead(titleId, LauncherCoreTests.UsaEuropeMediaId, version, patchedFrom);
 
     /// <summary>
     /// An XDVDFS image: header at 0x10000, the root table at sector 33, one file per sector after it.

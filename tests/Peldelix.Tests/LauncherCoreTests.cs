@@ -27,14 +27,14 @@ public sealed class LauncherCoreTests : IDisposable
 
     // ---- the disc check --------------------------------------------------------------------------
 
-    private static readonly byte[] UsaEuropeMediaId =
+    internal static readonly byte[] UsaEuropeMediaId =
         [0xA5, 9, 0xA2, 0xD6, 0xD9, 0xE9, 0x98, 0x32, 0x7C, 0x39, 0x80, 0x33, 0x71, 0x6F, 10, 13];
 
     /// <summary>
     /// A XEX2 head: the optional header table at 24, its records at 0x40, the security block at
     /// 0x100 with the media ID at +0x140. Digests and keys are left zero.
     /// </summary>
-    private static byte[] XexHead(uint titleId, byte[] mediaId, uint version, uint? patchedFrom = null)
+    internal static byte[] XexHead(uint titleId, byte[] mediaId, uint version, uint? patchedFrom = null)
     {
         var head = new byte[0x300];
         Encoding.ASCII.GetBytes("XEX2").CopyTo(head, 0);
