@@ -67,10 +67,11 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
 
     public override void _Process(double delta)
     {
+        Camera3D? view = GetViewport()?.GetCamera3D();
         // A relight queued by a lighting config change advances 2 ms a frame.
         Engine_LevelBakedLighting.PumpRefresh(2);
         // SDFGI is Engine_GiRefresh's to switch on, around streamed geometry, once a frame.
-        Engine_GiRefresh.Tick(Environment, GetViewport()?.GetCamera3D(), delta);
+        Engine_GiRefresh.Tick(Environment, view, delta);
         Engine_WaterMaterial.AdvancePhases(GetParent()?.GetNodeOrNull<Node3D>(Engine_LevelScene.WaterNodePath), (float)delta);
         // The game's clock moves the sky a game minute at a time; without a running game (the
         // level viewer) the time stays where it was set.
@@ -81,7 +82,7 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
                 TimeOfDay = hours;
         }
         // The post effect and its sun sources read this snapshot of the tone map, the sky and the frame.
-        Engine_PostFxParams.Publish(ToneMapNow(), Theme, _frame, GetViewport()?.GetCamera3D());
+        Engine_PostFxParams.Publish(ToneMapNow(), Theme, _frame, view);
         if (Engine_PostFxParams.SunSourcesRequested) Engine_PostFxSunSources.Ensure(this);
         if (Painted is not { Any: true } painted)
             return;
