@@ -132,17 +132,21 @@ public partial class GameEntities : Node3D
 
         hasParts = true;
         _builtParts += observed;
+        return ComposeHeld(address, parts);
+    }
+
+    /// <summary>The entity's mesh composed from the given parts.</summary>
+    private Mesh ComposeHeld(uint address, uint[] parts) =>
         // Scout and Materialise take their tan from the title game; every other entity uses the
         // neutral 0.5. While the composite is still building, the mesh last held for this address
         // (or null) stands in.
-        return ComposeParts(parts, TextureLayersOf(address), PartMorphsOf(address),
+        ComposeParts(parts, TextureLayersOf(address), PartMorphsOf(address),
             address == _principals.Scout
                 ? Engine_TitleGame.Active.ManualTan(1)
                 : address == _principals.Materialise
                     ? Engine_TitleGame.Active.ManualTan(2)
                     : 0.5f) ??
                _nodeMesh.GetValueOrDefault(address);
-    }
 
     /// <summary>The entity's per-part target lists, cached per address.</summary>
     private GuestPartMorph[] PartMorphsOf(uint address)

@@ -334,10 +334,7 @@ public partial class GameEntities
             uint address = entity.Address;
             uint[] parts = _compositeParts[address] = BodyAndEyes(address, entity.ModelHash, eyes);
             hasParts = true;
-            return ComposeParts(parts, TextureLayersOf(address), PartMorphsOf(address),
-                address == _principals.Scout ? Engine_TitleGame.Active.ManualTan(1)
-                    : address == _principals.Materialise ? Engine_TitleGame.Active.ManualTan(2) : 0.5f)
-                ?? _nodeMesh.GetValueOrDefault(address);
+            return ComposeHeld(address, parts);
         }
         Mesh composite = ResolveComposite(entity.Address, out hasParts);
         if (hasParts) return composite;
