@@ -74,19 +74,18 @@ public static class AndroidPhoneCompiler
                 ModNative.HashSet(request.HardMods ?? []), Inputs(manifest, request.Native, request.Title));
         }, cancellation);
 
-    /// <summary>The extracted bundle's bundle.json.</summary>
+    /// <summary>The extracted bundle's bundle.json, read as the phone launcher reads the packed one.</summary>
     private static BundleManifest ReadBundle(string bundle)
     {
         try
         {
-            using JsonDocument document = JsonDocument.Parse(File.ReadAllText(Path.Combine(bundle, "bundle.json")));
-            JsonElement root = document.RootElement;
-            Dictionary<string, string> files = new(StringComparer.Ordinal);
-            foreach (JsonProperty file in root.GetProperty(nameof(BundleManifest.Files)).EnumerateObject())
-                files[file.Name] = file.Value.GetString() ?? "";
-            return new BundleManifest(root.GetProperty(nameof(BundleManifest.Version)).GetString() ?? "", files);
+            BundleManifest? manifest = JsonSerializer.Deserialize(File.ReadAllText(Path.Combine(bundle, "bundle.json")),
+                AndroidJsonContext.Default.BundleManifest);
+            return manifest is { Version: not null, Files: not null }
+                ? manifest
+                : throw new JsonException("Version or Files is missing");
         }
-        catch (Exception failure) when (failure is JsonException or KeyNotFoundException or InvalidOperationException)
+        catch (JsonException failure)
         {
             throw new InvalidDataException("The compiler bundle's bundle.json is unreadable: " + failure.Message, failure);
         }
