@@ -124,6 +124,8 @@ public static class Engine_ClassicPath
     private static void PumpSky(Node host, Camera3D camera)
     {
         Level.Engine_ClassicSkyDome.Instance?.Pump(camera);
+        // The sun and moon glare and the stars hang under the first dome; one set serves both views.
+        if (Level.Engine_ClassicSkyDome.Instance is { } dome) Level.Engine_ClassicSkyElements.Update(dome, camera);
         // The pattern also binds the second view's camera. A missing camera counts as one view and
         // frees the second dome.
         if (Engine_ClassicViews.Count < 2 || Engine_ClassicViews.Camera(1) is not { } other)
