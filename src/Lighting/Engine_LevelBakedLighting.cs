@@ -314,9 +314,8 @@ public static class Engine_LevelBakedLighting
     {
         _ambientScale = null;
         _buildingInteriorAmbientScale = null;
-        var values = Engine_PeldelixConfig.Read(out _);
-        BakeWeight = Engine_PeldelixConfig.Float(values, "baked_light_weight", 0.45f);
-        DialProbeLitProps = values.Bool("prop_probe_bake_weight");
+        _bakeWeight = null;
+        _dialProbeLitProps = null;
         // The generation is recorded so the next CheckGeneration does not repeat this reload.
         _checkedGen = Engine_Switches.Generation;
         Engine_LevelAmbientOcclusion.ReloadConfig();
@@ -804,7 +803,8 @@ public static class Engine_LevelBakedLighting
     /// <summary>
     /// Weight of the authored bake on probe-lit static props (baked_light_weight).
     /// </summary>
-    public static float BakeWeight = Engine_PeldelixConfig.Float(Engine_PeldelixConfig.Read(out _), "baked_light_weight", 0.45f);
+    public static float BakeWeight => _bakeWeight ??= Engine_PeldelixConfig.Float(Engine_PeldelixConfig.Read(out _), "baked_light_weight", 0.45f);
+    private static float? _bakeWeight;
     public static float InteriorBakeNow = 1f;
     public static float AuthoredBakeWeight
     {
@@ -826,7 +826,8 @@ public static class Engine_LevelBakedLighting
     /// <summary>Interior flag for the callers that know it (LightZones).</summary>
     public static float InteriorNow;
     /// <summary>Whether the bake weight also dials probe-lit static props (prop_probe_bake_weight).</summary>
-    public static bool DialProbeLitProps = Engine_PeldelixConfig.Read(out _).Bool("prop_probe_bake_weight");
+    public static bool DialProbeLitProps => _dialProbeLitProps ??= Engine_PeldelixConfig.Read(out _).Bool("prop_probe_bake_weight");
+    private static bool? _dialProbeLitProps;
     private static readonly object Marked = new();
     /// <summary>Level static placements.</summary>
     private static readonly ConditionalWeakTable<GeometryInstance3D, object> StaticProps = new();
