@@ -23,9 +23,6 @@ public partial class GameEntities
     // The tag a parked building carries in the skip index.
     private const int BuildingTag = 1;
 
-    // The guest tick the last walk was taken at.
-    private uint _lastWalkTick;
-
     private void entities_processBody(double delta)
     {
         long walkStart = Stopwatch.GetTimestamp();
@@ -42,8 +39,8 @@ public partial class GameEntities
         _stillTicksThisWalk = Math.Max(1, ReconcileTicks * StillReconcileScale);
         // A walk ran its tick when the guest's clock moved on since the last walk.
         uint walkTick = walk.AfterTick != 0 ? walk.AfterTick : HostBridge.SimTick;
-        _tickCompletedThisWalk = walkTick != _lastWalkTick;
-        _lastWalkTick = walkTick;
+        _tickCompletedThisWalk = walkTick != _feedTickApplied;
+        _feedTickApplied = walkTick;
         _farRigHz = FarRigPoseHz;
         _farRigFromSeconds = _farRigToSeconds;
         _farRigToSeconds = Time.GetTicksMsec() / 1000.0;
