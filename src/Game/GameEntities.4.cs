@@ -743,7 +743,7 @@ public partial class GameEntities : Node3D
             _reblending.Contains(address) ||
             _awaitingRig.Contains(address) ||
             _attachments.ParentOf(address) != 0 ||
-            _compositeParts.ContainsKey(address))
+            _compositeParts.GetValueOrDefault(address)?.Length > 0)
         {
             return true;
         }
