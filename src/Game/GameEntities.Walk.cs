@@ -296,7 +296,8 @@ public partial class GameEntities
         if (SkipIndexEnabled) _skipIndex.EndWalk();
         Retire();
         RetryRigs();
-        if (_dirtyPlaceHides) { FillDrawnPlaces(); _dirtyPlaceHides = false; }
+        // The place hides: a static copy without a record standing where a live entity of its model is drawn is hidden.
+        if (_dirtyPlaceHides) { FillDrawnPlaces(); Twins?.HideAtPlaces(_drawnPlaces); _dirtyPlaceHides = false; }
         // The static twins are retired for the records drawn this walk, the held ones with them;
         // without the host's layer report the layer gate is off.
         _skipIndex.AddDrawn(_drawnRecords, _drawnKeys);
