@@ -416,6 +416,8 @@ public partial class GameEntities
             var parts = new List<string>(split.Body.Length + split.Interior.Length);
             foreach (uint part in split.Body) parts.Add(ModelKeyFor(part));
             foreach (uint part in split.Interior) parts.Add(ModelKeyFor(part));
+            // A part whose model resolves to no key names no drawn place.
+            parts.RemoveAll(key => key == null);
             keys = parts.ToArray();
         }
         _skipIndex.Park(entity.Address, entity.UniqueId, Engine_EntitySkipIndex.Kind.Still,
