@@ -23,9 +23,6 @@ public partial class GameEntities
     // The tag a parked building carries in the skip index.
     private const int BuildingTag = 1;
 
-    // The guest tick the last walk was taken at.
-    private uint _lastWalkTick;
-
     private void entities_processBody(double delta)
     {
         long walkStart = Stopwatch.GetTimestamp();
@@ -42,8 +39,8 @@ public partial class GameEntities
         _stillTicksThisWalk = Math.Max(1, ReconcileTicks * StillReconcileScale);
         // A walk ran its tick when the guest's clock moved on since the last walk.
         uint walkTick = walk.AfterTick != 0 ? walk.AfterTick : HostBridge.SimTick;
-        _tickCompletedThisWalk = walkTick != _lastWalkTick;
-        _lastWalkTick = walkTick;
+        _tickCompletedThisWalk = walkTick != _feedTickApplied;
+        _feedTickApplied = walkTick;
         _farRigHz = FarRigPoseHz;
         _farRigFromSeconds = _farRigToSeconds;
         _farRigToSeconds = Time.GetTicksMsec() / 1000.0;
@@ -299,7 +296,8 @@ public partial class GameEntities
         if (SkipIndexEnabled) _skipIndex.EndWalk();
         Retire();
         RetryRigs();
-        if (_dirtyPlaceHides) { FillDrawnPlaces(); _dirtyPlaceHides = false; }
+        // The place hides: a static copy without a record standing where a live entity of its model is drawn is hidden.
+        if (_dirtyPlaceHides) { FillDrawnPlaces(); Twins?.HideAtPlaces(_drawnPlaces); _dirtyPlaceHides = false; }
         // The static twins are retired for the records drawn this walk, the held ones with them;
         // without the host's layer report the layer gate is off.
         _skipIndex.AddDrawn(_drawnRecords, _drawnKeys);
@@ -418,6 +416,8 @@ public partial class GameEntities
             var parts = new List<string>(split.Body.Length + split.Interior.Length);
             foreach (uint part in split.Body) parts.Add(ModelKeyFor(part));
             foreach (uint part in split.Interior) parts.Add(ModelKeyFor(part));
+            // A part whose model resolves to no key names no drawn place.
+            parts.RemoveAll(key => key == null);
             keys = parts.ToArray();
         }
         _skipIndex.Park(entity.Address, entity.UniqueId, Engine_EntitySkipIndex.Kind.Still,
