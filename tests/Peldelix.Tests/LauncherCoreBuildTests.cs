@@ -108,6 +108,28 @@ public sealed class LauncherCoreBuildTests : IDisposable
     }
 
     [Fact]
+    public void InstallTitleUpdate_refuses_an_update_for_an_executable_that_is_not_a_supported_pressing()
+    {
+        Engine_Title fable2 = Engine_Title.Fable2;
+        string executable = Installer.GetGameExecutablePath(fable2);
+        Directory.CreateDirectory(Path.GetDirectoryName(executable)!);
+        File.WriteAllBytes(executable, XexHead(fable2.TitleId, 26));
+        string update = Path.Combine(_root, "update.xexp");
+        File.WriteAllBytes(update, XexHead(0, 282, patchedFrom: 26));
+        string marker = Installer.GetGameMarkerPath(fable2);
+
+        // The extracted executable is checked again before the update is put beside it.
+        Assert.False(Installer.InstallTitleUpdate(fable2, update, marker, out string error));
+        Assert.Contains("image digest", error);
+        Assert.False(File.Exists(marker));
+
+        // A destination outside the title's install is refused before anything is read.
+        Assert.False(Installer.InstallTitleUpdate(fable2, update, Path.Combine(_root, "elsewhere.xexp"), out error));
+        Assert.Contains("outside the install root", error);
+        Assert.False(File.Exists(Path.Combine(_root, "elsewhere.xexp")));
+    }
+
+    [Fact]
     public void GameCodeBuild_needs_a_build_until_the_module_matches_the_install()
     {
         Engine_Title fable2 = Engine_Title.Fable2;
@@ -143,6 +165,41 @@ public sealed class LauncherCoreBuildTests : IDisposable
         File.SetLastWriteTimeUtc(executable, info.LastWriteTimeUtc.AddMinutes(1));
         Assert.True(GameCodeBuild.NeedsBuild(fable2, out reason));
         Assert.Contains("executable changed", reason);
+    }
+
+    [Fact]
+    public void LaunchController_starts_the_runtime_with_its_log_file_and_the_chosen_patches()
+    {
+        // The runtime here is a script that writes down its arguments (a Unix shell script).
+        if (OperatingSystem.IsWindows()) return;
+        Engine_Title fable2 = Engine_Title.Fable2;
+        string runtime = Directory.CreateDirectory(Path.Combine(_root, "runtime")).FullName;
+        string seen = Path.Combine(_root, "arguments.txt");
+        string program = Path.Combine(runtime, Platform.ExecutableName);
+        File.WriteAllText(program, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{seen}'\n");
+        File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // The runtime starts in the title's install folder.
+        Directory.CreateDirectory(Installer.GetInstallBasePath(fable2));
+        string previous = Platform.RuntimeDirectoryOverride;
+        Platform.RuntimeDirectoryOverride = runtime;
+        try
+        {
+            var patches = new Patches();
+            patches.Init("REXCVAR_DEFINE_BOOL(skip_intro, false, \"Patches\", \"Skip the intro movies\");");
+            patches.Items[0].Enabled = true;
+
+            LaunchResult result = new LaunchController(patches).Launch(fable2);
+
+            Assert.True(result.Success, result.Message);
+            Assert.True(result.Handle!.Process.WaitForExit(10_000));
+            Assert.Equal(["--log-file", Path.Combine(fable2.LogsDirectory, "godot.log"), "--skip_intro=true"], File.ReadAllLines(seen));
+            // The title's runtime config is laid down before the start.
+            Assert.True(File.Exists(Installer.GetRuntimeConfigPath(fable2)));
+        }
+        finally
+        {
+            Platform.RuntimeDirectoryOverride = previous;
+        }
     }
 
     [Fact]
