@@ -1,22 +1,21 @@
-// PENDING: belongs in tests/Peldelix.Tests once Installer, InstallPipeline, GameCodeBuild, RuntimeConfig.Titles
-// and DesktopGraphicsPresets are in the build (they wait on RuntimeCVarsGodot's and Installer's
-// dependencies in other parts). They pass in the launcher-core branch with plain stand-ins for the
-// other parts' missing classes (Engine_GameAssets, Engine_TexPrebuild, RuntimeCVarsGodot's inputs).
 using System.Buffers.Binary;
 using System.Text;
 using Peldelix.Core;
 using Peldelix.Launcher.Core;
 using Peldelix.Launcher.Install;
+using Peldelix.Launcher;
 using Peldelix.Launcher.Recompile;
+using Peldelix.Mods;
 using Xunit;
 
 namespace Peldelix.Tests;
 
 /// <summary>
 /// The launcher's install steps and settings on an app folder the test lays out: the game-data step
-/// refusing a disc that is not a supported pressing, the game-code status, uninstalling, and a
-/// title's settings written to its config and read back. The app root is pointed at the test's
-/// folder through PELDELIX_APP_ROOT, as the program reads it.
+/// and the title-update install refusing a disc that is not a supported pressing, the game-code
+/// status, the consent native mods wait on, the direct launch, uninstalling, and a title's settings
+/// written to its config and read back. The app root is pointed at the test's folder through
+/// PELDELIX_APP_ROOT, as the program reads it.
 /// </summary>
 [CollectionDefinition(nameof(LauncherCoreBuildTests), DisableParallelization = true)]
 public sealed class LauncherCoreBuildCollection;
@@ -200,6 +199,32 @@ public sealed class LauncherCoreBuildTests : IDisposable
         {
             Platform.RuntimeDirectoryOverride = previous;
         }
+    }
+
+    [Fact]
+    public void NativeModConsent_withholds_native_code_until_granted_and_asks_again_when_it_changes()
+    {
+        string mods = ModWorkspace.GetDefaultModsRoot(Engine_Title.Fable2.AssetsDirectory);
+        void Package(string source) => Assert.True(F2ModPackage.Create(Path.Combine(mods, "hooks.f2mod"),
+            new ModMetadata { Title = "Hooks", Version = "1.0" },
+            [("native/hooks/speed.c", Encoding.UTF8.GetBytes(source))], out string error), error);
+        Package("int speed(void) { return 2; }\n");
+        var order = new ModLoadOrder();
+        order.RegisterMod("hooks");
+        order.Enabled.Add("hooks");
+        Assert.True(order.Write(mods, out string writeError), writeError);
+
+        Assert.Empty(NativeModConsent.ForBuild(mods, out List<string> withheld));
+        Assert.Equal(["hooks"], withheld);
+
+        NativeModConsent.Grant(ModNative.ReadEnabled(mods).Single());
+        Assert.Equal(["hooks"], NativeModConsent.ForBuild(mods, out withheld).Select(sources => sources.ModName));
+        Assert.Empty(withheld);
+
+        // Other native code under the same name is asked about again.
+        Package("int speed(void) { return 3; }\n");
+        Assert.Empty(NativeModConsent.ForBuild(mods, out withheld));
+        Assert.Equal(["hooks"], withheld);
     }
 
     [Fact]
