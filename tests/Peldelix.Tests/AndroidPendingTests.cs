@@ -4,10 +4,7 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for AndroidPhoneLauncher (src/AndroidRuntime) to come into the build: it needs
-// Engine_GameAssets (src/Assets) and Engine_LevelShadowPrebuild (src/Lighting), and
-// AndroidJsonContext, which AndroidInstallState reads and writes through, names its
-// DiagnosticRequest. Then these join tests/Peldelix.Tests/AndroidTests.cs.
+// The phone launcher's install state across an interrupted install, and its check of a built module.
 public sealed class AndroidPendingTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-android-").FullName;

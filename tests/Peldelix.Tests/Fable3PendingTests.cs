@@ -3,8 +3,7 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for Fable3ScreenModel (it calls Fable3BoxScreenModel, src/Titles/Fable3) to come into the
-// build; then it joins tests/Peldelix.Tests/Fable3Tests.cs.
+// The Fable 3 hero status screen composed by Fable3ScreenModel.
 public class Fable3PendingTests
 {
     // The hero status screen composed from what the game states: pips for the first section, a

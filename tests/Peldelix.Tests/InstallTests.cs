@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Text;
-using Peldelix.Core;
 using Peldelix.Launcher.Core;
 using Peldelix.Launcher.Xiso;
 using Xunit;
@@ -9,8 +8,8 @@ namespace Peldelix.Tests;
 
 /// <summary>
 /// Installing from a disc image and reading a title-update package, on small images the tests write.
-/// Neither image is one of the supported pressings: the ownership check (SupportedGame), which the
-/// installers apply before extracting, refuses both.
+/// Neither image is one of the supported pressings; LauncherCoreTests shows the ownership check
+/// (SupportedGame) refusing such images.
 /// </summary>
 public sealed class InstallTests : IDisposable
 {
@@ -194,15 +193,6 @@ public sealed class InstallTests : IDisposable
         disc.Version = 5;
         disc.MediaId[0] ^= 1;
         Assert.False(update.AppliesTo(disc, out error));
-        Assert.Contains("different pressing", error);
-    }
-
-    [Fact]
-    public void The_ownership_check_refuses_a_title_update_for_another_pressing()
-    {
-        Assert.True(TitleUpdate.TryLoad(WritePackage(WritePatch(), Array.Empty<byte>()), out var update, out var error), error);
-
-        Assert.False(SupportedGame.IsTitleUpdate(Engine_Title.Fable2, update.Identity, out error));
         Assert.Contains("different pressing", error);
     }
 

@@ -98,6 +98,11 @@ public sealed class LauncherCoreTests : IDisposable
 
         Assert.False(SupportedGame.IsTitleUpdate(fable2, Identity(XexHead(0, UsaEuropeMediaId, 283, patchedFrom: 26)), out error));
         Assert.Contains("not the supported title update", error);
+
+        byte[] otherMedia = (byte[])UsaEuropeMediaId.Clone();
+        otherMedia[15] ^= 0xFF;
+        Assert.False(SupportedGame.IsTitleUpdate(fable2, Identity(XexHead(0, otherMedia, 282, patchedFrom: 26)), out error));
+        Assert.Contains("different pressing", error);
     }
 
     // ---- the launcher's INI and the patches window ------------------------------------------------

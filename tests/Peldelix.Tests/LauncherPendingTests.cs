@@ -6,8 +6,7 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for GameChildProcess (src/Game), Installer and RuntimeConfig (src/Launcher/Core) to come into
-// the build; then these join tests/Peldelix.Tests/LauncherTests.cs.
+// The game process's renderer settings, and the title card as the install on disk stands.
 [Collection(nameof(LauncherCoreBuildTests))]
 public class LauncherPendingTests
 {
