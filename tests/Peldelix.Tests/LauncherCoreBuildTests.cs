@@ -107,7 +107,7 @@ public sealed class LauncherCoreBuildTests : IDisposable
     }
 
     [Fact]
-    public void InstallTitleUpdate_refuses_an_update_for_an_executable_that_is_not_a_supported_pressing()
+    public void Installed_executable_that_is_not_a_supported_pressing_takes_no_update_and_counts_as_no_install()
     {
         Engine_Title fable2 = Engine_Title.Fable2;
         string executable = Installer.GetGameExecutablePath(fable2);
@@ -121,6 +121,9 @@ public sealed class LauncherCoreBuildTests : IDisposable
         Assert.False(Installer.InstallTitleUpdate(fable2, update, marker, out string error));
         Assert.Contains("image digest", error);
         Assert.False(File.Exists(marker));
+        // The installed-state check the reinstall panel reads refuses it too.
+        Assert.False(Installer.CheckInstalledTitleUpdate(fable2, out string summary));
+        Assert.Contains("image digest", summary);
 
         // A destination outside the title's install is refused before anything is read.
         Assert.False(Installer.InstallTitleUpdate(fable2, update, Path.Combine(_root, "elsewhere.xexp"), out error));
