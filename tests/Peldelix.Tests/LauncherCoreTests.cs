@@ -83,6 +83,9 @@ public sealed class LauncherCoreTests : IDisposable
 
         Assert.False(SupportedGame.IsExecutable(fable2, Identity(XexHead(0x12345678, UsaEuropeMediaId, 26)), out error));
         Assert.Contains("not Fable 2", error);
+
+        Assert.False(SupportedGame.IsExecutable(fable2, Identity(XexHead(fable2.TitleId, UsaEuropeMediaId, 27)), out error));
+        Assert.Contains("only supports version", error);
     }
 
     [Fact]
