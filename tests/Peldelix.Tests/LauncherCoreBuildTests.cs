@@ -1,22 +1,21 @@
-// PENDING: belongs in tests/Peldelix.Tests once Installer, InstallPipeline, GameCodeBuild, RuntimeConfig.Titles
-// and DesktopGraphicsPresets are in the build (they wait on RuntimeCVarsGodot's and Installer's
-// dependencies in other parts). They pass in the launcher-core branch with plain stand-ins for the
-// other parts' missing classes (Engine_GameAssets, Engine_TexPrebuild, RuntimeCVarsGodot's inputs).
 using System.Buffers.Binary;
 using System.Text;
 using Peldelix.Core;
 using Peldelix.Launcher.Core;
 using Peldelix.Launcher.Install;
+using Peldelix.Launcher;
 using Peldelix.Launcher.Recompile;
+using Peldelix.Mods;
 using Xunit;
 
 namespace Peldelix.Tests;
 
 /// <summary>
 /// The launcher's install steps and settings on an app folder the test lays out: the game-data step
-/// refusing a disc that is not a supported pressing, the game-code status, uninstalling, and a
-/// title's settings written to its config and read back. The app root is pointed at the test's
-/// folder through PELDELIX_APP_ROOT, as the program reads it.
+/// and the title-update install refusing a disc that is not a supported pressing, the game-code
+/// status, the consent native mods wait on, the direct launch, uninstalling, and a title's settings
+/// written to its config and read back. The app root is pointed at the test's folder through
+/// PELDELIX_APP_ROOT, as the program reads it.
 /// </summary>
 [CollectionDefinition(nameof(LauncherCoreBuildTests), DisableParallelization = true)]
 public sealed class LauncherCoreBuildCollection;
@@ -108,6 +107,31 @@ public sealed class LauncherCoreBuildTests : IDisposable
     }
 
     [Fact]
+    public void Installed_executable_that_is_not_a_supported_pressing_takes_no_update_and_counts_as_no_install()
+    {
+        Engine_Title fable2 = Engine_Title.Fable2;
+        string executable = Installer.GetGameExecutablePath(fable2);
+        Directory.CreateDirectory(Path.GetDirectoryName(executable)!);
+        File.WriteAllBytes(executable, XexHead(fable2.TitleId, 26));
+        string update = Path.Combine(_root, "update.xexp");
+        File.WriteAllBytes(update, XexHead(0, 282, patchedFrom: 26));
+        string marker = Installer.GetGameMarkerPath(fable2);
+
+        // The extracted executable is checked again before the update is put beside it.
+        Assert.False(Installer.InstallTitleUpdate(fable2, update, marker, out string error));
+        Assert.Contains("image digest", error);
+        Assert.False(File.Exists(marker));
+        // The installed-state check the reinstall panel reads refuses it too.
+        Assert.False(Installer.CheckInstalledTitleUpdate(fable2, out string summary));
+        Assert.Contains("image digest", summary);
+
+        // A destination outside the title's install is refused before anything is read.
+        Assert.False(Installer.InstallTitleUpdate(fable2, update, Path.Combine(_root, "elsewhere.xexp"), out error));
+        Assert.Contains("outside the install root", error);
+        Assert.False(File.Exists(Path.Combine(_root, "elsewhere.xexp")));
+    }
+
+    [Fact]
     public void GameCodeBuild_needs_a_build_until_the_module_matches_the_install()
     {
         Engine_Title fable2 = Engine_Title.Fable2;
@@ -143,6 +167,67 @@ public sealed class LauncherCoreBuildTests : IDisposable
         File.SetLastWriteTimeUtc(executable, info.LastWriteTimeUtc.AddMinutes(1));
         Assert.True(GameCodeBuild.NeedsBuild(fable2, out reason));
         Assert.Contains("executable changed", reason);
+    }
+
+    [Fact]
+    public void LaunchController_starts_the_runtime_with_its_log_file_and_the_chosen_patches()
+    {
+        // The runtime here is a script that writes down its arguments (a Unix shell script).
+        if (OperatingSystem.IsWindows()) return;
+        Engine_Title fable2 = Engine_Title.Fable2;
+        string runtime = Directory.CreateDirectory(Path.Combine(_root, "runtime")).FullName;
+        string seen = Path.Combine(_root, "arguments.txt");
+        string program = Path.Combine(runtime, Platform.ExecutableName);
+        File.WriteAllText(program, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{seen}'\n");
+        File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // The runtime starts in the title's install folder.
+        Directory.CreateDirectory(Installer.GetInstallBasePath(fable2));
+        string previous = Platform.RuntimeDirectoryOverride;
+        Platform.RuntimeDirectoryOverride = runtime;
+        try
+        {
+            var patches = new Patches();
+            patches.Init("REXCVAR_DEFINE_BOOL(skip_intro, false, \"Patches\", \"Skip the intro movies\");");
+            patches.Items[0].Enabled = true;
+
+            LaunchResult result = new LaunchController(patches).Launch(fable2);
+
+            Assert.True(result.Success, result.Message);
+            Assert.True(result.Handle!.Process.WaitForExit(10_000));
+            Assert.Equal(["--log-file", Path.Combine(fable2.LogsDirectory, "godot.log"), "--skip_intro=true"], File.ReadAllLines(seen));
+            // The title's runtime config is laid down before the start.
+            Assert.True(File.Exists(Installer.GetRuntimeConfigPath(fable2)));
+        }
+        finally
+        {
+            Platform.RuntimeDirectoryOverride = previous;
+        }
+    }
+
+    [Fact]
+    public void NativeModConsent_withholds_native_code_until_granted_and_asks_again_when_it_changes()
+    {
+        string mods = ModWorkspace.GetDefaultModsRoot(Engine_Title.Fable2.AssetsDirectory);
+        void Package(string source) => Assert.True(F2ModPackage.Create(Path.Combine(mods, "hooks.f2mod"),
+            new ModMetadata { Title = "Hooks", Version = "1.0" },
+            [("native/hooks/speed.c", Encoding.UTF8.GetBytes(source))], out string error), error);
+        Package("int speed(void) { return 2; }\n");
+        var order = new ModLoadOrder();
+        order.RegisterMod("hooks");
+        order.Enabled.Add("hooks");
+        Assert.True(order.Write(mods, out string writeError), writeError);
+
+        Assert.Empty(NativeModConsent.ForBuild(mods, out List<string> withheld));
+        Assert.Equal(["hooks"], withheld);
+
+        NativeModConsent.Grant(ModNative.ReadEnabled(mods).Single());
+        Assert.Equal(["hooks"], NativeModConsent.ForBuild(mods, out withheld).Select(sources => sources.ModName));
+        Assert.Empty(withheld);
+
+        // Other native code under the same name is asked about again.
+        Package("int speed(void) { return 3; }\n");
+        Assert.Empty(NativeModConsent.ForBuild(mods, out withheld));
+        Assert.Equal(["hooks"], withheld);
     }
 
     [Fact]

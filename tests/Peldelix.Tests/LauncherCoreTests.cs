@@ -83,6 +83,9 @@ public sealed class LauncherCoreTests : IDisposable
 
         Assert.False(SupportedGame.IsExecutable(fable2, Identity(XexHead(0x12345678, UsaEuropeMediaId, 26)), out error));
         Assert.Contains("not Fable 2", error);
+
+        Assert.False(SupportedGame.IsExecutable(fable2, Identity(XexHead(fable2.TitleId, UsaEuropeMediaId, 27)), out error));
+        Assert.Contains("only supports version", error);
     }
 
     [Fact]
@@ -98,6 +101,11 @@ public sealed class LauncherCoreTests : IDisposable
 
         Assert.False(SupportedGame.IsTitleUpdate(fable2, Identity(XexHead(0, UsaEuropeMediaId, 283, patchedFrom: 26)), out error));
         Assert.Contains("not the supported title update", error);
+
+        byte[] otherMedia = (byte[])UsaEuropeMediaId.Clone();
+        otherMedia[15] ^= 0xFF;
+        Assert.False(SupportedGame.IsTitleUpdate(fable2, Identity(XexHead(0, otherMedia, 282, patchedFrom: 26)), out error));
+        Assert.Contains("different pressing", error);
     }
 
     // ---- the launcher's INI and the patches window ------------------------------------------------
