@@ -117,7 +117,7 @@ public static class Engine_SkyEnvironment
             Environment = environment,
         };
         // The node receives the hour actually used for the frame, not the theme's.
-        node.Initialise(sky, buildHour, levelGdb);
+        node.Initialise(sky, buildHour, levelGdb, weather);
         return node;
     }
 

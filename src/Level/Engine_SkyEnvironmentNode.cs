@@ -33,6 +33,9 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
 
     private readonly SkyFrame _frame = new();
     private float _timeOfDay = 12f;
+    // The dynamic dome material and the driver that advances its weather, when the sky is the dynamic one.
+    private ShaderMaterial? _dynamicSky;
+    private Engine_DynamicSkyDriver? _driver;
 
     /// <summary>Hours, 0 to 24. Setting it re-evaluates the sky and the lighting.</summary>
     public float TimeOfDay
@@ -48,13 +51,21 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         }
     }
 
-    /// <summary>Takes the theme and the day fraction the sky was built at.</summary>
-    public void Initialise(SkyTheme sky, float dayFraction, string levelGdb)
+    /// <summary>Takes the theme and the day fraction the sky was built at, and the level's weather the dynamic sky follows.</summary>
+    public void Initialise(SkyTheme sky, float dayFraction, string levelGdb, WeatherTheme weather)
     {
         Theme = sky;
         float t = float.IsFinite(dayFraction) ? dayFraction - MathF.Floor(dayFraction) : 0.5f;
         _timeOfDay = t * 24f;
         Engine_SkyFrame.EvaluateInto(sky, t, _frame);
+        if (Engine_DynamicSky.Enabled
+            && Environment?.Sky?.SkyMaterial is ShaderMaterial { Shader.ResourcePath: Engine_DynamicSky.ShaderPath } dynamicSky)
+        {
+            _dynamicSky = dynamicSky;
+            _driver = new Engine_DynamicSkyDriver();
+            _driver.FollowTheme(weather);
+            _driver.SetDaylight(Engine_DynamicSky.Daylight(_frame));
+        }
     }
 
     public override void _EnterTree() => Current = this;
@@ -81,6 +92,9 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
             if (MathF.Abs(Mathf.Wrap(hours - _timeOfDay, -12f, 12f)) >= 1f / 60f)
                 TimeOfDay = hours;
         }
+        // The dynamic sky's weather blend, cloud drift, fog, precipitation and surface weather.
+        _driver?.Tick((float)delta, _dynamicSky!,
+            GetParent()?.GetNodeOrNull<Engine_DynamicPrecipitation>(Engine_DynamicPrecipitation.NodeName), Environment);
         // The post effect and its sun sources read this snapshot of the tone map, the sky and the frame.
         Engine_PostFxParams.Publish(ToneMapNow(), Theme, _frame, view);
         if (Engine_PostFxParams.SunSourcesRequested) Engine_PostFxSunSources.Ensure(this);
@@ -120,6 +134,7 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         Engine_SkyFrame.EvaluateInto(Theme, t, _frame);
         if (Environment?.Sky?.SkyMaterial is ShaderMaterial material)
             Engine_SkyEnvironment.ApplyFrame(material, _frame, Theme);
+        _driver?.SetDaylight(Engine_DynamicSky.Daylight(_frame));
 
         if (LightingGdbs.Count == 0)
             return;
