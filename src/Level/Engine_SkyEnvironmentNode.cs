@@ -92,9 +92,15 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
             if (MathF.Abs(Mathf.Wrap(hours - _timeOfDay, -12f, 12f)) >= 1f / 60f)
                 TimeOfDay = hours;
         }
-        // The dynamic sky's weather blend, cloud drift, fog, precipitation and surface weather.
-        _driver?.Tick((float)delta, _dynamicSky!,
-            GetParent()?.GetNodeOrNull<Engine_DynamicPrecipitation>(Engine_DynamicPrecipitation.NodeName), Environment);
+        // The level's weather rule rolls, drifts or takes the host's statement (and the weather
+        // switch) once a frame; the driver retargets on it and advances the weather blend, cloud
+        // drift, fog, precipitation and surface weather.
+        if (_driver != null)
+        {
+            Engine_DynamicWeatherChoice.Tick((float)delta);
+            _driver.Tick((float)delta, _dynamicSky!,
+                GetParent()?.GetNodeOrNull<Engine_DynamicPrecipitation>(Engine_DynamicPrecipitation.NodeName), Environment);
+        }
         // The post effect and its sun sources read this snapshot of the tone map, the sky and the frame.
         Engine_PostFxParams.Publish(ToneMapNow(), Theme, _frame, view);
         if (Engine_PostFxParams.SunSourcesRequested) Engine_PostFxSunSources.Ensure(this);
