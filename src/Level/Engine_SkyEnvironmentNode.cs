@@ -140,7 +140,12 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         Engine_SkyFrame.EvaluateInto(Theme, t, _frame);
         if (Environment?.Sky?.SkyMaterial is ShaderMaterial material)
             Engine_SkyEnvironment.ApplyFrame(material, _frame, Theme);
-        _driver?.SetDaylight(Engine_DynamicSky.Daylight(_frame));
+        // The dynamic dome also takes the frame's moon, sun intensity and sky colours, as Prime gave it at build.
+        if (_driver != null)
+        {
+            Engine_DynamicSky.ApplyFrame(_dynamicSky!, _frame, Theme);
+            _driver.SetDaylight(Engine_DynamicSky.Daylight(_frame));
+        }
 
         if (LightingGdbs.Count == 0)
             return;
