@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using Peldelix.Core;
 using Peldelix.Host;
 using Peldelix.Lighting;
 
@@ -91,6 +92,9 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
             float hours = Mathf.PosMod(clock.Fraction, 1f) * 24f;
             if (MathF.Abs(Mathf.Wrap(hours - _timeOfDay, -12f, 12f)) >= 1f / 60f)
                 TimeOfDay = hours;
+            // The aurora's night roll is per game day, shown as the aurora switch says.
+            _driver?.SetNightClock(_timeOfDay, clock.DayCount,
+                Engine_DynamicNightSky.ParseMode(Engine_Switches.String(Engine_DynamicNightSky.AuroraKey, "auto")));
         }
         // The level's weather rule rolls, drifts or takes the host's statement (and the weather
         // switch) once a frame; the driver retargets on it and advances the weather blend, cloud
