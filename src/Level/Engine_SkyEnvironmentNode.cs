@@ -89,7 +89,9 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         // level viewer) the time stays where it was set.
         if (HostBridge.TimeOfDay() is { } clock && float.IsFinite(clock.Fraction))
         {
-            float hours = Mathf.PosMod(clock.Fraction, 1f) * 24f;
+            // Under the dynamic sky the time-of-day switch may hold the shown hour fixed.
+            float hours = Mathf.PosMod(Engine_DynamicNightSky.ResolveTime(clock.Fraction, Engine_DynamicSky.Enabled,
+                Engine_Switches.String(Engine_DynamicNightSky.TimeKey, "auto")), 1f) * 24f;
             if (MathF.Abs(Mathf.Wrap(hours - _timeOfDay, -12f, 12f)) >= 1f / 60f)
                 TimeOfDay = hours;
             // The aurora's night roll is per game day, shown as the aurora switch says.
