@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using Peldelix.Core;
 using Peldelix.Host;
 using Peldelix.Lighting;
 
@@ -33,6 +34,9 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
 
     private readonly SkyFrame _frame = new();
     private float _timeOfDay = 12f;
+    // The dynamic dome material and the driver that advances its weather, when the sky is the dynamic one.
+    private ShaderMaterial? _dynamicSky;
+    private Engine_DynamicSkyDriver? _driver;
 
     /// <summary>Hours, 0 to 24. Setting it re-evaluates the sky and the lighting.</summary>
     public float TimeOfDay
@@ -48,13 +52,21 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         }
     }
 
-    /// <summary>Takes the theme and the day fraction the sky was built at.</summary>
-    public void Initialise(SkyTheme sky, float dayFraction, string levelGdb)
+    /// <summary>Takes the theme and the day fraction the sky was built at, and the level's weather the dynamic sky follows.</summary>
+    public void Initialise(SkyTheme sky, float dayFraction, string levelGdb, WeatherTheme weather)
     {
         Theme = sky;
         float t = float.IsFinite(dayFraction) ? dayFraction - MathF.Floor(dayFraction) : 0.5f;
         _timeOfDay = t * 24f;
         Engine_SkyFrame.EvaluateInto(sky, t, _frame);
+        if (Engine_DynamicSky.Enabled
+            && Environment?.Sky?.SkyMaterial is ShaderMaterial { Shader.ResourcePath: Engine_DynamicSky.ShaderPath } dynamicSky)
+        {
+            _dynamicSky = dynamicSky;
+            _driver = new Engine_DynamicSkyDriver();
+            _driver.FollowTheme(weather);
+            _driver.SetDaylight(Engine_DynamicSky.Daylight(_frame));
+        }
     }
 
     public override void _EnterTree() => Current = this;
@@ -77,9 +89,23 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         // level viewer) the time stays where it was set.
         if (HostBridge.TimeOfDay() is { } clock && float.IsFinite(clock.Fraction))
         {
-            float hours = Mathf.PosMod(clock.Fraction, 1f) * 24f;
+            // Under the dynamic sky the time-of-day switch may hold the shown hour fixed.
+            float hours = Mathf.PosMod(Engine_DynamicNightSky.ResolveTime(clock.Fraction, Engine_DynamicSky.Enabled,
+                Engine_Switches.String(Engine_DynamicNightSky.TimeKey, "auto")), 1f) * 24f;
             if (MathF.Abs(Mathf.Wrap(hours - _timeOfDay, -12f, 12f)) >= 1f / 60f)
                 TimeOfDay = hours;
+            // The aurora's night roll is per game day, shown as the aurora switch says.
+            _driver?.SetNightClock(_timeOfDay, clock.DayCount,
+                Engine_DynamicNightSky.ParseMode(Engine_Switches.String(Engine_DynamicNightSky.AuroraKey, "auto")));
+        }
+        // The level's weather rule rolls, drifts or takes the host's statement (and the weather
+        // switch) once a frame; the driver retargets on it and advances the weather blend, cloud
+        // drift, fog, precipitation and surface weather.
+        if (_driver != null)
+        {
+            Engine_DynamicWeatherChoice.Tick((float)delta);
+            _driver.Tick((float)delta, _dynamicSky!,
+                GetParent()?.GetNodeOrNull<Engine_DynamicPrecipitation>(Engine_DynamicPrecipitation.NodeName), Environment);
         }
         // The post effect and its sun sources read this snapshot of the tone map, the sky and the frame.
         Engine_PostFxParams.Publish(ToneMapNow(), Theme, _frame, view);
@@ -120,6 +146,12 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         Engine_SkyFrame.EvaluateInto(Theme, t, _frame);
         if (Environment?.Sky?.SkyMaterial is ShaderMaterial material)
             Engine_SkyEnvironment.ApplyFrame(material, _frame, Theme);
+        // The dynamic dome also takes the frame's moon, sun intensity and sky colours, as Prime gave it at build.
+        if (_driver != null)
+        {
+            Engine_DynamicSky.ApplyFrame(_dynamicSky!, _frame, Theme);
+            _driver.SetDaylight(Engine_DynamicSky.Daylight(_frame));
+        }
 
         if (LightingGdbs.Count == 0)
             return;
