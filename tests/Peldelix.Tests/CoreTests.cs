@@ -7,7 +7,7 @@ namespace Peldelix.Tests;
 
 /// <summary>
 /// Core: the program's folders from PELDELIX_APP_ROOT, the layout EnsureLayout lays down, the
-/// active title's choice by key, and the arrival fit coming to rest on a held sample.
+/// active title's choice by key, and the arrival fit drawing on its samples' line and resting on a held one.
 /// </summary>
 [Collection(nameof(Engine_AppRoot))]
 public sealed class CoreTests : IDisposable
@@ -90,32 +90,47 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
-    public void ArrivalFit_arrives_on_a_held_sample_without_overshoot_and_rests()
+    public void ArrivalFit_draws_on_the_line_of_the_arrivals_a_tenth_behind_and_rests_on_a_held_sample()
     {
-        var fit = Engine_ArrivalFit.Rent(new Vector3(10, 0, 0), Quaternion.Identity, 5f,
-            Vector3.Zero, Quaternion.Identity, 0f);
+        // Samples one metre, two scalar units and 0.1 rad apart arrive every 100 ms; frames every 20 ms.
+        static Quaternion Turned(double angle) => new Quaternion(Vector3.Up, (float)angle);
+        var fit = Engine_ArrivalFit.Rent(Vector3.Zero, Turned(0), 0f, Vector3.Zero, Turned(0), 0f);
         try
         {
-            fit.Observe(new Vector3(10, 0, 0), Quaternion.Identity, 5f, replay: true);
-            long stops = Engine_ArrivalFit.Stops;
-            ulong now = 1_000_000;
-            float lastX = 0f;
-            for (int frame = 0; frame < 240 && !fit.Resting; frame++, now += 16_667)
+            const ulong start = 1_000_000;
+            ulong now = start;
+            for (int step = 1; step <= 8; step++)
             {
-                fit.Advance(now, out Vector3 position, out _, out float scalar);
-                Assert.True(position.X >= lastX && position.X <= 10f);
-                Assert.True(scalar <= 5f);
-                lastX = position.X;
+                fit.Observe(new Vector3(step, 0, 0), Turned(0.1 * step), 2f * step, replay: false);
+                for (int frame = 0; frame < 5; frame++, now += 20_000)
+                {
+                    fit.Advance(now, out Vector3 position, out Quaternion rotation, out float scalar);
+                    if (step < 5) continue;
+                    // Once the seed has left the last few, the drawn value is on the samples' line
+                    // (x = 1 arrived at start) a tenth of a second before the frame.
+                    double tenths = (now - start) / 100_000.0;
+                    Assert.Equal(tenths, position.X, 3);
+                    Assert.Equal(2.0 * tenths, scalar, 3);
+                    Assert.True(rotation.AngleTo(Turned(0.1 * tenths)) < 1e-3f);
+                    Assert.False(fit.Resting);
+                }
+            }
+
+            // The source holds still at 8: its replays arrive, the drawn value arrives on 8 and rests.
+            long stops = Engine_ArrivalFit.Stops;
+            var held = new Vector3(8, 0, 0);
+            for (int step = 0; step < 10 && !fit.Resting; step++)
+            {
+                fit.Observe(held, Turned(0.8), 16f, replay: true);
+                for (int frame = 0; frame < 5 && !fit.Resting; frame++, now += 20_000)
+                    fit.Advance(now, out _, out _, out _);
             }
             Assert.True(fit.Resting);
-            fit.Advance(now, out Vector3 rested, out _, out float restedScalar);
-            Assert.Equal(new Vector3(10, 0, 0), rested);
-            Assert.Equal(5f, restedScalar);
+            fit.Advance(now, out Vector3 rested, out Quaternion restedRotation, out float restedScalar);
+            Assert.Equal(held, rested);
+            Assert.Equal(16f, restedScalar);
+            Assert.True(restedRotation.AngleTo(Turned(0.8)) < 1e-3f);
             Assert.True(Engine_ArrivalFit.Stops > stops);
-
-            // A sample that moves on wakes the fit again.
-            fit.Observe(new Vector3(12, 0, 0), Quaternion.Identity, 5f, replay: false);
-            Assert.False(fit.Resting);
         }
         finally
         {
