@@ -47,6 +47,7 @@ public sealed class Fable2Title : Engine_TitleGame
         Fable2MenuSources.Register();
         Engine_UiVerbs.AddTitleVerbs(Fable2UiVerbs.All);
         Engine_UiHostOptionsPage.Register("options:vibration", _ => Engine_UiVibrationOptions.Page);
+        Engine_UiHostOptionsPage.Register(Engine_UiCharacterOptions.OpenCommand, _ => Engine_UiCharacterOptions.Page);
     }
 
     public override void RegisterUiVerbs(Engine_UiCommandSet set) => Fable2UiVerbs.RegisterHandlers(set);
