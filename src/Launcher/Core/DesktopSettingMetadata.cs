@@ -398,7 +398,7 @@ public static class DesktopSettingMetadata
 		["discord_presence"] = new SettingPresentation(SettingsTab.Gameplay, "Features & Media", SettingTier.Essential, "Discord Rich Presence", Description: "Displays the current game and region on your Discord profile.", Order: 40),
 
 		["coop_split_screen"] = new SettingPresentation(SettingsTab.Gameplay, "Co-op & Online Multiplayer", SettingTier.Essential, "Split-Screen Local Co-op", Description: "Gives each local player an independent camera and half of the screen.", Order: 110),
-		["coop_split_orientation"] = new SettingPresentation(SettingsTab.Gameplay, "Co-op & Online Multiplayer", SettingTier.Essential, "Split-Screen Orientation", Order: 120),
+		["coop_split_screen_orientation"] = new SettingPresentation(SettingsTab.Gameplay, "Co-op & Online Multiplayer", SettingTier.Essential, "Split-Screen Orientation", Order: 120),
 		["rexnet"] = new SettingPresentation(SettingsTab.Gameplay, "Co-op & Online Multiplayer", SettingTier.Essential, "RexNet Online Orbs & Co-op", Description: "Enables peer-to-peer online multiplayer and friend orbs.", Order: 130),
 		["rexnet_display_name"] = new SettingPresentation(SettingsTab.Gameplay, "Co-op & Online Multiplayer", SettingTier.Essential, "Online Display Name", Description: "Name shown to friends in RexNet multiplayer.", Order: 140),
 
