@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using Peldelix.Core;
+using Peldelix.Game;
 using Peldelix.Host;
 using Peldelix.Lighting;
 
@@ -37,6 +38,8 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
     // The dynamic dome material and the driver that advances its weather, when the sky is the dynamic one.
     private ShaderMaterial? _dynamicSky;
     private Engine_DynamicSkyDriver? _driver;
+    // Footprints in settled snow and the roof cover, under the level root once the ground is handed in.
+    private Engine_DynamicSurfaceInteractions? _interactions;
 
     /// <summary>Hours, 0 to 24. Setting it re-evaluates the sky and the lighting.</summary>
     public float TimeOfDay
@@ -106,6 +109,12 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
             Engine_DynamicWeatherChoice.Tick((float)delta);
             _driver.Tick((float)delta, _dynamicSky!,
                 GetParent()?.GetNodeOrNull<Engine_DynamicPrecipitation>(Engine_DynamicPrecipitation.NodeName), Environment);
+            if (_interactions == null && InteractionGround != null && GetParent() is Node3D levelRoot)
+                levelRoot.AddChild(_interactions = new Engine_DynamicSurfaceInteractions { Name = "DynamicSurfaceInteractions", Ground = InteractionGround });
+            // The hero's feet and the camera are world positions, as Advance stamps and centres its maps.
+            _interactions?.Advance((float)delta, GameEntities.Current?.TryHeroFeet(out DynamicActorFeet feet) == true ? feet : null,
+                view?.GlobalPosition ?? Vector3.Zero, _driver.Weather, _driver.SurfaceState,
+                Engine_DynamicSurfaceWeather.Enabled, Engine_DynamicSky.Daylight(_frame));
         }
         // The post effect and its sun sources read this snapshot of the tone map, the sky and the frame.
         Engine_PostFxParams.Publish(ToneMapNow(), Theme, _frame, view);
