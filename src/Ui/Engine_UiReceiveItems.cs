@@ -31,8 +31,9 @@ public partial class Engine_UiReceiveItems : Node3D, IUiSurfaceView
     /// <summary>Canvas units the back text travels per wheel notch.</summary>
     private const float WheelUnitsPerNotch = 30f;
     public static readonly string[] Prompts = ["Action", "Info", "Done"];
-    /// <summary>The prompt a pointer hit names, by the input it stands for.</summary>
-    public const string Accept = "Action", Flip = "Info", Equip = "Done";
+    /// <summary>The prompt a pointer hit names, by the input it stands for: the done/take prompt
+    /// is Accept (DONE), the use prompt, shown only for a usable item, is Equip.</summary>
+    public const string Accept = "Done", Flip = "Info", Equip = "Action";
     /// <summary>
     /// Null means the arrow has not been set yet, so the first SetLimit call always writes its
     /// opacity.
