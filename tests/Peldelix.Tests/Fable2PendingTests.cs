@@ -4,8 +4,6 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for Fable2FrontEndRoot with Engine_FrontEndMenu (src/Ui), and CoopHeroState with CoopHeroKit
-// (src/Titles/Fable2), to come into the build; then these join tests/Peldelix.Tests/Fable2Tests.cs.
 public class Fable2PendingTests
 {
     // The front end's root menu: Load Game follows the saves, Language the game's languages, and

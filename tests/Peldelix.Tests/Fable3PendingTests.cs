@@ -3,8 +3,6 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for Fable3ScreenModel (it calls Fable3BoxScreenModel, src/Titles/Fable3) to come into the
-// build; then it joins tests/Peldelix.Tests/Fable3Tests.cs.
 public class Fable3PendingTests
 {
     // The hero status screen composed from what the game states: pips for the first section, a

@@ -6,8 +6,6 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// Waits for EngineLevelFile.cs (it calls Engine_ClassicShadows.CastingOf, src/Models); then it joins
-// tests/Peldelix.Tests/LevelTests.cs.
 public class LevelPendingTests
 {
     private static void U32(List<byte> bytes, uint value)
