@@ -268,7 +268,7 @@ public static class AndroidTextureRefresh
 	{
 		if (UpdatesInPlace(
 			unconverted,
-			texture.GetWidth(), texture.GetHeight(), texture.GetFormat(), texture.GetImage().HasMipmaps(),
+			texture.GetWidth(), texture.GetHeight(), texture.GetFormat(), texture.GetImage()?.HasMipmaps() == true,
 			prepared.GetWidth(), prepared.GetHeight(), prepared.GetFormat(), prepared.HasMipmaps()))
 		{
 			texture.Update(prepared);
