@@ -45,6 +45,12 @@ public partial class Engine_UiPresentationHost : Node3D
     /// <summary>True once the game data has been read.</summary>
     public bool IsLoaded { get; private set; }
 
+    /// <summary>
+    /// Reads the game data on a worker thread instead of in <c>_Ready</c>; <see cref="OnLoaded"/>
+    /// still runs on the main thread, once the data is in.
+    /// </summary>
+    public bool LoadsInBackground { get; set; }
+
     /// <summary>The shown screen's art, catalogued by name.</summary>
     public Engine_UiTheme? Theme { get; private set; }
 
@@ -188,7 +194,14 @@ public partial class Engine_UiPresentationHost : Node3D
             MenuLayer.AddToGroup(Engine_UiSeats.MenuLayerGroup);
             AddChild(MenuLayer);
         }
-        Load();
+        if (LoadsInBackground)
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                if (Read())
+                    Callable.From(Loaded).CallDeferred();
+            });
+        else if (Read())
+            Loaded();
     }
 
     public override void _ExitTree()
@@ -204,8 +217,8 @@ public partial class Engine_UiPresentationHost : Node3D
         }
     }
 
-    /// <summary>Reads the data's presentations, names, textures, fonts and strings, then calls <see cref="OnLoaded"/>.</summary>
-    private void Load()
+    /// <summary>Reads the data's presentations, names, textures, fonts and strings; false when they are not there.</summary>
+    private bool Read()
     {
         _dataRoot = Directory.Exists(GameDataRoot) ? GameDataRoot : Engine_GameData.Resolve();
         Engine_GameAssets? assets = Engine_GameAssets.Instance;
@@ -223,13 +236,13 @@ public partial class Engine_UiPresentationHost : Node3D
             catch (Exception error)
             {
                 Report($"[ui-host] the banks under '{_dataRoot}' would not mount: {error.Message}");
-                return;
+                return false;
             }
         }
         else
         {
             Report($"[ui-host] game data root not found: '{_dataRoot}'");
-            return;
+            return false;
         }
 
         List<string> paths = _banks.EnumerateAllFiles().Select(file => file.VirtualPath).ToList();
@@ -246,6 +259,12 @@ public partial class Engine_UiPresentationHost : Node3D
         Fonts = Engine_UiFontLibrary.Load(_dataRoot, Engine_GameCulture.Current);
         Strings = ReadStrings(_dataRoot, true, out string source);
         GD.Print($"[ui-host] {_screenNames.Count} presentation(s), {TextureNames.Count} texture name(s), strings {source}");
+        return true;
+    }
+
+    /// <summary>The data is in: marks the host loaded and calls <see cref="OnLoaded"/>.</summary>
+    private void Loaded()
+    {
         IsLoaded = true;
         OnLoaded();
     }

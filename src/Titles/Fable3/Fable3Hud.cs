@@ -74,7 +74,7 @@ public partial class Fable3Hud : Fable3Canvas
         _documents.Add(new Fable3HudDocument("interactionmode", InteractionGroups, false, false));
         _documents.AddRange(Fable3EndScreens.Documents());
         _documents.AddRange(Fable3ScreenFrames.Documents());
-        _host = new Fable3Presentations { Name = "Presentations" };
+        _host = new Fable3Presentations { Name = "Presentations", LoadsInBackground = true };
         // Stand runs on each Loaded and only stands documents whose View is still null, so each is
         // stood once.
         _host.Loaded += Stand;
