@@ -109,7 +109,7 @@ public static class Engine_Achievements
 
             if (image.LoadPngFromBuffer(bytes) == Error.Ok)
             {
-                texture = Engine_TextureUpload.CreateTexture(image, world: false);
+                texture = Engine_TextureUpload.CreateTexture(image, mipmaps: false);
             }
         }
 

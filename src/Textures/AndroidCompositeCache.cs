@@ -181,7 +181,7 @@ public static class AndroidCompositeCache
             // use.
             try { File.SetLastWriteTimeUtc(path, System.DateTime.UtcNow); }
             catch (Exception) { }  // a failed touch only affects eviction order
-            var texture = Engine_TextureUpload.CreateTexture(image, world: false);
+            var texture = Engine_TextureUpload.CreateTexture(image, mipmaps: false);
             Engine_TexLibrary.RegisterCpuImage(texture, image);
             return texture;
         }
@@ -201,14 +201,14 @@ public static class AndroidCompositeCache
             // With an empty preparation or no cache folder, nothing is written and the texture
             // comes from the original image with mipmaps.
             if (prepared.IsEmpty() || Folder is not { } folder)
-                return Engine_TextureUpload.CreateTexture(image, world: false);
+                return Engine_TextureUpload.CreateTexture(image, mipmaps: true);
 
             using var prepackaged = new Engine_ImageBytes(prepared);
             // The write result is not checked; the texture is returned either way.
             Engine_PreparedImageFile.TryWrite(Path.Combine(folder, name),
                 prepared.GetWidth(), prepared.GetHeight(), (int)prepared.GetFormat(),
                 prepared.HasMipmaps(), prepackaged.Span);
-            return Engine_TextureUpload.CreateTexture(prepared, world: false);
+            return Engine_TextureUpload.CreateTexture(prepared, mipmaps: false);
         }
         finally
         {

@@ -208,11 +208,14 @@ public static class Engine_TextureUpload
         return true;
     }
 
-    public static ImageTexture CreateTexture(Image image, bool world = false)
+    public static ImageTexture CreateTexture(Image image, bool world = false, bool mipmaps = false)
     {
         // Fail locally on a lost device or empty image instead of uploading.
         if (Engine_RdHealth.IsDeviceLost || image == null || image.IsEmpty())
             return new ImageTexture();
+        // A texture asked for with mipmaps gets them generated when the image carries none.
+        if (mipmaps && !image.HasMipmaps())
+            image.GenerateMipmaps();
         // The image's byte size is the payload handed to the shared upload boundary.
         return Engine_ServerSyncs.RunGpuUpload(image.GetDataSize(), () => CreateTextureOnMainThread(image, world));
     }
