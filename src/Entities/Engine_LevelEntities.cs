@@ -39,7 +39,7 @@ public static class Engine_LevelEntities
         if (editorLayerSplit)
         {
             saveDocument = Engine_GdbSaveMap.ParseDocument(saveBytes, out _);
-            var parsedEntities = saveDocument.GetAllEntities(includeInitiallyOff: true);
+            var parsedEntities = saveDocument.GetAllEntities(latestOnly: true);
             map = new List<KeyValuePair<uint,string>>(parsedEntities.Count);
             foreach (var item in parsedEntities) map.Add(new KeyValuePair<uint,string>(item.RecordHash, item.EntityName));
         }

@@ -117,7 +117,7 @@ public sealed class GdbSaveDocument
         return layer;
     }
 
-    public List<GdbSaveEntityEntry> GetAllEntities(bool includeInitiallyOff = true)
+    public List<GdbSaveEntityEntry> GetAllEntities(bool includeInitiallyOff = true, bool latestOnly = false)
     {
         var list = new List<GdbSaveEntityEntry>();
         foreach (var layer in Layers)
@@ -126,6 +126,10 @@ public sealed class GdbSaveDocument
             if (!includeInitiallyOff && !layer.SpawnsByDefault) continue;
             list.AddRange(layer.Entities);
         }
-        return list;
+        if (!latestOnly) return list;
+        // One entry per record hash: the last in list order, the one RebuildIndices keeps.
+        var last = new Dictionary<uint, int>();
+        for (int i = 0; i < list.Count; i++) last[list[i].RecordHash] = i;
+        return list.Where((entry, i) => last[entry.RecordHash] == i).ToList();
     }
 }

@@ -83,4 +83,22 @@ public class DataGdbTests
         Assert.False(GdbView.TryParse(bytes[..12], out _, out error));
         Assert.Contains("too small", error);
     }
+
+    [Fact]
+    public void SaveDocument_LatestOnlyKeepsTheLastEntryOfARecordAsTryGetEntityDoes()
+    {
+        var save = new GdbSaveDocument();
+        GdbSaveLayer day = save.GetOrCreateLayer("Day");
+        GdbSaveLayer night = save.GetOrCreateLayer("Night", GdbSaveLoadState.InitiallyOff);
+        day.Entities.Add(new GdbSaveEntityEntry(7u, "Guard", day.LayerTag, "Day", day.LayerHash, day.LoadState));
+        day.Entities.Add(new GdbSaveEntityEntry(8u, "Smith", day.LayerTag, "Day", day.LayerHash, day.LoadState));
+        night.Entities.Add(new GdbSaveEntityEntry(7u, "Watchman", night.LayerTag, "Night", night.LayerHash, night.LoadState));
+        save.RebuildIndices();
+
+        Assert.Equal(3, save.GetAllEntities().Count);
+        var latest = save.GetAllEntities(latestOnly: true);
+        Assert.Equal(new[] { "Smith", "Watchman" }, latest.Select(entry => entry.EntityName));
+        Assert.True(save.TryGetEntity(7u, out var owner, out _));
+        Assert.Equal(owner, latest[1]);
+    }
 }
