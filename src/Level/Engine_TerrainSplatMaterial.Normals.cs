@@ -85,6 +85,7 @@ public static partial class Engine_TerrainSplatMaterial
             });
         }
         var images = new Godot.Collections.Array<Image>();
+        using var imagesArray = (Godot.Collections.Array)images;
         for (var i = 0; i < slices.Length; i++)
         {
             var source = built[owner[i]];
@@ -177,6 +178,7 @@ public static partial class Engine_TerrainSplatMaterial
                 if (built[i] is { } failed && failed.IsCompressed()) failed.Decompress();
 
         var images = new Godot.Collections.Array<Image>();
+        using var imagesArray = (Godot.Collections.Array)images;
         foreach (var image in built)
         {
             if (image == null) return null;

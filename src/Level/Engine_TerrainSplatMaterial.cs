@@ -321,6 +321,7 @@ namespace Peldelix.Level
             // material_params entries.
             var planes = Math.Min(data.MaterialCount, 32);
             var images = new Godot.Collections.Array<Image>();
+            using var imagesArray = (Godot.Collections.Array)images;
             // One two-channel layer per material: its weight beside its cliff share.
             var packed = new byte[planes][];
             Parallel.For(0, planes, plane =>

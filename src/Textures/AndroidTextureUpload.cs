@@ -133,6 +133,7 @@ public static class AndroidTextureUpload
             if (positions.TryAdd(image, image)) unique.Add(image);
         var results = new Image[unique.Count];
         var prepared = new Array<Image>();
+        using var preparedArray = (Godot.Collections.Array)prepared;
         try
         {
             // Each distinct image is prepared on the thread pool. Results are stored by their

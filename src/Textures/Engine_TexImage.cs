@@ -449,10 +449,12 @@ public static class Engine_TexImage
         Error result = Engine_TextureUpload.CreateLayered(cube, array);
         if (result != Error.Ok)
         {
+            ((Godot.Collections.Array)array).Dispose();
             error = $"Cubemap.CreateFromImages: {result}";
             return null;
         }
 
+        ((Godot.Collections.Array)array).Dispose();
         return cube;
     }
 
