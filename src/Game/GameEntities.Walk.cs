@@ -337,9 +337,16 @@ public partial class GameEntities
         Mesh composite = ResolveComposite(entity.Address, out hasParts);
         if (hasParts) return composite;
         if (entity.ModelHash == 0) return null;
-        // A hash that resolves to nothing is cached as null; any other null is a load under way.
+        // A hash that resolves to nothing is cached as null; any other null is a load under way,
+        // counted as a build the release waits for, or apart when its file is a header-only stub
+        // (never cached, so it loads again and again).
         Mesh model = Resolve(entity.ModelHash);
         hasParts = model != null || !_meshes.ContainsKey(entity.ModelHash);
+        if (model == null && hasParts)
+        {
+            if (_stubReturns.ContainsKey(entity.ModelHash)) _awaitingStub++;
+            else _awaitingBuild++;
+        }
         return model;
     }
 
