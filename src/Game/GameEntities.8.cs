@@ -48,8 +48,8 @@ namespace Peldelix.Game
 		const int GuestBoneFloat0 = 237;
 		bool _heroTraceLogged = false;
 		double _guestWalkElapsed = 0;
-		int _createFrom = 0;
-		int _createTicksThisFrame = 0;
+		long _createFrom = 0;
+		long _createTicksThisFrame = 0;
 		Dictionary<string, ArrayMesh> _composites = new();
 
 		// Loads and assembles one composite off the main thread; the result is handed

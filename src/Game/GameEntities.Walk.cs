@@ -96,7 +96,6 @@ public partial class GameEntities
         int posed = 0, posedWritten = 0, pastPrologue = 0;
         var createBudget = EntityCreateBudgetMs > 0
             ? (long)(EntityCreateBudgetMs * Stopwatch.Frequency / 1000.0) : long.MaxValue;
-        long createSpent = 0;
         int created = 0;
         Transform3D toWorld = GlobalTransform;
         ulong nowMs = Time.GetTicksMsec();
@@ -157,18 +156,18 @@ public partial class GameEntities
                     CloseRow();
                     continue;
                 }
-                if (created >= MaxCreationsPerFrame || createSpent > createBudget)
+                if (created >= MaxCreationsPerFrame || _createTicksThisFrame > createBudget)
                 {
                     _awaitingCreate++;
                     _creationsDeferred++;
                     CloseRow();
                     continue;
                 }
-                long createFrom = Stopwatch.GetTimestamp();
+                _createFrom = Stopwatch.GetTimestamp();
                 node = CreateNode(in entity, mesh);
                 // The world has taken the record over: its static copies are hidden.
                 Twins?.Claim(entity.RecordHash);
-                createSpent += Stopwatch.GetTimestamp() - createFrom;
+                _createTicksThisFrame += Stopwatch.GetTimestamp() - _createFrom;
                 created++;
             }
             else if (mesh != null && _nodeMesh.GetValueOrDefault(address) != mesh)
