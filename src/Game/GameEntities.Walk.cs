@@ -177,6 +177,9 @@ public partial class GameEntities
             // Every seen address has a node, which Retire's count relies on.
             _seen.Add(address);
             _drawnRecords.Add(entity.RecordHash);
+            // Its model's key names the place it is drawn at, as a held entry's key does (AddDrawn).
+            if (entity.ModelHash != 0 && ModelKeyFor(entity.ModelHash) is { } drawnKey)
+                _drawnKeys.Add((address, drawnKey));
             _nothingToDraw.Remove(address);
             _nodeUid[address] = entity.UniqueId;
             _lastModelHash[address] = entity.ModelHash;
