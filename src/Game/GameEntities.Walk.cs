@@ -66,6 +66,10 @@ public partial class GameEntities
         _principals = (hero, hero, 0, 0, hero, playerOne, playerTwo, 0);
         if (playerTwo == 0) PlayerTwoPosition = null;
         var title = Engine_TitleGame.Active;
+        // While the title holds a look preview, the previewed player's entity (the one that takes
+        // that player's tan, ComposeHeld) skips the morph caches.
+        int previewPlayer = title.HeroMorphPreviewHeld ? title.HeroMorphPreviewPlayer : 0;
+        _morphPreviewHero = previewPlayer == 1 ? _principals.Scout : previewPlayer == 2 ? _principals.Materialise : 0;
         if (walk.Unknown != (uint)_lastUnknown)
         {
             _lastUnknown = (int)walk.Unknown;
