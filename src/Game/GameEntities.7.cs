@@ -179,7 +179,7 @@ public partial class GameEntities : Node3D
     /// Starts true so place hides are built on the first walk.
     /// </summary>
     private bool _dirtyPlaceHides = true;
-    // The records this pass drew a place hide for, reused every walk.
+    // The addresses Watch keeps reconciled on every walk (Due answers true for them).
     private readonly HashSet<uint> _watched = new();
     private readonly HashSet<uint> _liveRecords = new();
     private readonly HashSet<uint> _deactivatedLayers = new();
