@@ -84,6 +84,13 @@ public partial class GameEntities
         _batches?.Refresh();
         // The host's attachments this walk, so parts find their parents.
         _attachments.Refresh();
+        // A change in their membership sends the children back through the walk, where they join
+        // _attached (a detached one is invalidated by PlaceAttached).
+        if (_skipAttachmentsVersion != _attachments.Version)
+        {
+            _skipAttachmentsVersion = _attachments.Version;
+            foreach (uint child in _attachments.Children) _skipIndex.Invalidate(child);
+        }
         _seen.Clear();
         _liveRecords.Clear();
         _attached.Clear();
