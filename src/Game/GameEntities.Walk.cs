@@ -151,6 +151,7 @@ public partial class GameEntities
             // The node is created once its mesh is there, within the frame's creation budget.
             bool multiRoute = entity.ModelHash == 0;
             Mesh mesh = ResolveMesh(in entity, multiRoute, out bool hasParts);
+            bool newMesh = true;
             if (!_nodes.TryGetValue(address, out var node) || !GodotObject.IsInstanceValid(node))
             {
                 // A mesh still building is counted by its build; an entity with nothing to draw is
@@ -185,6 +186,7 @@ public partial class GameEntities
             {
                 ShowMesh(address, node, mesh);
             }
+            else newMesh = false;
             // Every seen address has a node, which Retire's count relies on.
             _seen.Add(address);
             _drawnRecords.Add(entity.RecordHash);
@@ -195,6 +197,14 @@ public partial class GameEntities
             _nodeUid[address] = entity.UniqueId;
             _lastModelHash[address] = entity.ModelHash;
             if (multiRoute) SyncInteriorMesh(in entity, node, _adoptions.ContainsKey(address));
+            // A rigged entity's own node takes the cluster cut by its interior's rule: on a new mesh
+            // or a new rig (one the last retry made, TryRig), and when due; adopted entities skip it.
+            if (_skeletons.ContainsKey(address) && !_adoptions.ContainsKey(address)
+                && (_rigged.Remove(address) || newMesh || Due(address, 30)))
+            {
+                Engine_HiddenClusters.Apply(node, address);
+                Engine_ShadowProxy.SyncHidden(node);
+            }
 
             bool principal = IsPrincipal(address);
             Engine_EntityAppearance.Apply(node, in look, principal);
