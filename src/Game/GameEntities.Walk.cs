@@ -66,6 +66,10 @@ public partial class GameEntities
         _principals = (hero, hero, 0, 0, hero, playerOne, playerTwo, 0);
         if (playerTwo == 0) PlayerTwoPosition = null;
         var title = Engine_TitleGame.Active;
+        // While the title holds a look preview, the previewed player's entity (the one that takes
+        // that player's tan, ComposeHeld) skips the morph caches.
+        int previewPlayer = title.HeroMorphPreviewHeld ? title.HeroMorphPreviewPlayer : 0;
+        _morphPreviewHero = previewPlayer == 1 ? _principals.Scout : previewPlayer == 2 ? _principals.Materialise : 0;
         if (walk.Unknown != (uint)_lastUnknown)
         {
             _lastUnknown = (int)walk.Unknown;
@@ -80,6 +84,13 @@ public partial class GameEntities
         _batches?.Refresh();
         // The host's attachments this walk, so parts find their parents.
         _attachments.Refresh();
+        // A change in their membership sends the children back through the walk, where they join
+        // _attached (a detached one is invalidated by PlaceAttached).
+        if (_skipAttachmentsVersion != _attachments.Version)
+        {
+            _skipAttachmentsVersion = _attachments.Version;
+            foreach (uint child in _attachments.Children) _skipIndex.Invalidate(child);
+        }
         _seen.Clear();
         _liveRecords.Clear();
         _attached.Clear();
@@ -96,7 +107,6 @@ public partial class GameEntities
         int posed = 0, posedWritten = 0, pastPrologue = 0;
         var createBudget = EntityCreateBudgetMs > 0
             ? (long)(EntityCreateBudgetMs * Stopwatch.Frequency / 1000.0) : long.MaxValue;
-        long createSpent = 0;
         int created = 0;
         Transform3D toWorld = GlobalTransform;
         ulong nowMs = Time.GetTicksMsec();
@@ -141,6 +151,7 @@ public partial class GameEntities
             // The node is created once its mesh is there, within the frame's creation budget.
             bool multiRoute = entity.ModelHash == 0;
             Mesh mesh = ResolveMesh(in entity, multiRoute, out bool hasParts);
+            bool newMesh = true;
             if (!_nodes.TryGetValue(address, out var node) || !GodotObject.IsInstanceValid(node))
             {
                 // A mesh still building is counted by its build; an entity with nothing to draw is
@@ -157,31 +168,43 @@ public partial class GameEntities
                     CloseRow();
                     continue;
                 }
-                if (created >= MaxCreationsPerFrame || createSpent > createBudget)
+                if (created >= MaxCreationsPerFrame || _createTicksThisFrame > createBudget)
                 {
                     _awaitingCreate++;
                     _creationsDeferred++;
                     CloseRow();
                     continue;
                 }
-                long createFrom = Stopwatch.GetTimestamp();
+                _createFrom = Stopwatch.GetTimestamp();
                 node = CreateNode(in entity, mesh);
                 // The world has taken the record over: its static copies are hidden.
                 Twins?.Claim(entity.RecordHash);
-                createSpent += Stopwatch.GetTimestamp() - createFrom;
+                _createTicksThisFrame += Stopwatch.GetTimestamp() - _createFrom;
                 created++;
             }
             else if (mesh != null && _nodeMesh.GetValueOrDefault(address) != mesh)
             {
                 ShowMesh(address, node, mesh);
             }
+            else newMesh = false;
             // Every seen address has a node, which Retire's count relies on.
             _seen.Add(address);
             _drawnRecords.Add(entity.RecordHash);
+            // Its model's key names the place it is drawn at, as a held entry's key does (AddDrawn).
+            if (entity.ModelHash != 0 && ModelKeyFor(entity.ModelHash) is { } drawnKey)
+                _drawnKeys.Add((address, drawnKey));
             _nothingToDraw.Remove(address);
             _nodeUid[address] = entity.UniqueId;
             _lastModelHash[address] = entity.ModelHash;
             if (multiRoute) SyncInteriorMesh(in entity, node, _adoptions.ContainsKey(address));
+            // A rigged entity's own node takes the cluster cut by its interior's rule: on a new mesh
+            // or a new rig (one the last retry made, TryRig), and when due; adopted entities skip it.
+            if (_skeletons.ContainsKey(address) && !_adoptions.ContainsKey(address)
+                && (_rigged.Remove(address) || newMesh || Due(address, 30)))
+            {
+                Engine_HiddenClusters.Apply(node, address);
+                Engine_ShadowProxy.SyncHidden(node);
+            }
 
             bool principal = IsPrincipal(address);
             Engine_EntityAppearance.Apply(node, in look, principal);
@@ -337,9 +360,16 @@ public partial class GameEntities
         Mesh composite = ResolveComposite(entity.Address, out hasParts);
         if (hasParts) return composite;
         if (entity.ModelHash == 0) return null;
-        // A hash that resolves to nothing is cached as null; any other null is a load under way.
+        // A hash that resolves to nothing is cached as null; any other null is a load under way,
+        // counted as a build the release waits for, or apart when its file is a header-only stub
+        // (never cached, so it loads again and again).
         Mesh model = Resolve(entity.ModelHash);
         hasParts = model != null || !_meshes.ContainsKey(entity.ModelHash);
+        if (model == null && hasParts)
+        {
+            if (_stubReturns.ContainsKey(entity.ModelHash)) _awaitingStub++;
+            else _awaitingBuild++;
+        }
         return model;
     }
 
