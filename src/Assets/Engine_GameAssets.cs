@@ -766,6 +766,8 @@ public partial class Engine_GameAssets : Node
         Peldelix.Equipment.Engine_ItemIndex.SetResolver(ReadAllBytes);
         Peldelix.Equipment.Engine_WeaponIndex.SetResolver(ReadAllBytes);
         Peldelix.Equipment.Engine_ClothingIndex.SetResolver(ReadAllBytes);
+        Peldelix.Hero.Engine_HeroTextureMorph.SetResolver(ReadAllBytes);
+        Peldelix.Hero.Engine_HeroMorphCatalog.SetResolver(ReadAllBytes);
         if (_entityLoader is null)
         {
             _entityLoader = new Engine_BnkEntityLoader();
