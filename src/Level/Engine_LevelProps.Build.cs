@@ -105,6 +105,8 @@ public static partial class Engine_LevelProps
             if (prop.Placement is { } placement)
             {
                 node.SetMeta(Engine_PropStreamer.RecordMeta, (long)placement.Hash);
+                if (Engine_GdbPlacements.UsesDisplacement(collected.View, placement.Hash))
+                    Engine_ClassicDisplacement.NoteRecord(placement.Hash);
                 // The first prop of a record hosts the emitters mounted on it.
                 hosts.TryAdd(placement.Hash, node);
                 if (inspect != null)
