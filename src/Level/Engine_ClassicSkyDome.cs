@@ -142,6 +142,8 @@ public partial class Engine_ClassicSkyDome : MeshInstance3D
             _overlayBlend = blend;
             _material.SetShaderParameter("ps_g_SkyOverlayTextureBlend", new Vector4(blend, blend, blend, blend));
         }
+        // The vista ocean's surfaces follow the primary dome's overlay pair and blend.
+        if (View == 0) { Engine_ClassicWater.ApplyVistaOverlay(_currentOverlay ?? NoOverlay(), _currentOverlay1 ?? NoOverlay(), _overlayBlend); }
 
         // A row is held only while the eye is in a volume; without a free row the sky stays
         // unmisted.
