@@ -190,6 +190,8 @@ public partial class GameEntities
             // Every seen address has a node, which Retire's count relies on.
             _seen.Add(address);
             _drawnRecords.Add(entity.RecordHash);
+            // The classic lights resolve a record's light zone through the entity last noted for it.
+            Engine_ClassicZones.NoteEntity(entity.RecordHash, address);
             // Its model's key names the place it is drawn at, as a held entry's key does (AddDrawn).
             if (entity.ModelHash != 0 && ModelKeyFor(entity.ModelHash) is { } drawnKey)
                 _drawnKeys.Add((address, drawnKey));
