@@ -28,6 +28,7 @@ public partial class Engine_DynamicSurfaceInteractions : Node3D
     private ImageTexture? _trackTexture;
     private ImageTexture? _roofTexture;
     private int _trackRevision = -1;
+    private float _trackErosion;
     private int _roofRevision = -1;
     private Vector2 _trackCentre = new(float.NaN, float.NaN);
     private bool _published;
@@ -71,9 +72,12 @@ public partial class Engine_DynamicSurfaceInteractions : Node3D
         // The track map follows the camera in whole cells, so marks never swim between texels.
         const float cell = Engine_DynamicInteractionState.MapExtent / Engine_DynamicInteractionState.MapSize;
         var centre = (new Vector2(camera.X, camera.Z) / cell).Round() * cell;
-        if (_state.Revision != _trackRevision || centre != _trackCentre)
+        // Revision moves only when marks come or go; Erosion rises as every mark's strength falls,
+        // so the map is also redrawn while the marks melt.
+        if (_state.Revision != _trackRevision || _state.Erosion != _trackErosion || centre != _trackCentre)
         {
             _trackRevision = _state.Revision;
+            _trackErosion = _state.Erosion;
             _trackCentre = centre;
             _state.Rasterize(_trackPixels, centre);
             _trackTexture = Upload(_trackTexture, _trackPixels, Engine_DynamicInteractionState.MapSize);
