@@ -40,6 +40,8 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
     private Engine_DynamicSkyDriver? _driver;
     // Footprints in settled snow and the roof cover, under the level root once the ground is handed in.
     private Engine_DynamicSurfaceInteractions? _interactions;
+    // The host's coarse clock steps, smoothed between its updates.
+    private SunClockInterpolator _sunClock;
 
     /// <summary>Hours, 0 to 24. Setting it re-evaluates the sky and the lighting.</summary>
     public float TimeOfDay
@@ -93,7 +95,8 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         if (HostBridge.TimeOfDay() is { } clock && float.IsFinite(clock.Fraction))
         {
             // Under the dynamic sky the time-of-day switch may hold the shown hour fixed.
-            float hours = Mathf.PosMod(Engine_DynamicNightSky.ResolveTime(clock.Fraction, Engine_DynamicSky.Enabled,
+            float fraction = _sunClock.Step(clock.Fraction, clock.Frozen, (float)delta);
+            float hours = Mathf.PosMod(Engine_DynamicNightSky.ResolveTime(fraction, Engine_DynamicSky.Enabled,
                 Engine_Switches.String(Engine_DynamicNightSky.TimeKey, "auto")), 1f) * 24f;
             if (MathF.Abs(Mathf.Wrap(hours - _timeOfDay, -12f, 12f)) >= 1f / 60f)
                 TimeOfDay = hours;
