@@ -1820,10 +1820,12 @@ namespace Peldelix.Level
 			 // The main thread polls the gate every millisecond and pumps up to 2 ms of worker GPU
 			 // uploads between polls instead of blocking, so uploads that workers queued keep
 			 // moving while it waits on a decode. Workers simply block until the gate is free.
+			 long waitFrom = Stopwatch.GetTimestamp();
 			 while (!Monitor.TryEnter(gate, mainThread ? 1 : Timeout.Infinite))
 			 {
 				 Engine_ServerSyncs.PumpWorkerGpuUploads(2.0);
 			 }
+			 Engine_LoadEntityBuilds.NoteLockWait(Stopwatch.GetTimestamp() - waitFrom);
 
 			 try
 			 {
