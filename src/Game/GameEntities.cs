@@ -593,6 +593,8 @@ public partial class GameEntities : Node3D
         node.Skin = rig.Skin;
         AndroidCharacterLevers.Rigged(node);
         _skeletons[address] = rig;
+        // Once rigged, its displaced surfaces get their parts over the same skeleton.
+        AttachDisplacementParts(address, node, mesh);
         // A rigged entity must refresh its cluster cut.
         _skipIndex.Invalidate(address);
         if (syncProxy)
