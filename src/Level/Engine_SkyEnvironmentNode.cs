@@ -90,16 +90,15 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         // SDFGI is Engine_GiRefresh's to switch on, around streamed geometry, once a frame.
         Engine_GiRefresh.Tick(Environment, view, delta);
         Engine_WaterMaterial.AdvancePhases(GetParent()?.GetNodeOrNull<Node3D>(Engine_LevelScene.WaterNodePath), (float)delta);
-        // The game's clock moves the sky a game minute at a time; without a running game (the
-        // level viewer) the time stays where it was set.
+        // The game's clock, smoothed between its coarse steps, moves the sky; without a running
+        // game (the level viewer) the time stays where it was set.
         if (HostBridge.TimeOfDay() is { } clock && float.IsFinite(clock.Fraction))
         {
             // Under the dynamic sky the time-of-day switch may hold the shown hour fixed.
             float fraction = _sunClock.Step(clock.Fraction, clock.Frozen, (float)delta);
             float hours = Mathf.PosMod(Engine_DynamicNightSky.ResolveTime(fraction, Engine_DynamicSky.Enabled,
                 Engine_Switches.String(Engine_DynamicNightSky.TimeKey, "auto")), 1f) * 24f;
-            if (MathF.Abs(Mathf.Wrap(hours - _timeOfDay, -12f, 12f)) >= 1f / 60f)
-                TimeOfDay = hours;
+            TimeOfDay = hours;
             // The aurora's night roll is per game day, shown as the aurora switch says.
             _driver?.SetNightClock(_timeOfDay, clock.DayCount,
                 Engine_DynamicNightSky.ParseMode(Engine_Switches.String(Engine_DynamicNightSky.AuroraKey, "auto")));
