@@ -68,6 +68,8 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
             _dynamicSky = dynamicSky;
             _driver = new Engine_DynamicSkyDriver();
             _driver.FollowTheme(weather);
+            // The driver starts on the weather Prime gave the dome, not blending to it from its own start.
+            _driver.SetWeather(Engine_DynamicWeatherChoice.StateOf(Engine_DynamicWeatherChoice.Token, weather), 0f);
             _driver.SetDaylight(Engine_DynamicSky.Daylight(_frame));
         }
     }
