@@ -19,7 +19,7 @@ namespace Peldelix.Core;
 public sealed class Engine_ArrivalFit
 {
     /// <summary>Samples the line is fitted through. The setting's text says "the
-    /// last few" positions; four span about a quarter of a second of a 15 Hz game.</summary>
+    /// last few" positions; four span three ticks, a fifth of a second, of a 15 Hz game.</summary>
     const int Kept = 4;
     /// <summary>The line is read a tenth of a second behind the frame's clock.</summary>
     const long BehindUsec = 100_000;
