@@ -199,7 +199,7 @@ namespace Peldelix.Core
 						case Engine_LuaChunk.Op.Len:
 							r[a] = r[b] switch
 							{
-								Engine_LuaTable table => (double)table.Items.Count,
+								Engine_LuaTable table => (double)Border(table.Items),
 								string text => (double)Encoding.UTF8.GetByteCount(text),
 								var other => throw new InvalidOperationException($"attempt to get length of a {TypeName(other)} value"),
 							};
@@ -363,6 +363,17 @@ namespace Peldelix.Core
 
 		private static Engine_LuaTable TableOf(object target) => target as Engine_LuaTable
 			?? throw new InvalidOperationException($"attempt to index a {TypeName(target)} value");
+
+		/// <summary>
+		/// Lua's # of a table: a border n, where t[n] is not nil and t[n + 1] is (0 when t[1] is
+		/// nil). The array part keeps nils a script stored at its end; they are no part of it.
+		/// </summary>
+		private static int Border(IReadOnlyList<object> items)
+		{
+			int n = items.Count;
+			while (n > 0 && items[n - 1] == null) n--;
+			return n;
+		}
 
 		private static bool Truthy(object value) => value is not (null or false);
 

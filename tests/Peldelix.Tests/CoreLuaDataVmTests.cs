@@ -12,15 +12,20 @@ namespace Peldelix.Tests;
 public sealed class CoreLuaDataVmTests
 {
     // 5.1 opcodes used below.
-    const int Move = 0, LoadK = 1, GetGlobal = 5, SetGlobal = 7, SetTable = 9, NewTable = 10, Mul = 14,
-        Call = 28, Return = 30, SetList = 34;
+    const int Move = 0, LoadK = 1, LoadNil = 3, GetUpval = 4, GetGlobal = 5, SetGlobal = 7, SetUpval = 8,
+        SetTable = 9, NewTable = 10, Add = 12, Mul = 14, Len = 20, Call = 28, Return = 30, ForLoop = 31,
+        ForPrep = 32, SetList = 34, Closure = 36;
     const int K = 256;
 
     static uint Abc(int op, int a, int b, int c) => (uint)(op | a << 6 | c << 14 | b << 23);
     static uint ABx(int op, int a, int bx) => (uint)(op | a << 6 | bx << 14);
+    static uint AsBx(int op, int a, int sbx) => ABx(op, a, sbx + 131071);
 
-    /// <summary>A little-endian chunk with 4-byte ints and sizes and 8-byte doubles: one main function.</summary>
-    static byte[] Chunk(uint[] code, object[] constants)
+    /// <summary>
+    /// A little-endian chunk with 4-byte ints and sizes and 8-byte doubles: one main function, and
+    /// optionally one inner function of one parameter and one upvalue.
+    /// </summary>
+    static byte[] Chunk(uint[] code, object[] constants, uint[] inner = null)
     {
         var bytes = new List<byte> { 0x1B, (byte)'L', (byte)'u', (byte)'a', 0x51, 0, 1, 4, 4, 4, 8, 0 };
         void Int(int value) => bytes.AddRange(BitConverter.GetBytes(value));
@@ -30,19 +35,25 @@ public sealed class CoreLuaDataVmTests
             bytes.AddRange(Encoding.UTF8.GetBytes(value));
             bytes.Add(0);
         }
-        Text("=test");
-        Int(0); Int(0);
-        bytes.AddRange(new byte[] { 0, 0, 2, 8 });
-        Int(code.Length);
-        foreach (uint word in code) bytes.AddRange(BitConverter.GetBytes(word));
-        Int(constants.Length);
-        foreach (object constant in constants)
+        void Function(uint[] code, object[] constants, uint[] inner, byte upvalues, byte parameters)
         {
-            if (constant is double number) { bytes.Add(3); bytes.AddRange(BitConverter.GetBytes(number)); }
-            else { bytes.Add(4); Text((string)constant); }
+            if (upvalues == 0) Text("=test");
+            else Int(0); // an inner function's source is left out
+            Int(0); Int(0);
+            bytes.AddRange(new byte[] { upvalues, parameters, (byte)(upvalues == 0 ? 2 : 0), 10 });
+            Int(code.Length);
+            foreach (uint word in code) bytes.AddRange(BitConverter.GetBytes(word));
+            Int(constants.Length);
+            foreach (object constant in constants)
+            {
+                if (constant is double number) { bytes.Add(3); bytes.AddRange(BitConverter.GetBytes(number)); }
+                else { bytes.Add(4); Text((string)constant); }
+            }
+            Int(inner == null ? 0 : 1); // protos
+            if (inner != null) Function(inner, Array.Empty<object>(), null, 1, 1);
+            Int(0); Int(0); Int(0); // lines, locals, upvalue names
         }
-        Int(0); // protos
-        Int(0); Int(0); Int(0); // lines, locals, upvalue names
+        Function(code, constants, inner, 0, 0);
         return bytes.ToArray();
     }
 
@@ -95,5 +106,61 @@ public sealed class CoreLuaDataVmTests
 
         Assert.False(Engine_LuaDataVm.TryEvaluate(proto, new Dictionary<string, object>(), Natives, out string fail));
         Assert.Contains("attempt to call a nil value", fail);
+    }
+
+    [Fact]
+    public void ScriptLoopsOverACallToALocalFunctionThatSharesAnUpvalue()
+    {
+        // local n = 0
+        // local function add(x) n = n + x return n end
+        // local t = {}
+        // for i = 1, 3 do t[i] = add(i) end
+        // t[4] = nil; Count = #t
+        // t[51] = "last" (the second SETLIST batch of 50)
+        // Sums = t; Total = n
+        object[] constants = { 0.0, 1.0, 3.0, 4.0, "Count", "last", "Sums", "Total" };
+        uint[] add =
+        {
+            Abc(GetUpval, 1, 0, 0),
+            Abc(Add, 1, 1, 0),
+            Abc(SetUpval, 1, 0, 0),
+            Abc(Return, 1, 2, 0),
+        };
+        uint[] code =
+        {
+            ABx(LoadK, 0, 0),
+            ABx(Closure, 1, 0),
+            Abc(Move, 0, 0, 0), // the closure's upvalue is register 0
+            Abc(NewTable, 2, 0, 0),
+            ABx(LoadK, 3, 1),
+            ABx(LoadK, 4, 2),
+            ABx(LoadK, 5, 1),
+            AsBx(ForPrep, 3, 4),
+            Abc(Move, 7, 1, 0),
+            Abc(Move, 8, 6, 0),
+            Abc(Call, 7, 2, 2),
+            Abc(SetTable, 2, 6, 7),
+            AsBx(ForLoop, 3, -5),
+            Abc(LoadNil, 7, 7, 0),
+            Abc(SetTable, 2, K + 3, 7),
+            Abc(Len, 8, 2, 0),
+            ABx(SetGlobal, 8, 4),
+            ABx(LoadK, 3, 5),
+            Abc(SetList, 2, 1, 2),
+            ABx(SetGlobal, 2, 6),
+            ABx(SetGlobal, 0, 7),
+            Abc(Return, 0, 1, 0),
+        };
+        Assert.True(Engine_LuaChunk.TryLoad(Chunk(code, constants, add), out Engine_LuaProto proto, out string error), error);
+        var globals = new Dictionary<string, object>();
+
+        Assert.True(Engine_LuaDataVm.TryEvaluate(proto, globals, Natives, out string fail), fail);
+
+        var sums = Assert.IsType<Engine_LuaTable>(globals["Sums"]);
+        Assert.Equal(new object[] { 1.0, 3.0, 6.0 }, sums.Items.Take(3));
+        Assert.Equal(51, sums.Items.Count);
+        Assert.Equal("last", sums.Items[50]);
+        Assert.Equal(6.0, globals["Total"]);
+        Assert.Equal(3.0, globals["Count"]);
     }
 }
