@@ -13,33 +13,37 @@ public sealed class AndroidTranscodeTests
     public void Bc1BlocksTranscodeToAstcThatDecodesToTheSameTexels()
     {
         // Four-colour block: red to blue, every palette entry used. Punch-through block: three
-        // colours and transparent texels.
+        // colours and transparent texels. Three-colour block with no transparent texel: its
+        // midpoint falls between 2-bit weights, so it takes the 3-bit layout.
         byte[] opaque = Bc1(0xF800, 0x001F, 0b11_10_01_00_11_10_01_00_00_01_10_11_00_01_10_11u);
         byte[] cutout = Bc1(0x07E0, 0xF81F, 0b11_11_00_00_11_10_01_00_10_10_01_01_00_11_11_00u);
-        byte[] astc = new byte[32];
+        byte[] halves = Bc1(0x0000, 0x2104, 0b10_01_00_10_01_00_10_01_00_10_01_00_10_01_00_10u);
+        byte[] astc = new byte[48];
 
-        Assert.True(Engine_AstcTranscode.Transcode([.. opaque, .. cutout], false, astc));
+        Assert.True(Engine_AstcTranscode.Transcode([.. opaque, .. cutout, .. halves], false, astc));
 
         AssertClose(DecodeBc1(opaque), DecodeAstc(astc.AsSpan(0, 16)), 3, 0);
         // Punch-through alpha stays exactly 0 or 255.
         AssertClose(DecodeBc1(cutout), DecodeAstc(astc.AsSpan(16, 16)), 3, 0);
+        AssertClose(DecodeBc1(halves), DecodeAstc(astc.AsSpan(32, 16)), 3, 0);
     }
 
     [Fact]
     public void Bc3BlockKeepsItsAlphaGradient()
     {
-        // Alpha 255 down to 0 over the eight-value palette, colour a grey ramp.
+        // Alpha 255 down to 0 over the eight-value palette, colour a grey ramp. Then alpha that
+        // follows the colour, 200 on red and 100 on blue: one plane of RGBA endpoints holds it.
         byte[] alpha = [255, 0, .. Bits3([0, 2, 3, 4, 5, 6, 7, 1, 0, 2, 3, 4, 5, 6, 7, 1])];
         byte[] colour = Bc1(0xFFFF, 0x0000, 0b00_01_10_11_00_01_10_11_00_01_10_11_00_01_10_11u);
-        byte[] astc = new byte[16];
+        byte[] followAlpha = [200, 100, .. Bits3([0, 1, 0, 1, 0, 1, 0, 1, 0, 1, 0, 1, 0, 1, 0, 1])];
+        byte[] followColour = Bc1(0xF800, 0x001F, 0x44444444u);
+        byte[] astc = new byte[32];
 
-        Assert.True(Engine_AstcTranscode.Transcode([.. alpha, .. colour], true, astc));
+        Assert.True(Engine_AstcTranscode.Transcode([.. alpha, .. colour, .. followAlpha, .. followColour], true, astc));
 
-        byte[] expected = DecodeBc1(colour, punchThrough: false);
-        byte[] alphas = DecodeBc4(alpha);
-        for (int i = 0; i < 16; i++) expected[i * 4 + 3] = alphas[i];
         // Eight alpha levels become four beside an exact colour ramp.
-        AssertClose(expected, DecodeAstc(astc), 3, 43);
+        AssertClose(Bc3Texels(alpha, colour), DecodeAstc(astc.AsSpan(0, 16)), 3, 43);
+        AssertClose(Bc3Texels(followAlpha, followColour), DecodeAstc(astc.AsSpan(16, 16)), 1, 1);
     }
 
     [Fact]
@@ -89,6 +93,14 @@ public sealed class AndroidTranscodeTests
 
     private static byte[] Bc1(ushort c0, ushort c1, uint indices) =>
         [(byte)c0, (byte)(c0 >> 8), (byte)c1, (byte)(c1 >> 8), (byte)indices, (byte)(indices >> 8), (byte)(indices >> 16), (byte)(indices >> 24)];
+
+    private static byte[] Bc3Texels(byte[] alpha, byte[] colour)
+    {
+        byte[] texels = DecodeBc1(colour, punchThrough: false);
+        byte[] alphas = DecodeBc4(alpha);
+        for (int i = 0; i < 16; i++) texels[i * 4 + 3] = alphas[i];
+        return texels;
+    }
 
     private static byte[] Bits3(int[] selectors)
     {
