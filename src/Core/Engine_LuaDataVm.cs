@@ -419,7 +419,7 @@ namespace Peldelix.Core
 			: throw new InvalidOperationException($"'for' {part} must be a number");
 
 		/// <summary>Lua's "%.14g".</summary>
-		private static string NumberText(double value) => value.ToString("G14", CultureInfo.InvariantCulture);
+		private static string NumberText(double value) => value.ToString("G14", CultureInfo.InvariantCulture).Replace('E', 'e');
 
 		private static string TypeName(object value) => value switch
 		{

@@ -13,7 +13,7 @@ public sealed class CoreLuaDataVmTests
 {
     // 5.1 opcodes used below.
     const int Move = 0, LoadK = 1, LoadNil = 3, GetUpval = 4, GetGlobal = 5, SetGlobal = 7, SetUpval = 8,
-        SetTable = 9, NewTable = 10, Add = 12, Mul = 14, Len = 20, Call = 28, Return = 30, ForLoop = 31,
+        SetTable = 9, NewTable = 10, Add = 12, Mul = 14, Len = 20, Concat = 21, Call = 28, Return = 30, ForLoop = 31,
         ForPrep = 32, SetList = 34, Closure = 36;
     const int K = 256;
 
@@ -117,8 +117,8 @@ public sealed class CoreLuaDataVmTests
         // for i = 1, 3 do t[i] = add(i) end
         // t[4] = nil; Count = #t
         // t[51] = "last" (the second SETLIST batch of 50)
-        // Sums = t; Total = n
-        object[] constants = { 0.0, 1.0, 3.0, 4.0, "Count", "last", "Sums", "Total" };
+        // Sums = t; Total = n; Text = "n" .. 1e15
+        object[] constants = { 0.0, 1.0, 3.0, 4.0, "Count", "last", "Sums", "Total", "n", 1e15, "Text" };
         uint[] add =
         {
             Abc(GetUpval, 1, 0, 0),
@@ -149,6 +149,10 @@ public sealed class CoreLuaDataVmTests
             Abc(SetList, 2, 1, 2),
             ABx(SetGlobal, 2, 6),
             ABx(SetGlobal, 0, 7),
+            ABx(LoadK, 7, 8),
+            ABx(LoadK, 8, 9),
+            Abc(Concat, 7, 7, 8),
+            ABx(SetGlobal, 7, 10),
             Abc(Return, 0, 1, 0),
         };
         Assert.True(Engine_LuaChunk.TryLoad(Chunk(code, constants, add), out Engine_LuaProto proto, out string error), error);
@@ -162,5 +166,7 @@ public sealed class CoreLuaDataVmTests
         Assert.Equal("last", sums.Items[50]);
         Assert.Equal(6.0, globals["Total"]);
         Assert.Equal(3.0, globals["Count"]);
+        // Numbers join text as Lua's "%.14g" writes them.
+        Assert.Equal("n1e+15", globals["Text"]);
     }
 }
