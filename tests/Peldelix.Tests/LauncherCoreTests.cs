@@ -327,4 +327,30 @@ public sealed class LauncherCoreTests : IDisposable
         File.WriteAllText(header, "int y;\n");
         Assert.Null(Open().Find(source, "-DA"));
     }
+
+    // An object built with the precompiled header is found through it; a run that finds it keeps
+    // the header's entry, so pruning the unused entries does not strand the object.
+    [Fact]
+    public void CompileCache_keeps_the_precompiled_header_a_found_object_was_built_with()
+    {
+        string tree = Path.Combine(_root, "src");
+        Directory.CreateDirectory(tree);
+        string source = Path.Combine(tree, "a.cpp"), header = Path.Combine(tree, "pch.h");
+        File.WriteAllText(source, "int a;\n");
+        File.WriteAllText(header, "int h;\n");
+        string built = Path.Combine(_root, "a.o"), pch = Path.Combine(_root, "pch.h.gch");
+        File.WriteAllBytes(built, [1]);
+        File.WriteAllBytes(pch, [2]);
+        CompileCache Open() => new(Path.Combine(_root, "cache"), [CompileInputRoot.DiskHashed("src/", tree, true)], ["a.cpp"], ["src/"], "zig");
+
+        CompileCache first = Open();
+        first.StorePch(pch + ": " + header + "\n", pch, null, null);
+        string stored = first.Store(source, built, built + ": " + source + " " + header + "\n", true, null);
+
+        CompileCache second = Open();
+        Assert.Equal(stored, second.Find(source, null));
+        second.KeepOnlyUsed(1, 0L, null);
+
+        Assert.Equal(stored, Open().Find(source, null));
+    }
 }

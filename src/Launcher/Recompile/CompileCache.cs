@@ -273,7 +273,13 @@ public sealed class CompileCache
             objectPath = Path.Combine(entry, ObjectName);
             inputs = Path.Combine(entry, InputsName);
             if (_pchHash.Length != 0 && File.Exists(objectPath) && File.Exists(inputs) && InputsHold(inputs))
+            {
                 hit = objectPath;
+                // The object is keyed on the precompiled header, so this run uses that entry too
+                // (under the gate: parallel finds stamp the same file).
+                lock (_gate)
+                    Touch(EntryDirectory(PchKey));
+            }
         }
         if (hit == null)
             return null;
