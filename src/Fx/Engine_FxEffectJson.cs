@@ -233,7 +233,7 @@ public static class Engine_FxEffectJson
                 }
                 foreach (var p in root.EnumerateObject())
                     if (p.Name != "effects" && p.Name != "format") issues.Add(new Issue(false, "/" + p.Name, "unknown key, ignored"));
-                if (root.TryGetProperty("format", out var format)) CheckFormat(format, "/format", issues);
+                if (root.TryGetProperty("format", out var format) && !CheckFormat(format, "/format", issues)) found.Clear();
             }
             else if (ReadEffect(root, string.Empty, issues) is { } d) found.Add(d);
         }

@@ -163,6 +163,11 @@ public class FxTests
         Assert.Single(Engine_FxEffectJson.Parse(ModEffect.Replace("\"scale\": 1", "\"scael\": 1"), issues));
         Assert.Equal("/scael", Assert.Single(issues).Pointer);
         Assert.False(issues[0].Error);
+
+        // A list whose format this reader does not know loads none of its effects.
+        issues.Clear();
+        Assert.Empty(Engine_FxEffectJson.Parse("{ \"format\": 2, \"effects\": [" + ModEffect.Replace("\"format\": 1, ", "") + "] }", issues));
+        Assert.Equal("/format", Assert.Single(issues, i => i.Error).Pointer);
     }
 
     sealed class Bytes
