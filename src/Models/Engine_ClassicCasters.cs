@@ -34,15 +34,16 @@ public static class Engine_ClassicCasters
     public static int Shown { get; private set; }
 
     /// <summary>
-    /// States how a node casts: casting 0 never casts; reach is the distance from a camera beyond
+    /// States how a node casts, over its own CastShadow: casting 0 never casts; reach is the distance from a camera beyond
     /// which it is not drawn into the shadow maps, 0 for no limit.
     /// </summary>
     public static void Mark(GeometryInstance3D node, byte casting, float reach)
         => Marks[node.GetInstanceId()] = new Marking(casting, MathF.Max(reach, 0f));
 
     public static bool NeverCasts(GeometryInstance3D node)
-        => node.CastShadow == GeometryInstance3D.ShadowCastingSetting.Off
-           || (Marks.TryGetValue(node.GetInstanceId(), out var mark) && mark.Casting == 0);
+        => Marks.TryGetValue(node.GetInstanceId(), out var mark)
+            ? mark.Casting == 0
+            : node.CastShadow == GeometryInstance3D.ShadowCastingSetting.Off;
 
     /// <summary>
     /// Adds a node's copy to the caster world. A dynamic caster follows its node every update; a
