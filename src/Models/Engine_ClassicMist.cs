@@ -36,7 +36,7 @@ public partial class Engine_ClassicMist : Node
 
     private static readonly float[] _raw = new float[MaxVolumes * Stride];
     private static int _rawCount;
-    private static readonly List<Volume> _pool = new();
+    private readonly List<Volume> _pool = new();
     private static readonly List<Volume> _volumes = new();
     private static Texture2D? _flatHeight;
     private static NoiseTexture2D? _noise;
@@ -257,6 +257,8 @@ public partial class Engine_ClassicMist : Node
         if (Instance == this)
         {
             Instance = null;
+            // The volumes' viewports leave with this node.
+            _volumes.Clear();
         }
     }
 }
