@@ -59,6 +59,7 @@ public static class Engine_ClassicCasters
         {
             known.Dynamic |= dynamic;
             RenderingServer.InstanceSetBase(known.Instance, mesh);
+            AttachSkeleton(known);
             return;
         }
         Rid instance = RenderingServer.InstanceCreate2(mesh, World.Scenario);
@@ -66,7 +67,15 @@ public static class Engine_ClassicCasters
         RenderingServer.InstanceSetVisible(instance, false);
         var caster = new Caster { Node = node, Instance = instance, Dynamic = dynamic };
         Casters[id] = caster;
+        AttachSkeleton(caster);
         Place(caster);
+    }
+
+    /// <summary>A skinned node's copy deforms with the node's skeleton, as the node itself does.</summary>
+    private static void AttachSkeleton(Caster caster)
+    {
+        if (caster.Node is MeshInstance3D mesh && mesh.GetSkinReference() is { } skin)
+            RenderingServer.InstanceAttachSkeleton(caster.Instance, skin.GetSkeleton());
     }
 
     /// <summary>The node moved: its copy takes the new transform.</summary>
