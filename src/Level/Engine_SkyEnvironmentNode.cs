@@ -185,7 +185,7 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         {
             Vector3 toSun = new(Lighting.SunDirection[0], Lighting.SunDirection[1], Lighting.SunDirection[2]);
             if (toSun.LengthSquared() > 1e-8f)
-                Sun.LookAt(Sun.GlobalPosition - toSun, Mathf.Abs(toSun.Normalized().Y) > 0.999f ? Vector3.Forward : Vector3.Up);
+                Sun.Basis = Basis.LookingAt(-toSun.Normalized(), Mathf.Abs(toSun.Normalized().Y) > 0.999f ? Vector3.Forward : Vector3.Up);
             Sun.LightColor = new Color(Lighting.SunColour[0], Lighting.SunColour[1], Lighting.SunColour[2]);
             Sun.LightEnergy = Lighting.SunEnergy;
             Sun.ShadowEnabled = Lighting.SunShadow;
