@@ -378,6 +378,12 @@ public sealed partial class Engine_AnimDecoder
         {
             int o = (chain[i] * SamplesPerBlock + f) * FloatsPerBoneFrame;
             Compose(pq, pt, block.Data.AsSpan(o, 4), block.Data.AsSpan(o + 4, 3));
+            // Decoded samples are not unit quaternions, and the next Compose and Localise rotate
+            // by pq, which holds only for a unit one.
+            float size = MathF.Sqrt(pq[0] * pq[0] + pq[1] * pq[1] + pq[2] * pq[2] + pq[3] * pq[3]);
+            if (size > 1e-6f)
+                for (int k = 0; k < 4; k++)
+                    pq[k] /= size;
         }
         return true;
     }
