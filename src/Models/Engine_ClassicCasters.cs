@@ -40,10 +40,15 @@ public static class Engine_ClassicCasters
     public static void Mark(GeometryInstance3D node, byte casting, float reach)
         => Marks[node.GetInstanceId()] = new Marking(casting, MathF.Max(reach, 0f));
 
+    /// <summary>
+    /// A mark decides; an unmarked node never casts when its own shadow is off, unless a shadow
+    /// proxy casts for it (Engine_ShadowProxy turns a proxied body's own shadow off).
+    /// </summary>
     public static bool NeverCasts(GeometryInstance3D node)
         => Marks.TryGetValue(node.GetInstanceId(), out var mark)
             ? mark.Casting == 0
-            : node.CastShadow == GeometryInstance3D.ShadowCastingSetting.Off;
+            : node.CastShadow == GeometryInstance3D.ShadowCastingSetting.Off
+              && !(node is MeshInstance3D body && Peldelix.Entities.Engine_ShadowProxy.ProxyOf(body) != null);
 
     /// <summary>
     /// Adds a node's copy to the caster world. A dynamic caster follows its node every update; a
