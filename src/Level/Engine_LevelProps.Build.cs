@@ -543,7 +543,8 @@ public static partial class Engine_LevelProps
         node.SetMeta(Engine_PropStreamer.ModelPathMeta, stated.ModelPath);
         node.SetMeta(Engine_PropStreamer.BatchBoundsMeta, bounds);
         node.SetMeta(Engine_PropStreamer.BatchSpreadMeta, spread);
-        if (stated.Block.Casting == 0)
+        // Foliage states its casting per block, a static block per instance: the batch casts unless none of them does.
+        if (stated.Foliage ? stated.Block.Casting == 0 : stated.Instances.TrueForAll(instance => instance.Casting == 0))
             node.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
         StatedRange range = stated.Foliage
             ? StatedRange.FromFoliage(stated.Block.DrawDistance, stated.Block.FadeFraction)
