@@ -348,12 +348,14 @@ public static partial class Engine_LevelProps
                 modelPath = substitute;
             }
 
+            // Entered even where the model already stands there: the record's lights and effects
+            // find their attachment points on it.
+            collected.ModelPaths.TryAdd(placement.Hash, modelPath);
             if (!Place(collected, placed, modelPath, transform, placement))
             {
                 stats.DuplicateTransform++;
                 return;
             }
-            collected.ModelPaths.TryAdd(placement.Hash, modelPath);
 
             foreach (string part in title.CompanionParts(modelPath, out _))
                 if (Engine_PropModelIndex.ResolveByPath(part) is { } partPath
