@@ -47,6 +47,9 @@ public partial class Engine_DynamicSurfaceInteractions : Node3D
         RenderingServer.GlobalShaderParameterSet(SurfaceWeatherNames.dynamic_roof_projection, Vector4.Zero);
     }
 
+    /// <summary>Leaving with the level withdraws the maps, so no later level's materials read them.</summary>
+    public override void _ExitTree() => Disable();
+
     /// <summary>
     /// One frame: melts the marks by the falling and settled snow, stamps the feet that landed,
     /// and republishes the maps around the camera when they changed. With the surface weather
