@@ -2407,6 +2407,7 @@ public partial class GameWorld : Node3D
         Engine_ClassicLoad.Abandon();
         Engine_ClassicVertexBakes.Clear();
         Engine_ClassicPrtRows.Clear();
+        Engine_ClassicZones.Clear();
         _entityWaitFrames = 0;
         _build = null;
         _buildError = string.Empty;
