@@ -2362,6 +2362,7 @@ public partial class GameWorld : Node3D
         }
         HostEntityWalk.Discard();
         HostBridge.ResetEntityWalkState();
+        Engine_EntityHighlight.Forget();
         if (_fx != null)
         {
             RemoveChild(_fx);
