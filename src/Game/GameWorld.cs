@@ -2363,6 +2363,7 @@ public partial class GameWorld : Node3D
         HostEntityWalk.Discard();
         HostBridge.ResetEntityWalkState();
         Engine_EntityHighlight.Forget();
+        Engine_ShadowProxy.Forget();
         if (_fx != null)
         {
             RemoveChild(_fx);
