@@ -2383,6 +2383,7 @@ public partial class GameWorld : Node3D
             _region = null;
         }
         Engine_PropShadow.Forget();
+        Engine_PropFarShading.Forget();
         // On other platforms the caches are released at once. The compaction is deferred out of
         // this call, and the cover is dropped immediately.
         if (!retire)
