@@ -15,6 +15,7 @@ public static class Engine_LevelCaches
         Peldelix.Hero.Engine_HeroTextureMorph.ReleaseRegionTextures();
         Peldelix.Textures.Engine_TexLibrary.Clear();
         Engine_PropStreamer.TrimCacheForRegionSwap();
+        Engine_BuildingOccluders.Clear();
         Peldelix.Models.Engine_MdlMaterial.TrimSharedCache();
         Peldelix.Fx.Engine_FxMeshTwins.ClearRegionCaches();
         Peldelix.Fx.FableFx.ClearRegionCaches();
