@@ -16,6 +16,7 @@ public static class Engine_LevelCaches
         Peldelix.Textures.Engine_TexLibrary.Clear();
         Engine_PropStreamer.TrimCacheForRegionSwap();
         Engine_BuildingOccluders.Clear();
+        Peldelix.AndroidRuntime.AndroidTreeCards.Forget();
         Peldelix.Models.Engine_MdlMaterial.TrimSharedCache();
         Peldelix.Fx.Engine_FxMeshTwins.ClearRegionCaches();
         Peldelix.Fx.FableFx.ClearRegionCaches();
