@@ -2412,6 +2412,7 @@ public partial class GameWorld : Node3D
         Engine_ClassicVertexBakes.Clear();
         Engine_ClassicPrtRows.Clear();
         Engine_ClassicZones.Clear();
+        Engine_LightZones.Clear();
         _entityWaitFrames = 0;
         _build = null;
         _buildError = string.Empty;
