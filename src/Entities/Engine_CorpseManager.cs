@@ -204,6 +204,8 @@ public sealed class Engine_CorpseManager
             proxy.Visible = false;
         }
         corpse.Node.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
+        // A classic caster's mark decides over its own CastShadow.
+        Peldelix.Models.Engine_ClassicCasters.Mark(corpse.Node, 0, 0f);
     }
 
     private static void ReleaseCorpse(RetainedCorpse corpse, bool queueFreeNode)
