@@ -67,6 +67,7 @@ public sealed class Engine_FxSystem
         public Vector3 OrbitAxis;
         public float OrbitRate;
         public float Scale = 1f;
+        public Vector3 Tint = Vector3.One;
         public bool Half;
         public float Accumulated;
         public int AgeFrames;
@@ -137,6 +138,8 @@ public sealed class Engine_FxSystem
             placement.Resolved = effect is not null;
             if (effect is null) continue;
             float scale = placement.Scale * (effect.Scale > 0.0001f ? effect.Scale : 1f);
+            // The effect's own tint colours its particles as its scale sizes them; a missing channel counts as 1.
+            var tint = new Vector3(effect.Tint.Length > 0 ? effect.Tint[0] : 1f, effect.Tint.Length > 1 ? effect.Tint[1] : 1f, effect.Tint.Length > 2 ? effect.Tint[2] : 1f);
             var basis = placement.HasRot
                 ? new Basis(new Vector3(placement.Rot[0], placement.Rot[3], placement.Rot[6]), new Vector3(placement.Rot[1], placement.Rot[4], placement.Rot[7]), new Vector3(placement.Rot[2], placement.Rot[5], placement.Rot[8]))
                 : new Basis(Vector3.Up, placement.Yaw);
@@ -168,7 +171,7 @@ public sealed class Engine_FxSystem
                 else if (e.HasMotion)
                 {
                     if (system is null || system.Visuals.Count == 0) { BuiltButEmpty++; if (trail is null) continue; }
-                    _sources.Add(new Source { Emitter = e, System = system, TrailSystem = trail, Local = local, Scale = scale, Half = half, OrbitAxis = orbitAxis, OrbitRate = orbitRate });
+                    _sources.Add(new Source { Emitter = e, System = system, TrailSystem = trail, Local = local, Scale = scale, Tint = tint, Half = half, OrbitAxis = orbitAxis, OrbitRate = orbitRate });
                     foreach (var s in new[] { system, trail })
                     {
                         if (s is null) continue;
@@ -604,9 +607,9 @@ public sealed class Engine_FxSystem
                     float self = Mathf.Lerp(a.SelfIllum, b.SelfIllum, t);
                     var lit = Vector3.One * self + _ambient * (1f - self);
                     var colour = new Color(
-                        Mathf.Lerp(a.Color[0], b.Color[0], t) * _tint.X * lit.X * _intensity,
-                        Mathf.Lerp(a.Color[1], b.Color[1], t) * _tint.Y * lit.Y * _intensity,
-                        Mathf.Lerp(a.Color[2], b.Color[2], t) * _tint.Z * lit.Z * _intensity, alpha);
+                        Mathf.Lerp(a.Color[0], b.Color[0], t) * _tint.X * s.Tint.X * lit.X * _intensity,
+                        Mathf.Lerp(a.Color[1], b.Color[1], t) * _tint.Y * s.Tint.Y * lit.Y * _intensity,
+                        Mathf.Lerp(a.Color[2], b.Color[2], t) * _tint.Z * s.Tint.Z * lit.Z * _intensity, alpha);
                     var motion = new Vector4(p.Motion.X, p.Motion.Y, p.Motion.Z, s.Half ? 1f : 0f);
                     float size = _sizeScale * s.Scale * p.Scale;
                     if (system.Mode == 4)
