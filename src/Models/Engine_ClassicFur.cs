@@ -204,6 +204,16 @@ public partial class Engine_ClassicFur : Node
             var shells = visible
                 ? Math.Clamp((int)(furred.Length / near / tanHalfFov * 142.85713f + 1f), MinShells, MaxShells)
                 : 0;
+            // As on the GPU path, the view wanting the most layers decides with several views, and
+            // the Android cap applies.
+            for (var index = 0; visible && Engine_ClassicViews.Count > 1 && index < Engine_ClassicViews.Count; index++)
+            {
+                if (Engine_ClassicViews.Camera(index) is not { } other || !IsInstanceValid(other) || !other.IsInsideTree())
+                    continue;
+                var otherNear = MathF.Max((other.GlobalPosition - world.GetCenter()).Length() - world.Size.Length() * 0.5f, other.Near);
+                shells = Math.Max(shells, Math.Clamp((int)(furred.Length / otherNear / MathF.Tan(Mathf.DegToRad(other.Fov) * 0.5f) * 142.85713f + 1f), MinShells, MaxShells));
+            }
+            shells = AndroidRuntime.AndroidFurShells.Cap(shells);
             if (shells == furred.Shown)
                 continue;
             furred.Shown = shells;
