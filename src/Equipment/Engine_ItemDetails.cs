@@ -195,6 +195,8 @@ public static class Engine_ItemDetails
             detail.WeaponType = Int(multi, weapon, "WeaponType", 0);
             detail.DamageMultiplier = Float(multi, weapon, "DamageMultiplier", 1f);
             detail.AttackSpeedMultiplier = Float(multi, weapon, "AttackSpeedMultiplier", 1f);
+            detail.Stats.Add(new("Damage", detail.DamageMultiplier.ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture)));
+            detail.Stats.Add(new("Attack Speed", detail.AttackSpeedMultiplier.ToString("0.#####", System.Globalization.CultureInfo.InvariantCulture)));
         }
 
         if (TryComponent(multi, record, AppearanceModifierComponent, out GdbCursor appearance, out _))

@@ -180,6 +180,7 @@ public class CharactersTests
         Assert.Equal(2, detail.WeaponType);
         Assert.Equal(12.5f, detail.DamageMultiplier);
         Assert.Equal(1f, detail.AttackSpeedMultiplier);
+        Assert.Equal(new KeyValuePair<string, string>[] { new("Damage", "12.5"), new("Attack Speed", "1") }, detail.Stats);
         Assert.Equal("art/weapons/sword_iron.mdl", detail.ModelPath);
         Assert.False(detail.IsMoney);
 
