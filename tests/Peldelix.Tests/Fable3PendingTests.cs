@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-// The Fable 3 hero status screen composed by Fable3ScreenModel.
+// The Fable 3 screens composed by Fable3ScreenModel: the hero status and the save menu.
 public class Fable3PendingTests
 {
     // The hero status screen composed from what the game states: pips for the first section, a
@@ -33,5 +33,22 @@ public class Fable3PendingTests
         Assert.Equal("<TEXT_GUI_MORALITY>    ■■■■■■■■■□□□□□□□□□□□  47%", page.Rows[2].Line);
         Assert.Equal("Swordsman    ■■■", page.Rows[3].Line);
         Assert.Equal("Apprentice", page.Rows[4].Line);
+    }
+
+    // The save menu offers its accept only while the game allows saving.
+    [Fact]
+    public void SaveMenuOffersAcceptOnlyWhileSavingIsAllowed()
+    {
+        var stated = new Dictionary<string, Fable3ScreenModel.Probe>
+        {
+            ["SaveMenu.Title"] = new(null, false, "Save", null),
+            ["SaveMenu.Slots.Slot1"] = new(null, false, "Bowerstone", null),
+        };
+
+        Fable3ScreenPage allowed = Fable3ScreenModel.Compose("SaveMenu", stated, new Fable3ScreenState { SaveAllowed = true }, tag => tag)!.Value;
+        Fable3ScreenPage refused = Fable3ScreenModel.Compose("SaveMenu", stated, new Fable3ScreenState { SaveAllowed = false }, tag => tag)!.Value;
+
+        Assert.Equal(new[] { "A", "B" }, allowed.Prompts.Select(prompt => prompt.Button));
+        Assert.Equal(new[] { "B" }, refused.Prompts.Select(prompt => prompt.Button));
     }
 }

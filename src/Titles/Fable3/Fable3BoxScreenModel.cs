@@ -54,7 +54,10 @@ public static class Fable3BoxScreenModel
             rows.Add(new Fable3ScreenPage.Row(path, probe.Text, false, ""));
         }
         if (title.Length == 0 && rows.Count == 0) return null;
+        // The accept prompt shows only where the screen allows it (the save menu states whether saving is allowed).
         return new Fable3ScreenPage(title, rows, -1, string.Empty,
-            new[] { new Fable3ScreenPage.Prompt("A", resolve("GUI_ACCEPT")), new Fable3ScreenPage.Prompt("B", resolve("GUI_BACK")) }, false);
+            screen.SaveAllowed
+                ? new[] { new Fable3ScreenPage.Prompt("A", resolve("GUI_ACCEPT")), new Fable3ScreenPage.Prompt("B", resolve("GUI_BACK")) }
+                : new[] { new Fable3ScreenPage.Prompt("B", resolve("GUI_BACK")) }, false);
     }
 }
