@@ -48,27 +48,8 @@ public sealed class AndroidTests : IDisposable
 
     // ---- the installer's checks ------------------------------------------------------------------
 
-    /// <summary>An XDVDFS image whose root holds one file, default.xex, at sector 34.</summary>
-    private static byte[] Image(byte[] xex)
-    {
-        var image = new byte[35 * Sector + xex.Length];
-        var magic = Encoding.ASCII.GetBytes("MICROSOFT*XBOX*MEDIA");
-        magic.CopyTo(image, 0x10000);
-        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(0x10014), 33);
-        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(0x10018), Sector);
-        magic.CopyTo(image, 0x10000 + 2028);
-        int table = 33 * Sector;
-        image.AsSpan(table, Sector).Fill(0xFF);
-        BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(table), 0);
-        BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(table + 2), 0);
-        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(table + 4), 34);
-        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(table + 8), (uint)xex.Length);
-        image[table + 12] = 0x20;
-        image[table + 13] = (byte)"default.xex".Length;
-        Encoding.ASCII.GetBytes("default.xex").CopyTo(image, table + 14);
-        xex.CopyTo(image, 34 * Sector);
-        return image;
-    }
+    /// <summary>An XDVDFS image whose root holds one file, default.xex (InstallTests builds it).</summary>
+    private static byte[] Image(byte[] xex) => InstallTests.FlatImage(("default.xex", xex));
 
     /// <summary>A XEX2 head of a made-up title and pressing.</summary>
     private static byte[] Xex()

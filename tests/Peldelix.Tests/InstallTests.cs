@@ -20,13 +20,13 @@ public sealed class InstallTests : IDisposable
 
     // ---- XDVDFS -------------------------------------------------------------------------------
 
-    private record XisoEntry(string Name, uint Sector, uint Size, bool Directory);
+    internal record XisoEntry(string Name, uint Sector, uint Size, bool Directory);
 
     /// <summary>
     /// One XDVDFS directory table: entries packed at 4-byte alignment, each the right child of the one
     /// before, padded with 0xFF.
     /// </summary>
-    private static byte[] Table(params XisoEntry[] entries)
+    internal static byte[] Table(params XisoEntry[] entries)
     {
         var table = Enumerable.Repeat((byte)0xFF, Sector).ToArray();
         int at = 0;
@@ -47,17 +47,35 @@ public sealed class InstallTests : IDisposable
         return table;
     }
 
-    /// <summary>
-    /// Header at 0x10000 (sector 32), root table at sector 33, "data" table at 34, file bytes at 35 and 36.
-    /// </summary>
-    private string WriteImage(string rootFirstName, byte[] readme, byte[] nested, string readmeName = "readme.txt")
+    /// <summary>An image of <paramref name="sectors"/> sectors: the header at 0x10000 (sector 32) names the root table at sector 33.</summary>
+    internal static byte[] BlankImage(int sectors)
     {
-        var image = new byte[37 * Sector];
+        var image = new byte[sectors * Sector];
         var magic = Encoding.ASCII.GetBytes("MICROSOFT*XBOX*MEDIA");
         magic.CopyTo(image, 0x10000);
         BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(0x10014), 33);
         BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(0x10018), Sector);
         magic.CopyTo(image, 0x10000 + 2028);
+        return image;
+    }
+
+    /// <summary>An image whose root holds the files, one a sector from sector 34 on.</summary>
+    internal static byte[] FlatImage(params (string Name, byte[] Bytes)[] files)
+    {
+        var image = BlankImage(34 + files.Length);
+        Table(files.Select((file, i) => new XisoEntry(file.Name, (uint)(34 + i), (uint)file.Bytes.Length, false)).ToArray())
+            .CopyTo(image, 33 * Sector);
+        for (int i = 0; i < files.Length; i++)
+            files[i].Bytes.CopyTo(image, (34 + i) * Sector);
+        return image;
+    }
+
+    /// <summary>
+    /// Header at 0x10000 (sector 32), root table at sector 33, "data" table at 34, file bytes at 35 and 36.
+    /// </summary>
+    private string WriteImage(string rootFirstName, byte[] readme, byte[] nested, string readmeName = "readme.txt")
+    {
+        var image = BlankImage(37);
 
         // Root: rootFirstName (a directory) whose right child is the readme.
         Table(new XisoEntry(rootFirstName, 34, Sector, true),

@@ -47,38 +47,11 @@ public sealed class LauncherCoreBuildTests : IDisposable
     private static byte[] XexHead(uint titleId, uint version, uint? patchedFrom = null) =>
         LauncherCoreTests.XexHead(titleId, LauncherCoreTests.UsaEuropeMediaId, version, patchedFrom);
 
-    /// <summary>
-    /// An XDVDFS image: header at 0x10000, the root table at sector 33, one file per sector after it.
-    /// </summary>
+    /// <summary>An XDVDFS image whose root holds the files (InstallTests builds it).</summary>
     private string WriteImage(params (string Name, byte[] Bytes)[] files)
     {
-        var image = new byte[(34 + files.Length) * Sector];
-        var magic = Encoding.ASCII.GetBytes("MICROSOFT*XBOX*MEDIA");
-        magic.CopyTo(image, 0x10000);
-        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(0x10014), 33);
-        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(0x10018), Sector);
-        magic.CopyTo(image, 0x10000 + 2028);
-
-        int table = 33 * Sector;
-        image.AsSpan(table, Sector).Fill(0xFF);
-        int at = 0;
-        for (int i = 0; i < files.Length; i++)
-        {
-            (string name, byte[] bytes) = files[i];
-            int next = (at + 14 + name.Length + 3) & ~3;
-            BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(table + at), 0);
-            BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(table + at + 2), (ushort)(i + 1 < files.Length ? next / 4 : 0));
-            BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(table + at + 4), (uint)(34 + i));
-            BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(table + at + 8), (uint)bytes.Length);
-            image[table + at + 12] = 0x20;
-            image[table + at + 13] = (byte)name.Length;
-            Encoding.ASCII.GetBytes(name).CopyTo(image, table + at + 14);
-            bytes.CopyTo(image, (34 + i) * Sector);
-            at = next;
-        }
-
         string path = Path.Combine(_root, "disc.iso");
-        File.WriteAllBytes(path, image);
+        File.WriteAllBytes(path, InstallTests.FlatImage(files));
         return path;
     }
 
