@@ -125,7 +125,7 @@ public partial class Engine_SkyEnvironmentNode : WorldEnvironment
         if (Engine_PostFxParams.SunSourcesRequested) Engine_PostFxSunSources.Ensure(this);
         if (Painted is not { Any: true } painted)
             return;
-        Vector3? hero = GetViewport()?.GetCamera3D() is { } camera && GetParent() is Node3D region
+        Vector3? hero = view is { } camera && GetParent() is Node3D region
             ? region.GlobalTransform.AffineInverse() * camera.GlobalPosition
             : null;
         if (painted.Tick(hero, (float)delta) != 0f)
