@@ -183,7 +183,6 @@ public partial class Engine_ClassicFur : Node
         _gone.Clear();
         if (camera == null || !IsInstanceValid(camera) || !camera.IsInsideTree())
             return;
-        var tanHalfFov = MathF.Tan(Mathf.DegToRad(camera.Fov) * 0.5f);
         foreach (var (id, furred) in _furred)
         {
             if (!IsInstanceValid(furred.Source))
@@ -198,20 +197,18 @@ public partial class Engine_ClassicFur : Node
                 continue;
             var visible = furred.Source.IsVisibleInTree();
             var world = furred.Source.GlobalTransform * (furred.Source.Mesh?.GetAabb() ?? default);
-            var near = MathF.Max((camera.GlobalPosition - world.GetCenter()).Length() - world.Size.Length() * 0.5f,
-                camera.Near);
             // The same on-screen rule as the GPU path: more layers as the fur grows on screen.
-            var shells = visible
-                ? Math.Clamp((int)(furred.Length / near / tanHalfFov * 142.85713f + 1f), MinShells, MaxShells)
-                : 0;
+            int ShellsFor(Camera3D view) => Math.Clamp((int)(furred.Length
+                / MathF.Max((view.GlobalPosition - world.GetCenter()).Length() - world.Size.Length() * 0.5f, view.Near)
+                / MathF.Tan(Mathf.DegToRad(view.Fov) * 0.5f) * 142.85713f + 1f), MinShells, MaxShells);
+            var shells = visible ? ShellsFor(camera) : 0;
             // As on the GPU path, the view wanting the most layers decides with several views, and
             // the Android cap applies.
             for (var index = 0; visible && Engine_ClassicViews.Count > 1 && index < Engine_ClassicViews.Count; index++)
             {
                 if (Engine_ClassicViews.Camera(index) is not { } other || !IsInstanceValid(other) || !other.IsInsideTree())
                     continue;
-                var otherNear = MathF.Max((other.GlobalPosition - world.GetCenter()).Length() - world.Size.Length() * 0.5f, other.Near);
-                shells = Math.Max(shells, Math.Clamp((int)(furred.Length / otherNear / MathF.Tan(Mathf.DegToRad(other.Fov) * 0.5f) * 142.85713f + 1f), MinShells, MaxShells));
+                shells = Math.Max(shells, ShellsFor(other));
             }
             shells = AndroidRuntime.AndroidFurShells.Cap(shells);
             if (shells == furred.Shown)
