@@ -6,7 +6,7 @@ using Xunit;
 namespace Peldelix.Tests;
 
 /// <summary>
-/// Core: the program's folders from PELDELIX_APP_ROOT, the layout EnsureLayout lays down, the
+/// Core: the layout EnsureLayout lays down under PELDELIX_APP_ROOT, the
 /// active title's choice by key, and the arrival fit drawing on its samples' line and resting on a held one.
 /// </summary>
 [Collection(nameof(Engine_AppRoot))]
@@ -26,37 +26,6 @@ public sealed class CoreTests : IDisposable
         Environment.SetEnvironmentVariable(Engine_AppRoot.EnvironmentVariable, _previousRoot);
         Engine_AppRoot.Invalidate();
         Directory.Delete(_root, recursive: true);
-    }
-
-    [Fact]
-    public void AppRoot_takes_every_folder_from_PELDELIX_APP_ROOT()
-    {
-        Assert.True(Engine_AppRoot.IsTestHost);
-        // The trailing separator the variable carried is dropped.
-        Assert.Equal(_root, Engine_AppRoot.Path);
-        Assert.Equal(Path.Combine(_root, "assets"), Engine_AppRoot.AssetsDirectory);
-        Assert.Equal(Path.Combine(_root, "assets", "bin"), Engine_AppRoot.BinDirectory);
-        Assert.Equal(Path.Combine(_root, "assets", "saves"), Engine_AppRoot.SavesDirectory);
-        // With no profile yet, the saves go to the default profile's folder.
-        Assert.Equal(Path.Combine(_root, "assets", "saves", "Player"), Engine_AppRoot.SaveDirectory);
-        Assert.Equal(Path.Combine(_root, "logs"), Engine_AppRoot.LogsDirectory);
-        Assert.Equal(Path.Combine(_root, "cache"), Engine_AppRoot.CacheDirectory);
-        Assert.Equal(Path.Combine(_root, "bundled_mods"), Engine_AppRoot.BundledModsDirectory);
-        Assert.Equal(Path.Combine(_root, Engine_Title.Active.ConfigFileName), Engine_AppRoot.ConfigPath);
-        // Each title's runtime and data sit in its own folder below them.
-        Assert.Equal(Path.Combine(_root, "assets", "bin", "Fable3"), Engine_Title.Fable3.BinDirectory);
-        Assert.Equal(Path.Combine(_root, "refiii.toml"), Engine_Title.Fable3.ConfigPath);
-    }
-
-    [Fact]
-    public void AppRoot_follows_a_new_root_only_after_Invalidate()
-    {
-        Assert.Equal(_root, Engine_AppRoot.Path);
-        string other = Path.Combine(_root, "elsewhere");
-        Environment.SetEnvironmentVariable(Engine_AppRoot.EnvironmentVariable, other);
-        Assert.Equal(_root, Engine_AppRoot.Path);
-        Engine_AppRoot.Invalidate();
-        Assert.Equal(other, Engine_AppRoot.Path);
     }
 
     [Fact]

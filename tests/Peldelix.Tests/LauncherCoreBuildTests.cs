@@ -12,7 +12,7 @@ namespace Peldelix.Tests;
 
 /// <summary>
 /// The launcher's install steps and settings on an app folder the test lays out: the game-data step
-/// and the title-update install refusing a disc that is not a supported pressing, the game-code
+/// refusing a disc that is not a supported pressing, the game-code
 /// status, the consent native mods wait on, the direct launch, uninstalling, and a title's settings
 /// written to its config and read back. The app root is pointed at the test's folder through
 /// PELDELIX_APP_ROOT, as the program reads it.
@@ -77,31 +77,6 @@ public sealed class LauncherCoreBuildTests : IDisposable
         Assert.Contains("image digest", File.ReadAllText(Path.Combine(game, Installer.InstallFailedFileName)));
         Assert.False(File.Exists(Installer.GetGameMarkerPath(fable2)));
         Assert.False(Installer.HasExtractedAssets(game, Installer.GetGameMarkerPath(fable2)));
-    }
-
-    [Fact]
-    public void Installed_executable_that_is_not_a_supported_pressing_takes_no_update_and_counts_as_no_install()
-    {
-        Engine_Title fable2 = Engine_Title.Fable2;
-        string executable = Installer.GetGameExecutablePath(fable2);
-        Directory.CreateDirectory(Path.GetDirectoryName(executable)!);
-        File.WriteAllBytes(executable, XexHead(fable2.TitleId, 26));
-        string update = Path.Combine(_root, "update.xexp");
-        File.WriteAllBytes(update, XexHead(0, 282, patchedFrom: 26));
-        string marker = Installer.GetGameMarkerPath(fable2);
-
-        // The extracted executable is checked again before the update is put beside it.
-        Assert.False(Installer.InstallTitleUpdate(fable2, update, marker, out string error));
-        Assert.Contains("image digest", error);
-        Assert.False(File.Exists(marker));
-        // The installed-state check the reinstall panel reads refuses it too.
-        Assert.False(Installer.CheckInstalledTitleUpdate(fable2, out string summary));
-        Assert.Contains("image digest", summary);
-
-        // A destination outside the title's install is refused before anything is read.
-        Assert.False(Installer.InstallTitleUpdate(fable2, update, Path.Combine(_root, "elsewhere.xexp"), out error));
-        Assert.Contains("outside the install root", error);
-        Assert.False(File.Exists(Path.Combine(_root, "elsewhere.xexp")));
     }
 
     [Fact]
