@@ -136,6 +136,24 @@ public sealed class LauncherCoreBuildTests : IDisposable
         ]);
         Assert.False(GameCodeBuild.NeedsBuild(fable2, out reason), reason);
 
+        // An enabled native mod is built in only once consent is given, and other native code
+        // under the same name waits for consent again.
+        string mods = ModWorkspace.GetDefaultModsRoot(fable2.AssetsDirectory);
+        void Package(string source) => Assert.True(F2ModPackage.Create(Path.Combine(mods, "hooks.f2mod"),
+            new ModMetadata { Title = "Hooks", Version = "1.0" },
+            [("native/hooks/speed.c", Encoding.UTF8.GetBytes(source))], out string error), error);
+        Package("int speed(void) { return 2; }\n");
+        var order = new ModLoadOrder();
+        order.RegisterMod("hooks");
+        order.Enabled.Add("hooks");
+        Assert.True(order.Write(mods, out string writeError), writeError);
+        Assert.False(GameCodeBuild.NeedsBuild(fable2, out reason), reason);
+        NativeModConsent.Grant(ModNative.ReadEnabled(mods).Single());
+        Assert.True(GameCodeBuild.NeedsBuild(fable2, out reason));
+        Assert.Contains("native code changed", reason);
+        Package("int speed(void) { return 3; }\n");
+        Assert.False(GameCodeBuild.NeedsBuild(fable2, out reason), reason);
+
         // A reinstalled executable makes the module stale.
         File.SetLastWriteTimeUtc(executable, info.LastWriteTimeUtc.AddMinutes(1));
         Assert.True(GameCodeBuild.NeedsBuild(fable2, out reason));
@@ -175,32 +193,6 @@ public sealed class LauncherCoreBuildTests : IDisposable
         {
             Platform.RuntimeDirectoryOverride = previous;
         }
-    }
-
-    [Fact]
-    public void NativeModConsent_withholds_native_code_until_granted_and_asks_again_when_it_changes()
-    {
-        string mods = ModWorkspace.GetDefaultModsRoot(Engine_Title.Fable2.AssetsDirectory);
-        void Package(string source) => Assert.True(F2ModPackage.Create(Path.Combine(mods, "hooks.f2mod"),
-            new ModMetadata { Title = "Hooks", Version = "1.0" },
-            [("native/hooks/speed.c", Encoding.UTF8.GetBytes(source))], out string error), error);
-        Package("int speed(void) { return 2; }\n");
-        var order = new ModLoadOrder();
-        order.RegisterMod("hooks");
-        order.Enabled.Add("hooks");
-        Assert.True(order.Write(mods, out string writeError), writeError);
-
-        Assert.Empty(NativeModConsent.ForBuild(mods, out List<string> withheld));
-        Assert.Equal(["hooks"], withheld);
-
-        NativeModConsent.Grant(ModNative.ReadEnabled(mods).Single());
-        Assert.Equal(["hooks"], NativeModConsent.ForBuild(mods, out withheld).Select(sources => sources.ModName));
-        Assert.Empty(withheld);
-
-        // Other native code under the same name is asked about again.
-        Package("int speed(void) { return 3; }\n");
-        Assert.Empty(NativeModConsent.ForBuild(mods, out withheld));
-        Assert.Equal(["hooks"], withheld);
     }
 
     [Fact]

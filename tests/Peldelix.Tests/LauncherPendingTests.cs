@@ -69,31 +69,41 @@ public class LauncherPendingTests
     }
 
     // The card the dock shows for a title with nothing on disk, with an extraction that did not
-    // finish (its failure sentinel still there), and with the game data in place.
+    // finish (its failure sentinel still there), and with the game data in place. The install is
+    // the app's own assets folder, which the game-data lookup also tries.
     [Fact]
     public void TitleCardFollowsTheInstallOnDisk()
     {
         var title = Engine_Title.Fable2;
         string root = TempDir();
-        Ini.SetString("GamePath", root + Path.DirectorySeparatorChar, "Game");
+        Environment.SetEnvironmentVariable(Engine_AppRoot.EnvironmentVariable, root);
+        Engine_AppRoot.Invalidate();
+        Ini.SetString("GamePath", "assets/", "Game");
         TitleCardState Card() => GameLaunchDock.EvaluateCardState(title, Installer.AssetsExist(title),
             titleRuntimeExists: true, needsBuild: false);
+        try
+        {
+            var absent = Card();
+            Assert.Equal(TitleCardActionKind.Install, absent.Action);
+            Assert.Equal("Not installed", absent.StatusText);
 
-        var absent = Card();
-        Assert.Equal(TitleCardActionKind.Install, absent.Action);
-        Assert.Equal("Not installed", absent.StatusText);
+            string game = Path.Combine(root, "assets", title.Folder, "game");
+            Directory.CreateDirectory(Path.Combine(game, "data"));
+            File.WriteAllBytes(Path.Combine(game, "data", "levels.bnk"), new byte[16]);
+            File.WriteAllBytes(Path.Combine(game, "default.xexp"), new byte[16]);
+            string failed = Path.Combine(game, Installer.InstallFailedFileName);
+            File.WriteAllBytes(failed, []);
+            Assert.Equal(TitleCardActionKind.Install, Card().Action);
 
-        string game = Path.Combine(root, title.Folder, "game");
-        Directory.CreateDirectory(Path.Combine(game, "data"));
-        File.WriteAllBytes(Path.Combine(game, "data", "levels.bnk"), new byte[16]);
-        File.WriteAllBytes(Path.Combine(game, "default.xexp"), new byte[16]);
-        string failed = Path.Combine(game, Installer.InstallFailedFileName);
-        File.WriteAllBytes(failed, []);
-        Assert.Equal(TitleCardActionKind.Install, Card().Action);
-
-        File.Delete(failed);
-        var installed = Card();
-        Assert.Equal(TitleCardActionKind.Play, installed.Action);
-        Assert.True(installed.PrimaryEnabled);
+            File.Delete(failed);
+            var installed = Card();
+            Assert.Equal(TitleCardActionKind.Play, installed.Action);
+            Assert.True(installed.PrimaryEnabled);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(Engine_AppRoot.EnvironmentVariable, null);
+            Engine_AppRoot.Invalidate();
+        }
     }
 }

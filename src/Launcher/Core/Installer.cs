@@ -476,9 +476,9 @@ public static class Installer
         // This is a reference comparison: only the exact Active instance uses Resolve(). Any other
         // instance goes through ResolveFor.
         string disc = (object)title == (object)Peldelix.Core.Engine_Title.Active ? Peldelix.Core.Engine_GameData.Resolve() : Peldelix.Core.Engine_GameData.ResolveFor(title);
-        // A resolved disc location counts only if it holds banks. Otherwise "" means nothing
-        // usable.
-        return HasBanks(disc) ? disc : "";
+        // A resolved disc location counts only if it holds banks and no failure sentinel (it may be
+        // the install folder refused above). Otherwise "" means nothing usable.
+        return HasBanks(disc) && !File.Exists(Path.Combine(disc, InstallFailedFileName)) ? disc : "";
     }
 
     public static bool AssetsExist() => AssetsExist(Peldelix.Core.Engine_Title.Active);

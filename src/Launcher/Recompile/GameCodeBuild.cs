@@ -20,9 +20,10 @@ namespace Peldelix.Launcher.Recompile;
 /// title's generated-code folder names the executable, its title update and where the code goes;
 /// the code generator (<see cref="Recompiler"/>) turns them into C++ there, and the bundled
 /// toolchain (<see cref="Toolchain"/>) compiles that code, the title's own hooks
-/// (bin/recompile/&lt;title&gt;/hooks) and the enabled mods' native sources into the module under
-/// the title's bin folder. A build record beside the module states what it was built from, so
-/// <see cref="NeedsBuild"/> can tell when the install or the mods have moved on. Compiled objects
+/// (bin/recompile/&lt;title&gt;/hooks) and the native sources of the enabled mods the player
+/// allowed (<see cref="NativeModConsent"/>) into the module under the title's bin folder. A
+/// build record beside the module states what it was built from, so <see cref="NeedsBuild"/> can
+/// tell when the install or the mods have moved on. Compiled objects
 /// are kept in the title's compile cache (<see cref="CompileCache"/>), so unchanged code is not
 /// compiled twice.
 /// </summary>
@@ -59,11 +60,16 @@ public static class GameCodeBuild
     /// <summary>The build record kept beside the module.</summary>
     public static string GetRecordPath(Engine_Title title) => GetModulePath(title) + RecordExtension;
 
-    /// <summary>The enabled native mods of the active title, as one hash; empty when there are none.</summary>
-    public static string HashNativeMods() => HashNativeMods(Engine_Title.Active);
+    /// <summary>
+    /// The enabled native mods of the active title, as one hash; empty when there are none. The
+    /// phone build compiles every enabled one and compares its record with this.
+    /// </summary>
+    public static string HashNativeMods() =>
+        ModNative.HashSet(ModNative.ReadEnabled(ModWorkspace.GetDefaultModsRoot(Engine_Title.Active.AssetsDirectory)));
 
+    /// <summary>The native mods a build here compiles (those consent was given for), as one hash.</summary>
     private static string HashNativeMods(Engine_Title title) =>
-        ModNative.HashSet(ModNative.ReadEnabled(ModWorkspace.GetDefaultModsRoot(title.AssetsDirectory)));
+        ModNative.HashSet(NativeModConsent.ForBuild(ModWorkspace.GetDefaultModsRoot(title.AssetsDirectory), out _));
 
     /// <summary>Forgets the cached answers of <see cref="NeedsBuildCached"/>.</summary>
     public static void InvalidateStatus()
@@ -161,7 +167,9 @@ public static class GameCodeBuild
             return new Result(false, toolchainError, false);
 
         string modsRoot = ModWorkspace.GetDefaultModsRoot(title.AssetsDirectory);
-        List<ModNativeSources> mods = ModNative.ReadEnabled(modsRoot);
+        List<ModNativeSources> mods = NativeModConsent.ForBuild(modsRoot, out List<string> withheld);
+        if (withheld.Count != 0)
+            Trace.WriteLine("[recompile] Native code withheld until allowed in the modding panel: " + string.Join(", ", withheld));
         string hooks = Path.Combine(GetTitleRecompileDirectory(title), "hooks");
         Dictionary<string, string> builtIn = ModNative.ReadOverridesInDirectory(hooks, ModNative.PeldelixOwner);
         List<ModNativeConflict> conflicts = ModNative.FindConflicts(mods, builtIn);
