@@ -1,24 +1,23 @@
 using Godot;
-using Peldelix.Core;
 
 namespace Peldelix.AndroidRuntime;
 
 /// <summary>
 /// One install, build or bake that the PeldelixInstall plugin keeps running while the player uses
 /// other apps: the caller passes Id to the plugin's begin, runs the work through RunAsync, and the
-/// job reports its progress and ends the plugin's hold when the work ends. A lease file in the app
-/// folder names the running job and its last status.
+/// job reports its progress and ends the plugin's hold when the work ends. Its folder in the title
+/// folder's phone-jobs keeps its last status in progress, and a finished marker once it ends.
 /// </summary>
 public sealed class AndroidInstallJob
 {
-    private readonly string _lease;
+    private readonly string _folder;
     private int _finished;
 
     public string Id { get; } = Guid.NewGuid().ToString("N");
 
     public AndroidInstallJob(string appDirectory)
     {
-        _lease = Path.Combine(appDirectory, "install-job.json");
+        _folder = Path.Combine(AndroidRuntimeOptions.TitleDirectory(appDirectory), "phone-jobs", Id);
         Write("starting");
     }
 
@@ -45,14 +44,14 @@ public sealed class AndroidInstallJob
             Engine.GetSingleton("PeldelixInstall").CallDeferred("report", Id, status);
     }
 
-    /// <summary>Ends the plugin's hold and removes the lease; later calls do nothing.</summary>
+    /// <summary>Ends the plugin's hold and marks the job finished; later calls do nothing.</summary>
     public void Finish()
     {
         if (Interlocked.Exchange(ref _finished, 1) != 0)
             return;
         try
         {
-            File.Delete(_lease);
+            File.WriteAllText(Path.Combine(_folder, "finished"), "");
         }
         catch (IOException)
         {
@@ -65,7 +64,8 @@ public sealed class AndroidInstallJob
     {
         try
         {
-            File.WriteAllText(_lease, Engine_Json.Serialize(new { id = Id, status }));
+            Directory.CreateDirectory(_folder);
+            File.WriteAllText(Path.Combine(_folder, "progress"), status);
         }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
         {

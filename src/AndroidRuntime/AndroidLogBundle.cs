@@ -515,8 +515,8 @@ public static class AndroidLogBundle
         paths.Add("runtime/logs/peldelix.log");
         paths.Add("runtime/logs/peldelix.1.log");
         paths.Add("runtime/logs/peldelix_crash.log");
-        paths.Add("android-runtime.json");
-        paths.Add("phone-installer-state.json");
+        paths.Add(Peldelix.Core.Engine_Title.Active.Folder + "/android-runtime.json");
+        paths.Add(Peldelix.Core.Engine_Title.Active.Folder + "/phone-installer-state.json");
         paths.Add("android-status.json");
 
         // A path is kept when either its platform-separator form or its slash form exists. Source
@@ -630,7 +630,7 @@ public static class AndroidLogBundle
             AddText(zip, "device.txt", device);
 
             if (HasLogs(contents))
-                AddText(zip, "install.txt", DescribeInstall(userDirectory, ApkWrittenUtc(), apkBundle));
+                AddText(zip, "install.txt", DescribeInstall(AndroidRuntimeOptions.TitleDirectory(userDirectory), ApkWrittenUtc(), apkBundle));
 
             if (HasSaves(contents))
                 AddText(zip, ManifestName, Manifest(contents, saves.Count, now));

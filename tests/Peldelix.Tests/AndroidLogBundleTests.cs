@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using Peldelix.AndroidRuntime;
+using Peldelix.Core;
 using Xunit;
 
 namespace Peldelix.Tests;
@@ -22,5 +24,33 @@ public sealed class AndroidLogBundleTests : IDisposable
         string report = AndroidLogBundle.DescribeInstall(_root, null, "bundle-0123456789");
 
         Assert.Contains("Compiled game code: from this APK's bundle (bundle-01234)", report);
+    }
+
+    [Fact]
+    public void LogBundle_reads_and_bundles_the_install_state_in_the_title_folder()
+    {
+        var title = AndroidRuntimeOptions.TitleDirectory(_root);
+        Directory.CreateDirectory(title);
+        var module = Path.Combine(title, "phone-builds", "b1", "libgame.so");
+        File.WriteAllText(Path.Combine(title, "android-runtime.json"),
+            System.Text.Json.JsonSerializer.Serialize(new { module_path = module }));
+
+        var path = AndroidLogBundle.Write(Path.Combine(_root, "downloads"), _root, "device", DateTime.Now);
+
+        using var zip = ZipFile.OpenRead(path);
+        Assert.NotNull(zip.GetEntry("files/" + Engine_Title.Active.Folder + "/android-runtime.json"));
+        using var install = new StreamReader(zip.GetEntry("install.txt")!.Open());
+        Assert.Contains("Active module: " + module + " (MISSING)", install.ReadToEnd());
+    }
+
+    [Fact]
+    public void LogBundle_lists_an_install_job_with_its_last_step()
+    {
+        var job = new AndroidInstallJob(_root);
+
+        string report = AndroidLogBundle.DescribeInstall(AndroidRuntimeOptions.TitleDirectory(_root), null);
+
+        Assert.Contains("  " + job.Id + "  ", report);
+        Assert.Contains("NOT FINISHED  last step: starting", report);
     }
 }
