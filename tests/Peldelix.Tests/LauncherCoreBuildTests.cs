@@ -12,7 +12,7 @@ namespace Peldelix.Tests;
 
 /// <summary>
 /// The launcher's install steps and settings on an app folder the test lays out: the game-data step
-/// refusing a disc that is not a supported pressing, the game-code
+/// refusing a disc that is not a supported pressing, a title update kept inside the install, the game-code
 /// status, the consent native mods wait on, the direct launch, uninstalling, and a title's settings
 /// written to its config and read back. The app root is pointed at the test's folder through
 /// PELDELIX_APP_ROOT, as the program reads it.
@@ -23,7 +23,6 @@ public sealed class LauncherCoreBuildCollection;
 [Collection(nameof(LauncherCoreBuildTests))]
 public sealed class LauncherCoreBuildTests : IDisposable
 {
-    private const int Sector = 2048;
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-app-").FullName;
 
     public LauncherCoreBuildTests()
@@ -77,6 +76,18 @@ public sealed class LauncherCoreBuildTests : IDisposable
         Assert.Contains("image digest", File.ReadAllText(Path.Combine(game, Installer.InstallFailedFileName)));
         Assert.False(File.Exists(Installer.GetGameMarkerPath(fable2)));
         Assert.False(Installer.HasExtractedAssets(game, Installer.GetGameMarkerPath(fable2)));
+    }
+
+    [Fact]
+    public void Title_update_is_not_written_outside_the_install_root()
+    {
+        string update = Path.Combine(_root, "update.xexp");
+        File.WriteAllBytes(update, XexHead(0, 282, patchedFrom: 26));
+        string elsewhere = Path.Combine(_root, "elsewhere.xexp");
+
+        Assert.False(Installer.InstallTitleUpdate(Engine_Title.Fable2, update, elsewhere, out string error));
+        Assert.Contains("outside the install root", error);
+        Assert.False(File.Exists(elsewhere));
     }
 
     [Fact]
