@@ -12,10 +12,10 @@ namespace Peldelix.Tests;
 
 /// <summary>
 /// The launcher's install steps and settings on an app folder the test lays out: the game-data step
-/// refusing a disc that is not a supported pressing, a title update kept inside the install, the game-code
-/// status, the consent native mods wait on, the direct launch, uninstalling, and a title's settings
-/// written to its config and read back. The app root is pointed at the test's folder through
-/// PELDELIX_APP_ROOT, as the program reads it.
+/// refusing a disc that is not a supported pressing, the title card as the install on disk stands,
+/// a title update kept inside the install, the game-code status, the consent native mods wait on,
+/// the direct launch, uninstalling, and a title's settings written to its config and read back.
+/// The app root is pointed at the test's folder through PELDELIX_APP_ROOT, as the program reads it.
 /// </summary>
 [CollectionDefinition(nameof(LauncherCoreBuildTests), DisableParallelization = true)]
 public sealed class LauncherCoreBuildCollection;
@@ -76,6 +76,34 @@ public sealed class LauncherCoreBuildTests : IDisposable
         Assert.Contains("image digest", File.ReadAllText(Path.Combine(game, Installer.InstallFailedFileName)));
         Assert.False(File.Exists(Installer.GetGameMarkerPath(fable2)));
         Assert.False(Installer.HasExtractedAssets(game, Installer.GetGameMarkerPath(fable2)));
+    }
+
+    // The card the dock shows for a title with nothing on disk, with an extraction that did not
+    // finish (its failure sentinel still there), and with the game data in place. The install is
+    // the app's own assets folder, which the game-data lookup also tries.
+    [Fact]
+    public void TitleCardFollowsTheInstallOnDisk()
+    {
+        var title = Engine_Title.Fable2;
+        TitleCardState Card() => GameLaunchDock.EvaluateCardState(title, Installer.AssetsExist(title),
+            titleRuntimeExists: true, needsBuild: false);
+
+        var absent = Card();
+        Assert.Equal(TitleCardActionKind.Install, absent.Action);
+        Assert.Equal("Not installed", absent.StatusText);
+
+        string game = Path.Combine(_root, "assets", title.Folder, "game");
+        Directory.CreateDirectory(Path.Combine(game, "data"));
+        File.WriteAllBytes(Path.Combine(game, "data", "levels.bnk"), new byte[16]);
+        File.WriteAllBytes(Path.Combine(game, "default.xexp"), new byte[16]);
+        string failed = Path.Combine(game, Installer.InstallFailedFileName);
+        File.WriteAllBytes(failed, []);
+        Assert.Equal(TitleCardActionKind.Install, Card().Action);
+
+        File.Delete(failed);
+        var installed = Card();
+        Assert.Equal(TitleCardActionKind.Play, installed.Action);
+        Assert.True(installed.PrimaryEnabled);
     }
 
     [Fact]

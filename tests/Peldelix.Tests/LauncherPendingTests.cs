@@ -1,12 +1,11 @@
 using Peldelix.Core;
 using Peldelix.Game;
-using Peldelix.Launcher;
 using Peldelix.Launcher.Core;
 using Xunit;
 
 namespace Peldelix.Tests;
 
-// The game process's renderer settings, and the title card as the install on disk stands.
+// The game process's renderer settings.
 [Collection(nameof(LauncherCoreBuildTests))]
 public class LauncherPendingTests
 {
@@ -66,44 +65,5 @@ public class LauncherPendingTests
         Assert.Contains("rendering_device/d3d12/max_resource_descriptors_per_frame="
             + GameChildProcess.DefaultD3D12MaxResourceDescriptorsPerFrame + "\n", wrong);
         Assert.Contains("lights_and_shadows/directional_shadow/soft_shadow_filter_quality=3\n", wrong);
-    }
-
-    // The card the dock shows for a title with nothing on disk, with an extraction that did not
-    // finish (its failure sentinel still there), and with the game data in place. The install is
-    // the app's own assets folder, which the game-data lookup also tries.
-    [Fact]
-    public void TitleCardFollowsTheInstallOnDisk()
-    {
-        var title = Engine_Title.Fable2;
-        string root = TempDir();
-        Environment.SetEnvironmentVariable(Engine_AppRoot.EnvironmentVariable, root);
-        Engine_AppRoot.Invalidate();
-        Ini.SetString("GamePath", "assets/", "Game");
-        TitleCardState Card() => GameLaunchDock.EvaluateCardState(title, Installer.AssetsExist(title),
-            titleRuntimeExists: true, needsBuild: false);
-        try
-        {
-            var absent = Card();
-            Assert.Equal(TitleCardActionKind.Install, absent.Action);
-            Assert.Equal("Not installed", absent.StatusText);
-
-            string game = Path.Combine(root, "assets", title.Folder, "game");
-            Directory.CreateDirectory(Path.Combine(game, "data"));
-            File.WriteAllBytes(Path.Combine(game, "data", "levels.bnk"), new byte[16]);
-            File.WriteAllBytes(Path.Combine(game, "default.xexp"), new byte[16]);
-            string failed = Path.Combine(game, Installer.InstallFailedFileName);
-            File.WriteAllBytes(failed, []);
-            Assert.Equal(TitleCardActionKind.Install, Card().Action);
-
-            File.Delete(failed);
-            var installed = Card();
-            Assert.Equal(TitleCardActionKind.Play, installed.Action);
-            Assert.True(installed.PrimaryEnabled);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(Engine_AppRoot.EnvironmentVariable, null);
-            Engine_AppRoot.Invalidate();
-        }
     }
 }
