@@ -206,8 +206,9 @@ public sealed class Engine_AchievementStore
         builder.Append("payload=").Append(HexEncode(encoded)).Append('\n');
         builder.Append("tag=").Append(TagHex(salt, encoded)).Append('\n');
 
-        // GetDirectoryName gives null for a root path; "." stands in.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+        // GetDirectoryName gives null for a root path and empty for a bare file name; "." stands in.
+        var directory = Path.GetDirectoryName(path);
+        Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? "." : directory);
 
         // A file that did not verify on load is PRESERVED before the first new write replaces it.
         if (LoadProblem != null && File.Exists(path))
