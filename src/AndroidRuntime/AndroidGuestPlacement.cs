@@ -61,6 +61,10 @@ internal sealed class AndroidGuestPlacement
     internal const int CpuSetWords = 16;
     private static readonly byte[] GameThreadBytes =
         Encoding.ASCII.GetBytes(GameThreadPrefix);
+    // the collection thread's comm as the kernel keeps it, cut at 15 bytes
+    private static readonly byte[] LoadCollectionThreadBytes =
+        Encoding.ASCII.GetBytes(LoadCollectionThreadName.Substring(
+            0, Math.Min(15, LoadCollectionThreadName.Length)));
     // the faster cores, resolved once
     private static readonly Lazy<ulong[]> FasterMask = new(() =>
     {
@@ -495,7 +499,8 @@ internal sealed class AndroidGuestPlacement
             if (!IsGameThread(_comm.AsSpan(0, length)))
             {
                 // the rest of the guest off the fastest cores
-                if (_offPrime && !_offPrimeRefused)
+                if (_offPrime && !_offPrimeRefused
+                    && !_comm.AsSpan(0, length).SequenceEqual(LoadCollectionThreadBytes))
                     KeepOffPrime(tid);
                 continue;
             }
