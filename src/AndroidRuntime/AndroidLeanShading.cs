@@ -168,7 +168,7 @@ public static class AndroidLeanShading
                 // Depth is taken half a knot (3.90625 wu) past the texel plus fog Start, and
                 // capped to 0..128 so the factor stops changing beyond VolumetricRange.
                 float absoluteDepth = distance + Knot * 0.5f + fog.Start;
-                transmittance *= MathF.Exp(fog.VolumetricDensity *
+                transmittance *= MathF.Exp(-fog.VolumetricDensity *
                     Math.Clamp(absoluteDepth, 0f, VolumetricRange));
             }
 

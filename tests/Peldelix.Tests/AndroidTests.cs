@@ -8,7 +8,7 @@ namespace Peldelix.Tests;
 
 /// <summary>
 /// The phone runtime's engine-free parts: its runtime options, the installer's checks, the movie
-/// skip policy, the Back key and the tombstone reader, on data the tests write.
+/// skip policy, the Back key, the tombstone reader and the lean fog table, on data the tests write.
 /// </summary>
 public sealed class AndroidTests : IDisposable
 {
@@ -239,5 +239,21 @@ public sealed class AndroidTests : IDisposable
     {
         Assert.Null(AndroidTombstone.Decode([0x0A, 0x50, 0x01]));
         Assert.Null(AndroidTombstone.Decode(Message(Scalar(6, 1)).ToArray()));
+    }
+
+    // ---- the lean fog table ----------------------------------------------------------------------
+
+    [Fact]
+    public void FogTable_volumetric_density_dims_the_far_texels()
+    {
+        var one = Godot.Vector3.One;
+        var fog = new AndroidLeanShading.FogInputs(true, Godot.Vector3.Zero, 0f, 0f, 1f, 2000f, 0f, false,
+            one, one, one, one, one, 1f, 0.01f);
+
+        float[] table = AndroidLeanShading.FogTable(in fog);
+
+        // The far curve passes everything (Beta 0), so only the volumetric factor dims the light.
+        Assert.True(table[0] <= 1f, $"first texel {table[0]}");
+        Assert.True(table[^4] < table[0], $"last texel {table[^4]} against first {table[0]}");
     }
 }
