@@ -70,14 +70,14 @@ public static class Engine_AnimBank
                 GD.PushWarning($"[anim] clip record truncated at {i}");
                 return false;
             }
-            for (uint e = 0; e < eventCount; e++)
+            for (uint e = 0; e < eventCount && reader.Ok; e++)
             {
                 var ev = new AnimEvent { Time = reader.F32() };
                 ev.Name = Lookup(reader.U32(), strings);
                 ev.Param = Lookup(reader.U32(), strings);
                 clip.Events.Add(ev);
             }
-            // Truncation inside the events is only checked once all of them are read.
+            // Truncation inside the events is only reported once the event loop stops.
             if (!reader.Ok)
             {
                 GD.PushWarning($"[anim] clip events truncated at {i}");
@@ -136,7 +136,7 @@ public static class Engine_AnimBank
                 break;
             uint boneCount = reader.U32();
             var bones = new List<AnimTrackBone>((int)Math.Min(boneCount, 1 << 12));
-            for (uint b = 0; b < boneCount; b++)
+            for (uint b = 0; b < boneCount && reader.Ok; b++)
             {
                 uint nameIndex = reader.U32();
                 uint parent = reader.U32();
