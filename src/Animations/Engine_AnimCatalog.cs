@@ -372,6 +372,16 @@ public static class Engine_AnimCatalog
     private static void ScanFiles(List<string> paths)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
+        Dictionary<uint, int> indexByKey;
+        List<AnimClip> clips;
+        lock (Gate)
+        {
+            // A Reset since this scan was queued makes it stale; it then leaves the catalogue alone.
+            if (_bindingTask == null || _bindingTask.Id != Task.CurrentId) return;
+            indexByKey = new Dictionary<uint, int>(IndexByKey);
+            clips = new List<AnimClip>(Clips);
+        }
+        var bindings = new List<ModelAnimationBinding>();
         // Shared across all files so a reference repeated in several levels is indexed once.
         var seen = new HashSet<(uint, int, uint)>();
         int references = 0, parsed = 0, total = 0;
@@ -391,30 +401,35 @@ public static class Engine_AnimCatalog
             // this iteration.
             if (!GdbView.TryParseShared(bytes, out var gdb, out string reason)) continue;
             parsed++;
-            // Bindings is filled here without Gate. Readers wait for _boundTried, which is written
-            // last.
-            references += Engine_AnimGdbScan.Scan(gdb, IndexByKey, Clips, Bindings, seen);
+            // A local list is filled here without Gate and published to Bindings under Gate at the
+            // end. Readers wait for _boundTried, which is written last.
+            references += Engine_AnimGdbScan.Scan(gdb, indexByKey, clips, bindings, seen);
         }
         // The scan borrowed pooled buffers; every record it wanted was
         // decoded out of them during the scan.
         Engine_AnimGdbScan.ReleaseScratch();
-        // _bindingTask is cleared but _boundTried stays false, so BeginBindings may start a new
-        // scan.
-        if (total == 0)
+        lock (Gate)
         {
-            // Nothing could be read; let a later call try again.
-            lock (Gate) _bindingTask = null;
-            return;
+            if (_bindingTask == null || _bindingTask.Id != Task.CurrentId) return;
+            // _bindingTask is cleared but _boundTried stays false, so BeginBindings may start a new
+            // scan.
+            if (total == 0)
+            {
+                // Nothing could be read; let a later call try again.
+                _bindingTask = null;
+                return;
+            }
+            Bindings.AddRange(bindings);
+            foreach (var binding in Bindings)
+            {
+                if (!BindingsByModel.TryGetValue(binding.ModelPathHash, out var list))
+                    BindingsByModel[binding.ModelPathHash] = list = new();
+                list.Add(binding);
+            }
+            // Must stay after the BindingsByModel fill: this volatile write publishes both lists to
+            // lock-free readers.
+            _boundTried = true;
         }
-        foreach (var binding in Bindings)
-        {
-            if (!BindingsByModel.TryGetValue(binding.ModelPathHash, out var list))
-                BindingsByModel[binding.ModelPathHash] = list = new();
-            list.Add(binding);
-        }
-        // Must stay after the BindingsByModel fill: this volatile write publishes both lists to
-        // lock-free readers.
-        _boundTried = true;
         GD.Print($"[anim] scanned {parsed}/{total} gdb file(s) in {sw.ElapsedMilliseconds} ms off-thread");
         GD.Print($"[anim] {Bindings.Count} model binding(s) from {references} reference(s)");
     }
