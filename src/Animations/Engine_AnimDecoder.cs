@@ -128,8 +128,8 @@ public sealed partial class Engine_AnimDecoder
         // block 2 slot 2 (frame 18) blends towards frame 19 and never towards frame 20.
         float maxFrame = (frameCount - 1) - 0.001f;
 
-        if (maxFrame > 0 && frame > maxFrame)
-            frame = maxFrame;
+        if (frame > maxFrame)
+            frame = maxFrame > 0 ? maxFrame : 0;
 
         // Eight frames per block: frame 13.25 gives block 1 and fracFrame 5.25.
         uint blockIndex = (uint)frame >> 3;
