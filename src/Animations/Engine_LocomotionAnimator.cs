@@ -82,6 +82,7 @@ public partial class Engine_LocomotionAnimator : Node3D
         _modelHashes = modelHashes;
         // Clearing the player and _playing makes the next Play build a fresh player and replay
         // even an unchanged state.
+        _player?.QueueFree();
         _player = null;
         _playing = string.Empty;
     }
