@@ -513,6 +513,13 @@ public partial class Engine_GameAssets : Node
             // The FX dictionary must load on EVERY mount or a re-mount to an empty stack
             // serves the previous session's mod catalogue.
             Engine_FxModEffects.Load(overlays);
+            // The save stamp and the resolved report describe the current (empty) stack too.
+            ModSaveStamp.RecordsByMod = GdbPatchCompositor.AddedRecordsByMod(mounted, overlays);
+            if (!ModIndex.WriteReport(ResolvedReportPath, Instance?.GameDirectory ?? string.Empty, overlays,
+                ModIndex.Build(mounted), ModRowOverlays.Apply(mounted, overlays), out string emptyReportError))
+            {
+                GD.PushWarning("[mods] the resolved index could not be written: " + emptyReportError);
+            }
             return;
         }
         // Validation issues are logged only and never stop the mount.
