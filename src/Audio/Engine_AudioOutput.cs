@@ -238,7 +238,7 @@ namespace Peldelix.Audio
                 file.StoreString(manifest);
             }
 
-            var result = GDExtensionManager.Singleton.LoadExtension(ManifestPath);
+            var result = GDExtensionManager.LoadExtension(ManifestPath);
             // AlreadyLoaded counts as success, so loading the same manifest a second time does not
             // fail.
             if (result is GDExtensionManager.LoadStatus.Ok or GDExtensionManager.LoadStatus.AlreadyLoaded)
