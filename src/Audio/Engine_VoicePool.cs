@@ -114,6 +114,7 @@ public partial class Engine_VoicePool : Node
     private partial class VoiceStream : AudioStreamPlayer
     {
         private AudioStreamGeneratorPlayback? _playback;
+        private int _emptyFrames;
         private uint _channels = 1;
 
         // Bytes the generator had no room for yet. These are PCM bytes, not
@@ -140,10 +141,10 @@ public partial class Engine_VoicePool : Node
 
                 // Audible is not just queued PCM: it is queued OR still
                 // buffered in the generator.
-                int capacity = (int)(generator.BufferLength * generator.MixRate);
-                // With 0.25 s at 48000 Hz the capacity is 12000 frames, so fewer than 11999 free
-                // means frames are still buffered.
-                return _playback.GetFramesAvailable() < capacity - 1;
+                int capacity = _emptyFrames;
+                // The capacity is the free space the generator reported while empty, so fewer
+                // free frames than that means frames are still buffered.
+                return _playback.GetFramesAvailable() < capacity;
             }
         }
 
@@ -161,6 +162,7 @@ public partial class Engine_VoicePool : Node
 
             // The playback is fetched after Play, which creates it.
             _playback = GetStreamPlayback() as AudioStreamGeneratorPlayback;
+            _emptyFrames = _playback?.GetFramesAvailable() ?? 0;
         }
 
         private void Append(byte[] pcm, int byteCount)
