@@ -643,7 +643,7 @@ namespace Peldelix.Bnk
                 {
                     BnkEntry data = null;
                     dataEntries?.TryGetValue(normalized + ".dat", out data);
-                    if (TryExpandNested(archive, entry, read, depth, normalized, data, dataRoot, sourceMod))
+                    if (TryExpandNested(archive, entry, read, depth, normalized, data, dataRoot, sourceMod, preferNew))
                         continue;
                 }
                 // Without an explicit preference, mod content replaces earlier copies and base
@@ -655,7 +655,7 @@ namespace Peldelix.Bnk
         public const int MaxNestingDepth = 4;
 
         private bool TryExpandNested(BnkArchive archive, BnkEntry entry, BnkEntryReader read, int depth,
-            string normalized, BnkEntry dataEntry, string dataRoot, string sourceMod = "")
+            string normalized, BnkEntry dataEntry, string dataRoot, string sourceMod = "", bool? preferNew = null)
         {
             BnkArchive nested = null;
             BnkMappedRange map = null;    // zero-copy view of the nested .bnk span
@@ -722,7 +722,7 @@ namespace Peldelix.Bnk
                         files.Add(new BnkFile(normalized, e, Normalize(e.RelativePath), nestedRead, false, sourceMod));
                     return files;
                 });
-                Index(nested, nestedRead, depth + 1, expandNested: true, dataRoot, sourceMod);
+                Index(nested, nestedRead, depth + 1, expandNested: true, dataRoot, sourceMod, preferNew);
             }
             finally { if (map == null) nested.Dispose(); }
             if (map != null)
@@ -733,7 +733,7 @@ namespace Peldelix.Bnk
             }
             // After expansion the .bnk itself is still inserted as a file, so its raw bytes stay
             // reachable beside the expanded entries.
-            Insert(normalized, new BnkFile(archive.ArchivePath, entry, normalized, read, false, sourceMod), preferNew: sourceMod.Length != 0);
+            Insert(normalized, new BnkFile(archive.ArchivePath, entry, normalized, read, false, sourceMod), preferNew: preferNew ?? (sourceMod.Length != 0));
             return true;
         }
 

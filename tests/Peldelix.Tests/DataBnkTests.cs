@@ -35,6 +35,27 @@ public sealed class DataBnkTests : IDisposable
     }
 
     [Fact]
+    public void Mount_AnUpdateBanksNestedFileReplacesTheBaseCopyEvenWhenSmaller()
+    {
+        string game = Path.Combine(_game, "game"), update = Path.Combine(_game, "update");
+        Directory.CreateDirectory(game);
+        Directory.CreateDirectory(update);
+        Assert.True(BnkWriter.WriteFile(Path.Combine(game, "main.bnk"), new[]
+        {
+            Entry("data/inner.bnk", BnkWriter.Write(new[] { Entry("art/b.txt", "the base game's longer text") })),
+        }, out string error), error);
+        Assert.True(BnkWriter.WriteFile(Path.Combine(update, "patch.bnk"), new[]
+        {
+            Entry("data/inner.bnk", BnkWriter.Write(new[] { Entry("art/b.txt", "updated") })),
+        }, out error), error);
+
+        using BnkFileSystem mounted = BnkFileSystem.Mount(game, updateRoot: update);
+
+        Assert.True(mounted.TryGetFile("art/b.txt", out BnkFile nested));
+        Assert.Equal("updated", Encoding.ASCII.GetString(nested.ReadAllBytes()));
+    }
+
+    [Fact]
     public void Mount_LooseFileOnDiskReplacesTheBankCopy()
     {
         Assert.True(BnkWriter.WriteFile(Path.Combine(_game, "main.bnk"), new[] { Entry("data/readme.txt", "bank") }, out string error), error);
