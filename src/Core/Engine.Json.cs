@@ -159,6 +159,16 @@ public static class Engine_Json
             {
                 WriteDictionary(dictionary, contract, depth);
             }
+            else if (
+                value is IEnumerable pairs
+                && (
+                    GenericArgument(contract, typeof(IDictionary<,>), 1)
+                    ?? GenericArgument(contract, typeof(IReadOnlyDictionary<,>), 1)
+                ) != null
+            )
+            {
+                WriteGenericDictionary(pairs, contract, depth);
+            }
             else if (value is IEnumerable sequence)
             {
                 WriteSequence(sequence, contract, depth);
@@ -357,6 +367,28 @@ public static class Engine_Json
             };
             // DictionaryKeyPolicy applies to every key, including string keys.
             return _options.DictionaryKeyPolicy?.ConvertName(name) ?? name;
+        }
+
+        [UnconditionalSuppressMessage(
+            "Trimming",
+            "IL2075",
+            Justification = ReflectedGraph
+        )]
+        private void WriteGenericDictionary(IEnumerable pairs, Type contract, int depth)
+        {
+            // Each item is a boxed KeyValuePair, so its Key and Value are read from its own type.
+            Type entry = GenericArgument(contract, typeof(IDictionary<,>), 1)
+                ?? GenericArgument(contract, typeof(IReadOnlyDictionary<,>), 1)
+                ?? typeof(object);
+
+            _writer.WriteStartObject();
+            foreach (object? pair in pairs)
+            {
+                Type pairType = pair!.GetType();
+                _writer.WritePropertyName(KeyName(pairType.GetProperty("Key")!.GetValue(pair)!));
+                Write(pairType.GetProperty("Value")!.GetValue(pair), entry, depth + 1);
+            }
+            _writer.WriteEndObject();
         }
 
         private void WriteSequence(IEnumerable sequence, Type contract, int depth)
