@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 
 namespace Peldelix.Core;
@@ -14,7 +15,7 @@ public static class Engine_Platform
     public static bool IsAndroid => OperatingSystem.IsAndroid();
 
     /// <summary>True only for Linux/Bionic processes running outside Android's app policy.</summary>
-    public static bool IsLinuxBionic => IsAndroid && !OperatingSystem.IsAndroid();
+    public static bool IsLinuxBionic => RuntimeInformation.RuntimeIdentifier.StartsWith("linux-bionic", StringComparison.Ordinal);
 
     /// <summary>True only for desktop Linux outside Android and outside Bionic.</summary>
     public static bool IsDesktopLinux => OperatingSystem.IsLinux() && !IsAndroid;
