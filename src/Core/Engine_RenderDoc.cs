@@ -97,10 +97,12 @@ namespace Peldelix.Core
                 {
                     NativeLibrary.TryLoad(fromLauncher, out lib);
                 }
-                // The install root is taken as two directories above the library.
+                // The install root is taken as two directories above the library (the library's own
+                // directory on Windows).
                 string libDir = Path.GetDirectoryName(fromLauncher);
                 // InstallRoot is recorded even when the launcher's library could not be loaded.
-                InstallRoot = libDir != null ? Path.GetDirectoryName(libDir) ?? string.Empty : string.Empty;
+                InstallRoot = libDir == null ? string.Empty
+                    : OperatingSystem.IsWindows() ? libDir : Path.GetDirectoryName(libDir) ?? string.Empty;
             }
             if (lib == IntPtr.Zero)
             {
@@ -342,7 +344,7 @@ namespace Peldelix.Core
         /// <summary>
         /// The installed RenderDoc root to use: the configured path if it holds the library, else an
         /// extracted install under the user's data directory (highest directory name first), else the
-        /// parent of a PATH directory that holds renderdoccmd.
+        /// PATH directory that holds renderdoccmd (its parent outside Windows).
         /// </summary>
         private static string? FindInstall(string configured)
         {
@@ -372,8 +374,11 @@ namespace Peldelix.Core
                     if (dir.Length > 0 && File.Exists(Path.Combine(dir, tool)))
                     {
                         // GetFullPath resolves a relative PATH entry before its parent is taken,
-                        // so a bin directory yields the directory above it.
-                        candidates.Add(Path.GetDirectoryName(Path.GetFullPath(dir)) ?? dir);
+                        // so a bin directory yields the directory above it; on Windows the tool's
+                        // own directory is the root.
+                        candidates.Add(OperatingSystem.IsWindows()
+                            ? Path.GetFullPath(dir)
+                            : Path.GetDirectoryName(Path.GetFullPath(dir)) ?? dir);
                     }
                 }
             }
