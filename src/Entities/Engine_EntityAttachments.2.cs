@@ -44,7 +44,7 @@ public sealed partial class Engine_EntityAttachments
                 return false;
 
             // Focal hand-mount fallback: the grip is the author's and always wins.
-            if (r.FocalFallback && parentRig != null && r.Bone >= 0 && !record.Solved
+            if (r.FocalFallback && parentRig != null && r.Bone >= 0 && !r.Solved
                 && parentRig.TryGuestBoneGlobal(record.Parent, r.Bone, out var foc))
             {
                 var chain = parentStated * foc;
@@ -58,7 +58,7 @@ public sealed partial class Engine_EntityAttachments
                         // ComputeFocalMount produced nothing.
                         if (r.Mount.IsEqualApprox(Transform3D.Identity))
                             r.Mount = f * r.Grip.AffineInverse();
-                        record.Solved = true;
+                        r.Solved = true;
                     }
                 }
             }
