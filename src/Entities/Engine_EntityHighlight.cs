@@ -265,8 +265,10 @@ public static class Engine_EntityHighlight
     /// <summary>Drop every halo.</summary>
     public static void Forget()
     {
-        // Only bookkeeping and cutout materials are dropped; shim nodes, slot meta on meshes and
-        // per-slot materials remain.
+        // Shims under live halos are hidden, then bookkeeping and cutout materials are dropped;
+        // shim nodes and per-slot materials remain.
+        foreach (var lit in Lits.Values)
+            if (GodotObject.IsInstanceValid(lit.Node)) Walk(lit.Node, 0);
         Lits.Clear();
         LitNodes.Clear();
         AlphaMaterials.Clear();
