@@ -893,14 +893,21 @@ public sealed class Engine_EntitySkeleton
         var tick = Engine_TickClock.GuestGameTick;
         // A guest tick of zero means the clock has not started. The pose is read and counted but
         // not stored.
-        if (tick == 0u) return;
+        if (tick == 0u)
+        {
+            if (changed) _lastTranslationValid = false;
+            return;
+        }
         var stamp = Engine_TickClock.FrameStamp;
         // Stamps must rise strictly. A frame whose stamp is not newer than the newest held pose is
         // dropped rather than pushed out of order.
         if (double.IsNaN(stamp))
             stamp = _poses.NextHalfTick(tick);
         else if (_poses.Count != 0 && stamp <= _poses.NewestStamp)
+        {
+            if (changed) _lastTranslationValid = false;
             return;
+        }
 
         // An unchanged pose takes a new stamp but shares the newest slot's buffer. Blending then
         // sees two equal poses and no buffer is used up.
