@@ -112,8 +112,12 @@ public sealed class Engine_EntitySkipIndex
         if (e.Walk != _walk)
         {
             e.Walk = _walk;    // first hit this walk counts presence; later passes don't
-            e.Hit = true;
+            e.Hit = false;
             _present++;
+        }
+        if (!e.Hit)
+        {
+            e.Hit = true;
             if (k != Kind.Nothing) OwnedHits++;
         }
     }

@@ -23,4 +23,20 @@ public sealed class EntitiesCorpseTests
         Assert.Equal(0, Engine_CorpsePolicy.SelectEvictionIndex(slots.AsSpan(0, 1), camera));
         Assert.Equal(-1, Engine_CorpsePolicy.SelectEvictionIndex(slots.AsSpan(3, 1), camera));
     }
+
+    [Fact]
+    public void AnEntryParkedInAWalkAndHitLaterInItIsOwnedAndDrawn()
+    {
+        var index = new Engine_EntitySkipIndex();
+        index.BeginWalk();
+        index.Park(0x1000u, 7ul, Engine_EntitySkipIndex.Kind.Still, 42u, "still");
+
+        Assert.True(index.TryHit(0x1000u, 7ul, out var kind));
+        Assert.Equal(Engine_EntitySkipIndex.Kind.Still, kind);
+        Assert.True(index.Owns(0x1000u));
+        Assert.Equal(1, index.OwnedHits);
+        var records = new HashSet<uint>();
+        index.AddDrawn(records, new List<(uint Address, string Key)>());
+        Assert.Equal(new[] { 42u }, records);
+    }
 }
