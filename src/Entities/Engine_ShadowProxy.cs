@@ -332,7 +332,8 @@ public static class Engine_ShadowProxy
         var signature = proxy
             ? $"{mesh!.GetInstanceId()}:{wanted:X}:{body.Skeleton}:{body.Layers:X}:{body.VisibilityRangeEnd:0.#}:{(follows ? 'f' : 'c')}"
             : string.Empty;
-        if (body.HasMeta(StateMeta) && body.GetMeta(StateMeta).AsString() == signature)
+        if (body.HasMeta(StateMeta) && body.GetMeta(StateMeta).AsString() == signature
+            && (signature.Length == 0 || ProxyOf(body) != null))
         {
             // Even when nothing changed, the body's own shadow is switched off again if it was
             // turned back on while a proxy exists.
@@ -435,15 +436,26 @@ public static class Engine_ShadowProxy
                 Active--;
                 if (GodotObject.IsInstanceValid(body) && ProxyOf(body) == live)
                 {
-                    // The current proxy left the tree: drop its bookkeeping.
+                    // The current proxy left the tree: drop its bookkeeping. A child proxy stays
+                    // registered, since it returns with its body.
                     Proxied.Remove(bodyId);
                     Engine_ShadowSkeletons.Forget(body);
-                    Proxies.Remove(body);
+                    if (live.GetParent() != body) Proxies.Remove(body);
                 }
                 else if (!GodotObject.IsInstanceValid(body))
                 {
                     // The source is gone.
                     Proxied.Remove(bodyId);
+                }
+            };
+            proxyInstance.TreeEntered += () =>
+            {
+                Active++;
+                if (GodotObject.IsInstanceValid(body) && ProxyOf(body) == live)
+                {
+                    // A registered proxy is back with its body; the next Sync relinks it.
+                    Proxied.Add(bodyId);
+                    body.RemoveMeta(StateMeta);
                 }
             };
         }
