@@ -204,10 +204,11 @@ public static class Engine_ItemIndex
         // A hash is kept here even when it does not resolve. ModelPath then stays empty, so
         // HasModel reports false and the path fallbacks below run.
         entry.ModelHash = detail.ModelPathHash != 0 ? detail.ModelPathHash : detail.WornModelPathHash;
-        if (entry.ModelHash != 0)
+        foreach (uint hash in new[] { detail.ModelPathHash, detail.WornModelPathHash })
         {
-            string? path = Engine_PropModelIndex.Resolve(entry.ModelHash);
-            if (path != null) { entry.ModelPath = path; return; }
+            if (hash == 0) continue;
+            string? path = Engine_PropModelIndex.Resolve(hash);
+            if (path != null) { entry.ModelHash = hash; entry.ModelPath = path; return; }
         }
 
         // Some records carry the full path but a hash that doesn't key it — try the path form.
