@@ -79,6 +79,7 @@ public static class Engine_FxBank
                     e.SplineRandomStart = se.Spline.UseRandomStartPoint;
                     e.SplineStraight = se.Spline.TreatAsStraightSegments;
                     e.SplineRandomGenerator = se.Spline.RandomGenerator;
+                    e.SplineScaleEmissionByLength = se.Spline.ScaleEmissionRatesBySplineLength;
                     e.AnimationMode = se.AnimationMode;
                     e.NumSplineSegments = se.NumSplineSegments;
                     e.RandomiseAnimMagnitude = se.RandomiseAnimMagnitude;

@@ -240,9 +240,8 @@ public static class Engine_FxBankWriter
                 w.Bool(e.SplineLooped);
                 w.Bool(e.SplineRandomStart);
                 if (splineVersion >= 3) w.Bool(e.SplineStraight);
-                // A shipped frame's value takes precedence over the model's.
-                if (splineVersion >= 4) w.Bool(spline?.Spline.ScaleEmissionRatesBySplineLength
-                    ?? e.SplineScaleEmissionByLength);
+                // The model's value is written, as for spline entities.
+                if (splineVersion >= 4) w.Bool(e.SplineScaleEmissionByLength);
                 w.I32(e.AnimationMode);
                 w.I32(e.NumSplineSegments);
                 w.F32(e.RandomiseAnimMagnitude);
