@@ -58,11 +58,24 @@ public static class Engine_FxPlayer
             };
         }
 
+        double Whole(string key)
+        {
+            if (!values.TryGetValue(key, out object value))
+                return 0d;
+            return value switch
+            {
+                long l => l,
+                double d => d,
+                bool b => b ? 1d : 0d,
+                _ => 0d,
+            };
+        }
+
         foreach (var (key, value) in PeldelixHost.ParseFieldsPlain(fields))
             values[key] = value;
 
         string op = Text("op");
-        double rawId = Number("id", 0f);
+        double rawId = Whole("id");
         uint id = rawId > 0d && rawId <= uint.MaxValue ? (uint)rawId : 0u;
         // Both play and stop need a nonzero id. Only play also needs a name.
         if (id == 0u || (op != "play" && op != "stop"))
@@ -72,13 +85,13 @@ public static class Engine_FxPlayer
         if (op == "play" && name.Length == 0)
             return null;
 
-        float entity = Number("entity", 0f);
+        double entity = Whole("entity");
         // A missing loop field means looping. A missing or negative duration becomes 0, which
         // means no time limit.
         return new Request(
             op, id, name,
             Number("x", 0f), Number("y", 0f), Number("z", 0f),
-            entity > 0f && entity <= uint.MaxValue ? (uint)entity : 0u,
+            entity > 0d && entity <= uint.MaxValue ? (uint)entity : 0u,
             Math.Max(0f, Number("duration", 0f)),
             Number("scale", 1f),
             Number("r", 1f), Number("g", 1f), Number("b", 1f),

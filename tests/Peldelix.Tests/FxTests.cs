@@ -110,6 +110,14 @@ public class FxTests
     }
 
     [Fact]
+    public void PlayRequestsKeepIdsAndEntitiesPastFloatPrecision()
+    {
+        var request = Assert.NotNull(Engine_FxPlayer.ParseRequest("op=stop,id=16777217,entity=16777219"));
+        Assert.Equal(16777217u, request.Id);
+        Assert.Equal(16777219u, request.Entity);
+    }
+
+    [Fact]
     public void RefusesABankWithoutItsMagic()
     {
         var bytes = Bank();
