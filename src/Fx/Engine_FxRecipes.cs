@@ -118,7 +118,11 @@ public static class Engine_FxRecipes
         // Collected first, since entries cannot be removed from _applied while it is enumerated.
         foreach ((FableFx node, _) in _applied)
             if (!GodotObject.IsInstanceValid(node) || !node.IsInsideTree()) _gone.Add(node);
-        foreach (var node in _gone) _applied.Remove(node);
+        foreach (var node in _gone)
+        {
+            if (GodotObject.IsInstanceValid(node)) Revert(node, _applied[node]);
+            _applied.Remove(node);
+        }
         _anchorScratch.Clear();
         _anchorScratch.AddRange(_anchorOf);
         // Anchor slots are released when their node is gone or no longer dressed, so the next
@@ -818,6 +822,9 @@ public static class Engine_FxRecipes
             foreach (HostBridge.GuestEntity entity in entities)
             {
                 if (!named.Contains(entity.RecordHash)) continue;
+                // The first live recipe to claim an entity this frame keeps it.
+                if (_entityAnchors.TryGetValue(entity.Address, out var claimed) && claimed.Seen
+                    && !ReferenceEquals(claimed.Recipe, recipe)) continue;
                 // the same recipe as the last one dressed on this entity, else a new node
                 if (!_entityAnchors.TryGetValue(entity.Address, out Engine_FxRecipes.EntityAnchor? anchor)
                     || !ReferenceEquals(anchor.Recipe, recipe) || !GodotObject.IsInstanceValid(anchor.Node))
