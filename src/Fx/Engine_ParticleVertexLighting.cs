@@ -40,7 +40,7 @@ public static class Engine_ParticleVertexLighting
     // An unshaded code or one already carrying the word comes through unchanged.
     public static string Compose(string code, bool on)
     {
-        if (!on) return code;
+        if (!on || !ShaderType.IsMatch(code)) return code;
         var existing = RenderMode.Match(code);
         if (existing.Success)
         {
