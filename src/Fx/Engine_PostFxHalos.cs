@@ -476,6 +476,10 @@ public partial class Engine_PostFxHalos : Node
 
         float layer = -1f;
         string path = ResolvePath(hash);
+        if (path is null && _hashToPath is null)
+        {
+            return layer; // index not built yet; looked up again next time
+        }
         if (path is not null)
         {
             byte[] data = Engine_GameAssets.Instance?.ReadAllBytes(path);
@@ -505,8 +509,8 @@ public partial class Engine_PostFxHalos : Node
                      "drawing the procedural disc");
         }
 
-        // The hash is cached even when it resolves to -1, so a later lookup of it never reaches
-        // the file system again.
+        // Once the index is built, the hash is cached even when it resolves to -1, so a later
+        // lookup of it never reaches the file system again.
         _layers[hash] = layer;
         return layer;
     }
