@@ -876,6 +876,7 @@ public static class XexBankParser
             {
                 sys.TexList.Add(ent);
                 rec.RandomInitialFrame = (byte)(m.RandomInitialFrame ? 1 : 0);
+                rec.FrameChangeSpeed = m.FrameChangeSpeed;
             }
             else
             {
