@@ -146,9 +146,9 @@ public static class GameChildProcess
             // DOTNET_ GC values are read as hex: gen0size 0x2000000 is 32 MiB and Gen0MaxBudget
             // 0x1000000 is 16 MiB.
             env["DOTNET_gcServer"] = "1";
-            // Invariant culture keeps the heap count in plain ASCII digits whatever the launcher's
+            // Invariant culture keeps the heap count in plain ASCII hex digits whatever the launcher's
             // locale.
-            env["DOTNET_GCHeapCount"] = heaps.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            env["DOTNET_GCHeapCount"] = "0x" + heaps.ToString("X", System.Globalization.CultureInfo.InvariantCulture);
             env["DOTNET_GCNoAffinitize"] = "1";
             if (System.Environment.GetEnvironmentVariable("DOTNET_GCGen0MaxBudget") == null)
                 env["DOTNET_GCGen0MaxBudget"] = "0x1000000";
