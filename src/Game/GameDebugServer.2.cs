@@ -2263,7 +2263,11 @@ public partial class GameDebugServer : Node
                     {
                         return Ok(new Dictionary<string, object?> { ["error"] = "not armed" });
                     }
-                    Directory.CreateDirectory(Path.GetDirectoryName(shotPath));
+                    string? shotDir = Path.GetDirectoryName(shotPath);
+                    if (!string.IsNullOrEmpty(shotDir))
+                    {
+                        Directory.CreateDirectory(shotDir);
+                    }
                     return Ok(new Dictionary<string, object?> { ["path"] = shotPath, ["saved"] = char_image.SavePng(shotPath) == Error.Ok, ["width"] = char_image.GetWidth() });
                 }
                 return Ok(Shot(shotPath));

@@ -341,7 +341,8 @@ public partial class GameDebugServer : Node
         if (!IsInsideTree()) return new() { ["error"] = "no window" };
         var window = GetWindow();
         if (window is null) return new() { ["error"] = "no window" };
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        string? dir = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         // GetImage() is the viewport's texture back in managed memory, which
         // is what SavePng wants.
         var image = window.GetTexture().GetImage();
