@@ -77,6 +77,9 @@ public partial class GameDebugServer : Node
 
     TcpServer _server;
 
+    /// <summary>Bytes received from each client after its last newline, waiting for the rest of the line.</summary>
+    readonly Dictionary<StreamPeerTcp, byte[]> _partialLines = new Dictionary<StreamPeerTcp, byte[]>();
+
     /// <summary>The port actually bound.</summary>
     int _port;
 
@@ -311,6 +314,7 @@ public partial class GameDebugServer : Node
     {
         foreach (StreamPeerTcp c in _clients) c.DisconnectFromHost();
         _clients.Clear();
+        _partialLines.Clear();
         _server?.Stop();
         _server = null;
         // Only our own handshake: a later run may already own the file.
@@ -359,13 +363,28 @@ public partial class GameDebugServer : Node
             if (client.GetStatus() != StreamPeerSocket.Status.Connected)
             {
                 _clients.RemoveAt(i);
+                _partialLines.Remove(client);
                 continue;
             }
             int available = client.GetAvailableBytes();
             if (available <= 0) continue;
             // GetData returns [error, bytes], so index 1 is the payload. One read can hold several
-            // newline-separated requests.
-            string text = System.Text.Encoding.UTF8.GetString(((Godot.Collections.Array)client.GetData(available))[1].AsByteArray());
+            // newline-separated requests, and a trailing partial line waits for the next read.
+            byte[] data = ((Godot.Collections.Array)client.GetData(available))[1].AsByteArray();
+            if (_partialLines.TryGetValue(client, out byte[] held))
+            {
+                byte[] joined = new byte[held.Length + data.Length];
+                held.CopyTo(joined, 0);
+                data.CopyTo(joined, held.Length);
+                data = joined;
+            }
+            int end = System.Array.LastIndexOf(data, (byte)'\n');
+            // A trailing request without its newline is still answered now when it is whole JSON;
+            // only a cut one waits.
+            if (end < data.Length - 1 && !IsWholeJson(data[(end + 1)..])) _partialLines[client] = data[(end + 1)..];
+            else { _partialLines.Remove(client); end = data.Length; }
+            if (end < 0) continue;
+            string text = System.Text.Encoding.UTF8.GetString(data, 0, end);
             foreach (string line in text.Split('\n'))
             {
                 string request = line.Trim();
@@ -375,6 +394,12 @@ public partial class GameDebugServer : Node
                 Respond(client, request);
             }
         }
+    }
+
+    static bool IsWholeJson(byte[] bytes)
+    {
+        try { using var document = System.Text.Json.JsonDocument.Parse(bytes); return true; }
+        catch (System.Text.Json.JsonException) { return false; }
     }
 
     void Respond(StreamPeerTcp client, string request)
