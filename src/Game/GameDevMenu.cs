@@ -38,6 +38,8 @@ public partial class GameDevMenu : CanvasLayer
     {
         // A window freed elsewhere fails IsInstanceValid and is built again.
         if (_window != null && GodotObject.IsInstanceValid(_window)) return;
+        _tabs.Clear();
+        _sinceRefresh.Clear();
         // Size follows the game's visible area, with a floor. 1920x1080 gives 1152x648, while
         // 1280x720 gives 768x432, which is raised to 900x560.
         var screen = (Vector2I)GetViewport().GetVisibleRect().Size;
