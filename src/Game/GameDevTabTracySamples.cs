@@ -155,6 +155,7 @@ public partial class GameDevTabTracySamples : GameDevTab
             // Resetting the sentinel makes the next capture reload its thread list before anything
             // is drawn.
             _shownSamples = ulong.MaxValue;
+            _stale = true;
             return;
         }
         if (status.Samples == 0)
