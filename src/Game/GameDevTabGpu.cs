@@ -43,7 +43,8 @@ public partial class GameDevTabGpu : GameDevTab
                 rows.Add(new[]
                 {
                     p["pass"] as string ?? "?",
-                    $"{p["lastMs"]:0.000}", $"{p["avgMs"]:0.000}", $"{p["peakMs"]:0.000}",
+                    System.FormattableString.Invariant($"{p["lastMs"]:0.000}"), System.FormattableString.Invariant($"{p["avgMs"]:0.000}"),
+                    System.FormattableString.Invariant($"{p["peakMs"]:0.000}"),
                 });
         _passes.Show(rows);
     }

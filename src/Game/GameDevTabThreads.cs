@@ -88,7 +88,7 @@ public partial class GameDevTabThreads : GameDevTab
                     ? Math.Max(0, (cpu - prev) / dt * 100.0) : 0;
                 _lastCpu[t.Id] = cpu;
                 totalPct += pct;
-                rows.Add([ThreadName(t.Id), t.Id.ToString(), $"{pct:0.0}", $"{cpu:0.0}", state]);
+                rows.Add([ThreadName(t.Id), t.Id.ToString(), FormattableString.Invariant($"{pct:0.0}"), FormattableString.Invariant($"{cpu:0.0}"), state]);
             }
             // The total is in units of one core, so it can pass 100 % on a multi-core host;
             // 1048576 bytes make one MB here.

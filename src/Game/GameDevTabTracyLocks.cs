@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Godot;
 using Peldelix.Host;
 
@@ -116,7 +117,7 @@ public partial class GameDevTabTracyLocks : GameDevTab
 				info.Threads.ToString(),
 				info.Acquired.ToString(),
 				info.Contended.ToString(),
-				(info.Contended * 100.0 / Math.Max(1UL, info.Acquired)).ToString("0.0"),
+				(info.Contended * 100.0 / Math.Max(1UL, info.Acquired)).ToString("0.0", CultureInfo.InvariantCulture),
 				Ms(info.WaitTotal), Ms(info.WaitMax), Ms(info.HoldTotal), Ms(info.HoldMax),
 			});
 		}
@@ -131,8 +132,8 @@ public partial class GameDevTabTracyLocks : GameDevTab
 				pool.Name,
 				pool.Allocations.ToString(),
 				pool.Live.ToString(),
-				(pool.Bytes / 1048576.0).ToString("0.0"),
-				(pool.Peak / 1048576.0).ToString("0.0"),
+				(pool.Bytes / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture),
+				(pool.Peak / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture),
 			});
 		}
 		_pools.Show(pools);
@@ -161,7 +162,7 @@ public partial class GameDevTabTracyLocks : GameDevTab
 			{
 				(i + 1).ToString(),
 				$"0x{allocations[i].Id:X}",
-				(allocations[i].Size / 1024.0).ToString("0.0"),
+				(allocations[i].Size / 1024.0).ToString("0.0", CultureInfo.InvariantCulture),
 				GameDevTracyTimeline.FormatNs(allocations[i].Time - status.FirstNs),
 			});
 		}
@@ -171,5 +172,5 @@ public partial class GameDevTabTracyLocks : GameDevTab
 	/// <summary>
 	/// For example, 1,500,000 ns reads as "1.500".
 	/// </summary>
-	private static string Ms(long ns) => (ns / 1e6).ToString("0.000");
+	private static string Ms(long ns) => (ns / 1e6).ToString("0.000", CultureInfo.InvariantCulture);
 }

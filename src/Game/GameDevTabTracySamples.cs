@@ -222,9 +222,9 @@ public partial class GameDevTabTracySamples : GameDevTab
             {
                 label,
                 symbol.Exclusive.ToString(),
-                $"{symbol.Exclusive / total * 100:0.00}",
+                System.FormattableString.Invariant($"{symbol.Exclusive / total * 100:0.00}"),
                 symbol.Inclusive.ToString(),
-                $"{symbol.Inclusive / total * 100:0.00}",
+                System.FormattableString.Invariant($"{symbol.Inclusive / total * 100:0.00}"),
                 symbol.File.Length != 0 ? $"{System.IO.Path.GetFileName(symbol.File)}:{symbol.Line}" : string.Empty,
             });
         }

@@ -140,7 +140,7 @@ public partial class GameDevTabTracyZones : GameDevTab
 				stat.Count.ToString(), Ms(stat.Total),
 				Ms((double)stat.Total / Math.Max(1UL, stat.Count)),
 				Ms(stat.Median), Ms(stat.P95), Ms(stat.Max), Ms(stat.SelfTotal),
-				$"{(double)stat.Total / span * 100:0.0}"]);
+				FormattableString.Invariant($"{(double)stat.Total / span * 100:0.0}")]);
 		}
 		_summary.Text = $"{rows.Count} zones over {GameDevTracyTimeline.FormatNs(span)}, {_scope.Describe()}" +
 			(status.Capture == HostTracy.CaptureState.Stopped ? "" : "   ·   live, updating each second") +
@@ -184,5 +184,5 @@ public partial class GameDevTabTracyZones : GameDevTab
 	/// <summary>
 	/// Nanoseconds to milliseconds at three places, e.g. 1,234,567 ns gives "1.235".
 	/// </summary>
-	private static string Ms(double ns) => (ns / 1e6).ToString("0.000");
+	private static string Ms(double ns) => (ns / 1e6).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -108,10 +108,10 @@ public partial class GameDevTabMonitors : GameDevTab
         // This repeats the tests in ScaleValue so that the unit suffix always matches the scaling
         // applied.
         if (name.StartsWith("Time", StringComparison.Ordinal) && name != "TimeFps")
-            return $"{scaled:0.00} ms";
+            return FormattableString.Invariant($"{scaled:0.00} ms");
         if (name.Contains("Mem", StringComparison.Ordinal))
-            return $"{scaled:0.0} MB";
-        return $"{scaled:0.##}";
+            return FormattableString.Invariant($"{scaled:0.0} MB");
+        return FormattableString.Invariant($"{scaled:0.##}");
     }
 }
 
@@ -301,10 +301,10 @@ public partial class GameDevTabPhases : GameDevTab
             rows.Add(
             [
                 name,
-                $"{stats["lastMs"]:0.00}",
-                $"{stats["avgMs"]:0.00}",
-                $"{stats["peakMs"]:0.00}",
-                $"{stats["allocKB"]:0.0}",
+                FormattableString.Invariant($"{stats["lastMs"]:0.00}"),
+                FormattableString.Invariant($"{stats["avgMs"]:0.00}"),
+                FormattableString.Invariant($"{stats["peakMs"]:0.00}"),
+                FormattableString.Invariant($"{stats["allocKB"]:0.0}"),
             ]);
         }
         _table.Show(rows);

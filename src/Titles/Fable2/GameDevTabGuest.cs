@@ -114,7 +114,7 @@ public partial class GameDevTabGuest : GameDevTab
             // as the filter changes.
             _lastCounters[key] = value;
             // An empty filter shows every counter. Matching ignores case.
-            if (filter.Length == 0 || key.Contains(filter, StringComparison.OrdinalIgnoreCase)) rows.Add([key, value.ToString(), $"{perSec:0.0}"]);
+            if (filter.Length == 0 || key.Contains(filter, StringComparison.OrdinalIgnoreCase)) rows.Add([key, value.ToString(), FormattableString.Invariant($"{perSec:0.0}")]);
         }
         _counters.Show(rows);
     }
