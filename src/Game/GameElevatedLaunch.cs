@@ -2,6 +2,7 @@ using System.Collections;
 using System.Diagnostics;
 using System.Runtime;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using Godot;
@@ -30,6 +31,9 @@ public static class GameElevatedLaunch
 
     /// <summary>The shared request file the relay reads, or null on an ordinary run.</summary>
     private static readonly string? RelayFile = FindRelayFile();
+
+    /// <summary>The digest of the request the launcher wrote, or null on an ordinary run.</summary>
+    private static readonly string? RelayDigest = FindRelayDigest();
 
     /// <summary>
     /// Called only from TrimProcessWorkingSet, and only on Windows.
@@ -63,6 +67,18 @@ public static class GameElevatedLaunch
         // The switch must be followed by the request path. A trailing switch with no value gives
         // null, so the process runs as an ordinary copy, not as a relay.
         return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+    }
+
+    private static string? FindRelayDigest()
+    {
+        string[] args = OS.GetCmdlineUserArgs();
+        int i = Array.IndexOf(args, RelayArgument);
+        return i >= 0 && i + 2 < args.Length ? args[i + 2] : null;
+    }
+
+    private static string Digest(string text)
+    {
+        return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
     }
 
     /// <summary>Whether this process is already running elevated.</summary>
@@ -103,7 +119,8 @@ public static class GameElevatedLaunch
         try
         {
             // The file must exist before the relay starts, because the relay reads it at once.
-            File.WriteAllText(requestFile, JsonSerializer.Serialize(request));
+            string json = JsonSerializer.Serialize(request);
+            File.WriteAllText(requestFile, json);
             var info = new ProcessStartInfo(executable)
             {
                 UseShellExecute = true,
@@ -122,6 +139,7 @@ public static class GameElevatedLaunch
             info.ArgumentList.Add("--");
             info.ArgumentList.Add(RelayArgument);
             info.ArgumentList.Add(requestFile);
+            info.ArgumentList.Add(Digest(json));
             // With shell execute, Start can return null instead of throwing.
             var process = Process.Start(info);
             if (process == null)
@@ -160,6 +178,8 @@ public static class GameElevatedLaunch
         {
             // This is only valid in the relay copy; RelayFile is null in every other run.
             string text = File.ReadAllText(RelayFile!);
+            if (RelayDigest == null || !string.Equals(Digest(text), RelayDigest, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("the request does not match the one the launcher sent.");
             request = JsonSerializer.Deserialize<Request>(text);
         }
         catch (Exception ex)
