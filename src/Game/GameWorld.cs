@@ -2428,6 +2428,7 @@ public partial class GameWorld : Node3D
         Engine_LevelCaches.ReleaseRegion();
         Callable.From(() => CompactImmediateOnTeardown()).CallDeferred();
         SetWorldBuildHeld(false);
+        _builtRegion?.QueueFree();
         _builtRegion = null;
     }
 
