@@ -99,10 +99,9 @@ public partial class Engine_BnkGdbLoader : Godot.ResourceFormatLoader
         }
         else
         {
-            // res:// project files read straight from disk.
+            // res:// project files read through the engine's file access.
             innerPath = path;
-            string global = ProjectSettings.GlobalizePath(path);
-            try { data = File.Exists(global) ? File.ReadAllBytes(global) : null; }
+            try { data = Godot.FileAccess.FileExists(path) ? Godot.FileAccess.GetFileAsBytes(path) : null; }
             catch (Exception ex)
             {
                 GD.PushWarning($"[gdb_loader] Failed to read {path}: {ex.Message}");
