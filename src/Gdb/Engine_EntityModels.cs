@@ -53,6 +53,7 @@ public static class Engine_EntityModels
         for (int depth = 0; depth < 64 && cursor.Valid; depth++)
         {
             uint parent = 0;
+            var fieldsForRecord = new List<uint>();
             foreach (var field in cursor.View.RawFields(cursor.Record))
             {
                 // Parent-record reference.
@@ -61,7 +62,8 @@ public static class Engine_EntityModels
                     parent = field.RawValue;
                     continue;
                 }
-                if (!visited.Add(field.Hash)) continue;
+                if (visited.Contains(field.Hash)) continue;
+                fieldsForRecord.Add(field.Hash);
 
                 // A scalar in a Dae record can be a model path.
                 if (IsValueType(field.Type) && IsModelPathField(field.Hash)) Add(models, field.RawValue);
@@ -73,6 +75,7 @@ public static class Engine_EntityModels
                     && multi.TryLookup(field.RawValue, out var linked))
                     roots.Add(linked);
             }
+            foreach (uint hash in fieldsForRecord) visited.Add(hash);
             // The chain ends at a missing parent, the sentinel, a parent already walked, or a
             // parent that does not resolve.
             if (parent == 0 || parent == GdbDatabase.FnvOffsetBasis

@@ -190,6 +190,25 @@ public class CharactersTests
     }
 
     [Fact]
+    public void EveryModelPathOfAnEntityRecordIsListedAndItsParentsSameFieldIsShadowed()
+    {
+        uint troll = Engine_GameHash.Fnv1("CREATURE_TROLL"), parent = Engine_GameHash.Fnv1("CREATURE_BASE");
+        uint body = Engine_GameHash.Fnv1("art/troll_body.mdl"), head = Engine_GameHash.Fnv1("art/troll_head.mdl");
+        var db = new GdbPatchDatabase();
+        var entry = new GdbPatchEntry(troll);
+        entry.Properties.Add(new GdbPatchProperty(1600329685u, GdbFieldType.Reference, parent));
+        entry.Properties.Add(new GdbPatchProperty(Engine_EntityModels.Model, GdbFieldType.String, body));
+        entry.Properties.Add(new GdbPatchProperty(Engine_EntityModels.Model, GdbFieldType.String, head));
+        var parentEntry = new GdbPatchEntry(parent);
+        parentEntry.Properties.Add(new GdbPatchProperty(Engine_EntityModels.Model, GdbFieldType.String, Engine_GameHash.Fnv1("art/base.mdl")));
+        db.Entries.Add(entry);
+        db.Entries.Add(parentEntry);
+        GdbMulti multi = GdbMulti.Build(new[] { GdbWriter.Serialize(db) });
+
+        Assert.Equal(new[] { body, head }, Engine_EntityModels.ForEntity(multi, troll));
+    }
+
+    [Fact]
     public void DisarticulatedBonesFallInTheEntitysModelSpace()
     {
         var world = new Godot.Transform3D(Godot.Basis.Identity, new Godot.Vector3(10f, 0f, 0f));
