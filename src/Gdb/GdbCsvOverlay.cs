@@ -621,7 +621,8 @@ namespace Peldelix.Gdb
 
                         // A hit through the database's own parent chain is Inherited even on the
                         // first step.
-                        if (_database.TryFindInherited(owner, propertyHash, -1, out _, out _, out type)) return Where.Inherited;
+                        // It is searched only when this file has not re-parented the entry.
+                        if (parent == 0 && _database.TryFindInherited(owner, propertyHash, -1, out _, out _, out type)) return Where.Inherited;
 
                         // The database's parent link is followed only when this file has not set
                         // one, so a re-parented entry is walked through its new parent.

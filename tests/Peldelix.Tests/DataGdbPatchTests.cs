@@ -77,4 +77,27 @@ public class DataGdbPatchTests
         Assert.True(modded.TryFindInherited(longsword, Damage, -1, out _, out uint damage, out _));
         Assert.Equal(10u, damage);
     }
+
+    [Fact]
+    public void CsvOverlay_ReparentedEntryTakesItsTypeFromTheNewParent()
+    {
+        uint wand = Engine_GameHash.Fnv1("Wand"), longsword = Engine_GameHash.Fnv1("Longsword");
+        var database = new GdbPatchDatabase();
+        var sword = new GdbPatchEntry(Sword);
+        sword.Properties.Add(new GdbPatchProperty(Damage, GdbFieldType.Int, 10));
+        var wandEntry = new GdbPatchEntry(wand);
+        wandEntry.Properties.Add(new GdbPatchProperty(Damage, GdbFieldType.Float, BitConverter.SingleToUInt32Bits(1.5f)));
+        var longswordEntry = new GdbPatchEntry(longsword);
+        longswordEntry.Properties.Add(new GdbPatchProperty(0x5F6317D5, (GdbFieldType)6, Sword));
+        database.Entries.AddRange([sword, wandEntry, longswordEntry]);
+        foreach (string name in new[] { "Sword", "Wand", "Longsword", "Damage" })
+            database.Names[Engine_GameHash.Fnv1(name)] = name;
+        GdbMulti shipped = GdbMulti.Build(new[] { GdbWriter.Serialize(database) });
+
+        GdbCsvResult csv = GdbCsvOverlay.Parse("Longsword,parent,Wand\nLongsword,Damage,2.5\n", shipped);
+
+        Assert.Empty(csv.Errors);
+        GdbPatchProperty written = csv.Database.Entries.Single(e => e.Id == longsword).Properties.Single(p => p.NameHash == Damage);
+        Assert.Equal((GdbFieldType.Float, 2.5f), (written.Type, BitConverter.UInt32BitsToSingle(written.Value)));
+    }
 }
