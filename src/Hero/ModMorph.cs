@@ -28,6 +28,6 @@ public sealed record ModMorph(string Mod, string Name, string Label, float Defau
 
     public float Value(int index)
     {
-        return Clamp(Minimum + Math.Clamp(index, 0, Steps - 1) * Step);
+        return Clamp(Step > 0.0f ? Minimum + Math.Clamp(index, 0, Steps - 1) * Step : (index >= 1 ? Maximum : Minimum));
     }
 }
