@@ -624,7 +624,7 @@ namespace Peldelix.Host
 
         public static ExpressionMeter GetExpressionMeter()
         {
-            // This has no ABI check. A missing export is caught instead. The float array is reused
+            // This has no ABI check. A missing export or library is caught instead. The float array is reused
             // across calls, and fewer than 11 values yield default.
             float[] values = _expressionMeterValues ??= new float[11];
             uint count;
@@ -633,6 +633,7 @@ namespace Peldelix.Host
                 count = PeldelixHostGetExpressionMeter(values, (uint)values.Length);
             }
             catch (EntryPointNotFoundException) { return default; }
+            catch (DllNotFoundException) { return default; }
             if (count < 11)
                 return default;
             // The native side packs flags and counts as floats: nonzero means true, and integers
