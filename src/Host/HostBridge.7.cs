@@ -457,17 +457,23 @@ namespace Peldelix.Host {
             }
         }
 
-        public static uint GetClassicParticles(float[] values) =>
-            TryGetAbiVersion() is null || !IsGuestUp ? 0
-                : PeldelixHostGetClassicParticles(values, (uint)values.Length);
+        public static uint GetClassicParticles(float[] values) {
+            if (TryGetAbiVersion() is null || !IsGuestUp) return 0;
+            try { return PeldelixHostGetClassicParticles(values, (uint)values.Length); }
+            catch (EntryPointNotFoundException) { return 0; }
+        }
 
-        public static uint GetClassicMists(float[] values) =>
-            TryGetAbiVersion() is null || !IsGuestUp ? 0
-                : PeldelixHostGetClassicMists(values, (uint)values.Length);
+        public static uint GetClassicMists(float[] values) {
+            if (TryGetAbiVersion() is null || !IsGuestUp) return 0;
+            try { return PeldelixHostGetClassicMists(values, (uint)values.Length); }
+            catch (EntryPointNotFoundException) { return 0; }
+        }
 
-        public static uint GetClassicLights(float[] values) =>
-            TryGetAbiVersion() is null || !IsGuestUp ? 0
-                : PeldelixHostGetClassicLights(values, (uint)values.Length);
+        public static uint GetClassicLights(float[] values) {
+            if (TryGetAbiVersion() is null || !IsGuestUp) return 0;
+            try { return PeldelixHostGetClassicLights(values, (uint)values.Length); }
+            catch (EntryPointNotFoundException) { return 0; }
+        }
 
         /// <summary>The scene light profiles; 0 when the host lacks the export, never an exception.</summary>
         public static uint GetClassicSceneLights(float[] values) {
@@ -479,9 +485,11 @@ namespace Peldelix.Host {
             }
         }
 
-        public static uint GetClassicFrame(float[] values) =>
-            TryGetAbiVersion() is null || !IsGuestUp ? 0
-                : PeldelixHostGetClassicFrame(values, (uint)values.Length);
+        public static uint GetClassicFrame(float[] values) {
+            if (TryGetAbiVersion() is null || !IsGuestUp) return 0;
+            try { return PeldelixHostGetClassicFrame(values, (uint)values.Length); }
+            catch (EntryPointNotFoundException) { return 0; }
+        }
 
         public static uint GetClassicTheme(float[] values) {
             if (_classicThemeMissing || TryGetAbiVersion() is null || !IsGuestUp) return 0;
