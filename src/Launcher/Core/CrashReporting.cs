@@ -45,6 +45,7 @@ public static class CrashReporting
         {
             var line = $"[crash] unobserved task exception: {args.Exception}";
             GD.PushError(line);
+            GD.PrintErr(line);
             args.SetObserved();
         };
     }
