@@ -135,6 +135,21 @@ public sealed class LauncherCoreTests : IDisposable
     }
 
     [Fact]
+    public void Ini_keeps_headerless_keys_headerless_when_a_section_was_read_first()
+    {
+        string path = Path.Combine(_root, "config.ini");
+        File.WriteAllText(path, "[Game]\nGamePath=games/\n");
+        Ini.Load(path);
+
+        Ini.SetString("Language", "fr", string.Empty);
+        Ini.Save();
+        Ini.Load(path);
+
+        Assert.Equal("fr", Ini.GetString("Language", string.Empty, string.Empty));
+        Assert.Equal(string.Empty, Ini.GetString("Language", string.Empty, "Game"));
+    }
+
+    [Fact]
     public void Patches_are_read_from_the_source_and_become_launch_arguments()
     {
         const string source = """

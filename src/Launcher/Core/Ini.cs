@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace Peldelix.Launcher.Core;
@@ -200,7 +201,8 @@ public static class Ini
         }
 
         var builder = new StringBuilder();
-        foreach (var (sectionName, values) in Sections)
+        // The headerless "" section goes first so its keys stay headerless on reload.
+        foreach (var (sectionName, values) in Sections.OrderBy(s => s.Key.Length > 0))
         {
             if (sectionName.Length > 0)
             {
