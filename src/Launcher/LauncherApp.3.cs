@@ -84,9 +84,9 @@ public partial class LauncherApp : Control
 
     private void OnUninstallTitle(Engine_Title title)
     {
-        // When nothing was removed, a fixed message naming the title is logged instead of a
-        // summary.
-        Log(Installer.UninstallManagedFiles(title, out var summary)
+        // When nothing was removed and nothing failed, a fixed message naming the title is logged
+        // instead of a summary.
+        Log(Installer.UninstallManagedFiles(title, out var summary) || summary.Length != 0
             ? summary
             : "No " + title.Name + " launcher-managed files to uninstall.");
         RefreshState();

@@ -38,10 +38,12 @@ public static class Installer
             // result stays false.
             if (probe.Length > WindowsMaxPath)
             {
-                // Creating and then finding a folder past 260 characters without the \\?\ prefix
-                // shows that long paths work here.
+                // The runtime adds the \\?\ prefix itself, so creating the folder alone proves
+                // nothing. The machine's long-path setting must also be on.
                 Directory.CreateDirectory(probe);
-                value = Directory.Exists(probe);
+                value = Directory.Exists(probe)
+                    && Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\FileSystem", "LongPathsEnabled", 0) is int enabled
+                    && enabled != 0;
             }
         }
         catch (Exception)
@@ -537,9 +539,9 @@ public static class Installer
 
         // Caches are cleared even when nothing was removed.
         InvalidateReinstallStepStatus();
-        // The log is empty when nothing was removed. Success means at least one folder went, even
-        // if others failed.
-        log = any ? lines.ToString().TrimEnd() + $"\n{title.Name} install removed successfully." : string.Empty;
+        // When nothing was removed the log holds only the failures, if any. Success means at least
+        // one folder went, even if others failed.
+        log = any ? lines.ToString().TrimEnd() + $"\n{title.Name} install removed successfully." : lines.ToString().TrimEnd();
         return any;
     }
 
