@@ -176,6 +176,22 @@ public sealed class LauncherCoreTests : IDisposable
         Assert.Equal("110", Ini.GetString("fov_percent", string.Empty, "Patches"));
     }
 
+    [Fact]
+    public void An_int_patch_is_saved_with_its_type()
+    {
+        string path = Path.Combine(_root, "config.ini");
+        Ini.LoadFromText(string.Empty, path);
+        var patches = new Patches();
+        patches.Init("""REXCVAR_DEFINE_INT32(fov_percent, 100, "Patches", "Field of view");""");
+
+        patches.GetPatchLaunchArguments();
+        Ini.Save();
+        Ini.Load(path);
+
+        // Without it the saved value reloads as a bool patch.
+        Assert.Equal("int", Ini.GetString("fov_percent_type", "bool", "PatchTypes"));
+    }
+
     // ---- news --------------------------------------------------------------------------------------
 
     [Fact]

@@ -132,6 +132,7 @@ public sealed class Patches
             // Patches of any other type produce no argument but still have their description
             // saved.
             Ini.SetString(patch.Name + "_desc", patch.Description, "PatchDescriptions");
+            Ini.SetString(patch.Name + "_type", patch.Type, "PatchTypes");
         }
 
         return args;
