@@ -108,6 +108,21 @@ public sealed class LauncherCoreTests : IDisposable
         Assert.Contains("different pressing", error);
     }
 
+    [Fact]
+    public void A_title_update_keeps_its_source_version_when_execution_info_follows_the_delta()
+    {
+        // Execution info keyed after the delta descriptor, as the table is sorted by key.
+        byte[] head = XexHead(0, UsaEuropeMediaId, 282, patchedFrom: 26);
+        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(20), 3);
+        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(40), 0x00040006);
+        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(44), 0x80);
+        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(0x84), 282);
+
+        XexIdentity patch = Identity(head);
+        Assert.Equal(282u, patch.Version);
+        Assert.Equal(26u, patch.SourceVersion);
+    }
+
     // ---- the launcher's INI and the patches window ------------------------------------------------
 
     [Fact]

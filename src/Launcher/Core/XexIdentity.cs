@@ -129,9 +129,12 @@ public sealed class XexIdentity
 					return false;
 				}
 				identity.Version = ReadUInt32BE(image, (int)value + 4);
-				// Non-patches get a source version equal to their version. A delta descriptor
-				// later in the table overwrites both.
-				identity.SourceVersion = identity.Version;
+				// Non-patches get a source version equal to their version. A delta descriptor,
+				// earlier or later in the table, sets the source version of a patch.
+				if (!isPatch)
+				{
+					identity.SourceVersion = identity.Version;
+				}
 				identity.TitleId = ReadUInt32BE(image, (int)value + 12);
 				hasExecutionInfo = true;
 			}
