@@ -93,13 +93,34 @@ public static class EditorWorkspace
             if (wantsExe != isExe)
                 continue;
 
-            // Among the matches, the name that sorts last by ordinal comparison wins. This keeps
+            // The Windows package also ships a console wrapper beside the editor itself.
+            if (name.Contains("_console", StringComparison.OrdinalIgnoreCase))
+                continue;
+
+            // Among the matches, the highest version wins, with ordinal name order breaking ties. This keeps
             // the choice independent of directory enumeration order.
-            if (best == null || string.CompareOrdinal(name, Path.GetFileName(best)) > 0)
+            if (best == null || PrefersOver(name, Path.GetFileName(best)))
                 best = path;
         }
 
         return best;
+    }
+
+    private static bool PrefersOver(string name, string other)
+    {
+        string a = VersionOf(name);
+        string b = VersionOf(other);
+        bool aMeetsB = MeetsFloor(a, b);
+        if (aMeetsB != MeetsFloor(b, a))
+            return aMeetsB;
+        return string.CompareOrdinal(name, other) > 0;
+    }
+
+    private static string VersionOf(string name)
+    {
+        string rest = name.Substring("Godot_v".Length);
+        int end = rest.IndexOf('_');
+        return end < 0 ? rest : rest.Substring(0, end);
     }
 
     public static string? FindDotnet()
