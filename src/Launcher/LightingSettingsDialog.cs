@@ -205,7 +205,7 @@ public partial class LightingSettingsDialog : Control
         Control shadowRangeRow = BuildSliderSpinRow(
             "Shadow Range (metres)",
             "Maximum distance from the camera in metres beyond which placed light shadows fade and cull (Performance: 10m, Balanced: 30m, Quality: 70m).",
-            2, 100, 5,
+            10, 100, 5,
             currentValue: shadowRangeVal,
             out _shadowRangeSlider, out _shadowRangeSpin,
             onCommit: (val) =>
