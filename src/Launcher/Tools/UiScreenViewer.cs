@@ -81,6 +81,10 @@ public partial class UiScreenViewer : Engine_UiPresentationHost
 
     private Engine_UiScreenStand? _stand;
 
+    // False while the current screen has no book, so the last stood book is neither ticked nor
+    // allowed to hide the flat tree.
+    private bool _stood;
+
     /// <summary>
     /// Stands the book for a screen when book mode is on and the screen has a template; otherwise
     /// hides any book and shows the flat tree the build made.
@@ -105,6 +109,7 @@ public partial class UiScreenViewer : Engine_UiPresentationHost
             {
                 mirror.Visible = true;
             }
+            _stood = false;
             _bookLine = _book
                 ? "book: this presentation has no screen template — the file's layout is shown"
                 : "file layout (B: book)";
@@ -112,6 +117,7 @@ public partial class UiScreenViewer : Engine_UiPresentationHost
         }
 
         _stand.Stand(template.ScreenId);
+        _stood = true;
         _bookLine = $"book: screen {template.ScreenId} '{template.Name}'";
     }
 
@@ -121,7 +127,7 @@ public partial class UiScreenViewer : Engine_UiPresentationHost
 
         // A ScreenId of uint.MaxValue means no book screen is stood, so there is nothing to tick
         // or report.
-        if (!_book || _stand == null || _stand.ScreenId == uint.MaxValue)
+        if (!_book || _stand == null || !_stood || _stand.ScreenId == uint.MaxValue)
         {
             return;
         }
