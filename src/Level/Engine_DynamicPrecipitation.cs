@@ -24,6 +24,7 @@ public partial class Engine_DynamicPrecipitation : Node3D
 	private MeshInstance3D _rain;
 	private MeshInstance3D _snow;
 	private Vector3 _wind;
+	private bool _windSent;
 	private double _windX;
 	private double _windZ;
 	private double _snowWindX;
@@ -283,10 +284,11 @@ public partial class Engine_DynamicPrecipitation : Node3D
 		// Wind speed ends up between 0 and 8.
 		var speed = Math.Clamp(windSpeed, 0f, 4f) * 2f;
 		var wind = new Vector3(windDir.X * speed, 0, windDir.Y * speed);
-		bool windChanged = !wind.IsEqualApprox(_wind);
+		bool windChanged = !_windSent || !wind.IsEqualApprox(_wind);
 		// _brightness starts at -1, so the first call sends any brightness above -0.99.
 		bool brightnessChanged = MathF.Abs(brightness - _brightness) > 0.01f;
 		_wind = wind;
+		_windSent = true;
 		_brightness = brightness;
 
 		foreach (var layer in new[] { _rain, _snow })
