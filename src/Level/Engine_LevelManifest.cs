@@ -155,11 +155,6 @@ public static class Engine_LevelManifest
     public static string TryRead(LevelEntry level, Func<string, byte[]> read, out string manifestPath)
     {
         manifestPath = string.Empty;
-        if (level.Scenario.Length == 0)
-        {
-            return null;
-        }
-
         if (!TryResolve(level, read, out _, out var path, out _))
         {
             return null;
