@@ -105,7 +105,7 @@ public static class Engine_MistFile
         {
             (uint offset, uint length) = extents[i];
 
-            if (offset + length > bytes.Length)
+            if ((ulong)offset + length > (ulong)bytes.Length)
             {
                 error = $"record {i} extent [{offset}..{offset + length}) past end of file";
                 return false;
