@@ -153,10 +153,11 @@ public static class Engine_PropModelIndex
             if (_lowerPathCache is not null && _lowerPathCache.TryGetValue(lower, out var hit))
                 return hit;
         }
-        // Resolve takes the lock itself through Build, so it runs between the two locked sections.
-        var resolved = Resolve(PathHash(path), Array.Empty<string>());
+        string? resolved;
         lock (IndexLock)
         {
+            // The lock is re-entrant, so Resolve can take it again.
+            resolved = Resolve(PathHash(path), Array.Empty<string>());
             BuildLocked();
             _lowerPathCache ??= [];
             // Null results are cached too, so a miss is not retried until a registration or
@@ -293,10 +294,13 @@ public static class Engine_PropModelIndex
     public static string? Resolve(uint pathHash, IReadOnlyList<string>? preferredArchives = null)
     {
         if (pathHash == 0 || pathHash == NullHash) return null;
-        Build();
-        if (_byPathHash is null || !_byPathHash.TryGetValue(pathHash, out var candidates)
-            || candidates.Count == 0) return null;
-        return Choose(candidates, preferredArchives ?? Array.Empty<string>());
+        lock (IndexLock)
+        {
+            BuildLocked();
+            if (_byPathHash is null || !_byPathHash.TryGetValue(pathHash, out var candidates)
+                || candidates.Count == 0) return null;
+            return Choose(candidates, preferredArchives ?? Array.Empty<string>());
+        }
     }
 
     private static string Choose(List<PropModelAsset> candidates, IReadOnlyList<string> preferredArchives)
