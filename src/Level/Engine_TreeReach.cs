@@ -136,7 +136,7 @@ namespace Peldelix.Level
 
 			if (band[1] > 0f)
 			{
-				float fadeStart = Mathf.Max(stated[2] - band[3], 0f);
+				float fadeStart = Mathf.Max(band[0] - stated[0], 0f);
 				// Multiplying band[0] and dividing band[1] by the same scale scales band[0] +
 				// 1/band[1] by that scale.
 				band[0] = band[0] * scale;
