@@ -448,11 +448,14 @@ namespace Peldelix.Level
                 overlayEmpties.Add(result.LevelGdbTuSubPath);
             }
 
-            // The globals overlay has no empty branch, so an empty globals patch adds nothing to
-            // either list.
+            // An empty globals patch is likewise passed as an empty overlay path.
             if (result.GlobalsGdbPatch.Entries.Count > 0)
             {
                 overlayBytes.Add(("globals/globals.gdb.tu", GdbWriter.Serialize(result.GlobalsGdbPatch)));
+            }
+            else
+            {
+                overlayEmpties.Add("globals/globals.gdb.tu");
             }
 
             if (!result.SavePatch.IsEmpty && !string.IsNullOrEmpty(result.LevelSaveTuSubPath))

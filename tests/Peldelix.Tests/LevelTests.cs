@@ -1,4 +1,7 @@
+using Peldelix.Core;
+using Peldelix.Gdb;
 using Peldelix.Level;
+using Peldelix.Mods;
 using Xunit;
 
 namespace Peldelix.Tests;
@@ -27,5 +30,30 @@ public class LevelTests
         Assert.Single(manifest.Unrecognized);
         Assert.Equal(4, manifest.Total);
         Assert.Equal("worlds/a/a.gdb", Engine_LevelManifest.VirtualPath(manifest.Gdb[0]));
+    }
+
+    [Fact]
+    public void AnEmptyGlobalsPatchTakesTheOldGlobalsOverlayOutOfThePackage()
+    {
+        string root = Directory.CreateTempSubdirectory("peldelix-level-").FullName;
+        try
+        {
+            var globals = new GdbPatchDatabase();
+            globals.Entries.Add(new GdbPatchEntry(Engine_GameHash.Fnv1("Sword")));
+            string package = Path.Combine(root, "edits.f2mod");
+            Assert.True(F2ModPackage.Create(package, new ModMetadata { Title = "Edits", Version = "1.0.0" },
+                new[] { ("globals/globals.gdb.tu", GdbWriter.Serialize(globals)) }, out string error), error);
+
+            var result = new LevelPatchCompileResult { LevelGdbSubPath = "levels/a.gdb" };
+            Assert.True(LevelGdbPatchCompiler.WriteCompileResultToModPackage(package, result, out error), error);
+
+            Assert.True(F2ModPackage.TryOpen(package, out var opened, out error), error);
+            using (opened)
+                Assert.False(opened!.TryGetEntry("globals/globals.gdb.tu", out _));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
     }
 }
