@@ -315,12 +315,14 @@ public sealed class LevelReads
             byte[]? bytes = ReadSource(path);
             if (bytes == null)
             {
-                // The original spelling is used, not the key. "data/a.bin" is retried as "a.bin",
-                // and "a.bin" as "data/a.bin".
-                string alternative = path.StartsWith(
+                // The original spelling is used, not the key, with only its slashes normalised to
+                // find the prefix. "data/a.bin" or "\Data\a.bin" is retried as "a.bin", and
+                // "a.bin" as "data/a.bin".
+                string slashed = path.Replace('\\', '/').TrimStart('/');
+                string alternative = slashed.StartsWith(
                     "data/",
                     StringComparison.OrdinalIgnoreCase)
-                    ? path[5..]
+                    ? slashed[5..]
                     : "data/" + path;
                 bytes = ReadSource(alternative);
             }

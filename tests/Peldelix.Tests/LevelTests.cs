@@ -56,4 +56,12 @@ public class LevelTests
             Directory.Delete(root, recursive: true);
         }
     }
+
+    [Fact]
+    public void ABackslashedDataPathIsReadUnderItsStrippedName()
+    {
+        var files = new Dictionary<string, byte[]> { ["Tex/A.dds"] = new byte[] { 1, 2, 3 } };
+        var reads = new LevelReads(path => files.GetValueOrDefault(path));
+        Assert.Equal(new byte[] { 1, 2, 3 }, reads.Read("\\Data\\Tex\\A.dds"));
+    }
 }
