@@ -41,10 +41,11 @@ public static class Engine_LevelVfsConfig
     public static LevelVfsConfig Parse(string text)
     {
         var config = new LevelVfsConfig();
-        // Cleared only when the depth falls back to 0. Groups nested inside level_textures
-        // therefore still count as texture banks.
+        // Cleared when the depth falls below that of the level_textures group. Groups nested
+        // inside level_textures therefore still count as texture banks.
         bool inTextureGroup = false;
         int groupDepth = 0;
+        int textureGroupDepth = 0;
 
         int i = 0;
         while (i < text.Length)
@@ -75,10 +76,10 @@ public static class Engine_LevelVfsConfig
                 // Only a closing `Group` tag changes the depth.
                 if (StartsWithAt(text, open + 2, "Group"))
                 {
-                    // Unmatched closing tags can drive the depth below 0. The <= 0 test still
+                    // Unmatched closing tags can drive the depth below 0. The depth test still
                     // clears the flag.
                     groupDepth--;
-                    if (groupDepth <= 0)
+                    if (groupDepth < textureGroupDepth)
                     {
                         inTextureGroup = false;
                     }
@@ -104,6 +105,10 @@ public static class Engine_LevelVfsConfig
                 if (ExtractAttribute(text, open, close, "ID")
                     .Equals("level_textures", StringComparison.OrdinalIgnoreCase))
                 {
+                    if (!inTextureGroup)
+                    {
+                        textureGroupDepth = groupDepth;
+                    }
                     inTextureGroup = true;
                 }
             }

@@ -64,4 +64,15 @@ public class LevelTests
         var reads = new LevelReads(path => files.GetValueOrDefault(path));
         Assert.Equal(new byte[] { 1, 2, 3 }, reads.Read("\\Data\\Tex\\A.dds"));
     }
+
+    [Fact]
+    public void BanksAfterANestedTextureGroupAreNotTextureBanks()
+    {
+        var config = Engine_LevelVfsConfig.Parse(
+            "<Group ID=\"level\"><Group ID=\"level_textures\"><Bank Path=\"a_textures.bnk\"/></Group>"
+            + "<Group ID=\"level_models\"><Bank Path=\"a_models.bnk\"/><Bank Path=\"a_streaming.bnk\"/></Group></Group>");
+        Assert.Equal(new[] { "a_textures.bnk" }, config.TextureBodyBanks);
+        Assert.Equal(new[] { "a_models.bnk" }, config.ModelBanks);
+        Assert.Equal(new[] { "a_streaming.bnk" }, config.StreamingBanks);
+    }
 }
