@@ -257,7 +257,9 @@ public static class Engine_CasterCensus
 			{
 				draws++;
 				// each shader material is inspected once
-				if (mesh.SurfaceGetMaterial(surface) is not ShaderMaterial shader
+				if ((geometry.MaterialOverride
+						?? (geometry as MeshInstance3D)?.GetSurfaceOverrideMaterial(surface)
+						?? mesh.SurfaceGetMaterial(surface)) is not ShaderMaterial shader
 					|| !materials.Add(shader.GetInstanceId()))
 				{
 					continue;
