@@ -440,7 +440,10 @@ namespace Peldelix.Lighting
                     int colon = decl.IndexOf(':');
                     // Hints after a colon, such as source_color, are ignored.
                     if (colon >= 0)
-                        decl = decl.Substring(0, colon).Trim();       // ": source_color" on sampler2D
+                    {
+                        int hintEnd = decl.IndexOf('=', colon);
+                        decl = decl.Substring(0, colon).Trim() + (hintEnd >= 0 ? " " + decl.Substring(hintEnd) : "");       // ": source_color" on sampler2D
+                    }
                     int assign = decl.IndexOf('=');
                     string constant = assign >= 0 ? decl.Substring(assign + 1).Trim() : "";
                     if (assign >= 0) decl = decl.Substring(0, assign).Trim();
