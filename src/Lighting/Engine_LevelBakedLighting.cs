@@ -68,6 +68,8 @@ public static class Engine_LevelBakedLighting
         CurrentProbes = null;
         Engine_RegionReferences.Release<LightProbeField, Node, LightingFrame>(
             ref probes, ref _relightWalk, ref _relightFrame, clearObjectAtlas);
+        // The global atlas parameter no longer holds a texture, so the next bind must set it again.
+        _boundObjectAtlas = null;
     }
 
     public static void TryLoad(string gdbPath, Func<string, byte[]> read,
