@@ -262,6 +262,7 @@ public static class Engine_LevelShadowPrebuild {
             // out parameter whenever it runs.
             string cacheKey = usedGdbPath;
             if (!shadowValid || !aoValid) {
+                try {
                 // One trace for both outputs: the shadow and AO bakes below share an
                 // identical world BVH, so building it once here replaces two full
                 // assemble-and-trace cycles.
@@ -290,6 +291,9 @@ public static class Engine_LevelShadowPrebuild {
                             primaryTerrain, read);
                     }
                 }
+                } catch (Exception bakeEx) {
+                    GD.PrintErr("[shadow-prebuild] failed to bake " + scenarioLevel.Name + ": " + bakeEx.Message);
+                }
             }
 
             // A scenario counts as built only when every file it needed actually
@@ -314,8 +318,8 @@ public static class Engine_LevelShadowPrebuild {
                         writeOk = false;
                     }
                 } else {
-                    // A missing container means geometry assembly failed, and the entry counts as
-                    // failed.
+                    // A missing container means geometry assembly or the bake failed, and the entry
+                    // counts as failed.
                     writeOk = false;
                 }
             }
