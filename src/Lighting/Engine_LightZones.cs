@@ -183,6 +183,7 @@ namespace Peldelix.Lighting
             Pending.Clear();
             _cursor = 0;
             _unresolvedLights = 0;
+            _frame = 0;
             HeroZone = 1;
         }
 
@@ -230,8 +231,11 @@ namespace Peldelix.Lighting
                     || (lit.Zone != 0 && _frame > PropWaitFrames);
                 if (wanted && lit.StatedMask == MaskFor(lit))
                 {
-                    // A replaced scene frees its lights; notice it lazily, once per interval.
-                    if ((_frame + lit.Stagger) % LightZoneFrames == 0 && !GodotObject.IsInstanceValid(lit.Node))
+                    // A replaced scene frees its lights; notice it lazily, once per interval: at
+                    // the light's staggered pump, or on the interval pass when no light is
+                    // unresolved.
+                    if ((_unresolvedLights == 0 || (_frame + lit.Stagger) % LightZoneFrames == 0)
+                        && !GodotObject.IsInstanceValid(lit.Node))
                         Lights.RemoveAt(i);
                     continue;
                 }
@@ -270,8 +274,9 @@ namespace Peldelix.Lighting
                         refreshedLightScales = true;
                     }
                 }
-                // Outdoor and unresolved lights keep the light pass running until PropWaitFrames.
-                if (!lit.IgnoreZoning && !IsIndoors(lit.Zone) && _frame <= PropWaitFrames) unresolved++;
+                // Outdoor lights keep the light pass running until PropWaitFrames; unresolved
+                // lights keep it running until they resolve.
+                if (!lit.IgnoreZoning && (lit.Zone == 0u || (!IsIndoors(lit.Zone) && _frame <= PropWaitFrames))) unresolved++;
             }
             if (refreshedLightScales)
                 Engine_LightFlicker.RefreshAllBaseValues();
