@@ -158,7 +158,7 @@ public static class Engine_LevelScene
                 int before = sets.PaintedCells;
                 sets.Add(grid);
                 foreach (uint day in grid.Cells)
-                    if (day != uint.MaxValue) perDay[day] = perDay.GetValueOrDefault(day) + 1;
+                    if (day != uint.MaxValue && day != 0u) perDay[day] = perDay.GetValueOrDefault(day) + 1;
                 GD.Print($"[painted] {level.Name}: {envPath}: {grid.Width}x{grid.Height} cells at {grid.Cell} m " +
                     $"from ({grid.OriginX:0.#}, {grid.OriginZ:0.#}), {sets.PaintedCells - before} painted");
             }

@@ -150,7 +150,7 @@ public sealed class Engine_PaintedDaySets
 	{
 		_grids.Add(grid);
 		foreach (var c in grid.Cells) {
-			if (c != None ) {
+			if (c != None && c != 0u ) {
 				PaintedCells++;
 				_cellCounts[c] = _cellCounts.TryGetValue(c, out var n) ? n + 1 : 1;
 			}

@@ -44,4 +44,16 @@ public class LightingTests
         Assert.Equal(Engine_PostFxModel.ColourRoute.Unusable, Engine_PostFxModel.ChooseColourRoute(half, copyTo, null));
         Assert.Equal(Engine_PostFxModel.ColourRoute.Unusable, Engine_PostFxModel.ChooseColourRoute(RenderingDevice.DataFormat.R8G8B8A8Unorm, storage, null));
     }
+
+    [Fact]
+    public void UnpaintedZeroCellsDoNotSeedADaySet()
+    {
+        // Zero cells read as the base layer, so only the three painted cells count.
+        var sets = new Engine_PaintedDaySets();
+        sets.Add(new Engine_PaintedDaySets.Grid { Width = 7, Height = 1, Cells = new uint[] { 0, 0, 0, 0, 0xA, 0xA, 0xB } });
+        sets.SeedDominantLayer();
+
+        Assert.Equal(3, sets.PaintedCells);
+        Assert.Equal(0xAu, Assert.Single(sets.Layers).Hash);
+    }
 }
