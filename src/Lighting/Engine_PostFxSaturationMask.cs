@@ -95,7 +95,8 @@ public sealed class Engine_PostFxSaturationMask
         // since the mask texture is single-sampled.
         if (format.Format is not (RenderingDevice.DataFormat.S8Uint or
                                   RenderingDevice.DataFormat.D16UnormS8Uint or
-                                  RenderingDevice.DataFormat.D24UnormS8Uint) ||
+                                  RenderingDevice.DataFormat.D24UnormS8Uint or
+                                  RenderingDevice.DataFormat.D32SfloatS8Uint) ||
             format.Samples != RenderingDevice.TextureSamples.Samples1)
         {
             // Build runs every frame, so the message is printed once per instance rather than once
