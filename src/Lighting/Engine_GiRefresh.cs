@@ -120,11 +120,11 @@ public static class Engine_GiRefresh
     public static void StaticGeometryArrived(VisualInstance3D instance)
     {
         if (!GodotObject.IsInstanceValid(instance) || !instance.IsInsideTree()) return;
-        // Prefers a non-zero custom AABB, then the mesh's own. Anything else yields an empty box
-        // at the local origin.
+        // Prefers a non-zero custom AABB, then the mesh's own; a multimesh's spans all its items.
+        // Anything else yields an empty box at the local origin.
         var local = instance is MultiMeshInstance3D multimesh && multimesh.Multimesh is { } buffer
             ? buffer.CustomAabb.Size != Vector3.Zero ? buffer.CustomAabb
-              : buffer.Mesh?.GetAabb() ?? new Aabb()
+              : buffer.GetAabb()
             : instance is MeshInstance3D mesh
             ? mesh.CustomAabb.Size != Vector3.Zero ? mesh.CustomAabb
               : mesh.Mesh?.GetAabb() ?? new Aabb()

@@ -81,7 +81,7 @@ namespace Peldelix.Lighting
             // Either way it leaves the pass.
             if (instance.CastShadow == GeometryInstance3D.ShadowCastingSetting.ShadowsOnly) instance.Visible = true;
             else instance.CastShadow = GeometryInstance3D.ShadowCastingSetting.On;
-            // The entry is dropped when the cursor next reaches it, unless the sweep wraps first.
+            // The entry is dropped when the cursor next reaches it.
             _withdrawn.Add(instance.GetInstanceId());
         }
 
@@ -130,15 +130,15 @@ namespace Peldelix.Lighting
             int perFrame = Math.Max(1, (int)Math.Ceiling(_entries.Count * (double)delta / 0.5));
             for (int n = 0; n < perFrame && _entries.Count > 0; n++)
             {
-                // A wrap ends the sweep: the diagnostics are published, and withdrawals not yet
-                // reached are forgotten.
+                // A wrap ends the sweep: the diagnostics are published, and withdrawals of
+                // instances not tracked here are forgotten.
                 if (_cursor >= _entries.Count)
                 {
                     _cursor = 0;
                     Suppressed = _suppressedThisPass;
                     Considered = _entries.Count;
                     _suppressedThisPass = 0;
-                    _withdrawn.Clear();
+                    _withdrawn.RemoveWhere(id => !_known.ContainsKey(id));
                 }
                 var entry = _entries[_cursor];
                 if (!GodotObject.IsInstanceValid(entry.Node) || _withdrawn.Contains(entry.Id) ||
@@ -260,7 +260,7 @@ namespace Peldelix.Lighting
                 }
                 var local = multimesh.Multimesh.CustomAabb.Size != Vector3.Zero
                     ? multimesh.Multimesh.CustomAabb
-                    : source.GetAabb();
+                    : multimesh.Multimesh.GetAabb();
                 // The world bounds span the whole multimesh, but the item size comes from one
                 // source mesh and ignores the node's scale.
                 worldBounds = multimesh.GlobalTransform * local;
