@@ -211,6 +211,7 @@ namespace Peldelix.Lighting {
 			// DXT1 takes half a byte per texel, so 128x128 needs 8192 bytes. Smaller levels must
 			// still inflate to 8192 or be rejected. Extra inflated data is never read.
 			byte[] full = new byte[System.Math.Max(MinimumLevelBytes, dim * dim / 2)];
+			try {
 			using (ZLibStream z = new ZLibStream(new System.IO.MemoryStream(bytes, chain + 4, (int)zChunk, false), CompressionMode.Decompress)) {
 				int filled = 0;
 				// Read may return fewer bytes than asked, so it is repeated. Zero means the stream
@@ -224,6 +225,10 @@ namespace Peldelix.Lighting {
 					filled += got;
 				}
 				return RawDxt1(dim, full);
+			}
+			} catch (System.IO.InvalidDataException) {
+				error = "top level is not valid zlib data";
+				return null;
 			}
 		}
 
