@@ -66,6 +66,22 @@ public class DataKoreTests
     }
 
     [Fact]
+    public void TryDecompile_ByteAboveF4_IsEscapedNotReadAsUtf8()
+    {
+        // print("\245\128\128"): 0xF5 never leads a UTF-8 sequence, so each byte keeps its escape.
+        byte[] chunk = Chunk(new[]
+        {
+            I(Lua51Op.GETGLOBAL, 0, bx: 0),
+            I(Lua51Op.LOADK, 1, bx: 1),
+            I(Lua51Op.CALL, 0, 2, 1),
+            I(Lua51Op.RETURN, 0, 1),
+        }, "print", "\u00F5\u0080\u0080");
+
+        Assert.True(Engine_KoreDecompiler.TryDecompile(chunk, out string source, out string error), error);
+        Assert.Equal("print(\"\\245\\128\\128\")", source.Trim());
+    }
+
+    [Fact]
     public void TryDisassemble_ListsEachInstruction()
     {
         byte[] chunk = Chunk(new[]

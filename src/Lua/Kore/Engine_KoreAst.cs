@@ -200,7 +200,7 @@ internal static class Engine_KoreAst
     private static int Utf8SequenceLength(byte[] bytes, int pos)
     {
         byte lead = bytes[pos];
-        int length = lead >= 0xF0 && lead <= 0xF4 ? 4 : lead >= 0xE0 ? 3 : lead >= 0xC2 && lead <= 0xDF ? 2 : 0;
+        int length = lead >= 0xF0 && lead <= 0xF4 ? 4 : lead >= 0xE0 && lead <= 0xEF ? 3 : lead >= 0xC2 && lead <= 0xDF ? 2 : 0;
         if (length == 0 || pos + length > bytes.Length) return 0;
         // Every trailing byte must have the form 10xxxxxx.
         for (int i = 1; i < length; i++)
