@@ -136,7 +136,7 @@ public sealed class Engine_KoreChunk
 
         private ReadOnlySpan<byte> Take(int n)
         {
-            if (n < 0 || Position + n > _bytes.Length) throw new FormatException($"truncated chunk at offset {Position}");
+            if (n < 0 || n > _bytes.Length - Position) throw new FormatException($"truncated chunk at offset {Position}");
             var s = _bytes.Slice(Position, n);
             Position += n;
             return s;
