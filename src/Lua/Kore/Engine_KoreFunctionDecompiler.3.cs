@@ -364,7 +364,7 @@ namespace Peldelix.Lua.Kore
                     stmt.Values.Add(slot.Expr);
                     if (stmt.Line == 0)
                         stmt.Line = FirstLine(slot.Expr);
-                    if (stmt.Line == 0)
+                    if (stmt.Line == 0 && slot.Pc >= 0)
                         stmt.Line = _ins[slot.Pc].Line;
                 }
 
