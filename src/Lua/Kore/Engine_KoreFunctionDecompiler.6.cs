@@ -135,14 +135,15 @@ internal sealed partial class Engine_KoreFunctionDecompiler
 
                 // If anything after the entry jump emits a statement or runs to the limit, the
                 // chain ends at the entry jump.
-                if (!pureEvaluation || entryScan >= limit)
+                if (!pureEvaluation || entryScan >= limit || LocalsStartingAt(entryScan).Count != 0
+                    || LoopStartsAt(entryScan))
                 {
                     break;
                 }
                 probeEnd = entryScan;
             }
 
-            if (probeEnd + 1 >= _ins.Length || !IsTestOp(_ins[probeEnd].Op)
+            if (probeEnd + 1 >= _ins.Length || probeEnd + 1 >= limit || !IsTestOp(_ins[probeEnd].Op)
                 || _ins[probeEnd + 1].Op != Lua51Op.JMP)
             {
                 break;
