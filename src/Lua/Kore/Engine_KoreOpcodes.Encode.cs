@@ -139,7 +139,7 @@ public static partial class Engine_KoreOpcodes
                 int t = pc + 1 + ins.SBx;
                 if (t >= 0 && t <= n) isTarget[t] = true;
             }
-            if (ins.Op == Lua51Op.CLOSURE && pc > 0)
+            if (ins.Op == Lua51Op.CLOSURE)
                 for (int up = nupsOfProto(ins.Bx), k = 1; k <= up && pc + k < n; k++) isPseudo[pc + k] = true;
         }
 
