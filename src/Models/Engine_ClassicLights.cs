@@ -124,7 +124,7 @@ public static partial class Engine_ClassicLights
 			// An entry is read only if it lies wholly within the words reported. Entry i starts at
 			// word 1+i*66 and its planes at +2. A repeated light index overwrites the earlier
 			// entry.
-			for (int i = 0; i < count && 1 + (i + 1) * FrustumStride <= frustumWords; i++)
+			for (int i = 0; i < count && 1 + (i + 1) * FrustumStride <= _frustumWords; i++)
 			{
 				int header = 1 + i * FrustumStride;
 				_frustums[(int)_frustumRaw[header]] =
