@@ -1002,6 +1002,7 @@ public static class Engine_ClassicMaterial
         }
         Godot.ShaderMaterial copy = DuplicateOwn(shader);
         copy.Shader = twoSided;
+        copy.SetMeta(RenderModeMeta, mode.Replace("cull_back", "cull_disabled").Replace("cull_front", "cull_disabled"));
         // Two-sided copies carry no translucent continuation.
         copy.NextPass = null;
         shader.SetMeta(TwoSidedMeta, copy);
