@@ -147,7 +147,7 @@ public static class Engine_ClassicPlacedLights
                 continue;
             }
 
-            if (v[8] > 0.0f)
+            if (endpoint > 0.0f && v[8] > 0.0f)
             {
                 // Linear fade over the last fade range: endpoint 100, range 20 and distance 90
                 // give half.
@@ -187,7 +187,7 @@ public static class Engine_ClassicPlacedLights
             Fixture fixture = _fixtures[index];
             float[] v = fixture.Values!;
             Vector3 position = fixture.Node!.GlobalPosition;
-            Vector3 forward = fixture.Node.GlobalBasis.Z.Normalized();
+            Vector3 forward = -fixture.Node.GlobalBasis.Z.Normalized();
 
             // Packets go after the count already in raw, so raw must hold capacity × Stride
             // floats.
