@@ -65,6 +65,7 @@ public static class Engine_ClassicShaders
         // The key keeps token order, so the same tokens given in another order are cached under a
         // separate key.
         var key = $"{stage}|{family}|{string.Join(' ', tokens)}";
+        Scan();
         if (_found.TryGetValue(key, out var hit))
             return hit;
         var found = FindEntryUncached(stage, family, tokens);
@@ -81,8 +82,7 @@ public static class Engine_ClassicShaders
         lock (Gate)
         {
             var untagged = stage + "_" + family;
-            // When no untagged entry exists, the search falls through, and the prefixed entry with
-            // the fewest tokens is taken.
+            // When no untagged entry exists, nothing matches and the result is empty.
             if (tokens.Count == 0)
             {
                 // An unnamed draw must not read as a hit on any entry that merely
@@ -90,6 +90,7 @@ public static class Engine_ClassicShaders
                 foreach (var e in _entries.Keys)
                     if (e.Equals(untagged, StringComparison.OrdinalIgnoreCase))
                         return e;
+                return bestEntry;
             }
 
             // Ties on the extra count keep the first entry met, so dictionary order decides
@@ -139,6 +140,7 @@ public static class Engine_ClassicShaders
     public static Godot.Shader Compose(string vertexEntry, string pixelEntry, string renderMode, int pass, string defines)
     {
         var key = $"{vertexEntry}|{pixelEntry}|{renderMode}|{pass}|{defines}";
+        Scan();
         // Null results are cached too, so a missing pair stays null until Clear or a rescan. Under
         // contention the factory may run more than once, and only one result is kept.
         return _composed.GetOrAdd(key, _ => Build(vertexEntry, pixelEntry, renderMode, pass, defines));
