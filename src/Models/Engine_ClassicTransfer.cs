@@ -66,9 +66,10 @@ public static class Engine_ClassicTransfer
 			return;
 		if (!ProbeOf(node, out var r, out var g, out var b))
 			return;
-		// Nothing to do while the probe and every source material are unchanged.
+		// Nothing to do while the probe and every source material are unchanged and no surface
+		// waits on its ambient.
 		if (state.Overrides.Length == surfaces && state.R == r && state.G == g && state.B == b
-			&& SourcesHold(state, mesh))
+			&& !state.Deferred && SourcesHold(state, mesh))
 			return;
 
 		// Decoded once per mesh and shared by every node using it.
@@ -78,6 +79,7 @@ public static class Engine_ClassicTransfer
 		var wholeDescriptor = decoded.WholeDescriptor;
 		var wholeTable = decoded.WholeTable;
 
+		state.Deferred = false;
 		// Reallocating zeroes Sources, so every surface of a new or resized record converts again.
 		bool first = state.Overrides.Length != surfaces;
 		if (first)
@@ -150,6 +152,7 @@ public static class Engine_ClassicTransfer
 					{
 						Engine_ClassicMaterial.AmbientPending = false;
 						Pending.Add(node);
+						state.Deferred = true;
 						// Sources[i] stays unrecorded, so the retry sees this surface as changed.
 						continue;
 					}
@@ -211,6 +214,7 @@ public static class Engine_ClassicTransfer
 		public int PrtRows;
 		public int PrtGeneration;
 		public bool ReleaseHooked;
+		public bool Deferred;
 	}
 
 	private sealed class Decoded
