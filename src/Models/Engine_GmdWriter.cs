@@ -287,17 +287,21 @@ public static class Engine_GmdWriter
             var nameOccurrences = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             int limit = Math.Min(childrenArr.Count, gmd.Attachments.Length);
 
-            // Child k of the container is paired with Attachments[k] by position, so the
-            // container's children must be in attachment order with none skipped. Children or
-            // attachments beyond the shorter list are left as they are.
+            // Child k of the container is paired with the k-th attachment that has a non-blank
+            // name, since blank names get no dummy in the scene. Children or attachments beyond
+            // the shorter list are left as they are.
+            int nextAttIdx = 0;
             for (int k = 0; k < limit; k++)
             {
+                while (nextAttIdx < gmd.Attachments.Length && string.IsNullOrWhiteSpace(gmd.Attachments[nextAttIdx].Name)) nextAttIdx++;
+                if (nextAttIdx >= gmd.Attachments.Length) break;
+                int attIdx = nextAttIdx++;
                 // A non-numeric child entry makes GetValue throw, which ends in the catch below
                 // and returns the input unchanged.
                 int childIdx = childrenArr[k]?.GetValue<int>() ?? -1;
                 if (childIdx >= 0 && childIdx < nodes.Count && nodes[childIdx] is System.Text.Json.Nodes.JsonObject childNode)
                 {
-                    var attachment = gmd.Attachments[k];
+                    var attachment = gmd.Attachments[attIdx];
                     
                     // Use the original Fable dummy name, adding a 3-digit suffix on repeats
                     // so that duplicate names stay unique in the glTF.
@@ -320,7 +324,7 @@ public static class Engine_GmdWriter
                     }
                     extrasObj["gmd_dummy_name"] = attachment.Name;
                     extrasObj["gmd_parent_node"] = attachment.Node;
-                    extrasObj["gmd_index"] = k;
+                    extrasObj["gmd_index"] = attIdx;
                     // Reassignment is needed when the extras object was newly created. An existing
                     // one is updated in place and keeps its other keys.
                     childNode["extras"] = extrasObj;

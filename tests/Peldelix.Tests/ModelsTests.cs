@@ -182,4 +182,34 @@ public class ModelsTests
         BinaryPrimitives.WriteUInt32BigEndian(rewritten.AsSpan(8), 37);
         Assert.False(Engine_MdlEngine.TryParse(rewritten, new MdlInfo()));
     }
+
+    [Fact]
+    public void ExportedDummiesPairWithTheirAttachmentsPastABlankName()
+    {
+        // The scene holds no dummy for the blank-named attachment 0, so the container's two
+        // children stand for attachments 1 and 2.
+        var gmd = Engine_GmdSkeleton.CreateForTesting(new[] { "root", "hand" }, new[] { -1, 0 },
+            new[] { Transform3D.Identity, Transform3D.Identity }, new GmdAttachment[]
+            {
+                new("", Transform3D.Identity, 0),
+                new("Weapon.Weapon.Hold", Transform3D.Identity, 0),
+                new("Prop.Layout.Light", Transform3D.Identity, 1),
+            });
+        byte[] json = System.Text.Encoding.UTF8.GetBytes(
+            "{\"nodes\":[{\"name\":\"GmdDummies\",\"children\":[1,2]},{\"name\":\"a\"},{\"name\":\"b\"}]}");
+        byte[] glb = new byte[20 + json.Length];
+        BinaryPrimitives.WriteUInt32LittleEndian(glb, 0x46546C67);
+        BinaryPrimitives.WriteUInt32LittleEndian(glb.AsSpan(4), 2);
+        BinaryPrimitives.WriteUInt32LittleEndian(glb.AsSpan(8), (uint)glb.Length);
+        BinaryPrimitives.WriteUInt32LittleEndian(glb.AsSpan(12), (uint)json.Length);
+        BinaryPrimitives.WriteUInt32LittleEndian(glb.AsSpan(16), 0x4E4F534A);
+        json.CopyTo(glb, 20);
+
+        byte[] patched = Engine_GmdWriter.PatchGlbGmdDummyNamesAndExtras(glb, gmd);
+
+        int length = (int)BinaryPrimitives.ReadUInt32LittleEndian(patched.AsSpan(12));
+        var nodes = System.Text.Json.Nodes.JsonNode.Parse(patched.AsSpan(20, length).ToArray())!["nodes"]!.AsArray();
+        Assert.Equal(("Weapon.Weapon.Hold", 1, 0), ((string)nodes[1]!["name"]!, (int)nodes[1]!["extras"]!["gmd_index"]!, (int)nodes[1]!["extras"]!["gmd_parent_node"]!));
+        Assert.Equal(("Prop.Layout.Light", 2, 1), ((string)nodes[2]!["name"]!, (int)nodes[2]!["extras"]!["gmd_index"]!, (int)nodes[2]!["extras"]!["gmd_parent_node"]!));
+    }
 }
