@@ -117,6 +117,9 @@ public static class Engine_MaterialCopy
         for (var i = 0; i < list.Length; i++)
         {
             var value = source.GetShaderParameter(list[i].Name);
+            // The engine accepts an integer for a float uniform, so carry it over as a float.
+            if (list[i].Type == Variant.Type.Float && value.VariantType == Variant.Type.Int)
+                value = Variant.From(value.AsDouble());
             var why = Incompatible(list[i], value);
             if (why is { } found)
             {
