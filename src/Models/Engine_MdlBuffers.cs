@@ -222,7 +222,7 @@ namespace Peldelix.Models
 
                 uint s = Read32(r, q + 8), t = Read32(r, q + 12), u = Read32(r, q + 16);
                 uint v = Read32(r, q + 20);
-                if (s >= MaxVertexCount || t >= MaxVertexCount || u >= MaxVertexCount) continue;
+                if (s >= MaxVertexCount || t > MaxIndexCount || u >= MaxVertexCount) continue;
                 // The sub-mesh count must be under 256, and if nonzero the first sub-mesh region
                 // must be 0xFFFFFFFF, matching the check in ParseStandardBuffers.
                 if (v >= 256 || (v > 0 && Read32(r, q + 24) != 0xFFFFFFFF)) continue;
