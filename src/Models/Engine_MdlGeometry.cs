@@ -513,7 +513,7 @@ public static class Engine_MdlGeometry
             int used;
             if (contractual)
             {
-                used = span.Length;
+                used = (int)submesh.FaceCount * 3;
                 for (int i = 0; i < used; i++)
                     indexBuf[i] = span[i];
             }
