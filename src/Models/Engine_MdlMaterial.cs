@@ -721,13 +721,22 @@ public static class Engine_MdlMaterial
             + material.SpecularPowerMin.ToString("R") + "|" + material.SpecularPowerMax.ToString("R") + "|"
             + material.SelfIlluminationScale.ToString("R") + "|"
             + info.MovementMode.ToString() + "|" + info.WindAmplitude.ToString("R") + "|"
-            + (IsVegetationDrawPath(info) ? "v" : "-")
+            + (IsVegetationDrawPath(info) ? "v" + info.MeshKind.ToString() + GrassKeyPart(info) : "-")
             + (authoredNormals ? "n" : "-")
             + (tangentBasis ? "t" : "-")
             + (explicitBothSides ? "2" : "-")
             + AndroidTranslucentPass.KeyPart(info)
             + wind;
     }
+
+    // Grass normal gradient inputs, which ApplyVegetation bakes into the material.
+    private static string GrassKeyPart(MdlInfo info) =>
+        info.MeshKind == 4
+            ? "," + info.NormalGradientTop.ToString("R") + "," + info.NormalGradientBottom.ToString("R")
+                + (info.FileBoundingBox.Length >= 6
+                    ? "," + info.FileBoundingBox[2].ToString("R") + "," + info.FileBoundingBox[5].ToString("R")
+                    : string.Empty)
+            : string.Empty;
 
     /// <summary>
     /// Equal material keys share one material instance. Materials built with
