@@ -211,6 +211,13 @@ public static class Engine_MdlWriter
             error = $"this buffer holds {indexCount} indices; the replacement has {edit.Indices.Length}.";
             return false;
         }
+        if ((edit.Uvs.Length != 0 && edit.Uvs.Length < vertexCount * 2) ||
+            (edit.Normals.Length != 0 && edit.Normals.Length < vertexCount * 3) ||
+            (edit.Tangents.Length != 0 && edit.Tangents.Length < vertexCount * 4))
+        {
+            error = $"this buffer holds {vertexCount} vertices; the replacement states {edit.Uvs.Length / 2} UVs, {edit.Normals.Length / 3} normals and {edit.Tangents.Length / 4} tangents.";
+            return false;
+        }
 
         // The blocks are in the file's own body; anything past either end means the counts
         // above did not describe what follows them.
