@@ -633,7 +633,7 @@ internal static class Engine_ShaderCeilingSource
             // A varying that is also read anywhere in the body keeps all its writes. For `v = a; b
             // = v;` there are two uses and one write, so nothing is removed.
             if (writes > 0 && uses == writes)
-                body = write.Replace(body, string.Empty);
+                body = write.Replace(body, "{}");
         }
 
         return function[..open] + body;
