@@ -136,6 +136,10 @@ public static class ModBundled
             }
             // else: the bundled mod moved on; lay the new one down.
         }
+        else if (installedOutput.Length != 0)
+        {
+            return name + ": removed since it was installed — left alone";
+        }
 
         // Reached only when a package will be written, so a current or left-alone mod creates no
         // directory.
