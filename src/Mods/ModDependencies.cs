@@ -112,11 +112,11 @@ public static class ModDependencies
         var byName = ByName(installed);
         // The sort runs over the whole order, disabled mods included, so re-enabling one later
         // needs no re-sort.
-        var names = order.Order.ToList();
+        var names = order.Order.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var position = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < names.Count; i++)
         {
-            // If a name appears twice, TryAdd keeps its first position.
+            // Distinct above keeps a name given twice (in any letter case) at its first position.
             position.TryAdd(names[i], i);
         }
 
