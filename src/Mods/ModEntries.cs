@@ -91,7 +91,7 @@ namespace Peldelix.Mods
         }
 
         /// <summary>
-        /// Raw bytes of the entry from the first enabled package, in load order,
+        /// Raw bytes of the entry from the highest-precedence enabled package
         /// that carries it. Returns null when no enabled mod carries the entry.
         /// </summary>
         public static byte[]? ReadEnabledBytes(string entryPath)
@@ -108,7 +108,8 @@ namespace Peldelix.Mods
             foreach (ModInstall inst in installs)
                 byName[inst.Name] = inst;
 
-            for (int i = 0; i < order.Enabled.Count; i++)
+            // Load order stores lowest priority first; iterate high priority first.
+            for (int i = order.Enabled.Count - 1; i >= 0; i--)
             {
                 if (!byName.TryGetValue(order.Enabled[i], out ModInstall inst)) continue;
                 if (!F2ModPackage.TryOpen(inst.PackagePath, out F2ModPackage? pkg, out _) || pkg == null)
