@@ -215,7 +215,7 @@ public static class ModLua
          var info = ModSpells.Info(type);
          if (info == null) break;
          var (spellName, spellSource) = info.Value;
-         text.Append('[').Append(type).Append("]={'").Append(spellName).Append("','").Append(spellSource).Append("'},");
+         text.Append('[').Append(type).Append("]={\"").Append(Escape(spellName)).Append("\",\"").Append(Escape(spellSource)).Append("\"},");
       }
       text.Append("}\n");
       // Timers run on the game clock, which stops while any pause mode is set, while the real
@@ -715,11 +715,12 @@ public static class ModLua
                string text = Encoding.UTF8.GetString(package.ReadEntryBytes(entry));
                if (IsEntryPath(path))
                {
-                  // Entry scripts are checked as written, but a module is checked inside the same
-                  // function(...) wrapper it is composed into, so a top-level return or a use of
-                  // ... in a module passes. Paths that differ only in case land on the same entry
-                  // or module name, and the later package entry replaces the earlier one.
-                  if (Checked(overlay.Name, path, text, text)) mod.Entries[path.ToLowerInvariant()] = text;
+                  // Entry scripts are checked inside the pcall wrapper they are composed into, and a
+                  // module is checked inside the same function(...) wrapper it is composed into, so a
+                  // top-level return or a use of ... in a module passes. Paths that differ only in
+                  // case land on the same entry or module name, and the later package entry replaces
+                  // the earlier one.
+                  if (Checked(overlay.Name, path, text, Wrap(overlay.Name, text))) mod.Entries[path.ToLowerInvariant()] = text;
                }
                else if (TryModuleName(path, out string name) && Checked(overlay.Name, path, text, WrapModule(overlay.Name, name, text)))
                   mod.Modules[name] = text;
