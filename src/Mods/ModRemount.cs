@@ -23,7 +23,7 @@ namespace Peldelix.Mods;
 /// Mod hot-reload: mods can be changed while the game is running, without a restart.
 /// Re-mounts every mod tree into Engine_GameAssets, then refreshes what the game reads
 /// from that mount: settings, input bindings, morphs, FX recipes, mod data, UI templates,
-/// Godot's database views, the HUD, Godot scripts, presentation files, the guest's
+/// Godot's database views, the HUD, Godot scripts, the guest's
 /// particle bank, front-end Lua, textures and the guest's databases. What still needs a
 /// relaunch is named in the report.
 /// </summary>
@@ -233,8 +233,9 @@ public static partial class ModRemount
 			var presentation = report.Changed.Where(IsPresentationFile).ToList();
 			if (presentation.Count > 0)
 			{
-				report.Refreshed.Add($"{presentation.Count} UI presentation file(s) (.bgf/.fac/.bsg): their pattern books "
-					+ "and the menus, boxes, books and HUD art built from them, rebuilt");
+				report.Relaunch.Add(("UI presentation files", "served from now on; their pattern books "
+					+ "and the menus, boxes, books and HUD art built from them are not rebuilt until a relaunch",
+					presentation));
 			}
 
 			// The guest's particle bank (fx/effects), re-read through the guest's own loader.
@@ -286,7 +287,7 @@ public static partial class ModRemount
 			foreach (var p in report.Changed)
 			{
 				var key = p.ToLowerInvariant();
-				// Kinds refreshed elsewhere are skipped, so no path is both refreshed and listed
+				// Kinds refreshed or listed elsewhere are skipped, so no path is both refreshed and listed
 				// for relaunch.
 				if (key.EndsWith(".tex") || key.EndsWith(".babel") || IsModLuaKey(p)
 					|| IsPresentationFile(p) || Peldelix.Fx.Engine_FxModEffects.IsGuestBankFile(p)
