@@ -109,6 +109,13 @@ public static class ModSaveGate
         if (diff.Added.Count != 0 || diff.Changed.Count != 0)
             GD.Print($"[mod-save] '{save}': {diff.Added.Count} mod(s) new since it was saved, {diff.Changed.Count} changed — loads as it is, re-stamped on the next save");
 
+        if (diff.Missing.Count == 0 && (stampedExternalMods == 0 || (elsewhere!.Missing == 0 && elsewhere.Present)))
+        {
+            // Every stamped mod is enabled now: held records go back and the save loads as it is.
+            RestoreHeldQuietly(save, directory, sidecar, current);
+            return false;
+        }
+
         // With no question to ask, the filter runs now and false lets this same post go on to load
         // the save.
         if (!Engine_TitleGame.Active.AsksHostQuestions)
