@@ -548,7 +548,7 @@ public static class ModSettingsUi
                             }
                         }
                         return nearest >= 0 ? nearest
-                            : (text != Default ? IndexOfStored(Default) : 0);
+                            : (stored != Default ? IndexOfStored(Default) : 0);
                     }
                     break;
             }
@@ -592,8 +592,13 @@ public static class ModSettingsUi
                 return Options[Math.Clamp(index, 0, Options.Count - 1)].Label;
             }
             // Steps below 1 show as many decimals as the step needs, capped at 3. A step of 0.05
-            // shows two decimals.
-            int decimals = Step >= 1f ? 0 : Math.Clamp((int)MathF.Ceiling(-MathF.Log10(Step)), 0, 3);
+            // shows two decimals, 0.25 two and 0.001 three.
+            int decimals = 0;
+            while (Step < 1f && decimals < 3
+                   && MathF.Abs(Step * MathF.Pow(10f, decimals) - MathF.Round(Step * MathF.Pow(10f, decimals))) > 1e-3f * Step * MathF.Pow(10f, decimals))
+            {
+                decimals++;
+            }
             return ValueAt(index).ToString("F" + decimals.ToString(), CultureInfo.InvariantCulture);
         }
     }

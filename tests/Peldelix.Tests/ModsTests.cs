@@ -204,6 +204,29 @@ public class ModLuaLaneTests
     }
 }
 
+public class ModSettingsUiTests
+{
+    [Fact]
+    public void AStoredChoiceNoLongerOfferedFallsBackWhenTheDefaultIsQuotedAndOffersNothing()
+    {
+        var row = new ModSettingsUi.Row("m", "k", "K", ModSettingsUi.Kind.Choice, 0, 1, 1, "",
+            new[] { new ModSettingsUi.Option(0, "Low", "low"), new ModSettingsUi.Option(1, "High", "high") },
+            "\"mid\"");
+
+        Assert.Equal(0, row.IndexOfStored("gone"));
+    }
+
+    [Fact]
+    public void SliderCaptionsShowTheDecimalsTheStepNeeds()
+    {
+        var quarter = new ModSettingsUi.Row("m", "k", "K", ModSettingsUi.Kind.Slider, 0, 10, 0.25f, "");
+        var fine = new ModSettingsUi.Row("m", "k", "K", ModSettingsUi.Kind.Slider, 0, 0.01f, 0.001f, "");
+
+        Assert.Equal("0.75", quarter.Caption(3));
+        Assert.Equal("0.003", fine.Caption(3));
+    }
+}
+
 public sealed class ModBundledTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-bundled-").FullName;
