@@ -368,7 +368,11 @@ public static class ModSpells
     /// </summary>
     public static string LookRecipesJson(ModSpell spell)
     {
-        using JsonDocument whole = JsonDocument.Parse(spell.Look);
+        using JsonDocument whole = JsonDocument.Parse(spell.Look, new JsonDocumentOptions
+        {
+            AllowTrailingCommas = true,
+            CommentHandling = JsonCommentHandling.Skip,
+        });
         using MemoryStream buffer = new();
         // The writer is disposed at the end of this block, which flushes it into buffer. Reading
         // buffer before that could give an incomplete document.
