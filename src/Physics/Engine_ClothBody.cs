@@ -105,6 +105,7 @@ public partial class Engine_ClothBody : MeshInstance3D
 
     private ClothSolveGate? _solveGate;
     private float _jobDt;
+    private int _jobSteps = 1;
     private bool _jobStepped;
     private int _farFrames;
     private bool _sleeping;
@@ -625,6 +626,7 @@ public partial class Engine_ClothBody : MeshInstance3D
         // A faded body still runs the solver with a zero step so its pose is repacked, but with
         // _jobStepped false it can never fall asleep.
         _jobDt = bent ? sub_dt : 0;
+        _jobSteps = bent ? (int)steps : 1;
         _jobStepped = bent;
         (_solveGate ??= new ClothSolveGate(Solve)).Schedule();
         Interlocked.Increment(ref _stepped);
@@ -811,7 +813,12 @@ public partial class Engine_ClothBody : MeshInstance3D
             if (PhysVec4.MSum3(in step, in step).X > TeleportResetDistanceSquared)
                 instance.ResetToSkinned();
             Engine_ClothSolver.TransformCollidersToWorld(instance);
-            Engine_ClothSolver.SimulateInstance(instance, _jobDt);
+            for (int substep = 0; substep < _jobSteps; substep++)
+            {
+                Engine_ClothSolver.SimulateInstance(instance, _jobDt);
+                // The body's motion over the frame is followed once, in the first substep.
+                instance.XformPrev = instance.XformCur;
+            }
 
             int collided = 0;
             foreach (PhysVec4 flag in instance.CollidedFlags)
@@ -990,13 +997,27 @@ public partial class Engine_ClothBody : MeshInstance3D
             Transform3D pose = skeleton_bone >= 0 ? skeleton.GetBoneGlobalPose(skeleton_bone) : Transform3D.Identity;
             // The skin's bind pose is used where one exists for this bone; otherwise the inverse
             // global rest cached per instance stands in.
-            Transform3D bind = skeleton_bone >= 0 && skeleton_bone < bind_count ? skin!.GetBindPose(skeleton_bone) : inverse_rest[bone];
+            int bind_index = skeleton_bone >= 0 && skin != null ? BindIndex(skin, bind_count, skeleton, skeleton_bone) : -1;
+            Transform3D bind = bind_index >= 0 ? skin!.GetBindPose(bind_index) : inverse_rest[bone];
             Transform3D skinning = skeleton_bone >= 0 ? pose * bind : Transform3D.Identity;
             instance.BonePoses[bone] = Engine_PhysicsMatrix.FromTransform3D(pose);
             PhysMat4 rows = Engine_PhysicsMatrix.FromTransform3D(skinning);
             Engine_PhysicsMatrix.SkinRows(in rows,
                 out instance.BoneMatrices[bone * 3], out instance.BoneMatrices[bone * 3 + 1], out instance.BoneMatrices[bone * 3 + 2]);
         }
+    }
+
+    /// <summary>The skin bind whose bone is the given skeleton bone, or -1 when none is.</summary>
+    private static int BindIndex(Skin skin, int bindCount, Skeleton3D skeleton, int skeletonBone)
+    {
+        for (int bind = 0; bind < bindCount; bind++)
+        {
+            string name = skin.GetBindName(bind);
+            int bone = string.IsNullOrEmpty(name) ? skin.GetBindBone(bind) : skeleton.FindBone(name);
+            if (bone == skeletonBone)
+                return bind;
+        }
+        return -1;
     }
 
     /// <summary>The skeleton bone a cloth bone maps to, or -1 when it is outside the skeleton.</summary>
