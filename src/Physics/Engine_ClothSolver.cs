@@ -490,7 +490,7 @@ public static class Engine_ClothSolver
                 // A vertex exactly on the surface counts as inside.
                 bool inside = r2 >= distSq;
 
-                flags[i].V = inside ? Vector4.One : Vector4.Zero;
+                if (inside) flags[i].V = Vector4.One;
                 // A vertex at the exact centre has no push direction; it is flagged but not moved.
                 if (!inside || distSq <= 1e-14f)
                 {
@@ -615,7 +615,7 @@ public static class Engine_ClothSolver
                 bool inRadius = insideAxis && r2 >= distSqCur;
 
                 ref PhysVec4 flag = ref flags[i];
-                flag.V = inRadius ? Vector4.One : Vector4.Zero;
+                if (inRadius) flag.V = Vector4.One;
                 if (!inRadius || distSqCur <= 1e-14f)
                 {
                     continue;
