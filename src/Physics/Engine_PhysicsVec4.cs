@@ -10,7 +10,7 @@ namespace Peldelix.Physics;
 public struct PhysMask
 {
     public bool X, Y, Z, W;
-    public bool Any => X;
+    public bool Any => X || Y || Z || W;
 }
 
 /// <summary>
