@@ -708,12 +708,13 @@ public static class Engine_SaveMigration
         var width = match.Success ? match.Groups[2].Value.Length : 3;
         var number = match.Success ? int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) : 1;
         string candidate;
-        // Candidates longer than 42 characters are passed over, because RenameHeader records at
-        // most 42 bytes of name.
+        // The stem is shortened so a candidate fits in 42 characters, because RenameHeader records
+        // at most 42 bytes of name.
         do
         {
             number++;
-            candidate = stem + number.ToString(new string('0', width), CultureInfo.InvariantCulture);
+            var digits = number.ToString(new string('0', width), CultureInfo.InvariantCulture);
+            candidate = stem[..Math.Min(stem.Length, Math.Max(0, 42 - digits.Length))] + digits;
         } while (taken(candidate) || candidate.Length > 42);
         return candidate;
     }

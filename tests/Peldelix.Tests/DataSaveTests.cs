@@ -101,4 +101,13 @@ public sealed class DataSaveTests : IDisposable
         Assert.Equal(("Swapped out", "Slot1"), (swapped.Label, swapped.Name));
         Assert.Equal(new byte[] { 0, 0, 0 }, File.ReadAllBytes(Path.Combine(swapped.Directory, "mainsave.bin")));
     }
+
+    [Fact]
+    public void FreeName_ForATakenLongNameStaysWithinTheHeadersFortyTwoCharacters()
+    {
+        string name = new string('A', 41);
+        Directory.CreateDirectory(Path.Combine(_root, name));
+
+        Assert.Equal(new string('A', 39) + "002", Engine_SaveMigration.FreeName(_root, _root, name));
+    }
 }
