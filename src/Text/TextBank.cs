@@ -78,9 +78,10 @@ public sealed class TextBank
             string relative = "language/" + language + "/text/book.babel";
             // The bare path is tried before the data/ prefixed one for each language.
             byte[]? bytes = read(relative) ?? read("data/" + relative);
-            if (bytes is not null && bank.Parse(bytes))
+            TextBank attempt = new();
+            if (bytes is not null && attempt.Parse(bytes))
             {
-                return bank;
+                return attempt;
             }
         }
         return bank;

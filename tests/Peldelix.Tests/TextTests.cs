@@ -162,6 +162,24 @@ public sealed class TextTests
     }
 
     [Fact]
+    public void Text_bank_keeps_no_tags_of_a_language_whose_page_is_corrupt()
+    {
+        var broken = Book((0x100, "Hello"));
+        // The page's expected size, just after the tag directory and the page count.
+        BinaryPrimitives.WriteUInt32BigEndian(broken.AsSpan(8 + 12 + 4 + 8), 1000);
+        var files = new Dictionary<string, byte[]>
+        {
+            ["language/en-uk/text/book.babel"] = broken,
+            ["data/language/fr-fr/text/book.babel"] = Book((0x200, "Au revoir"), (0x100, "Bonjour")),
+        };
+
+        var bank = TextBank.Load(path => files.TryGetValue(path, out var bytes) ? bytes : null);
+
+        Assert.True(bank.TryLookup(0x100, out var text));
+        Assert.Equal("Bonjour", text);
+    }
+
+    [Fact]
     public void Text_bank_refuses_a_page_that_inflates_short()
     {
         var book = Book((1, "text"));
