@@ -54,7 +54,7 @@ namespace Peldelix.Textures
                     // FaceTableSize test. So does an offset that points back into the table.
                     int rel = (int)BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(offset + face * 4, 4));
                     int seg = offset + rel;
-                    if (rel < FaceTableSize || seg + 48 > d.Length)
+                    if (rel < FaceTableSize || rel > d.Length - offset - 48)
                     {
                         error = $"level {level} face {face}: table entry {rel} is outside the file";
                         atMip = false; break;
