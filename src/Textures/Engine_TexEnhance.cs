@@ -60,8 +60,8 @@ public static class Engine_TexEnhance
     {
         _registered = true;
         Engine_TexSettings.Report();
-        _runtimeOverride = null;
-        if (Godot.Engine.IsEditorHint() || !Engine_TexSettings.UpscaleEnabled)
+        var enabled = _runtimeOverride ?? Engine_TexSettings.UpscaleEnabled;
+        if (Godot.Engine.IsEditorHint() || !enabled)
         {
             // Off in the editor or when upscaling is disabled: no backend
             // is probed.
