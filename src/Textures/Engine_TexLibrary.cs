@@ -206,7 +206,7 @@ public static class Engine_TexLibrary
 				if (Live.TryGetValue(_memKey, out var current))
 				{
 					current.LastAccess = NextAccess();
-					Ready = current.Texture;
+					Ready = current.Target;
 					Dispose();
 					return Ready;
 				}
@@ -221,7 +221,7 @@ public static class Engine_TexLibrary
 				{
 					current.LastAccess = NextAccess();
 					temporaryTexture.Dispose();
-					Ready = current.Texture;
+					Ready = current.Target;
 					Dispose();
 					return Ready;
 				}
@@ -267,7 +267,7 @@ public static class Engine_TexLibrary
 			if (Live.TryGetValue(memKey, out var entry))
 			{
 				entry.LastAccess = NextAccess();
-				return new PreparedTexture((Godot.Texture2D?)entry.Texture, entry.HasAlpha);
+				return new PreparedTexture((Godot.Texture2D?)entry.Target, entry.HasAlpha);
 			}
 			// An image that does not exist or cannot be read is not re-read and
 			// re-decoded for every object that asks for it. One miss is
