@@ -196,7 +196,7 @@ public static class Engine_TexPlanes
                             error = $"plane {p} decoded {decodedW}x{decodedH}, level is {width}x{height}";
                             return false;
                         }
-                        Scatter(block.AsSpan(0, (decodedW / 4) * (decodedH / 4) * 8), o, blocks, stride, bias);
+                        Scatter(block.AsSpan(0, blocks * 8), o, blocks, stride, bias);
                     }
                     finally
                     {
@@ -214,7 +214,7 @@ public static class Engine_TexPlanes
                         error = $"plane {p}: {err}";
                         return false;
                     }
-                    Scatter(block.AsSpan(0, (width / 4) * (height / 4) * 8), o, blocks, stride, bias);
+                    Scatter(block.AsSpan(0, blocks * 8), o, blocks, stride, bias);
                     ArrayPool<byte>.Shared.Return(block);
                     decodedPlane = true;
                     break;
