@@ -74,4 +74,17 @@ public class Fable2PendingTests
         payload[0] ^= 0xFF;
         Assert.Null(CoopHeroState.Deserialize(payload));
     }
+
+    // A partner's copy that ends inside the hero's name is no kit, not a throw.
+    [Fact]
+    public void CoopHeroKitCutInsideTheNameIsNoKit()
+    {
+        var payload = new List<byte>();
+        payload.AddRange(BitConverter.GetBytes(CoopHeroState.Magic));
+        payload.AddRange(BitConverter.GetBytes(9u));
+        // Flags, then a name length of 7 with only two of its bytes sent.
+        payload.AddRange(new byte[] { 0, 7, (byte)'S', (byte)'p' });
+
+        Assert.Null(CoopHeroState.Deserialize(payload.ToArray()));
+    }
 }

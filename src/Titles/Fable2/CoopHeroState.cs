@@ -403,6 +403,7 @@ public static partial class CoopHeroState
 
         catch (EndOfStreamException) { return null; }
         catch (IOException) { return null; }
+        catch (ArgumentException) { return null; }
     }
 
     /// <summary>
