@@ -159,6 +159,7 @@ public sealed class Engine_DecorateCollision
 		Aabb pivotBounds = preview.Mesh.GetAabb();
 		Transform3D pivotPose = Engine_DecorateControls.Pose(at, angles) * offset;
 		Vector3 pivotCentre = pivotPose * pivotBounds.GetCenter();
+		bool blocked = false;
 		// The cast starts at the piece's centre and reaches past the whole move, the piece's
 		// diagonal and 1 m more. On a hit, the part of the move into that surface is removed.
 		if (interior.Surface(pivotCentre, requestedMove.Normalized(), requestedMove.Length() + preview.Mesh.GetAabb().Size.Length() + 1f, out _, out Vector3 wallNormal))
@@ -166,6 +167,7 @@ public sealed class Engine_DecorateCollision
 			Vector3 slide = requestedMove.Slide(wallNormal);
 			float allowed = LimitMovement(preview, source, excludeSource, interior, offset, at, angles, at + slide, angles, objects);
 			at += slide * allowed;
+			blocked |= MovementBlocked;
 		}
 		for (int axis = 0; axis < 3; axis++)
 		{
@@ -176,8 +178,9 @@ public sealed class Engine_DecorateCollision
 			next[index] = requested[index];
 			float allowed = LimitMovement(preview, source, excludeSource, interior, offset, at, angles, next, angles, objects);
 			at = at.Lerp(next, allowed);
+			blocked |= MovementBlocked;
 		}
-		MovementBlocked = true;
+		MovementBlocked = blocked;
 		return at;
 	}
 	public static Aabb Inset(Aabb bounds, Transform3D pose)
