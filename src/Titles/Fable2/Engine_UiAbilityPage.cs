@@ -196,7 +196,7 @@ public static class Engine_UiAbilityPage
             current + 1, parameterised ? cost : 0, parameterised);
         // Discard's cost is half the learn cost, by integer division. For example, 75 gives 37.
         // The tokens are filled only above level 0 and only when a cost was found.
-        values[UnlearnLabel] = Button(strings, current > 0 ? DiscardWithParametersTag : DiscardTag,
+        values[UnlearnLabel] = Button(strings, current > 0 && parameterised ? DiscardWithParametersTag : DiscardTag,
             current, parameterised ? cost / 2 : 0, current > 0 && parameterised);
         values[AbilityCost] = parameterised
             ? Babel(strings, CostTag).Replace(StatToken,
