@@ -52,10 +52,10 @@ public sealed class Engine_UiGuiWidgets
 		// a max half-width of about 0.94 rad.
 		_golfMinHalfWidth = GolfAngleRange * Math.Clamp(minPercent, 0.1f, 0.5f);
 		_golfMaxHalfWidth = GolfAngleRange * Math.Clamp(barSize, 0.5f, 1f);
-		// The starting width is clamped by the unclamped minPercent, so minPercent must not exceed
-		// 1 or Math.Clamp throws. It may start below the minimum half-width until the first tick
+		// The starting width is clamped by minPercent capped at 1, not by the clamped minimum.
+		// It may start below the minimum half-width until the first tick
 		// clamps it.
-		GolfSweetHalfWidth = _golfMaxHalfWidth * Math.Clamp(initialPercent, minPercent, 1f);
+		GolfSweetHalfWidth = _golfMaxHalfWidth * Math.Clamp(initialPercent, Math.Min(minPercent, 1f), 1f);
 		// Radians per second. A negative rate widens the spot instead of shrinking it.
 		_golfShrinkRate = Math.Clamp(shrink, -0.2f, 0.2f);
 		// Radians per second. At speed 1 one end-to-end pass of about 2.34 rad takes about 2.3
