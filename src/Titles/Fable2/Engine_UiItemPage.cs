@@ -79,6 +79,10 @@ public static class Engine_UiItemPage
             [ShopValue] = string.Empty,
             [ShopAskingPrice] = string.Empty,
             [ShopInfo] = string.Empty,
+            [Info] = string.Empty,
+            [EquipmentInfo] = string.Empty,
+            [ItemValueName] = string.Empty,
+            [EquipmentValueName] = string.Empty,
         };
         // This resets before any early return, so that ShopStatsActive and ShopStatsPositions
         // never lay out a previous row's stat and augment counts.
