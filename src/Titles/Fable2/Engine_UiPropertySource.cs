@@ -275,10 +275,9 @@ namespace Peldelix.Titles.Fable2
 		private static List<Property> Worn()
 		{
 			List<Property> worn = new List<Property>();
-			// This reads the remembered list, not a fresh one from the host, so it covers only
-			// properties that Rows or NameOf have already recorded. Ties in cost come out in no
-			// fixed order.
-			foreach (Property property in _known.Values)
+			// This reads a fresh list from the host, so it covers only properties still owned,
+			// the same ones Rows lists. Ties in cost come out in no fixed order.
+			foreach (Property property in Fable2Bridge.GetProperties(0))
 			{
 				if (property.Condition < 1f && property.RepairCost > 0)
 				{
@@ -291,7 +290,7 @@ namespace Peldelix.Titles.Fable2
 
 		private static void RunRepairAll()
 		{
-			// The count and total asked about come from the remembered list. The host does the
+			// The count and total asked about come from the list fetched now. The host does the
 			// actual spending, so what it reports back can differ.
 			List<Property> worn = Worn();
 			int total = 0;
