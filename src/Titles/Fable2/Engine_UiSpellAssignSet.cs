@@ -363,7 +363,7 @@ public sealed class Engine_UiSpellAssignSet
     {
         int player = _spells.WheelOpenPlayerTwo && !_spells.WheelOpen ? 2 : 1;
         var wheel = _wheel;
-        if (wheel is null || !wheel.Visible || !GodotObject.IsInstanceValid(wheel)
+        if (wheel is null || !GodotObject.IsInstanceValid(wheel) || !wheel.Visible
             || !Engine_UiPointer.TakeLeft() || Engine_UiPointer.Canvas is not Vector2 point)
         {
             return;
