@@ -162,17 +162,17 @@ public static class Engine_UiSpellPicks
         => template.Replace(SlotToken, (slot + 1).ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal);
 
     /// <summary>The command an activation runs, built from the record: player, slot, will, the
-    /// resolved store key, then the record's name and mod (`-` when empty).</summary>
+    /// resolved store key, then the record's name and mod (`-` when empty or containing a space).</summary>
     public static string PickLine(Pick pick, int player, int slot, int will)
     {
-        static string W(string word) => word.Length != 0 ? word : "-";
+        static string W(string word) => word.Length != 0 && !word.Contains(' ') ? word : "-";
         // The slot field is sent zero-based, while the store key inside the same line is
         // one-based.
         return string.Join(' ',
             "spell_pick", player.ToString(CultureInfo.InvariantCulture),
             slot.ToString(CultureInfo.InvariantCulture),
             will.ToString(CultureInfo.InvariantCulture),
-            KeyFor(pick.Store, slot), W(pick.Name), W(pick.Mod));
+            W(KeyFor(pick.Store, slot)), W(pick.Name), W(pick.Mod));
     }
 
     /// <summary>
