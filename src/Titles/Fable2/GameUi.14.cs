@@ -193,7 +193,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         if (OwnedScreenId() != CoopScreenId)
             return null;
         var book = _books.Book(CoopScreenId);
-        return book != null && book.Visible && GodotObject.IsInstanceValid(book) ? book : null;
+        return GodotObject.IsInstanceValid(book) && book.Visible ? book : null;
     }
 
     /// <summary>

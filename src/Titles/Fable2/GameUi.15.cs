@@ -371,7 +371,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
             _menuView.Visible = false;
             _menuHiddenForHostBox = true;
         }
-        if (_hostMenuView is { Visible: true } && GodotObject.IsInstanceValid(_hostMenuView))
+        if (GodotObject.IsInstanceValid(_hostMenuView) && _hostMenuView.Visible)
         {
             _hostMenuView.Visible = false;
             _hostMenuHiddenForHostBox = true;
@@ -431,12 +431,12 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
             _menuHiddenForHostBox = true;
         }
         // The save card fan is hidden only behind the page book, not behind the plain box.
-        if (_saveCardView is { Visible: true } && GodotObject.IsInstanceValid(_saveCardView))
+        if (GodotObject.IsInstanceValid(_saveCardView) && _saveCardView.Visible)
         {
             _saveCardView.Visible = false;
             _fanHiddenForHostBox = true;
         }
-        if (_hostMenuView is { Visible: true } && GodotObject.IsInstanceValid(_hostMenuView))
+        if (GodotObject.IsInstanceValid(_hostMenuView) && _hostMenuView.Visible)
         {
             _hostMenuView.Visible = false;
             _hostMenuHiddenForHostBox = true;

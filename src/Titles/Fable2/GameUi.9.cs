@@ -329,7 +329,7 @@ namespace Peldelix.Titles.Fable2 {
 			}
 
 			// A screen menu opened for one pause screen is hidden as soon as the screen moves on.
-			if (_screenMenuView is { Visible: true } && GodotObject.IsInstanceValid(_screenMenuView) && screen != _screenMenuScreen) {
+			if (GodotObject.IsInstanceValid(_screenMenuView) && _screenMenuView.Visible && screen != _screenMenuScreen) {
 				_screenMenuView.Visible = false;
 			}
 			// Write the common host-UI snapshot before the shell's ordinary pause handling; the exposed page can consume
