@@ -514,6 +514,9 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
                 _rowActionAnchors[i] = buttonA ?? book?.NodeFor(prefix + "Buttons.Buttons.Learn");
                 // Only the Learn-button fallback places the prompt below its anchor.
                 _rowActionAnchorBelow[i] = buttonA == null;
+                var old = _rowActionNativePrompts[i];
+                if (_rowActionNativeHidden[i] && old != null && GodotObject.IsInstanceValid(old)) old.Show();
+                _rowActionNativeHidden[i] = false;
                 _rowActionNativePrompts[i] = book?.NodeFor(prefix + "PageButtons." + action.Button);
             }
         }
