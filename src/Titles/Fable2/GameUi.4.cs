@@ -23,8 +23,14 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         {
             _screenMenu = adopted;
         }
+        else
+        {
+            _screenMenu = null;
+        }
         if (_screenMenu is null)
         {
+            _screenMenuView?.QueueFree();
+            _screenMenuView = null;
             return;
         }
         // Same guest list, same screen and a live view: only reposition, so the view is not
