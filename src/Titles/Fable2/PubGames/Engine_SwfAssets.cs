@@ -657,6 +657,13 @@ public static class Engine_SwfAssets
                 {
                     count += list.Count;
                 }
+                if (game.Cached is not null)
+                {
+                    foreach (var list in game.Cached.Values)
+                    {
+                        count += list.Count;
+                    }
+                }
                 writer.Write(count);
                 foreach (var (shapeId, list) in game.Parts)
                 {
@@ -675,6 +682,29 @@ public static class Engine_SwfAssets
                         if (part.Uvs is not null)
                         {
                             Engine_SwfPartsIo.Write(stream, part.Uvs);
+                        }
+                    }
+                }
+                if (game.Cached is not null)
+                {
+                    foreach (var (shapeId, list) in game.Cached)
+                    {
+                        foreach (var part in list)
+                        {
+                            writer.Write(shapeId);
+                            writer.Write(part.Fill);
+                            writer.Write(part.Vertices.Length);
+                            writer.Write(part.Colours is not null);
+                            writer.Write(part.Uvs is not null);
+                            Engine_SwfPartsIo.Write(stream, part.Vertices);
+                            if (part.Colours is not null)
+                            {
+                                Engine_SwfPartsIo.Write(stream, part.Colours);
+                            }
+                            if (part.Uvs is not null)
+                            {
+                                Engine_SwfPartsIo.Write(stream, part.Uvs);
+                            }
                         }
                     }
                 }
