@@ -2465,8 +2465,16 @@ public abstract class OverlayManager : Callback, IPubOverlayManager, IPubTutoria
 
 	public void HideTutorial(bool fade, object group)
 	{
-		// Nothing happens without a fade or with the card already hidden. _current stays set, so
-		// TutorialShowing stays true.
+		// Without a fade the card is hidden at once and _current is cleared. Nothing happens with
+		// the card already hidden.
+		if (!fade && (_current != null))
+		{
+			_current.Alpha = 0;
+			_current.Visible = false;
+			_current = null;
+			return;
+		}
+
 		if (!fade || (_current == null) || (_current.Alpha <= 0))
 		{
 			return;
