@@ -1793,6 +1793,10 @@ namespace Peldelix.Titles.Fable2.PubGames.Keystone
                     DelayCallback(randTime, _ => loss.Play(), null, group);
                     DelayCallback(randTime, _ => PayoutOnBoard(payout), null, group);
                 }
+                else
+                {
+                    DelayCallback(delay1 ?? 0.0, _ => PayoutOnBoard(payout), null, group);
+                }
                 result++;
             }
             return result;
