@@ -64,7 +64,7 @@ public sealed class AnimateReel : Action
         // Duration of 1600 ms.
         int totalFrames = (int)Math.Floor(duration * 60.0);
         int loopRemainingFrames = clip.TotalFrames - NumStartFrames - NumLoopFrames;
-        int spinFrames = totalFrames - loopRemainingFrames - NumStartFrames;
+        int spinFrames = Math.Max(0, totalFrames - loopRemainingFrames - NumStartFrames);
         int spinFramesRemainder = spinFrames % FramesPerImage;
 
         // Spin frames are rounded up to a whole multiple of FramesPerImage, so every image shows
