@@ -76,10 +76,10 @@ public static class SwfDisplayParser
             if (tag.Code == TagPlaceObject3)
             {
                 byte flags2 = r.ReadByte();
-                hasFilterList = (flags2 & 0x10) != 0;
-                hasBlendMode = (flags2 & 0x20) != 0;
-                hasCacheAsBitmap = (flags2 & 0x40) != 0;
-                hasClassName = (flags2 & 0x80) != 0;
+                hasFilterList = (flags2 & 0x01) != 0;
+                hasBlendMode = (flags2 & 0x02) != 0;
+                hasCacheAsBitmap = (flags2 & 0x04) != 0;
+                hasClassName = (flags2 & 0x08) != 0;
             }
 
             // Depth comes before every optional field, including the PlaceObject3 class name.
@@ -156,9 +156,23 @@ public static class SwfDisplayParser
             int id = reader.ReadByte();
             switch (id)
             {
-                case 0: reader.ReadUInt32(); break;                         // drop shadow
+                case 0:                                                     // drop shadow
+                    for (int c = 0; c < 5; c++) reader.ReadUInt32();
+                    reader.ReadUInt16();
+                    reader.ReadByte();
+                    break;
                 case 1: case 2: case 3: SkipBlur(reader, id); break;        // blur family
-                case 4: case 5:                                             // glow / bevel
+                case 5:                                                     // convolution
+                {
+                    int matrixX = reader.ReadByte();
+                    int matrixY = reader.ReadByte();
+                    reader.ReadUInt32(); reader.ReadUInt32();
+                    for (int c = 0; c < matrixX * matrixY; c++) reader.ReadUInt32();
+                    reader.ReadUInt32();
+                    reader.ReadByte();
+                    break;
+                }
+                case 4: case 7:                                             // gradient glow / gradient bevel
                 {
                     // Gradient filters store a colour count, then that many RGBA values, then that
                     // many ratio bytes, then fixed trailing fields.
@@ -188,7 +202,7 @@ public static class SwfDisplayParser
         if (id == 3) reader.ReadUInt32();   // strength
         reader.ReadUInt32();   // blurY
         reader.ReadUInt32();   // angle
-        reader.ReadUInt32();   // distance
+        if (id == 3) reader.ReadUInt32();   // distance
         if (id == 3) reader.ReadUInt32();   // strength
         reader.ReadUInt16();   // passes/flags
         reader.ReadByte();     // knockout/compositeSource
