@@ -67,11 +67,11 @@ public sealed class SwfEditText
             if (hasFont)
             {
                 fontId = r.ReadUInt16();
-                fontHeight = r.ReadUInt16();
             }
             // The class name is read only to move past it. FontId stays -1 when only a class is
             // given.
             if (hasFontClass) ReadString(r);
+            if (hasFont || hasFontClass) fontHeight = r.ReadUInt16();
 
             // Opaque black unless the tag stores its own RGBA colour.
             var color = new SwfColor(0, 0, 0, 255);
