@@ -86,7 +86,9 @@ public static class SwfRasterizer
 		// for host-resolved bitmaps, with the translation taken from the style's own matrix.
 		var placeholder = shape.FillStyles.FirstOrDefault(style => style.BitmapId == HostSuppliedBitmapId);
 
-		// Inverse of the placement, built once instead of per triangle.
+		// Inverse of the placement, built once instead of per triangle. A placement with a zero
+		// determinant has no area, so nothing is drawn.
+		if (shapeToCanvas.X.X * shapeToCanvas.Y.Y - shapeToCanvas.X.Y * shapeToCanvas.Y.X == 0f) return;
 		var canvasToShape = shapeToCanvas.AffineInverse();
 
 		foreach (var (styleIndex, rings) in byStyle)
@@ -371,12 +373,12 @@ public static class SwfRasterizer
 			// Convert changes the resolver's image in place, so whoever handed it over sees the
 			// Rgba8 format afterwards.
 			if (bitmap.GetFormat() != Image.Format.Rgba8) bitmap.Convert(Image.Format.Rgba8);
-			bitmapInverse = ToTransform(style.Matrix).AffineInverse();
+			bitmapInverse = InverseOrIdentity(ToTransform(style.Matrix));
 		}
 		bool isGradient = style.Kind is SwfFillKind.LinearGradient or SwfFillKind.RadialGradient or SwfFillKind.FocalGradient;
 		var gradientInverse = Transform2D.Identity;
 		if (isGradient)
-			gradientInverse = ToTransform(style.Matrix).AffineInverse();
+			gradientInverse = InverseOrIdentity(ToTransform(style.Matrix));
 
 		var crossings = new System.Collections.Generic.List<float>();
 		for (int y = 0; y < height; y++)
@@ -483,6 +485,10 @@ public static class SwfRasterizer
 	}
 
 	private static Color ToColor(SwfColor colour) => new(colour.R / 255f, colour.G / 255f, colour.B / 255f, colour.A / 255f);
+
+	// A zero determinant cannot be inverted, so a degenerate fill matrix samples with identity.
+	private static Transform2D InverseOrIdentity(Transform2D m) =>
+		Mathf.IsZeroApprox(m.X.X * m.Y.Y - m.X.Y * m.Y.X) ? Transform2D.Identity : m.AffineInverse();
 
 	/// <summary>
 	/// The 2x3 matrix as Godot's basis + origin.
