@@ -215,18 +215,18 @@ public static class SwfComposer
     }
 
     /// <summary>
-    /// Multipliers multiply and offsets add. Example: outer red ×0.5 +10 and inner ×0.8 +20 give
-    /// ×0.4 +30.
+    /// Multipliers multiply; the inner offset is scaled by the outer multiplier, then the outer offset
+    /// is added. Example: outer red ×0.5 +10 and inner ×0.8 +20 give ×0.4 +20.
     /// </summary>
     public static SwfColorTransform Combine(SwfColorTransform outer, SwfColorTransform inner) => new(
         outer.RedMultiply * inner.RedMultiply,
         outer.GreenMultiply * inner.GreenMultiply,
         outer.BlueMultiply * inner.BlueMultiply,
         outer.AlphaMultiply * inner.AlphaMultiply,
-        outer.RedAdd + inner.RedAdd,
-        outer.GreenAdd + inner.GreenAdd,
-        outer.BlueAdd + inner.BlueAdd,
-        outer.AlphaAdd + inner.AlphaAdd);
+        (int)MathF.Round(outer.RedMultiply * inner.RedAdd) + outer.RedAdd,
+        (int)MathF.Round(outer.GreenMultiply * inner.GreenAdd) + outer.GreenAdd,
+        (int)MathF.Round(outer.BlueMultiply * inner.BlueAdd) + outer.BlueAdd,
+        (int)MathF.Round(outer.AlphaMultiply * inner.AlphaAdd) + outer.AlphaAdd);
 
     /// <summary>
     /// Columns are the x axis (ScaleX, RotateSkew0) and the y axis (RotateSkew1, ScaleY). The
