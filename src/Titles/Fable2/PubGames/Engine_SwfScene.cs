@@ -704,6 +704,8 @@ public static class Engine_SwfScene
 					Mesh = fill.Mesh,
 					Texture = fill.Texture,
 					TextureRepeat = fill.Repeat ? CanvasItem.TextureRepeatEnum.Enabled : CanvasItem.TextureRepeatEnum.Disabled,
+					// The blend material sits on the character's node; the part draws with it.
+					UseParentMaterial = true,
 				};
 				node.AddChild(instance);
 			}
@@ -719,6 +721,7 @@ public static class Engine_SwfScene
 				Name = TextName,
 				AutowrapMode = text.WordWrap ? TextServer.AutowrapMode.Word : TextServer.AutowrapMode.Off,
 				ClipText = false,
+				UseParentMaterial = true,
 			};
 			label.HorizontalAlignment = text.Align switch
 			{

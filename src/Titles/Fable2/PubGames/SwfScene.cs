@@ -248,7 +248,7 @@ public sealed class SwfScene
         {
             // Container only: the glyphs are drawn into this sprite's texture by
             // RefreshText.
-            node.AddChild(new Sprite2D { Centered = false });
+            node.AddChild(new Sprite2D { Centered = false, Material = material });
             return node;
         }
 
@@ -260,6 +260,8 @@ public sealed class SwfScene
             Node2D? vector = VectorShape(clip.CharacterId);
             if (vector != null)
             {
+                foreach (Node part in vector.GetChildren())
+                    ((CanvasItem)part).Material = material;
                 node.AddChild(vector);
                 return node;
             }
@@ -276,7 +278,8 @@ public sealed class SwfScene
             Centered = false,
             Texture = cached.Texture,
             Position = cached.Offset,
-            Scale = cached.Scale
+            Scale = cached.Scale,
+            Material = material
         });
         return node;
     }
@@ -310,7 +313,9 @@ public sealed class SwfScene
         // and scale 1, the texture is 100 by 32 pixels.
         int height = Mathf.Clamp(Mathf.CeilToInt((text.Bounds.Height + text.FontHeight) / twips * TextureScale), 1, MaxTextureEdge);
         var canvas = new SwfCanvas(width, height, new Color(0f, 0f, 0f, 0f));
-        float scale = TextureScale / twips;
+        float fit = Mathf.Min(TextureScale, Mathf.Min(width / (text.Bounds.Width / twips),
+            height / ((text.Bounds.Height + text.FontHeight) / twips)));
+        float scale = fit / twips;
         // Maps twips to texture pixels, with the bounds' top-left at texture origin.
         Transform2D matrix = new(new Vector2(scale, 0f), new Vector2(0f, scale),
             new Vector2(-text.Bounds.XMin, -text.Bounds.YMin) * scale);
@@ -319,9 +324,9 @@ public sealed class SwfScene
 
         sprite.Texture = ImageTexture.CreateFromImage(canvas.ToImage());
         sprite.Position = new Vector2(text.Bounds.XMin, text.Bounds.YMin) / twips;
-        // The texture is drawn at TextureScale resolution and shrunk back. At scale 2 the sprite
-        // is scaled by 0.5.
-        sprite.Scale = Vector2.One / TextureScale;
+        // The texture is drawn at TextureScale resolution, lowered when an edge is capped, and
+        // shrunk back. At scale 2 the sprite is scaled by 0.5.
+        sprite.Scale = Vector2.One / fit;
     }
 
     /// <summary>Draw a shape by triangulating its geometry; null when it has none.</summary>
