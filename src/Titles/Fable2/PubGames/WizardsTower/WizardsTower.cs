@@ -1297,8 +1297,9 @@ public sealed class WizardsTower : PubGame, IWizardsTowerView
         if (Overlays is not null)
         {
             Overlays.AllowQuickTips = !Tutorial;
-            // Lifted by GameLoop once the black mask has faded out.
-            Overlays.BlockingOverride = true;
+            // Set only when FinishGameViewInit will fade the black mask; GameLoop lifts it once
+            // the mask has faded out.
+            Overlays.BlockingOverride = !Tournament || !TournamentFinalTable;
         }
 
         TournamentOver = false;
