@@ -311,8 +311,8 @@ public partial class SwfTriangulationProbe : SceneTree
                 // The modulo closes each ring back to its first point.
                 Vector2 b = ring[(i + 1) % count];
                 if (DistanceToSegment(a, b, point) <= EdgeTolerance) return true;
-                // a crossing on the sampled scanline is too, within rounding
-                if (Math.Abs(point.Y - a.Y) <= EdgeTolerance) return true;
+                // a vertex is too, within rounding on either axis
+                if (Math.Abs(point.Y - a.Y) <= EdgeTolerance && Math.Abs(point.X - a.X) <= EdgeTolerance) return true;
             }
         }
         return false;
