@@ -156,8 +156,10 @@ public partial class Fable3HostOptions : Fable3ListScreen
         if (!Engine_UiInputCapture.Blocking)
             Drive(page, pressed, down, delta);
         // Drive may have left the last page, which closes the menu.
-        if (Engine_UiHostOptionsPage.Current == null)
+        if (Engine_UiHostOptionsPage.Current is not { } shown)
             return null;
+        // Drive may also have returned to the page under it, whose values are now the ones read.
+        page = shown;
 
         var rows = new List<Fable3ScreenPage.Row>(page.Count);
         for (var i = 0; i < page.Count; i++)
