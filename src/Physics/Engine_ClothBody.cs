@@ -95,8 +95,8 @@ public partial class Engine_ClothBody : MeshInstance3D
     private Skeleton3D? _skeleton;
 
     /// <summary>
-    /// Per used bone per instance: the inverse of the skeleton's global rest, used where the skin has
-    /// no bind pose. Cleared when the skeleton changes and rebuilt on the next palette fill.
+    /// Per used bone per instance: the skin's bind pose, or the inverse of the skeleton's global rest
+    /// where the skin has none. Cleared when the skeleton changes and rebuilt on the next palette fill.
     /// </summary>
     private readonly List<Transform3D[]> _inverseRest = new();
 
@@ -940,8 +940,8 @@ public partial class Engine_ClothBody : MeshInstance3D
             return;
         _skeleton = skeleton;
         _skin = parent.Skin;
-        // Cached inverse rests belong to the old skeleton; emptying them makes the next palette
-        // fill rebuild them.
+        // Cached bind poses and inverse rests belong to the old skeleton and skin; emptying them
+        // makes the next palette fill rebuild them.
         for (int index = 0; index < _inverseRest.Count; index++)
             _inverseRest[index] = Array.Empty<Transform3D>();
     }
@@ -977,28 +977,29 @@ public partial class Engine_ClothBody : MeshInstance3D
             }
         }
 
+        // The skin's bind pose is used where one exists for this bone; otherwise the inverse
+        // global rest stands in. Both are cached per instance until the skeleton changes.
         Transform3D[] inverse_rest = _inverseRest[index];
         if (inverse_rest.Length != bone_count)
         {
             inverse_rest = new Transform3D[bone_count];
+            Skin? skin = _skin;
+            int bind_count = skin?.GetBindCount() ?? 0;
             foreach (int bone in used)
             {
                 int skeleton_bone = SkeletonBone(piece, bone, skeleton);
-                inverse_rest[bone] = skeleton_bone >= 0 ? skeleton.GetBoneGlobalRest(skeleton_bone).AffineInverse() : Transform3D.Identity;
+                int bind_index = skeleton_bone >= 0 && skin != null ? BindIndex(skin, bind_count, skeleton, skeleton_bone) : -1;
+                inverse_rest[bone] = bind_index >= 0 ? skin!.GetBindPose(bind_index)
+                    : skeleton_bone >= 0 ? skeleton.GetBoneGlobalRest(skeleton_bone).AffineInverse() : Transform3D.Identity;
             }
             _inverseRest[index] = inverse_rest;
         }
 
-        Skin? skin = _skin;
-        int bind_count = skin?.GetBindCount() ?? 0;
         foreach (int bone in used)
         {
             int skeleton_bone = SkeletonBone(piece, bone, skeleton);
             Transform3D pose = skeleton_bone >= 0 ? skeleton.GetBoneGlobalPose(skeleton_bone) : Transform3D.Identity;
-            // The skin's bind pose is used where one exists for this bone; otherwise the inverse
-            // global rest cached per instance stands in.
-            int bind_index = skeleton_bone >= 0 && skin != null ? BindIndex(skin, bind_count, skeleton, skeleton_bone) : -1;
-            Transform3D bind = bind_index >= 0 ? skin!.GetBindPose(bind_index) : inverse_rest[bone];
+            Transform3D bind = inverse_rest[bone];
             Transform3D skinning = skeleton_bone >= 0 ? pose * bind : Transform3D.Identity;
             instance.BonePoses[bone] = Engine_PhysicsMatrix.FromTransform3D(pose);
             PhysMat4 rows = Engine_PhysicsMatrix.FromTransform3D(skinning);
