@@ -164,10 +164,10 @@ public static class Engine_Json
                 && (
                     GenericArgument(contract, typeof(IDictionary<,>), 1)
                     ?? GenericArgument(contract, typeof(IReadOnlyDictionary<,>), 1)
-                ) != null
+                ) is Type entry
             )
             {
-                WriteGenericDictionary(pairs, contract, depth);
+                WriteGenericDictionary(pairs, entry, depth);
             }
             else if (value is IEnumerable sequence)
             {
@@ -374,13 +374,9 @@ public static class Engine_Json
             "IL2075",
             Justification = ReflectedGraph
         )]
-        private void WriteGenericDictionary(IEnumerable pairs, Type contract, int depth)
+        private void WriteGenericDictionary(IEnumerable pairs, Type entry, int depth)
         {
             // Each item is a boxed KeyValuePair, so its Key and Value are read from its own type.
-            Type entry = GenericArgument(contract, typeof(IDictionary<,>), 1)
-                ?? GenericArgument(contract, typeof(IReadOnlyDictionary<,>), 1)
-                ?? typeof(object);
-
             _writer.WriteStartObject();
             foreach (object? pair in pairs)
             {

@@ -43,7 +43,7 @@ public static class Engine_FxPlayer
 
         string Text(string key) => values.TryGetValue(key, out object value) && value is string text ? text : string.Empty;
 
-        float Number(string key, float fallback)
+        double Whole(string key, double fallback = 0d)
         {
             if (!values.TryGetValue(key, out object value))
                 return fallback;
@@ -51,25 +51,14 @@ public static class Engine_FxPlayer
             // the fallback.
             return value switch
             {
-                long l => (float)l,
-                double d => (float)d,
-                bool b => b ? 1f : 0f,
+                long l => l,
+                double d => d,
+                bool b => b ? 1d : 0d,
                 _ => fallback,
             };
         }
 
-        double Whole(string key)
-        {
-            if (!values.TryGetValue(key, out object value))
-                return 0d;
-            return value switch
-            {
-                long l => l,
-                double d => d,
-                bool b => b ? 1d : 0d,
-                _ => 0d,
-            };
-        }
+        float Number(string key, float fallback) => (float)Whole(key, fallback);
 
         foreach (var (key, value) in PeldelixHost.ParseFieldsPlain(fields))
             values[key] = value;

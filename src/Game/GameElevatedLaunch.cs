@@ -30,10 +30,10 @@ public static class GameElevatedLaunch
     private const int ErrorCancelled = 1223;
 
     /// <summary>The shared request file the relay reads, or null on an ordinary run.</summary>
-    private static readonly string? RelayFile = FindRelayFile();
+    private static readonly string? RelayFile = FindRelayArgument(1);
 
     /// <summary>The digest of the request the launcher wrote, or null on an ordinary run.</summary>
-    private static readonly string? RelayDigest = FindRelayDigest();
+    private static readonly string? RelayDigest = FindRelayArgument(2);
 
     /// <summary>
     /// Called only from TrimProcessWorkingSet, and only on Windows.
@@ -58,7 +58,8 @@ public static class GameElevatedLaunch
     /// <summary>True in the relay copy.</summary>
     public static bool IsRelay => RelayFile != null;
 
-    private static string? FindRelayFile()
+    /// <summary>The argument at the given place after the relay switch: 1 the request path, 2 its digest.</summary>
+    private static string? FindRelayArgument(int place)
     {
         // Godot returns only the arguments after "--", which is why Launch puts "--" before the
         // relay switch.
@@ -66,14 +67,7 @@ public static class GameElevatedLaunch
         int i = Array.IndexOf(args, RelayArgument);
         // The switch must be followed by the request path. A trailing switch with no value gives
         // null, so the process runs as an ordinary copy, not as a relay.
-        return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
-    }
-
-    private static string? FindRelayDigest()
-    {
-        string[] args = OS.GetCmdlineUserArgs();
-        int i = Array.IndexOf(args, RelayArgument);
-        return i >= 0 && i + 2 < args.Length ? args[i + 2] : null;
+        return i >= 0 && i + place < args.Length ? args[i + place] : null;
     }
 
     private static string Digest(string text)

@@ -152,19 +152,15 @@ public static class Engine_PropModelIndex
         {
             if (_lowerPathCache is not null && _lowerPathCache.TryGetValue(lower, out var hit))
                 return hit;
-        }
-        string? resolved;
-        lock (IndexLock)
-        {
             // The lock is re-entrant, so Resolve can take it again.
-            resolved = Resolve(PathHash(path), Array.Empty<string>());
+            string? resolved = Resolve(PathHash(path), Array.Empty<string>());
             BuildLocked();
             _lowerPathCache ??= [];
             // Null results are cached too, so a miss is not retried until a registration or
             // invalidation drops the cache.
             _lowerPathCache[lower] = resolved;
+            return resolved;
         }
-        return resolved;
     }
 
     /// <summary>What a placement is called: lowercase name without underscores, minus LOD and facade suffixes.</summary>

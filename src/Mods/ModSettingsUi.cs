@@ -594,10 +594,11 @@ public static class ModSettingsUi
             // Steps below 1 show as many decimals as the step needs, capped at 3. A step of 0.05
             // shows two decimals, 0.25 two and 0.001 three.
             int decimals = 0;
-            while (Step < 1f && decimals < 3
-                   && MathF.Abs(Step * MathF.Pow(10f, decimals) - MathF.Round(Step * MathF.Pow(10f, decimals))) > 1e-3f * Step * MathF.Pow(10f, decimals))
+            float scaled = Step;
+            while (Step < 1f && decimals < 3 && MathF.Abs(scaled - MathF.Round(scaled)) > 1e-3f * scaled)
             {
                 decimals++;
+                scaled = Step * MathF.Pow(10f, decimals);
             }
             return ValueAt(index).ToString("F" + decimals.ToString(), CultureInfo.InvariantCulture);
         }

@@ -528,14 +528,14 @@ public partial class GameUi : Godot.Node, Peldelix.AndroidRuntime.IAndroidMenuPr
         // A screen the guest's own modal has up holds the HUD off the redraw test.
         bool hudShowing = HasInGameUi && !_pauseTreeUp
             && _modal is not { ScreenId: not 0u and not uint.MaxValue }
-            && _hud is not null && GodotObject.IsInstanceValid(_hud)
+            && GodotObject.IsInstanceValid(_hud)
             && _hud.Visible;
         // The second player's icons and sprites count only while their layer is visible, so a
         // hidden second HUD cannot keep redraws going.
         int lit = (_worldIcons?.Lit ?? 0)
-            + (_worldIconsTwo is not null && GodotObject.IsInstanceValid(_worldIconsTwo) && _worldIconsTwo.Visible ? _worldIconsTwo.Lit : 0)
+            + (GodotObject.IsInstanceValid(_worldIconsTwo) && _worldIconsTwo.Visible ? _worldIconsTwo.Lit : 0)
             + (_worldSprites?.Shown ?? 0)
-            + (_worldSpritesTwo is not null && GodotObject.IsInstanceValid(_worldSpritesTwo) && _worldSpritesTwo.Visible ? _worldSpritesTwo.Shown : 0);
+            + (GodotObject.IsInstanceValid(_worldSpritesTwo) && _worldSpritesTwo.Visible ? _worldSpritesTwo.Shown : 0);
         bool modPieces = _hud?.ModPieces?.Pieces is { Count: > 0 };
         // The previous skip decision is passed in so the rate helper can tell a run of skipped
         // frames from a fresh one.
@@ -742,7 +742,7 @@ public partial class GameUi : Godot.Node, Peldelix.AndroidRuntime.IAndroidMenuPr
             _hudTwo.Visible = false;
         }
         if (_worldIcons is not null && GodotObject.IsInstanceValid(_worldIcons)) _worldIcons.Clear();
-        if (_worldIconsTwo is not null && GodotObject.IsInstanceValid(_worldIconsTwo)) _worldIconsTwo.Clear();
+        if (GodotObject.IsInstanceValid(_worldIconsTwo)) _worldIconsTwo.Clear();
         _boxes.Clear();
         LeaveGuiNativeModels();
         _menuModel.Reset();

@@ -669,20 +669,7 @@ public static class Engine_SwfAssets
                 {
                     foreach (var part in list)
                     {
-                        writer.Write(shapeId);
-                        writer.Write(part.FirstFill);
-                        writer.Write(part.Vertices.Length);
-                        writer.Write(part.Colours is not null);
-                        writer.Write(part.Uvs is not null);
-                        Engine_SwfPartsIo.Write(stream, part.Vertices);
-                        if (part.Colours is not null)
-                        {
-                            Engine_SwfPartsIo.Write(stream, part.Colours);
-                        }
-                        if (part.Uvs is not null)
-                        {
-                            Engine_SwfPartsIo.Write(stream, part.Uvs);
-                        }
+                        WritePart(writer, stream, shapeId, part.FirstFill, part.Vertices, part.Colours, part.Uvs);
                     }
                 }
                 if (game.Cached is not null)
@@ -691,20 +678,7 @@ public static class Engine_SwfAssets
                     {
                         foreach (var part in list)
                         {
-                            writer.Write(shapeId);
-                            writer.Write(part.Fill);
-                            writer.Write(part.Vertices.Length);
-                            writer.Write(part.Colours is not null);
-                            writer.Write(part.Uvs is not null);
-                            Engine_SwfPartsIo.Write(stream, part.Vertices);
-                            if (part.Colours is not null)
-                            {
-                                Engine_SwfPartsIo.Write(stream, part.Colours);
-                            }
-                            if (part.Uvs is not null)
-                            {
-                                Engine_SwfPartsIo.Write(stream, part.Uvs);
-                            }
+                            WritePart(writer, stream, shapeId, part.Fill, part.Vertices, part.Colours, part.Uvs);
                         }
                     }
                 }
@@ -717,6 +691,26 @@ public static class Engine_SwfAssets
                 // The next run simply cuts again.
                 GD.PushWarning($"[swf] cache {PartsCachePath(game)}: {exception.Message}");
             }
+        }
+    }
+
+    /// <summary>One record of the parts cache, in the order EnsureCacheRead reads it.</summary>
+    private static void WritePart(BinaryWriter writer, Stream stream, int shapeId, int fill, Vector2[] vertices,
+        Color[]? colours, Vector2[]? uvs)
+    {
+        writer.Write(shapeId);
+        writer.Write(fill);
+        writer.Write(vertices.Length);
+        writer.Write(colours is not null);
+        writer.Write(uvs is not null);
+        Engine_SwfPartsIo.Write(stream, vertices);
+        if (colours is not null)
+        {
+            Engine_SwfPartsIo.Write(stream, colours);
+        }
+        if (uvs is not null)
+        {
+            Engine_SwfPartsIo.Write(stream, uvs);
         }
     }
 

@@ -88,7 +88,7 @@ public static class SwfRasterizer
 
 		// Inverse of the placement, built once instead of per triangle. A placement with a zero
 		// determinant has no area, so nothing is drawn.
-		if (shapeToCanvas.X.X * shapeToCanvas.Y.Y - shapeToCanvas.X.Y * shapeToCanvas.Y.X == 0f) return;
+		if (shapeToCanvas.Determinant() == 0f) return;
 		var canvasToShape = shapeToCanvas.AffineInverse();
 
 		foreach (var (styleIndex, rings) in byStyle)
@@ -126,7 +126,7 @@ public static class SwfRasterizer
 				var m = ToTransform(matrix);
 				// A zero determinant cannot be inverted, so a degenerate fill matrix samples with
 				// identity instead.
-				fillInverse = Mathf.IsZeroApprox(m.X.X * m.Y.Y - m.X.Y * m.Y.X) ? Transform2D.Identity : m.AffineInverse();
+				fillInverse = Mathf.IsZeroApprox(m.Determinant()) ? Transform2D.Identity : m.AffineInverse();
 			}
 
 			ScanFill(canvas, rings, style, bitmapResolved, fillInverse, isGradient, canvasToShape, tint);
@@ -488,7 +488,7 @@ public static class SwfRasterizer
 
 	// A zero determinant cannot be inverted, so a degenerate fill matrix samples with identity.
 	private static Transform2D InverseOrIdentity(Transform2D m) =>
-		Mathf.IsZeroApprox(m.X.X * m.Y.Y - m.X.Y * m.Y.X) ? Transform2D.Identity : m.AffineInverse();
+		Mathf.IsZeroApprox(m.Determinant()) ? Transform2D.Identity : m.AffineInverse();
 
 	/// <summary>
 	/// The 2x3 matrix as Godot's basis + origin.
