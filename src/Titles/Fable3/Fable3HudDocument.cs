@@ -47,6 +47,11 @@ namespace Peldelix.Titles.Fable3
             {
                 layout.KeepOnly((Engine_HudLayout.Piece piece) => piece.Id.StartsWith("group.", StringComparison.Ordinal));
             }
+            if (this.View != null)
+            {
+                this.View.GetParent()?.RemoveChild(this.View);
+                this.View.QueueFree();
+            }
             this.View = new Engine_HudView
             {
                 Name = "Hud_" + this.Document,
