@@ -73,4 +73,22 @@ public sealed class Fable3Tests
         Assert.Equal("ScreenAction:74", Fable3BoxAnswers.Options(accept!.Value));
         Assert.Null(Fable3BoxAnswers.OptionsAction(default));
     }
+
+    [Fact]
+    public void MiniGameBar_ShownTwice_TwoBlackButtonsKeepTheirOwnPlaces()
+    {
+        var bar = new Fable3MiniGameBar();
+        var none = new Dictionary<string, Fable3LuaParameter>();
+        bar.Run("g_MiniGameBar:Show()", none);
+        bar.Run("g_MiniGameBar:Show()", none);
+        foreach (var (position, index) in new[] { (0f, 1f), (1f, 2f) })
+            bar.Run("g_MiniGameBar:SpawnButton()", new Dictionary<string, Fable3LuaParameter>
+            {
+                ["String1"] = new("Bl", null), ["Float1"] = new(null, position),
+                ["Float2"] = new(null, 1f), ["Float3"] = new(null, index),
+            });
+
+        var blacks = bar.Elements.Where(e => e.Colour == Fable3MiniGameBar.Colour.Black).Select(e => e.X);
+        Assert.Equal(new float?[] { -310f, 310f }, blacks);
+    }
 }

@@ -175,7 +175,8 @@ public sealed class Fable3MiniGameBar
             }
         }
         var black = Template(Colour.Black);
-        _tables[(int)Colour.Black].Add(new Entry { Element = black });
+        if (_tables[(int)Colour.Black].Count == 0)
+            _tables[(int)Colour.Black].Add(new Entry { Element = black });
         black.Opacity = 0;
         // Frees, hides and parks every entry, including earlier copies, so later spawns reuse
         // them.
