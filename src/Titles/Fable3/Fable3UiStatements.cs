@@ -151,9 +151,9 @@ public static partial class Fable3UiStatements
     /// an ActionScript 2 scene instance type.Type for every nested instance, so this path is exactly where the parts the
     /// game draws live: Bar0..3 left to right on two rows, each with the tick box the game draws over.
     /// </summary>
-    public const string ObjectiveListPath = "ObjectiveList.ObjectiveList";
+    public const string ObjectiveListPath = "ObjectiveList.ObjectiveList.ObjectiveList";
     /// <summary>
-    /// For example, row 2 gives "ObjectiveList.ObjectiveList.Bar2.Text".
+    /// For example, row 2 gives "ObjectiveList.ObjectiveList.ObjectiveList.Bar2.Text".
     /// </summary>
     public static string ObjectiveTextPath(int row) => ObjectiveListPath + ".Bar" + row.ToString(CultureInfo.InvariantCulture) + ".Text";
     public static string ObjectiveTickPath(int row) => ObjectiveListPath + ".Bar" + row.ToString(CultureInfo.InvariantCulture) + ".tickbox.tick";
