@@ -352,7 +352,7 @@ public static partial class Engine_UiFrame
             for (var index = 1; index <= MaxHorizontalBlocks; index++)
             {
                 var enabled = index <= horizontalBlocks;
-                var x = -state.Width / 2f + (index - 1) * BlockSize;
+                var x = -state.Width / 2f + (index - 1) * BlockSize + ox;
                 result.UpperBlocks.Add(new BlockPlacement(index, x, upper + oy, enabled ? QuadBaseSize : 0f));
                 result.LowerBlocks.Add(new BlockPlacement(index, x, lower + oy, enabled ? QuadBaseSize : 0f));
             }
@@ -364,7 +364,7 @@ public static partial class Engine_UiFrame
                 var enabled = index <= verticalBlocks;
                 // Vertical blocks start one block above the lower edge. Horizontal blocks start at
                 // the left edge.
-                var y = -state.Height / 2f + index * BlockSize;
+                var y = -state.Height / 2f + index * BlockSize + oy;
                 result.LeftBlocks.Add(new BlockPlacement(index, left + ox, y, enabled ? QuadBaseSize : 0f));
                 result.RightBlocks.Add(new BlockPlacement(index, right + ox, y, enabled ? QuadBaseSize : 0f));
             }
@@ -415,7 +415,7 @@ public static partial class Engine_UiFrame
             return placements;
         }
 
-        var accum = -state.StackLength / 2f + c;
+        var accum = -(state.StackLength + (count + 1) * c) / 2f + c;
         // With text, every item is nudged by 4/3 on y.
         var extra = state.ContainsText ? 4f / 3f : 0f;
 

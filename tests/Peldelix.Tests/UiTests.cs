@@ -71,6 +71,17 @@ public class UiTests
     }
 
     [Fact]
+    public void UiFrame_PlaceContents_CentresTwoItemsWithRoomToSpare()
+    {
+        var state = new Engine_UiFrame.State { Type = Engine_UiFrame.TypeHorizontal, InnerWidth = 100f, StackLength = 40f };
+        state.ItemLength.AddRange(new[] { 20f, 20f });
+
+        var placed = Engine_UiFrame.PlaceContents(state, new int?[] { null, null });
+
+        Assert.Equal(new[] { -20f, 20f }, placed.Select(p => p.X));
+    }
+
+    [Fact]
     public void ModMenuCommand_Parse_TellsOpensFromLuaAndRefusesTheRest()
     {
         var opens = Engine_UiModMenuCommand.Parse("Opens:  Main ");
