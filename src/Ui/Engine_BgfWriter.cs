@@ -148,7 +148,7 @@ public static class Engine_BgfWriter
         w.Section(s =>
         {
             // Undecoded animation bytes pass through verbatim only while no animation is decoded.
-            // Recount leaves counts 8 and 9 alone whenever AnimationRaw is set, so those keep
+            // Recount leaves counts 8 and 9 alone in that case, so those keep
             // their read values.
             if (doc.Animations.Length == 0 && doc.AnimationRaw is { } raw)
             {
@@ -239,10 +239,12 @@ public static class Engine_BgfWriter
         m[3] = (uint)doc.Contracts.Length;
         m[4] = (uint)doc.Contracts.Sum(c => c.NameIndices.Length);
         m[6] = (uint)doc.Strings.Length;
-        if (doc.AnimationRaw == null)
+        if (doc.Animations.Length != 0 || doc.AnimationRaw == null)
         {
             m[8] = (uint)doc.Animations.Length;
             m[9] = (uint)doc.Animations.Sum(a => a.Keys.Length);
+            // Decoded animations are written in place of the undecoded bytes, which go.
+            doc.AnimationRaw = null;
         }
         m[14] = (uint)doc.Slides.Length;
         m[15] = (uint)doc.Slides.Sum(s => s.Entries.Length);

@@ -53,6 +53,22 @@ public class UiPendingTests
     }
 
     [Fact]
+    public void BgfWriter_DecodedAnimationsAddedBesideUndecodedBytes_WriteAndParseBack()
+    {
+        var document = new Engine_BgfDocument
+        {
+            BigEndian = true, Version = 3, CanvasWidth = 1280, CanvasHeight = 720,
+            Elements = new[] { new BgfElement { NameHash = 0x1111, ParentOrdinal = -1, ObjectId = 1, Type = BgfElementType.Node } },
+            AnimationRaw = new byte[] { 1, 2, 3, 4, 5 },
+            Animations = new[] { new BgfAnimation { ElementOrdinal = 0, AttributeId = 7, Keys = new[] { new BgfAnimationKey(0f, 1f, 0f, 1f, 0f, 1f) } } },
+        };
+
+        Engine_BgfDocument back = Engine_BgfDocument.Parse(Engine_BgfWriter.Write(document));
+
+        Assert.Equal(7u, Assert.Single(back.Animations).AttributeId);
+    }
+
+    [Fact]
     public void CommandSet_ParsesTheGamesVerbsAndRefusesAVerbOnAnotherList()
     {
         var set = new Engine_UiCommandSet();
