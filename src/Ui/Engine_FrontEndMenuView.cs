@@ -262,8 +262,8 @@ public partial class Engine_FrontEndMenuView : Node3D
         RowTemplate = rowTemplate;
         CursorTemplate = cursorTemplate;
         CursorPose = cursorPose;
-        // Outside the tree nothing is rebuilt here; _Ready builds the rows and cursor.
-        if (IsInsideTree())
+        // A view that has never built its rows is left to _Ready, which builds the rows and cursor.
+        if (IsInsideTree() || _rows[0] is not null)
         {
             BuildRows();
             Refresh();
