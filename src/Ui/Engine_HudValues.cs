@@ -34,9 +34,11 @@ public sealed class Engine_HudValues
         // Removing rather than storing null lets Text fall through to Under for this id.
         if (text == null)
         {
+            this._textOverrides.Remove(handle.Hash);
             this._texts.Remove(handle.Hash);
             return;
         }
+        this._textOverrides[handle.Hash] = text;
         this._texts[handle.Hash] = text;
     }
     /// <summary>
@@ -517,6 +519,8 @@ public sealed class Engine_HudValues
             this._meters[hash] = percent;
         foreach ((uint hash, string text) in this._stated)
             this._texts[hash] = text;
+        foreach ((uint hash, string text) in this._textOverrides)
+            this._texts[hash] = text;
         // With no string database, published string ids stay unresolved.
         if (this.Strings == null) return;
         // A string the game left out is still there: the game publishes
@@ -778,6 +782,8 @@ public sealed class Engine_HudValues
     /// does not carry a script's fill back as if the game had published it.
     /// </summary>
     private readonly Dictionary<uint, float> _meterOverrides = new();
+    /// <summary>Texts published through Override, laid over each reading until unset.</summary>
+    private readonly Dictionary<uint, string> _textOverrides = new();
     /// <summary>
     /// A text display a script stated this frame, keyed by the text
     /// element's hash: the text element is a container like any other, so

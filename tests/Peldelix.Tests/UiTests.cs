@@ -199,6 +199,17 @@ public class UiTests
         Assert.Equal((17, 20), Engine_UiExpandableMenu.Window(19, 20));
     }
 
+    [Fact]
+    public void HudValues_TextOverride_OutlastsTheNextRead()
+    {
+        var values = new Engine_HudValues();
+        var title = Engine_HudValues.Handle.For("TargetedTitle");
+        values.Override(title, "Bob");
+        values.Read();
+
+        Assert.Equal("Bob", values.Text(title));
+    }
+
     private sealed class PostingSource(uint answer) : Engine_UiSource
     {
         public string Posted = string.Empty;
