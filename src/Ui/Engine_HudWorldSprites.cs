@@ -139,16 +139,22 @@ public sealed partial class Engine_HudWorldSprites : Node3D
             {
                 drawn.ShownTitle = sprite.Title;
                 drawn.TitleMaterial = Text(drawn.Title, sprite.Title, rgb, 1, true);
+                drawn.LastColour = new Color(float.NaN, float.NaN, float.NaN, float.NaN);
+                drawn.LastSight = new Vector3(float.NaN, float.NaN, float.NaN);
             }
             if (Theme != null && (sprite.Opinion != drawn.ShownOpinion || rgb != drawn.ShownRgb))
             {
                 drawn.ShownOpinion = sprite.Opinion;
                 drawn.OpinionMaterial = Text(drawn.Opinion, sprite.Opinion, rgb, 0, true);
+                drawn.LastColour = new Color(float.NaN, float.NaN, float.NaN, float.NaN);
+                drawn.LastSight = new Vector3(float.NaN, float.NaN, float.NaN);
             }
             if (Theme != null && sprite.Badge != drawn.ShownBadge)
             {
                 drawn.ShownBadge = sprite.Badge;
                 drawn.BadgeMaterial = Text(drawn.Badge, sprite.Badge, Colors.White, 1, false);
+                drawn.LastColour = new Color(float.NaN, float.NaN, float.NaN, float.NaN);
+                drawn.LastSight = new Vector3(float.NaN, float.NaN, float.NaN);
             }
             // Stored only after both text checks, so a colour change repaints the title and the
             // opinion alike.
@@ -222,7 +228,7 @@ public sealed partial class Engine_HudWorldSprites : Node3D
         {
             Sprite sprite = drawn.Stated;
             // Placed afresh every frame; a sprite too small, too transparent or not placeable is hidden.
-            Placed? placed = sprite.Scale > 0.001f && sprite.Colour.A > 0.004f ? Place?.Invoke(sprite.Anchor, sprite.Entity) : null;
+            Placed? placed = drawn.Used && sprite.Scale > 0.001f && sprite.Colour.A > 0.004f ? Place?.Invoke(sprite.Anchor, sprite.Entity) : null;
             if (placed is not { } at)
             {
                 if (drawn.Node.Visible) drawn.Node.Visible = false;
