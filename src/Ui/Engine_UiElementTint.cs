@@ -44,6 +44,11 @@ namespace Peldelix.Ui
             {
                 return Tint(text, (Color)text.GetMeta(AuthoredTextColour), own);
             }
+            if (node is MeshInstance3D overlay && overlay.HasMeta(TextColour))
+            {
+                // Never tinted, so the text still shows its authored colour.
+                return true;
+            }
             if (file?.Quad is { } quad)
             {
                 // The quad's tint amount rides in the alpha channel, which Paint sends as the tint
