@@ -61,7 +61,7 @@ namespace Peldelix.Ui
                 // While the model animates nothing can be chosen, so Activate returns null.
                 if (Model.Animating) return false;
                 Engine_UiExpandableMenu.Item item = Highlighted;
-                return item is not null && !item.Ghosted;
+                return item is not null && !item.IsGhosted;
             }
         }
 

@@ -258,7 +258,7 @@ public sealed class Engine_UiExpandableMenu
             return null;
         }
         var row = Highlighted;
-        if (row is null || row.Ghosted)
+        if (row is null || row.IsGhosted)
         {
             return null;
         }

@@ -210,6 +210,19 @@ public class UiTests
         Assert.Equal("Bob", values.Text(title));
     }
 
+    [Fact]
+    public void ExpandableMenu_Select_OnAnAutoGhostedEmptySubmenu_FiresNothing()
+    {
+        var menu = new Engine_UiExpandableMenu();
+        var empty = menu.SpawnButton("Trophies", "GUI_TROPHIES", "", 301, -1, 0, 11, "");
+        menu.UpdateAfterSpawning();
+        menu.UpdateAllGhosting();
+        menu.Highlight(1);
+
+        Assert.Same(empty, menu.Highlighted);
+        Assert.Null(menu.Select());
+    }
+
     private sealed class PostingSource(uint answer) : Engine_UiSource
     {
         public string Posted = string.Empty;
