@@ -102,10 +102,10 @@ public static class Engine_UiInputCapture
         // Ticks are milliseconds: armed at 1000, it cancels once now passes 9000.
         if (Armed != null && now - _armedAt > Timeout * 1000) Cancel();
 
-        // The waiting hold is cleared the moment its input is let go, OR after 3s — so a device
-        // that drops its release event waits three seconds, not the full eight a capture itself
-        // is allowed.
-        if (_waiting is { } input && (now - _waitingSince > ReleaseTimeout * 1000 || !StillDown(input)))
+        // The waiting hold is cleared when its release is offered (see Offer), OR after 3s — so a
+        // device that drops its release event waits three seconds, not the full eight a capture
+        // itself is allowed.
+        if (_waiting != null && now - _waitingSince > ReleaseTimeout * 1000)
             _waiting = null;
     }
 
@@ -117,7 +117,12 @@ public static class Engine_UiInputCapture
     {
         // When not armed, only events of the still-held input are claimed, so its release never
         // reaches the menu.
-        if (Armed is not Kind kind) return _waiting is { } held && SameInput(held, @event);
+        if (Armed is not Kind kind)
+        {
+            if (_waiting is not { } held || !SameInput(held, @event)) return false;
+            if (!StillDown(held)) _waiting = null;
+            return true;
+        }
 
         switch (@event)
         {
@@ -156,7 +161,7 @@ public static class Engine_UiInputCapture
         // Same order as Cancel: clear, hold the input, then report, so done may call Begin.
         var done = _done;
         Disarm();
-        Hold(@event);   // keep watching this input until it is let go — see Tick
+        Hold(@event);   // keep watching this input until it is let go — see Offer
         done?.Invoke(name);
         return true;
     }
