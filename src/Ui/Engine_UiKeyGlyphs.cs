@@ -75,8 +75,8 @@ public static class Engine_UiKeyGlyphs
         if (atlas == null || column < 0)
             return null;
         float cell = atlas.GetWidth() / 4f;
-        // The pressed cell is offset by one row height, a quarter of the texture's height.
-        float rowHeight = atlas.GetHeight() / 4f;
+        // The pressed cell is offset by one row height, half of the texture's height.
+        float rowHeight = atlas.GetHeight() / 2f;
         return new Rect2(column * cell, pressed ? rowHeight : 0f, cell, rowHeight);
     }
 
