@@ -42,8 +42,8 @@ public partial class Engine_UiMenuBox : Node3D, IUiSurfaceView
 			Engine_UiSceneBuilder.OwnSubtreeMaterials(group);
 			for (int i = 0; i < MaxOptions; ++i)
 			{
-				var choice = group.GetNodeOrNull<Node3D>($"Choices/Multiplayer_Button{i + 1}/Choice1/Frame/Choice1")
-					?? group.GetNodeOrNull<Node3D>($"Choices/Multiplayer_Button{i + 1}/Choice1/Choice1");
+				var choice = group.GetNodeOrNull<Node3D>(P("Choices/Multiplayer_Button") + $"{i + 1}/" + P("Choice1/Frame/Choice1"))
+					?? group.GetNodeOrNull<Node3D>(P("Choices/Multiplayer_Button") + $"{i + 1}/" + P("Choice1/Choice1"));
 				if (choice != null)
 				{
 					// Applied once per clone, so the authored text size is doubled exactly once
