@@ -19,6 +19,10 @@ public class Engine_UiMenuBoxDialog
     private readonly List<Action> _actions = [];
     private Action? _back;
     /// <summary>
+    /// The starting row asked of ShowPage; AddChoice moves the highlight there once that row exists.
+    /// </summary>
+    private int _requestedHighlight;
+    /// <summary>
     /// Counts down by delta in Drive; input is answered only once it reaches zero.
     /// </summary>
     private double _inputDelay;
@@ -109,8 +113,9 @@ public class Engine_UiMenuBoxDialog
         _options.Clear();
         Menu = new Engine_UiGuiBoxes.MenuBoxModel(text, _options, back is not null)
         {
-            Highlight = Math.Max(0, highlight),
+            Highlight = 0,
         };
+        _requestedHighlight = Math.Max(0, highlight);
         // Input is ignored for StepDelay after a page is shown.
         _inputDelay = StepDelay;
         _back = back;
@@ -127,10 +132,14 @@ public class Engine_UiMenuBoxDialog
         _options.Add(new Engine_UiGuiBoxes.MenuOption(text, enabled));
         _actions.Add(action);
         // Keeps Highlight a valid index into the rows added so far, which Drive relies on when
-        // indexing.
+        // indexing, and moves it to the requested row once that row is added.
         if (Menu is not null && Menu.Highlight >= _options.Count)
         {
             Menu.Highlight = 0;
+        }
+        if (Menu is not null && _requestedHighlight == _options.Count - 1)
+        {
+            Menu.Highlight = _requestedHighlight;
         }
     }
     

@@ -223,6 +223,25 @@ public class UiTests
         Assert.Null(menu.Select());
     }
 
+    [Fact]
+    public void MenuBoxDialog_PageStartsOnTheRequestedRow()
+    {
+        var dialog = new ThreeRowDialog();
+        dialog.Open(2);
+        Assert.Equal(2, dialog.Menu!.Highlight);
+    }
+
+    private sealed class ThreeRowDialog : Engine_UiMenuBoxDialog
+    {
+        public void Open(int highlight)
+        {
+            ShowPage("Pick one", null, highlight);
+            AddChoice("One", () => { });
+            AddChoice("Two", () => { });
+            AddChoice("Three", () => { });
+        }
+    }
+
     private sealed class PostingSource(uint answer) : Engine_UiSource
     {
         public string Posted = string.Empty;
