@@ -72,8 +72,8 @@ namespace Peldelix.Ui
 		public static Engine_UiExpandableMenu.Item AutoCollapse(Engine_UiExpandableMenu menu, Engine_UiExpandableMenu.Item opening)
 		{
 			HashSet<Engine_UiExpandableMenu.Item> ancestors = new HashSet<Engine_UiExpandableMenu.Item>();
-			// A host-only entry keeps its ancestors open.
-			if (opening.HostOnly)
+			// An opening entry keeps its ancestors open.
+			if (opening.Parent != null)
 			{
 				Engine_UiExpandableMenu.Item ancestor = opening.Parent;
 				while (ancestor != null)

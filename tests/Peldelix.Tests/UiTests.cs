@@ -242,6 +242,20 @@ public class UiTests
         }
     }
 
+    [Fact]
+    public void ExpandableMenu_OpeningANestedGroupKeepsItsParentOpen()
+    {
+        var menu = new Engine_UiExpandableMenu();
+        menu.SpawnButton("Items", "GUI_ITEMS", "", 301, -1, 0, 11, "Root");
+        menu.SpawnButton("Potions", "GUI_POTIONS", "", 301, -1, 0, 11, "Items");
+        menu.SpawnButton("Tonic", "GUI_TONIC", "", 70, 1, 0, 11, "Potions");
+        menu.UpdateAfterSpawning();
+        menu.Highlight(1);
+        menu.Select();
+        menu.Select();
+        Assert.Equal(new[] { "Items", "Potions", "Tonic" }, menu.Visible.Select(row => row.Name));
+    }
+
     private sealed class PostingSource(uint answer) : Engine_UiSource
     {
         public string Posted = string.Empty;
