@@ -126,6 +126,12 @@ public sealed class Engine_UiMenuTemplate
                     retained[i].Name = rows[i].Name;
                     touched = true;
                 }
+
+                if (retained[i].Ghosted != rows[i].Ghosted)
+                {
+                    retained[i].Ghosted = rows[i].Ghosted;
+                    touched = true;
+                }
                 retained[i].FromMod = rows[i].FromMod;
                 retained[i].Instance = rows[i].Instance;
 
