@@ -42,7 +42,7 @@ public partial class Engine_UiPreviewObject : Node3D
       var signature = DyeSignature(dye);
       // The same model with the same dye only gets placed again. A model that failed before is not
       // retried here and stays hidden.
-      if (modelHash == ModelHash && signature == _dyeSignature)
+      if (modelHash == ModelHash && signature == _dyeSignature && _liveKey == 0)
       {
          Apply(placement);
          Visible = _mesh == null ? false : true;
