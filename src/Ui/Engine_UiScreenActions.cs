@@ -95,10 +95,10 @@ public static class Engine_UiScreenActions
 		}
 
 		// An unlisted stored value gives index -1, so the next value is values[0]. With values a,
-		// b, c, a stored "c" wraps to "a". Listed values are compared case-sensitively against the
+		// b, c, a stored "c" wraps to "a". Listed values are compared case-insensitively against the
 		// lower-cased stored value.
 		string stored = Engine_Switches.String(key, values[0]).Trim().ToLowerInvariant();
-		int i = Array.IndexOf(values, stored);
+		int i = Array.FindIndex(values, v => string.Equals(v, stored, StringComparison.OrdinalIgnoreCase));
 		string next = values[(i + 1) % values.Length];
 		return WriteSetting(key, next);
 	}
