@@ -133,8 +133,8 @@ public static class Engine_UiSeats
 
 		/// The units one pixel of a panel covers, when the panel was drawn at `guestHeight` guest pixels.
 		///
-		/// `Whole` keeps the window's own factor.
+		/// Every seat takes its own canvas height; a split seat's Scale is applied by its layer.
 		public float UnitsPerGuestPixel(float guestHeight) =>
-			guestHeight <= 0f ? 1f : IsWhole ? Extent.Y / guestHeight : 712.125f / guestHeight;
+			guestHeight <= 0f ? 1f : Extent.Y / guestHeight;
 	}
 }
