@@ -16,10 +16,14 @@ public sealed class Engine_UiStatedSurface : Engine_UiSurface<Engine_UiStatedPan
     private readonly bool _acceptanceText;
 
     /// <summary>
-    /// Whether the last Stand showed the panel. Texts are painted only when this goes from false to
-    /// true.
+    /// Whether the last Stand showed the panel. Texts are painted when this goes from false to
+    /// true, or when the held texts or the view change while up.
     /// </summary>
     private bool _wasUp;
+
+    // The texts and view last painted, so a new write or a rebuilt view is painted while up.
+    private string[]? _paintedTexts;
+    private object? _paintedView;
 
     /// <summary>
     /// The game's last words for the display box, used when a write carries no body.
@@ -135,11 +139,12 @@ public sealed class Engine_UiStatedSurface : Engine_UiSurface<Engine_UiStatedPan
         // the art and joins exist.
         if (!View.HasShippedArt || _joins is null) return false;
 
-        // A new write that arrives while the panel is up is not painted until the panel goes down
-        // once.
-        if (showing && !_wasUp)
+        // A new write or a rebuilt view that arrives while the panel is up is painted at once.
+        if (showing && (!_wasUp || !ReferenceEquals(_paintedTexts, _statedTexts) || !ReferenceEquals(_paintedView, View)))
         {
             View.ShowStated(_statedTexts);
+            _paintedTexts = _statedTexts;
+            _paintedView = View;
             GD.Print($"[ui-surface] the {Label} is up (kind {_statedKind}, box 0x{_statedBox:X8})");
         }
 
