@@ -75,11 +75,19 @@ public static class Engine_UiTextTruncate
         var shrunk = Left(source, keep);
         int width = measure(shrunk);
 
-        // Each pass adds at least one character while under budget and never shrinks, so a first
-        // guess already at or over the budget is kept.
+        // Each pass adds at least one character while under budget; the step back after it drops
+        // characters while over budget, down to one.
         while (width < budget && keep < source.Length)
         {
             keep += Math.Max(1, (budget - width) / Math.Max(1, averageCharWidth));
+            shrunk = Left(source, keep);
+            width = measure(shrunk);
+        }
+
+        keep = Math.Min(keep, source.Length);
+        while (width > budget && keep > 1)
+        {
+            keep--;
             shrunk = Left(source, keep);
             width = measure(shrunk);
         }

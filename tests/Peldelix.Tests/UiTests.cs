@@ -291,4 +291,13 @@ public class UiTests
             Engine_UiSource.Current = standing;
         }
     }
+
+    [Fact]
+    public void TextTruncate_WideCharacters_StayWithinTheWidth()
+    {
+        // Ten pixels a character against an average of five: the first guess already overshoots.
+        string cut = Engine_UiTextTruncate.Apply("WWWWWWWWWW", 50, text => text.Length * 10, 5, 12, null);
+
+        Assert.Equal("WW...", cut);
+    }
 }
