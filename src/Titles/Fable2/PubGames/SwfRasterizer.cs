@@ -122,12 +122,7 @@ public static class SwfRasterizer
 			bool isGradient = style.Kind is SwfFillKind.LinearGradient or SwfFillKind.RadialGradient or SwfFillKind.FocalGradient;
 			var fillInverse = Transform2D.Identity;
 			if (bitmapResolved is not null || isGradient)
-			{
-				var m = ToTransform(matrix);
-				// A zero determinant cannot be inverted, so a degenerate fill matrix samples with
-				// identity instead.
-				fillInverse = Mathf.IsZeroApprox(m.Determinant()) ? Transform2D.Identity : m.AffineInverse();
-			}
+				fillInverse = InverseOrIdentity(ToTransform(matrix));
 
 			ScanFill(canvas, rings, style, bitmapResolved, fillInverse, isGradient, canvasToShape, tint);
 		}
