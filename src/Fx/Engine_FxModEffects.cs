@@ -363,6 +363,9 @@ public static class Engine_FxModEffects
         return messages;
     }
 
+    /// <summary>One channel of an effect's tint; a missing channel counts as 1.</summary>
+    internal static float TintChannel(float[] tint, int channel) => channel < tint.Length ? tint[channel] : 1f;
+
     /// <summary>
     /// The guest's dress table: a scale/tint line per effect that states a
     /// non-identity value, then spin lines per emitter and align lines per
@@ -380,9 +383,9 @@ public static class Engine_FxModEffects
         {
             // Identity gets no line at all.
             var scale = d.Scale > 0.0001f ? d.Scale : 1f;
-            var tr = d.Tint.Length > 0 ? d.Tint[0] : 1f;
-            var tg = d.Tint.Length > 1 ? d.Tint[1] : 1f;
-            var tb = d.Tint.Length > 2 ? d.Tint[2] : 1f;
+            var tr = TintChannel(d.Tint, 0);
+            var tg = TintChannel(d.Tint, 1);
+            var tb = TintChannel(d.Tint, 2);
             // A scale at or below 0.0001 counts as 1, and so does a missing tint channel. For
             // example, scale 2 with tint [1, 0.5] gives the key followed by "2 1 0.5 1".
             if (scale == 1f && tr == 1f && tg == 1f && tb == 1f) continue;

@@ -138,8 +138,8 @@ public sealed class Engine_FxSystem
             placement.Resolved = effect is not null;
             if (effect is null) continue;
             float scale = placement.Scale * (effect.Scale > 0.0001f ? effect.Scale : 1f);
-            // The effect's own tint colours its particles as its scale sizes them; a missing channel counts as 1.
-            var tint = new Vector3(effect.Tint.Length > 0 ? effect.Tint[0] : 1f, effect.Tint.Length > 1 ? effect.Tint[1] : 1f, effect.Tint.Length > 2 ? effect.Tint[2] : 1f);
+            // The effect's own tint colours its particles as its scale sizes them.
+            var tint = new Vector3(Engine_FxModEffects.TintChannel(effect.Tint, 0), Engine_FxModEffects.TintChannel(effect.Tint, 1), Engine_FxModEffects.TintChannel(effect.Tint, 2));
             var basis = placement.HasRot
                 ? new Basis(new Vector3(placement.Rot[0], placement.Rot[3], placement.Rot[6]), new Vector3(placement.Rot[1], placement.Rot[4], placement.Rot[7]), new Vector3(placement.Rot[2], placement.Rot[5], placement.Rot[8]))
                 : new Basis(Vector3.Up, placement.Yaw);
