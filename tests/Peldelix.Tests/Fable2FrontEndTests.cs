@@ -5,7 +5,7 @@ using Xunit;
 namespace Peldelix.Tests;
 
 // The Fable 2 front end's root menu, and the co-op hero kit sent to the partner.
-public class Fable2PendingTests
+public class Fable2FrontEndTests
 {
     // The front end's root menu: Load Game follows the saves, Language the game's languages, and
     // New Game is refused without a profile or at the save limit.

@@ -5,7 +5,7 @@ using Xunit;
 namespace Peldelix.Tests;
 
 // The phone launcher's install state across an interrupted install, and its check of a built module.
-public sealed class AndroidPendingTests : IDisposable
+public sealed class AndroidInstallStateTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-android-").FullName;
 

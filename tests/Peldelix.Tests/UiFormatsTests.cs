@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-public class UiPendingTests
+public class UiFormatsTests
 {
     [Fact]
     public void BgfDocument_WrittenByItsWriter_ParsesBackItsElementsStringsAndContracts()

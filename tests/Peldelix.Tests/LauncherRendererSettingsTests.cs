@@ -7,7 +7,7 @@ namespace Peldelix.Tests;
 
 // The game process's renderer settings.
 [Collection(nameof(LauncherCoreBuildTests))]
-public class LauncherPendingTests
+public class LauncherRendererSettingsTests
 {
     private static readonly IReadOnlyDictionary<string, string> NoEnvironment = new Dictionary<string, string>();
 

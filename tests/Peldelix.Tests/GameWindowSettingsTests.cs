@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Peldelix.Tests;
 
-public sealed class GamePendingTests : IDisposable
+public sealed class GameWindowSettingsTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("peldelix-window-").FullName;
 

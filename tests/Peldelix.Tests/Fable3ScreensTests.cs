@@ -4,7 +4,7 @@ using Xunit;
 namespace Peldelix.Tests;
 
 // The Fable 3 screens composed by Fable3ScreenModel: the hero status and the save menu.
-public class Fable3PendingTests
+public class Fable3ScreensTests
 {
     // The hero status screen composed from what the game states: pips for the first section, a
     // slider for the second, and the titles of the third, a hidden value dropping its row.

@@ -7,7 +7,7 @@ using Xunit;
 namespace Peldelix.Tests;
 
 // The level graphics file read by Engine_EngineLevelFile.
-public class LevelPendingTests
+public class LevelFileTests
 {
     private static void U32(List<byte> bytes, uint value)
     {
