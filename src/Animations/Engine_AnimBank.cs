@@ -110,7 +110,7 @@ public static class Engine_AnimBank
             if (i + 1 < order.Count)
             {
                 uint next = clips[order[i + 1]].DataOffset;
-                clip.DataSizeBytes = next > clip.DataOffset ? (uint)(next - clip.DataOffset) : 0u;
+                clip.DataSizeBytes = next > clip.DataOffset ? next - clip.DataOffset : 0u;
             }
             else
             {

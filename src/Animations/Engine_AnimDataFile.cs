@@ -125,7 +125,7 @@ public sealed class Engine_AnimDataFile
             result.BoneIndexBits = (uint)csa.FrameIndexBits;
             // BitstreamOffset is absolute in the blob; subtracting makes it relative to the clip
             // start, like the v7 offset.
-            result.PackedBodyOffset = (int)(csa.BitstreamOffset - offset);
+            result.PackedBodyOffset = csa.BitstreamOffset - offset;
             result.Sequential = true;
             result.WideExtraChannels = true;
 

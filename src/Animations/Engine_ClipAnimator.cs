@@ -2385,7 +2385,7 @@ public sealed class Engine_ClipAnimator : IThreadPoolWorkItem, Engine_ClipAnimat
         }
         int count = _skeleton.GetBoneCount();
         built.Animation = animation;
-        built.Length = (float)animation.Length;
+        built.Length = animation.Length;
         built.RotationTrack = new int[count];
         built.PositionTrack = new int[count];
         for (int bone = 0; bone < count; bone++)
