@@ -115,7 +115,7 @@ public static class Engine_EntityHighlight
 
         // Storing the slot on each mesh makes a repeat call with the same slot a no-op;
         // PassChanges counts only real changes.
-        int prev = mesh.HasMeta(SlotMeta) ? (int)mesh.GetMeta(SlotMeta).AsInt32() : 0;
+        int prev = mesh.HasMeta(SlotMeta) ? mesh.GetMeta(SlotMeta).AsInt32() : 0;
         if (prev == slot) return;
         mesh.SetMeta(SlotMeta, slot);
         PassChanges++;

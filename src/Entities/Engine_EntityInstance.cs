@@ -71,7 +71,7 @@ namespace Peldelix.Entities
             _meshTried = true;
             if (!HasMeta(ModelsMeta)) return;
             ArrayMesh built = Engine_MdlComposite.Build(
-                ((Variant)GetMeta(ModelsMeta)).AsStringArray(),
+                GetMeta(ModelsMeta).AsStringArray(),
                 Engine_PropStreamer.Resolve, out int parts, out int quads);
             // On a null build the node keeps no mesh and gets no lighting.
             if (built != null)
@@ -100,7 +100,7 @@ namespace Peldelix.Entities
             PairRows(props, "Combat", CombatMeta);
             if (HasMeta(ModelsMeta))
             {
-                string[] parts = ((Variant)GetMeta(ModelsMeta)).AsStringArray();
+                string[] parts = GetMeta(ModelsMeta).AsStringArray();
                 if (parts.Length > 0)
                 {
                     Group(props, "Models");
@@ -126,7 +126,7 @@ namespace Peldelix.Entities
             if (key.StartsWith("Model ", StringComparison.Ordinal) && HasMeta(ModelsMeta) &&
                 int.TryParse(key.Substring(6), out int idx))
             {
-                string[] parts = ((Variant)GetMeta(ModelsMeta)).AsStringArray();
+                string[] parts = GetMeta(ModelsMeta).AsStringArray();
                 if (idx >= 1 && idx <= parts.Length) return parts[idx - 1];
             }
             // A stat's value reads straight back through _Get — the inspector builds pair rows from the
@@ -134,7 +134,7 @@ namespace Peldelix.Entities
             foreach (string meta in new[] { StatsMeta, CombatMeta })
             {
                 if (!HasMeta(meta)) continue;
-                Dictionary table = ((Variant)GetMeta(meta)).AsGodotDictionary();
+                Dictionary table = GetMeta(meta).AsGodotDictionary();
                 if (table.TryGetValue(key, out Variant v)) return v;
             }
             // A Nil variant tells Godot the name is not handled here.
@@ -150,13 +150,13 @@ namespace Peldelix.Entities
         /// Missing metadata reads as an empty string; the Length checks in _GetPropertyList depend
         /// on this.
         /// </summary>
-        private string Text(string meta) => HasMeta(meta) ? ((Variant)GetMeta(meta)).AsString() : string.Empty;
+        private string Text(string meta) => HasMeta(meta) ? GetMeta(meta).AsString() : string.Empty;
 
         /// <summary>One inspector group for a metadata table (the stat table, the combat profile).</summary>
         private void PairRows(Godot.Collections.Array<Godot.Collections.Dictionary> list, string group, string meta)
         {
             if (!HasMeta(meta)) return;
-            Dictionary table = ((Variant)GetMeta(meta)).AsGodotDictionary();
+            Dictionary table = GetMeta(meta).AsGodotDictionary();
             // A missing or empty table adds no group, so no empty header is shown.
             if (table.Count == 0) return;
             Group(list, group);
