@@ -304,7 +304,7 @@ public static class Engine_FxBankWriter
                 w.Bool(e.PositionalInteractable);
                 // The spot texture hash and the shadow flag come only from the shipped frame. A
                 // new spot light writes 0 and false.
-                w.U32((uint)(spot?.SpotLightTextureHash ?? 0));
+                w.U32(spot?.SpotLightTextureHash ?? 0);
                 w.U32(e.HaloTextureHash);
                 w.Bool(spot?.SpotLightCastsShadows ?? false);
                 Vector(w, e.LightColour, 3, like, t);

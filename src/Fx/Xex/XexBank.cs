@@ -56,14 +56,14 @@ public sealed class XexBank
         // The TypeId selects which list Index points into.
         return r.TypeId switch
         {
-            0 => StdEmitters[(int)r.Index],
-            3 => Orbitals[(int)r.Index],
-            4 => Attractors[(int)r.Index],
-            5 => SplineEntities[(int)r.Index],
-            6 => Roots[(int)r.Index],
-            7 => PointLights[(int)r.Index],
-            8 => SpotLights[(int)r.Index],
-            9 => SplineEmitters[(int)r.Index],
+            0 => StdEmitters[r.Index],
+            3 => Orbitals[r.Index],
+            4 => Attractors[r.Index],
+            5 => SplineEntities[r.Index],
+            6 => Roots[r.Index],
+            7 => PointLights[r.Index],
+            8 => SpotLights[r.Index],
+            9 => SplineEmitters[r.Index],
             _ => null,
         };
     }

@@ -24,7 +24,7 @@ public sealed class XexStream
     public bool Can(int n) => Pos + n <= Base.Length;
 
     /// <summary>Skip n bytes; latches Overrun (pos=length) on a short stream.</summary>
-    public void Skip(int n) { if (!Can(n)) { Overrun = true; Pos = Base.Length; return; } Pos += (int)n; }
+    public void Skip(int n) { if (!Can(n)) { Overrun = true; Pos = Base.Length; return; } Pos += n; }
     public void Seek(int p) => Pos = p <= Base.Length ? p : Base.Length;
     public int  Tell()      => Pos;
 
