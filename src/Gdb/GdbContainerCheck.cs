@@ -257,7 +257,7 @@ public static class GdbContainerCheck
             {
                 uint offset = ReadU32(bytes, pairBase + wordLength + 4 * i);
                 // Offset i must be the start of whichever pair the registry put in slot i.
-                uint expectedOffset = pairStarts[(int)slot[i]];
+                uint expectedOffset = pairStarts[slot[i]];
                 if (offset != expectedOffset)
                 {
                     error = $"name offset {i} is {offset}; the registry's slot order puts pair {slot[i]}"
