@@ -52,7 +52,7 @@ public static partial class Engine_ClassicTheme
         // Values are live only when the returned count reaches all 789 floats. Textures are never
         // live without them.
         Live = HostBridge.GetClassicTheme(_values) >= (uint) Floats;
-        TexturesLive = Live && (uint) HostBridge.GetClassicThemeTextures(_words) >= (uint) _words.Length;
+        TexturesLive = Live && HostBridge.GetClassicThemeTextures(_words) >= (uint) _words.Length;
 
         // A source without its theme transport still carried the captured
         // frame's constants and the sky's sun direction

@@ -109,7 +109,7 @@ public static class Engine_MdlGeometry
             int clothRecord = clothRecords != null && clothRecords.Contains(buffer) ? buffer : -1;
             // lod0Base advances before the skip test below. A skipped buffer therefore still
             // reserves its vertex range, and later buffers keep their LOD0 numbering.
-            int bufferBase = mb.SharesLod0Vertices ? (int)mb.SharedVertexBase : lod0Base;
+            int bufferBase = mb.SharesLod0Vertices ? mb.SharedVertexBase : lod0Base;
             lod0Base += (int)mb.VertexCount;
             // Empty buffers, and index ranges running past the data, are dropped without failing
             // the model.

@@ -1286,7 +1286,7 @@ public static class Engine_MdlWriter
             // shift runs from 14 to 24. At exponent 0, the 24-bit mantissa is shifted by 14,
             // leaving 10 bits.
             var shift = 14 - exponent;
-            var result = (uint)(mantissa >> shift);
+            var result = mantissa >> shift;
             // This rounds up whenever the highest dropped bit is set.
             if ((mantissa >> (shift - 1) & 1) != 0) result++; // round
             return (ushort)(sign | result);
