@@ -210,12 +210,12 @@ public static class Engine_ClassicTokensFable3
         foreach (string token in tokens)
         {
             (string, int) tuple = Split(token);
-            string item = tuple.Item1;
-            int item2 = tuple.Item2;
-            if (item == "LGHTS")
+            string axis = tuple.Item1;
+            int value = tuple.Item2;
+            if (axis == "LGHTS")
             {
                 // The first LGHTS token decides the result. If there is none, the result is 0.
-                return item2;
+                return value;
             }
         }
 
@@ -225,11 +225,11 @@ public static class Engine_ClassicTokensFable3
     public static uint Booleans(IEnumerable<string> pixelTokens)
     {
         // The scattering bit (index 3) is always set, even for an empty token list.
-        uint num = PixelBoolean(3);
+        uint mask = PixelBoolean(3);
         foreach (string pixelToken in pixelTokens)
         {
             (string, int) tuple = Split(pixelToken);
-            string item = tuple.Item1;
+            string axis = tuple.Item1;
             // Tokens whose trailing number is 0 add nothing. LGHTS, AMB and any unknown axis map
             // to 0u, so only on/off options reach the mask.
             if (tuple.Item2 <= 0)
@@ -237,7 +237,7 @@ public static class Engine_ClassicTokensFable3
                 continue;
             }
 
-            num |= item switch
+            mask |= axis switch
             {
                 "MIST" => PixelBoolean(0),
                 "SP" => PixelBoolean(10),
@@ -251,7 +251,7 @@ public static class Engine_ClassicTokensFable3
             };
         }
 
-        return num;
+        return mask;
     }
 
     public static string Entry(string stage, string family, IEnumerable<string> tokens)
@@ -270,14 +270,14 @@ public static class Engine_ClassicTokensFable3
         foreach (string token in tokens)
         {
             (string, int) tuple = Split(token);
-            string item = tuple.Item1;
-            int item2 = tuple.Item2;
+            string axis = tuple.Item1;
+            int value = tuple.Item2;
             // If an axis repeats, the last token wins. Absent axes read as 0 through V.
-            axes[item] = item2;
+            axes[axis] = value;
         }
 
         bool pixel = stage == "PSHADER";
-        string text;
+        string name;
         if (!(family == "STANDARDMATERIAL"))
         {
             if (family == "TREEMATERIAL")
@@ -285,43 +285,43 @@ public static class Engine_ClassicTokensFable3
                 if (!pixel)
                 {
                     // A missing TRUNK axis reads as 0, which selects the canopy variant.
-                    text = TreeVertex(V("AMB"), V("LGHTS"), V("SP") != 0, V("TRUNK") == 0);
+                    name = TreeVertex(V("AMB"), V("LGHTS"), V("SP") != 0, V("TRUNK") == 0);
                 }
                 else
                 {
-                    text = TreePixel(V("AMB"), V("LGHTS"), V("MIST") != 0, V("SP") != 0, V("TRUNK") == 0);
+                    name = TreePixel(V("AMB"), V("LGHTS"), V("MIST") != 0, V("SP") != 0, V("TRUNK") == 0);
                 }
             }
             else if (family == "REPEATEDMATERIAL")
             {
                 if (!pixel)
                 {
-                    text = RepeatedVertex(V("COLL") != 0, V("GRASS") != 0, V("NRM") != 0, V("WIND") != 0);
+                    name = RepeatedVertex(V("COLL") != 0, V("GRASS") != 0, V("NRM") != 0, V("WIND") != 0);
                 }
                 else
                 {
-                    text = RepeatedPixel(V("LGHTS"), V("MIST") != 0, V("GRASS") != 0, V("NRM") != 0);
+                    name = RepeatedPixel(V("LGHTS"), V("MIST") != 0, V("GRASS") != 0, V("NRM") != 0);
                 }
             }
             else
             {
                 // Unknown families produce an empty name.
-                text = string.Empty;
+                name = string.Empty;
             }
         }
         else
         {
             if (pixel)
             {
-                text = StandardPixel(V("AMB"), V("LGHTS"), V("MIST") != 0, V("CMRPH") != 0, V("SP") != 0, V("STSP") != 0, V("SH") != 0, V("FR") != 0, V("SELF") != 0, V("ENV") != 0);
+                name = StandardPixel(V("AMB"), V("LGHTS"), V("MIST") != 0, V("CMRPH") != 0, V("SP") != 0, V("STSP") != 0, V("SH") != 0, V("FR") != 0, V("SELF") != 0, V("ENV") != 0);
             }
             else
             {
-                text = StandardVertex(V("AMB"), V("COL") != 0, V("SKN"), V("FIX") != 0, V("SP") != 0);
+                name = StandardVertex(V("AMB"), V("COL") != 0, V("SKN"), V("FIX") != 0, V("SP") != 0);
             }
         }
 
-        return text;
+        return name;
     }
 
     public static string StandardPixel(int ambient, int lights, bool mist, bool colourMorph, bool specular, bool staticSpecular, bool sh, bool fresnel, bool selfIllumination, bool envmap)
@@ -344,17 +344,17 @@ public static class Engine_ClassicTokensFable3
             return Uber("LGHTS_ANY");
         }
 
-        bool flag = specular && staticSpecular;
+        bool staticSpecularOn = specular && staticSpecular;
         // These are the only specular, static-specular and SH combinations that have their own
         // variant: three for ambient 2 and two otherwise. Any other combination falls back to the
         // uber shader for that light count.
-        bool flag2 = ((ambient != 2) ? ((!specular && !flag && !sh) || (specular && flag && !sh)) : ((!specular && !flag && !sh) || (specular && !flag && !sh) || (specular && flag && sh)));
-        if (mist || colourMorph || selfIllumination || envmap || !flag2)
+        bool hasOwnVariant = ((ambient != 2) ? ((!specular && !staticSpecularOn && !sh) || (specular && staticSpecularOn && !sh)) : ((!specular && !staticSpecularOn && !sh) || (specular && !staticSpecularOn && !sh) || (specular && staticSpecularOn && sh)));
+        if (mist || colourMorph || selfIllumination || envmap || !hasOwnVariant)
         {
             return Uber("LGHTS" + lights);
         }
 
-        return $"PSHADER_STANDARDMATERIAL_LGHTS{lights}_MIST0_AMB{ambient}_CMRPH0_SP{B(specular)}_STSP{B(flag)}_SH{B(sh)}_FR{B(fresnel)}_SELF0_ENV0";
+        return $"PSHADER_STANDARDMATERIAL_LGHTS{lights}_MIST0_AMB{ambient}_CMRPH0_SP{B(specular)}_STSP{B(staticSpecularOn)}_SH{B(sh)}_FR{B(fresnel)}_SELF0_ENV0";
     }
 
     public static string StandardVertex(int ambient, bool colourMorph, int skin, bool fix, bool specular)
@@ -492,13 +492,13 @@ public static class Engine_ClassicTokensFable3
 
     private static (string Axis, int Value) Split(string token)
     {
-        int num = token.Length;
-        while (num > 0 && char.IsDigit(token[num - 1]))
+        int digitsStart = token.Length;
+        while (digitsStart > 0 && char.IsDigit(token[digitsStart - 1]))
         {
-            num--;
+            digitsStart--;
         }
 
-        if (num == token.Length || num == 0)
+        if (digitsStart == token.Length || digitsStart == 0)
         {
             // A token with no trailing digits, or made only of digits, comes back whole with value
             // 0. "LGHTS12" gives ("LGHTS", 12), and "LGHTS_ANY" gives ("LGHTS_ANY", 0). A digit
@@ -506,7 +506,7 @@ public static class Engine_ClassicTokensFable3
             return (Axis: token, Value: 0);
         }
 
-        return (Axis: token.Substring(0, num), Value: int.Parse(token.AsSpan(num), CultureInfo.InvariantCulture));
+        return (Axis: token.Substring(0, digitsStart), Value: int.Parse(token.AsSpan(digitsStart), CultureInfo.InvariantCulture));
     }
 
     private sealed class MaterialUsage

@@ -1039,7 +1039,7 @@ internal static class Engine_ShaderCeilingSource
         var output = new StringBuilder(code.Length);
         bool block = false;
         bool line = false;
-        bool text = false;
+        bool inString = false;
 
         for (int i = 0; i < code.Length; i++)
         {
@@ -1079,19 +1079,19 @@ internal static class Engine_ShaderCeilingSource
             {
                 // Quote state ends at each line break, so an unpaired quote cannot hide comments
                 // on later lines.
-                text = false;
+                inString = false;
             }
             else if (c == '"')
             {
-                text = !text;
+                inString = !inString;
             }
-            else if (text is false && c == '/' && next == '/')
+            else if (inString is false && c == '/' && next == '/')
             {
                 line = true;
                 i++;
                 continue;
             }
-            else if (text is false && c == '/' && next == '*')
+            else if (inString is false && c == '/' && next == '*')
             {
                 block = true;
                 i++;
