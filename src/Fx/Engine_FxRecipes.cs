@@ -691,7 +691,7 @@ public static class Engine_FxRecipes
     /// <summary>One recipes.json document.</summary>
     public static string Serialize(IEnumerable<Recipe> recipes)
     {
-        var list = new Godot.Collections.Array();
+        var recipeArray = new Godot.Collections.Array();
         foreach (Recipe r in recipes)
         {
             var d = new Godot.Collections.Dictionary { ["id"] = r.Id,
@@ -715,7 +715,7 @@ public static class Engine_FxRecipes
             if (r.Glow is { } glow)
                 d["light"] = new Godot.Collections.Dictionary { ["color"] = new Godot.Collections.Array { glow.Colour.R, glow.Colour.G, glow.Colour.B },
                     ["energy"] = glow.Energy, ["range"] = glow.Range, ["height"] = glow.Height, ["flicker"] = glow.Flicker };
-            var list2 = new Godot.Collections.Array();
+            var attachArray = new Godot.Collections.Array();
             foreach (Attachment a in r.Attach)
             {
                 // count is always written; the other fields only when off the defaults Parse uses,
@@ -734,19 +734,19 @@ public static class Engine_FxRecipes
                 if (a.RadiusStep != 0f) ad["radiusStep"] = a.RadiusStep;
                 if (a.ScaleStep != 1f) ad["scaleStep"] = a.ScaleStep;
                 if (a.FadeIn > 0f) ad["fadeIn"] = a.FadeIn;
-                list2.Add(ad);
+                attachArray.Add(ad);
             }
             // "attach" is written even when empty.
-            d["attach"] = list2;
+            d["attach"] = attachArray;
             if (r.Pieces is { Count: > 0 })
             {
-                var list3 = new Godot.Collections.Array();
-                foreach (Engine_FxRecipePieces.Piece p in r.Pieces) list3.Add(SerializePiece(p));
-                d["pieces"] = list3;
+                var pieceArray = new Godot.Collections.Array();
+                foreach (Engine_FxRecipePieces.Piece p in r.Pieces) pieceArray.Add(SerializePiece(p));
+                d["pieces"] = pieceArray;
             }
-            list.Add(d);
+            recipeArray.Add(d);
         }
-        return Json.Stringify(new Godot.Collections.Dictionary { ["recipes"] = list }, "\t");
+        return Json.Stringify(new Godot.Collections.Dictionary { ["recipes"] = recipeArray }, "\t");
     }
 
     /// <summary>The hashes of a recipe's entity records; null when it names none.</summary>
