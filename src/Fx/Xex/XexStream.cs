@@ -51,8 +51,7 @@ public sealed class XexStream
         // This never moves Pos and never latches Overrun. A result of 0 can also mean fewer than
         // four bytes remain.
         if (!Can(4)) return 0;
-        uint hdr = (uint)((Base[Pos] << 24) | (Base[Pos + 1] << 16) | (Base[Pos + 2] << 8) | Base[Pos + 3]);
-        return hdr;
+        return (uint)((Base[Pos] << 24) | (Base[Pos + 1] << 16) | (Base[Pos + 2] << 8) | Base[Pos + 3]);
     }
 
     public void Vec3(float[] o) { o[0] = F32(); o[1] = F32(); o[2] = F32(); }
