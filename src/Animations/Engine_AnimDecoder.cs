@@ -297,14 +297,14 @@ public sealed partial class Engine_AnimDecoder
             reader.Read(8);
             // Number of extra channels, 0 to 3, after the seven regular ones. They are decoded
             // only to advance the cursor.
-            uint mask = reader.Read(2);
+            uint extraChannels = reader.Read(2);
             bool bad = false;
             // Channel order matches the float layout: rotation x, y, z, w, then translation x, y,
             // z.
             for (uint channel = 0; channel < 7 && !bad; channel++)
                 if (!DecodeChannel(header, ref reader, block, blockIndex, bone, channel))
                     bad = true;
-            for (uint flag23 = 0; flag23 < mask && !bad; flag23++)
+            for (uint extra = 0; extra < extraChannels && !bad; extra++)
                 if (!DecodeChannel(header, ref reader, block, blockIndex, uint.MaxValue, uint.MaxValue))
                     bad = true;
             // In sequential mode a failed channel leaves the cursor at an unknown place, so later
