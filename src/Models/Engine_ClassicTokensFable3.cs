@@ -209,9 +209,7 @@ public static class Engine_ClassicTokensFable3
     {
         foreach (string token in tokens)
         {
-            (string, int) tuple = Split(token);
-            string axis = tuple.Item1;
-            int value = tuple.Item2;
+            var (axis, value) = Split(token);
             if (axis == "LGHTS")
             {
                 // The first LGHTS token decides the result. If there is none, the result is 0.
@@ -228,11 +226,10 @@ public static class Engine_ClassicTokensFable3
         uint mask = PixelBoolean(3);
         foreach (string pixelToken in pixelTokens)
         {
-            (string, int) tuple = Split(pixelToken);
-            string axis = tuple.Item1;
+            var (axis, value) = Split(pixelToken);
             // Tokens whose trailing number is 0 add nothing. LGHTS, AMB and any unknown axis map
             // to 0u, so only on/off options reach the mask.
-            if (tuple.Item2 <= 0)
+            if (value <= 0)
             {
                 continue;
             }
@@ -269,9 +266,7 @@ public static class Engine_ClassicTokensFable3
 
         foreach (string token in tokens)
         {
-            (string, int) tuple = Split(token);
-            string axis = tuple.Item1;
-            int value = tuple.Item2;
+            var (axis, value) = Split(token);
             // If an axis repeats, the last token wins. Absent axes read as 0 through V.
             axes[axis] = value;
         }
