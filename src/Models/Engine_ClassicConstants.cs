@@ -44,7 +44,7 @@ public static class Engine_ClassicConstants {
 		/// Holds Rows rows back to back: row 0 is the frame constants, and row n starts at n *
 		/// Floats.
 		/// </summary>
-		public readonly float[] Values = new float[Floats * 512];
+		public readonly float[] Values = new float[Floats * Rows];
 		// Right-eye views pack beside the left in each row, widening the texture.
 		public float[] Second;
 		public readonly bool[] ViewRegisters = new bool[Registers];
@@ -99,7 +99,7 @@ public static class Engine_ClassicConstants {
 			foreach (var state in Stages) {
 				if (views == 2) {
 					// Catch up previous frames' block and rows.
-					state.Second ??= new float[Floats * 512];
+					state.Second ??= new float[Floats * Rows];
 					// Copying every row makes the right eye start equal to the left, so rows
 					// already taken stay consistent.
 					Array.Copy(state.Values, state.Second, state.Values.Length);

@@ -277,8 +277,8 @@ public partial class Engine_ClassicSpotShadows : Node
             for (int row2 = 0; row2 < 4; row2++)
                 _registers[col * 4 + row2] = transform[row2, col];
         // This is the texel size of a 512-texel map: 1/512 = 0.001953125.
-        _registers[16] = 1f / 512;
-        _registers[17] = 1f / 512;
+        _registers[16] = 1f / MapSize;
+        _registers[17] = 1f / MapSize;
         // Layers 0 to 7 are exact as floats.
         _registers[18] = layer;
         _registers[19] = MapSize;

@@ -14,8 +14,7 @@ public static class Engine_ClassicTokensFable3
     public const string Repeated = "REPEATEDMATERIAL";
 
     /// <summary>
-    /// These are the bit indices passed to PixelBoolean. Booleans uses the same numbers as
-    /// literals.
+    /// These are the bit indices passed to PixelBoolean.
     /// </summary>
     public const int EnableMist = 0;
 
@@ -223,7 +222,7 @@ public static class Engine_ClassicTokensFable3
     public static uint Booleans(IEnumerable<string> pixelTokens)
     {
         // The scattering bit (index 3) is always set, even for an empty token list.
-        uint mask = PixelBoolean(3);
+        uint mask = PixelBoolean(NeedsScattering);
         foreach (string pixelToken in pixelTokens)
         {
             var (axis, value) = Split(pixelToken);
@@ -236,14 +235,14 @@ public static class Engine_ClassicTokensFable3
 
             mask |= axis switch
             {
-                "MIST" => PixelBoolean(0),
-                "SP" => PixelBoolean(10),
-                "STSP" => PixelBoolean(9),
-                "SH" => PixelBoolean(7),
-                "FR" => PixelBoolean(11),
-                "CMRPH" => PixelBoolean(12),
-                "SELF" => PixelBoolean(4),
-                "ENV" => PixelBoolean(5),
+                "MIST" => PixelBoolean(EnableMist),
+                "SP" => PixelBoolean(DoSpecularLighting),
+                "STSP" => PixelBoolean(DoStaticSpecularLighting),
+                "SH" => PixelBoolean(DoSHLighting),
+                "FR" => PixelBoolean(DoFresnelLighting),
+                "CMRPH" => PixelBoolean(IsColourMorphed),
+                "SELF" => PixelBoolean(NeedsSelfIllumination),
+                "ENV" => PixelBoolean(NeedsEnvmapping),
                 _ => 0u,
             };
         }
