@@ -56,7 +56,7 @@ public static class XexBankParser
     private const uint Entity_StandardEmitter = 0;
     private const uint Entity_Orbital = 3;
     private const uint Entity_Attractor = 4;
-    private const uint Entity_SplineEmitter = 5;
+    private const uint Entity_SplineEntity = 5;
     private const uint Entity_Root = 6;
     private const uint Entity_PointLight = 7;
     private const uint Entity_SpotLight = 8;
@@ -1166,7 +1166,7 @@ public static class XexBankParser
                     o.Attractors.Add(e);
                     break;
                 }
-                case Entity_SplineEmitter:
+                case Entity_SplineEntity:
                 {
                     var e = new XexSplineEntityType();
                     SplineEntityLoadBin(s, e);
