@@ -596,7 +596,7 @@ public static class Engine_FxBankWriter
             // The frequency is rounded to whole frames at 30 per second and then converted back
             // with the half-frame offset. For example, 0.1 becomes 3 frames, which becomes about
             // 0.1167 s. Values at or below 0.0001 write 0.
-            int freqFrames = scale && v.RsFreq > 0.0001f ? Math.Max(1, (int)(v.RsFreq * 30f + 0.5f)) : 0;
+            int freqFrames = scale && v.RsFreq > 0.0001f ? Math.Max(1, (int)(v.RsFreq * FRAMERATE + 0.5f)) : 0;
             Tag(0x2000);
             body.F32(SecondsFor(freqFrames));
             body.F32(scale ? v.RsMin : 1);
