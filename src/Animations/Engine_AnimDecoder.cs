@@ -264,7 +264,7 @@ public sealed partial class Engine_AnimDecoder
         // Seed identity rotations.
         for (uint b = 0; b < boneCount; b++)
             for (int s = 0; s < SamplesPerBlock; s++)
-                block.Data[(int)b * 9 * FloatsPerBoneFrame + s * FloatsPerBoneFrame + 3] = 1.0f;
+                block.Data[(int)b * SamplesPerBlock * FloatsPerBoneFrame + s * FloatsPerBoneFrame + 3] = 1.0f;
 
         int bodyOffs = header.PackedBodyOffset;
         if (bodyOffs > clipLen)
@@ -301,7 +301,7 @@ public sealed partial class Engine_AnimDecoder
             bool bad = false;
             // Channel order matches the float layout: rotation x, y, z, w, then translation x, y,
             // z.
-            for (uint channel = 0; channel < 7 && !bad; channel++)
+            for (uint channel = 0; channel < FloatsPerBoneFrame && !bad; channel++)
                 if (!DecodeChannel(header, ref reader, block, blockIndex, bone, channel))
                     bad = true;
             for (uint extra = 0; extra < extraChannels && !bad; extra++)
@@ -618,8 +618,8 @@ public sealed partial class Engine_AnimDecoder
                     continue;
                 float factor = Mode3CurveFactor(curve, frame - startFrame, run);
                 float sample = from + (to - from) * factor;
-                if (bone != uint.MaxValue && ch < 7)
-                    block.Data[(int)((bone * 9 + s) * 7 + ch)] = sample;
+                if (bone != uint.MaxValue && ch < FloatsPerBoneFrame)
+                    block.Data[(int)((bone * SamplesPerBlock + s) * FloatsPerBoneFrame + ch)] = sample;
                 if (!sampled[s])
                 {
                     sampled[s] = true;
@@ -634,7 +634,7 @@ public sealed partial class Engine_AnimDecoder
         // the whole channel does.
         if (filled == 0)
             WriteChannelConstant(block, bone, ch, ValueFromInt(prevTarget));
-        else if (bone != uint.MaxValue && ch < 7)
+        else if (bone != uint.MaxValue && ch < FloatsPerBoneFrame)
         {
             for (uint s = 0; s < SamplesPerBlock; s++)
             {
