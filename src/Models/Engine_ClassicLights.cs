@@ -19,8 +19,8 @@ namespace Peldelix.Models;
 // There is no standing white fill in either titles raw light feed.
 // In Fable Chronicles practice globals at 458F6BC are ambients only and 150 mirrors DirLight.
 // Fable 3 uses 256AA50 and off SpeedTree 2603A24, Fable Fortune 24FB610. Both run alongside DirLight
-// §Stated: NOBLOCK + type at 1DDCF60. The raw +48 is 0.35 +4B 0 +4E 200, the constructor stores none of it.
-// Fable 3 keeps five, it was six. Removed 14 = 26CF120 3C of 26C92C0/26C92C4 Engine_Space. Not on this diff.
+// NOBLOCK + type at 1DDCF60. The raw +48 is 0.35 +4B 0 +4E 200, the constructor stores none of it.
+// Fable 3 keeps five, it was six. Removed 14 = 26CF120 3C of 26C92C0/26C92C4 Engine_Space.
 // Fable 3 cones read engine +740, Fable Chronicles the per-class 3C. Descriptor +548 typed 458_ERR_NOCONE.
 // 584C18 is RRRR, reference here, never written. RAW_KEYS.
 public static partial class Engine_ClassicLights
@@ -92,7 +92,7 @@ public static partial class Engine_ClassicLights
 		uint n;
 		if (Replay is { } frozen)
 		{
-			// §16.4 replay of a captured frame.
+			// Replay of a captured frame.
 			// A teleport-gap tail above 64 can outnumber the primary's 64, so the bind step
 			// re-packs from the full set.
 			n = (uint)Math.Min(frozen.Length / stride, MaxLights);
@@ -203,12 +203,12 @@ public static partial class Engine_ClassicLights
 			return;
 		}
 
-		// §PIXEL_INPUTS. 72AAD0 Vectors_Pack_VecsFromLightRecords, consumers in §35.1.
+		// 72AAD0 Vectors_Pack_VecsFromLightRecords.
 		// Directionals only here.
-		// §PS_HDR_POINTS 43FCA0. PS1 +30 = 0 (pixel 436B70), +40 zero. 74392C ignores it. §DECODE_HELPERS
-		// §Lane order. PS1 +10/+3C are frac counters under the fetch at S53.14+ (1F50F10 NOP 44C3pool row 56,
-		// SE0 §Fetch_chain_verdict). 43FCA0 steps the low word, 436B70 aliases its fraction sign bit.
-		// §PS_InvRadius_aliasing. Container 74 at ~+29C and generic 6 at ~+296, 436B70 appends zero chunks.
+		// PS_HDR_POINTS 43FCA0. PS1 +30 = 0 (pixel 436B70), +40 zero. 74392C ignores it.
+		// Lane order. PS1 +10/+3C are frac counters under the fetch at S53.14+ (1F50F10 NOP 44C3pool row 56,
+		// SE0). 43FCA0 steps the low word, 436B70 aliases its fraction sign bit.
+		// Container 74 at ~+29C and generic 6 at ~+296, 436B70 appends zero chunks.
 		var block = _block;
 		int local = 0;
 		// Slots that receive no light stay zero.
@@ -300,7 +300,7 @@ public static partial class Engine_ClassicLights
 
 	// Every local or spot record, world-identified, disabled included (drawers reject on +2 at 2F30, 538530,
 	// 539E60). The bridge itself reads +70 as the COL32_DIRECTIONAL test.
-	// GetEngineMultiply, one us once (1DA09B0/1DA09B8). §DECODE_HELPERS has the lane order per encoder.
+	// GetEngineMultiply, one us once (1DA09B0/1DA09B8).
 	private static readonly float[] _block = new float[(Engine_ClassicRegisters.LightBlockRegisters) * 4];
 
 	public static ReadOnlySpan<float> VertexBlock(float[] pixelBlock) =>
@@ -328,7 +328,7 @@ public static partial class Engine_ClassicLights
 			var rgb = light.Primary ? Engine_DynamicSkyLighting.ResolveRadiance(light.Colour) : light.Colour;
 			var direction = light.Primary ? Engine_DynamicSkyLighting.ResolveGuestTravel(light.Direction) : light.Direction;
 			// 28 is the field the engine stores when asked for DirLight's field, so it reaches its own pointer back.
-			// Direction -(directional world +28) at 531487. §16.8 -X, then 74BA4E reads BOTH NxNyNz swapped and negated.
+			// Direction -(directional world +28) at 531487, -X, then 74BA4E reads BOTH NxNyNz swapped and negated.
 			Set(block, slot, -direction.X, -direction.Y, -direction.Z, 0f);
 			Set(block, 7 + slot, rgb.X, rgb.Y, rgb.Z, 0f);
 			// -49.0 16.12 (1.23 34A V1y-w same 0.5, RRR 661F20, PS3 horizon-38E451/46E11E).
@@ -361,7 +361,7 @@ public static partial class Engine_ClassicLights
 		if (light.Type == Light.Spot)
 		{
 			Set(block, 18 + slot, -light.Direction.X, -light.Direction.Y, -light.Direction.Z, 0f);
-			// §SpotDescriptor_18_theory, the two start at +485 on both titles.
+			// The two start at +485 on both titles.
 			// 74B9EC answers +291 first with its own dword and 7240CC answers +3 from
 			// descriptor #54. A store at 53F42B uses the same ACol. Neither pass reads -80/-84.
 			// 74B9EC scales by 1/(1-cos). 74B9CC takes ACol.xyz from +296, its pixel outer is ACol.y.
@@ -413,7 +413,7 @@ public static partial class Engine_ClassicLights
 		block[register * 4 + lane] = value;
 	}
 
-	// Fable 3 only. §Path_FIRM_VERIFIED, 0x10070D34 is @49.0,0,-49.0 (9B884C/885C, 13.7-DC/E6, 2C-OFF 8/48).
+	// Fable 3 only. 0x10070D34 is @49.0,0,-49.0 (9B884C/885C, 13.7-DC/E6, 2C-OFF 8/48).
 	// The fill is NOT theory, OFF 4C62-1B62 constructs 0x25E88950 world=10 inside Ems_Method_SetEnvironmentLighting,
 	// called on 25E83783 per zone (9A4E59, 8B7, 98D, E30). D3D 262318C1 is 48-58-E4 one-way.
 	// Same condition that holds the point work (9708F0). Replaces the base pose, not appended.
@@ -428,7 +428,7 @@ public static partial class Engine_ClassicLights
 
 	private static void PumpFable3Frame()
 	{
-		// §Slot_assignment_structure. 9F2940 pixel, 9F0366 vertex. Top-of-list, sorted by pointer index
+		// 9F2940 pixel, 9F0366 vertex. Top-of-list, sorted by pointer index
 		// (55,59,61), op 3. Not recency, direction-oblivious (52 turned to 90 deg, unchanged). 879145 Z compare canceled.
 		// All locals enumerate at once (stride 72, 24 header + 8x6 refs). Fixed slots pinned or degenerate.
 		_frameSet.Clear();
@@ -441,7 +441,7 @@ public static partial class Engine_ClassicLights
 				_frameSet.Add(light);
 			}
 		}
-		// §Placed_vs_framework. Empty placed slots aliased with scene 50 on Fortune, provenance #48 not #50.
+		// Empty placed slots aliased with scene 50 on Fortune.
 		// The clean/core scene writers above 2047 are disputed, so tails above that remain unavailable.
 		var key = Fable3Group.Count(_frameSet);
 		Fable3Group.Select(_frameSet, _frameGroup);
@@ -475,7 +475,7 @@ public static partial class Engine_ClassicLights
 		return new(origin, hasLocal && local.Mapped, cone);
 	}
 
-	// §Descriptors. #13/#18, 531CE0 defaults 48.0 in one AND out the next, word not std::vector.
+	// 531CE0 defaults 48.0 in one AND out the next, word not std::vector.
 	// BARE, after only two spots writes -1 to this 8 (744DE8, La=0). Live 17F8249 compares 256E03A. Bound.
 	public readonly record struct Light(
 		Vector3 Position,
@@ -508,9 +508,9 @@ public static partial class Engine_ClassicLights
 		public int Flags { get; init; } = Flags;
 		public uint Zone { get; init; } = Zone;
 		public int Index { get; init; } = Index;
-		// §Roster_EXTENDED. The fourth half of the ACol record (engine +5C..+5F), Fable 3 only.
+		// The fourth half of the ACol record (engine +5C..+5F), Fable 3 only.
 		// Godot's Ems_FillLightRecord clears it on all 31 slots, it is the second filler's
-		// sentinel, not an authoring value (§The_serve_boundary_is_the_recorder).
+		// sentinel, not an authoring value.
 		public float ColourW { get; init; } = ColourW;
 		// 1DA4234 ORs 1 per bound line, 0F710F4 reads 2 from +485 to compose directional +49C..+4A1. 74B9CC ORs 2.
 		// Shadow pass 8 what 44F750's `& ~4` kills. Primary 8, 458CC0 exists and 2607B9's test falls through onto 624C60.
@@ -547,7 +547,7 @@ public static partial class Engine_ClassicLights
 		public float Slope { get; init; } = Slope;
 	}
 
-	// Ears 12/13 apart, orientation 348/349. §StandingFill.
+	// Ears 12/13 apart, orientation 348/349.
 	public static float[] RawLights()
 	{
 		// This holds only this frame's primary records, never second-view or mod lights.
