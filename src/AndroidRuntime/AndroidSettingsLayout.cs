@@ -9,7 +9,7 @@ using Peldelix.Launcher.Core;
 /// knobs, and every range widened to cover the values the phone presets and
 /// graphics options write.
 ///
-/// What the preset buttons set must fit the slider that shows it (#21479):
+/// What the preset buttons set must fit the slider that shows it:
 /// otherwise a slider parks at its end while the file keeps another number,
 /// and the setting then shows a change away from its own default forever.
 /// </summary>
@@ -24,7 +24,7 @@ public static class AndroidSettingsLayout
     static readonly Dictionary<string, (SettingsTab Tab, string Section, int Order)> PhonePlaces =
         new(StringComparer.Ordinal)
         {
-            // Performance Monitor, Display tab, next to the frame rate settings (#21417).
+            // Performance Monitor, Display tab, next to the frame rate settings.
             ["fps_counter"] = (SettingsTab.Display, "Frame Rate & Sync", 61),
             ["android_baked_shadows"] = (SettingsTab.Graphics, "Lighting & Shadows", 51),
             ["android_skip_intro_videos"] = (SettingsTab.Gameplay, "Features & Media", 21),
@@ -62,15 +62,14 @@ public static class AndroidSettingsLayout
             present = present with { Tab = place.Tab, Section = place.Section, Order = place.Order, HandledByLightingModal = false };
         }
         // A phone-only knob outside the Developer tab goes under the phone
-        // section (#21466).
+        // section.
         else if (RuntimeCVarsAndroid.AllKeys.Contains(name)
             && present.Tab != Peldelix.Launcher.Core.SettingsTab.Developer)
         {
             present = present with { Section = PhoneTuning, HandledByLightingModal = false };
         }
         // Outside Keybindings and Developer, and unless a composite face
-        // already carries it, the phone's curated list decides the tier
-        // (#21436, #21462).
+        // already carries it, the phone's curated list decides the tier.
         if (present.Tab is not SettingsTab.Keybindings and not SettingsTab.Developer
             && !present.HandledByHeroOrComposite)
         {
@@ -97,7 +96,7 @@ public static class AndroidSettingsLayout
     /// <summary>
     /// The value a preset-driven knob is compared against on Android:
     /// 30 for <c>max_fps</c>, the High preset's value for the other knobs it
-    /// sets, and null for everything else (#21416).
+    /// sets, and null for everything else.
     /// </summary>
     public static string? Baseline(string name)
     {
@@ -115,7 +114,7 @@ public static class AndroidSettingsLayout
 
     /// <summary>
     /// The phone's Graphics tab defaults: the High preset's values with
-    /// <c>max_fps</c> at 30 (#21445). Null off Android.
+    /// <c>max_fps</c> at 30. Null off Android.
     /// </summary>
     public static IReadOnlyDictionary<string, string>? TabDefaults() =>
         GraphicsPresets.Offered
@@ -153,7 +152,7 @@ public static class AndroidSettingsLayout
         var max = Math.Max(range.Max, values.Max());
         // The coarsest step, no bigger than the range's own and no finer
         // than the finest allowed, that every value and the range's minimum
-        // land on a whole number of from the new minimum (#21444).
+        // land on a whole number of from the new minimum.
         var finest = isInt ? 1.0 : 0.01;
         // The range's own step is tried first, so a step that already fits is kept. Steps finer
         // than 1 are filtered out for int knobs. If nothing fits, the finest allowed step is used.

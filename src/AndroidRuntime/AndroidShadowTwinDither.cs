@@ -56,7 +56,7 @@ public static class AndroidShadowTwinDither
 
     /// <summary>
     ///     Whether this runs: read once, the choice does not change within a
-    ///     run (#21433).
+    ///     run.
     /// </summary>
     public static bool On => Chosen.Value;
 

@@ -45,7 +45,7 @@ public static class AndroidSkyGlobals
 
     /// <summary>
     ///     Read once: on Android and wanted in the config; the choice does
-    ///     not change within a run (#21433).
+    ///     not change within a run.
     /// </summary>
     static readonly Lazy<bool> Chosen = new(() =>
     {
