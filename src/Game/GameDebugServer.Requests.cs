@@ -96,7 +96,7 @@ public partial class GameDebugServer : Node
                 string match = root.TryGetProperty("match", out JsonElement mm) ? mm.GetString() ?? string.Empty : string.Empty;
                 return Wait(client, waitFor, wantedScreen, timeout, match) ?? Deferred;
             case "peek":
-                uint peekAddr = (uint)(root.TryGetProperty("addr", out JsonElement pa) ? Convert.ToUInt32(pa.GetString() ?? "0", 16) : 0);
+                uint peekAddr = root.TryGetProperty("addr", out JsonElement pa) ? Convert.ToUInt32(pa.GetString() ?? "0", 16) : 0;
                 uint peekWords = (uint)(root.TryGetProperty("words", out JsonElement pw) ? pw.GetInt64() : 8);
                 uint[] peeked = HostBridge.Peek(peekAddr, peekWords);
                 List<string> words = new(peeked.Length);
@@ -108,7 +108,7 @@ public partial class GameDebugServer : Node
             case "gdb":
                 // A record lookup by hash across the catalogue, clothing and item databases, or a name
                 // search across the catalogue's views.
-                uint gHash = (uint)(root.TryGetProperty("hash", out JsonElement hEl) ? Convert.ToUInt32(hEl.GetString() ?? "0", 16) : 0);
+                uint gHash = root.TryGetProperty("hash", out JsonElement hEl) ? Convert.ToUInt32(hEl.GetString() ?? "0", 16) : 0;
                 if (root.TryGetProperty("name", out JsonElement nEl) && nEl.ValueKind == JsonValueKind.String)
                 {
                     string text = nEl.GetString() ?? string.Empty;
@@ -548,8 +548,8 @@ public partial class GameDebugServer : Node
             case "poke":
                 {
                     // Direct write into the mapped guest memory.
-                    uint pokeAddr = (uint)(root.TryGetProperty("addr", out JsonElement pka) ? Convert.ToUInt32(pka.GetString() ?? "0", 16) : 0);
-                    uint pokeValue = (uint)(root.TryGetProperty("value", out JsonElement pkv) ? Convert.ToUInt32(pkv.GetString() ?? "0", 16) : 0);
+                    uint pokeAddr = root.TryGetProperty("addr", out JsonElement pka) ? Convert.ToUInt32(pka.GetString() ?? "0", 16) : 0;
+                    uint pokeValue = root.TryGetProperty("value", out JsonElement pkv) ? Convert.ToUInt32(pkv.GetString() ?? "0", 16) : 0;
                     bool ok = HostBridge.Poke(pokeAddr, pokeValue);
                     return Ok(new Dictionary<string, object?>
                     {
@@ -559,7 +559,7 @@ public partial class GameDebugServer : Node
                 }
             case "heap":
                 {
-                    uint heapAddr = (uint)(root.TryGetProperty("addr", out JsonElement hAddr) ? Convert.ToUInt32(hAddr.GetString() ?? "0", 16) : 0);
+                    uint heapAddr = root.TryGetProperty("addr", out JsonElement hAddr) ? Convert.ToUInt32(hAddr.GetString() ?? "0", 16) : 0;
                     var heapInfo = HostBridge.HeapLookup(heapAddr);
                     if (heapInfo is not { } hi)
                     {
@@ -583,7 +583,7 @@ public partial class GameDebugServer : Node
                     string action = root.TryGetProperty("do", out JsonElement pdEl) ? pdEl.GetString() ?? string.Empty : string.Empty;
                     if (action == "set")
                     {
-                        uint probeAddr = (uint)(root.TryGetProperty("addr", out JsonElement pdA) ? Convert.ToUInt32(pdA.GetString() ?? "0", 16) : 0);
+                        uint probeAddr = root.TryGetProperty("addr", out JsonElement pdA) ? Convert.ToUInt32(pdA.GetString() ?? "0", 16) : 0;
                         int slot = HostBridge.ProbeSet(probeAddr);
                         return Ok(new Dictionary<string, object?>
                         {
@@ -1092,7 +1092,7 @@ public partial class GameDebugServer : Node
                 }
                 if (root.TryGetProperty("aniso", out JsonElement anisoEl) && anisoEl.ValueKind == JsonValueKind.Number)
                 {
-                    GetViewport().AnisotropicFilteringLevel = (int)anisoEl.GetInt32() switch
+                    GetViewport().AnisotropicFilteringLevel = anisoEl.GetInt32() switch
                     {
                         >= 16 => Viewport.AnisotropicFiltering.Anisotropy16X,
                         >= 8 => Viewport.AnisotropicFiltering.Anisotropy8X,
@@ -1468,8 +1468,8 @@ public partial class GameDebugServer : Node
                 });
             case "entity":
                 {
-                    uint which = (uint)(root.TryGetProperty("addr", out JsonElement idEl) && idEl.ValueKind == JsonValueKind.String
-                        ? Convert.ToUInt32(idEl.GetString(), 16) : 0);
+                    uint which = root.TryGetProperty("addr", out JsonElement idEl) && idEl.ValueKind == JsonValueKind.String
+                        ? Convert.ToUInt32(idEl.GetString(), 16) : 0;
                     if (root.TryGetProperty("lighting", out JsonElement lit) && lit.ValueKind == JsonValueKind.True)
                     {
                         return Ok(new Dictionary<string, object?> { ["lighting"] = GameEntities.Current?.DescribeLighting(which) });
@@ -2066,8 +2066,8 @@ public partial class GameDebugServer : Node
                     // The achievement store and the toast: read it, unlock, re-lock, reset, show a toast or
                     // set a presentation dial.
                     string verb = root.TryGetProperty("do", out JsonElement adEl) ? adEl.GetString() ?? "state" : "state";
-                    uint achievementId = (uint)(root.TryGetProperty("id", out JsonElement aiEl) && aiEl.ValueKind == JsonValueKind.Number
-                        ? aiEl.GetUInt32() : 0);
+                    uint achievementId = root.TryGetProperty("id", out JsonElement aiEl) && aiEl.ValueKind == JsonValueKind.Number
+                        ? aiEl.GetUInt32() : 0;
                     var toast = Engine_AchievementToast.Current;
                     var achievementReport = new Dictionary<string, object?>();
                     switch (verb)

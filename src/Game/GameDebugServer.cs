@@ -370,7 +370,7 @@ public partial class GameDebugServer : Node
             if (available <= 0) continue;
             // GetData returns [error, bytes], so index 1 is the payload. One read can hold several
             // newline-separated requests, and a trailing partial line waits for the next read.
-            byte[] data = ((Godot.Collections.Array)client.GetData(available))[1].AsByteArray();
+            byte[] data = client.GetData(available)[1].AsByteArray();
             if (_partialLines.TryGetValue(client, out byte[] held))
             {
                 byte[] joined = new byte[held.Length + data.Length];

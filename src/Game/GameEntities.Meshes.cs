@@ -29,7 +29,7 @@ public partial class GameEntities : Node3D
             Engine_SkyEnvironmentNode.Current?.Lighting);
         if (Engine_ClothBody.Of(node) is { } cloth)
         {
-            Engine_LevelBakedLighting.ApplyInstanceLighting((GeometryInstance3D)cloth,
+            Engine_LevelBakedLighting.ApplyInstanceLighting(cloth,
                 Engine_SkyEnvironmentNode.Current?.Lighting);
         }
 
@@ -984,7 +984,7 @@ public partial class GameEntities : Node3D
             _extentOverflow++;
         }
 
-        var stated = ((GeometryInstance3D)node).CustomAabb;
+        var stated = node.CustomAabb;
         // The stated box is kept while it encloses the extent and is at most twice its volume. For
         // example, with a stated volume of 10, an extent of 5 keeps it and 4.9 replaces it.
         if (stated.Size.Length() > 0.001f && stated.Encloses(extent) &&
@@ -1001,7 +1001,7 @@ public partial class GameEntities : Node3D
         var grown = extent.Grow(ExtentHysteresis);
         _extentStated++;
         Engine_InstanceUpdates.Note(Engine_InstanceUpdates.Source.EntityExtent);
-        ((GeometryInstance3D)node).CustomAabb = grown;
+        node.CustomAabb = grown;
         // The shadow proxy gets the same box, so it is culled together with its entity.
         var proxy = Engine_ShadowProxy.ProxyOf(node);
         if (proxy is not null)
