@@ -373,7 +373,7 @@ public static class AndroidDisplacementRect {
 				view.Mode = "off";
 				continue;
 			}
-			if (!((CanvasItem)overlay).Visible) {
+			if (!overlay.Visible) {
 				view.Mode = "asleep";
 				continue;
 			}

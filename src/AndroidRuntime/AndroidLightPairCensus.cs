@@ -124,7 +124,7 @@ public static class AndroidLightPairCensus
     public static System.Collections.Generic.Dictionary<string, object?> Describe(Node root, Camera3D camera, int top = 12)
     {
         Godot.Collections.Array<Plane> frustum = camera.GetFrustum();
-        Vector3 eye = ((Node3D)camera).GlobalPosition;
+        Vector3 eye = camera.GlobalPosition;
         var lights = new List<LightBox>();
         var ranges = new List<float>();
         var entityHosted = new List<bool>();
@@ -141,12 +141,12 @@ public static class AndroidLightPairCensus
             // are later dropped. entityInBuffer counts only the kept ones.
             if (hosted) entityOnly++;
             float range; Aabb box;
-            if (light is OmniLight3D omni) { range = omni.OmniRange; box = OmniBox(((Node3D)light).GlobalTransform, range); }
-            else if (light is SpotLight3D spot) { range = spot.SpotRange; box = SpotBox(((Node3D)light).GlobalTransform, range, spot.SpotAngle); }
+            if (light is OmniLight3D omni) { range = omni.OmniRange; box = OmniBox(light.GlobalTransform, range); }
+            else if (light is SpotLight3D spot) { range = spot.SpotRange; box = SpotBox(light.GlobalTransform, range, spot.SpotAngle); }
             else continue;
             // Hidden, fully faded or off-frustum lights count in offBuffer and nowhere else.
-            if (!InBuffer(((Node3D)light).IsVisibleInTree(), light.DistanceFadeEnabled, light.DistanceFadeBegin, light.DistanceFadeLength,
-                    eye.DistanceTo(((Node3D)light).GlobalPosition)) || !Inside(frustum, box)) { offBuffer++; continue; }
+            if (!InBuffer(light.IsVisibleInTree(), light.DistanceFadeEnabled, light.DistanceFadeBegin, light.DistanceFadeLength,
+                    eye.DistanceTo(light.GlobalPosition)) || !Inside(frustum, box)) { offBuffer++; continue; }
             Color c = light.LightColor;
             // A light is live only with positive energy and at least one positive color channel.
             bool live = light.LightEnergy > 0f && (c.R > 0f || c.G > 0f || c.B > 0f);
