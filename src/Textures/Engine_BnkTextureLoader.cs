@@ -117,8 +117,8 @@ public partial class Engine_BnkTextureLoader : ResourceFormatLoader
 		// device or one that came out empty.
 		if (Engine_RdHealth.IsDeviceLost
 			|| !GodotObject.IsInstanceValid(texture)
-			|| !((Resource)texture).GetRid().IsValid
-			|| ((Texture2D)texture).GetWidth() <= 0)
+			|| !texture.GetRid().IsValid
+			|| texture.GetWidth() <= 0)
 		{
 			return (int)Error.CantCreate;
 		}

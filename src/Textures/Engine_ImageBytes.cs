@@ -19,7 +19,7 @@ public ref struct Engine_ImageBytes
 
 	public unsafe Engine_ImageBytes(Image image)
 	{
-		using Variant data = ((GodotObject)image).Call(Image.MethodName.GetData);
+		using Variant data = image.Call(Image.MethodName.GetData);
 		// The copied variant is destroyed right after the array is taken from it. The array is
 		// released separately in Dispose.
 		Godot.NativeInterop.godot_variant value = data.CopyNativeVariant();
