@@ -40,8 +40,7 @@ public partial class Engine_BnkTextureLoader : ResourceFormatLoader
 	public static byte[] ReadBytes(string virtualPath)
 	{
 		// The fallback is asked only when the primary resolver is unset or returns null.
-		byte[] bytes = _resolver?.Invoke(virtualPath) ?? _fallback?.Invoke(virtualPath);
-		return bytes;
+		return _resolver?.Invoke(virtualPath) ?? _fallback?.Invoke(virtualPath);
 	}
 
 	public static void EnsureRegistered()

@@ -1104,8 +1104,7 @@ public static class Engine_TexLibrary
 		string specularPath, string normalPath,
 		float powerMin, float powerMax, Func<string, byte[]?> read, out bool hasHeight)
 	{
-		var result = GetOrm(string.Empty, specularPath, normalPath, powerMin, powerMax, read, out hasHeight, out _);
-		return result;
+		return GetOrm(string.Empty, specularPath, normalPath, powerMin, powerMax, read, out hasHeight, out _);
 	}
 
 	/// <summary>Public diffuse/spec/normal entry-point that preserves the isAuthored ABI.</summary>
