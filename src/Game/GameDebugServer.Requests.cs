@@ -688,22 +688,22 @@ public partial class GameDebugServer : Node
                     // Distances are measured from the camera.
                     var viewportCamera = GetViewport()?.GetCamera3D();
                     Vector3 eye = viewportCamera?.GlobalPosition ?? Vector3.Zero;
-                    var in_tree = new List<(float Distance, Light3D Light)>();
+                    var inTree = new List<(float Distance, Light3D Light)>();
                     foreach (Light3D light in sceneLights)
                     {
                         // A light's position is its node's global translation.
                         if (light.IsInsideTree())
                         {
-                            in_tree.Add((eye.DistanceTo(light.GlobalPosition), light));
+                            inTree.Add((eye.DistanceTo(light.GlobalPosition), light));
                         }
                     }
-                    in_tree.Sort((one, two) => one.Distance.CompareTo(two.Distance));
+                    inTree.Sort((one, two) => one.Distance.CompareTo(two.Distance));
                     var nearest = new List<string>();
-                    foreach ((float distance, Light3D light) in in_tree.GetRange(0, Math.Min(wantLights, in_tree.Count)))
+                    foreach ((float distance, Light3D light) in inTree.GetRange(0, Math.Min(wantLights, inTree.Count)))
                     {
                         float range = light is OmniLight3D omni ? omni.OmniRange : light is SpotLight3D spot ? spot.SpotRange : 0f;
-                        Vector3 light_global_position = light.GlobalPosition;
-                        nearest.Add($"{light.Name} d={distance:0.0} at=({light_global_position.X:0.0},{light_global_position.Y:0.0},{light_global_position.Z:0.0}) range={range:0.0} " +
+                        Vector3 lightPosition = light.GlobalPosition;
+                        nearest.Add($"{light.Name} d={distance:0.0} at=({lightPosition.X:0.0},{lightPosition.Y:0.0},{lightPosition.Z:0.0}) range={range:0.0} " +
                                     $"energy={light.LightEnergy:0.00} colour=({light.LightColor.R:0.00},{light.LightColor.G:0.00},{light.LightColor.B:0.00}) " +
                                     $"fade={(light.DistanceFadeEnabled ? $"{light.DistanceFadeBegin:0}+{light.DistanceFadeLength:0}" : "off")} " +
                                     $"visible={light.Visible} shadow={light.ShadowEnabled} cull=0x{light.LightCullMask:X8} " +
@@ -779,13 +779,13 @@ public partial class GameDebugServer : Node
                 // many pixels are lit; `dump` writes the buffer as a PNG.
                 if (fxLayer != null && fxLayer.Capture() is { } fxLayerImage && !fxLayerImage.IsEmpty())
                 {
-                    int pixels_width = fxLayerImage.GetWidth(), pixels_height = fxLayerImage.GetHeight();
+                    int pixelsWidth = fxLayerImage.GetWidth(), pixelsHeight = fxLayerImage.GetHeight();
                     double sum = 0;
                     float peak = 0;
                     int lit = 0;
-                    for (int py = 0; py < pixels_height; py++)
+                    for (int py = 0; py < pixelsHeight; py++)
                     {
-                        for (int px = 0; px < pixels_width; px++)
+                        for (int px = 0; px < pixelsWidth; px++)
                         {
                             Color c = fxLayerImage.GetPixel(px, py);
                             float m = Math.Max(c.R, Math.Max(c.G, c.B));
@@ -795,7 +795,7 @@ public partial class GameDebugServer : Node
                         }
                     }
                     fxLayerReport["format"] = fxLayerImage.GetFormat().ToString();
-                    fxLayerReport["meanMax"] = sum / Math.Max(1, pixels_width * pixels_height);
+                    fxLayerReport["meanMax"] = sum / Math.Max(1, pixelsWidth * pixelsHeight);
                     fxLayerReport["peak"] = peak;
                     fxLayerReport["litPixels"] = lit;
                     if (root.TryGetProperty("dump", out JsonElement fxDump) && fxDump.ValueKind == JsonValueKind.True)
@@ -2252,14 +2252,14 @@ public partial class GameDebugServer : Node
                     if (root.TryGetProperty("arm", out JsonElement arm) && arm.ValueKind == JsonValueKind.True)
                     {
                         string headBone = Engine_TitleGame.Active.Rig.BoneName(Engine_TitleRig.RigRole.Head) ?? string.Empty;
-                        string bone = root.TryGetProperty("bone", out JsonElement b2) ? b2.GetString() ?? headBone : headBone;
-                        float distance = root.TryGetProperty("distance", out JsonElement d2) ? (float)d2.GetDouble() : 0.6f;
-                        int size = root.TryGetProperty("size", out JsonElement s2) ? s2.GetInt32() : 512;
+                        string bone = root.TryGetProperty("bone", out JsonElement boneEl) ? boneEl.GetString() ?? headBone : headBone;
+                        float distance = root.TryGetProperty("distance", out JsonElement distanceEl) ? (float)distanceEl.GetDouble() : 0.6f;
+                        int size = root.TryGetProperty("size", out JsonElement sizeEl) ? sizeEl.GetInt32() : 512;
                         bool closeupArmed = GameEntities.Current?.ArmCloseup(shTarget, bone, distance, size) ?? false;
                         return Ok(new Dictionary<string, object?> { ["armed"] = closeupArmed });
                     }
-                    Image? char_image = GameEntities.Current?.CloseupImage();
-                    if (char_image == null || shotPath.Length == 0)
+                    Image? closeupImage = GameEntities.Current?.CloseupImage();
+                    if (closeupImage == null || shotPath.Length == 0)
                     {
                         return Ok(new Dictionary<string, object?> { ["error"] = "not armed" });
                     }
@@ -2268,7 +2268,7 @@ public partial class GameDebugServer : Node
                     {
                         Directory.CreateDirectory(shotDir);
                     }
-                    return Ok(new Dictionary<string, object?> { ["path"] = shotPath, ["saved"] = char_image.SavePng(shotPath) == Error.Ok, ["width"] = char_image.GetWidth() });
+                    return Ok(new Dictionary<string, object?> { ["path"] = shotPath, ["saved"] = closeupImage.SavePng(shotPath) == Error.Ok, ["width"] = closeupImage.GetWidth() });
                 }
                 return Ok(Shot(shotPath));
             case "flicker":
