@@ -52,7 +52,7 @@ public static class AndroidCharacterCensus
    {
       Godot.Collections.Array<Plane> frustum = camera.GetFrustum();
       Vector3 position = camera.GlobalPosition;
-      uint cull_mask = camera.CullMask;
+      uint cullMask = camera.CullMask;
       Dictionary<ulong, ShaderFacts> memo = new();
       Dictionary<ulong, Node> owners = new();
       SortedDictionary<string, Tally> rows = new(StringComparer.Ordinal);
@@ -68,7 +68,7 @@ public static class AndroidCharacterCensus
          // camera's cull mask sees, and shadow-only casters, which reach shadow maps but never the
          // view.
          if(node is not GeometryInstance3D geometry || !geometry.IsVisibleInTree() ||
-            (geometry.Layers & cull_mask) == 0 || geometry.CastShadow == GeometryInstance3D.ShadowCastingSetting.ShadowsOnly)
+            (geometry.Layers & cullMask) == 0 || geometry.CastShadow == GeometryInstance3D.ShadowCastingSetting.ShadowsOnly)
             continue;
 
          // Only mesh and multimesh instances carry a mesh to count; any other geometry yields null
