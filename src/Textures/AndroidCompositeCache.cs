@@ -228,10 +228,10 @@ public static class AndroidCompositeCache
         {
             if (!Directory.Exists(parent)) return;
             // Compare full paths so the current build's folder is never deleted.
-            var current_full = Path.GetFullPath(current);
+            var currentFull = Path.GetFullPath(current);
             foreach (var dir in Directory.EnumerateDirectories(parent))
             {
-                if (string.Equals(Path.GetFullPath(dir), current_full, System.StringComparison.Ordinal)) continue;
+                if (string.Equals(Path.GetFullPath(dir), currentFull, System.StringComparison.Ordinal)) continue;
                 // A folder that cannot be deleted is left for the next sweep.
                 try { Directory.Delete(dir, recursive: true); } catch (Exception) { }
             }
