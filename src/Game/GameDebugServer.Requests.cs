@@ -1718,9 +1718,9 @@ public partial class GameDebugServer : Node
                     var onlyStated = new List<SubViewport>();
                     foreach (Node sample in GetTree().Root.FindChildren("*", recursive: true, owned: false))
                     {
-                        if (sample is SubViewport only_viewport)
+                        if (sample is SubViewport onlyViewport)
                         {
-                            onlyStated.Add(only_viewport);
+                            onlyStated.Add(onlyViewport);
                         }
                         string kind = sample.IsProcessingInternal() ? "internal:"
                             : sample.IsProcessing() ? "process:"

@@ -23,7 +23,7 @@ public partial class GameEntities
     // The tag a parked building carries in the skip index.
     private const int BuildingTag = 1;
 
-    private void entities_processBody(double delta)
+    private void ProcessBody(double delta)
     {
         long walkStart = Stopwatch.GetTimestamp();
         // Work finished off the main thread is applied first, so the walk sees its meshes.

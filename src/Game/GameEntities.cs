@@ -63,7 +63,7 @@ public partial class GameEntities : Node3D
         using var frameLatch = Engine_ProcessFrame.Begin();
         using var perfScope = Engine_FramePhases.Measure("entities_process");
         RefreshCollectedKeys(delta);
-        entities_processBody(delta);
+        ProcessBody(delta);
         // This check runs after the walk, so the walk still runs while the world is inactive. Only
         // the corpses are cleared instead of stepped.
         if (_shuttingDown || (HostBridge.IsInGame && !HostBridge.WorldIsActive()))

@@ -202,10 +202,10 @@ public partial class GameSession : Node
     public override void _Process(double delta)
     {
         using var phase = Engine_FramePhases.Measure("session_process");
-        session_processBody(delta);
+        ProcessBody(delta);
     }
 
-    private void session_processBody(double delta)
+    private void ProcessBody(double delta)
     {
         GameCrashContext.Tick(this, delta);
         Mods.ModFrame.Pump(this, HostBridge.IsGuestUp, _driving);

@@ -1177,11 +1177,11 @@ public partial class GameWorld : Node3D
     {
         using (Engine_FramePhases.Measure("world_process"))
         {
-            world_processBody(delta);
+            ProcessBody(delta);
         }
     }
 
-    private void world_processBody(double delta)
+    private void ProcessBody(double delta)
     {
         // Nothing runs until the bridge reports a version.
         if (HostBridge.TryGetAbiVersion() == null)
