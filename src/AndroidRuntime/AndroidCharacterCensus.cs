@@ -57,7 +57,7 @@ public static class AndroidCharacterCensus
       Dictionary<ulong, Node> owners = new();
       SortedDictionary<string, Tally> rows = new(StringComparer.Ordinal);
       HashSet<ulong> counted = new();
-      int[] characters_by_band = new int[Bands.Length + 1];
+      int[] charactersByBand = new int[Bands.Length + 1];
 
       // Recursive, and not limited to scene-owned nodes, so geometry added at runtime is found
       // too. The type filter also admits subclasses, which is why the pattern test below narrows
@@ -96,25 +96,25 @@ public static class AndroidCharacterCensus
          // by its own origin rather than that mesh's centre. The cast throws unless every
          // character body is a Node3D.
          if(owner != null && counted.Add(owner.GetInstanceId()))
-            ++characters_by_band[BandOf(((Node3D)owner).GlobalPosition.DistanceTo(position))];
+            ++charactersByBand[BandOf(((Node3D)owner).GlobalPosition.DistanceTo(position))];
          Count(row, geometry, mesh, memo);
       }
 
       Dictionary<string, object> groups = new();
       foreach(var (group, row) in rows)
          groups[group] = row.Row();
-      Dictionary<string, int> by_band = new();
-      for(int band = 0; band < characters_by_band.Length; ++band)
+      Dictionary<string, int> byBand = new();
+      for(int band = 0; band < charactersByBand.Length; ++band)
       {
          // Labels come out as 0-5m, 5-15m, 15-30m, 30-60m and 60m+.
          string lower = band == 0 ? "0" : Bands[band - 1].ToString("0");
-         by_band[band < Bands.Length ? $"{lower}-{Bands[band]:0}m" : lower + "m+"] = characters_by_band[band];
+         byBand[band < Bands.Length ? $"{lower}-{Bands[band]:0}m" : lower + "m+"] = charactersByBand[band];
       }
       (int furred, int shells) = Engine_ModernFur.Counts;
       return new Dictionary<string, object>
       {
          ["characters"] = counted.Count,
-         ["charactersByDistance"] = by_band,
+         ["charactersByDistance"] = byBand,
          ["rows"] = groups,
          ["furredInstances"] = furred,
          ["furShellPasses"] = shells,
