@@ -408,13 +408,13 @@ public static class Engine_Json
             _writer.WriteStartObject();
             foreach (MemberInfo member in Members(contract, _options.IncludeFields))
             {
-                object? member_value;
+                object? memberValue;
                 Type declared;
                 if (member is PropertyInfo property)
                 {
                     // DoNotWrapExceptions lets a getter's own exception surface instead of a
                     // TargetInvocationException.
-                    member_value = property.GetValue(
+                    memberValue = property.GetValue(
                         value,
                         BindingFlags.DoNotWrapExceptions,
                         null,
@@ -426,14 +426,14 @@ public static class Engine_Json
                 else
                 {
                     var field = (FieldInfo)member;
-                    member_value = field.GetValue(value);
+                    memberValue = field.GetValue(value);
                     declared = field.FieldType;
                 }
 
                 // Under WhenWritingNull a null member is left out entirely. Under Never it is
                 // written as null.
                 if (
-                    member_value is null
+                    memberValue is null
                     && _options.DefaultIgnoreCondition
                         == JsonIgnoreCondition.WhenWritingNull
                 )
@@ -446,7 +446,7 @@ public static class Engine_Json
                 _writer.WritePropertyName(
                     _options.PropertyNamingPolicy?.ConvertName(name) ?? name
                 );
-                Write(member_value, declared, depth + 1);
+                Write(memberValue, declared, depth + 1);
             }
             _writer.WriteEndObject();
         }
