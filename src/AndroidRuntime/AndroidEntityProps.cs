@@ -46,12 +46,12 @@ public static class AndroidEntityProps
     /// </summary>
     public static float WantedCell(IReadOnlyDictionary<string, string> values)
     {
-        float wanted = Engine_PeldelixConfig.Float(values, AndroidEntityProps.CellKey, 8f);
+        float wanted = Engine_PeldelixConfig.Float(values, AndroidEntityProps.CellKey, AndroidEntityProps.DefaultCellMetres);
         if (!float.IsFinite(wanted) || wanted <= 0f)
         {
-            return 8f;
+            return AndroidEntityProps.DefaultCellMetres;
         }
-        return Math.Clamp(wanted, 4f, AndroidEntityProps.MaxCellMetres);
+        return Math.Clamp(wanted, AndroidEntityProps.MinCellMetres, AndroidEntityProps.MaxCellMetres);
     }
     /// <summary>
     /// A non-positive value gives 1, not the 0.1 floor. For example, 0 becomes 1, 0.05 becomes 0.1
@@ -198,7 +198,7 @@ public static class AndroidEntityProps
         }
         catch (Exception)
         {
-            return AndroidEntityProps.Batching(Auto, AndroidLeanModern.Fx, 8f);
+            return AndroidEntityProps.Batching(Auto, AndroidLeanModern.Fx, AndroidEntityProps.DefaultCellMetres);
         }
     }
     /// <summary>

@@ -77,7 +77,7 @@ public static class AndroidTouchLayout
         }
 
         // Bottom-left, 40u in, with its bottom edge 14u above the screen bottom.
-        Rect2 options = new(40f * u, h - top - pillH, 140f * u, pillH);
+        Rect2 options = new(OptionsInset * u, h - top - pillH, 140f * u, pillH);
         controls.Add(Pill("Options", TouchControlKind.Action, options, bits: 0u,
             label: "Options", color: Slate, steersMovement: false));
         Rect2 sticksBtn = new(options.End.X + gap, options.Position.Y, 112f * u, pillH);

@@ -736,7 +736,7 @@ public partial class AndroidTreeCards : Node
         }
 
         // Light changes slowly; checking every few frames is enough.
-        if (frame - _passEndFrame < MinCaptureFrames || frame % 15 != 0) return;
+        if (frame - _passEndFrame < MinCaptureFrames || frame % LightCheckFrames != 0) return;
         // Light is compared with the values saved by the last full pass, together with the seconds
         // since then.
         var (sun, sunColour) = SunNow();
