@@ -466,7 +466,7 @@ public partial class GameSession : Node
         // Uses the same 5 s as PaceWindowSeconds. For example, 130 steps in 5.0 s give 26.0
         // steps/s, which is below the 27 threshold, so the log reports 87% of real time. 135 steps
         // give exactly 27 and are not logged.
-        if (_paceSeconds >= 5.0)
+        if (_paceSeconds >= PaceWindowSeconds)
         {
             double grantRate = _paceSteps / _paceSeconds;
             if (grantRate < StepsPerSecond - 3)
