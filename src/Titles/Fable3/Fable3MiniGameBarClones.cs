@@ -141,7 +141,7 @@ public sealed class Fable3MiniGameBarClones
             if (node is MeshInstance3D mesh && mesh.MaterialOverride is ShaderMaterial shader)
             {
                 // Meshes without an ordinal meta keep whatever uniform they had.
-                var ordinal = ((GodotObject)node).GetMeta(OrdinalMeta, -1).AsInt32();
+                var ordinal = node.GetMeta(OrdinalMeta, -1).AsInt32();
                 if (ordinal >= 0)
                     shader.SetShaderParameter(OpacityParameter,
                         opacity * pose * Beneath(ordinal, templateOrdinal, elements, resolve));
@@ -183,7 +183,7 @@ public sealed class Fable3MiniGameBarClones
                 var current = stack.Pop();
                 if (current is Node3D piece)
                 {
-                    var count = ((GodotObject)current).GetMeta(OrdinalMeta, -1);
+                    var count = current.GetMeta(OrdinalMeta, -1);
                     // Copies carry the same ordinal meta from duplication, so names holding "_lua"
                     // are skipped.
                     if (count.AsInt32() == ordinal && !current.Name.ToString().Contains("_lua", StringComparison.Ordinal))
