@@ -139,7 +139,7 @@ public sealed partial class Engine_AchievementToast : Node3D
 		return new Queued(achievementId,
 			Name: def?.Name is { Length: > 0 } n ? n : "Achievement Unlocked",
 			Description: def?.UnlockedDescription ?? string.Empty,
-			Gamerscore: (uint)(def is { } d ? d.Gamerscore : 0),
+			Gamerscore: def is { } d ? d.Gamerscore : 0,
 			Icon: Engine_Achievements.Icon(achievementId));
 	}
 	void Advance(float delta)

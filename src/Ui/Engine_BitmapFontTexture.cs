@@ -257,12 +257,12 @@ namespace Peldelix.Ui
             // Normalized UVs span the whole atlas: U0 0.25 on a 512 wide atlas starts at x 128.
             // Texel UVs scale by the size minus one, so U0 1.0 there gives x 511.
             if (!font.TexelUvs) return new Rect2(
-                (float)glyph.U0 * font.AtlasWidth, (float)glyph.V0 * font.AtlasHeight,
+                glyph.U0 * font.AtlasWidth, glyph.V0 * font.AtlasHeight,
                 (float)(glyph.U1 - glyph.U0) * font.AtlasWidth, (float)(glyph.V1 - glyph.V0) * font.AtlasHeight);
 
             // Texel UVs address the last texel inclusively; the box is the draw width by one line.
             return new Rect2(
-                Mathf.Round((float)glyph.U0 * (font.AtlasWidth - 1)), Mathf.Round((float)glyph.V0 * (font.AtlasHeight - 1)),
+                Mathf.Round(glyph.U0 * (font.AtlasWidth - 1)), Mathf.Round(glyph.V0 * (font.AtlasHeight - 1)),
                 glyph.DrawWidth, font.LineHeight + 1);
         }
 

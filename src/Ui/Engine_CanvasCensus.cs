@@ -140,7 +140,7 @@ public static class Engine_CanvasCensus
 
         // Developer: the render target's bytes per pixel: 8 with HDR 2D, otherwise 4.
         int bytesPerPixel = viewport.UseHdr2D ? 8 : 4;
-        long passBytes = Engine_CanvasLean.PassBytes((int)target.X, (int)target.Y, bytesPerPixel);
+        long passBytes = Engine_CanvasLean.PassBytes(target.X, target.Y, bytesPerPixel);
 
         var visible = new List<Dictionary<string, object?>>();
         var empty = new List<string>();

@@ -112,10 +112,10 @@ public sealed class Engine_HudArt
         // `ArtForOrdinal`, not `Art` — the ordinal is what picks the single element this piece means out of
         // a shipped drawing that carries several.
         var node = piece.ElementOrdinal >= 0
-            ? Shipped?.ArtForOrdinal(piece.Art, piece.ElementOrdinal, true) as Node3D
+            ? Shipped?.ArtForOrdinal(piece.Art, piece.ElementOrdinal, true)
             : null;
         // This covers a negative ordinal and an ordinal lookup that found nothing.
-        node ??= Shipped?.Art(piece.Art, 0, true, true) as Node3D;
+        node ??= Shipped?.Art(piece.Art, 0, true, true);
         if (node is null)
             return null;
         node.Name = piece.Id.Replace('.', '_');

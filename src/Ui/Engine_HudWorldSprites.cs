@@ -275,7 +275,7 @@ public sealed partial class Engine_HudWorldSprites : Node3D
                 drawn.Opinion.Position = new Vector3(icon * 0.5f + 4.0f, top, 1.0f);
                 // Equals the sprite's scale unless the floor above applies, so the badge grows
                 // with the icon.
-                float badgeScale = icon / (float)IconSize;
+                float badgeScale = icon / IconSize;
                 drawn.Badge.Position = new Vector3(0.0f, top, 2.0f);
                 drawn.Badge.Scale = new Vector3(badgeScale, badgeScale, 1.0f);
             }

@@ -41,7 +41,7 @@ public static class Engine_UiNetworkSource
 
     private static IReadOnlyList<Engine_UiMenuSources.Row> Fresh(string key, Func<IReadOnlyList<Engine_UiMenuSources.Row>> produce)
     {
-        ulong now = (ulong)Time.GetTicksMsec();
+        ulong now = Time.GetTicksMsec();
         // The cache key is a plain string, so every public list must pass its own distinct key.
         // BuildAll calls the builders directly, so the "All" entry never reuses a per-source
         // entry.
@@ -90,7 +90,7 @@ public static class Engine_UiNetworkSource
     /// </summary>
     private static List<NetBridge.Friend> FriendList()
     {
-        ulong now = (ulong)Time.GetTicksMsec();
+        ulong now = Time.GetTicksMsec();
         // A first fetch stamped at tick 0 counts as stale, which costs only one extra read.
         if (_friendsAt != 0 && now - _friendsAt < FreshMs)
         {
@@ -263,7 +263,7 @@ public static class Engine_UiNetworkSource
         var rows = new List<Engine_UiMenuSources.Row>();
 
         // Asks to join that came in through Discord.
-        Engine_UiJoinRequests.Refresh((ulong)Time.GetTicksMsec());
+        Engine_UiJoinRequests.Refresh(Time.GetTicksMsec());
         foreach (NetBridge.JoinRequest ask in Engine_UiJoinRequests.Pending())
         {
             string who = Engine_UiJoinRequests.Who(ask);
@@ -592,7 +592,7 @@ public static class Engine_UiNetworkSource
     /// <summary>Notes that the friend code was just copied, so MyCode says so for a while.</summary>
     public static void MarkCopied()
     {
-        _copiedAt = (ulong)Time.GetTicksMsec();
+        _copiedAt = Time.GetTicksMsec();
     }
 
     /// <summary>
@@ -652,7 +652,7 @@ public static class Engine_UiNetworkSource
     {
         _addSays = says;
         _addPending = pending;
-        _addAt = (ulong)Time.GetTicksMsec();
+        _addAt = Time.GetTicksMsec();
         // A new add clears the last delivery, notice or decline, so older news does not reappear
         // once the add's text expires.
         _declinedSays = string.Empty;
@@ -698,7 +698,7 @@ public static class Engine_UiNetworkSource
         // that row only.
         _saysRow = CurrentRow;
         _says = text;
-        _saysAt = (ulong)Time.GetTicksMsec();
+        _saysAt = Time.GetTicksMsec();
         _saysHeld = hold;
     }
 

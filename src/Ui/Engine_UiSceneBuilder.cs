@@ -113,7 +113,7 @@ public sealed partial class Engine_UiSceneBuilder
     public bool SetLivePosition(int ordinal, float? x, float? y)
     {
         if (ordinal < 0 || ordinal >= ByOrdinal.Length
-            || (Node3D?)ByOrdinal[ordinal] is not { } node)
+            || ByOrdinal[ordinal] is not { } node)
         {
             return false;
         }
@@ -153,7 +153,7 @@ public sealed partial class Engine_UiSceneBuilder
     {
         return !node.HasMeta(PivotMeta)
             ? Vector3.Zero
-            : ((Variant)node.GetMeta(PivotMeta)).AsVector3();
+            : node.GetMeta(PivotMeta).AsVector3();
     }
 
 
@@ -332,7 +332,7 @@ public sealed partial class Engine_UiSceneBuilder
                 else if (m.Shader == TextShader)
                 {
                     // Text keeps its RGB; only its alpha is replaced by the accumulated opacity.
-                    Color colour = ((Variant)m.GetShaderParameter(ColourName)).AsColor();
+                    Color colour = m.GetShaderParameter(ColourName).AsColor();
                     m.SetShaderParameter(ColourName, new Color(colour.R, colour.G, colour.B, accumulated));
                     SetVisibilityLayer(mesh, accumulated);
                 }
@@ -703,7 +703,7 @@ public sealed partial class Engine_UiSceneBuilder
         ShaderMaterial? mat = LabelMaterial(label);
         return mat is null
             ? Colors.White
-            : ((Variant)mat.GetShaderParameter(ColourName)).AsColor();
+            : mat.GetShaderParameter(ColourName).AsColor();
     }
 
     /// <summary>
@@ -810,7 +810,7 @@ public sealed partial class Engine_UiSceneBuilder
                 Vector2I dims;
                 if (texture.HasMeta("base_size"))
                 {
-                    dims = ((Variant)texture.GetMeta("base_size")).AsVector2I();
+                    dims = texture.GetMeta("base_size").AsVector2I();
                 }
                 else
                 {

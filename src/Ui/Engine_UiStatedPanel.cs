@@ -126,7 +126,7 @@ public partial class Engine_UiStatedPanel : Node3D, IUiSurfaceView
         // Only meshes are hidden, not their parents. The walk goes on below a kept mesh, so a mesh
         // nested under a bound one is still hidden unless it is bound too. Nothing here shows a
         // mesh again.
-        if (node is MeshInstance3D mesh && !keep.Contains(mesh)) ((Node3D)mesh).Visible = false;
+        if (node is MeshInstance3D mesh && !keep.Contains(mesh)) mesh.Visible = false;
         foreach (var child in node.GetChildren()) HideMeshes(child, keep);
     }
 

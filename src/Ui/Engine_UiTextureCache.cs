@@ -128,7 +128,7 @@ public sealed class Engine_UiTextureCache
 
         // A texture without a valid rendering backing counts as a failed load.
         if (tex is null || !GodotObject.IsInstanceValid(tex)
-            || !Core.Engine_RdHealth.CheckTextureValid(((Resource)tex).GetRid(), $"Engine_UiTextureCache.Load({path})",
+            || !Core.Engine_RdHealth.CheckTextureValid(tex.GetRid(), $"Engine_UiTextureCache.Load({path})",
                 Textures.Engine_TextureUpload.VerifyRdBackingOnCallerThread))
         {
             _failures[relativePath] = $"bank has it ({file.Size} bytes) but the loader returned null";

@@ -285,11 +285,11 @@ public sealed class Engine_UiTheme
         var tint = new Godot.Color(colour.R, colour.G, colour.B, 1f);
         // GetChildren returns a snapshot, so removing while looping is fine. RemoveChild detaches
         // the old icons at once, while QueueFree only frees them later.
-        foreach (var child in ((Godot.Node)node).GetChildren())
+        foreach (var child in node.GetChildren())
         {
             if (IsInlineIcon(child))
             {
-                ((Godot.Node)node).RemoveChild(child);
+                node.RemoveChild(child);
                 child.QueueFree();
             }
         }
@@ -418,11 +418,11 @@ public sealed class Engine_UiTheme
     {
         // Unlike SetMeshText, this uses the colour's alpha as given. The new text material also
         // starts without an old clip rect, opacity or seat.
-        foreach (var child in ((Godot.Node)label).GetChildren())
+        foreach (var child in label.GetChildren())
         {
             if (IsInlineIcon(child))
             {
-                ((Godot.Node)label).RemoveChild(child);
+                label.RemoveChild(child);
                 child.QueueFree();
             }
         }
