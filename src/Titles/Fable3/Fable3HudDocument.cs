@@ -150,7 +150,7 @@ namespace Peldelix.Titles.Fable3
                     if (match.Length == 0 || paths[i].Contains(match, StringComparison.Ordinal))
                     {
                         // A dark reason is asked for only when the element is not drawn.
-                        bool drawn2 = i < this._resolve.Drawn.Length && this._resolve.Drawn[i];
+                        bool drawn = i < this._resolve.Drawn.Length && this._resolve.Drawn[i];
                         elements.Add(new System.Collections.Generic.Dictionary<string, object>
                         {
                             ["ordinal"] = i,
@@ -159,11 +159,11 @@ namespace Peldelix.Titles.Fable3
                             ["fedOpacity"] = (i < this._opacity.Length) ? this._opacity[i] : (float?)null,
                             ["text"] = (i < this._texts.Length) ? this._texts[i] : null,
                             ["time"] = (i < this._times.Length) ? this._times[i] : (float?)null,
-                            ["drawn"] = drawn2,
+                            ["drawn"] = drawn,
                             ["own"] = (i < this._resolve.Own.Length) ? this._resolve.Own[i] : (bool?)null,
                             ["opacity"] = (i < this._resolve.Opacity.Length) ? this._resolve.Opacity[i] : (float?)null,
                             ["active"] = (i < this._active.Length && this._active[i]),
-                            ["dark"] = drawn2 ? null : this._resolve.WhyDark(i),
+                            ["dark"] = drawn ? null : this._resolve.WhyDark(i),
                         });
                     }
                 }
@@ -260,10 +260,10 @@ namespace Peldelix.Titles.Fable3
             Fable3MiniGameBar bar = Fable3LuaContracts.BarOf(this.Document);
             if (bar != null)
             {
-                System.Collections.Generic.IReadOnlyList<Fable3MiniGameBar.Element> elements2 = bar.Elements;
-                if (elements2 != null)
+                System.Collections.Generic.IReadOnlyList<Fable3MiniGameBar.Element> elements = bar.Elements;
+                if (elements != null)
                 {
-                    if (elements2.Count > 0)
+                    if (elements.Count > 0)
                     {
                         this._barClones.Drive(this.View, bar, this._screen, this._resolve, this._statements.Resolve);
                     }
@@ -915,11 +915,11 @@ namespace Peldelix.Titles.Fable3
                     }
                 }
                 System.Collections.Generic.List<string> holdLines = Engine_UiHudOverrides.HoldsFor(player);
-                string key2 = string.Join('\n', holdLines);
+                string holdKey = string.Join('\n', holdLines);
                 // A hold is rebuilt only when its joined lines change; an empty list leaves none.
-                if (key2 != this._holdKeys[player - 1])
+                if (holdKey != this._holdKeys[player - 1])
                 {
-                    this._holdKeys[player - 1] = key2;
+                    this._holdKeys[player - 1] = holdKey;
                     // A for-loop variable is one variable shared by every pass, so the hold's
                     // filter captures this copy. Capturing player directly would see 3 once the
                     // loop ends.

@@ -304,25 +304,25 @@ public partial class Fable3MapTable : SubViewportContainer
         if (!float.IsFinite(scale) || scale <= 0f)
             {scale = 1f;}
 
-        var at3 = ToGodot(position);
+        var origin = ToGodot(position);
         // Columns are the images of Godot's right, back and down axes. With no rotation and scale
         // 2 they come out (-2,0,0), (0,2,0) and (0,0,-2), a determinant of 8, so the piece turns
         // without mirroring.
         var basis = new Basis(
-            ToGodot(Guest(Vector3.Right)) - at3,
-            ToGodot(Guest(Vector3.Back)) - at3,
-            ToGodot(Guest(Vector3.Down)) - at3
+            ToGodot(Guest(Vector3.Right)) - origin,
+            ToGodot(Guest(Vector3.Back)) - origin,
+            ToGodot(Guest(Vector3.Down)) - origin
         );
 
         // A piece at a non-finite position stays in the table, hidden, and comes back once its
         // position is finite again.
-        if (!at3.IsFinite())
+        if (!origin.IsFinite())
         {
             piece.Node.Visible = false;
             return;
         }
 
-        piece.Node.Transform = new Transform3D(basis, at3);
+        piece.Node.Transform = new Transform3D(basis, origin);
 
         // The fade the guest drew the piece with; near full visibility counts as opaque.
         float visibility = Math.Clamp(F(at + 17), 0f, 1f);
