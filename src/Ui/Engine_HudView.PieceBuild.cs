@@ -192,7 +192,7 @@ public sealed partial class Engine_HudView : Node3D, Peldelix.Ui.IEvaluatedExpre
             if (built.SlideOverrides is { } overrides)
                 foreach (var (track, overridden) in overrides)
                     nodes.Add($"{track}->{overridden}");
-            var overrides2 = nodes.Count == 0 ? "none" : string.Join(",", nodes);
+            var overrideList = nodes.Count == 0 ? "none" : string.Join(",", nodes);
 
             // value and scale per track.
             var trackList = new List<string>();
@@ -222,7 +222,7 @@ public sealed partial class Engine_HudView : Node3D, Peldelix.Ui.IEvaluatedExpre
             yield return "  tracks: " + string.Join("; ", trackList);
             yield return $"copy '{built.Piece.Id}' of '{built.Origin?.Id}' meter '{built.MeterId}': " +
                          $"visible={built.Node.Visible} " +
-                         $"slides[{overrides2}] {own}; {frame}; at {built.Node.Position} tracks={built.Tracks.Count} " +
+                         $"slides[{overrideList}] {own}; {frame}; at {built.Node.Position} tracks={built.Tracks.Count} " +
                          $"art {built.ArtSize} shift {built.ArtShift}";
         }
     }

@@ -167,9 +167,9 @@ public sealed class Engine_UiHudHold : IReadOnlyList<float?[]>
     /// </summary>
     public void Apply(int[] slides, bool[] active, float?[] opacity)
     {
-        foreach ((int ordinal, float opacity2) in _faded)
-            if (ordinal < opacity.Length && opacity[ordinal] is float authored && authored < opacity2)
-                opacity[ordinal] = opacity2;
+        foreach ((int ordinal, float floor) in _faded)
+            if (ordinal < opacity.Length && opacity[ordinal] is float authored && authored < floor)
+                opacity[ordinal] = floor;
 
         foreach ((int owner, int shown, BgfSlide[] owners) in _owners)
         {

@@ -40,18 +40,18 @@ public static class Engine_UiModRows
             // every-player scope that For falls back to.
             var scoped = (player == 1 || player == 2) ? player : 0;
 
-            var key2 = (scoped, key);
+            var listKey = (scoped, key);
             // Removing the entry, rather than storing an empty list, lets a player's lookup fall
             // back to the every-player rows.
             if (rows.Count == 0)
             {
-                Lists.Remove(key2);
+                Lists.Remove(listKey);
             }
             else
             {
                 // Set always stores a copy and never mutates a stored list, so a list For returned
                 // stays unchanged after later changes.
-                Lists[key2] = new System.Collections.Generic.List<Stated>(rows);
+                Lists[listKey] = new System.Collections.Generic.List<Stated>(rows);
             }
             // Bumped even when the removed list was never there.
             Version++;

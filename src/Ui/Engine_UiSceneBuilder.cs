@@ -402,46 +402,46 @@ public sealed partial class Engine_UiSceneBuilder
         float outer = _inheritedOpacity;
         _inheritedOpacity = outer * (n.Opacity / QuadBaseSize);
 
-        Node3D built2 = CreateNodeFor(n);
-        built2.Name = SanitizeName(n.Name);
-        built2.Transform = BuildTransform(n);
+        Node3D node = CreateNodeFor(n);
+        node.Name = SanitizeName(n.Name);
+        node.Transform = BuildTransform(n);
         // An ordinal outside the screen's node range is still built; it just cannot be reached for
         // live edits.
         if (n.Ordinal >= 0 && n.Ordinal < ByOrdinal.Length)
         {
-            ByOrdinal[n.Ordinal] = built2;
+            ByOrdinal[n.Ordinal] = node;
             PivotByOrdinal[n.Ordinal] = new Vector3(n.PivotX, n.PivotY, ToGodotZ(n.PivotZ));
             PositionByOrdinal[n.Ordinal] = new Vector3(n.PositionX, n.PositionY, ToGodotZ(n.PositionZ));
         }
 
-        built2.SetMeta("object_id", n.ObjectId);
-        built2.SetMeta("ordinal", n.Ordinal);
-        built2.SetMeta("pivot", new Vector3(n.PivotX, n.PivotY, ToGodotZ(n.PivotZ)));
-        built2.SetMeta("element_type", n.Type.ToString());
+        node.SetMeta("object_id", n.ObjectId);
+        node.SetMeta("ordinal", n.Ordinal);
+        node.SetMeta("pivot", new Vector3(n.PivotX, n.PivotY, ToGodotZ(n.PivotZ)));
+        node.SetMeta("element_type", n.Type.ToString());
         if (!n.HasAuthoredName)
         {
-            built2.SetMeta("name_synthesised", true);
+            node.SetMeta("name_synthesised", true);
         }
 
         if (inactive)
         {
-            built2.SetMeta("slide_inactive", true);
-            built2.Visible = false;
+            node.SetMeta("slide_inactive", true);
+            node.Visible = false;
         }
 
         if (n.Opacity < QuadBaseSize)
         {
-            built2.SetMeta("opacity", n.Opacity / QuadBaseSize);
+            node.SetMeta("opacity", n.Opacity / QuadBaseSize);
         }
 
         if (_inheritedOpacity < 1f)
         {
-            built2.SetMeta("opacity_accumulated", _inheritedOpacity);
+            node.SetMeta("opacity_accumulated", _inheritedOpacity);
         }
 
         if (outer < 1f)
         {
-            built2.SetMeta("opacity_inherited", outer);
+            node.SetMeta("opacity_inherited", outer);
         }
 
         foreach (UiNode child in n.Children)
@@ -449,14 +449,14 @@ public sealed partial class Engine_UiSceneBuilder
             Node3D? built = BuildNode(child);
             if (built is not null)
             {
-                built2.AddChild(built);
+                node.AddChild(built);
             }
         }
 
         // The outer value is restored so siblings start from the parent's opacity, not this
         // subtree's.
         _inheritedOpacity = outer;
-        return built2;
+        return node;
     }
 
     /// <summary>
@@ -624,12 +624,12 @@ public sealed partial class Engine_UiSceneBuilder
         host.Mesh = mesh;
         // Text alpha is the inherited opacity; the authored colour carries no alpha, and its meta
         // always uses 1.
-        ShaderMaterial mat2 = TextMaterial(
+        ShaderMaterial material = TextMaterial(
             new Color(text.R, text.G, text.B, _inheritedOpacity), font.Atlas);
-        ApplyClip(mat2, n);
-        host.MaterialOverride = mat2;
+        ApplyClip(material, n);
+        host.MaterialOverride = material;
         SetVisibilityLayer(host, _inheritedOpacity);
-        MarkOwnedMaterial(host, mat2);
+        MarkOwnedMaterial(host, material);
         host.SetMeta("text_lines", lineCount);
         // The surface holds four vertices per glyph.
         TextGlyphsBuilt += mesh.SurfaceGetArrayLen(0) / 4;

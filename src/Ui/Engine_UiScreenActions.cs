@@ -48,12 +48,12 @@ public static class Engine_UiScreenActions
 				Engine_Switches.Flag(key, false) ? "true" : "false");
 		}
 		else if (command.StartsWith(SettingCycle, StringComparison.Ordinal)
-				 && SplitCycle(command, out string key2, out string[] values))
+				 && SplitCycle(command, out string cycleKey, out string[] values))
 		{
 			// The stored value is trimmed and lower-cased. When the key is unset, the first listed
 			// value is shown.
-			item.StatedLabel = SettingLabel(key2,
-				Engine_Switches.String(key2, values[0]).Trim().ToLowerInvariant());
+			item.StatedLabel = SettingLabel(cycleKey,
+				Engine_Switches.String(cycleKey, values[0]).Trim().ToLowerInvariant());
 		}
 	}
 

@@ -329,7 +329,7 @@ public sealed class Engine_UiSlidePlayback
 			clock.Time = TimeAt(clock.Raw(now), clock.Duration, clock.Passes, clock.PingPong, out var completed);
 			// Completion only occurs on finite, non-ping-pong slides, and the last slide never
 			// advances.
-			if (completed && clock.Next && _owned[ordinal] is { } owned0 && clock.Slide < owned0.Count)
+			if (completed && clock.Next && _owned[ordinal] is { } ownedSlides && clock.Slide < ownedSlides.Count)
 			{
 				Enter(ordinal, clock, clock.Slide + 1, now, false, sequence);
 				clock.Time = 0;
