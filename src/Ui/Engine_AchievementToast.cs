@@ -166,8 +166,7 @@ public sealed partial class Engine_AchievementToast : Node3D
 
 		// A frame that reports zero or negative time still advances the clock by 1/240 s, about
 		// 4.2 ms, so a toast always runs out.
-		float delta1 = (float)Math.Max(delta, _minimumFrameSeconds);
-		_age += delta1;
+		_age += (float)Math.Max(delta, _minimumFrameSeconds);
 		// Once the toast is retired, Render hides the node this frame. The next queued toast is
 		// dequeued on the following frame.
 		if (_age >= ToastDurationSeconds)

@@ -130,8 +130,7 @@ public sealed class Engine_UiTheme
     public string Resolve(string tag)
     {
         // When Strings is null or lacks the tag, the text comes from AndroidMenuWords.ForPhone.
-        var result = Strings != null && Strings.TryGetString(tag, out var text) ? text : Peldelix.AndroidRuntime.AndroidMenuWords.ForPhone(tag);
-        return result;
+        return Strings != null && Strings.TryGetString(tag, out var text) ? text : Peldelix.AndroidRuntime.AndroidMenuWords.ForPhone(tag);
     }
 
     /// <summary>Instance one catalogued art variant by explicit ordinal meta (see `ArtVariants`).</summary>
