@@ -200,7 +200,7 @@ public sealed class Engine_HudLayout
 	/// reference height, never more than 1.
 	/// </summary>
 	public static float Scale(Vector2 viewport) =>
-		viewport.Y <= 0f ? 1f : Mathf.Min(viewport.Y * 1.0110584f / ReferenceHeight, 1f);
+		viewport.Y <= 0f ? 1f : Mathf.Min(viewport.Y * Engine_UiSceneBuilder.PixelsPerUnit / ReferenceHeight, 1f);
 
 	/// <summary>
 	/// The canvas rectangle a window shows: the reference height at 4:3 and
@@ -217,7 +217,7 @@ public sealed class Engine_HudLayout
 		// divisor applied.
 		return (aspect >= 4f / 3f
 			? new Vector2(ReferenceHeight * aspect, ReferenceHeight)
-			: new Vector2(960f, 960f / aspect)) / 1.0110584f;
+			: new Vector2(Engine_UiSceneBuilder.MinimumWidth, Engine_UiSceneBuilder.MinimumWidth / aspect)) / Engine_UiSceneBuilder.PixelsPerUnit;
 	}
 
 	private readonly List<Piece> pieces = new();

@@ -2737,7 +2737,7 @@ public sealed partial class Engine_UiOwnedBook : Node3D
             return;
         }
         // Ground units scale with the shift: a shift of 63.3 gives widen 1.1.
-        var widen = 1f + shift / 633f;
+        var widen = 1f + shift / Engine_UiSceneBuilder.DesignHalfWidth;
         if (!Mathf.IsEqualApprox(widen, _groundWiden))
         {
             _groundWiden = widen;
