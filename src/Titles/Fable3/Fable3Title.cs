@@ -179,7 +179,7 @@ public sealed class Fable3Title : Engine_TitleGame
         layer.AddChild(new Fable3PointerLeftovers { Name = "PointerLeftovers" });
 
         // The loading screen gets its own layer above the ui.
-        var loading = new CanvasLayer { Name = "Fable3Loading", Layer = 8 };
+        var loading = new CanvasLayer { Name = "Fable3Loading", Layer = LoadingLayer };
         loading.AddChild(new Fable3LoadingScreen { Name = "LoadingScreen" });
         layer.AddChild(loading);
         return layer;
