@@ -246,8 +246,8 @@ public sealed partial class Engine_HudView : Node3D, Peldelix.Ui.IEvaluatedExpre
             // Full is the X scale the bar would have at 100%. It is taken from the live scale and
             // the guest meter: scale 0.5 at meter 50 gives Full 1.0. A meter of 1 or below is too
             // small to divide by, so a Full set by an earlier call is kept.
-            if (Values.Meter(bar.Guest) is { } meter0 && meter0 > 1f && scale > 0.0001f)
-                bar.Full = scale / (meter0 / 100f);
+            if (Values.Meter(bar.Guest) is { } meter && meter > 1f && scale > 0.0001f)
+                bar.Full = scale / (meter / 100f);
 
             // A bar that has never seen a meter above 1 has no Full yet and is left as authored.
             if (bar.Full is not { } full)

@@ -280,12 +280,12 @@ public partial class Engine_UiPreviewObject : Node3D
    /// the pose's own turn comes after the spin, for the others before it.
    public static Basis Stated(float yaw, Vector3 offset, int axis)
    {
-      var ind03 = new Vector3(0, -yaw, 0);
+      var spin = new Vector3(0, -yaw, 0);
       var turns = axis switch
       {
-         1 or 4 => ind03,
-         2 or 5 => new(ind03.Z, ind03.X, ind03.Y),
-         3 or 6 => new(ind03.Y, ind03.X, ind03.Z),
+         1 or 4 => spin,
+         2 or 5 => new(spin.Z, spin.X, spin.Y),
+         3 or 6 => new(spin.Y, spin.X, spin.Z),
          _ => Vector3.Zero,
       };
       var onto = new Basis(Vector3.Up, -turns.X) * new Basis(Vector3.Right, turns.Y) * new Basis(Vector3.Back, -turns.Z);

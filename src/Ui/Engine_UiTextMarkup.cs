@@ -501,8 +501,8 @@ public static class Engine_UiTextMarkup
             // The first "</name>" after the opener ends the body, matched with exact case. With
             // the same tag nested, as in "<s1>a<s1>b</s1>c</s1>", the body is "a<s1>b", "c" falls
             // back to the enclosing colour, and the last "</s1>" is dropped as an unknown tag.
-            string close2 = $"</{name}>";
-            int end = after.IndexOf(close2, StringComparison.Ordinal);
+            string closingTag = $"</{name}>";
+            int end = after.IndexOf(closingTag, StringComparison.Ordinal);
             // An unclosed colour tag colours all the rest of the string.
             string body = end < 0 ? after : after[..end];
 
@@ -521,7 +521,7 @@ public static class Engine_UiTextMarkup
 
             // Skip past the closing tag. With none, the body has already used up the rest of the
             // input.
-            input = end < 0 ? string.Empty : after[(end + close2.Length) ..];
+            input = end < 0 ? string.Empty : after[(end + closingTag.Length) ..];
         }
     }
 }
