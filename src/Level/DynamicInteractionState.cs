@@ -125,7 +125,7 @@ public sealed class Engine_DynamicInteractionState
 			step(center, forward);
 			_left = !_left;
 		}
-		_travel = (float)((_travel + distance) % StepSpacing);
+		_travel = (_travel + distance) % StepSpacing;
 	}
 
 	public void Stamp(

@@ -533,7 +533,7 @@ public partial class Engine_ClassicWeather : Node3D
         // The blocks cover the view out to SnowReach; the camera's corners are unprojected into guest space.
         var min = eye;
         var max = eye;
-        Vector2 size = ((Node)camera).GetViewport().GetVisibleRect().Size;
+        Vector2 size = camera.GetViewport().GetVisibleRect().Size;
         for (int i = 0; i < 4; i++)
         {
             var corner = ToGuest(camera.ProjectPosition(new((i & 1) != 0 ? size.X : 0, (i & 2) != 0 ? size.Y : 0), SnowReach));
@@ -570,17 +570,17 @@ public partial class Engine_ClassicWeather : Node3D
             // move between grid cells. The grid origin is therefore set every time.
             int slot = n++;
             var node = Block(slot);
-            ((GeometryInstance3D)node).SetInstanceShaderParameter(GridOrigin, new Vector4(x, y, z, 0));
+            node.SetInstanceShaderParameter(GridOrigin, new Vector4(x, y, z, 0));
             node.Visible = true;
             if (roofs && BlockRoofs(origin))
             {
                 // The clip shape rides the material, so each roofed block gets its own copy.
                 var mine = _blockMaterials[slot] ??= Engine_MaterialCopy.Shallow(_snowMaterial!);
                 mine.SetShaderParameter(VsClipShapeName, _blockClip);
-                ((GeometryInstance3D)node).MaterialOverride = mine;
+                node.MaterialOverride = mine;
                 _roofed.Add(mine);
             }
-            else if (((GeometryInstance3D)node).MaterialOverride != null) ((GeometryInstance3D)node).MaterialOverride = null;
+            else if (node.MaterialOverride != null) node.MaterialOverride = null;
         }
         // This hides the slots left over from a frame that had more blocks.
         HideSnow(n);

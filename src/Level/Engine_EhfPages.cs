@@ -154,8 +154,8 @@ public static class Engine_EhfPages
             // CustomRectFormat is needed so that the shader reads Custom0 as four floats per
             // vertex.
             Engine_ArrayMeshes.AddSurface(mesh, Mesh.PrimitiveType.Triangles, arrays, null, null, CustomRectFormat);
-            ((Godot.Mesh)mesh).SurfaceSetMaterial(0,
-                (Godot.Material)(ClassicPageMaterial(ehf, patch, heights) ?? PageMaterial(baseImg, heights)));
+            mesh.SurfaceSetMaterial(0,
+                ClassicPageMaterial(ehf, patch, heights) ?? PageMaterial(baseImg, heights));
             meshes.Add(mesh);
         }
         // This fails only when no patch had a chunk on the maps.

@@ -590,7 +590,7 @@ namespace Peldelix.Level
 		 public static void ApplyVisibilityRange(GeometryInstance3D instance, Mesh mesh, float reachScale = 1f)
 		 {
 			 float baseBegin = ApplyRange(instance, mesh, reachScale);
-			 if (((GodotObject)instance).HasMeta("tree_fade_band"))
+			 if (instance.HasMeta("tree_fade_band"))
 			 {
 				 Engine_TreeReach.ApplyLodBias(instance);
 			 }
@@ -642,9 +642,9 @@ namespace Peldelix.Level
 
 					 // The streamer knows how large the model really is once it loads, so the batch's box is
 					 // floored to the model's bounds here.
-					 if (((GodotObject)multi).HasMeta(BatchBoundsMeta))
+					 if (multi.HasMeta(BatchBoundsMeta))
 					 {
-						 Aabb modelBounds = (Aabb)((GodotObject)multi).GetMeta(BatchBoundsMeta);
+						 Aabb modelBounds = (Aabb)multi.GetMeta(BatchBoundsMeta);
 						 // Grown by half the largest side, and never by less than 0.5: a 3 m model
 						 // widens the box by 1.5 on every side.
 						 float grow = MathF.Max(extent * 0.5f, 0.5f);
@@ -653,9 +653,9 @@ namespace Peldelix.Level
 
 					 // A batch's radius is measured from its own centre rather than from the camera, so a batch grown
 					 // out by one streak reaches that far away whether or not the camera is anywhere near it.
-					 if (((GodotObject)multi).HasMeta(BatchSpreadMeta))
+					 if (multi.HasMeta(BatchSpreadMeta))
 					 {
-						reach = ((GodotObject)multi).GetMeta(BatchSpreadMeta).AsSingle();
+						reach = multi.GetMeta(BatchSpreadMeta).AsSingle();
 					 }
 					 else
 					 {
@@ -671,9 +671,9 @@ namespace Peldelix.Level
 				 // A batch's end is pushed out by its spread: a 60 m tier with a 25 m spread ends
 				 // at 85 m.
 				 float end = cullDist + reach;
-				 if (((GodotObject)instance).HasMeta("stated_range"))
+				 if (instance.HasMeta("stated_range"))
 				 {
-					 float[] saved = ((GodotObject)instance).GetMeta("stated_range").AsFloat32Array();
+					 float[] saved = instance.GetMeta("stated_range").AsFloat32Array();
 					 if (saved != null && saved.Length >= 3 && saved[2] > 0f)
 					 {
 						 // The third stated_range value, scaled the same way, can only pull the
@@ -1202,13 +1202,13 @@ namespace Peldelix.Level
 
 		 private void ApplyVertexBake(MeshInstance3D node, ArrayMesh mesh)
 		 {
-			if (!((GodotObject)node).HasMeta("bake_key"))
+			if (!node.HasMeta("bake_key"))
 			 {
 			 // Keyless props are tallied by file name, not full path, so the same file name in
 			 // different folders is summed together.
 			 _bakeKeyless++;
 			 {
-				 string path = ((GodotObject)node).GetMeta(ModelPathMeta, string.Empty).AsString();
+				 string path = node.GetMeta(ModelPathMeta, string.Empty).AsString();
 				 int slash = path.LastIndexOf('/');
 				 string file = slash >= 0 ? path.Substring(slash + 1) : path;
 				 _keylessByModel.TryGetValue(file, out int seen);
@@ -1217,7 +1217,7 @@ namespace Peldelix.Level
 			 return;
 			 }
 
-			 Variant keyValue = ((GodotObject)node).GetMeta("bake_key");
+			 Variant keyValue = node.GetMeta("bake_key");
 			 ulong key = 0;
 			 // Stored as a Variant string rather than an int: the key's high byte is 0xF9 or 0xFA,
 			 // and Int64 keys this program reads as negative.
@@ -1374,8 +1374,8 @@ namespace Peldelix.Level
 				 {
 					 starts[i] = starts[i - 1] + baked[i - 1].Length;
 				 }
-				 ((GodotObject)node).SetMeta(BakeBaseMeta, placed);
-				 ((GodotObject)node).SetMeta("bake_mode", 3);
+				 node.SetMeta(BakeBaseMeta, placed);
+				 node.SetMeta("bake_mode", 3);
 				 _bakeApplied++;
 				 _finishSwapMs = Ms(swapStarted);
 				 long findStart = Stopwatch.GetTimestamp();
@@ -1405,7 +1405,7 @@ namespace Peldelix.Level
 			 {
 					 node.SetInstanceShaderParameter("lightmap_rect",
 						 new Vector4(rect.Position.X, rect.Position.Y, rect.Size.X, rect.Size.Y));
-					 ((GodotObject)node).SetMeta("bake_mode", 4);
+					 node.SetMeta("bake_mode", 4);
 					 _bakeApplied++;
 					 _bakeTextured++;
 					 Texture2D lightmap = Engine_LevelBakedLighting.ObjectLightmapTexture(container, key);
@@ -1432,7 +1432,7 @@ namespace Peldelix.Level
 					GD.Print($"[props] BAKE MISFIT: key=0x{key:X16} bake={bakedCount} " +
 						$"model_verts={modelCount} " +
 						$"'{node.Name}' model=" +
-						$"'{((GodotObject)node).GetMeta(ModelPathMeta, string.Empty).AsString()}'");
+						$"'{node.GetMeta(ModelPathMeta, string.Empty).AsString()}'");
 				}
 		 }
 
@@ -1452,9 +1452,9 @@ namespace Peldelix.Level
 			 for (int i = 0; i < surfaces; i++)
 			 {
 				 if (node.Mesh.SurfaceGetMaterial(i) is ShaderMaterial material &&
-					 ((GodotObject)material).HasMeta(Engine_ClassicMaterial.ClassicMeta))
+					 material.HasMeta(Engine_ClassicMaterial.ClassicMeta))
 				 {
-					 string family = ((GodotObject)material).GetMeta(Engine_ClassicMaterial.FamilyMetaName, string.Empty).AsString();
+					 string family = material.GetMeta(Engine_ClassicMaterial.FamilyMetaName, string.Empty).AsString();
 					 // Foliage keeps its own material family and is never rewritten here.
 					 if (family != "TREEMATERIAL")
 					 {
@@ -1484,11 +1484,11 @@ namespace Peldelix.Level
 				 }
 			 }
 
-			 if (bakeStarts != null && ((GodotObject)node).HasMeta(BakeBaseMeta))
+			 if (bakeStarts != null && node.HasMeta(BakeBaseMeta))
 			 {
 					 node.SetInstanceShaderParameter(
 						 Engine_ClassicVertexBakes.BaseUniform,
-						 ((GodotObject)node).GetMeta(BakeBaseMeta).AsInt32());
+						 node.GetMeta(BakeBaseMeta).AsInt32());
 			 }
 			 return true;
 		 }
@@ -1645,9 +1645,9 @@ namespace Peldelix.Level
 				 Engine_PropFarShading.Register(instance, mesh);
 
 				var built = instance as MeshInstance3D;
-				if (built != null && ((GodotObject)built).HasMeta(RecordMeta))
+				if (built != null && built.HasMeta(RecordMeta))
 				{
-					uint record = (uint)((GodotObject)built).GetMeta(RecordMeta).AsInt64();
+					uint record = (uint)built.GetMeta(RecordMeta).AsInt64();
 					if (!Engine_ClassicDisplacement.AdoptRecord(record, built, mesh))
 					{
 						Engine_DisplacementMeshes.Adopt(record, built, mesh);
@@ -1689,9 +1689,9 @@ namespace Peldelix.Level
 					 }
 				 }
 
-				 if (Engine_LightZones.Active && ((GodotObject)instance).HasMeta(RecordMeta))
+				 if (Engine_LightZones.Active && instance.HasMeta(RecordMeta))
 				 {
-					 Engine_LightZones.AddProp(instance, (uint)((GodotObject)instance).GetMeta(RecordMeta).AsInt64());
+					 Engine_LightZones.AddProp(instance, (uint)instance.GetMeta(RecordMeta).AsInt64());
 				 }
 
 				 _stepSwayMs = Ms(swayStart);
@@ -1729,7 +1729,7 @@ namespace Peldelix.Level
 			 for (int i = 0; i < candidate.GetSurfaceCount(); i++)
 			 {
 				if (candidate.SurfaceGetMaterial(i) is ShaderMaterial material &&
-					((GodotObject)material).HasMeta(Engine_MdlMaterial.WindMetaName))
+					material.HasMeta(Engine_MdlMaterial.WindMetaName))
 				{
 					 return true;
 				}

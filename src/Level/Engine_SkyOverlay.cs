@@ -37,9 +37,9 @@ public static class Engine_SkyOverlay
                 _hash0 = hash0;
                 _hash1 = hash1;
                 RenderingServer.GlobalShaderParameterSet(Overlay0Name,
-                    (Texture)(Load(hash0) ?? Empty()));
+                    Load(hash0) ?? Empty());
                 RenderingServer.GlobalShaderParameterSet(Overlay1Name,
-                    (Texture)(Load(hash1) ?? Empty()));
+                    Load(hash1) ?? Empty());
                 // Resetting the blend re-sends it alongside every texture change.
                 _blend = -1f;
             }
@@ -61,9 +61,9 @@ public static class Engine_SkyOverlay
             _hash0 = hash;
             _hash1 = overlay1;
             RenderingServer.GlobalShaderParameterSet(Overlay0Name,
-                (Texture)(Load(hash) ?? Empty()));
+                Load(hash) ?? Empty());
             RenderingServer.GlobalShaderParameterSet(Overlay1Name,
-                (Texture)(Load(overlay1) ?? Empty()));
+                Load(overlay1) ?? Empty());
             _blend = -1f;
         }
         float next = 0f;
