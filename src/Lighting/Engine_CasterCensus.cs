@@ -76,7 +76,7 @@ public static class Engine_CasterCensus
 
 		var ordered = new List<Dictionary<string, object>>();
 		foreach (var (owner, g) in groups
-			.OrderByDescending(p => (int)p.Value.CastingSurfaces))
+			.OrderByDescending(p => p.Value.CastingSurfaces))
 		{
 			ordered.Add(new Dictionary<string, object>
 			{
@@ -101,7 +101,7 @@ public static class Engine_CasterCensus
 
 		return new Dictionary<string, object>
 		{
-			["castingSurfaces"] = groups.Values.Sum(g => (int)g.CastingSurfaces),
+			["castingSurfaces"] = groups.Values.Sum(g => g.CastingSurfaces),
 			["sharedDraws"] = groups.Values.Sum(
 				g => g.Shareable.Count + g.OwnMaterialSurfaces),
 			["groups"] = ordered,
@@ -124,7 +124,7 @@ public static class Engine_CasterCensus
 		ulong frame = Godot.Engine.GetProcessFrames();
 		var ordered = new List<Dictionary<string, object>>();
 		foreach (var (owner, o) in moved
-			.OrderByDescending(p => (int)(p.Value.Item2 + p.Value.Item4 * 100)))
+			.OrderByDescending(p => p.Value.Item2 + p.Value.Item4 * 100))
 		{
 			ordered.Add(new Dictionary<string, object>
 			{
@@ -164,13 +164,13 @@ public static class Engine_CasterCensus
 	{
 		// A node whose type lives in a Peldelix namespace becomes the owner
 		// of everything below it, same as in Describe above.
-		var homeNamespace = ((GodotObject)node).GetType().Namespace;
+		var homeNamespace = node.GetType().Namespace;
 		// Ordinal prefix match. Owners are keyed by bare type name, so same-named types in
 		// different namespaces share a group.
 		if (homeNamespace != null
 			&& homeNamespace.StartsWith("Peldelix", StringComparison.Ordinal))
 		{
-			owner = ((GodotObject)node).GetType().Name;
+			owner = node.GetType().Name;
 		}
 
 		if (node is VisualInstance3D vi && vi.IsVisibleInTree())
@@ -437,11 +437,11 @@ public static class Engine_CasterCensus
 	{
 		// See Visit above: geometry is accounted to the owning Peldelix
 		// node, not to itself.
-		var homeNamespace = ((GodotObject)node).GetType().Namespace;
+		var homeNamespace = node.GetType().Namespace;
 		if (homeNamespace != null
 			&& homeNamespace.StartsWith("Peldelix", StringComparison.Ordinal))
 		{
-			owner = ((GodotObject)node).GetType().Name;
+			owner = node.GetType().Name;
 		}
 
 		if (node is GeometryInstance3D geometry

@@ -821,7 +821,7 @@ public static partial class Engine_LevelShadowMaps
                 {
                     var arr = new Texture2DArray();
                     var images = new Godot.Collections.Array<Image> { image };
-                    ((ImageTextureLayered)arr).CreateFromImages(images);
+                    arr.CreateFromImages(images);
                     images.Clear();
                     _fallbackTextureArray = arr;
                 }
@@ -840,7 +840,7 @@ public static partial class Engine_LevelShadowMaps
         try
         {
             for (int i = 0; i < preparedSlices.Length; i++) godotArray.Add(preparedSlices[i]);
-            err = ((ImageTextureLayered)liveTextureArray).CreateFromImages(godotArray);
+            err = liveTextureArray.CreateFromImages(godotArray);
         }
         finally
         {
