@@ -334,11 +334,11 @@ public static class Engine_EhfAtlas
         // image are dropped.
         for (uint blockIndex = 0; blockIndex < cellCount; blockIndex++)
         {
-            uint v10 = TiledX(blockIndex, worldStride, (uint)texelPitch);
-            uint v11 = TiledY(blockIndex, worldStride, (uint)texelPitch);
-            if (v10 >= borderX && v11 >= borderY)
+            uint tiledX = TiledX(blockIndex, worldStride, (uint)texelPitch);
+            uint tiledY = TiledY(blockIndex, worldStride, (uint)texelPitch);
+            if (tiledX >= borderX && tiledY >= borderY)
             {
-                uint writeX = v10 - borderX, writeY = v11 - borderY;
+                uint writeX = tiledX - borderX, writeY = tiledY - borderY;
                 if (writeX < widthBlocks && writeY < heightBlocks)
                 {
                     long srcAt = (long)blockIndex * texelPitch;

@@ -380,9 +380,9 @@ public static class Engine_PropModelIndex
             foreach (string key in KeysFor(asset.VirtualPath, name))
             {
                 // KeysFor deduplicates, so an asset appears at most once per key in each map.
-                if (!byCompactKey.TryGetValue(key, out var list2))
-                    byCompactKey[key] = list2 = [];
-                list2.Add(asset);
+                if (!byCompactKey.TryGetValue(key, out var compactList))
+                    byCompactKey[key] = compactList = [];
+                compactList.Add(asset);
                 if (!byToken.TryGetValue(key, out var list))
                     byToken[key] = list = [];
                 list.Add(asset);
