@@ -585,7 +585,7 @@ public static class Engine_ClothSolver
 
         for (int cap = 0; cap < inst.Capsules.Length; cap++)
         {
-            Vector4 v1 = inst.Capsules[cap].P0.V * PhysVec4.XyzMask;
+            Vector4 start = inst.Capsules[cap].P0.V * PhysVec4.XyzMask;
             Vector4 axis = inst.Capsules[cap].Axis.V * PhysVec4.XyzMask;
             float axisLenSq = Vector4.Dot(axis, axis);
             // Degenerate capsules are skipped rather than divided by a near-zero axis.
@@ -603,13 +603,13 @@ public static class Engine_ClothSolver
             for (int i = n; i < en; i++)
             {
                 Vector4 pos1Cur = pos[i].V;
-                Vector4 toStart = (pos1Cur - v1) * PhysVec4.XyzMask;
+                Vector4 toStart = (pos1Cur - start) * PhysVec4.XyzMask;
                 float dotAxis = Vector4.Dot(axisDir, toStart);
 
                 // Vertices beyond either end of the segment are not pushed by this capsule.
                 bool insideAxis = dotAxis >= 0.0f && dotAxis <= 1.0f;
 
-                Vector4 axisOffset = v1 + axis * dotAxis;
+                Vector4 axisOffset = start + axis * dotAxis;
                 Vector4 diff = (pos1Cur - axisOffset) * PhysVec4.XyzMask;
                 float distSqCur = insideAxis ? Vector4.Dot(diff, diff) : 0.0f;
                 bool inRadius = insideAxis && r2 >= distSqCur;
