@@ -21,7 +21,7 @@ public sealed class EngineLevelInstance
 
     public byte Casting { get; set; } = 3;
 
-    public float[] Values { get; } = new float[20];
+    public float[] Values { get; } = new float[Engine_EngineLevelFile.Type2InstanceFloats];
 }
 
 public sealed class EngineLevelBlock

@@ -112,7 +112,7 @@ namespace Peldelix.Level; internal static class CloudShadowNames { public static
         _densityMaterial=new() {Shader=GD.Load<Shader>("res://src/Engine/level/environment/dynamic/dynamic_cloud_shadow_density.gdshader")};
         // Its own World2D keeps the rect out of the main scene. Rendering stays disabled until
         // Sync asks for one frame.
-        _densityViewport=new() {Name="CloudShadowDensity",Size=new Vector2I(256,256),Disable3D=true,World2D=new(),RenderTargetUpdateMode=SubViewport.UpdateMode.Disabled};AddChild(_densityViewport);
+        _densityViewport=new() {Name="CloudShadowDensity",Size=new Vector2I(MapSize,MapSize),Disable3D=true,World2D=new(),RenderTargetUpdateMode=SubViewport.UpdateMode.Disabled};AddChild(_densityViewport);
         _densityViewport.AddChild(new ColorRect() {Size=new(MapSize,MapSize),Material=_densityMaterial});
     }
     /// <summary>

@@ -47,7 +47,7 @@ public static class Engine_GhfTerrain
         var cells = checked((long)w * h);
         var body = HeaderSize + HeightOffsetFor(title);
         // Example: a 2×2 grid has 4 cells and needs 20 + 4 × 14 = 76 bytes.
-        var needed = 20 + cells * 14; // 14-byte cell records
+        var needed = HeaderSize + cells * CellStride; // 14-byte cell records
         if (ghf.Length < needed)
         { error = $"truncated: {w}x{h} needs {needed:N0} bytes, body has {ghf.Length:N0}"; return false; }
 
@@ -57,7 +57,7 @@ public static class Engine_GhfTerrain
         for (long i = 0; i < cells; i++)
         {
             // Each height is a big-endian 32-bit float inside its 14-byte record.
-            var v = ReadF32(ghf, (int)(body + i * 14));
+            var v = ReadF32(ghf, (int)(body + i * CellStride));
             // One non-finite or out-of-range height rejects the whole grid instead of producing
             // spikes.
             if (!IsSane(v)) { error = $"cell {i:N0} of {cells:N0} is {v}"; return false; }

@@ -19,8 +19,8 @@ public static class Engine_SnowPushes
     /// texels, and index 4 is sent as the push parameter.
     /// </summary>
     private static readonly float[] _weather = new float[592];
-    private static readonly float[] _held = new float[18 * 4];
-    private static readonly byte[] _bytes = new byte[18 * 4 * 4];
+    private static readonly float[] _held = new float[Texels * 4];
+    private static readonly byte[] _bytes = new byte[Texels * 4 * 4];
     private static ImageTexture _texture;
     private static bool _on;
 
