@@ -692,10 +692,10 @@ public static class Engine_EhfSplat {
 		uint h64 = (compressedHeight + 31) & ~31u;
 		long rawSize = (long)w64 * h64 * 8;
 
-		long available2 = data.Length - zlibPointer;
+		long bytesLeft = data.Length - zlibPointer;
 		uint mipCompressedSize = ReadU32(data, (int)mipDataPointer + 4);
 		// The compressed length is capped at the bytes actually left in the buffer.
-		int compressedSize = (int)Math.Min(mipCompressedSize, available2);
+		int compressedSize = (int)Math.Min(mipCompressedSize, bytesLeft);
 		byte[] raw;
 		try
 		{

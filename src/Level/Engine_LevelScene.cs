@@ -359,9 +359,9 @@ public static class Engine_LevelScene
             int surfaces = 0, above = 0;
             // "above" counts samples lower than sea level, where the ocean shows over the ground:
             // 250 of 1,000 prints 25.0%.
-            foreach (var (_, heights2) in grids)
-                if (heights2 != null)
-                    foreach (float h in heights2.Values)
+            foreach (var (_, gridHeights) in grids)
+                if (gridHeights != null)
+                    foreach (float h in gridHeights.Values)
                     { surfaces++; if (h < seaLevel) above++; }
             report.Add($"{level}: ocean at {seaLevel:0.###}: above the ground on {(surfaces == 0 ? 0 : 100.0 * above / surfaces):0.#}% of mapped samples");
             }

@@ -164,11 +164,11 @@ public static partial class Engine_TerrainSplatMaterial
                 argb[p * 4 + 3] = 255;
             }
 
-            var image2 = temporary.Own(Image.CreateFromData(size, size, false, Image.Format.Rgba8, argb));
-            image2.GenerateMipmaps();
-            built[i] = image2;
-            if (!Engine_TexImage.CompressBlocks(image2, false, TexSurfaceFormat.Bc1)) { compressed = false; return; }
-            Engine_TexCache.Store(key, image2, anyHeight[i]);
+            var cavityImage = temporary.Own(Image.CreateFromData(size, size, false, Image.Format.Rgba8, argb));
+            cavityImage.GenerateMipmaps();
+            built[i] = cavityImage;
+            if (!Engine_TexImage.CompressBlocks(cavityImage, false, TexSurfaceFormat.Bc1)) { compressed = false; return; }
+            Engine_TexCache.Store(key, cavityImage, anyHeight[i]);
         });
 
         // After a failure, cached and freshly compressed layers are decompressed so no layer stays
