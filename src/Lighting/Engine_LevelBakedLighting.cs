@@ -546,7 +546,7 @@ public static class Engine_LevelBakedLighting
         lock (SurfaceCache)
             if (SurfaceCache.TryGetValue(mesh, out SourceSurfaces read))
                 return read;
-        var read2 = new SourceSurfaces
+        var fresh = new SourceSurfaces
         {
             Arrays = new Godot.Collections.Array[mesh.GetSurfaceCount()],
             VertexCounts = new int[mesh.GetSurfaceCount()],
@@ -557,19 +557,19 @@ public static class Engine_LevelBakedLighting
         };
         for (int i = 0; i < mesh.GetSurfaceCount(); i++)
         {
-            read2.Arrays[i] = Engine_MdlSurfaceArrays.Of(mesh, i, nameof(SurfacesOf));
-            read2.VertexCounts[i] = Engine_MdlSurfaceArrays.VertexCount(mesh, i);
-            read2.Primitives[i] = mesh.SurfaceGetPrimitiveType(i);
-            read2.Names[i] = mesh.SurfaceGetName(i);
-            read2.Materials[i] = mesh.SurfaceGetMaterial(i);
-            read2.Lods[i] = Engine_MdlMesh.SurfaceLods(mesh, i);
+            fresh.Arrays[i] = Engine_MdlSurfaceArrays.Of(mesh, i, nameof(SurfacesOf));
+            fresh.VertexCounts[i] = Engine_MdlSurfaceArrays.VertexCount(mesh, i);
+            fresh.Primitives[i] = mesh.SurfaceGetPrimitiveType(i);
+            fresh.Names[i] = mesh.SurfaceGetName(i);
+            fresh.Materials[i] = mesh.SurfaceGetMaterial(i);
+            fresh.Lods[i] = Engine_MdlMesh.SurfaceLods(mesh, i);
         }
         lock (SurfaceCache)
         {
             if (SurfaceCache.TryGetValue(mesh, out SourceSurfaces winner))
                 return winner;
-            SurfaceCache.AddOrUpdate(mesh, read2);
-            return read2;
+            SurfaceCache.AddOrUpdate(mesh, fresh);
+            return fresh;
         }
     }
 

@@ -87,13 +87,13 @@ public static class Engine_LightingTheme
         float time = float.IsFinite(targetTime) && targetTime >= 0f ? targetTime : 0.5f;
         // The source time is the chosen stop's time, not the requested one, so callers can see
         // which stop was used.
-        if (!daySet.Valid || !chain.SelectThemeFrom(daySet, time, out RecordRef theme2, out float sourceTime))
+        if (!daySet.Valid || !chain.SelectThemeFrom(daySet, time, out RecordRef themeRecord, out float sourceTime))
         {
             return false;
         }
 
         theme.SourceTimeOfDay = sourceTime;
-        theme.HasAny = ApplyThemeRecord(chain, theme2, theme, true);
+        theme.HasAny = ApplyThemeRecord(chain, themeRecord, theme, true);
         return theme.HasAny;
     }
 
