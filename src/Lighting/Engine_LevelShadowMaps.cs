@@ -1883,8 +1883,8 @@ public static partial class Engine_LevelShadowMaps
                 Span<Vector3> binMin = stackalloc Vector3[BinCount];
                 Span<Vector3> binMax = stackalloc Vector3[BinCount];
                 Span<int> binCount = stackalloc int[BinCount];
-                Span<float> linearArea = stackalloc float[BinCount - 1];
-                Span<int> innerRightCounts = stackalloc int[BinCount - 1];
+                Span<float> leftArea = stackalloc float[BinCount - 1];
+                Span<int> leftCounts = stackalloc int[BinCount - 1];
 
                 float bestSahCost = float.PositiveInfinity;
                 var sceneMin = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
@@ -1933,10 +1933,10 @@ public static partial class Engine_LevelShadowMaps
                             lMin = lMin.Min(binMin[b]);
                             lMax = lMax.Max(binMax[b]);
                         }
-                        // Despite its name, innerRightCounts[b] holds the number of triangles left
-                        // of the plane between bins b and b+1.
-                        innerRightCounts[b] = lCount;
-                        linearArea[b] = lCount > 0 ? HalfSurfaceArea(lMin, lMax) : 0f;
+                        // leftCounts[b] holds the number of triangles left of the plane between
+                        // bins b and b+1.
+                        leftCounts[b] = lCount;
+                        leftArea[b] = lCount > 0 ? HalfSurfaceArea(lMin, lMax) : 0f;
                     }
 
                     var rMin = sceneMin;
@@ -1952,14 +1952,14 @@ public static partial class Engine_LevelShadowMaps
                             rMax = rMax.Max(binMax[b + 1]);
                         }
 
-                        int innerRightCount = innerRightCounts[b];
-                        if (innerRightCount > 0 && rCount > 0)
+                        int leftCount = leftCounts[b];
+                        if (leftCount > 0 && rCount > 0)
                         {
-                            float innerRightArea = HalfSurfaceArea(rMin, rMax);
+                            float rightArea = HalfSurfaceArea(rMin, rMax);
                             // SAH cost without a traversal constant: left half-area times left
                             // count plus right half-area times right count. Only the order of
                             // costs matters, so the missing factor of 2 in the areas is harmless.
-                            float cost = linearArea[b] * innerRightCount + innerRightArea * rCount;
+                            float cost = leftArea[b] * leftCount + rightArea * rCount;
                             if (cost < bestSahCost)
                             {
                                 bestSahCost = cost;

@@ -81,15 +81,15 @@ public partial class Engine_PostFxEffect : CompositorEffect
 				$"far {derived.DofFarPlane:0.##}, blur near {derived.DofNearBlur:0.###} far {derived.DofFarBlur:0.###}");
 		}
 
-		// Despite their names, these two hold the pixel size itself. The reciprocal is taken only
-		// at ps_g_InputResolution.
-		float inverseWidth = size.X, inverseHeight = size.Y;
+		// These two hold the pixel size itself. The reciprocal is taken only at
+		// ps_g_InputResolution.
+		float width = size.X, height = size.Y;
 		// Example at width 1280: 255 / 1280 - 1 = -0.8008 and 1280 / 255 = 5.0196.
-		pass.Set("ps_g_DisplacementParams", 255f / inverseWidth - 1f, 255f / inverseHeight - 1f, inverseWidth / 255f, inverseHeight / 255f);
+		pass.Set("ps_g_DisplacementParams", 255f / width - 1f, 255f / height - 1f, width / 255f, height / 255f);
 		// Example: 1280x720 gives 255, and 2560x1440 gives 510.
-		float maxDisplacement = 0.5f * 255f * (inverseWidth / 1280f + inverseHeight / 720f);
+		float maxDisplacement = 0.5f * 255f * (width / 1280f + height / 720f);
 		pass.Set("ps_g_MaximumDisplacement", maxDisplacement, maxDisplacement, maxDisplacement, maxDisplacement);
-		pass.Set("ps_g_InputResolution", 1f / inverseWidth, 1f / inverseHeight, 0f, 0f);
+		pass.Set("ps_g_InputResolution", 1f / width, 1f / height, 0f, 0f);
 		// Without displacement the slot points at the exposure texture, so the sampler is never
 		// left unbound.
 		_cDisplacement = distorting ? displacement : _exposureRd;
