@@ -539,14 +539,14 @@ public static class Engine_ThemeTimeline
     public static CloudTheme BlendClouds(CloudTheme a, CloudTheme b, float w)
     {
         // This uses the same 0.5 switch point as the sky.
-        var aSideC = w < 0.5f ? a : b;
+        var leanSide = w < 0.5f ? a : b;
 
         var o = new CloudTheme { HasAny = a.HasAny || b.HasAny };
         int active = 0;
         for (int i = 0; i < 4; i++)
         {
             var la = a.Layers[i]; var lb = b.Layers[i]; var lo = o.Layers[i];
-            var ls = aSideC.Layers[i]; // the side this frame leans on (identity switch point)
+            var ls = leanSide.Layers[i]; // the side this frame leans on (identity switch point)
             // A layer enabled on either side stays enabled across the whole bracket and fades
             // through its transparency.
             lo.Enabled = la.Enabled || lb.Enabled;
@@ -561,7 +561,7 @@ public static class Engine_ThemeTimeline
             {
                 // This picks the side opposite ls. When a and b are one object, it is the same
                 // layer.
-                var lt = ReferenceEquals(aSideC, a) ? lb : la;
+                var lt = ReferenceEquals(leanSide, a) ? lb : la;
                 lo.HasDensityMap = lt.HasDensityMap;
                 lo.DensityMapHash = lt.DensityMapHash;
             }
