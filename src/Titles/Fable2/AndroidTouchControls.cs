@@ -218,8 +218,8 @@ public partial class AndroidTouchControls : Control, IAndroidTouchControls
         // rebuilds without it.
         if (context != TouchContext.World) _pickerSpells = null; // left the world, nothing there
         // Context needs size and scale here, not just the context: a PC window
-        // dragged to a new size, or a scale changed in the dev menu, used to leave
-        // the buttons where they had been drawn.
+        // dragged to a new size, or a scale changed in the dev menu, would otherwise
+        // leave the buttons where they had been drawn.
         if (context != _laidOutContext || size != _laidOutSize || _scale != _laidOutScale
             || slotsChanged || hero != _laidOutHero || photoPanelShown != _laidOutPhotoPanel
             || placing != _laidOutPlacing

@@ -17,7 +17,7 @@ namespace Peldelix.Titles.Fable2 {
 	/// <summary>
 	/// Godot-side glue for the game's front-end.
 	///
-	/// The platform code drives <c>Game::updateFrontEnd</c> through the Stage 4 bridge, so the
+	/// The platform code drives <c>Game::updateFrontEnd</c> through the host bridge, so the
 	/// menu's state machine, its axis stick, its A/B buttons and its camera all run as the game
 	/// wrote them. What remains here is deliberately thin: lay the host's front-end template over
 	/// the title picture, and pass the per-frame axis and button latches the bridge needs.

@@ -11,8 +11,8 @@ using Environment = System.Environment;
 namespace Peldelix.Titles.Fable2;
 
 /// <summary>
-/// PHASE 1.A verification: now that the host bridge is rebuilt against the
-/// runtime split, does the guest run under Godot's own loop?
+/// Verification: with the host bridge built against the runtime split, does
+/// the guest run under Godot's own loop?
 ///
 /// Each Godot process may have exactly ONE bridge lifetime — re-initialising
 /// deliberately crashes the process, because the runtime's per-thread cache
@@ -110,7 +110,7 @@ public partial class HostDrivenCheck : Node
 
         _steps++;
 
-        // Exercise Phase 1.B end to end: ask the real presentation pump to move
+        // Exercise the front-end action end to end: ask the real presentation pump to move
         // from the boot UI into the New Game UI. The nonblocking dispatcher is
         // clocked by the guest game thread, so this must not block this process.
         if (_startRequested && !_startPosted && _elapsed >= WatchSeconds / 3.0)
@@ -120,9 +120,9 @@ public partial class HostDrivenCheck : Node
             GD.Print($"[host-driven] posted 'New Game' to the guest tick pump (queue {queued})");
         }
 
-        // Phase 1.C's observation is meaningful only once the game has had time to
+        // The presentation sample is meaningful only once the game has had time to
         // bring a presentation level up (EngineUtilLoad → StartReqPresentation).
-        // Continuously now: the first sample for a given presentation lands within
+        // Continuously: the first sample for a given presentation lands within
         // ~50 steps whether or not New Game was requested, and the thing to watch is
         // whether its interface attributes move once the guest thread is running —
         // which is exactly what they do not do under a render-only scaleform.
