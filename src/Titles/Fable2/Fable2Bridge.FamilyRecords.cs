@@ -4,21 +4,21 @@ public static partial class Fable2Bridge
 {
     public readonly partial record struct FamilyDetails
     {
-        private readonly string fhb, fhc, fhd, fhe, fhf, fhg, fhh, fhi, fhj;
+        private readonly string _distance, _travel, _note, _dailyUpkeep, _totalUpkeep, _happiness, _homeHappiness, _upkeepHappiness, _prompt;
 
         /// <summary>
         /// These properties are init-only, so a value changes only through a new instance or a with
         /// expression.
         /// </summary>
-        public string Distance { get => fhb; init => fhb = value; }
-        public string Travel { get => fhc; init => fhc = value; }
-        public string Note { get => fhd; init => fhd = value; }
-        public string DailyUpkeep { get => fhe; init => fhe = value; }
-        public string TotalUpkeep { get => fhf; init => fhf = value; }
-        public string Happiness { get => fhg; init => fhg = value; }
-        public string HomeHappiness { get => fhh; init => fhh = value; }
-        public string UpkeepHappiness { get => fhi; init => fhi = value; }
-        public string Prompt { get => fhj; init => fhj = value; }
+        public string Distance { get => _distance; init => _distance = value; }
+        public string Travel { get => _travel; init => _travel = value; }
+        public string Note { get => _note; init => _note = value; }
+        public string DailyUpkeep { get => _dailyUpkeep; init => _dailyUpkeep = value; }
+        public string TotalUpkeep { get => _totalUpkeep; init => _totalUpkeep = value; }
+        public string Happiness { get => _happiness; init => _happiness = value; }
+        public string HomeHappiness { get => _homeHappiness; init => _homeHappiness = value; }
+        public string UpkeepHappiness { get => _upkeepHappiness; init => _upkeepHappiness = value; }
+        public string Prompt { get => _prompt; init => _prompt = value; }
 
         /// <summary>
         /// Callers deconstruct by position, so this parameter order is the contract. With eleven
