@@ -41,7 +41,7 @@ public sealed class Engine_UiHudStand
 	{
 		Screen = screen;
 		Count = screen.Nodes.Length;
-		RootHash = Count > 0 ? (uint)screen.Nodes[0].Element.NameHash : 0;
+		RootHash = Count > 0 ? screen.Nodes[0].Element.NameHash : 0;
 		_playback = new Engine_UiSlidePlayback(screen, null);
 		Active = new bool[Count];
 		SwitchedOn = new bool[Count];

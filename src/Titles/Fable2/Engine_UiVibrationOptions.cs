@@ -50,7 +50,7 @@ public sealed class Engine_UiVibrationOptions : Peldelix.Ui.Engine_UiHostOptions
         // The write reads the word, modifies the lane and writes it back. When the read fails
         // nothing is written, and the method still returns true.
         if (HostBridge.TryPeekWord(RumbleEnabledWord, out uint raw))
-            HostBridge.Poke(RumbleEnabledWord, (raw & ~ByteLane) | (uint)(index(0) != 0 ? On : 0));
+            HostBridge.Poke(RumbleEnabledWord, (raw & ~ByteLane) | (index(0) != 0 ? On : 0));
         return true;
     }
 

@@ -136,10 +136,10 @@ public sealed class Fable2Input : GameTitleInput
             frontEndRead,
             frontEndRead ? (uint)screen : 0u,
             frontEndRead ? state : 0u,
-            pauseState.HasValue ? (uint)pauseState.Value.ScreenId : uint.MaxValue,
-            pauseState.HasValue ? (uint)pauseState.Value.ModalId : 0u,
-            pauseState.HasValue ? (uint)pauseState.Value.ModalMode : 0u,
-            pauseState.HasValue ? (uint)pauseState.Value.CurrentTab : 0u,
+            pauseState.HasValue ? pauseState.Value.ScreenId : uint.MaxValue,
+            pauseState.HasValue ? pauseState.Value.ModalId : 0u,
+            pauseState.HasValue ? pauseState.Value.ModalMode : 0u,
+            pauseState.HasValue ? pauseState.Value.CurrentTab : 0u,
             flags);
     }
 

@@ -319,7 +319,7 @@ namespace Peldelix.Titles.Fable2 {
 			_modal = HostBridge.GetPauseState();
 			// uint.MaxValue stands for no pause menu, so opening and closing the pause menu both
 			// count as a screen change.
-			uint screen = _modal is { } pause ? (uint)pause.ScreenId : uint.MaxValue;
+			uint screen = _modal is { } pause ? pause.ScreenId : uint.MaxValue;
 			if (screen != _pageScreen) {
 				// The shipped translator clears every `g_Pages` cursor when the pause menu opens,
 				// changes depth or closes (frontend/main.cpp:18352).

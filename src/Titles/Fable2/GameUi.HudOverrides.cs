@@ -104,7 +104,7 @@ namespace Peldelix.Titles.Fable2
             Engine_FrontEndMenuView view = Engine_FrontEndMenuView.Dressed("HostModMenu", _presentation.PatternBookFor(presentation), inGame, _presentation.DocumentFor(presentation), _presentation.Theme);
             // Only the depth changes; X and Y keep the dressed anchor.
             view.Anchor = new Vector3(view.Anchor.X, view.Anchor.Y, 8000f);
-            ((Node)(inGame ? (Node)_presentation.MenuLayer : _presentation)).AddChild(view);
+            (inGame ? (Node)_presentation.MenuLayer : _presentation).AddChild(view);
             view.Bind(template.Build(null));
             _hostMenuView = view;
             _hostMenuRoot = request.Menu;

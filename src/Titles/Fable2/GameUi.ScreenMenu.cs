@@ -695,7 +695,7 @@ namespace Peldelix.Titles.Fable2
                 // drawn presentation that holds a populated list wins.
                 if (keyed != 0 && hash != keyed) continue;
                 // The pause root presentation only answers for screen 0.
-                if (screenId != 0 && string.Equals((string)p.Name, PausePresentation, StringComparison.OrdinalIgnoreCase))
+                if (screenId != 0 && string.Equals(p.Name, PausePresentation, StringComparison.OrdinalIgnoreCase))
                     continue;
                 // A presentation holding the menu group still has to have a non-empty list to
                 // match.
