@@ -295,8 +295,7 @@ public static class Fable2PageProviders
         public IReadOnlyDictionary<string, int> Slides(in Engine_UiPageContext page)
         {
             var widgets = Coop(in page);
-            var slides = widgets.Slides;
-            return slides;
+            return widgets.Slides;
         }
 
         // The page's own opacities win; the coop page state fills in the rest.
@@ -517,11 +516,10 @@ public static class Fable2PageProviders
             {
                 return Engine_UiPageProviders.NoPositions;
             }
-            var positions = new Dictionary<string, Vector3>(1)
+            return new Dictionary<string, Vector3>(1)
             {
                 [RealEstatePageElements[Fable2PageProviders.BookPage] + ".Contents"] = Vector3.Zero,
             };
-            return positions;
         }
     }
 
