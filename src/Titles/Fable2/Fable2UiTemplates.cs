@@ -350,7 +350,7 @@ public static class Fable2UiTemplates {
                 },
                 new() {
                     Name = "Multiplayer", Tag = "Multiplayer", HostOnly = true,
-                    Command = Engine_UiHostScreens.OpenCommand(1014)
+                    Command = Engine_UiHostScreens.OpenCommand(Engine_UiMultiplayerPage.ScreenId)
                 },
                 Tab("Options", $"GUI_SCREEN_PAUSE_OPTIONS", 8),
                 new() {

@@ -89,7 +89,7 @@ namespace Peldelix.Titles.Fable2
                 return Engine_UiCommandResult.Done;
             });
             // The multiplayer screen (1014), wherever it is pushed, is shown by the host's own view.
-            Engine_UiHostScreens.Register(1014u,
+            Engine_UiHostScreens.Register(Engine_UiMultiplayerPage.ScreenId,
                 (_, _, _) => Engine_UiCommandResult.From(_multiplayer.Open(),
                     "its art is not read yet; the next press opens it"));
             // Every screen in a UI book (Engine_UiHostScreen) goes through this one opener.

@@ -700,7 +700,7 @@ public partial class GameUi : Node, Peldelix.AndroidRuntime.IAndroidMenuPrebuild
         // The flash is the white quad of its own book; without it
         // the flasher runs against the theme.
         Node? flash = null;
-        Peldelix.Ui.Engine_UiOwnedBook? book = _books.Book(1011u);
+        Peldelix.Ui.Engine_UiOwnedBook? book = _books.Book(Peldelix.Ui.Engine_UiBookSet.TitleScreenId);
         // Checked for a freed book as well as a null one.
         if (book is not null && GodotObject.IsInstanceValid(book) && book.Visible)
         {

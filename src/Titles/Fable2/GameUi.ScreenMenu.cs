@@ -109,7 +109,7 @@ namespace Peldelix.Titles.Fable2
                     this._screenMenuDeclined = null;
                     // Only screen 18 applies the host options page. Any other owned screen leaves
                     // the pending options state while that page is open.
-                    if (stated.ScreenId != 18 && Engine_UiHostOptionsPage.Open)
+                    if (stated.ScreenId != Engine_UiDetailPages.OptionsScreenId && Engine_UiHostOptionsPage.Open)
                     {
                         Engine_UiOptionsPending.Leave();
                     }
@@ -167,7 +167,7 @@ namespace Peldelix.Titles.Fable2
                                 stated.ScreenId, providerItem);
                             providerBook.HostTints = Engine_UiDetailPages.Tints(
                                 stated.ScreenId, providerItem);
-                            if (stated.ScreenId == 18)
+                            if (stated.ScreenId == Engine_UiDetailPages.OptionsScreenId)
                             {
                                 Engine_UiHostOptionsPage.Apply(providerBook, providerItem);
                             }
@@ -302,7 +302,7 @@ namespace Peldelix.Titles.Fable2
                             detailBook.HostOpacity = Engine_UiDetailPages.Opacities(stated.ScreenId, detailItem);
                             detailBook.HostRotations = Engine_UiDetailPages.Rotations(stated.ScreenId, detailItem);
                             detailBook.HostTints = Engine_UiDetailPages.Tints(stated.ScreenId, detailItem);
-                            if (stated.ScreenId == 18)
+                            if (stated.ScreenId == Engine_UiDetailPages.OptionsScreenId)
                             {
                                 Engine_UiHostOptionsPage.Apply(detailBook, detailItem);
                             }
@@ -588,7 +588,7 @@ namespace Peldelix.Titles.Fable2
             // DECLINED: the list view is hidden and gives up the input.
             if (_screenMenuView != null) { _screenMenuView.Visible = false; }
             if (Engine_UiHostOptionsPage.Open
-                && (!pause.HasValue || pause.Value.ScreenId != 18))
+                && (!pause.HasValue || pause.Value.ScreenId != Engine_UiDetailPages.OptionsScreenId))
             {
                 Engine_UiOptionsPending.Leave();
             }

@@ -132,17 +132,17 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, Peldelix.Game.IGameTit
 	/// <summary>
 	/// The list screens.
 	/// </summary>
-	readonly Engine_UiListBookScreen _multiplayer = new(1014, "multiplayer-root", "MultiplayerMenu");
+	readonly Engine_UiListBookScreen _multiplayer = new(Engine_UiMultiplayerPage.ScreenId, "multiplayer-root", "MultiplayerMenu");
 
 	/// <summary>
 	/// The mod manager uses the page's native question text back as its list title.
 	/// </summary>
-	readonly Engine_UiListBookScreen _modsBook = new(1015, "mods-root", "ModsMenu");
+	readonly Engine_UiListBookScreen _modsBook = new(Engine_UiMultiplayerPage.ModsScreenId, "mods-root", "ModsMenu");
 
 	/// <summary>
 	/// The three list screens use ids 1014, 1015 and 1016, one each.
 	/// </summary>
-	readonly Engine_UiListBookScreen _hostPageBook = new(1016, "hostbox-root", "HostBoxMenu");
+	readonly Engine_UiListBookScreen _hostPageBook = new(Engine_UiHostBoxPage.ScreenId, "hostbox-root", "HostBoxMenu");
 
 	/// <summary>
 	/// The player whose wheel is drawn in the pause book.

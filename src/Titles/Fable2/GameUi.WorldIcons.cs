@@ -344,7 +344,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         // On screen 14 a row the guest cannot highlight is stated as its nearest highlightable
         // ancestor with event type 301. When that ancestor has no parent of its own, nothing is
         // stated.
-        if (row != null && !row.GuestHighlightable && _screenMenu != null && _screenMenu.ScreenId == 14u)
+        if (row != null && !row.GuestHighlightable && _screenMenu != null && _screenMenu.ScreenId == Engine_UiScreenInput.AbilitiesScreenId)
         {
             Engine_UiExpandableMenu.Item parent = row.Parent;
             while (parent != null && (!parent.GuestHighlightable || parent.EventType != 301))
