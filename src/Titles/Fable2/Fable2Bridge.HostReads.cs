@@ -87,11 +87,11 @@ public static partial class Fable2Bridge
         catch (EntryPointNotFoundException) { return null; }
 
         // Both lines share one buffer. The second read starts at the offset the first returns.
-        string line1 = HostBridge.ReadUtf8(archive, 0, out int nextOffset);
-        string line2 = HostBridge.ReadUtf8(archive, nextOffset, out _);
+        string levelName = HostBridge.ReadUtf8(archive, 0, out int nextOffset);
+        string overlay = HostBridge.ReadUtf8(archive, nextOffset, out _);
         return new LoadingText(
             words[2], (int)words[0], (int)words[1], words[3], words[4] != 0, words[5] != 0,
-            line1, line2);
+            levelName, overlay);
     }
 
     public static LoadingLayout? GetLoadingScreenLayout()

@@ -77,8 +77,8 @@ public static partial class Fable2Bridge
     {
         // Zero is kept for an unread word and never comes from the clamp. A read of 0 becomes 1,
         // and 40 becomes 16.
-        return HostBridge.TryPeekWord(HostBridge.GuestAddress(0x83318558u), out var fifty)
-            ? (int)Math.Clamp(fifty, 1u, 16u) : 0;
+        return HostBridge.TryPeekWord(HostBridge.GuestAddress(0x83318558u), out var width)
+            ? (int)Math.Clamp(width, 1u, 16u) : 0;
     }
 
     /// <summary>One loaded scene model, in the attract's world place.

@@ -131,7 +131,7 @@ public partial class GameLoadingScreen : Node
         _furniture = new LoadingFurniture
         {
             Name = "LoadingFurniture",
-            Owner2 = this,
+            Screen = this,
             MouseFilter = Godot.Control.MouseFilterEnum.Ignore,
             Visible = false
         };
@@ -258,8 +258,8 @@ public partial class GameLoadingScreen : Node
     {
         // Cover fit. For a 2560x720 window the scale is max(2, 1) = 2, so the art is 2560x1440
         // with offset y -360, cropping the top and bottom.
-        float num = Mathf.Max(viewport.X / 1280f, viewport.Y / 720f);
-        return (Scale: num, Offset: new Vector2((viewport.X - 1280f * num) * 0.5f, (viewport.Y - 720f * num) * 0.5f));
+        float scale = Mathf.Max(viewport.X / 1280f, viewport.Y / 720f);
+        return (Scale: scale, Offset: new Vector2((viewport.X - 1280f * scale) * 0.5f, (viewport.Y - 720f * scale) * 0.5f));
     }
 
     /// <summary>
@@ -270,8 +270,8 @@ public partial class GameLoadingScreen : Node
     {
         // Height fit. For a 2560x720 window the scale is 1 and offset x is 640, so the furniture
         // stays whole in the middle with nothing cropped.
-        float num = viewport.Y / 720f;
-        return (Scale: num, Offset: new Vector2((viewport.X - 1280f * num) * 0.5f, 0f));
+        float scale = viewport.Y / 720f;
+        return (Scale: scale, Offset: new Vector2((viewport.X - 1280f * scale) * 0.5f, 0f));
     }
 
     private void ReportTipState()
@@ -463,7 +463,7 @@ public partial class GameLoadingScreen : Node
     {
         private readonly record struct Piece(Rect2 Canvas, Rect2 Uv);
 
-        public GameLoadingScreen Owner2 { get; set; }
+        public GameLoadingScreen Screen { get; set; }
 
         private const string FrameworkTexture = @"art\gui\loadingscreens\Loading_Framework_V2.tex";
 
@@ -506,7 +506,7 @@ public partial class GameLoadingScreen : Node
 
         public override void _Draw()
         {
-            GameLoadingScreen owner = Owner2;
+            GameLoadingScreen owner = Screen;
             Fable2Bridge.LoadingText text;
             float scale;
             Vector2 offset;
@@ -522,17 +522,17 @@ public partial class GameLoadingScreen : Node
             }
             text = screenText.GetValueOrDefault();
             Rect2 viewport = GetViewportRect();
-            var tuple = GameLoadingScreen.CanvasToWindow(viewport.Size);
-            scale = tuple.Scale;
-            offset = tuple.Offset;
+            var fit = GameLoadingScreen.CanvasToWindow(viewport.Size);
+            scale = fit.Scale;
+            offset = fit.Offset;
             // The art and vignette use the cover fit. The panels, spinner and text below use the
             // height fit.
             DrawArt(owner, scale, offset);
             DrawVignette(owner, scale);
             viewport = GetViewportRect();
-            tuple = GameLoadingScreen.FurnitureToWindow(viewport.Size);
-            scale = tuple.Scale;
-            offset = tuple.Offset;
+            fit = GameLoadingScreen.FurnitureToWindow(viewport.Size);
+            scale = fit.Scale;
+            offset = fit.Offset;
             if (text.TipsEnabled)
             {
                 DrawPiece(owner, FrameworkTexture, TipPanelLeft, scale, offset);
@@ -640,7 +640,7 @@ public partial class GameLoadingScreen : Node
             Vector2 view = GetViewportRect().Size;
             float size = 256f * scale;
             Rect2 whole = new Rect2(0f, 0f, vignette.GetWidth(), vignette.GetHeight());
-            (Vector2, bool, bool)[] array = new(Vector2 Position, bool MirrorX, bool MirrorY)[4]
+            (Vector2, bool, bool)[] corners = new(Vector2 Position, bool MirrorX, bool MirrorY)[4]
             {
                 (Position: Vector2.Zero, MirrorX: false, MirrorY: false),
                 (Position: new Vector2(view.X - size, 0f), MirrorX: true, MirrorY: false),
@@ -649,7 +649,7 @@ public partial class GameLoadingScreen : Node
             };
             // Corners are placed against the window's edges, not the canvas offset, so they stay
             // in the window corners under any fit.
-            foreach (var (position, flipX, flipY) in array)
+            foreach (var (position, flipX, flipY) in corners)
             {
                 // A negative source size mirrors the texture. This lets one top-left corner image
                 // shade all four corners.
