@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Godot;
 using Peldelix.Ui;
 using Peldelix.Text;
-using Fable2Bridge = Peldelix.Host.HostBridge;
 
 namespace Peldelix.Titles.Fable2;
 
