@@ -25,7 +25,7 @@ namespace Peldelix.Titles.Fable2 {
 	/// Nothing in this file decides which option is highlighted; the guest does.
 	/// </summary>
 	public partial class GameUi : Node, Peldelix.AndroidRuntime.IAndroidMenuPrebuild, Peldelix.Game.IGameTitleUi {
-		private void ui_processBody(double delta) {
+		private void ProcessBody(double delta) {
 			// The scene viewport is inactive while the UI is unrevealed or while a cover holds the
 			// world.
 			Engine_UiSceneBuilder.SetViewportActive(_viewport, IsRevealed && !GameWorld.CoverHeld);

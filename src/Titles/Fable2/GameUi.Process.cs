@@ -48,7 +48,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         // This flag is set before the pointer handlers run.
         Fable2Input.CoopScreenOwnsInput = OwnedScreenId() == CoopScreenId;
         PointerCoop();
-        ui_processBody(delta);
+        ProcessBody(delta);
         DriveHudRate();
         // This runs last, so only input that no handler above took is passed on as gamepad steps.
         Engine_UiPointer.HandLeftoversToPad();
