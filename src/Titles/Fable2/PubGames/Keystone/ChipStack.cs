@@ -113,25 +113,25 @@ public class ChipStack : IAnimValue
 	/// </summary>
 	public static int[] Breakdown(int value)
 	{
-		int[] array = new int[Denominations.Length];
-		int num = value;
+		int[] counts = new int[Denominations.Length];
+		int remaining = value;
 		for (int i = 0; i < Denominations.Length; i++)
 		{
-			array[i] = (int)Math.Floor((double)num / (double)Denominations[i]);
-			num -= array[i] * Denominations[i];
+			counts[i] = (int)Math.Floor((double)remaining / (double)Denominations[i]);
+			remaining -= counts[i] * Denominations[i];
 		}
-		return array;
+		return counts;
 	}
 
 	public static int ChipCount(int value)
 	{
-		int num = 0;
-		int[] array = Breakdown(value);
-		foreach (int num2 in array)
+		int total = 0;
+		int[] counts = Breakdown(value);
+		foreach (int count in counts)
 		{
-			num += num2;
+			total += count;
 		}
-		return num;
+		return total;
 	}
 
 	private void ApplyLammer()
@@ -170,53 +170,53 @@ public class ChipStack : IAnimValue
 	private void ApplyChips()
 	{
 		Stack.Visible = true;
-		int[] array = Breakdown(_value);
-		int num = 0;
-		int[] array2 = array;
-		foreach (int num2 in array2)
+		int[] counts = Breakdown(_value);
+		int chipCount = 0;
+		int[] array2 = counts;
+		foreach (int count in array2)
 		{
-			num += num2;
+			chipCount += count;
 		}
 		// Frame 1 is the empty frame, so N chips use frame N + 1.
-		Stack.GotoAndStop(num + 1);
+		Stack.GotoAndStop(chipCount + 1);
 		if (Shadow != null)
 		{
 			Shadow.Visible = true;
-			Shadow.GotoAndStop(num + 1);
+			Shadow.GotoAndStop(chipCount + 1);
 		}
 		// Each owner has a block of 8 chip frames. An unowned stack (-1) is clamped to the first
 		// block.
-		int num3 = Owner * 8;
-		if (num3 < 0)
+		int frameBase = Owner * 8;
+		if (frameBase < 0)
 		{
-			num3 = 0;
+			frameBase = 0;
 		}
-		int num4 = 0;
-		double num5 = Math.Cos(Angle) * 1.5;
+		int chipIndex = 0;
+		double stepX = Math.Cos(Angle) * 1.5;
 		for (int j = 0; j < 8; j++)
 		{
 			// The largest denomination gets frame 8 and the 1-chip gets frame 1 within the block.
 			// Owner 2's 25-chip is 3 + 16 = 19.
-			int num6 = 8 - j + num3;
-			for (int k = array[j]; k > 0; k--)
+			int chipFrame = 8 - j + frameBase;
+			for (int k = counts[j]; k > 0; k--)
 			{
-				IPubClip child = Stack.GetChild("chip" + num4);
+				IPubClip child = Stack.GetChild("chip" + chipIndex);
 				if (child != null)
 				{
-					child.GotoAndStop(num6);
+					child.GotoAndStop(chipFrame);
 					// Each chip steps 5 up and cos(Angle)×1.5 sideways from chip0 at the base,
 					// with up to ±1 x and 2.5 y jitter.
-					child.X = (float)((double)BaseX + num5 * (double)num4 + _random.NextDouble() * 2.0 - 1.0);
-					child.Y = (float)((double)BaseY - 5.0 * (double)num4 - _random.NextDouble() * 2.5);
+					child.X = (float)((double)BaseX + stepX * (double)chipIndex + _random.NextDouble() * 2.0 - 1.0);
+					child.Y = (float)((double)BaseY - 5.0 * (double)chipIndex - _random.NextDouble() * 2.5);
 					child.Rotation = (float)(_random.NextDouble() * 20.0);
 				}
-				num4++;
+				chipIndex++;
 			}
 		}
 		// The top position is one step past the last chip, without jitter. The win labels are
 		// anchored there.
-		TopChipX = (float)((double)BaseX + num5 * (double)num4);
-		TopChipY = BaseY - 5 * num4;
+		TopChipX = (float)((double)BaseX + stepX * (double)chipIndex);
+		TopChipY = BaseY - 5 * chipIndex;
 		if (Win != null)
 		{
 			Win.X = Stack.X + TopChipX;

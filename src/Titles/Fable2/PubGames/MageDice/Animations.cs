@@ -48,7 +48,7 @@ public sealed class AnimateWin : Action
 		{
 			return false;
 		}
-		bool num = base.PercentDone >= 1.0;
+		bool done = base.PercentDone >= 1.0;
 		if (MageDice.KillWinAnims)
 		{
 			// From full alpha, a forced fade reaches zero after 200 ticks.
@@ -61,19 +61,19 @@ public sealed class AnimateWin : Action
 		if (_clip == null)
 		{
 			// With no clip, the action still ends on time.
-			return num;
+			return done;
 		}
 		_clip.Alpha = (float)_alpha;
 		// At 50% of 40 frames this gives 21. At 100% it gives 41, which is clamped to 40.
-		double num2 = base.PercentDone * (double)_clip.TotalFrames + 1.0;
-		if (num2 > (double)_clip.TotalFrames)
+		double frame = base.PercentDone * (double)_clip.TotalFrames + 1.0;
+		if (frame > (double)_clip.TotalFrames)
 		{
-			num2 = _clip.TotalFrames;
+			frame = _clip.TotalFrames;
 		}
-		_clip.GotoAndStop((int)num2);
+		_clip.GotoAndStop((int)frame);
 		// Hidden on the run that completes.
-		_clip.Visible = !num;
-		return num;
+		_clip.Visible = !done;
+		return done;
 	}
 }
 
@@ -159,21 +159,21 @@ public sealed class FloatyText : Action
 			return false;
 		}
 		_clip.Alpha = (float)_alpha;
-		IPubClip child = _clip.GetChild("blob");
-		if (child != null)
+		IPubClip blob = _clip.GetChild("blob");
+		if (blob != null)
 		{
-			int num = (int)Math.Floor(base.PercentDone * (double)child.TotalFrames) + 1;
-			if (num > child.TotalFrames)
+			int frame = (int)Math.Floor(base.PercentDone * (double)blob.TotalFrames) + 1;
+			if (frame > blob.TotalFrames)
 			{
-				num = child.TotalFrames;
+				frame = blob.TotalFrames;
 			}
-			child.GotoAndStop(num);
+			blob.GotoAndStop(frame);
 		}
-		IPubClip child2 = _clip.GetChild("label")?.GetChild("label");
-		if (child2 != null)
+		IPubClip label = _clip.GetChild("label")?.GetChild("label");
+		if (label != null)
 		{
 			// Localized on every tick the action is still running.
-			_localizer.Localize(child2, _loc, _vars);
+			_localizer.Localize(label, _loc, _vars);
 		}
 		return false;
 	}

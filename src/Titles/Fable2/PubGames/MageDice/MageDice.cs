@@ -820,9 +820,9 @@ namespace Peldelix.Titles.Fable2.PubGames.MageDice
 						// At 5 dings per second, this gives one step every 200 ticks.
 						_chipCountTicks += 1000 / _chipDingsPerSecond;
 						// Count up with holding on to sound cue
-						double num = Math.Abs(delta);
-						double sign = num / delta;
-						double x = _lastBet != 0 ? num / _lastBet : num; // Multiple of the bet
+						double remaining = Math.Abs(delta);
+						double sign = remaining / delta;
+						double x = _lastBet != 0 ? remaining / _lastBet : remaining; // Multiple of the bet
 						// Steps are whole bets. With _lastBet 10 and 600 chips to go, x is 60, so
 						// each ding adds 20 chips.
 						int stepAmount = x > 1000 ? 13 : (x > 100 ? 6 : (x > 50 ? 2 : 1)); // Do bet * stepAmount at once
@@ -832,11 +832,11 @@ namespace Peldelix.Titles.Fable2.PubGames.MageDice
 				}
 				else // Final chip count animation
 				{
-					double num = Math.Abs(delta);
-					double sign = num / delta;
+					double remaining = Math.Abs(delta);
+					double sign = remaining / delta;
 					// The step follows the square root and is quadrupled above 15. With 400 to go
 					// the step is 80, with 100 it is 10, and with 3 it is 1.
-					int stepAmount = (int)Math.Floor(Math.Sqrt(num));
+					int stepAmount = (int)Math.Floor(Math.Sqrt(remaining));
 					if (stepAmount < 1) stepAmount = 1;
 					else if (stepAmount > 15) stepAmount *= 4;
 					_lastChips += (int)( sign * stepAmount );
@@ -888,11 +888,11 @@ namespace Peldelix.Titles.Fable2.PubGames.MageDice
 
 		private void PlayChipStackSound(int delta)
 		{
-			int num = Math.Abs(delta);
-			if (num > 5000) Audio.PlaySound("chips04BigWin");
-			else if (num > 500) Audio.PlaySound("chips03Medium");
-			else if (num > 50) Audio.PlaySound("chips02Several");
-			else if (num != 0) Audio.PlaySound("chips01Single");
+			int amount = Math.Abs(delta);
+			if (amount > 5000) Audio.PlaySound("chips04BigWin");
+			else if (amount > 500) Audio.PlaySound("chips03Medium");
+			else if (amount > 50) Audio.PlaySound("chips02Several");
+			else if (amount != 0) Audio.PlaySound("chips01Single");
 		}
 
 		private void UpdateDisplay()

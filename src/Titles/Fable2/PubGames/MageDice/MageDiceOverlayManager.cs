@@ -44,89 +44,89 @@ public sealed class MageDiceOverlayManager : OverlayManager
 		int gameType = _mageDice.Variant.GameType;
 		// Integer half of the game type picks the frame: 6 gives frame 3, or frame 4 when the
 		// chain does not pay on two.
-		int num = gameType / 2;
-		if (num == 3 && !_mageDice.Variant.ChainPaysOnTwo)
+		int frame = gameType / 2;
+		if (frame == 3 && !_mageDice.Variant.ChainPaysOnTwo)
 		{
-			num++;
+			frame++;
 		}
-		clip.GotoAndStop(num);
+		clip.GotoAndStop(frame);
 		List<string> reelImages = _mageDice.Variant.ReelImages;
 		List<int> types = _mageDice.Variant.Types;
-		string child = "txtOddsBodyNormal";
-		int num2 = 0;
-		int num3 = -1;
+		string oddsKey = "txtOddsBodyNormal";
+		int tokenIndex = 0;
+		int specialReel = -1;
 		// Types 5-7 mark the special reel, and the last one found wins. Types 8 and 9 fill token0,
-		// token1, … in reel order. With no special reel, num3 stays -1 and the normal odds text
+		// token1, … in reel order. With no special reel, specialReel stays -1 and the normal odds text
 		// remains.
 		for (int i = 0; i < reelImages.Count; i++)
 		{
-			bool flag = false;
+			bool isToken = false;
 			switch (types[i])
 			{
 			case 5:
-				num3 = i;
-				child = "txtOddsBodyBonusReel";
+				specialReel = i;
+				oddsKey = "txtOddsBodyBonusReel";
 				break;
 			case 6:
-				num3 = i;
-				child = "txtOddsBodyBonusMultiplier";
+				specialReel = i;
+				oddsKey = "txtOddsBodyBonusMultiplier";
 				break;
 			case 7:
-				num3 = i;
-				child = "txtOddsBodyBonusSpin";
+				specialReel = i;
+				oddsKey = "txtOddsBodyBonusSpin";
 				break;
 			case 8:
 			case 9:
-				flag = true;
+				isToken = true;
 				break;
 			}
-			if (flag)
+			if (isToken)
 			{
-				IPubClip child2 = clip.GetChild("token" + num2);
-				if (child2 != null)
+				IPubClip token = clip.GetChild("token" + tokenIndex);
+				if (token != null)
 				{
-					MageDice.ReplaceClip(clip, child2, reelImages[i]);
+					MageDice.ReplaceClip(clip, token, reelImages[i]);
 				}
-				num2++;
+				tokenIndex++;
 			}
 		}
-		LocalizeChild(clip, "oddsText", child);
+		LocalizeChild(clip, "oddsText", oddsKey);
 		LocalizeChild(clip, "oddsText2", "txtOddsBodyGeneral");
-		IPubClip child3 = clip.GetChild("title");
-		if (child3 != null)
+		IPubClip title = clip.GetChild("title");
+		if (title != null)
 		{
-			SetVariantTitle(child3);
+			SetVariantTitle(title);
 		}
-		IPubClip child4 = clip.GetChild("special");
-		if (child4 != null)
+		IPubClip special = clip.GetChild("special");
+		if (special != null)
 		{
 			// The special clip stays hidden either way; only its image is swapped when a special
 			// reel exists.
-			child4.Visible = false;
-			if (num3 >= 0)
+			special.Visible = false;
+			if (specialReel >= 0)
 			{
-				MageDice.ReplaceClip(clip, child4, reelImages[num3]);
+				MageDice.ReplaceClip(clip, special, reelImages[specialReel]);
 			}
 		}
-		IPubClip child5 = clip.GetChild("freeSpinLegend");
-		if (child5 == null)
+		IPubClip legend = clip.GetChild("freeSpinLegend");
+		if (legend == null)
 		{
 			return;
 		}
 		if (!_mageDice.Variant.HasBonusSpin)
 		{
-			child5.Visible = false;
+			legend.Visible = false;
 			return;
 		}
 		// One legend entry for each count from 2 to GameType. A pay of zero or less shows the
 		// "none" text.
 		for (int j = 2; j <= gameType; j++)
 		{
-			int num4 = _mageDice.Variant.TokenPays(num3, j);
-			IPubClip child6 = child5.GetChild("free" + j);
-			if (child6 != null)
+			int pay = _mageDice.Variant.TokenPays(specialReel, j);
+			IPubClip freeLabel = legend.GetChild("free" + j);
+			if (freeLabel != null)
 			{
-				Localizer.Localize(child6, (num4 <= 0) ? "txtOddsPayValueNone" : "txtOddsPayValue", new Dictionary<string, string> { { "value", num4.ToString() } });
+				Localizer.Localize(freeLabel, (pay <= 0) ? "txtOddsPayValueNone" : "txtOddsPayValue", new Dictionary<string, string> { { "value", pay.ToString() } });
 			}
 		}
 	}
@@ -138,15 +138,15 @@ public sealed class MageDiceOverlayManager : OverlayManager
 			InitQuickTips(clip);
 		}
 		// Only board 0's cost is read, and the labels are redrawn only when that cost changes.
-		int num = _mageDice.GetBoard(0).CostPerSpin();
-		if (_lastCost == num)
+		int cost = _mageDice.GetBoard(0).CostPerSpin();
+		if (_lastCost == cost)
 		{
 			return;
 		}
-		_lastCost = num;
+		_lastCost = cost;
 		int gameType = _mageDice.Variant.GameType;
 		List<int> types = _mageDice.Variant.Types;
-		int num2 = 0;
+		int tokenIndex = 0;
 		for (int i = 0; i < types.Count; i++)
 		{
 			if (types[i] != 8 && types[i] != 9)
@@ -157,14 +157,14 @@ public sealed class MageDiceOverlayManager : OverlayManager
 			{
 				// The label name joins the count and the token index: count 3 of the second token
 				// is "pay31". A pay of 4 at cost 5 shows 20.
-				int num3 = _mageDice.Variant.TokenPays(i, j) * num;
-				IPubClip child = clip.GetChild("pay" + j + num2);
+				int pay = _mageDice.Variant.TokenPays(i, j) * cost;
+				IPubClip child = clip.GetChild("pay" + j + tokenIndex);
 				if (child != null)
 				{
-					Localizer.Localize(child, (num3 <= 0) ? "txtOddsPayValueNone" : "txtOddsPayValue", new Dictionary<string, string> { { "value", num3.ToString() } });
+					Localizer.Localize(child, (pay <= 0) ? "txtOddsPayValueNone" : "txtOddsPayValue", new Dictionary<string, string> { { "value", pay.ToString() } });
 				}
 			}
-			num2++;
+			tokenIndex++;
 		}
 	}
 
@@ -233,12 +233,12 @@ public sealed class MageDiceOverlayManager : OverlayManager
 		Localizer.Localize(t, "txtVariantSpinnerBox" + text, null);
 	}
 
-	private void LocalizeChild(IPubClip clip, string child, string key)
+	private void LocalizeChild(IPubClip clip, string childName, string key)
 	{
-		IPubClip child2 = clip.GetChild(child);
-		if (child2 != null)
+		IPubClip child = clip.GetChild(childName);
+		if (child != null)
 		{
-			Localizer.Localize(child2, key, null);
+			Localizer.Localize(child, key, null);
 		}
 	}
 }

@@ -84,28 +84,28 @@ public static class Cards
 	/// </summary>
 	public static IPubClip Swap(IPubClip container, string cardName, string symbol)
 	{
-		IPubClip pubClip = container?.GetChild(cardName);
-		if (container == null || pubClip == null)
+		IPubClip oldClip = container?.GetChild(cardName);
+		if (container == null || oldClip == null)
 		{
 			return null;
 		}
-		int depth = pubClip.GetDepth();
-		float x = pubClip.X;
-		float y = pubClip.Y;
-		float xScale = pubClip.XScale;
-		float yScale = pubClip.YScale;
-		float rotation = pubClip.Rotation;
-		pubClip.RemoveMovieClip();
-		IPubClip pubClip2 = container.AttachMovie(symbol, cardName, depth);
-		if (pubClip2 == null)
+		int depth = oldClip.GetDepth();
+		float x = oldClip.X;
+		float y = oldClip.Y;
+		float xScale = oldClip.XScale;
+		float yScale = oldClip.YScale;
+		float rotation = oldClip.Rotation;
+		oldClip.RemoveMovieClip();
+		IPubClip newClip = container.AttachMovie(symbol, cardName, depth);
+		if (newClip == null)
 		{
 			return null;
 		}
-		pubClip2.X = x;
-		pubClip2.Y = y;
-		pubClip2.XScale = xScale;
-		pubClip2.YScale = yScale;
-		pubClip2.Rotation = rotation;
-		return pubClip2;
+		newClip.X = x;
+		newClip.Y = y;
+		newClip.XScale = xScale;
+		newClip.YScale = yScale;
+		newClip.Rotation = rotation;
+		return newClip;
 	}
 }

@@ -120,17 +120,17 @@ public sealed class DealCard : Action
 		// makes it happen once, and later ticks drive the new clip through CallbackData.
 		if (PercentDone >= 0.5 && CardName != null)
 		{
-			IPubClip pubClip2 = Cards.Swap(Cards.CardClips, CardName, Cards.SymbolFor(CardValue));
+			IPubClip face = Cards.Swap(Cards.CardClips, CardName, Cards.SymbolFor(CardValue));
 			CardClipData cardClipData = Cards.Get(CardName);
 			cardClipData.Stacked = false;
 			cardClipData.Bonus = false;
 			cardClipData.Jackpot = false;
 			cardClipData.CardValue = CardValue;
 			CardName = null;
-			if (pubClip2 != null)
+			if (face != null)
 			{
-				pubClip = pubClip2;
-				CallbackData = pubClip2;
+				pubClip = face;
+				CallbackData = face;
 				// Each channel in (0, 2] is a multiplier with offset 0. Any other nonzero value is
 				// an offset with multiplier 1. For example, Red 1.5 gives multiplier 1.5, while
 				// Red 40 gives offset 40. All zeros leave the clip untinted.
@@ -151,11 +151,11 @@ public sealed class DealCard : Action
 		BaseXScale ??= pubClip.XScale;
 		BaseYScale ??= pubClip.YScale;
 		// A triangle rising from 0 to 0.5 at the midpoint and back to 0.
-		double num = ((!(PercentDone <= 0.5)) ? (1.0 - PercentDone) : PercentDone);
-		pubClip.XScale = (float)(BaseXScale.Value + num * 2.0 * (1.25 * BaseXScale.Value - BaseXScale.Value));
+		double rise = ((!(PercentDone <= 0.5)) ? (1.0 - PercentDone) : PercentDone);
+		pubClip.XScale = (float)(BaseXScale.Value + rise * 2.0 * (1.25 * BaseXScale.Value - BaseXScale.Value));
 		// At the midpoint X reaches 1.25× base. Y reaches 0.25× base when flipping, or 1.25×
 		// otherwise. At completion both are back to base.
-		pubClip.YScale = (float)(BaseYScale.Value + num * 2.0 * ((Flip ? 0.25 : 1.25) * BaseYScale.Value - BaseYScale.Value));
+		pubClip.YScale = (float)(BaseYScale.Value + rise * 2.0 * ((Flip ? 0.25 : 1.25) * BaseYScale.Value - BaseYScale.Value));
 		return PercentDone == 1.0;
 	}
 

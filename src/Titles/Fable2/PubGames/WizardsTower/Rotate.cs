@@ -142,12 +142,12 @@ namespace Peldelix.Titles.Fable2.PubGames.WizardsTower
         {
           // Wraps the difference into -180..180, and exactly 180 stays positive so the angle
           // rises. From 350 to 10, the raw -340 becomes 20.
-          double num = this.FinalAngle - this.StartAngle.Value;
-          if (num > 180.0)
-            num -= 360.0;
-          if (num < -180.0)
-            num += 360.0;
-          this.ForcedDirection = num > 0.0 ? 1 : (num < 0.0 ? -1 : 0);
+          double turn = this.FinalAngle - this.StartAngle.Value;
+          if (turn > 180.0)
+            turn -= 360.0;
+          if (turn < -180.0)
+            turn += 360.0;
+          this.ForcedDirection = turn > 0.0 ? 1 : (turn < 0.0 ? -1 : 0);
         }
         // Shifts the start by whole turns so the interpolation runs the chosen way. In the example
         // above, 350 becomes -10 and then rises to 10.

@@ -83,10 +83,10 @@ public sealed class SweepCard : Action
 		// remainder of this tick still writes to the previous clip.
 		if (PercentDone >= 0.5 && CardName != null)
 		{
-			IPubClip pubClip2 = Cards.Swap(Cards.CardClips, CardName, "CardBack");
-			if (pubClip2 != null)
+			IPubClip back = Cards.Swap(Cards.CardClips, CardName, "CardBack");
+			if (back != null)
 			{
-				CallbackData = pubClip2;
+				CallbackData = back;
 			}
 			CardClipData cardClipData = Cards.Get(CardName);
 			cardClipData.Stacked = false;
