@@ -172,8 +172,7 @@ public class ChipStack : IAnimValue
 		Stack.Visible = true;
 		int[] counts = Breakdown(_value);
 		int chipCount = 0;
-		int[] array2 = counts;
-		foreach (int count in array2)
+		foreach (int count in counts)
 		{
 			chipCount += count;
 		}

@@ -223,8 +223,7 @@ public sealed class MageDiceOverlayManager : OverlayManager
 		// key "txtVariantSpinnerBoxClassic".
 		if (text.Length > 0 && char.IsDigit(text[text.Length - 1]))
 		{
-			string text2 = text;
-			text = text2.Substring(0, text2.Length - 1);
+			text = text.Substring(0, text.Length - 1);
 		}
 		if (text.StartsWith("SB", StringComparison.Ordinal))
 		{
