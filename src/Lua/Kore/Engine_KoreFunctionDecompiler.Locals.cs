@@ -314,19 +314,19 @@ internal sealed partial class Engine_KoreFunctionDecompiler
             // so it reads as nil.
             if (!_written[reg]) return MakeExpr(ExprKind.Nil, _ins[pc].Line);
             if (_stripped)
-                throw DeclareInferredLocal("outlived", reg, pc, ScopeEndFor(LastWriteBefore(reg, pc)), _lastValue[reg], -1); // GH-43
+                throw DeclareInferredLocal("outlived", reg, pc, ScopeEndFor(LastWriteBefore(reg, pc)), _lastValue[reg], -1);
             throw Fail(pc, "read of register " + reg + " with no value");
         }
         // In stripped code, a pending value made before the innermost open block would be hoisted
         // across it, so it is declared as a local instead and inference restarts.
         if (_stripped && !slot.Multi && _blockStack.Count > 0
-            && slot.Pc < _blockStack[_blockStack.Count - 1].Item1) // GH-82
-            throw DeclareInferredLocal("block-cross", reg, pc, ScopeEndFor(slot.Pc), slot.Expr, slot.Pc); // GH-82
+            && slot.Pc < _blockStack[_blockStack.Count - 1].Item1)
+            throw DeclareInferredLocal("block-cross", reg, pc, ScopeEndFor(slot.Pc), slot.Expr, slot.Pc);
         if (_stripped && !slot.Multi && _condFloor >= 0 && slot.Pc < _condFloor)
-            throw DeclareInferredLocal("loop-cond", reg, pc, ScopeEndFor(slot.Pc), slot.Expr, slot.Pc); // GH-44
+            throw DeclareInferredLocal("loop-cond", reg, pc, ScopeEndFor(slot.Pc), slot.Expr, slot.Pc);
         // Hoisting over another register's compare is fine: the reader runs
         // right where the stored expression would have run.
-        // GH-53: a SETTABLE can both read the temp and write it; nothing can
+        // A SETTABLE can both read the temp and write it; nothing can
         // slot in there.
         bool storeIntoTemp = _ins[pc].Op == SETTABLE && (_ins[pc].A == reg || _ins[pc].B == reg);
         if (_stripped && !slot.Multi && !storeIntoTemp)
@@ -338,13 +338,13 @@ internal sealed partial class Engine_KoreFunctionDecompiler
             // of order if reg were inlined here.
             for (int r = reach + 1; r < _regs.Length; r++)
                 if (_regs[r].Expr != null && !IsOperandOf(pc, r) && !IsLocalAt(pc, r))
-                    throw DeclareInferredLocal("stack-above", reg, pc, ScopeEndFor(slot.Pc), slot.Expr, slot.Pc); // GH-24
+                    throw DeclareInferredLocal("stack-above", reg, pc, ScopeEndFor(slot.Pc), slot.Expr, slot.Pc);
         }
         // A multiple-result expression only expands into a context that asks
         // for all its values. This register being referenced means it is being
         // forced down to one.
-        if (slot.Multi && _stripped && !_grouping && !IsStoreOf(pc, reg)) // GH-41
-            throw DeclareInferredLocal("multi-read", reg, slot.Pc + 1, ScopeEndFor(slot.Pc), null, slot.Pc); // GH-41
+        if (slot.Multi && _stripped && !_grouping && !IsStoreOf(pc, reg))
+            throw DeclareInferredLocal("multi-read", reg, slot.Pc + 1, ScopeEndFor(slot.Pc), null, slot.Pc);
         if (slot.Multi)
         {
             var m = MakeExpr(ExprKind.Multi, _ins[pc].Line);
@@ -399,7 +399,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
             throw Fail(pc, "call frame on local " + lv.Name);
         // Probe runs never change scopes.
         if (_probing) throw new DecompileException("probe needs inference");
-        // GH-183: the read it serves sits in an expression statement that
+        // The read it serves sits in an expression statement that
         // opens earlier (a parameter, or the condition the sequence began
         // in), so that is where the frame has to show.
         int floor = Math.Max(lv.StartPc, FrameStart(pc, baseReg));
@@ -408,7 +408,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
         for (int b2 = _blockStack.Count; b2-- > 0;)
             if (_blockStack[b2].Item1 <= lv.StartPc - 1 && lv.StartPc - 1 < _blockStack[b2].Item2)
             { floor = Math.Min(floor, Math.Max(_stmtStarts[b2], lv.StartPc)); break; }
-        int scopeEnd = ScopeEndFor(lv.StartPc - 1); // GH-150 GH-188
+        int scopeEnd = ScopeEndFor(lv.StartPc - 1);
         if (scopeEnd <= pc) floor = Math.Min(floor, Math.Max(scopeEnd, lv.StartPc));
         lv.EndPc = floor;
         if (TraceEnabled)
@@ -431,7 +431,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
                 return ins.B > 2 || ins.B == 0 ? ins.A : -1;
             case SETLIST:
                 // R(A) is the table itself, so the frame starts at A+1.
-                return ins.A + 1; // GH-160
+                return ins.A + 1;
             default:
                 return -1;
         }
@@ -501,14 +501,14 @@ internal sealed partial class Engine_KoreFunctionDecompiler
                     foreach (var lv2 in _locvars)
                         if (lv2.Reg > lv.Reg && !lv2.Seeded && lv2.StartPc == lv.StartPc && lv2.EndPc < lv.EndPc && after >= 0)
                             if ((_ins[after].Op == CALL || _ins[after].Op == VARARG) && InstructionWrites(after, lv.Reg) && InstructionWrites(after, lv2.Reg))
-                                if (discardTop < 0 || lv2.EndPc < discardTop) // GH-201
+                                if (discardTop < 0 || lv2.EndPc < discardTop)
                                     discardTop = lv2.EndPc;
                     if (discardTop >= 0) discardWhy = "multi-result sibling";
                 }
-                if (discardTop < 0) // GH-185
+                if (discardTop < 0)
                 if (plain >= 0 && plain <= lv.Reg)
                 { discardTop = StatementStartBefore(FrameStart(pc, plain), lv.Reg); discardWhy = "frame"; }
-                else if (pc > lv.StartPc && pc + 1 < lv.EndPc // GH-182
+                else if (pc > lv.StartPc && pc + 1 < lv.EndPc
                     && IsFreshLoad(pc, lv.Reg) && _ins[pc + 1].Op == GETTABLE && _ins[pc + 1].A == lv.Reg && _ins[pc + 1].B == lv.Reg)
                 {
                     int discard = pc;
@@ -562,11 +562,11 @@ internal sealed partial class Engine_KoreFunctionDecompiler
         }
         return changed;
     }
-    private bool IsFreshLoad(int pc, int reg) // GH-182
+    private bool IsFreshLoad(int pc, int reg)
     { var op = _ins[pc].Op; return (op == GETUPVAL || op == GETGLOBAL) && _ins[pc].A == reg; }
-    private List<int> ConstantsOf(int pc) // GH-192
+    private List<int> ConstantsOf(int pc)
     {
-        var op=_ins[pc]; var outList = new List<int>(); // GH-85
+        var op=_ins[pc]; var outList = new List<int>();
         void Rk(int v){if(v>=256)outList.Add(v-256);}
         switch(op.Op){case LOADK:outList.Add(op.Bx);break;case GETGLOBAL:case SETGLOBAL:outList.Add(op.Bx);break;case GETTABLE:case SELF:Rk(op.C);break;case SETTABLE:case ADD:case SUB:case MUL:case DIV:case MOD:case POW:case EQ:case LT:case LE:Rk(op.B);Rk(op.C);break;}
         return outList;
