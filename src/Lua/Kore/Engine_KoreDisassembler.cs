@@ -64,7 +64,7 @@ namespace Peldelix.Lua.Kore
         /// RK operand: values of 256 and up index the constant table, lower values name a register.
         /// For example, 257 prints as k1 and 3 prints as r3.
         /// </summary>
-        private static string Rk(Engine_KoreChunk.Proto p, int v) => v < 256 ? "r" + v : Const(p, v - 256);
+        private static string Rk(Engine_KoreChunk.Proto p, int v) => v < Engine_KoreOpcodes.RkBit ? "r" + v : Const(p, v - Engine_KoreOpcodes.RkBit);
 
         private static void DisassembleProto(Engine_KoreChunk chunk, Engine_KoreChunk.Proto p, string path, StringBuilder sb)
         {

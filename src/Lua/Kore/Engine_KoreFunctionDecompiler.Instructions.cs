@@ -215,7 +215,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler {
                 idx.B = RkExpr(ins.C, pc);
                 // A register key from an earlier line than the object: the object's line is dropped.
                 if ((idx.A.Kind == ExprKind.Local || idx.A.Kind == ExprKind.Upvalue) &&
-                    ins.C < 256 && idx.B.Line != 0 && idx.B.Line < idx.A.Line) {
+                    ins.C < RkBit && idx.B.Line != 0 && idx.B.Line < idx.A.Line) {
                     idx.A.Line = 0;
                 }
                 WriteReg(pc, ins.A, idx, outList, ctx);
@@ -273,8 +273,8 @@ internal sealed partial class Engine_KoreFunctionDecompiler {
                     dest.Expr.Fields.Add(field);
                     return pc + 1;
                 }
-                if (_stripped && ins.B >= 256) {
-                    CheckKeyAfterValue(pc, ins.B - 256, ins.C);
+                if (_stripped && ins.B >= RkBit) {
+                    CheckKeyAfterValue(pc, ins.B - RkBit, ins.C);
                 }
                 Expr s = Engine_KoreAst.MakeExpr(ExprKind.Index, line);
                 s.A = RegExpr(ins.A, pc);
@@ -339,16 +339,16 @@ internal sealed partial class Engine_KoreFunctionDecompiler {
                     CheckOperandOrder(pc, new[] { ins.B, ins.C });
                     // Constant-constant arithmetic folds in the compiler, so a temporary holding a numeric
                     // constant cannot be an operand of one that survives: it is a local given that value.
-                    bool bIsNum = ins.B >= 256 ? _f.Constants[ins.B - 256].Type == Engine_KoreChunk.Constant.Kind.Number : PendingIsNumber(ins.B, pc);
+                    bool bIsNum = ins.B >= RkBit ? _f.Constants[ins.B - RkBit].Type == Engine_KoreChunk.Constant.Kind.Number : PendingIsNumber(ins.B, pc);
                     // For example, `x = 1 + 2` compiles to the single constant 3. Two numeric
                     // operands that survive as an instruction therefore mean one of them was a
                     // local.
-                    bool cIsNum = ins.C >= 256 ? _f.Constants[ins.C - 256].Type == Engine_KoreChunk.Constant.Kind.Number : PendingIsNumber(ins.C, pc);
+                    bool cIsNum = ins.C >= RkBit ? _f.Constants[ins.C - RkBit].Type == Engine_KoreChunk.Constant.Kind.Number : PendingIsNumber(ins.C, pc);
                     if (bIsNum && cIsNum) {
-                        if (ins.B < 256) {
+                        if (ins.B < RkBit) {
                             throw DeclareInferredLocal("fold-b", ins.B, pc, ScopeEndFor(_regs[ins.B].Pc), _regs[ins.B].Expr, _regs[ins.B].Pc);
                         }
-                        if (ins.C < 256) {
+                        if (ins.C < RkBit) {
                             throw DeclareInferredLocal("fold-c", ins.C, pc, ScopeEndFor(_regs[ins.C].Pc), _regs[ins.C].Expr, _regs[ins.C].Pc);
                         }
                     }
@@ -613,7 +613,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler {
         int worst = lastWrite;
         foreach (int leaf in leaves) {
             // RK values of 256 and above are constants, not registers.
-            if (leaf >= 256 || IsLocalAt(pc, leaf)) {
+            if (leaf >= RkBit || IsLocalAt(pc, leaf)) {
                 continue;
             }
             Slot s = _regs[leaf];
@@ -639,7 +639,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler {
     /// have been a local.
     /// </summary>
     private void CheckKeyAfterValue(int pc, int key, int valueReg) {
-        if (valueReg >= 256 || IsLocalAt(pc, valueReg)) {
+        if (valueReg >= RkBit || IsLocalAt(pc, valueReg)) {
             return;
         }
         Slot s = _regs[valueReg];
@@ -673,7 +673,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler {
     /// RK operand of this instruction must have been a local.
     /// </summary>
     private void CheckRkConstant(int pc, int operand) {
-        if (operand >= 256 || IsLocalAt(pc, operand)) {
+        if (operand >= RkBit || IsLocalAt(pc, operand)) {
             return; // a constant operand or a known local
         }
         Slot s = _regs[operand];
@@ -722,10 +722,10 @@ internal sealed partial class Engine_KoreFunctionDecompiler {
     private int PoolSizeWhenDischarged(int loadPc, int usePc, int own) {
         int low = ConstantsBefore(loadPc);
         ref Instr use = ref _ins[usePc];
-        if (use.Op == Lua51Op.SETTABLE && use.B >= 256) {
+        if (use.Op == Lua51Op.SETTABLE && use.B >= RkBit) {
             // A constant key at B - 256 implies the pool holds at least that index plus one. For
             // example, B = 260 gives at least 5 constants.
-            low = Math.Max(low, use.B - 256 + 1);
+            low = Math.Max(low, use.B - RkBit + 1);
         }
         // Only registers below the loaded one can be pending temporaries beneath it.
         int bound = _ins[loadPc].A;
@@ -739,10 +739,10 @@ internal sealed partial class Engine_KoreFunctionDecompiler {
             for (int i = usePc; i < _ins.Length; i++) {
                 ref Instr ins = ref _ins[i];
                 if (ins.Op == Lua51Op.SETTABLE && ins.C == a) {
-                    if (ins.B < 256) {
+                    if (ins.B < RkBit) {
                         break; // register key: no constant index
                     }
-                    low = Math.Max(low, ins.B - 256 + 1);
+                    low = Math.Max(low, ins.B - RkBit + 1);
                     break;
                 }
                 if (ins.Op == Lua51Op.SETGLOBAL && ins.A == a) {

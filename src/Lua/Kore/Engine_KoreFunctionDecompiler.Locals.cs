@@ -365,10 +365,10 @@ internal sealed partial class Engine_KoreFunctionDecompiler
     private Expr RkExpr(int value, int pc)
     {
         // RK operands of 256 and up are constant indices. For example, 258 reads constant 2.
-        if (value >= 256)
+        if (value >= Engine_KoreOpcodes.RkBit)
         {
-            var e = ConstExpr(value - 256, _ins[pc].Line);
-            e.KIndex = value - 256;
+            var e = ConstExpr(value - Engine_KoreOpcodes.RkBit, _ins[pc].Line);
+            e.KIndex = value - Engine_KoreOpcodes.RkBit;
             return e;
         }
         return RegExpr(value, pc);
@@ -528,7 +528,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
                 {
                     ref var firstUse = ref _ins[pc];
                     int keyK = -1;
-                    if (firstUse.Op == SETTABLE && firstUse.C == lv.Reg && firstUse.B >= 256) keyK = firstUse.B - 256;
+                    if (firstUse.Op == SETTABLE && firstUse.C == lv.Reg && firstUse.B >= Engine_KoreOpcodes.RkBit) keyK = firstUse.B - Engine_KoreOpcodes.RkBit;
                     if (firstUse.Op == SETGLOBAL && firstUse.A == lv.Reg) keyK = firstUse.Bx;
                     // Constant indices follow the order the compiler first met them. A key used
                     // first here, while a higher-numbered constant already appears earlier in the
@@ -567,7 +567,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
     private List<int> ConstantsOf(int pc)
     {
         var op=_ins[pc]; var outList = new List<int>();
-        void Rk(int v){if(v>=256)outList.Add(v-256);}
+        void Rk(int v){if(v>=Engine_KoreOpcodes.RkBit)outList.Add(v-Engine_KoreOpcodes.RkBit);}
         switch(op.Op){case LOADK:outList.Add(op.Bx);break;case GETGLOBAL:case SETGLOBAL:outList.Add(op.Bx);break;case GETTABLE:case SELF:Rk(op.C);break;case SETTABLE:case ADD:case SUB:case MUL:case DIV:case MOD:case POW:case EQ:case LT:case LE:Rk(op.B);Rk(op.C);break;}
         return outList;
     }

@@ -19,9 +19,9 @@ namespace Peldelix.Lua.Kore
             {
                 // An RK operand of 256 or more names constant value - 256, so 259 is constant 3.
                 // Smaller values are registers and use no constant slot.
-                if (value >= 256)
+                if (value >= RkBit)
                 {
-                    maximumIndex = Math.Max(maximumIndex, value - 256);
+                    maximumIndex = Math.Max(maximumIndex, value - RkBit);
                 }
             }
 
@@ -109,7 +109,7 @@ namespace Peldelix.Lua.Kore
             int newest = -1;
             foreach (int operand in operands)
             {
-                if (operand >= 256 || IsLocalAt(pc, operand))
+                if (operand >= RkBit || IsLocalAt(pc, operand))
                 {
                     continue;
                 }
@@ -347,7 +347,7 @@ namespace Peldelix.Lua.Kore
                     break;
                 case Lua51Op.SETTABLE:
                     // A C of 256 or more is a constant, so there is no source register.
-                    target = assign.C < 256 ? assign.C : -1;
+                    target = assign.C < RkBit ? assign.C : -1;
                     break;
                 case Lua51Op.MOVE:
                     target = assign.B;

@@ -219,7 +219,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
         var used = new bool[_f.Constants.Count];
         // An RK operand of 0x100 or more is a constant index plus 0x100, so 0x103 marks constant
         // 3. Out-of-range indices are ignored.
-        void Mark(int v) { if (v >= 0x100 && v - 0x100 < used.Length) used[v - 0x100] = true; }
+        void Mark(int v) { if (v >= RkBit && v - RkBit < used.Length) used[v - RkBit] = true; }
         foreach (var ins in _ins)
         {
             switch (ins.Op)
@@ -612,7 +612,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
     private bool IsOperandOf(int pc, int reg)
     {
         // RK values below 0x100 are registers.
-        bool Rk(int v) => v < 0x100 && v == reg;
+        bool Rk(int v) => v < RkBit && v == reg;
         var ins = _ins[pc];
         switch (ins.Op)
         {
