@@ -272,8 +272,7 @@ internal sealed partial class Engine_KoreFunctionDecompiler
         andNode.EndLine = LastTestLine(k);
         var orNode2 = MakeLogic(ExprKind.Or, andNode, falseExpr, LastTestLine(k));
         orNode2.EndLine = LastTestLine(groupEnd);
-        var result = MakeLogic(ExprKind.And, orNode2, outerExpr, LastTestLine(groupEnd));
-        return result;
+        return MakeLogic(ExprKind.And, orNode2, outerExpr, LastTestLine(groupEnd));
     }
 
     /// <summary>First pc of leaf m (pc for m == 0, otherwise the end of the previous leaf).</summary>
