@@ -46,9 +46,9 @@ public sealed class BackgroundManager
 		_source = source;
 		_current = current;
 		_next = next;
-		_minimumDuration = (float)LauncherTheme.BackgroundMinimumDuration;
-		_maximumDuration = (float)LauncherTheme.BackgroundMaximumDuration;
-		_fadeDuration = (float)LauncherTheme.BackgroundFadeDuration;
+		_minimumDuration = LauncherTheme.BackgroundMinimumDuration;
+		_maximumDuration = LauncherTheme.BackgroundMaximumDuration;
+		_fadeDuration = LauncherTheme.BackgroundFadeDuration;
 		_random.Randomize();
 		_transitionDuration = NextDuration();
 	}

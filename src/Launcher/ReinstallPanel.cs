@@ -402,7 +402,7 @@ public partial class ReinstallPanel : VBoxContainer
         // One step down from the row name, so name-and-detail reads as one
         // row instead of two paragraphs.
         row.Detail.AddThemeFontSizeOverride("font_size",
-            Mathf.Max(12, (int)(_fontSize - 3)));
+            Mathf.Max(12, _fontSize - 3));
         row.Detail.AddThemeColorOverride("font_color", _style.TextDisabled);
         text.AddChild(row.Detail);
 
@@ -430,7 +430,7 @@ public partial class ReinstallPanel : VBoxContainer
             VerticalAlignment = VerticalAlignment.Center
         };
         // Four points below the page size, never under 12. For example, 18 gives 14.
-        box.AddThemeFontSizeOverride("font_size", Mathf.Max(12, (int)(_fontSize - 4)));
+        box.AddThemeFontSizeOverride("font_size", Mathf.Max(12, _fontSize - 4));
         box.AddThemeColorOverride("font_color", LauncherTokens.Cream);
         box.AddThemeStyleboxOverride("normal", CheckFace(done: false));
         return box;

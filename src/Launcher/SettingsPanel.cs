@@ -289,7 +289,7 @@ namespace Peldelix.Launcher
                 // Re-create the controls with the new font/style.
                 foreach (var child in GetChildren())
                 {
-                    ((Node)child).QueueFree();
+                    child.QueueFree();
                 }
 
                 _built = false;
@@ -620,7 +620,7 @@ namespace Peldelix.Launcher
         {
             foreach (var child in _tabBar.GetChildren())
             {
-                ((Node)child).QueueFree();
+                child.QueueFree();
             }
 
             // A tab hidden by the Android layout cannot stay active. The fallback happens before
@@ -694,7 +694,7 @@ namespace Peldelix.Launcher
 
             foreach (var child in _list.GetChildren())
             {
-                ((Node)child).QueueFree();
+                child.QueueFree();
             }
             // The hero controls are nulled so the refresh methods skip them until
             // BuildHeroPresetCard recreates them. Rows queued for freeing stay valid until frame

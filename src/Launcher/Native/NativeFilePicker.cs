@@ -39,7 +39,7 @@ public static partial class NativeFilePicker
     private const uint   FosForceFilesystem = 0x00000040;
     private const uint   FosPathMustExist   = 0x00000800;
     private const uint   FosFileMustExist   = 0x00001000;
-    private const uint   SigdnFilesysPath   = unchecked((uint)0x80058000);
+    private const uint   SigdnFilesysPath   = 0x80058000;
     /// <summary>
     /// HRESULT_FROM_WIN32(ERROR_CANCELLED), which Show returns when the user closes the dialog
     /// without choosing.
