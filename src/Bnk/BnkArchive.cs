@@ -72,7 +72,7 @@ public sealed class BnkArchive : IDisposable
         Entries = entries;
         // A separate-data archive carries no file data of its own: its entries point into a
         // sibling ".dat" file that has to be attached (AttachData) for them to be readable.
-        DataIsSeparate = formatVersion == 4;
+        DataIsSeparate = formatVersion == FormatSeparateData;
         _hasData = !DataIsSeparate;
     }
 
@@ -224,7 +224,7 @@ public sealed class BnkArchive : IDisposable
         var length = stream.Length;
         // The 9-byte header plus one 8-byte chunk header; this also guarantees the 16-byte header
         // read below.
-        if (length < V3HeaderSize + 8L)
+        if (length < V3HeaderSize + ChunkHeaderSize)
         {
             throw new InvalidDataException(path + " is too small to contain a valid BNK header");
         }
@@ -257,7 +257,7 @@ public sealed class BnkArchive : IDisposable
             dataBaseOffset = 0;
             dataOffsetsAreAbsolute = true;
         }
-        else if (formatVersion == 4)
+        else if (formatVersion == FormatSeparateData)
         {
             // The compressed table is the whole file; the data section lives in "<name>.bnk.dat".
             table = ReadCompressedTableChunks(stream, V3HeaderSize, tableOffset, false);
@@ -274,12 +274,12 @@ public sealed class BnkArchive : IDisposable
             dataOffsetsAreAbsolute = false;
         }
 
-        var entries = formatVersion == 4
+        var entries = formatVersion == FormatSeparateData
             ? ParseSeparateDataEntryTable(table, fileDataCompressed, path)
             : ParseEntryTable(table, fileDataCompressed, path);
 
         // A separate-data bank holds nothing but its table; its data is attached later.
-        if (formatVersion == 4)
+        if (formatVersion == FormatSeparateData)
         {
             // The stream held only the table, so it is released here; Stream.Null stands in so
             // Dispose still works, and reads are refused through _hasData until AttachData.

@@ -259,7 +259,7 @@ public sealed class BnkFile
             BnkFile validMember = this;
             // Eight bytes cover both mesh magics, MeshFile and DefMeshF. When this version lacks
             // the magic, the first shadowed version carrying it supplies the head.
-            if (!HasMeshFileMagic(_read.ReadHead!(Entry, 8)))
+            if (!HasMeshFileMagic(_read.ReadHead!(Entry, MeshMagicLength)))
             {
                 foreach (BnkFile version in Shadowed)
                 {
@@ -272,7 +272,7 @@ public sealed class BnkFile
 
                     try
                     {
-                        if (HasMeshFileMagic(readHead(version.Entry, 8)))
+                        if (HasMeshFileMagic(readHead(version.Entry, MeshMagicLength)))
                         {
                             validMember = version;
                             break;
@@ -500,7 +500,7 @@ public sealed class BnkFile
             }
             // This is true when this version starts with either mesh magic. Join always puts the
             // version carrying the magic first.
-            bool wantsDef = HasMeshFileMagic(readHead(Entry, 8));
+            bool wantsDef = HasMeshFileMagic(readHead(Entry, MeshMagicLength));
             foreach (var member in Shadowed)
             {
                 if (member._read.ReadHead is not { } memberHead)
@@ -512,7 +512,7 @@ public sealed class BnkFile
                 byte[] head;
                 try
                 {
-                    head = memberHead(member.Entry, 8);
+                    head = memberHead(member.Entry, MeshMagicLength);
                 }
                 catch (Exception)
                 {

@@ -71,7 +71,7 @@ public static class BnkWriter
         byte[] deflated = Deflate(rawIndex);
         // For example, 50 deflated bytes give 9 + 8 + 50 + 8 = 75, which is exactly the file
         // position where the packed data begins. The packed data is not counted.
-        uint totalSize = (uint)(V3HeaderSize + 8 + deflated.Length + ChunkHeaderSize);
+        uint totalSize = (uint)(V3HeaderSize + ChunkHeaderSize + deflated.Length + ChunkHeaderSize);
         var bank = new MemoryStream();
         WriteWord(bank, totalSize);
         WriteWord(bank, FormatVersion3);
