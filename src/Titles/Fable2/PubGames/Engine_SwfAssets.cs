@@ -298,7 +298,7 @@ public static class Engine_SwfAssets
         var frame = game.Swf.FrameSize;
         // The frame is in twips, 20 to the pixel, so 11000 by 8000 twips gives 550 by 400. The Max
         // keeps a zero-sized frame at 0.05 rather than 0.
-        var units = new Vector2(Mathf.Max(frame.Width, 1) / 20f, Mathf.Max(frame.Height, 1) / 20f);
+        var units = new Vector2(Mathf.Max(frame.Width, 1) / SwfShapeGeometry.TwipsPerPixel, Mathf.Max(frame.Height, 1) / SwfShapeGeometry.TwipsPerPixel);
 
         var exports = new List<(int Id, string Name)>(game.Swf.Exports.Count);
         foreach (var export in game.Swf.Exports)

@@ -311,7 +311,7 @@ public static class Engine_SwfScene
 						var m = place.Matrix;
 						// This is the matrix as [a, b, c, d, tx, ty], with translation turned from
 						// twips into pixels (TranslateX 200 becomes 10).
-						encoded[PlaceMatrix] = new[] { m.ScaleX, m.RotateSkew0, m.RotateSkew1, m.ScaleY, m.TranslateX / 20f, m.TranslateY / 20f };
+						encoded[PlaceMatrix] = new[] { m.ScaleX, m.RotateSkew0, m.RotateSkew1, m.ScaleY, m.TranslateX / SwfShapeGeometry.TwipsPerPixel, m.TranslateY / SwfShapeGeometry.TwipsPerPixel };
 					}
 
 					if (place.HasColorTransform)
@@ -715,7 +715,7 @@ public static class Engine_SwfScene
 		{
 			// Text metrics arrive in twips, so a 240-twip font height gives a 12 px font size,
 			// never below 1.
-			const float twipsPerPixel = 20f;
+			const float twipsPerPixel = SwfShapeGeometry.TwipsPerPixel;
 			var label = new Label
 			{
 				Name = TextName,
@@ -788,7 +788,7 @@ public static class Engine_SwfScene
 		{
 			// The columns are (a, b) and (c, d), and translation goes from twips to pixels, so
 			// (400, -200) becomes (20, -10).
-			return new Transform2D(new Vector2(m.ScaleX, m.RotateSkew0), new Vector2(m.RotateSkew1, m.ScaleY), new Vector2(m.TranslateX, m.TranslateY) / 20f);
+			return new Transform2D(new Vector2(m.ScaleX, m.RotateSkew0), new Vector2(m.RotateSkew1, m.ScaleY), new Vector2(m.TranslateX, m.TranslateY) / SwfShapeGeometry.TwipsPerPixel);
 		}
 
 		private static Color ToColor(SwfColor colour) => new(colour.R / 255f, colour.G / 255f, colour.B / 255f, colour.A / 255f);

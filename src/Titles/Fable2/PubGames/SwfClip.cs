@@ -63,7 +63,7 @@ public sealed class SwfClip : IPubClip
         {
             if (!_stage.Document.EditTexts.TryGetValue(CharacterId, out var field)) return 0f;
             // EditText bounds are twips; one Flash pixel is 20.
-            return field.Bounds.Height / 20f;
+            return field.Bounds.Height / SwfShapeGeometry.TwipsPerPixel;
         }
     }
 
@@ -79,7 +79,7 @@ public sealed class SwfClip : IPubClip
             // An empty runtime Text falls back to the field's initial text.
             var content = Text.Length != 0 ? Text : field.InitialText;
             var plain = SwfTextRenderer.PlainText(content, field.Html);
-            return SwfTextRenderer.MeasureHeight(field, font, plain) / 20f;
+            return SwfTextRenderer.MeasureHeight(field, font, plain) / SwfShapeGeometry.TwipsPerPixel;
         }
     }
 
@@ -319,8 +319,8 @@ public sealed class SwfClip : IPubClip
         {
             var m = place.Matrix;
             // Twips to pixels. Example: 300 gives 15.
-            X = m.TranslateX / 20f;
-            Y = m.TranslateY / 20f;
+            X = m.TranslateX / SwfShapeGeometry.TwipsPerPixel;
+            Y = m.TranslateY / SwfShapeGeometry.TwipsPerPixel;
             // Scale is the length of each basis column, so it is always non-negative. Example:
             // ScaleX 0.6 and RotateSkew0 0.8 give XScale 100 and Rotation about 53.13°.
             var scaleX = Mathf.Sqrt(m.ScaleX * m.ScaleX + m.RotateSkew0 * m.RotateSkew0);
@@ -359,6 +359,6 @@ public sealed class SwfClip : IPubClip
         return new Transform2D(
             new Vector2(cos * sx, sin * sx),
             new Vector2(-sin * sy, cos * sy),
-            new Vector2(X, Y) * 20f);
+            new Vector2(X, Y) * SwfShapeGeometry.TwipsPerPixel);
     }
 }

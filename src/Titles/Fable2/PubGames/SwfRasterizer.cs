@@ -23,12 +23,12 @@ public static class SwfRasterizer
 		image.Fill(options.Background);
 
 		// Uniform scale that fits the shape's bounds into the target.
-		float shapeWidth = Mathf.Max(shape.Bounds.Width / 20f, 1f);
-		float shapeHeight = Mathf.Max(shape.Bounds.Height / 20f, 1f);
+		float shapeWidth = Mathf.Max(shape.Bounds.Width / SwfShapeGeometry.TwipsPerPixel, 1f);
+		float shapeHeight = Mathf.Max(shape.Bounds.Height / SwfShapeGeometry.TwipsPerPixel, 1f);
 		// Bounds of 2000x1000 twips (100x50 px) fitted into 200x200 give scale min(2, 4) = 2, so
 		// the aspect ratio is kept.
 		float scale = Mathf.Min(width / shapeWidth, height / shapeHeight);
-		var origin = new Vector2(shape.Bounds.XMin / 20f, shape.Bounds.YMin / 20f);
+		var origin = new Vector2(shape.Bounds.XMin / SwfShapeGeometry.TwipsPerPixel, shape.Bounds.YMin / SwfShapeGeometry.TwipsPerPixel);
 
 		// Group contours by style so one ring set backs one fill, coverage being decided across all
 		// of a style's rings at once (the even-odd rule).
@@ -73,7 +73,7 @@ public static class SwfRasterizer
 			if (contour.FillStyle <= 0 || contour.FillStyle > shape.FillStyles.Count) continue;
 			var ring = new System.Collections.Generic.List<Vector2>(contour.Points.Count);
 			foreach (var point in contour.Points)
-				ring.Add(shapeToCanvas * (point * 20f));
+				ring.Add(shapeToCanvas * (point * SwfShapeGeometry.TwipsPerPixel));
 			if (!byStyle.TryGetValue(contour.FillStyle, out var rings))
 			{
 				rings = [];
@@ -424,7 +424,7 @@ public static class SwfRasterizer
 	{
 		if (bitmap is not null)
 		{
-			var local = bitmapInverse * new Vector2(worldX * 20f, worldY * 20f);
+			var local = bitmapInverse * new Vector2(worldX * SwfShapeGeometry.TwipsPerPixel, worldY * SwfShapeGeometry.TwipsPerPixel);
 			int px = Mathf.FloorToInt(local.X);
 			int py = Mathf.FloorToInt(local.Y);
 			bool clipped = style.Kind is SwfFillKind.ClippedBitmap or SwfFillKind.NonSmoothedClippedBitmap;
@@ -445,7 +445,7 @@ public static class SwfRasterizer
 
 		if (isGradient)
 		{
-			var local = gradientInverse * new Vector2(worldX * 20f, worldY * 20f);
+			var local = gradientInverse * new Vector2(worldX * SwfShapeGeometry.TwipsPerPixel, worldY * SwfShapeGeometry.TwipsPerPixel);
 			float t = style.Kind == SwfFillKind.LinearGradient
 				? (local.X + 16384f) / 32768f
 				: local.Length() / 16384f;

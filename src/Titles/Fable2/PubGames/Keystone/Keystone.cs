@@ -1641,7 +1641,7 @@ namespace Peldelix.Titles.Fable2.PubGames.Keystone
                 if (stack1.Poof != null)
                 {
                     var callback = new AnimateCallback(AnimatePoof, null,
-                        stack1.Poof, stack1.Poof.TotalFrames * (1000.0 / 60.0), randTime, PubAnimParams.None);
+                        stack1.Poof, stack1.Poof.TotalFrames * AnimateBase.FrameTime60Fps, randTime, PubAnimParams.None);
                     callback.SetEndCallback(_ => DecrementAnimatingCount(), null);
                     Add(callback, group);
                     result++;
@@ -1846,7 +1846,7 @@ namespace Peldelix.Titles.Fable2.PubGames.Keystone
                 if (stack1.Poof != null)
                 {
                     var poofCb = new AnimateCallback(AnimatePoof, null, stack1.Poof,
-                        stack1.Poof.TotalFrames * (1000.0 / 60.0), delay, PubAnimParams.None);
+                        stack1.Poof.TotalFrames * AnimateBase.FrameTime60Fps, delay, PubAnimParams.None);
                     poofCb.SetEndCallback(_ => DecrementAnimatingCount(), null);
                     Add(poofCb, group);
                     result++;

@@ -23,7 +23,7 @@ public sealed class GameLogic
 
         MinimumChipBuyIn = buyin;
 
-        Players = new List<TowerPlayer>(5);
+        Players = new List<TowerPlayer>(Seats);
         for (int i = 0; i < Seats; ++i)
         {
             Peldelix.Titles.Fable2.PubGames.Framework.Player? player;
