@@ -283,27 +283,27 @@ public sealed class SaveStream
     /// </summary>
     private sealed class Reader
     {
-        private readonly byte[] _b;
+        private readonly byte[] _bytes;
         private readonly List<string> _strings = new();
-        private int _p;
+        private int _pos;
 
-        public Reader(byte[] bytes) => _b = bytes;
+        public Reader(byte[] bytes) => _bytes = bytes;
 
-        public bool AtEnd => _p >= _b.Length;
+        public bool AtEnd => _pos >= _bytes.Length;
 
-        private byte U8() => _b[_p++];
+        private byte U8() => _bytes[_pos++];
 
         private ushort U16()
         {
-            var value = (ushort)((_b[_p] << 8) | _b[_p + 1]);
-            _p += 2;
+            var value = (ushort)((_bytes[_pos] << 8) | _bytes[_pos + 1]);
+            _pos += 2;
             return value;
         }
 
         private uint U32()
         {
-            var value = (uint)((_b[_p] << 24) | (_b[_p + 1] << 16) | (_b[_p + 2] << 8) | _b[_p + 3]);
-            _p += 4;
+            var value = (uint)((_bytes[_pos] << 24) | (_bytes[_pos + 1] << 16) | (_bytes[_pos + 2] << 8) | _bytes[_pos + 3]);
+            _pos += 4;
             return value;
         }
 
@@ -316,22 +316,22 @@ public sealed class SaveStream
         {
             // Seven bytes are needed: the element token, the two-byte string index and the
             // four-byte length.
-            if (_p + 7 > _b.Length || _b[_p] != 0 || _b[_p + 1] != 0 || _b[_p + 2] != 0)
+            if (_pos + 7 > _bytes.Length || _bytes[_pos] != 0 || _bytes[_pos + 1] != 0 || _bytes[_pos + 2] != 0)
             {
                 return false;
             }
 
             // At least 2, so the name has one character before its NUL.
-            var length = (uint)_b[_p + 3] << 24 | (uint)_b[_p + 4] << 16 | (uint)_b[_p + 5] << 8 | _b[_p + 6];
+            var length = (uint)_bytes[_pos + 3] << 24 | (uint)_bytes[_pos + 4] << 16 | (uint)_bytes[_pos + 5] << 8 | _bytes[_pos + 6];
             // A name between 2 and 256 bytes that fits in the buffer and ends with its NUL.
-            if (length is < 2 or > 256 || _p + 7 + (long)length > _b.Length || _b[_p + 7 + (int)length - 1] != 0)
+            if (length is < 2 or > 256 || _pos + 7 + (long)length > _bytes.Length || _bytes[_pos + 7 + (int)length - 1] != 0)
             {
                 return false;
             }
 
             for (var i = 0; i < (int)length - 1; i++)
             {
-                var c = _b[_p + 7 + i];
+                var c = _bytes[_pos + 7 + i];
                 if (c is < 0x20 or > 0x7E)
                 {
                     return false;
@@ -351,14 +351,14 @@ public sealed class SaveStream
                 var length = (int)U32();
                 // The length counts the NUL terminator. Latin1 maps each byte to one character, so
                 // the writer's Latin1 encoding gives the same bytes back.
-                if (length is < 1 or > 1024 * 1024 || length > _b.Length - _p)
+                if (length is < 1 or > 1024 * 1024 || length > _bytes.Length - _pos)
                 {
                     throw new InvalidDataException("invalid save string length");
                 }
 
                 // Trimmed of the writer's trailing NULs.
-                var text = Encoding.Latin1.GetString(_b, _p, length).TrimEnd('\0');
-                _p += length;
+                var text = Encoding.Latin1.GetString(_bytes, _pos, length).TrimEnd('\0');
+                _pos += length;
                 _strings.Add(text);
             }
             else if (index > _strings.Count)
@@ -376,7 +376,7 @@ public sealed class SaveStream
             3 => (int)U32(),
             4 => BitConverter.Int32BitsToSingle((int)U32()),
             5 => U8() != 0,
-            var type => throw new InvalidDataException($"value type {type} at {_p - 1}"),
+            var type => throw new InvalidDataException($"value type {type} at {_pos - 1}"),
         };
 
         /// <summary>
@@ -385,11 +385,11 @@ public sealed class SaveStream
         /// </summary>
         public SaveNode? TryDocument(out int after)
         {
-            var start = _p;
+            var start = _pos;
             try
             {
                 var document = Document();
-                after = _p;
+                after = _pos;
                 return document;
             }
             catch (Exception e) when (e is InvalidDataException or IndexOutOfRangeException or ArgumentOutOfRangeException)
@@ -397,7 +397,7 @@ public sealed class SaveStream
                 // Reading past the end throws IndexOutOfRangeException from the array, so a
                 // cut-off document is caught like a malformed one. The position goes back, so
                 // Parse keeps its bytes in the tail.
-                _p = start;
+                _pos = start;
                 after = start;
                 return null;
             }
@@ -465,7 +465,7 @@ public sealed class SaveStream
 
                         break;
                     case var token:
-                        throw new InvalidDataException($"token {token} at {_p - 1}");
+                        throw new InvalidDataException($"token {token} at {_pos - 1}");
                 }
             }
         }
