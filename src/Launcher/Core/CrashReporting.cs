@@ -23,8 +23,8 @@ public static class CrashReporting
         if (_installed) return;
         _installed = true;
 
-        // UnhandledException covers background threads. A fault there used to
-        // end the process with nothing in the log to show for it.
+        // UnhandledException covers background threads, so a fault there is
+        // logged before it ends the process.
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {
             // ExceptionObject need not be an Exception, so a non-Exception object is logged
@@ -36,7 +36,7 @@ public static class CrashReporting
             // IsTerminating tells whether the process is about to end right after this handler.
             var line = $"[crash] unhandled managed exception (terminating={args.IsTerminating}): {detail}";
             GD.PushError(line);
-            GD.PrintErr(line); // engine severity AND stderr — the HARD RULE pair
+            GD.PrintErr(line); // engine severity AND stderr
         };
 
         // Task exceptions nobody awaited. Logged, then marked observed so they

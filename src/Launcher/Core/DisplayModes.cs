@@ -10,8 +10,8 @@ namespace Peldelix.Launcher.Core;
 // What the monitor can actually do.
 //
 // Godot 4 only reports the CURRENT mode (DisplayServer.ScreenGetSize), so the
-// picker used to show a fixed curated list. On anyone else's box that was a
-// list of resolutions the display might not support.
+// modes are asked of the OS; a fixed curated list could offer resolutions the
+// display does not support.
 //
 // Windows asks EnumDisplaySettingsW. Elsewhere xrandr is asked, unless the
 // session is Wayland, which has no xrandr; there the answer is empty and the
