@@ -7,41 +7,41 @@ namespace Peldelix.Host
         #region AttributeRegions
         public readonly partial record struct HeroDerived
         {
-            public float Morality { get => hdy; init => hdy = value; }
-            public float MoralityMin { get => hdz; init => hdz = value; }
-            public float MoralityMax { get => hea; init => hea = value; }
-            public float Purity { get => heb; init => heb = value; }
-            public float PurityMin { get => hec; init => hec = value; }
-            public float PurityMax { get => hed; init => hed = value; }
+            public float Morality { get => _morality; init => _morality = value; }
+            public float MoralityMin { get => _moralityMin; init => _moralityMin = value; }
+            public float MoralityMax { get => _moralityMax; init => _moralityMax = value; }
+            public float Purity { get => _purity; init => _purity = value; }
+            public float PurityMin { get => _purityMin; init => _purityMin = value; }
+            public float PurityMax { get => _purityMax; init => _purityMax = value; }
 
             // Renown.
-            public int Renown { get => hee; init => hee = value; }
+            public int Renown { get => _renown; init => _renown = value; }
 
-            public string TitleTag { get => hef; init => hef = value; }
+            public string TitleTag { get => _titleTag; init => _titleTag = value; }
 
-            public float[] Attractiveness { get => heg; init => heg = value; }
+            public float[] Attractiveness { get => _attractiveness; init => _attractiveness = value; }
             /// <summary>
             /// This fraction is stored as given, unlike the morality and purity fractions, which
             /// are computed from their ranges.
             /// </summary>
-            public float AttractivenessFraction { get => heh; init => heh = value; }
+            public float AttractivenessFraction { get => _attractivenessFraction; init => _attractivenessFraction = value; }
 
             // Companion Dog.
-            public bool DogKnown { get => hei; init => hei = value; }
+            public bool DogKnown { get => _dogKnown; init => _dogKnown = value; }
 
-            public int DogCombat { get => hej; init => hej = value; }
-            public int DogSearching { get => hek; init => hek = value; }
-            public int DogState { get => hel; init => hel = value; }
-            public string DogName { get => hem; init => hem = value; }
-            public uint DogNameKey { get => hen; init => hen = value; }
-            public uint[] DogTrickIds { get => heo; init => heo = value; }
+            public int DogCombat { get => _dogCombat; init => _dogCombat = value; }
+            public int DogSearching { get => _dogSearching; init => _dogSearching = value; }
+            public int DogState { get => _dogState; init => _dogState = value; }
+            public string DogName { get => _dogName; init => _dogName = value; }
+            public uint DogNameKey { get => _dogNameKey; init => _dogNameKey = value; }
+            public uint[] DogTrickIds { get => _dogTrickIds; init => _dogTrickIds = value; }
 
-            public int[] Stats { get => hep; init => hep = value; }
-            public bool StatsKnown { get => heq; init => heq = value; }
+            public int[] Stats { get => _stats; init => _stats = value; }
+            public bool StatsKnown { get => _statsKnown; init => _statsKnown = value; }
 
-            public float[] SpellDamage { get => her; init => her = value; }
-            public uint DogDefinition { get => hes; init => hes = value; }
-            public uint DogEntity { get => het; init => het = value; }
+            public float[] SpellDamage { get => _spellDamage; init => _spellDamage = value; }
+            public uint DogDefinition { get => _dogDefinition; init => _dogDefinition = value; }
+            public uint DogEntity { get => _dogEntity; init => _dogEntity = value; }
 
             // Position of each value inside its declared range.
             public float MoralityFraction =>

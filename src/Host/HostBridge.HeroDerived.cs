@@ -15,27 +15,27 @@ public static partial class HostBridge
                            uint DogEntity = 0)
     {
         // The fields behind the properties that the other half declares by hand.
-        private readonly float hdy = Morality;
-        private readonly float hdz = MoralityMin;
-        private readonly float hea = MoralityMax;
-        private readonly float heb = Purity;
-        private readonly float hec = PurityMin;
-        private readonly float hed = PurityMax;
-        private readonly int hee = Renown;
-        private readonly string hef = TitleTag;
-        private readonly float[] heg = Attractiveness;
-        private readonly float heh = AttractivenessFraction;
-        private readonly bool hei = DogKnown;
-        private readonly int hej = DogCombat;
-        private readonly int hek = DogSearching;
-        private readonly int hel = DogState;
-        private readonly string hem = DogName;
-        private readonly uint hen = DogNameKey;
-        private readonly uint[] heo = DogTrickIds;
-        private readonly int[] hep = Stats;
-        private readonly bool heq = StatsKnown;
-        private readonly float[] her = SpellDamage;
-        private readonly uint hes = DogDefinition;
-        private readonly uint het = DogEntity;
+        private readonly float _morality = Morality;
+        private readonly float _moralityMin = MoralityMin;
+        private readonly float _moralityMax = MoralityMax;
+        private readonly float _purity = Purity;
+        private readonly float _purityMin = PurityMin;
+        private readonly float _purityMax = PurityMax;
+        private readonly int _renown = Renown;
+        private readonly string _titleTag = TitleTag;
+        private readonly float[] _attractiveness = Attractiveness;
+        private readonly float _attractivenessFraction = AttractivenessFraction;
+        private readonly bool _dogKnown = DogKnown;
+        private readonly int _dogCombat = DogCombat;
+        private readonly int _dogSearching = DogSearching;
+        private readonly int _dogState = DogState;
+        private readonly string _dogName = DogName;
+        private readonly uint _dogNameKey = DogNameKey;
+        private readonly uint[] _dogTrickIds = DogTrickIds;
+        private readonly int[] _stats = Stats;
+        private readonly bool _statsKnown = StatsKnown;
+        private readonly float[] _spellDamage = SpellDamage;
+        private readonly uint _dogDefinition = DogDefinition;
+        private readonly uint _dogEntity = DogEntity;
     }
 }

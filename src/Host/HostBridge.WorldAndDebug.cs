@@ -37,9 +37,9 @@ public static partial class HostBridge
 		{
 			if (!IsGuestUp)
 				return null;
-			if (PeldelixHostGetTimeOfDay(out var time, out var day, out var flag, out var extra) == 0)
+			if (PeldelixHostGetTimeOfDay(out var time, out var day, out var frozen, out var moonPhase) == 0)
 				return null;
-			return new GuestClock(time, day, flag != 0, extra);
+			return new GuestClock(time, day, frozen != 0, moonPhase);
 		}
 		catch (DllNotFoundException)
 		{
@@ -198,9 +198,9 @@ public static partial class HostBridge
 		Array.Clear(entrance);
 		// All three buffers are 128 bytes, so one capacity covers them.
 		if (PeldelixHostGetLevelChange(world, level, entrance, (uint)level.Length,
-			out var first, out var second, out var flag) == 0)
+			out var state, out var travelType, out var fullLoad) == 0)
 			return null;
-		return new LevelChange(Decode(world), Decode(level), Decode(entrance), first, second, flag != 0);
+		return new LevelChange(Decode(world), Decode(level), Decode(entrance), state, travelType, fullLoad != 0);
 	}
 
 	public static CurrentLevel? GetCurrentLevel()
