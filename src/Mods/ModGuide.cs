@@ -808,7 +808,7 @@ public static class ModGuide
                 }
             }
 
-            if (c == '[' && TryLink(text, i, out string label, out string target, out int end2))
+            if (c == '[' && TryLink(text, i, out string label, out string target, out int linkEnd))
             {
                 // Internal: carried as a guide link to another page or heading. External: the address as written.
                 ModGuideLink resolved = ResolveLink(fileName, label, target);
@@ -818,7 +818,7 @@ public static class ModGuide
                     .Append("][color=").Append(LinkColour).Append(']')
                     .Append(Inline(label, fileName))
                     .Append("[/color][/url]");
-                i = end2;
+                i = linkEnd;
                 continue;
             }
 
@@ -826,13 +826,13 @@ public static class ModGuide
             // no closing pair falls through to a literal star.
             if (c == '*' && i + 1 < text.Length && text[i + 1] == '*')
             {
-                int end3 = text.IndexOf("**", i + 2, StringComparison.Ordinal);
+                int boldEnd = text.IndexOf("**", i + 2, StringComparison.Ordinal);
 
                 // "****" has nothing between its pairs and falls through to literal stars.
-                if (end3 > i + 2)
+                if (boldEnd > i + 2)
                 {
-                    sb.Append("[b]").Append(Inline(text[(i + 2)..end3], fileName)).Append("[/b]");
-                    i = end3 + 2;
+                    sb.Append("[b]").Append(Inline(text[(i + 2)..boldEnd], fileName)).Append("[/b]");
+                    i = boldEnd + 2;
                     continue;
                 }
             }

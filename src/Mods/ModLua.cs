@@ -809,16 +809,16 @@ public static class ModLua
       if (key == InitKey)
       {
          // Library sources come after the mods' own blocks.
-         foreach ((string source, string text2) in ExtraInitSources)
+         foreach ((string source, string code) in ExtraInitSources)
          {
             // Extra sources are dropped only when a check actually ran and failed.
-            if (!Engine_LuaDecompiler.TryCheckSource(text2, "@" + source, out string verdict) &&
+            if (!Engine_LuaDecompiler.TryCheckSource(code, "@" + source, out string verdict) &&
                 !verdict.Contains("not available", StringComparison.Ordinal))
             {
                GD.PushWarning($"[mods] lua: {source} does not compile and is NOT run: {verdict}");
                continue;
             }
-            AppendWrapped(text, source, text2);
+            AppendWrapped(text, source, code);
             names.Add(source);
          }
       }

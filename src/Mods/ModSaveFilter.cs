@@ -85,8 +85,8 @@ public static class ModSaveFilter
                     int index;
                     SaveNode slot;
                     if (modification.Name != "Modifier" || (slot = modification.Child("InventoryIndex")) == null
-                                                         || slot.Text is not int index1) { kept.Add(modification); continue; }
-                    index = index1;
+                                                         || slot.Text is not int slotIndex) { kept.Add(modification); continue; }
+                    index = slotIndex;
                     // An index inside a cut stack drops the modifier from the save. Only the
                     // hero's is held. Find returns a default tuple with a null item when nothing
                     // matches.

@@ -140,14 +140,14 @@ public static class ModSaveGate
         {
             // The same save can be stated again with a blank commit while its box is up; a blank must
             // not overwrite the commit already waiting for the player's answer.
-            var current2 = _pending;
+            var waiting = _pending;
             // A re-statement with a blank commit while a commit is already waiting keeps the
             // waiting Pending and still returns true, so the load stays held until the player
             // answers.
-            if (current2 is not null && string.Equals(current2.Save, save, StringComparison.Ordinal)
-                && pending.Commit.Length == 0 && current2.Commit.Length != 0)
+            if (waiting is not null && string.Equals(waiting.Save, save, StringComparison.Ordinal)
+                && pending.Commit.Length == 0 && waiting.Commit.Length != 0)
             {
-                GD.Print($"[mod-save] '{save}' stated again with no commit while its box is up — keeping '{current2.Commit}'");
+                GD.Print($"[mod-save] '{save}' stated again with no commit while its box is up — keeping '{waiting.Commit}'");
                 return true;    // still awaiting the human's commit; re-stating must not withdraw it
             }
             _pending = pending;

@@ -155,17 +155,17 @@ public static class ModSignals
         key = string.Empty;
         value = double.NaN;
         bool haveKey = false, haveValue = false;
-        foreach (var (name, value2) in fields)
+        foreach (var (name, fieldValue) in fields)
         {
             switch (name)
             {
-                case "key" when value2 is string k && k.Length > 0:
+                case "key" when fieldValue is string k && k.Length > 0:
                     key = k; haveKey = true; break;
                 // Only long and double match, so any other boxed number type leaves the value
                 // unset.
-                case "value" when value2 is long l: value = l; haveValue = true; break;
-                case "value" when value2 is double d: value = d; haveValue = true; break;
-                case "value" when value2 is string s:
+                case "value" when fieldValue is long l: value = l; haveValue = true; break;
+                case "value" when fieldValue is double d: value = d; haveValue = true; break;
+                case "value" when fieldValue is string s:
                     // A string that fails to parse sets nothing, so an earlier valid "value" field
                     // still counts.
                     if (s.Equals("nan", StringComparison.OrdinalIgnoreCase)

@@ -245,14 +245,14 @@ public partial class PeldelixHost : Node
             if (subs.Length == 0)
             {
                 if (!cancel) return 0;
-                var bytes0 = Encoding.UTF8.GetBytes("cancel=1");
+                var cancelReply = Encoding.UTF8.GetBytes("cancel=1");
                 // The reply is cut to capacity bytes, and the return value is the count actually
                 // copied.
-                var n0 = Math.Min(bytes0.Length, (int)capacity);
-                Marshal.Copy(bytes0, 0, output, n0);
-                return n0;
+                var cancelCount = Math.Min(cancelReply.Length, (int)capacity);
+                Marshal.Copy(cancelReply, 0, output, cancelCount);
+                return cancelCount;
             }
-            var fields_d = ParseFields(fieldStr);
+            var packet = ParseFields(fieldStr);
             _inVerdict = true;
             try
             {
@@ -262,7 +262,7 @@ public partial class PeldelixHost : Node
                     // A subscriber whose target object has been freed is skipped. A callable with
                     // no target is still called.
                     if (inst != null && !GodotObject.IsInstanceValid(inst)) continue;
-                    var result = s.Call(fields_d);
+                    var result = s.Call(packet);
                     // Only a Bool true counts as a cancel. Any other return value is ignored.
                     if (result.VariantType == Godot.Variant.Type.Bool && result.AsBool())
                         cancel = true;
@@ -272,10 +272,10 @@ public partial class PeldelixHost : Node
             {
                 _inVerdict = false;
             }
-            GC.KeepAlive(fields_d);
+            GC.KeepAlive(packet);
             // A handler can also cancel by setting the packet's "cancel" field to true instead of
             // returning true.
-            if (fields_d.TryGetValue("cancel", out var cv)
+            if (packet.TryGetValue("cancel", out var cv)
                 && cv.VariantType == Godot.Variant.Type.Bool && cv.AsBool())
                 cancel = true;
             // Writable numeric fields a handler changed go back as name=value.
@@ -286,7 +286,7 @@ public partial class PeldelixHost : Node
             if (kind >= 0 && kind < ModApi.Events.Count)
                 foreach (var f in ModApi.Events[kind].Fields.Where(f => f.Writable && f.Name != "cancel"))
                 {
-                    if (!fields_d.TryGetValue(f.Name, out var v)) continue;
+                    if (!packet.TryGetValue(f.Name, out var v)) continue;
                     // Only Bool, Int and Float values can be sent back. Fields a handler turned
                     // into other types are dropped.
                     double? now = v.VariantType switch
@@ -299,7 +299,7 @@ public partial class PeldelixHost : Node
                     if (now == null) continue;
                     // If the field had no original value, it becomes NaN. NaN never equals
                     // anything, so such a field is always reported as changed.
-                    double was_d = was.TryGetValue(f.Name, out var w)
+                    double original = was.TryGetValue(f.Name, out var w)
                         ? w switch
                         {
                             bool b => b ? 1.0 : 0.0,
@@ -311,7 +311,7 @@ public partial class PeldelixHost : Node
                     // "R" with the invariant culture gives a round-trippable value with a dot
                     // decimal in any locale. For example, damage edited from 10 to 12.5 with a
                     // cancel gives "cancel=1,damage=12.5".
-                    if (now.Value != was_d) edits.Append(edits.Length > 0 ? "," : "").Append(f.Name).Append('=').Append(now.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+                    if (now.Value != original) edits.Append(edits.Length > 0 ? "," : "").Append(f.Name).Append('=').Append(now.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
                 }
             // A return of 0 tells the native side to go on unchanged.
             if (edits.Length == 0) return 0;
