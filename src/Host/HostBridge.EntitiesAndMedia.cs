@@ -406,7 +406,7 @@ public static partial class HostBridge
         _entityWords = _statedWords.Words;
         var unknownPairs = _unknownPairs ??= new uint[64];
         uint count = PeldelixHostGetEntities(
-            _entityWords, (uint)MaxEntities, out unknown, unknownPairs, (uint)MaxUnknownVtables,
+            _entityWords, (uint)MaxEntities, out unknown, unknownPairs, MaxUnknownVtables,
             out uint unknownCount);
         // A count equal to capacity counts as truncated, because a buffer that is exactly full
         // cannot be told apart from one that overflowed.
@@ -421,7 +421,7 @@ public static partial class HostBridge
         }
         // The native side may report more unknown placements than the pair buffer was sized for,
         // so the count is clamped before it indexes unknownPairs.
-        unknownCount = Math.Min(unknownCount, (uint)MaxUnknownVtables);
+        unknownCount = Math.Min(unknownCount, MaxUnknownVtables);
         unknownVtables = new UnknownPlacement[unknownCount];
         for (uint u = 0; u < unknownCount; u++)
             unknownVtables[u] = new UnknownPlacement(unknownPairs[u * 2], unknownPairs[u * 2 + 1]);

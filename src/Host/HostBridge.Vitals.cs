@@ -24,6 +24,6 @@ public static partial class HostBridge
 
         /// <summary>Experience spent per pool: earned − available.</summary>
         public float Spent(Pool pool) =>
-            (float)ExperienceEarned[(int)pool] - (float)ExperienceAvailable[(int)pool];
+            ExperienceEarned[(int)pool] - ExperienceAvailable[(int)pool];
     }
 }
