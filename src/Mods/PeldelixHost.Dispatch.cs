@@ -149,7 +149,7 @@ public partial class PeldelixHost : Node
                     reply.Remove(FieldKey("id"));
                     if (_askCallbacks.Remove(replyId, out var answered))
                     {
-                        var target = answered.Target as GodotObject;
+                        var target = answered.Target;
                         // A null target is a callable bound to no object and is always called. A
                         // freed target is skipped, but its entry is already removed, so it is not
                         // retried.
@@ -275,7 +275,7 @@ public partial class PeldelixHost : Node
             var seconds = TryField(plain, "seconds", out var value) ? value.AsDouble() : 0;
             foreach (var callback in _clock.Tick(seconds, _play.AnyMode))
             {
-                var target = callback.Target as GodotObject;
+                var target = callback.Target;
                 if (target == null || GodotObject.IsInstanceValid(target))
                 {
                     callback.Call();

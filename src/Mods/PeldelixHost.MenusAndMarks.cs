@@ -644,7 +644,7 @@ public partial class PeldelixHost : Node
             {
                 if (GodotObject.IsInstanceValid(this))
                 {
-                    EmitSignal(SignalName.notice_done, (long)id, (long)outcome);
+                    EmitSignal(SignalName.notice_done, id, (long)outcome);
                 }
             });
         return id;
@@ -672,7 +672,7 @@ public partial class PeldelixHost : Node
             {
                 if (GodotObject.IsInstanceValid(this))
                 {
-                    EmitSignal(SignalName.menu_box_answered, (long)id, (long)option);
+                    EmitSignal(SignalName.menu_box_answered, id, (long)option);
                 }
             }, false);
         return id;

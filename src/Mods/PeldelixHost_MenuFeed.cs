@@ -18,7 +18,7 @@ public partial class PeldelixHost {
     public GDictionary minimap(long player) {
         long hero = player is 1 or 2 ? this.hero((int)player) : player == 0 ? this.local_hero() : 0;
         // Hero ids outside 1..uint.MaxValue give probe 0.
-        uint probe = hero is > 0 and <= uint.MaxValue ? (uint)HostBridge.ModHandleAddress((uint)hero) : 0u;
+        uint probe = hero is > 0 and <= uint.MaxValue ? HostBridge.ModHandleAddress((uint)hero) : 0u;
         return Engine_TitleGame.Active.ModMinimap(probe);
     }
     public GArray inventory_items(long player) {
