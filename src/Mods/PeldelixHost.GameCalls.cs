@@ -780,9 +780,8 @@ namespace Peldelix.Mods
 		/// </summary>
 		private static int QuickFlags(GCollections.Dictionary options, bool held)
 		{
-			var flags = (options.TryGetValue("ungated", out var ungated) && ungated.AsBool() ? 1 : 0)
+			return (options.TryGetValue("ungated", out var ungated) && ungated.AsBool() ? 1 : 0)
 				| (held || options.TryGetValue("held", out var heldOption) && heldOption.AsBool() ? 2 : 0);
-			return flags;
 		}
 
 		public void apply_status(long entity, int kind, float seconds, int level, long source)
