@@ -69,7 +69,7 @@ public static partial class HostBridge
         if (!TryGetAbiVersion().HasValue || !IsGuestUp)
             return 0;
         _attachmentWords ??= new uint[2048];
-        _attachmentNames ??= new byte[MaxEntities];
+        _attachmentNames ??= new byte[32768];
         uint count = PeldelixHostGetAttachments(_attachmentWords, 512, _attachmentNames);
         for (uint i = 0; i < count; i++)
         {
@@ -136,16 +136,16 @@ public static partial class HostBridge
                 System.BitConverter.Int32BitsToSingle((int)_animWords[o + 2]),
                 System.BitConverter.Int32BitsToSingle((int)_animWords[o + 3]),
                 (f & (1u << 0)) != 0, (f & (1u << 1)) != 0,
-                (int)((f >> 8) & 0xFF), (int)((f >> ClassicLocalLightStride) & 0xFF), _animWords[o + 5],
+                (int)((f >> 8) & 0xFF), (int)((f >> 16) & 0xFF), _animWords[o + 5],
                 System.BitConverter.Int32BitsToSingle((int)_animWords[o + 6]),
                 System.BitConverter.Int32BitsToSingle((int)_animWords[o + 7]),
                 (f & (1u << 2)) != 0,
                 _animWords[o + 8], _animWords[o + 9],
-                System.BitConverter.Int32BitsToSingle((int)_animWords[o + StatedFxWords]),
+                System.BitConverter.Int32BitsToSingle((int)_animWords[o + 10]),
                 System.BitConverter.Int32BitsToSingle((int)_animWords[o + 11]),
                 (f & (1u << 3)) != 0,
-                (f & ThemeStackMax) != 0,
-                (f & MaxUnknownVtables) != 0));
+                (f & 16u) != 0,
+                (f & 32u) != 0));
         }
         return (int)count;
     }
@@ -446,7 +446,7 @@ public static partial class HostBridge
                     System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 5]),
                     System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 6])),
                 _entityWords[o + 7], entityFlags,
-                (ulong)_entityWords[o + 9] << 32 | _entityWords[o + StatedFxWords],
+                (ulong)_entityWords[o + 9] << 32 | _entityWords[o + 10],
                 _entityWords[o + 11], stateChanged,
                 new Vector3(
                     System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 12]),
@@ -454,17 +454,17 @@ public static partial class HostBridge
                     System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 14])),
                 new Quaternion(
                     System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 15]),
-                    System.BitConverter.Int32BitsToSingle((int)_entityWords[o + ClassicLocalLightStride]),
+                    System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 16]),
                     System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 17]),
-                    System.BitConverter.Int32BitsToSingle((int)_entityWords[o + AttachmentGripWords])),
-                _entityWords[o + MouseLookValues] != 0,
-                _entityWords[o + ClassicLightStride],
+                    System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 18])),
+                _entityWords[o + 19] != 0,
+                _entityWords[o + 20],
                 new EntityAppearance(
                     System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 21]),
                     System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 22]),
                     System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 23]),
                     new Godot.Vector4(
-                        System.BitConverter.Int32BitsToSingle((int)_entityWords[o + FxMeshFloats]),
+                        System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 24]),
                         System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 25]),
                         System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 26]),
                         System.BitConverter.Int32BitsToSingle((int)_entityWords[o + 27])),
@@ -531,7 +531,7 @@ public static partial class HostBridge
         var names = new string[(int)n];
         for (int i = 0; i < n; i++)
         {
-            int o = i * AttachmentNameBytes;
+            int o = i * 64;
             int end = o;
             while (end < o + 64 && _boneNames[end] != 0) end++;
             names[i] = System.Text.Encoding.ASCII.GetString(_boneNames, o, end - o);
@@ -630,13 +630,13 @@ public static partial class HostBridge
         // This reads at most 8 markers. The i < 8 bound holds even if the reported count is
         // larger.
         uint[] tokens = new uint[8];
-        float[] positions = new float[ClassicWeatherHeader];
+        float[] positions = new float[80];
         uint n = PeldelixHostGetMapMarkers(tokens, positions, 8);
         for (uint i = 0; i < n && i < 8; i++)
             if (tokens[i] < (uint)MapMarkerTokens.Length)
                 markers.Add(new Peldelix.Ui.Engine_UiModel.MapMarker(
                     MapMarkerTokens[tokens[i]],
-                    positions[i * StatedFxWords], positions[i * StatedFxWords + 1], positions[i * StatedFxWords + 2]));
+                    positions[i * 10], positions[i * 10 + 1], positions[i * 10 + 2]));
         return markers;
     }
 
@@ -719,7 +719,7 @@ public static partial class HostBridge
     public static uint[] GetEntityDisplacementParts(uint entity)
     {
         if (_displacementPartsMissing || !TryGetAbiVersion().HasValue) return System.Array.Empty<uint>();
-        _displacementParts ??= new uint[AttachmentNameBytes];
+        _displacementParts ??= new uint[64];
         uint n;
         try { n = PeldelixHostGetEntityDisplacementParts(entity, _displacementParts, (uint)_displacementParts.Length); }
         catch (EntryPointNotFoundException) { _displacementPartsMissing = true; return System.Array.Empty<uint>(); }
@@ -734,7 +734,7 @@ public static partial class HostBridge
     public static uint[] GetEntityInteriorMeshes(uint entity)
     {
         if (_interiorMissing || !TryGetAbiVersion().HasValue) return System.Array.Empty<uint>();
-        _interiorParts ??= new uint[AttachmentNameBytes];
+        _interiorParts ??= new uint[64];
         uint n;
         try { n = PeldelixHostGetEntityInteriorMeshes(entity, _interiorParts, (uint)_interiorParts.Length); }
         catch (EntryPointNotFoundException) { _interiorMissing = true; return System.Array.Empty<uint>(); }

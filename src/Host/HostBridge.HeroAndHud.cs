@@ -22,7 +22,7 @@ namespace Peldelix.Host {
             // Both scratch arrays are static and reused on every call. Everything returned is
             // copied out into new arrays below, so a HeroVitals stays stable after the next read.
             uint[] words = _heroVitalWords ?? (_heroVitalWords = new uint[17]);
-            float[] values = _heroVitalValues ?? (_heroVitalValues = new float[ClassicLightStride]);
+            float[] values = _heroVitalValues ?? (_heroVitalValues = new float[20]);
             uint valid;
             // Each buffer's length is passed so the host knows how much it may write.
             try { valid = PeldelixHostGetHeroVitals(words, (uint)words.Length, values, (uint)values.Length); }
@@ -36,7 +36,7 @@ namespace Peldelix.Host {
             float[] firstQuad = new float[4], secondQuad = new float[4];
             for (int i = 0; i < 4; i++) {
                 firstQuad[i] = values[12 + i];
-                secondQuad[i] = values[ClassicLocalLightStride + i];
+                secondQuad[i] = values[16 + i];
             }
             // Bit 0 and bit 1 of word 2 are two separate flags; higher bits are ignored.
             return new HeroVitals(
@@ -45,7 +45,7 @@ namespace Peldelix.Host {
                 (words[2] & 1u) != 0, (words[2] & 2u) != 0,
                 values[3], values[4],
                 (int)words[1],
-                values[5], values[6], values[7], values[8], values[9], values[StatedFxWords], values[11],
+                values[5], values[6], values[7], values[8], values[9], values[10], values[11],
                 firstQuad, secondQuad,
                 acquired);
         }
@@ -62,7 +62,7 @@ namespace Peldelix.Host {
         public static List<(uint ModelAssignment, int Slot)> GetWornItems() {
             List<(uint ModelAssignment, int Slot)> pairs = new();
             if (TryGetAbiVersion() is null || !IsGuestUp) return pairs;
-            uint[] probe = new uint[LocomotionNameCapacity];
+            uint[] probe = new uint[128];
             uint count;
             try { count = PeldelixHostGetWornItems(probe, (uint)probe.Length); }
             catch (DllNotFoundException) { return pairs; }
@@ -239,7 +239,7 @@ namespace Peldelix.Host {
         /// The in-process hero's scene-stream table (up to four entries).
         /// </summary>
         public static List<SceneStream> GetSceneStreams() {
-            uint[] words = new uint[FxMeshFloats];
+            uint[] words = new uint[24];
             PeldelixHostGetSceneStreams(words);
             List<SceneStream> streams = new(4);
             // There are four six-word entries; entry 2 is words 12..17. An entry whose first word
@@ -255,7 +255,7 @@ namespace Peldelix.Host {
 
         /// <summary>The current loading screen's art, or null while unchosen.</summary>
         public static LoadingArt? GetLoadingScreenArt() {
-            byte[] texture = new byte[LocomotionNameCapacity];
+            byte[] texture = new byte[128];
             try {
                 uint count = PeldelixHostGetLoadingScreenArt(out uint width, out uint height, texture, (uint)texture.Length);
                 // Null only when both height and count are 0; a width alone does not count as
@@ -308,7 +308,7 @@ namespace Peldelix.Host {
 
         /// <summary>Raw front end block read, or null when the guest publishes none.</summary>
         public static uint[]? GetFrontEndRaw() {
-            uint[] words = new uint[StatedFxWords];
+            uint[] words = new uint[10];
             return PeldelixHostGetFrontEnd(words) == 0 ? null : words;
         }
 
@@ -318,7 +318,7 @@ namespace Peldelix.Host {
             out int sceneSlide, out int slideCount) {
             // Out values are filled from the scratch buffer even when the call fails, so they mean
             // nothing unless the method returns true.
-            uint[] words = _frontEndScratch ?? (_frontEndScratch = new uint[StatedFxWords]);
+            uint[] words = _frontEndScratch ?? (_frontEndScratch = new uint[10]);
             int ok = PeldelixHostGetFrontEnd(words);
             // Words 0 and 1 are not read here.
             screen = (FrontEndScreen)words[2];
@@ -347,10 +347,10 @@ namespace Peldelix.Host {
             // Sizes come from the count plus slack: five words and 96 name bytes per entry, plus
             // 32 words and 512 bytes. For example, count 10 gives 82 words and 1472 bytes.
             int words = (int)count * 5 + 32, names = (int)count * 96 + 512;
-            // The cached buffers only grow, to at least LocomotionNameCapacity words and 2048
+            // The cached buffers only grow, to at least 128 words and 2048
             // bytes, so steady frames allocate nothing here.
             if (_presentationWords is null || _presentationWords.Length < words)
-                _presentationWords = new uint[Math.Max(words, LocomotionNameCapacity)];
+                _presentationWords = new uint[Math.Max(words, 128)];
             if (_presentationNames is null || _presentationNames.Length < names)
                 _presentationNames = new byte[Math.Max(names, 2048)];
             uint[] buffer = _presentationWords;
@@ -669,7 +669,7 @@ namespace Peldelix.Host {
         public static void FillHudTexts(Dictionary<uint, string> dictionary) {
             dictionary.Clear();
             if (TryGetAbiVersion() is null || !IsGuestUp) return;
-            uint[] hashes = _hudTextHashes ??= new uint[AttachmentNameBytes];
+            uint[] hashes = _hudTextHashes ??= new uint[64];
             byte[] buffer = _hudTextBytes ??= new byte[16 * 256 * 2];
             // Both buffers are zeroed on every call so that bytes left over from an earlier,
             // longer frame are never parsed as this frame's text.

@@ -25,7 +25,7 @@ public static partial class HostBridge
         // A null ABI version means the core is not loaded, so the default return is used before
         // any native call.
         if (TryGetAbiVersion() == null) return Array.Empty<uint>();
-        _meshParts ??= new uint[AttachmentNameBytes];
+        _meshParts ??= new uint[64];
         // The guest writes interleaved pairs into the shared scratch buffer. The count it returns
         // is the number of words filled.
         uint count = PeldelixHostGetEntityMeshParts(entity, _meshParts, 64u, out uint total);
@@ -43,7 +43,7 @@ public static partial class HostBridge
     {
         builtParts = 0;
         if (TryGetAbiVersion() == null) return Array.Empty<uint>();
-        _morphParts ??= new uint[AttachmentNameBytes];
+        _morphParts ??= new uint[64];
         uint count = PeldelixHostGetEntityMorphParts(entity, _morphParts, 64u, out uint built);
         builtParts = (int)built;
         if (count == 0) return Array.Empty<uint>();

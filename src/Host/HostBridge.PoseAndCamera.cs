@@ -46,7 +46,7 @@ public static partial class HostBridge
         /// <summary>
         /// True when any bit of the mask is set, not only when all are set.
         /// </summary>
-        public bool HasWorkers => (Flags & MaxUnknownVtables) != 0;
+        public bool HasWorkers => (Flags & 32u) != 0;
 
         public bool IsHome => (Flags & 0x8) != 0;
 
@@ -55,7 +55,7 @@ public static partial class HostBridge
         /// <summary>
         /// As with workers, any single bit of the mask is enough.
         /// </summary>
-        public bool HasTenants => (Flags & ThemeStackMax) != 0;
+        public bool HasTenants => (Flags & 16u) != 0;
 
         public bool IsShared => (Flags & 0x40) != 0;
     }
@@ -80,7 +80,7 @@ public static partial class HostBridge
         /// Scale starts at word 8, so word 7 after the translation is never read. Bone 2's scale
         /// starts at word 32.
         /// </summary>
-        public Vector3 Scale(int index) => new(Transforms[index * WordsPerBone + 8], Transforms[index * WordsPerBone + 9], Transforms[index * WordsPerBone + StatedFxWords]);
+        public Vector3 Scale(int index) => new(Transforms[index * WordsPerBone + 8], Transforms[index * WordsPerBone + 9], Transforms[index * WordsPerBone + 10]);
 
         /// <summary>
         /// Whether these are model-space bone poses (pose space 2) rather than

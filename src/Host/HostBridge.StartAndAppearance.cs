@@ -61,7 +61,7 @@ public static partial class HostBridge
         if (TryGetAbiVersion() is null || !IsGuestUp)
             return null;
 
-        byte[] buffer = new byte[MaxEntities];
+        byte[] buffer = new byte[32768];
         // Null when the guest writes nothing.
         return PeldelixHostGetSaveRoot(buffer, (uint)buffer.Length) == 0 ? null : Decode(buffer);
     }
@@ -311,7 +311,7 @@ public static partial class HostBridge
         if (entity == 0 || TryGetAbiVersion() is null || !IsGuestUp)
             return items;
 
-        uint[] words = new uint[LocomotionNameCapacity];
+        uint[] words = new uint[128];
         uint count;
         try
         {
@@ -820,7 +820,7 @@ public static partial class HostBridge
         while (at + 2 <= written)
         {
             int layerCount = (int)words[at + 1] & 0xFFFF;
-            uint kind = words[at + 1] >> ClassicLocalLightStride;
+            uint kind = words[at + 1] >> 16;
             at += 2;
             if (layerCount <= 0 || at + layerCount * 7 > written)
                 break;
@@ -846,7 +846,7 @@ public static partial class HostBridge
         {
             uint original = words[at];
             int layerCount = (int)words[at + 1] & 0xFFFF;
-            uint kind = words[at + 1] >> ClassicLocalLightStride;
+            uint kind = words[at + 1] >> 16;
             at += 2;
 
             var layers = new GuestTextureLayer[layerCount];

@@ -584,13 +584,13 @@ namespace Peldelix.Host
         {
             if (TryGetAbiVersion() is null || !IsGuestUp)
                 return default;
-            var overview = new byte[AttachmentNameBytes];
-            var overviewLink = new byte[AttachmentNameBytes];
-            var background = new byte[AttachmentNameBytes];
+            var overview = new byte[64];
+            var overviewLink = new byte[64];
+            var background = new byte[64];
             var values = new byte[256];
             var strings = new byte[512];
-            var playerDot = new byte[AttachmentNameBytes];
-            var doorClips = new byte[AttachmentNameBytes];
+            var playerDot = new byte[64];
+            var doorClips = new byte[64];
             uint overviewId, icon, doorTotal;
             int playerImage;
             try
@@ -702,9 +702,9 @@ namespace Peldelix.Host
             _modEventChars ??= new char[Encoding.UTF8.GetMaxCharCount(_modEventBuffer.Length)];
             try
             {
-                // Drains at most AttachmentNameBytes rounds of up to 64 KiB each, stopping early
+                // Drains at most 64 rounds of up to 64 KiB each, stopping early
                 // as soon as the bridge returns 0 bytes.
-                for (int round = 0; round < AttachmentNameBytes; round++)
+                for (int round = 0; round < 64; round++)
                 {
                     uint read = PeldelixHostDrainModEvents(_modEventBuffer, (uint)_modEventBuffer.Length);
                     if (read == 0)
@@ -779,7 +779,7 @@ namespace Peldelix.Host
             var errors = new List<string>();
             if (TryGetAbiVersion() is null || !IsGuestUp)
                 return errors;
-            _modErrorBuffer ??= new byte[MaxEntities];
+            _modErrorBuffer ??= new byte[32768];
             try
             {
                 // At most 8 drains per call, and empty lines are dropped.
@@ -872,7 +872,7 @@ namespace Peldelix.Host
             if (TryGetAbiVersion() is null || !IsGuestUp)
                 return 0;
             uint[] words = _heroVitalWords ??= new uint[17];
-            float[] values = _heroVitalValues ??= new float[ClassicLightStride];
+            float[] values = _heroVitalValues ??= new float[20];
             try
             {
                 // The native return value is the hero entity address. The vitals it fills in go

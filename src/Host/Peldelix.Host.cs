@@ -91,8 +91,8 @@ public static partial class HostBridge
         public Color HighlightColour
             => Color.Color8(
                 (byte)(Highlight >>  8),
-                (byte)(Highlight >> ClassicLocalLightStride),
-                (byte)(Highlight >> FxMeshFloats),
+                (byte)(Highlight >> 16),
+                (byte)(Highlight >> 24),
                 (byte) Highlight);
     }
 
