@@ -29,7 +29,7 @@ public static partial class HostBridge
         catch (EntryPointNotFoundException) { return morphs; }
         for (int i = 0; i < count; i++)
         {
-            int o = i * 7;
+            int o = i * BoneMorphWords;
             morphs.Add(new GuestBoneMorph(
                 (int)words[o],
                 new Vector3(System.BitConverter.Int32BitsToSingle((int)words[o + 1]),
@@ -68,12 +68,12 @@ public static partial class HostBridge
         into.Clear();
         if (!TryGetAbiVersion().HasValue || !IsGuestUp)
             return 0;
-        _attachmentWords ??= new uint[2048];
-        _attachmentNames ??= new byte[32768];
-        uint count = PeldelixHostGetAttachments(_attachmentWords, 512, _attachmentNames);
+        _attachmentWords ??= new uint[MaxAttachments * AttachmentWords];
+        _attachmentNames ??= new byte[MaxAttachments * AttachmentNameBytes];
+        uint count = PeldelixHostGetAttachments(_attachmentWords, MaxAttachments, _attachmentNames);
         for (uint i = 0; i < count; i++)
         {
-            int o = (int)i * 4;
+            int o = (int)i * AttachmentWords;
             int no = (int)i * AttachmentNameBytes;
             int nameLength = 0;
             // A name ends at its first zero byte or at the slot width, whichever comes first.
@@ -128,7 +128,7 @@ public static partial class HostBridge
         uint count = PeldelixHostGetEntityAnimState(entity, _animWords, (uint)_animWords.Length, out flags);
         for (int i = 0; i < count; i++)
         {
-            int o = i * 12;
+            int o = i * AnimLeafWords;
             uint f = _animWords[o + 4];
             into.Add(new GuestAnimLeaf(
                 _animWords[o],
@@ -555,7 +555,7 @@ public static partial class HostBridge
     {
         if (!TryGetAbiVersion().HasValue) return System.Array.Empty<byte>();
         _componentPairs ??= new uint[256];
-        uint n = PeldelixHostGetEntityComponents(entity, _componentPairs, 128);
+        uint n = PeldelixHostGetEntityComponents(entity, _componentPairs, MaxComponents);
         if (n == 0) return System.Array.Empty<byte>();
         // Components come back as pairs. Only the first word of each is kept, truncated to a byte.
         // 256 words hold the 128 pairs requested.
@@ -567,11 +567,11 @@ public static partial class HostBridge
     public static GuestLocomotion GetEntityLocomotion(uint entity)
     {
         if (!TryGetAbiVersion().HasValue || !IsGuestUp) return default;
-        _locomotionWords ??= new uint[7];
+        _locomotionWords ??= new uint[LocomotionWords];
         _locomotionName ??= new byte[LocomotionNameCapacity];
         // Fewer than all 7 words means the record is incomplete, so default is returned.
-        if (PeldelixHostGetEntityLocomotion(entity, _locomotionWords, 7, _locomotionName,
-            128) < 7) return default;
+        if (PeldelixHostGetEntityLocomotion(entity, _locomotionWords, LocomotionWords, _locomotionName,
+            LocomotionNameCapacity) < LocomotionWords) return default;
         var words = _locomotionWords;
         // When no zero byte is found, end is -1, and a zero-length name also gives an empty
         // string.
@@ -662,10 +662,10 @@ public static partial class HostBridge
     public static ulong[] GetDeadEntities()
     {
         if (!TryGetAbiVersion().HasValue) return System.Array.Empty<ulong>();
-        _deadUids ??= new ulong[4096];
+        _deadUids ??= new ulong[MaxDeadEntities];
         // This reads up to 4096 UIDs, and only the filled prefix is copied out of the shared
         // buffer.
-        uint n = PeldelixHostGetDeadEntities(_deadUids, 4096);
+        uint n = PeldelixHostGetDeadEntities(_deadUids, MaxDeadEntities);
         if (n == 0) return System.Array.Empty<ulong>();
         var result = new ulong[n];
         System.Array.Copy(_deadUids, result, n);

@@ -43,8 +43,8 @@ public static partial class HostBridge
     {
         builtParts = 0;
         if (TryGetAbiVersion() == null) return Array.Empty<uint>();
-        _morphParts ??= new uint[64];
-        uint count = PeldelixHostGetEntityMorphParts(entity, _morphParts, 64u, out uint built);
+        _morphParts ??= new uint[MaxMorphParts];
+        uint count = PeldelixHostGetEntityMorphParts(entity, _morphParts, MaxMorphParts, out uint built);
         builtParts = (int)built;
         if (count == 0) return Array.Empty<uint>();
         var partsOut = new uint[count];
@@ -766,17 +766,17 @@ public static partial class HostBridge
     {
         effects.Clear();
         if (TryGetAbiVersion() == null) return effects;
-        _activeFx ??= new uint[4096 * 27];
-        uint saturatedReports = PeldelixHostGetActiveFx(_activeFx, 4096u);
+        _activeFx ??= new uint[MaxActiveFx * ActiveFxStride];
+        uint saturatedReports = PeldelixHostGetActiveFx(_activeFx, MaxActiveFx);
         // A count equal to the 4096-entry capacity cannot be told apart from a longer list that
         // was cut off, so it is flagged as saturated.
-        ActiveFxSaturated = saturatedReports >= 4096u;
+        ActiveFxSaturated = saturatedReports >= MaxActiveFx;
         if (saturatedReports == 0) return effects;
         for (uint i = 0; i < saturatedReports; i++)
         {
             // Each effect takes 27 words. Floats travel as raw IEEE bits and are reinterpreted
             // with Bits, not converted numerically.
-            int at = (int)i * 27;
+            int at = (int)i * ActiveFxStride;
             uint flags = _activeFx[at + 2];
             var origin = new Vector3(Bits(_activeFx[at + 4]),
                 Bits(_activeFx[at + 5]), Bits(_activeFx[at + 6]));

@@ -118,7 +118,7 @@ public static partial class HostBridge
 		// 256 words hold 128 (id, address) pairs, which matches the capacity passed to the native
 		// call.
 		_componentPairs ??= new uint[256];
-		var count = PeldelixHostGetEntityComponents(entity, _componentPairs, 128);
+		var count = PeldelixHostGetEntityComponents(entity, _componentPairs, MaxComponents);
 		for (var i = 0; i < count; i++)
 		{
 			// The first pair whose id matches wins.
@@ -750,17 +750,17 @@ public static partial class HostBridge
 		var threads = new List<GuestThreadInfo>();
 		if (TryGetAbiVersion() == null || !IsGuestUp)
 			return threads;
-		var ids = new uint[128];
-		var flags = new uint[128];
-		var priorities = new int[128];
-		var first = new uint[128];
-		var second = new uint[128];
-		var third = new uint[128];
+		var ids = new uint[IntrospectCapacity];
+		var flags = new uint[IntrospectCapacity];
+		var priorities = new int[IntrospectCapacity];
+		var first = new uint[IntrospectCapacity];
+		var second = new uint[IntrospectCapacity];
+		var third = new uint[IntrospectCapacity];
 		// Name buffers here and below allow 96 bytes per slot, for example 12288 / 128 and 49152 /
 		// 512.
 		var names = new byte[12288];
 		var count = PeldelixHostGetGuestThreads(ids, flags, priorities, first, second, third, names,
-			IntrospectStride, 128);
+			IntrospectStride, IntrospectCapacity);
 		for (var i = 0; i < count; i++)
 		{
 			threads.Add(new GuestThreadInfo(
