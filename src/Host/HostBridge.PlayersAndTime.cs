@@ -767,12 +767,12 @@ public static partial class HostBridge
         effects.Clear();
         if (TryGetAbiVersion() == null) return effects;
         _activeFx ??= new uint[MaxActiveFx * ActiveFxStride];
-        uint saturatedReports = PeldelixHostGetActiveFx(_activeFx, MaxActiveFx);
+        uint reported = PeldelixHostGetActiveFx(_activeFx, MaxActiveFx);
         // A count equal to the 4096-entry capacity cannot be told apart from a longer list that
         // was cut off, so it is flagged as saturated.
-        ActiveFxSaturated = saturatedReports >= MaxActiveFx;
-        if (saturatedReports == 0) return effects;
-        for (uint i = 0; i < saturatedReports; i++)
+        ActiveFxSaturated = reported >= MaxActiveFx;
+        if (reported == 0) return effects;
+        for (uint i = 0; i < reported; i++)
         {
             // Each effect takes 27 words. Floats travel as raw IEEE bits and are reinterpreted
             // with Bits, not converted numerically.
