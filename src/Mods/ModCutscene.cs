@@ -30,7 +30,7 @@ public sealed class ModCutscene
 
     /// <summary>True when any of the wanted kinds is in effect for the
     /// player.</summary>
-    public bool In(int player, int wanted = 7) => (Kinds(player) & wanted) != 0;
+    public bool In(int player, int wanted = ModApi.CutsceneAll) => (Kinds(player) & wanted) != 0;
 
     readonly int[] _kinds = new int[3];
 }

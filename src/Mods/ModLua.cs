@@ -403,7 +403,7 @@ public static class ModLua
    {
       var text = new StringBuilder();
       text.Append("Peldelix = Peldelix or {}\n");
-      text.Append("Peldelix.api_version = ").Append(2).Append('\n');
+      text.Append("Peldelix.api_version = ").Append(ModApi.Version).Append('\n');
       text.Append("Peldelix._handlers = Peldelix._handlers or {}\n");
       text.Append("Peldelix._masks = Peldelix._masks or {}\n");
       // Handlers and masks survive a re-run, but _dirty restarts false until a subscription is

@@ -410,7 +410,7 @@ public partial class PeldelixHost : Node
 
     #region ABI record queries
 
-    public int api_version() => 2;
+    public int api_version() => ModApi.Version;
 
     // The named world value, or NaN while none is stated
     public float get_value(string key)

@@ -495,7 +495,7 @@ namespace Peldelix.Mods
 		/// </summary>
 		private static void SnapshotsOnStartGame(int kind, IReadOnlyList<KeyValuePair<string, object>> fields)
 		{
-			if (kind != 99)
+			if (kind != ModSaveGate.StartGameKind)
 			{
 				return;
 			}

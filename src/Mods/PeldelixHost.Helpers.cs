@@ -60,7 +60,7 @@ public partial class PeldelixHost : Node
 
 	// The event kinds that concern the hero's presence and the scene around it.
 	static readonly ModEventMask HeroKinds = default(ModEventMask)
-		.With(0).With(1).With(2)
+		.With(TickKind).With(ModEventKind.HeroAssigned).With(ModEventKind.HeroCleared)
 		.With(CutsceneKind).With(PausedKind)
 		.With(LevelUnloadingKind).With(LevelLoadedKind)
 		.With(CameraChangedKind);

@@ -143,9 +143,9 @@ public partial class PeldelixHost : Node
 
     public bool in_cutscene(int player, int kinds) => _cutscene.In(player, kinds);
 
-    public bool in_cutscene(int player) => in_cutscene(player, 7);
+    public bool in_cutscene(int player) => in_cutscene(player, ModApi.CutsceneAll);
 
-    public bool in_cutscene() => in_cutscene(0, 7);
+    public bool in_cutscene() => in_cutscene(0, ModApi.CutsceneAll);
 
     /// <summary>
     /// Wires/`in_play`: true only while ready to play — a heartbeat is fresh,

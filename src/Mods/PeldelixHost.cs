@@ -193,7 +193,7 @@ public partial class PeldelixHost : Node
         lock (VerdictLock)
             foreach (var (kind, list) in Verdicts)
                 if (list.Count > 0) mask = mask.With(kind);
-        mask = mask.With(99); // start_game: always asked for, the save snapshots need it
+        mask = mask.With(ModSaveGate.StartGameKind); // start_game: always asked for, the save snapshots need it
         if (!mask.IsZero && !_verdictInstalled)
         {
             HostBridge.SetModVerdictHandler(VerdictCallback);
