@@ -181,7 +181,7 @@ public static partial class HostBridge
     /// </summary>
     public static ProbeResult Shutdown()
     {
-        var buffer = new byte[512];
+        var buffer = new byte[MessageCapacity];
         try
         {
             return new ProbeResult(

@@ -164,7 +164,7 @@ public static partial class HostBridge
 
     public static ProbeResult ProbeGuestMemory()
     {
-        byte[] buffer = new byte[512];
+        byte[] buffer = new byte[MessageCapacity];
         try
         {
             return new ProbeResult(PeldelixHostProbeGuestMemory(buffer, (nuint)buffer.Length) == 1, Decode(buffer));
@@ -182,7 +182,7 @@ public static partial class HostBridge
 
     public static ProbeResult Start(string gameDirectory, params string[] arguments)
     {
-        byte[] buffer = new byte[512];
+        byte[] buffer = new byte[MessageCapacity];
         // Arguments travel as one newline-separated string, so an argument must not contain a
         // newline.
         string joined = arguments is { Length: > 0 } ? string.Join('\n', arguments) : string.Empty;
@@ -245,7 +245,7 @@ public static partial class HostBridge
     {
         get
         {
-            byte[] buffer = new byte[512];
+            byte[] buffer = new byte[MessageCapacity];
             PeldelixHostStatus(buffer, (nuint)buffer.Length);
             return Decode(buffer);
         }
@@ -253,13 +253,13 @@ public static partial class HostBridge
 
     public static ProbeResult Join()
     {
-        byte[] buffer = new byte[512];
+        byte[] buffer = new byte[MessageCapacity];
         return new ProbeResult(PeldelixHostJoin(buffer, (nuint)buffer.Length) == 1, Decode(buffer));
     }
 
     public static ProbeResult Initialize(string gameDirectory, params string[] arguments)
     {
-        byte[] buffer = new byte[512];
+        byte[] buffer = new byte[MessageCapacity];
         // A null arguments array is treated as empty. The root paths are always appended after the
         // caller's arguments.
         var all = new List<string>(arguments ?? Array.Empty<string>())
@@ -299,7 +299,7 @@ public static partial class HostBridge
     {
         get
         {
-            byte[] buffer = new byte[512];
+            byte[] buffer = new byte[MessageCapacity];
             PeldelixHostHostedStatus(buffer, (nuint)buffer.Length);
             return Decode(buffer);
         }
