@@ -109,10 +109,10 @@ public sealed class Engine_MorphMirrorSettings {
             _moved?.Invoke(Math.Sign(direction));
             return true;
         }
-        int value2 = Math.Clamp(_values[row] + direction, 0, _page.Choices(row) - 1);
-        if (value2 == _values[row]) return false;
-        _values[row] = value2;
-        _page.Changed(row, value2);
+        int choice = Math.Clamp(_values[row] + direction, 0, _page.Choices(row) - 1);
+        if (choice == _values[row]) return false;
+        _values[row] = choice;
+        _page.Changed(row, choice);
         Selected = Math.Min(row, Count - 1);
         _moved?.Invoke(Math.Sign(direction));
         return true;
