@@ -10,19 +10,19 @@ public static partial class Fable2Bridge
 
     public readonly partial record struct PlayerTwoHud
     {
-        private readonly string? ffs = Title;
-        private readonly string[]? fft = Icons;
+        private readonly string? _title = Title;
+        private readonly string[]? _icons = Icons;
 
         public string? Title
         {
-            get { return ffs; }
-            init { ffs = value; }
+            get { return _title; }
+            init { _title = value; }
         }
 
         public string[]? Icons
         {
-            get { return fft; }
-            init { fft = value; }
+            get { return _icons; }
+            init { _icons = value; }
         }
 
         /// <summary>
