@@ -608,8 +608,8 @@ public partial class GameDebugServer : Node
                         return Ok(new Dictionary<string, object?>
                         {
                             ["ready"] = snap != null,
-                            ["vs"] = snap?.Take(FirstUnprivilegedPort).Select(v => (double)v).ToArray(),
-                            ["ps"] = snap?.Skip(FirstUnprivilegedPort).Select(v => (double)v).ToArray(),
+                            ["vs"] = snap?.Take(1024).Select(v => (double)v).ToArray(),
+                            ["ps"] = snap?.Skip(1024).Select(v => (double)v).ToArray(),
                         });
                     }
                     if (action == "clear")
@@ -682,7 +682,7 @@ public partial class GameDebugServer : Node
                 {
                     int wantLights = root.TryGetProperty("count", out JsonElement lc) && lc.ValueKind == JsonValueKind.Number
                         ? Math.Clamp(lc.GetInt32(), 1, 64)
-                        : CharacterBones;
+                        : 12;
                     var sceneLights = new List<Light3D>();
                     Engine_LevelLights.SnapshotLights(sceneLights);
                     // Distances are measured from the camera.
@@ -1380,7 +1380,7 @@ public partial class GameDebugServer : Node
                 }
                 // The classic lighting inputs: lights, sun, constants banks and their counters.
                 var classicLightsReport = new List<Dictionary<string, object?>>();
-                foreach (var light in Engine_ClassicLights.Lights.Take(CharacterBones))
+                foreach (var light in Engine_ClassicLights.Lights.Take(12))
                 {
                     classicLightsReport.Add(new Dictionary<string, object?>
                     {
@@ -1438,7 +1438,7 @@ public partial class GameDebugServer : Node
                     ["ambient"] = new float[] { Engine_ClassicFeed.GlobalAmbient.X, Engine_ClassicFeed.GlobalAmbient.Y, Engine_ClassicFeed.GlobalAmbient.Z },
                     // The constants banks' named rows: name, first row, row count.
                     ["ps"] = ReadClassicFrames(true,
-                        ("ShadowRangeConstants", CharacterBones, 1), ("ShadowMapResolution", 13, 2),
+                        ("ShadowRangeConstants", 12, 1), ("ShadowMapResolution", 13, 2),
                         ("FadeBeginDistanceAndRange", 15, 1), ("SimulationTime", 17, 1),
                         ("PerspectiveConstants", 18, 1), ("EyePosition", 19, 1),
                         ("GlobalAmbientAndBrightness", 20, 1), ("LightmapFactorAndGamma", 21, 1),
@@ -1460,7 +1460,7 @@ public partial class GameDebugServer : Node
                 return Ok(constantsReport);
             case "looks":
                 // The entities' looks nearest the camera.
-                int wantLooks = root.TryGetProperty("count", out JsonElement lc2) && lc2.ValueKind == JsonValueKind.Number ? Math.Clamp(lc2.GetInt32(), 1, 64) : CharacterBones;
+                int wantLooks = root.TryGetProperty("count", out JsonElement lc2) && lc2.ValueKind == JsonValueKind.Number ? Math.Clamp(lc2.GetInt32(), 1, 64) : 12;
                 var eyeForLooks = GetViewport()?.GetCamera3D()?.GlobalPosition ?? Vector3.Zero;
                 return Ok(new Dictionary<string, object?>
                 {
@@ -1596,7 +1596,7 @@ public partial class GameDebugServer : Node
                 var lightPairViewport = GameEntities.Current?.GetViewport() ?? GetViewport();
                 Camera3D? lightPairCamera = lightPairViewport?.GetCamera3D();
                 return Ok(lightPairCamera != null
-                    ? AndroidLightPairCensus.Describe(GetTree().Root, lightPairCamera, CharacterBones)
+                    ? AndroidLightPairCensus.Describe(GetTree().Root, lightPairCamera, 12)
                     : new Dictionary<string, object?>());
             case "instanceuniforms":
                 return Ok(Peldelix.Core.Engine_InstanceUniformCensus.Describe(GetTree().Root));
