@@ -37,7 +37,7 @@ public partial class GameEntities
     private const float MaxPlacementCoordinate = 100000f;
 
     // The spread of still entities over the walks: the address hash is shifted down by this.
-    private const int MissLeverUnsettled = 16;
+    private const int DueHashShift = 16;
 
     // How long a rig that left every view keeps posing.
     private const ulong RigHoldMs = 500;

@@ -745,7 +745,7 @@ public partial class GameEntities : Node3D
     {
         // A watched entity is due every frame.
         return (_watched.Count != 0 && _watched.Contains(address))
-            || (uint)(_ticks + (int)(address * 2654435761u >> MissLeverUnsettled)) % (uint)period == 0u;
+            || (uint)(_ticks + (int)(address * 2654435761u >> DueHashShift)) % (uint)period == 0u;
     }
 
     /// <summary>
