@@ -724,12 +724,12 @@ public partial class GameEntities : Node3D
             }
         }
 
-        string builtKey2 = key.ToString();
+        string composedKey = key.ToString();
         // The key is recorded before queuing, so a repeat call finds the in-flight job instead of
         // building the key again.
-        _composedKeyBySignature[signature] = builtKey2;
+        _composedKeyBySignature[signature] = composedKey;
         // Different signatures can share a key, so the mesh may already exist.
-        if (_composed.TryGetValue(builtKey2, out var built))
+        if (_composed.TryGetValue(composedKey, out var built))
         {
             _composedBySignature[signature] = built;
             return built;
@@ -738,7 +738,7 @@ public partial class GameEntities : Node3D
         // If QueueCompositeBuild refuses, for example at InFlightLimit, no job is marked and a
         // later call queues again.
         _awaitingBuild++;
-        QueueCompositeBuild(builtKey2, paths, guestHashes, layers, targets, tan);
+        QueueCompositeBuild(composedKey, paths, guestHashes, layers, targets, tan);
         return null;
     }
 

@@ -555,9 +555,9 @@ public partial class GameEntities : Node3D
             var surfaceArrays = Engine_MdlSurfaceArrays.Of(prepared, surface, nameof(AttachDisplacementParts));
             // Vertex colors are dropped from the copy outside classic materials.
             if (!classic) surfaceArrays[(int)Mesh.ArrayType.Color] = default;
-            int part2 = Engine_MdlSurfaceArrays.Add(parts, Mesh.PrimitiveType.Triangles,
+            int partSurface = Engine_MdlSurfaceArrays.Add(parts, Mesh.PrimitiveType.Triangles,
                 surfaceArrays, null);
-            parts.SurfaceSetMaterial(part2, classic
+            parts.SurfaceSetMaterial(partSurface, classic
                 ? Engine_ClassicDisplacement.MeshMaterial(prepared.SurfaceGetMaterial(surface))
                 : Engine_DisplacementMeshes.PartMaterial(prepared.SurfaceGetMaterial(surface)));
         }
