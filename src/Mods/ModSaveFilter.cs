@@ -61,7 +61,7 @@ public static class ModSaveFilter
                     if (child.Name != "InventoryItem") { kept.Add(child); continue; }
                     uint id = child.Child("RecordID")?.Text is uint raw ? raw : 0u;
                     // A missing, zero or negative count still takes one position.
-                    int count = Math.Max(1, child.Child("Count")?.Text is int count1 ? count1 : 1);
+                    int count = Math.Max(1, child.Child("Count")?.Text is int stated ? stated : 1);
                     if (id != 0 && records.Contains(id))
                     {
                         cut.Add((position, count, child, id));
@@ -138,11 +138,11 @@ public static class ModSaveFilter
         {
             int position = 0;
             foreach (var child in inventory.Children)
-                if (child.Name == "InventoryItem") position += Math.Max(1, child.Child("Count")?.Text is int count1 ? count1 : 1);
+                if (child.Name == "InventoryItem") position += Math.Max(1, child.Child("Count")?.Text is int stated ? stated : 1);
             foreach (var item in held.Inventory)
             {
                 uint id = item.Child("RecordID")?.Text is uint raw ? raw : 0u;
-                int count = Math.Max(1, item.Child("Count")?.Text is int count1 ? count1 : 1);
+                int count = Math.Max(1, item.Child("Count")?.Text is int stated ? stated : 1);
                 // When an id appears in several held stacks, worn modifiers point at its first
                 // stack.
                 placed.TryAdd(id, position);
@@ -220,7 +220,7 @@ public static class ModSaveFilter
     static SaveNode Component(SaveNode components, uint hash)
     {
         foreach (var component in components.All("EC"))
-            if (component.TryGetAttribute("Hash", out var value) && value is uint hash1 && hash1 == hash) return component;
+            if (component.TryGetAttribute("Hash", out var value) && value is uint componentHash && componentHash == hash) return component;
         return null;
     }
 

@@ -574,22 +574,22 @@ namespace Peldelix.Mods
                 var i = 0;
                 foreach (var piece in pieces.EnumerateArray())
                 {
-                    var at2 = ModValidate.At(ModValidate.At(at, "pieces"), i++);
-                    if (!doc.Object(piece, at2, "must be an object; skipped")) continue;
-                    doc.Keys(piece, at2, PieceKeys);
-                    var kind = doc.Text(piece, "kind", at2, required: true) ?? string.Empty;
+                    var pieceAt = ModValidate.At(ModValidate.At(at, "pieces"), i++);
+                    if (!doc.Object(piece, pieceAt, "must be an object; skipped")) continue;
+                    doc.Keys(piece, pieceAt, PieceKeys);
+                    var kind = doc.Text(piece, "kind", pieceAt, required: true) ?? string.Empty;
                     // Piece kinds and blends compare case-sensitively: "Embers" is refused.
-                    if (kind.Length != 0 && Array.IndexOf(PieceKinds, kind) < 0) doc.Error(ModValidate.At(at2, "kind"), $"'{kind}' is not a piece kind: {string.Join(", ", PieceKinds)}; the piece is not built");
-                    doc.Text(piece, "texture", at2); doc.Text(piece, "mesh", at2);
-                    var blend = doc.Text(piece, "blend", at2) ?? string.Empty;
-                    if (blend.Length != 0 && Array.IndexOf(Blends, blend) < 0) doc.Error(ModValidate.At(at2, "blend"), $"'{blend}' is not a blend: add (lights the scene up) or mix (covers it); drawn as add");
+                    if (kind.Length != 0 && Array.IndexOf(PieceKinds, kind) < 0) doc.Error(ModValidate.At(pieceAt, "kind"), $"'{kind}' is not a piece kind: {string.Join(", ", PieceKinds)}; the piece is not built");
+                    doc.Text(piece, "texture", pieceAt); doc.Text(piece, "mesh", pieceAt);
+                    var blend = doc.Text(piece, "blend", pieceAt) ?? string.Empty;
+                    if (blend.Length != 0 && Array.IndexOf(Blends, blend) < 0) doc.Error(ModValidate.At(pieceAt, "blend"), $"'{blend}' is not a blend: add (lights the scene up) or mix (covers it); drawn as add");
                     // Piece colours take 3 or 4 numbers, while recipe and light tints take exactly
                     // 3.
-                    doc.Vector(piece, "color", at2, 3, 4, extraIgnored: true);
-                    doc.Vector(piece, "colorEnd", at2, 3, 4, extraIgnored: true);
+                    doc.Vector(piece, "color", pieceAt, 3, 4, extraIgnored: true);
+                    doc.Vector(piece, "colorEnd", pieceAt, 3, 4, extraIgnored: true);
                     foreach (var number in new[] { "height", "radius", "radiusTop", "rate", "speed", "size", "sizeEnd", "period", "width", "tilt", "intensity" })
-                        doc.Number(piece, number, at2, strict: true);
-                    doc.Number(piece, "count", at2, strict: true, min: 0, integer: true);
+                        doc.Number(piece, number, pieceAt, strict: true);
+                    doc.Number(piece, "count", pieceAt, strict: true, min: 0, integer: true);
                 }
             }
             return id;
