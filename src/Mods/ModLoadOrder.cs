@@ -20,7 +20,7 @@ namespace Peldelix.Mods;
 /// again keeps its place. The file is written whole.
 ///
 /// <c>enabled.txt</c>, the one-name-per-line file that came before it, is read when
-/// there is no TOML file and moved aside on the next write; this build no longer writes it.
+/// there is no TOML file and moved aside on the next write; it is never written.
 /// </summary>
 public sealed class ModLoadOrder
 {
