@@ -558,8 +558,8 @@ public partial class LightingSettingsDialog : Control
         {
             string d = GetCVarDefault(cvarName, options[0]);
             string cur = _model.GetValueOrDefault(cvarName, d).Trim().Trim('"');
-            int i2 = Array.FindIndex(options, o => o.Equals(cur, StringComparison.OrdinalIgnoreCase));
-            opt.Selected = i2 >= 0 ? i2 : 0;
+            int found = Array.FindIndex(options, o => o.Equals(cur, StringComparison.OrdinalIgnoreCase));
+            opt.Selected = found >= 0 ? found : 0;
         });
 
         hbox.AddChild(opt);

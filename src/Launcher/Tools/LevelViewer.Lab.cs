@@ -137,24 +137,24 @@ public partial class LevelViewer : Node3D
 			// The camera looks down -Z, so a point in front has positive depth.
 			float vdepth = -rel.Z;
 			var mask = "";
-			var mrid2 = Engine_ClassicScreenShadow.Mask.TextureRdRid;
-			if (mrid2.IsValid)
+			var maskRid = Engine_ClassicScreenShadow.Mask.TextureRdRid;
+			if (maskRid.IsValid)
 			{
-				var ms2 = Engine_ClassicScreenShadow.Size;
-				if (ms2.X > 0)
+				var maskSize = Engine_ClassicScreenShadow.Size;
+				if (maskSize.X > 0)
 				{
 					// The mask is read back once and reused for every later point and call.
-					if (_maskBytes == null) _maskBytes = crd.TextureGetData(mrid2, 0);
+					if (_maskBytes == null) _maskBytes = crd.TextureGetData(maskRid, 0);
 					var fu = _camera.UnprojectPosition(wcu);
 					float vpw = GetViewport().GetVisibleRect().Size.X;
 					// Viewport pixels are scaled to mask pixels by the width ratio, then clamped
 					// to the edge. A 1920 px viewport and a 960 px mask give 0.5, so x 1000 maps
 					// to 500.
-					var sp = fu * (ms2.X / vpw);
-					int sx = Math.Clamp((int)sp.X, 0, ms2.X - 1);
-					int sy = Math.Clamp((int)sp.Y, 0, ms2.Y - 1);
-					if (_maskBytes.Length >= ms2.X * ms2.Y)
-						mask = $" mask {_maskBytes[sy * ms2.X + sx] / 255f:0.00} at ({sx}, {sy})";
+					var sp = fu * (maskSize.X / vpw);
+					int sx = Math.Clamp((int)sp.X, 0, maskSize.X - 1);
+					int sy = Math.Clamp((int)sp.Y, 0, maskSize.Y - 1);
+					if (_maskBytes.Length >= maskSize.X * maskSize.Y)
+						mask = $" mask {_maskBytes[sy * maskSize.X + sx] / 255f:0.00} at ({sx}, {sy})";
 				}
 			}
 			GD.Print($"[level-viewer] shadow probe at godot {wcu}: uv ({bu:0.000}, {bv:0.000}) godot cam uv ({puv.X:0.000}, {puv.Y:0.000}) " +
@@ -366,8 +366,8 @@ public partial class LevelViewer : Node3D
 		{
 			var dome = Peldelix.Level.Engine_ClassicSkyDome.Instance;
 			if (dome != null) dome.Visible = false;
-			var dome2 = Peldelix.Level.Engine_ClassicSkyDome.Second;
-			if (dome2 != null) dome2.Visible = false;
+			var secondDome = Peldelix.Level.Engine_ClassicSkyDome.Second;
+			if (secondDome != null) secondDome.Visible = false;
 		}
 		// The whole billboard set off together.
 		if (_labBillboardsOff)
@@ -488,9 +488,9 @@ public partial class LevelViewer : Node3D
 			string path = Path.ChangeExtension(shotPath, $".mirror{pass}.png");
 			img.SavePng(path);
 			// Max(1, ...) keeps a zero-sized target from dividing by zero.
-			double n2 = Math.Max(1, w * h);
+			double pixelCount = Math.Max(1, w * h);
 			GD.Print($"[level-viewer] lab: mirror {pass} {vp.GetParent()?.Name}/{vp.Name} at {cam.GlobalPosition} " +
-				$"far {cam.Far:0} mean linear ({r / n2:0.0000}, {g / n2:0.0000}, {b / n2:0.0000}) -> {path}");
+				$"far {cam.Far:0} mean linear ({r / pixelCount:0.0000}, {g / pixelCount:0.0000}, {b / pixelCount:0.0000}) -> {path}");
 			pass++;
 		}
 		var shown = new HashSet<ulong>();

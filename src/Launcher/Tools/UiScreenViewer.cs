@@ -270,12 +270,12 @@ public partial class UiScreenViewer : Engine_UiPresentationHost
                 if (_owner >= 0 && _owner < owners.Count)
                 {
                     var owner = owners[_owner];
-                    string key1 = "#" + owner.Ordinal;
+                    string ownerKey = "#" + owner.Ordinal;
                     // An owner with no stated slide counts as slide 1, so the first step with '.'
                     // goes to slide 2. The result is held between 1 and the owner's slide count.
-                    int current = _stand.Slides.TryGetValue(key1, out int c) ? c : 1;
+                    int current = _stand.Slides.TryGetValue(ownerKey, out int c) ? c : 1;
                     int next = Math.Clamp(current + (key == Key.Period ? 1 : -1), 1, owner.SlideNames.Count);
-                    _stand.Slides[key1] = next;
+                    _stand.Slides[ownerKey] = next;
                     return true;
                 }
                 // With no owner selected, the slide keys report unhandled.
