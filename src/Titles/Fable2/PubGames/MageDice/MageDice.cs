@@ -404,26 +404,26 @@ namespace Peldelix.Titles.Fable2.PubGames.MageDice
 						UpdateBetAmount();
 					}
 
-					double lnp = 0, bnp = 0; // horizontal and vertical, from both thumbsticks plus dpad
-					if (Pad.LeftThumbLeft || Pad.LeftThumbRight) lnp = Pad.ThumbLX;
-					if (Pad.RightThumbLeft || Pad.RightThumbRight) lnp += Pad.ThumbRX;
-					if (Pad.DPadRight) lnp++; else if (Pad.DPadLeft) lnp--;
+					double horizontal = 0, vertical = 0; // from both thumbsticks plus dpad
+					if (Pad.LeftThumbLeft || Pad.LeftThumbRight) horizontal = Pad.ThumbLX;
+					if (Pad.RightThumbLeft || Pad.RightThumbRight) horizontal += Pad.ThumbRX;
+					if (Pad.DPadRight) horizontal++; else if (Pad.DPadLeft) horizontal--;
 					// Both sticks and the dpad are summed and then clamped, so pressing several at
 					// once never exceeds one step.
-					lnp = Math.Clamp(lnp, -1, 1);
+					horizontal = Math.Clamp(horizontal, -1, 1);
 
-					if (Pad.LeftThumbUp || Pad.LeftThumbDown) bnp = Pad.ThumbLY;
-					if (Pad.RightThumbUp || Pad.RightThumbDown) bnp += Pad.ThumbRY;
-					if (Pad.DPadUp) bnp++; else if (Pad.DPadDown) bnp--;
-					bnp = Math.Clamp(bnp, -1, 1);
+					if (Pad.LeftThumbUp || Pad.LeftThumbDown) vertical = Pad.ThumbLY;
+					if (Pad.RightThumbUp || Pad.RightThumbDown) vertical += Pad.ThumbRY;
+					if (Pad.DPadUp) vertical++; else if (Pad.DPadDown) vertical--;
+					vertical = Math.Clamp(vertical, -1, 1);
 
 					int input = 0; // 0 = no input, 1 = up, -1 = down
-					if (Math.Abs(lnp) > 0 || Math.Abs(bnp) > 0)
+					if (Math.Abs(horizontal) > 0 || Math.Abs(vertical) > 0)
 					{
 						// Angle in degrees, 0-360. Right (0) and up (90) raise the bet, and left
 						// (180) and down (270) lower it. The split runs through up-left at 135,
 						// which raises, and down-right at 315, which lowers.
-						double angle = 180 * Math.Atan2(bnp, lnp) / Math.PI;
+						double angle = 180 * Math.Atan2(vertical, horizontal) / Math.PI;
 						if (angle < 0) angle += 360;
 						input = (angle <= 135 || angle > 315) ? 1 : -1;
 					}
@@ -857,16 +857,16 @@ namespace Peldelix.Titles.Fable2.PubGames.MageDice
 		{
 			// Applies a legend only when its wanted state changes, so fades are not restarted
 			// every tick.
-			static void cjt(bool wanted, ref bool showing, Action<bool> apply) { if (wanted != showing) { apply(wanted); showing = wanted; } }
+			static void ApplyIfChanged(bool wanted, ref bool showing, Action<bool> apply) { if (wanted != showing) { apply(wanted); showing = wanted; } }
 			bool wait = _activeState == new MageDiceState(StateWaitForPlayer);
 			bool free = _board.FreeSpins > 0;
 			bool postTourney = Tournament && (_totalSpins >= TournamentRounds);
-			cjt(wait && !free && !postTourney, ref _spinLegendShowing, ShowSpinText);
-			cjt(wait && free && !AutoPlay && !_board.AutoPlayFreeSpins() && !postTourney, ref _freeSpinLegendShowing, ShowFreeSpinText);
-			cjt(wait && postTourney, ref _endTourneyLegendShowing, ShowEndTourneyText);
-			cjt(wait && !Tutorial && !free && MinBet != MaxBet, ref _adjustBetLegendShowing, ShowAdjustBetText);
-			cjt(!Tournament && !Tutorial, ref _buyChipsLegendShowing, ShowBuyChipsText);
-			cjt(!Tutorial, ref _triggersLegendShowing, ShowTriggersText);
+			ApplyIfChanged(wait && !free && !postTourney, ref _spinLegendShowing, ShowSpinText);
+			ApplyIfChanged(wait && free && !AutoPlay && !_board.AutoPlayFreeSpins() && !postTourney, ref _freeSpinLegendShowing, ShowFreeSpinText);
+			ApplyIfChanged(wait && postTourney, ref _endTourneyLegendShowing, ShowEndTourneyText);
+			ApplyIfChanged(wait && !Tutorial && !free && MinBet != MaxBet, ref _adjustBetLegendShowing, ShowAdjustBetText);
+			ApplyIfChanged(!Tournament && !Tutorial, ref _buyChipsLegendShowing, ShowBuyChipsText);
+			ApplyIfChanged(!Tutorial, ref _triggersLegendShowing, ShowTriggersText);
 		}
 
 		private void ResetTickDelayForNewSpin()

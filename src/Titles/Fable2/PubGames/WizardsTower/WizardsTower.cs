@@ -481,14 +481,14 @@ public sealed class WizardsTower : PubGame, IWizardsTowerView
                 _xPos += _cardwidth * CardSpacing;
             }
         }
-        _t = _rowSize;
-        _m = _rowSize;
+        _totalRow = _rowSize;
+        _markerRow = _rowSize;
         // A row's total label comes with its last card and its cashout markers with its first, for
         // rows 2..NumberOfRows only. The names Total<row> and Markers<row> are what
         // UpdateBonusState, UpdateCashoutMarkers and DisposeGameView look up.
         if (_rowPos >= _rowSize && _rowSize > 1 && _rowSize <= VDeck.NumberOfRows)
         {
-            IPubClip? toclip = Clip("TotalBoxes")?.AttachMovie("RowText", "Total" + _t, _t + 20);
+            IPubClip? toclip = Clip("TotalBoxes")?.AttachMovie("RowText", "Total" + _totalRow, _totalRow + 20);
             if (toclip is not null)
             {
                 toclip.X = (float)(_xPos + (_cardwidth * CardSpacing) + (_cardwidth / 2.0));
@@ -498,7 +498,7 @@ public sealed class WizardsTower : PubGame, IWizardsTowerView
         }
         if (_rowPos == 1 && _rowSize > 1 && _rowSize <= VDeck.NumberOfRows)
         {
-            IPubClip? mcc = Clip("Markers")?.AttachMovie("CashoutMarkers", "Markers" + _m, _m);
+            IPubClip? mcc = Clip("Markers")?.AttachMovie("CashoutMarkers", "Markers" + _markerRow, _markerRow);
             if (mcc is not null)
             {
                 mcc.X = (float)(_xPos - (_cardwidth * CardSpacing * 0.8) + (_cardwidth / 3.0));
@@ -1387,8 +1387,8 @@ public sealed class WizardsTower : PubGame, IWizardsTowerView
             _scale = 1100.0 / (VDeck.NumberOfRows + 3);
             _cardwidth *= _scale / 100.0;
             _cardheight *= _scale / 100.0;
-            _t = 2;
-            _m = 2;
+            _totalRow = 2;
+            _markerRow = 2;
             for (int i = 0; i < VDeck.TotalCards; ++i)
             {
                 // Every tenth card and the last are queued as blocking; the rest are not.
@@ -2112,8 +2112,8 @@ public sealed class WizardsTower : PubGame, IWizardsTowerView
     private int _rowPos;
     private int _rowSize;
     private double _scale;
-    private int _t;
-    private int _m;
+    private int _totalRow;
+    private int _markerRow;
 
     /// <summary>Triggers random card idle animations.</summary>
     public void PlayRandomIdleAnimation()
