@@ -30,14 +30,14 @@ namespace Peldelix.Titles.Fable2
 				}
 				var mesh = ResourceLoader.Load<ArrayMesh>($"game://{p.Models[i]}", null, ResourceLoader.CacheMode.Reuse);
 				if (mesh is null) continue;
-				var mesh_node = new MeshInstance3D { Name = node, Mesh = mesh, Transform = p.Poses[i] };
-				mesh_node.SetMeta("model_path", (Variant)p.Models[i]);
-				AddChild(mesh_node);
-				mesh_node.Owner = this;
+				var meshNode = new MeshInstance3D { Name = node, Mesh = mesh, Transform = p.Poses[i] };
+				meshNode.SetMeta("model_path", (Variant)p.Models[i]);
+				AddChild(meshNode);
+				meshNode.Owner = this;
 				if (i == 0)
 				{
-					_mirror = mesh_node;
-					mesh_node.SetMeta(Engine_MorphMirrorPlacements.Marker, true);
+					_mirror = meshNode;
+					meshNode.SetMeta(Engine_MorphMirrorPlacements.Marker, true);
 				}
 			}
 			if (!Engine.IsEditorHint())

@@ -53,10 +53,10 @@ public sealed class Engine_NewGameInventory
             _names[template] = name;
 
             var patch = new GdbPatchEntry(template, source.View.RecordSchemaFlags(source.Record));
-            foreach (var (name_hash, type, value) in source.View.DeclaredFields(source.Record))
+            foreach (var (nameHash, type, value) in source.View.DeclaredFields(source.Record))
             {
-                patch.Properties.Add(new GdbPatchProperty(name_hash, type, value));
-                CopyName(source.View, name_hash);
+                patch.Properties.Add(new GdbPatchProperty(nameHash, type, value));
+                CopyName(source.View, nameHash);
                 // String and enum values are name hashes, so their names are copied too.
                 if (type is GdbFieldType.String or GdbFieldType.Enum)
                     CopyName(source.View, value);

@@ -197,14 +197,14 @@ public static class Engine_UiMinimapPage
 
         Info info = null;
         var gdb = Engine_GameGdb.Database;
-        if (gdb?.TryLookup(TableAlias, out var info_record) == true)
+        if (gdb?.TryLookup(TableAlias, out var infoRecord) == true)
         {
             // Example: level "Bower Lake" with no scenario looks for
             // "regionmap_bower_lake_defaultscenario", then for "bower_lake".
             var combined = Sanitise("regionmap_" + levelName + "_" + scenario);
             var bare = Sanitise(levelName);
-            if (!TryChild(gdb, info_record, combined, out var record)
-                && !TryChild(gdb, info_record, bare, out record))
+            if (!TryChild(gdb, infoRecord, combined, out var record)
+                && !TryChild(gdb, infoRecord, bare, out record))
             {
                 Say($"[minimap] no MinimapInfo child '{combined}' or '{bare}' for '{label}'");
             }
