@@ -74,8 +74,8 @@ public static class Engine_SwfScene
 
 		// The library children travel with the scene but never show. Ids that only reach the
 		// display list through a per-frame timeline are added on demand until no new ones appear.
-		var library_node = new Node2D { Name = LibraryName, Visible = false };
-		root.AddChild(library_node);
+		var libraryNode = new Node2D { Name = LibraryName, Visible = false };
+		root.AddChild(libraryNode);
 		var built = new HashSet<int>();
 		var taken = new HashSet<string>(StringComparer.Ordinal);
 		foreach (var (id, assetName) in library)
@@ -87,16 +87,16 @@ public static class Engine_SwfScene
 				continue;
 			}
 
-			var child_name = SafeName(assetName);
-			if (!taken.Add(child_name))
+			var childName = SafeName(assetName);
+			if (!taken.Add(childName))
 			{
 				// Only a clashing name gets the id appended, so a second "coin" with id 12 becomes
 				// "coin_12".
-				child_name = (child_name + "_" + id);
-				taken.Add(child_name);
+				childName = (childName + "_" + id);
+				taken.Add(childName);
 			}
 
-			library_node.AddChild(builder.Character(id, child_name));
+			libraryNode.AddChild(builder.Character(id, childName));
 		}
 
 		bool grew;
@@ -113,7 +113,7 @@ public static class Engine_SwfScene
 				}
 
 				grew = true;
-				library_node.AddChild(builder.Character(id, "c" + id));
+				libraryNode.AddChild(builder.Character(id, "c" + id));
 			}
 		} while (grew);
 
