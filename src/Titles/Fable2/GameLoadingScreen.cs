@@ -258,8 +258,8 @@ public partial class GameLoadingScreen : Node
     {
         // Cover fit. For a 2560x720 window the scale is max(2, 1) = 2, so the art is 2560x1440
         // with offset y -360, cropping the top and bottom.
-        float scale = Mathf.Max(viewport.X / 1280f, viewport.Y / 720f);
-        return (Scale: scale, Offset: new Vector2((viewport.X - 1280f * scale) * 0.5f, (viewport.Y - 720f * scale) * 0.5f));
+        float scale = Mathf.Max(viewport.X / CanvasWidth, viewport.Y / CanvasHeight);
+        return (Scale: scale, Offset: new Vector2((viewport.X - CanvasWidth * scale) * 0.5f, (viewport.Y - CanvasHeight * scale) * 0.5f));
     }
 
     /// <summary>
@@ -270,8 +270,8 @@ public partial class GameLoadingScreen : Node
     {
         // Height fit. For a 2560x720 window the scale is 1 and offset x is 640, so the furniture
         // stays whole in the middle with nothing cropped.
-        float scale = viewport.Y / 720f;
-        return (Scale: scale, Offset: new Vector2((viewport.X - 1280f * scale) * 0.5f, 0f));
+        float scale = viewport.Y / CanvasHeight;
+        return (Scale: scale, Offset: new Vector2((viewport.X - CanvasWidth * scale) * 0.5f, 0f));
     }
 
     private void ReportTipState()
@@ -541,7 +541,7 @@ public partial class GameLoadingScreen : Node
             }
             // The spinner is drawn even when tips are off.
             DrawSpinner(owner, scale, offset);
-            (UiFont Font, float Size)? tipFont = owner.Fonts?.For(18);
+            (UiFont Font, float Size)? tipFont = owner.Fonts?.For(TextPointSize);
             if (!tipFont.HasValue)
             {
                 return;
@@ -554,11 +554,11 @@ public partial class GameLoadingScreen : Node
                 string tip = ((text.Overlay.Length <= 0) ? ResolveTip(owner, text.TipKey) : text.Overlay);
                 if (tip.Length > 0)
                 {
-                    int lines = Engine_UiCanvasText.MeasureWrappedLines(font, tip, 690f * scale, localSize);
+                    int lines = Engine_UiCanvasText.MeasureWrappedLines(font, tip, TipBoxWidth * scale, localSize);
                     // The tip block is centred vertically on canvas y 582 by raising its top by
                     // half of lines × line height.
-                    float lineTop = 582f * scale - font.Font.LineHeight * localSize * (float)lines * 0.5f;
-                    Engine_UiCanvasText.DrawWrapped(this, font, tip, offset + new Vector2(358f * scale, lineTop), 690f * scale, localSize, Godot.Colors.Black);
+                    float lineTop = TipY * scale - font.Font.LineHeight * localSize * (float)lines * 0.5f;
+                    Engine_UiCanvasText.DrawWrapped(this, font, tip, offset + new Vector2(TipX * scale, lineTop), TipBoxWidth * scale, localSize, Godot.Colors.Black);
                 }
             }
             if (text.BannerEnabled && text.LevelName.Length > 0)
@@ -598,22 +598,22 @@ public partial class GameLoadingScreen : Node
             if (whole || !square)
             {
                 bool narrow = layout.HasValue && layout.GetValueOrDefault().Narrow;
-                float inset = (narrow ? 160f : 0f);
+                float inset = (narrow ? NarrowInset : 0f);
                 // A narrow layout leaves 960x720 canvas units, a 4:3 area centred between two
                 // 160-unit black margins.
-                Rect2 target = new Rect2(offset + new Vector2(inset * scale, 0f), new Vector2((1280f - inset * 2f) * scale, 720f * scale));
+                Rect2 target = new Rect2(offset + new Vector2(inset * scale, 0f), new Vector2((CanvasWidth - inset * 2f) * scale, CanvasHeight * scale));
                 DrawTextureRectRegion(artwork, target, new Rect2(0f, 0f, sourceWidth, sourceHeight), default(Godot.Color?), transpose: false);
                 return;
             }
             // The main piece takes the top-left 0.9766 x 0.7031 of the source. On a 1024px square
             // sheet that is 1000x720 texels, one per canvas unit.
-            DrawTextureRectRegion(artwork, new Rect2(offset, new Vector2(1000f * scale, 720f * scale)), new Rect2(0f, 0f, 0.9766f * sourceWidth, 0.7031f * sourceHeight), default(Godot.Color?), transpose: false);
+            DrawTextureRectRegion(artwork, new Rect2(offset, new Vector2(SplitX * scale, CanvasHeight * scale)), new Rect2(0f, 0f, MainU * sourceWidth, MainV * sourceHeight), default(Godot.Color?), transpose: false);
             // Rotate -90° about the canvas point (1000, 720). A local rect of 720x280 then lands
             // on x 1000..1280, y 0..720. That fills the strip to the right of the main piece.
-            DrawSetTransform(offset + new Vector2(1000f * scale, 720f * scale), -(float)Math.PI / 2f, new Vector2(1f, 1f));
+            DrawSetTransform(offset + new Vector2(SplitX * scale, CanvasHeight * scale), -(float)Math.PI / 2f, new Vector2(1f, 1f));
             // The strip's source is the band below the main piece. On a 1024px sheet it runs from
             // y 744 to 1024 and x 0 to 720, so 280x720 texels stand on end.
-            DrawTextureRectRegion(artwork, new Rect2(0f, 0f, 720f * scale, 280f * scale), new Rect2(0f, 0.7266f * sourceHeight, 0.7031f * sourceWidth, 0.2734f * sourceHeight), default(Godot.Color?), transpose: false);
+            DrawTextureRectRegion(artwork, new Rect2(0f, 0f, CanvasHeight * scale, 280f * scale), new Rect2(0f, StripVMin * sourceHeight, StripU * sourceWidth, 0.2734f * sourceHeight), default(Godot.Color?), transpose: false);
             // Reset the transform so the vignette and furniture drawn after this are not rotated.
             DrawSetTransform(Vector2.Zero, 0f, new Vector2(1f, 1f));
         }
@@ -632,13 +632,13 @@ public partial class GameLoadingScreen : Node
 
         private void DrawVignette(GameLoadingScreen owner, float scale)
         {
-            Texture2D vignette = owner.Resolve(@"art\gui\frames\vignette256.tex");
+            Texture2D vignette = owner.Resolve(VignetteTexture);
             if ((object)vignette == null)
             {
                 return;
             }
             Vector2 view = GetViewportRect().Size;
-            float size = 256f * scale;
+            float size = VignetteSize * scale;
             Rect2 whole = new Rect2(0f, 0f, vignette.GetWidth(), vignette.GetHeight());
             (Vector2, bool, bool)[] corners = new(Vector2 Position, bool MirrorX, bool MirrorY)[4]
             {
@@ -666,16 +666,16 @@ public partial class GameLoadingScreen : Node
                 return;
             }
             Fable2Bridge.LoadingText text = screenText.GetValueOrDefault();
-            Texture2D sheet = owner.Resolve(@"art\gui\loadingscreens\Loading_Animation.tex");
+            Texture2D sheet = owner.Resolve(SpinnerTexture);
             if (!((object)sheet == null))
             {
                 // Cells are 100px on a 512px sheet and scale with the real width. A 1024px sheet
                 // gives 200px cells.
-                float cell = 100f * ((float)sheet.GetWidth() / 512f);
+                float cell = SpinnerCell * ((float)sheet.GetWidth() / SpinnerSheetSize);
                 // Frame 17 of 25 is column 17 % 5 = 2, row 17 / 5 = 3.
-                int frame = (int)(text.SpinnerFrame % 25);
-                Rect2 source = new Rect2((float)(frame % 5) * cell, (float)(frame / 5) * cell, cell, cell);
-                Rect2 target = new Rect2(offset + new Vector2(245f, 532f) * scale, new Vector2(100f, 100f) * scale);
+                int frame = (int)(text.SpinnerFrame % SpinnerFrames);
+                Rect2 source = new Rect2((float)(frame % SpinnerColumns) * cell, (float)(frame / SpinnerColumns) * cell, cell, cell);
+                Rect2 target = new Rect2(offset + new Vector2(SpinnerX, SpinnerY) * scale, new Vector2(SpinnerCell, SpinnerCell) * scale);
                 DrawTextureRectRegion(sheet, target, source, default(Godot.Color?), transpose: false);
             }
         }
