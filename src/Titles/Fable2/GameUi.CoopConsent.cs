@@ -335,13 +335,13 @@ namespace Peldelix.Titles.Fable2
                     // and the rest follow half a second apart, so the answer is repeated for about
                     // 1.5 s. While it stays listed, the peer's re-sent asks with this ticket are
                     // dropped as duplicates.
-                    if (ask.Answer >= 0 && ask.AnswerRestates >= 4)
+                    if (ask.Answer >= 0 && ask.AnswerRestates >= ConsentAnswerRestates)
                         _consentAsks.RemoveAt(i);
                     continue;
                 }
                 // Only questions asked from this seat lapse, including those waiting on the peer.
                 // A peer's question stays on screen until it is answered.
-                if (ask.Answer < 0 && ask.Age > 30d) { ask.Answer = 0; GD.Print($"[coop-consent] question {ask.Ticket} lapsed unanswered — a refusal"); }
+                if (ask.Answer < 0 && ask.Age > ConsentTimeoutSeconds) { ask.Answer = 0; GD.Print($"[coop-consent] question {ask.Ticket} lapsed unanswered — a refusal"); }
                 if (ask.Answer >= 0)
                 {
                     // The question has its answer: withdraw its box and hand the verdict on.
@@ -368,7 +368,7 @@ namespace Peldelix.Titles.Fable2
                     ask.Restate -= delta;
                     if (ask.Restate <= 0d && CoopSession.PeerStanding)
                     {
-                        ask.Restate = 0.5;
+                        ask.Restate = ConsentRestateSeconds;
                         HostBridge.CoopSend(string.Create(CultureInfo.InvariantCulture,
                             $"{ConsentAskPrefix}{ask.Ticket}:{ask.Kind}:{ask.Asker}:{ask.Detail}:{ask.Text}"));
                     }
@@ -394,7 +394,7 @@ namespace Peldelix.Titles.Fable2
             ask.Restate -= delta;
             if (ask.Restate <= 0d)
             {
-                ask.Restate = 0.5;
+                ask.Restate = ConsentRestateSeconds;
                 ask.AnswerRestates++;
                 HostBridge.CoopSend(string.Create(CultureInfo.InvariantCulture,
                     $"{ConsentAnswerPrefix}{ask.Ticket}:{ask.Answer}"));
@@ -494,7 +494,7 @@ namespace Peldelix.Titles.Fable2
             _estateRestate -= delta;
             if (_estateOut.Count == 0 || _estateRestate > 0d)
                 return;
-            _estateRestate = 0.5;
+            _estateRestate = EstateRestateSeconds;
             // Every unacknowledged action is re-sent in order each half second until it is
             // acknowledged.
             foreach (var (seq, line) in _estateOut)

@@ -231,8 +231,8 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         if (changed)
         {
             // A new model starts facing front, with no leftover turn.
-            _previewYaw = 0f;
-            _previewYawTarget = 0f;
+            _previewYaw = PreviewStartYaw;
+            _previewYawTarget = PreviewStartYaw;
         }
         if (ok && _previewObject.IsVisibleInTree())
         {
@@ -272,7 +272,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
             }
             // Ease the drawn yaw toward the target.
             _previewYaw += (_previewYawTarget - _previewYaw)
-                * Mathf.Min(1f, 4f * delta);
+                * Mathf.Min(1f, PreviewEaseRate * delta);
             _previewObject.Spin(_previewYaw);
             // The spin log runs at most once a second, and only while the stick is off centre.
             if (stick != 0f && Time.GetTicksMsec() - _previewYawSaid > 1000)
@@ -565,7 +565,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         // The countdown is in seconds; the block below runs at most once every two seconds.
         if (_coopKitSample <= 0)
         {
-            _coopKitSample = 2;
+            _coopKitSample = CoopKitSampleSeconds;
             string? saveRoot = HostBridge.GetSaveRoot();
             // The host's save root wins; otherwise the earlier root is kept, and the app's save
             // directory is used only when none was ever set.
@@ -787,7 +787,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
             {
                 return;
             }
-            _coopHeroRestate = 0.5;
+            _coopHeroRestate = CoopHeroRestateSeconds;
             SendCoopMods();
             CoopHeroState.Send(CoopHeroKit.Local, 0.5);
             return;
@@ -807,7 +807,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
             _coopHeroRestate -= delta;
             if (_coopHeroRestate <= 0)
             {
-                _coopHeroRestate = 0.5;
+                _coopHeroRestate = CoopHeroRestateSeconds;
                 SendCoopMods();
                 // Whether this side holds a partner at its exit.
                 HostBridge.CoopSend(CoopExitWaitingPrefix
@@ -822,7 +822,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
                     if (exitSeq != 0 && exitSeq != _coopExitRequestSeq)
                     {
                         _coopExitRequestSeq = exitSeq;
-                        _coopExitRequestRestates = 6;
+                        _coopExitRequestRestates = CoopExitRequestRestates;
                     }
                     if (_coopExitRequestRestates > 0)
                     {

@@ -401,7 +401,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
                     // The joiner acknowledges every second chunk and the last one, and the ack
                     // carries the assembler's Received value rather than this chunk's index. For
                     // example, a package of 5 chunks gets acks after the 2nd, 4th and 5th chunks.
-                    if (++fetch.SinceAck >= 2 || assembler.Complete)
+                    if (++fetch.SinceAck >= ModSyncAckEvery || assembler.Complete)
                     {
                         fetch.SinceAck = 0;
                         var ack = ModSync.EncodeAck((uint)assembler.Received);
@@ -460,7 +460,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         _modSyncProgressAt -= GetProcessDeltaTime();
         if (_modSyncProgressAt <= 0.0)
         {
-            _modSyncProgressAt = 0.5;
+            _modSyncProgressAt = ModSyncProgressSeconds;
             var received = fetch.Assembler?.BytesReceived ?? 0L;
             var text = ModSync.ProgressText(PartnerName(), item.Mod, fetch.Index, fetch.Items.Count, received, item.Mod.Size);
             // The progress notice is replaced only when no notice stands or the standing one is
@@ -651,7 +651,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         // Pads, join requests and presence are polled every half second of accumulated delta.
         if (_coopJoinPoll <= 0.0)
         {
-            _coopJoinPoll = 0.5;
+            _coopJoinPoll = CoopJoinPollSeconds;
             // Alone means in the game with no standing peer, no local co-op and not a client.
             var alone = inGame && !CoopSession.PeerStanding && !CoopSession.LocalCoop && !CoopSession.IsClient;
             _coopNotices.Pads(new List<int>(Input.GetConnectedJoypads()), alone);

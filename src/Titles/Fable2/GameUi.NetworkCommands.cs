@@ -395,7 +395,7 @@ public partial class GameUi : Node, Peldelix.AndroidRuntime.IAndroidMenuPrebuild
         bool overdue = SampleIsOverdue();
         // The tick is incremented before the modulo on every call, so sampling happens on calls
         // 30, 60, 90 and so on, or sooner whenever a sample is overdue.
-        if (++_presentationTick % 30 != 0 && !overdue)
+        if (++_presentationTick % PresentationSampleFrames != 0 && !overdue)
             return;
 
         System.Collections.Generic.List<Peldelix.Ui.Engine_UiModel.Presentation> live = HostBridge.GetPresentations();

@@ -298,7 +298,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         _propertyClock += delta;
         _propertyTipPoll -= delta;
         if (_propertyTipPoll > 0 || !Host.HostBridge.IsInGame) return;
-        _propertyTipPoll = 2;
+        _propertyTipPoll = PropertyTipPollSeconds;
         foreach (int player in LocalPlayers())
         {
             var homes = Fable2Bridge.GetProperties(player);
@@ -312,7 +312,7 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
                 Tip(player, "Your First Home",
                     "A home is yours to live in, or to rent out for gold every few minutes. Rented homes wear down each time rent is collected, and tenants stop paying at 0% condition. Check their condition and repair them from the World Map's Properties list.");
             var distressed = new List<Host.HostBridge.Property>();
-            foreach (var home in homes) if (home.IsHome && home.IsRented && home.Condition < 0.5f) distressed.Add(home);
+            foreach (var home in homes) if (home.IsHome && home.IsRented && home.Condition < RepairReminderCondition) distressed.Add(home);
             // Reminders are timed per player, indexed by player number 1 or 2.
             if (distressed.Count == 0 || _propertyClock - _repairRemindedAt[player] < RepairReminderSeconds) continue;
             _repairRemindedAt[player] = _propertyClock;

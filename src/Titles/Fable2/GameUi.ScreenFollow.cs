@@ -87,7 +87,7 @@ namespace Peldelix.Titles.Fable2
             _modWheelWaitingTwo =
                 Fable2Bridge.GetExpressionWheelPlayer() != 0
                     ? 0 : _modWheelWaitingTwo + 1;
-            if (_modWheelWaitingTwo > 30)
+            if (_modWheelWaitingTwo > ModWheelOpenGrace)
             {
                 _modWheelWaitingTwo = 0;
                 ModWheel.Close(2);
@@ -129,7 +129,7 @@ namespace Peldelix.Titles.Fable2
             // Only the first matching button in this chain acts on a frame.
             _modWheelWaiting = Fable2Bridge.GetExpressionWheelPlayer() != 0
                 ? 0 : _modWheelWaiting + 1;
-            if (_modWheelWaiting > 30)
+            if (_modWheelWaiting > ModWheelOpenGrace)
             {
                 _modWheelWaiting = 0;
                 ModWheel.Close();
