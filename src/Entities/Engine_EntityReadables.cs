@@ -81,11 +81,11 @@ public static class Engine_EntityReadables
         // 1) Readable component → textTag.
         if (multi.TryFindInherited(entity, ReadableComponent, RefFieldType, out _, out var reactsRef, out _) && IsRef(reactsRef)
             && multi.TryLookup(reactsRef, out var readable)
-            && multi.TryFindInherited(readable, TextTag, -1, out _, out var tag0, out var tag0Type)
-            && IsTagType(tag0Type) && IsRef(tag0))
+            && multi.TryFindInherited(readable, TextTag, -1, out _, out var tag, out var tagType)
+            && IsTagType(tagType) && IsRef(tag))
         {
             info.TagsRecordHash = reactsRef;
-            info.TagHashes.Add(tag0);
+            info.TagHashes.Add(tag);
         }
 
         // 2) Fallback: textTags group on the entity itself.
@@ -113,8 +113,8 @@ public static class Engine_EntityReadables
             var creatures = new List<GdbCursor> { entity };
             foreach (uint cmp in new[] { InventoryItemComponent, CreatureComponent })
             {
-                if (multi.TryFindInherited(entity, cmp, RefFieldType, out _, out var ref0, out _) && IsRef(ref0)
-                    && multi.TryLookup(ref0, out var creature))
+                if (multi.TryFindInherited(entity, cmp, RefFieldType, out _, out var componentRef, out _) && IsRef(componentRef)
+                    && multi.TryLookup(componentRef, out var creature))
                 {
                     creatures.Add(creature);
                 }

@@ -210,14 +210,14 @@ public partial class Engine_HiddenPartModifier : SkeletonModifier3D
 
         // The body is drawn narrowed while any twin stands in for it, and
         // restored once none does.
-        var p1 = _twins[0] is not null;
-        var p2 = _twins[1] is not null;
-        if (body is not null && (p1 || p2))
+        var firstTwin = _twins[0] is not null;
+        var secondTwin = _twins[1] is not null;
+        if (body is not null && (firstTwin || secondTwin))
         {
             // If the body mesh changed, the previously narrowed one is restored before the new one
             // is narrowed.
             if (_narrowed is not null && _narrowed != body) Engine_ViewTwin.DrawBody(_narrowed, false, false);
-            Engine_ViewTwin.DrawBody(body, p1, p2);
+            Engine_ViewTwin.DrawBody(body, firstTwin, secondTwin);
             _narrowed = body;
         }
         else if (_narrowed is not null)

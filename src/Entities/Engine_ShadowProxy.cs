@@ -627,17 +627,17 @@ public static class Engine_ShadowProxy
                  && material.GetShaderParameter(AlphaScissor) is { VariantType: Variant.Type.Bool } on
                  && on.AsBool()))
             {
-                var kept_arrays = new Array();
-                kept_arrays.Resize((int)Mesh.ArrayType.Max);
-                kept_arrays[(int)Mesh.ArrayType.Vertex] = v;
-                kept_arrays[(int)Mesh.ArrayType.TexUV] = arrays[(int)Mesh.ArrayType.TexUV];
+                var keptArrays = new Array();
+                keptArrays.Resize((int)Mesh.ArrayType.Max);
+                keptArrays[(int)Mesh.ArrayType.Vertex] = v;
+                keptArrays[(int)Mesh.ArrayType.TexUV] = arrays[(int)Mesh.ArrayType.TexUV];
                 if (skinned)
                 {
-                    kept_arrays[(int)Mesh.ArrayType.Bones] = binds;
-                    kept_arrays[(int)Mesh.ArrayType.Weights] = skinWeights;
+                    keptArrays[(int)Mesh.ArrayType.Bones] = binds;
+                    keptArrays[(int)Mesh.ArrayType.Weights] = skinWeights;
                 }
-                kept_arrays[(int)Mesh.ArrayType.Index] = idxs;
-                kept.Add((kept_arrays, material, cutoutLod));
+                keptArrays[(int)Mesh.ArrayType.Index] = idxs;
+                kept.Add((keptArrays, material, cutoutLod));
                 continue;
             }
 

@@ -146,11 +146,11 @@ public static class Engine_EntityContents
         // Set before the lookup, so a caller still gets the hash when the record is missing;
         // nothing else is filled in then.
         item.RecordHash = itemHash;
-        if (!multi.TryLookup(itemHash, out var item_))
+        if (!multi.TryLookup(itemHash, out var itemRecord))
             return;
 
         // ── Name tag: String or Reference on Inventory_Item_Component ──
-        if (multi.TryFindInherited(item_, InventoryItemComponent, 6, out _, out var comp, out _)
+        if (multi.TryFindInherited(itemRecord, InventoryItemComponent, 6, out _, out var comp, out _)
             && IsRef(comp) && multi.TryLookup(comp, out var component)
             && multi.TryFindInherited(component, NameTag, -1, out _, out var tagRaw, out var tagType)
             && IsTagType(tagType) && IsRef(tagRaw))
@@ -160,7 +160,7 @@ public static class Engine_EntityContents
         }
 
         // ── Money: Integer on Money_Component ──
-        if (multi.TryFindInherited(item_, MoneyComponent, 6, out _, out var moneyComp, out _)
+        if (multi.TryFindInherited(itemRecord, MoneyComponent, 6, out _, out var moneyComp, out _)
             && IsRef(moneyComp) && multi.TryLookup(moneyComp, out var money)
             && multi.TryFindInherited(money, Money, -1, out _, out var amountRaw, out var amountType)
             && IsIntType(amountType))
@@ -170,9 +170,9 @@ public static class Engine_EntityContents
 
         // ── Random-item record contributes name + whole lookup pool as choices ──
         if (item.NameTag.Length == 0
-            && multi.TryFindInherited(item_, RandomlyGeneratedItem, 6, out _, out var randomRef, out var randomType)
-            && IsRef(randomRef) && multi.TryLookup(randomRef, out var random_)
-            && multi.TryFindInherited(random_, RandomTableEntry, -1, out _, out var tableRef, out var tableType)
+            && multi.TryFindInherited(itemRecord, RandomlyGeneratedItem, 6, out _, out var randomRef, out var randomType)
+            && IsRef(randomRef) && multi.TryLookup(randomRef, out var randomRecord)
+            && multi.TryFindInherited(randomRecord, RandomTableEntry, -1, out _, out var tableRef, out var tableType)
             && IsTagType(tableType) && IsRef(tableRef))
         {
             string tableName = multi.NameOf(tableRef);
@@ -211,9 +211,9 @@ public static class Engine_EntityContents
             // An entry is either the item record itself or a wrapper pointing at one through
             // Item_Reference; the wrapped reference wins when present.
             uint itemRef = f.Raw; // Reference-typed entries point at the item record itself.
-            if (multi.TryFindInherited(entry, ItemReference, -1, out _, out var loot_, out var lootType)
-                && IsTagType(lootType) && IsRef(loot_))
-                itemRef = loot_;
+            if (multi.TryFindInherited(entry, ItemReference, -1, out _, out var lootRef, out var lootType)
+                && IsTagType(lootType) && IsRef(lootRef))
+                itemRef = lootRef;
 
             var choice = new ContentsItem
             {
