@@ -103,13 +103,13 @@ public static class Engine_TitleIcon
         ushort bitCount = BitConverter.ToUInt16(data, (int)imageOffset + 14);
         uint compression = BitConverter.ToUInt32(data, (int)imageOffset + 16);
 
-        int width2 = headerWidth;
+        int imageWidth = headerWidth;
         // biHeight covers the colour rows plus the AND mask rows. A 32x32 item stores 64, which
         // gives 32 here.
-        int height2 = headerScan / 2; // biHeight counts the mask rows too
+        int imageHeight = headerScan / 2; // biHeight counts the mask rows too
         // Only uncompressed 32-bpp items are taken. A negative (top-down) height also fails this
         // check, so such items return null.
-        if (bitCount != 32 || compression != 0 || width2 <= 0 || height2 <= 0)
+        if (bitCount != 32 || compression != 0 || imageWidth <= 0 || imageHeight <= 0)
             return default;
 
         // Pixels start headerSize bytes in rather than at a fixed 40, so a longer header is
@@ -117,18 +117,18 @@ public static class Engine_TitleIcon
         int pixelsOffset = (int)(imageOffset + headerSize);
         // At four bytes per pixel every row is a multiple of four, so there is no row padding to
         // skip.
-        int rowBytes = width2 * 4;
-        if (pixelsOffset + (rowBytes * height2) > data.Length)
+        int rowBytes = imageWidth * 4;
+        if (pixelsOffset + (rowBytes * imageHeight) > data.Length)
             return default;
 
-        byte[] rgba = new byte[width2 * height2 * 4];
-        for (int rowFromBottom = 0; rowFromBottom < height2; rowFromBottom++)
+        byte[] rgba = new byte[imageWidth * imageHeight * 4];
+        for (int rowFromBottom = 0; rowFromBottom < imageHeight; rowFromBottom++)
         {
             // Rows are stored bottom-up. Reading the last stored row first turns the image
             // top-down.
-            int src = pixelsOffset + ((height2 - 1 - rowFromBottom) * rowBytes);
+            int src = pixelsOffset + ((imageHeight - 1 - rowFromBottom) * rowBytes);
             int dst = rowFromBottom * rowBytes;
-            for (int px = 0; px < width2; px++)
+            for (int px = 0; px < imageWidth; px++)
             {
                 int pSrc = src + (px * 4);
                 int pDst = dst + (px * 4);
@@ -140,7 +140,7 @@ public static class Engine_TitleIcon
             }
         }
 
-        return new DecodedIco(width2, height2, rgba, null);
+        return new DecodedIco(imageWidth, imageHeight, rgba, null);
     }
 
     /// <summary>The game's ICO decoded into a Godot image.</summary>
