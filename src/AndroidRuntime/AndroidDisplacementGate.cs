@@ -405,14 +405,14 @@ namespace Peldelix.AndroidRuntime
             for (int i = 0; i < _last.Named.Count; i++)
             {
                 var w = _last.Named[i];
-                var sb2 = new StringBuilder("[disp-gate] waker ").Append(WakerText(w));
+                var wakerLine = new StringBuilder("[disp-gate] waker ").Append(WakerText(w));
                 if (w.HasBox)
                 {
-                    sb2.Append(" c=").Append(V(w.Box.GetCenter())).Append(" s=").Append(V(w.Box.Size));
-                    if (eye.HasValue) sb2.Append(" d=").Append(eye.Value.DistanceTo(w.Box.GetCenter()).ToString("0.0")).Append('m');
-                    if (haveFrustum) sb2.Append(Engine_DisplacementMeshes.BoxTouchesFrustum(w.Box, Transform3D.Identity, Frustum) ? " in" : " out");
+                    wakerLine.Append(" c=").Append(V(w.Box.GetCenter())).Append(" s=").Append(V(w.Box.Size));
+                    if (eye.HasValue) wakerLine.Append(" d=").Append(eye.Value.DistanceTo(w.Box.GetCenter()).ToString("0.0")).Append('m');
+                    if (haveFrustum) wakerLine.Append(Engine_DisplacementMeshes.BoxTouchesFrustum(w.Box, Transform3D.Identity, Frustum) ? " in" : " out");
                 }
-                lines.Add(sb2.ToString());
+                lines.Add(wakerLine.ToString());
             }
             return lines;
         }

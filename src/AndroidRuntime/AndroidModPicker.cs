@@ -157,7 +157,7 @@ public static class AndroidModPicker
         {
             throw new InvalidDataException("The picked file has an unsupported size");
         }
-        using var out_ = new FileStream(target, FileMode.CreateNew, System.IO.FileAccess.Write);
+        using var output = new FileStream(target, FileMode.CreateNew, System.IO.FileAccess.Write);
         while (source.GetPosition() < length)
         {
             // A 2,500,000-byte document is read as 1,048,576, 1,048,576 and 402,848 bytes.
@@ -167,7 +167,7 @@ public static class AndroidModPicker
             {
                 throw new EndOfStreamException("The picked file ended early");
             }
-            out_.Write(chunk);
+            output.Write(chunk);
         }
     }
 }

@@ -191,9 +191,9 @@ public static class AndroidSaveTransfer
             }
 
             // A save in the legacy layout is migrated into the profile folder.
-            var source_ = Path.Combine(work, "profile");
+            var incoming = Path.Combine(work, "profile");
             if (inspection.Legacy)
-                SaveMigration.MigrateInto(source_, [new SaveMigration.Source(staging,
+                SaveMigration.MigrateInto(incoming, [new SaveMigration.Source(staging,
                     "imported", true, Engine_Title.Fable2.TitleId, false)],
                     saveRoot, DateTime.Now);
 
@@ -202,7 +202,7 @@ public static class AndroidSaveTransfer
             var backupPath = HasSaveFiles(profile) ? backup() : null;
             // Runs only after the backup has returned, so a failed backup leaves the save
             // untouched.
-            Swap(profile, source_, saveRoot);
+            Swap(profile, incoming, saveRoot);
             if (Directory.Exists(work))
                 TryDelete(work);
             return new Result(inspection, backupPath);

@@ -214,8 +214,8 @@ public static class AndroidTouchLayout
             // its bottom stays gap above Options. With default slots at 720 tall, max(82.5,
             // 82)=82.5 and the limit is 650−10−501.5=138.5, giving 82.5.
             float cap = Mathf.Min(Mathf.Max(worldSlotR * 2.2f, 82f * k), options.Position.Y - gap - worldSlotC.Y);
-            Vector2 hmm = new(cap, cap);
-            controls.Add(new TouchControl("DPad", TouchControlKind.DPad, new Rect2(worldSlotC - hmm, hmm * 2f),
+            Vector2 halfSize = new(cap, cap);
+            controls.Add(new TouchControl("DPad", TouchControlKind.DPad, new Rect2(worldSlotC - halfSize, halfSize * 2f),
                 Round: true, Bits: 0u, Trigger: TouchTrigger.None,
                 Label: "", Caption: "", Color: Slate, Steers: false, true));
         }
