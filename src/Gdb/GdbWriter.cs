@@ -211,11 +211,11 @@ public static class GdbWriter
         }
 
         (uint bucketCount, int[] sorted) layout = GdbNameRegistry.Layout(poolIds);
-        uint bucketCount2 = layout.bucketCount;
+        uint bucketCount = layout.bucketCount;
         var sortOrder = layout.sorted;
         // These three words are written even when the pool is empty, and in that case nothing
         // follows them.
-        WriteBe32(stream, bucketCount2);
+        WriteBe32(stream, bucketCount);
         WriteBe32(stream, (uint)pool.Count);
         WriteBe32(stream, (uint)poolAt.Count);
         if (pool.Count > 0)
