@@ -322,12 +322,12 @@ internal sealed partial class Engine_KoreFunctionDecompiler
             int k = FindK(leaf.Target);
             if (k < 0) throw Fail(leaf.Pc, "value chain leaf jumps to an unknown point");
             var insideExpr = BuildValueChain(leaves, i + 1, k, truePc, falsePc, endPc, null);
-            var restExpr2 = BuildValueChain(leaves, k, j, truePc, falsePc, endPc, rest);
+            var outerExpr = BuildValueChain(leaves, k, j, truePc, falsePc, endPc, rest);
             return leaf.JumpWhenTrue
                 ? MakeLogic(ExprKind.And, MakeLogic(ExprKind.Or, leaf.Cond,
-                        insideExpr, testLine), restExpr2, 0)
+                        insideExpr, testLine), outerExpr, 0)
                 : MakeLogic(ExprKind.Or, MakeLogic(ExprKind.And, leaf.Cond,
-                    insideExpr, testLine), restExpr2, 0);
+                    insideExpr, testLine), outerExpr, 0);
         }
         var cond = leaf.JumpWhenTrue ? MakeNot(leaf.Cond, leafLine) : leaf.Cond;
         if (leaf.Target == falsePc)

@@ -405,9 +405,9 @@ internal sealed partial class Engine_KoreFunctionDecompiler
         int floor = Math.Max(lv.StartPc, FrameStart(pc, baseReg));
         // If the innermost block holding the instruction before the local opened it, the local
         // ends no later than the statement that opened that block, and never before its own start.
-        for (int b2 = _blockStack.Count; b2-- > 0;)
-            if (_blockStack[b2].Item1 <= lv.StartPc - 1 && lv.StartPc - 1 < _blockStack[b2].Item2)
-            { floor = Math.Min(floor, Math.Max(_stmtStarts[b2], lv.StartPc)); break; }
+        for (int b = _blockStack.Count; b-- > 0;)
+            if (_blockStack[b].Item1 <= lv.StartPc - 1 && lv.StartPc - 1 < _blockStack[b].Item2)
+            { floor = Math.Min(floor, Math.Max(_stmtStarts[b], lv.StartPc)); break; }
         int scopeEnd = ScopeEndFor(lv.StartPc - 1);
         if (scopeEnd <= pc) floor = Math.Min(floor, Math.Max(scopeEnd, lv.StartPc));
         lv.EndPc = floor;

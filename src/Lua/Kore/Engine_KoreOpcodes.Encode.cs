@@ -169,8 +169,8 @@ public static partial class Engine_KoreOpcodes
             bool live = !isJumpTarget[pc] && !isPseudo[pc] && !isPseudo[pc - 1];
             if (!live) continue;
             uint w = code[pc - 1];
-            int op1 = OpOf(w);
-            switch ((Op)op1)
+            int op = OpOf(w);
+            switch ((Op)op)
             {
                 case Op.GETFIELD:
                 case Op.GETGLOBAL:

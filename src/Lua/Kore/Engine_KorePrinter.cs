@@ -353,9 +353,9 @@ internal sealed class Engine_KorePrinter
                             else
                             {
                                 bool litKey = f.Key.Kind is Engine_KoreAst.ExprKind.String or Engine_KoreAst.ExprKind.Number or Engine_KoreAst.ExprKind.True or Engine_KoreAst.ExprKind.False;
-                                int line2 = f.Key.Line;
-                                if (litKey && FirstLineOf(f.Value) != 0 && (line2 == 0 || FirstLineOf(f.Value) < line2)) line2 = FirstLineOf(f.Value);
-                                Tok(line2, "[");
+                                int keyLine = f.Key.Line;
+                                if (litKey && FirstLineOf(f.Value) != 0 && (keyLine == 0 || FirstLineOf(f.Value) < keyLine)) keyLine = FirstLineOf(f.Value);
+                                Tok(keyLine, "[");
                                 if (litKey)
                                 {
                                     var c = f.Key.Clone(); c.Line = 0;
