@@ -474,8 +474,8 @@ public sealed partial class Engine_AnimDecoder
         Block block, uint blockIndex, uint bone, uint ch)
     {
         // Two-bit mode: 0 and 1 are constants, 2 is one quantised constant, 3 is a keyed curve.
-        uint mode2 = reader.Read(2);
-        switch (mode2)
+        uint mode = reader.Read(2);
+        switch (mode)
         {
             case 0:
                 WriteChannelConstant(block, bone, ch, 0f);
