@@ -16,7 +16,7 @@ namespace Peldelix.AndroidRuntime;
 /// </summary>
 public static class AndroidLeanShading
 {
-    /// <summary>The near fog path device run 88 priced, before idle buffers and main heat.</summary>
+    /// <summary>The config key that picks the near fog path.</summary>
     public const string FogKey = "lite_fog";
 
     /// <summary>The classic screen darkening checked eight MATERIAL-slot pixels every full-computer frame.</summary>
@@ -43,7 +43,7 @@ public static class AndroidLeanShading
     /// </summary>
     public const float VolumetricRange = 128f;
 
-    /// <summary>The first device proof. Table stays a tested option, not the package default.</summary>
+    /// <summary>The fog path used when the key is missing. Table is an option, not the default.</summary>
     public const string FogDefault = "lean";
 
     /// <summary>

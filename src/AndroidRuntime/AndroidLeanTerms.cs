@@ -6,8 +6,7 @@ using Peldelix.Core;
 namespace Peldelix.AndroidRuntime;
 
 /// <summary>
-/// Android-only lean policy owner for seven late 2009 ground-term stages. The lightmap matrix is
-/// verified against EXE #824 and #837; distinct substitutions remain readiness-check material only.
+/// Android-only lean policy owner for seven late 2009 ground-term stages.
 /// </summary>
 public static class AndroidLeanTerms
 {

@@ -6,9 +6,7 @@ using Peldelix.Models;
 namespace Peldelix.AndroidRuntime;
 
 /// <summary>
-/// Android-only upload stream lean. The owned branch steady run measured 59316 mixed triangles,
-/// 37362 steady shading triangles and 37362 tree draws before and after this, with 61.70/1000
-/// combined and 62.20/1000 main thermal headroom. The same arrays and renderer stay in use.
+/// Android-only upload stream lean. The same arrays and renderer stay in use.
 /// </summary>
 public static class AndroidLeanTreeStreams
 {
