@@ -183,7 +183,7 @@ public static class Engine_AnimGdbScan
             /// <summary>
             /// A zero parent hash means no parent.
             /// </summary>
-            if (!view.TryFindLocalRaw(record, ParentField, 6, out uint parent, out _) || parent == 0)
+            if (!view.TryFindLocalRaw(record, ParentField, (int)GdbFieldType.Reference, out uint parent, out _) || parent == 0)
                 continue;
             if (!children.TryGetValue(parent, out List<int> list))
             {
@@ -204,7 +204,7 @@ public static class Engine_AnimGdbScan
         int[] parentOf = new int[view.RecordCount];
         for (int record = 0; record < view.RecordCount; record++)
         {
-            parentOf[record] = view.TryFindLocalRaw(record, ParentField, 6, out uint parent, out _)
+            parentOf[record] = view.TryFindLocalRaw(record, ParentField, (int)GdbFieldType.Reference, out uint parent, out _)
                                && parent != 0
                                && view.TryLookup(parent, out int parentIndex)
                                && parentIndex != record
@@ -301,7 +301,7 @@ public static class Engine_AnimGdbScan
         int[] parentOf = _parentOf;
         for (int current = record, depth = 0; depth < MaxDepth && current >= 0; depth++)
         {
-            if (view.TryFindLocalRaw(current, AnimationField, 4, out raw, out _))
+            if (view.TryFindLocalRaw(current, AnimationField, (int)GdbFieldType.String, out raw, out _))
             {
                 owner = current;
                 return true;
@@ -353,7 +353,7 @@ public static class Engine_AnimGdbScan
                  depth < MaxDepth && current >= 0 && current < parentOf.Length;
                  current = parentOf[current], depth++)
             {
-                if (view.TryFindLocalRaw(current, ComponentField, 6, out uint localComponent, out _))
+                if (view.TryFindLocalRaw(current, ComponentField, (int)GdbFieldType.Reference, out uint localComponent, out _))
                     CollectComponent(view, localComponent, outHashes);
             }
         }
@@ -405,7 +405,7 @@ public static class Engine_AnimGdbScan
                         composites.Push(linked);
                 }
                 // Parents are resolved by hash here rather than through _parentOf.
-                if (!view.TryFindLocalRaw(current, ParentField, 6, out uint parent, out _) || !view.TryLookup(parent, out int parentIndex))
+                if (!view.TryFindLocalRaw(current, ParentField, (int)GdbFieldType.Reference, out uint parent, out _) || !view.TryLookup(parent, out int parentIndex))
                     break;
                 current = parentIndex;
             }
@@ -539,7 +539,7 @@ public static class Engine_AnimGdbScan
     {
         // Structural fields listed by hash, unnamed fields, container names, "*File" fields and
         // numbered slots say nothing about the clip.
-        if (hash is 1237151687u or ParentField or 2024929180u or AnimationField or 4184701316u)
+        if (hash is 1237151687u or ParentField or 2024929180u or AnimationField or AnimationSets)
             return true;
         if (hash == RetargetSkeletonName || hash == SkeletonName)
             return true;
