@@ -131,7 +131,7 @@ public static class Engine_GdbPlacements
                 ? GdbTransformMath.QuaternionYaw(value.RotX, value.RotY, value.RotZ, value.RotW)
                 : float.IsFinite(value.RotX) ? value.RotX : 0;
 
-        if (view.TryFindLocalRaw(record, 1600329685u, 6, out uint parent, out _)) // parent
+        if (view.TryFindLocalRaw(record, 1600329685u, (int)GdbFieldType.Reference, out uint parent, out _)) // parent
         {
             value.ParentHash = parent;
         }
@@ -250,7 +250,7 @@ public static class Engine_GdbPlacements
     )
     {
         if (
-            !view.TryFindLocalRaw(record, componentFieldHash, 6, out uint componentRecordHash, out _)
+            !view.TryFindLocalRaw(record, componentFieldHash, (int)GdbFieldType.Reference, out uint componentRecordHash, out _)
             || !view.TryLookup(componentRecordHash, out int componentRecord)
         )
         {
@@ -310,7 +310,7 @@ public static class Engine_GdbPlacements
         // The rotation sits on the record owning the position: either a
         // vector reference or a single float heading.
         if (
-            view.TryFindLocalRaw(positionRecord, 569100347u, 6, out uint rotationRef, out _) // Rotation
+            view.TryFindLocalRaw(positionRecord, 569100347u, (int)GdbFieldType.Reference, out uint rotationRef, out _) // Rotation
             && view.TryReadVec3Ref(rotationRef, out float rotX, out float rotY, out float rotZ)
             && Finite3(rotX, rotY, rotZ)
         )
@@ -331,7 +331,7 @@ public static class Engine_GdbPlacements
             }
         }
         else if (
-            view.TryFindLocalRaw(positionRecord, 569100347u, 3, out uint headingBits, out _)
+            view.TryFindLocalRaw(positionRecord, 569100347u, (int)GdbFieldType.Float, out uint headingBits, out _)
         )
         {
             float yaw = BitConverter.Int32BitsToSingle((int)headingBits);
@@ -347,8 +347,8 @@ public static class Engine_GdbPlacements
         // Scale is taken from the position owner first, then from the record. A value outside
         // (0.001, 100] or non-finite is ignored, and the default 1 stays.
         if (
-            view.TryFindLocalRaw(positionRecord, 3964020004u, 3, out uint scaleBits, out _) // Scale
-            || view.TryFindLocalRaw(record, 3964020004u, 3, out scaleBits, out _)
+            view.TryFindLocalRaw(positionRecord, 3964020004u, (int)GdbFieldType.Float, out uint scaleBits, out _) // Scale
+            || view.TryFindLocalRaw(record, 3964020004u, (int)GdbFieldType.Float, out scaleBits, out _)
         )
         {
             float scale = BitConverter.Int32BitsToSingle((int)scaleBits);
@@ -529,7 +529,7 @@ public static class Engine_GdbPlacements
             return false;
         }
 
-        if (view.TryFindLocalRaw(record, 1600329685u, 6, out uint parent, out _)) // parent
+        if (view.TryFindLocalRaw(record, 1600329685u, (int)GdbFieldType.Reference, out uint parent, out _)) // parent
         {
             parentHash = parent;
         }
@@ -601,7 +601,7 @@ public static class Engine_GdbPlacements
             // The walk stops at the first record in the chain that yields any hash, or where the
             // parent link ends.
             if (hashes.Count > 0
-                || !view.TryFindLocalRaw(current, 1600329685u, 6, out uint parent, out _) // parent
+                || !view.TryFindLocalRaw(current, 1600329685u, (int)GdbFieldType.Reference, out uint parent, out _) // parent
                 || parent == 0
                 || !view.TryLookup(parent, out int parentRecord))
             {
@@ -631,17 +631,17 @@ public static class Engine_GdbPlacements
             }
 
             if (
-                view.TryFindLocalRaw(current, 701452497u, 6, out _, out _) // static mesh
-                || view.TryFindLocalRaw(current, 567481034u, 6, out _, out _) // animated mesh
-                || view.TryFindLocalRaw(current, 3462670869u, 6, out _, out _) // multiple mesh
-                || view.TryFindLocalRaw(current, 2813783894u, 6, out _, out _) // states appearance
+                view.TryFindLocalRaw(current, 701452497u, (int)GdbFieldType.Reference, out _, out _) // static mesh
+                || view.TryFindLocalRaw(current, 567481034u, (int)GdbFieldType.Reference, out _, out _) // animated mesh
+                || view.TryFindLocalRaw(current, 3462670869u, (int)GdbFieldType.Reference, out _, out _) // multiple mesh
+                || view.TryFindLocalRaw(current, 2813783894u, (int)GdbFieldType.Reference, out _, out _) // states appearance
             )
             {
                 return true;
             }
 
             if (
-                !view.TryFindLocalRaw(current, 1600329685u, 6, out uint parent, out _) // parent
+                !view.TryFindLocalRaw(current, 1600329685u, (int)GdbFieldType.Reference, out uint parent, out _) // parent
                 || parent == 0
                 || !view.TryLookup(parent, out int parentRecord)
             )
@@ -760,7 +760,7 @@ public static class Engine_GdbPlacements
                 return;
             }
 
-            if (!view.TryFindLocalRaw(current, 1600329685u, 6, out uint parent, out _) // parent
+            if (!view.TryFindLocalRaw(current, 1600329685u, (int)GdbFieldType.Reference, out uint parent, out _) // parent
                 || parent == 0
                 || !view.TryLookup(parent, out int parentRecord))
             {
@@ -838,7 +838,7 @@ public static class Engine_GdbPlacements
     private static void CollectStaticMeshModelPathHashes(GdbView view, int record, List<uint> hashes)
     {
         if (
-            !view.TryFindLocalRaw(record, 701452497u, 6, out uint meshHash, out _)
+            !view.TryFindLocalRaw(record, 701452497u, (int)GdbFieldType.Reference, out uint meshHash, out _)
             || !view.TryLookup(meshHash, out int meshRecord)
         )
         {
@@ -857,7 +857,7 @@ public static class Engine_GdbPlacements
         // The static mesh field may be inherited. Without a resolvable static mesh record, the
         // answer is false.
         if (!view.TryLookup(recordHash, out int record)
-            || !view.TryFindFieldOwner(record, 701452497u, 6, out GdbField meshField, out _)
+            || !view.TryFindFieldOwner(record, 701452497u, (int)GdbFieldType.Reference, out GdbField meshField, out _)
             || !view.TryLookup(meshField.Raw, out int meshRecord))
         {
             return false;
@@ -869,7 +869,7 @@ public static class Engine_GdbPlacements
         VisitRecordAndParents(view, meshRecord, r =>
         {
             if (!stated.HasValue
-                && view.TryFindLocalRaw(r, UseDisplacementHash, 0, out uint raw, out _))
+                && view.TryFindLocalRaw(r, UseDisplacementHash, (int)GdbFieldType.Bool, out uint raw, out _))
             {
                 stated = raw != 0;
             }
@@ -896,7 +896,7 @@ public static class Engine_GdbPlacements
             }
 
             visit(current);
-            if (!view.TryFindLocalRaw(current, 1600329685u, 6, out uint parent, out _) // parent
+            if (!view.TryFindLocalRaw(current, 1600329685u, (int)GdbFieldType.Reference, out uint parent, out _) // parent
                 || parent == 0
                 || !view.TryLookup(parent, out int parentRecord))
             {
@@ -913,7 +913,7 @@ public static class Engine_GdbPlacements
     private static void CollectAnimatedMeshModelPathHashes(GdbView view, int record, List<uint> hashes)
     {
         if (
-            !view.TryFindLocalRaw(record, 567481034u, 6, out uint meshHash, out _)
+            !view.TryFindLocalRaw(record, 567481034u, (int)GdbFieldType.Reference, out uint meshHash, out _)
             || !view.TryLookup(meshHash, out int meshRecord)
         )
         {
@@ -949,7 +949,7 @@ public static class Engine_GdbPlacements
     private static void CollectStaticMultipleModelPathHashes(GdbView view, int record, List<uint> hashes)
     {
         if (
-            !view.TryFindLocalRaw(record, 3462670869u, 6, out uint meshHash, out _)
+            !view.TryFindLocalRaw(record, 3462670869u, (int)GdbFieldType.Reference, out uint meshHash, out _)
             || !view.TryLookup(meshHash, out int meshRecord)
         )
         {

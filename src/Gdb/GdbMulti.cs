@@ -270,7 +270,7 @@ namespace Peldelix.Gdb
             uint cur = start.View.RecordHash(start.Record);
             // A record with hash 0 is never indexed, so its own parent link (field 1600329685u,
             // type 6) seeds the walk instead.
-            if (cur == 0 && start.View.TryFindLocalRaw(start.Record, 1600329685u, 6, out var selfInh, out _))
+            if (cur == 0 && start.View.TryFindLocalRaw(start.Record, 1600329685u, (int)GdbFieldType.Reference, out var selfInh, out _))
                 cur = selfInh;
             // The visited check ends the walk on a parent cycle. A reserved hash or an unknown
             // parent ends it as well.
@@ -291,7 +291,7 @@ namespace Peldelix.Gdb
 
                         // The newest layer that names a parent decides where the walk goes next.
                         // Older layers are still searched for the field first.
-                        if (nextInherit == 0 && c.View.TryFindLocalRaw(c.Record, 1600329685u, 6, out uint inh, out _)
+                        if (nextInherit == 0 && c.View.TryFindLocalRaw(c.Record, 1600329685u, (int)GdbFieldType.Reference, out uint inh, out _)
                             && inh != 0 && inh != 2166136261)
                             nextInherit = inh;
                     }
@@ -304,7 +304,7 @@ namespace Peldelix.Gdb
                         return true;
                     }
 
-                    if (single.View.TryFindLocalRaw(single.Record, 1600329685u, 6, out uint inh, out _)
+                    if (single.View.TryFindLocalRaw(single.Record, 1600329685u, (int)GdbFieldType.Reference, out uint inh, out _)
                         && inh != 0 && inh != 2166136261)
                         nextInherit = inh;
                 }
@@ -371,7 +371,7 @@ namespace Peldelix.Gdb
             for (int guard = 0; guard < 64 && cur.Valid; guard++)
             {
                 chain.Add(cur);
-                if (!cur.View.TryFindLocalRaw(cur.Record, 1600329685u, 6, out uint parent, out _) || parent == 0 || parent == 2166136261)
+                if (!cur.View.TryFindLocalRaw(cur.Record, 1600329685u, (int)GdbFieldType.Reference, out uint parent, out _) || parent == 0 || parent == 2166136261)
                     break;
                 if (!visited.Add(parent))
                     break;
@@ -394,7 +394,7 @@ namespace Peldelix.Gdb
                         for (int guard = 0; guard < 64 && curExtra.Valid; guard++)
                         {
                             chain.Add(curExtra);
-                            if (!curExtra.View.TryFindLocalRaw(curExtra.Record, 1600329685u, 6, out uint parent, out _) || parent == 0 || parent == 2166136261)
+                            if (!curExtra.View.TryFindLocalRaw(curExtra.Record, 1600329685u, (int)GdbFieldType.Reference, out uint parent, out _) || parent == 0 || parent == 2166136261)
                                 break;
                             if (!visited.Add(parent))
                                 break;
