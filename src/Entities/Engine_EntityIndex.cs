@@ -319,7 +319,7 @@ public static class Engine_EntityIndex
 
             // The walk ends on a missing or zero link, on a record already followed (a cycle), or
             // on a link that resolves to nothing. Each case keeps the fields gathered so far.
-            if (!cursor.View.TryFindLocalRaw(cursor.Record, ComponentLinkHash, 6, out uint next, out GdbFieldType _)
+            if (!cursor.View.TryFindLocalRaw(cursor.Record, ComponentLinkHash, (int)GdbFieldType.Reference, out uint next, out GdbFieldType _)
                 || next == 0 || !visited.Add(next) || !multi.TryLookup(next, out cursor))
                 return;
         }

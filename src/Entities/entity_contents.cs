@@ -54,7 +54,7 @@ public static class Engine_EntityContents
             var info = new EntityContentsInfo { EntityName = kvp.Value };
 
             // ── Chest ──
-            if (multi.TryFindInherited(entity, ChestComponent, 6, out _, out var chestRef, out _)
+            if (multi.TryFindInherited(entity, ChestComponent, (int)GdbFieldType.Reference, out _, out var chestRef, out _)
                 && IsRef(chestRef))
             {
                 info.HasChestComponent = true;
@@ -71,22 +71,22 @@ public static class Engine_EntityContents
             }
 
             // ── Dig / dive spots ──
-            if (multi.TryFindInherited(entity, DiggingSpotComponent, 6, out _, out var digRef, out _)
+            if (multi.TryFindInherited(entity, DiggingSpotComponent, (int)GdbFieldType.Reference, out _, out var digRef, out _)
                 && IsRef(digRef)) info.IsDigSpot = true;
-            if (multi.TryFindInherited(entity, DiveSpotComponent, 6, out _, out var diveRef, out _)
+            if (multi.TryFindInherited(entity, DiveSpotComponent, (int)GdbFieldType.Reference, out _, out var diveRef, out _)
                 && IsRef(diveRef)) info.IsDiveSpot = true;
 
             // ── Dog can lead to ──
             if (includeItemDetails
-                && multi.TryFindInherited(entity, DogLeadToComponent, 6, out _, out var dogRef, out _)
+                && multi.TryFindInherited(entity, DogLeadToComponent, (int)GdbFieldType.Reference, out _, out var dogRef, out _)
                 && IsRef(dogRef)) info.DogCanLeadTo = true;
 
             // ── Entity inventory (component spelled either way) ──
             uint invRef = 0;
             // The B field is tried only when A is absent from the whole inheritance chain; an A
             // that is present but empty does not fall back to B.
-            if (!multi.TryFindInherited(entity, InventoryComponentA, 6, out _, out invRef, out _))
-                multi.TryFindInherited(entity, InventoryComponentB, 6, out _, out invRef, out _);
+            if (!multi.TryFindInherited(entity, InventoryComponentA, (int)GdbFieldType.Reference, out _, out invRef, out _))
+                multi.TryFindInherited(entity, InventoryComponentB, (int)GdbFieldType.Reference, out _, out invRef, out _);
             if (IsRef(invRef) && multi.TryLookup(invRef, out var inventory))
             {
                 info.HasInventoryComponent = true;
@@ -102,7 +102,7 @@ public static class Engine_EntityContents
                     }
 
                     // Repopulation data: flags plus the respawn loot table.
-                    if (multi.TryFindInherited(inventory, ItemRepopulationData, 6, out _, out var repopRef, out _)
+                    if (multi.TryFindInherited(inventory, ItemRepopulationData, (int)GdbFieldType.Reference, out _, out var repopRef, out _)
                         && IsRef(repopRef) && multi.TryLookup(repopRef, out var repop))
                     {
                         // Each flag is set only when its field exists with Bool type; otherwise
@@ -150,7 +150,7 @@ public static class Engine_EntityContents
             return;
 
         // ── Name tag: String or Reference on Inventory_Item_Component ──
-        if (multi.TryFindInherited(itemRecord, InventoryItemComponent, 6, out _, out var comp, out _)
+        if (multi.TryFindInherited(itemRecord, InventoryItemComponent, (int)GdbFieldType.Reference, out _, out var comp, out _)
             && IsRef(comp) && multi.TryLookup(comp, out var component)
             && multi.TryFindInherited(component, NameTag, -1, out _, out var tagRaw, out var tagType)
             && IsTagType(tagType) && IsRef(tagRaw))
@@ -160,7 +160,7 @@ public static class Engine_EntityContents
         }
 
         // ── Money: Integer on Money_Component ──
-        if (multi.TryFindInherited(itemRecord, MoneyComponent, 6, out _, out var moneyComp, out _)
+        if (multi.TryFindInherited(itemRecord, MoneyComponent, (int)GdbFieldType.Reference, out _, out var moneyComp, out _)
             && IsRef(moneyComp) && multi.TryLookup(moneyComp, out var money)
             && multi.TryFindInherited(money, Money, -1, out _, out var amountRaw, out var amountType)
             && IsIntType(amountType))
@@ -170,7 +170,7 @@ public static class Engine_EntityContents
 
         // ── Random-item record contributes name + whole lookup pool as choices ──
         if (item.NameTag.Length == 0
-            && multi.TryFindInherited(itemRecord, RandomlyGeneratedItem, 6, out _, out var randomRef, out var randomType)
+            && multi.TryFindInherited(itemRecord, RandomlyGeneratedItem, (int)GdbFieldType.Reference, out _, out var randomRef, out var randomType)
             && IsRef(randomRef) && multi.TryLookup(randomRef, out var randomRecord)
             && multi.TryFindInherited(randomRecord, RandomTableEntry, -1, out _, out var tableRef, out var tableType)
             && IsTagType(tableType) && IsRef(tableRef))
@@ -299,7 +299,7 @@ public static class Engine_EntityContents
     private static bool TryReadFloat(GdbMulti multi, GdbCursor cursor, uint fieldHash, out float value)
     {
         value = 0f;
-        if (!multi.TryFindInherited(cursor, fieldHash, 3, out _, out var raw, out _))
+        if (!multi.TryFindInherited(cursor, fieldHash, (int)GdbFieldType.Float, out _, out var raw, out _))
             return false;
         // The field type is not checked; raw is taken as IEEE single bits. For example, 0x3F800000
         // reads as 1.0f, and a NaN or infinity pattern returns false.
