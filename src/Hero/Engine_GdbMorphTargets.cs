@@ -36,7 +36,7 @@ public static class Engine_GdbMorphTargets
 
                 // Only non-empty list references not yet visited are walked, so a list shared by
                 // many records is collected once.
-                if (multi.TryFindInherited(modifier, MorphTargets, 6, out _, out uint listHash, out _) && IsRef(listHash)
+                if (multi.TryFindInherited(modifier, MorphTargets, (int)GdbFieldType.Reference, out _, out uint listHash, out _) && IsRef(listHash)
                     && visited.Add(listHash))
                 {
                     CollectList(multi, listHash, pairs, seenPairs);
@@ -92,7 +92,7 @@ public static class Engine_GdbMorphTargets
                 seenRawFields.Add(parentNameInStep);
             }
 
-            if (!cursor.View.TryFindLocalRaw(cursor.Record, 0x5F6317D5, 6, out uint parent, out _)
+            if (!cursor.View.TryFindLocalRaw(cursor.Record, 0x5F6317D5, (int)GdbFieldType.Reference, out uint parent, out _)
                 || !IsRef(parent) || !visitedLists.Add(parent) || !multi.TryLookup(parent, out cursor))
             {
                 return;
