@@ -9,7 +9,7 @@ namespace Peldelix.Lighting;
 /// Draw-distance streaming changes the geometry around the camera while SDFGI
 /// keeps lighting from what it saw before.
 ///
-/// <para>So the fix is to NOT rebuild now: turn SDFGI off instead, so the
+/// <para>So the refresh does NOT rebuild now: turn SDFGI off instead, so the
 /// stale information stops being lit and the sky/ambient diffuse lights
 /// the changed area flatly until the refresh lands. Re-enabling is what runs
 /// the pending rebuild. A hysteresis hold keeps the clear and rebuild a few

@@ -163,7 +163,7 @@ public partial class Engine_LightFlicker : Node
             return;
         }
 
-        // World clock (CS-016). The budget scales with the simulation: a
+        // World clock. The budget scales with the simulation: a
         // paused or slow-motion frame walks at its own dilated rate rather
         // than at wall time.
         _carried += Engine_DrawAdvance.Seconds(delta);

@@ -9,13 +9,13 @@ namespace Peldelix.Lighting
     /// <summary>
     /// One evaluation of the level's lighting: a sun and an ambient, as linear
     /// Godot numbers. Allocated once per controller and written in place, so the
-    /// per-frame path allocates nothing (CS-216).
+    /// per-frame path allocates nothing.
     /// </summary>
     public sealed class LightingFrame
     {
         /// <summary>
         /// Time-of-day of this evaluation, or a negative value when there is
-        /// no native clock. RULE-41 keys shadowed lights on it, so the plugin
+        /// no native clock. Shadowed lights are keyed on it, so the plugin
         /// owns WHEN a light is shadowed exactly as it owns its COLOUR.
         /// </summary>
         public float TimeOfDay { get; set; }
@@ -23,10 +23,10 @@ namespace Peldelix.Lighting
         /// <summary>Direction the light travels, normalized, linear Godot space.</summary>
         public float[] SunDirection { get; } = new float[3];
 
-        /// <summary>Direction the shading uses, which is NOT <see cref="SunDirection"/> on modern (RULE-65).</summary>
+        /// <summary>Direction the shading uses, which is NOT <see cref="SunDirection"/> on modern.</summary>
         public float[] LightDirection { get; } = new float[3];
 
-        /// <summary>The reference for the pure-stone test. Equals SunDirection on both models (RULE-173).</summary>
+        /// <summary>The reference for the pure-stone test. Equals SunDirection on both models.</summary>
         public float[] AmbientReference { get; } = new float[3];
 
         /// <summary>Sun colour, normalized 0..1. Intensity lives in <see cref="SunEnergy"/>.</summary>
@@ -100,13 +100,13 @@ namespace Peldelix.Lighting
     /// <summary>
     /// Resolves a sky and a lighting theme into native lighting numbers.
     ///
-    /// The two halves are independent (CS-059 §4.5): the sky theme gives the
+    /// The two halves are independent: the sky theme gives the
     /// sun a DIRECTION and a COLOUR, the lighting theme gives the ambient an
     /// INTENSITY it tops colour up with.
     /// </summary>
     public static class Engine_LightingFrame
     {
-        // WHY: the ambient domain ceiling (CS-023). A ten-point slider keeps a
+        // WHY: the ambient domain ceiling. A ten-point slider keeps a
         // CALIBRATED number here; a free-form float the F10 copy-CVar path can
         // also create clamps into this domain instead of reaching the tonemap.
         public const float EnergyCeiling = 16f;
@@ -121,11 +121,11 @@ namespace Peldelix.Lighting
         /// The room-take ambient level. A window into the sky prints the sky
         /// albedo into a taken room; a bake converged over the level does not
         /// darken the room by reading the open sky through windows. The level
-        /// is a NON-LIST ceiling (n=15, r=0.30, 2026-08-23): empty until it
+        /// is a NON-LIST ceiling: empty until it
         /// darkened every remote taken room uniformly (az151 mean Y 103→38,
         /// enclosure-ful basket interior 118→52, embedded outdoor +2), 0.05
         /// then worsened remote room takes and darkened rooms inside tent
-        /// views (PROVEN_HYPOTHESES). 0.20 keeps a fifth of the sky light in
+        /// views. 0.20 keeps a fifth of the sky light in
         /// ceilings without reaching that cost. Calibrated outside the
         /// failure lists.
         /// </summary>
@@ -151,7 +151,7 @@ namespace Peldelix.Lighting
 
         /// <summary>
         /// On modern a dark stone room keeps its own value. Lifting every
-        /// dark interior rounded away the band RULE-171 builds (Faille 12 to
+        /// dark interior rounded away the band these rooms span (Faille 12 to
         /// 13.4, Palewood 7 to 8, Sunken Grotto 16 to 19). Fable's own
         /// preview stairwells and balconies are authored nearly black and
         /// are expected to be light-bearing contrast (ARCH_PreviewBalcony,
@@ -223,8 +223,8 @@ namespace Peldelix.Lighting
 
         public static float InteriorDarkLift
         {
-            // WHY: same clamp tightening as ModernAmbientPeak — n=15 may_proof
-            // root-cause is probe extrapolation (0.721 extrapolated / 0.656
+            // WHY: same clamp tightening as ModernAmbientPeak — the
+            // root cause is probe extrapolation (0.721 extrapolated / 0.656
             // actual = 1.104x), not EnergyCeiling.
             get => InteriorCvar("interior_dark_lift", "PELDELIX_INTERIOR_DARK_LIFT", 1f, 0.25f, EnergyCeiling);
         }
@@ -261,7 +261,7 @@ namespace Peldelix.Lighting
             InteriorCvar("interior_ambient_scale", "PELDELIX_INTERIOR_AMBIENT", 1f, 0.1f, 64f);
 
         /// <summary>
-        /// Runtime CVar exposure (env overrides the config file, CS-209),
+        /// Runtime CVar exposure (env overrides the config file),
         /// cached for a second and clamped into its domain.
         /// </summary>
         private static float InteriorCvar(string name, string env, float fallback, float min, float max)
@@ -317,7 +317,7 @@ namespace Peldelix.Lighting
         /// True unless the lighting model is switched to classic, by env or by
         /// the config file. An unreadable config falls back to modern.
         ///
-        /// This switch SELECTS A SOURCE, it does not modulate one (CS-108): with it
+        /// This switch SELECTS A SOURCE, it does not modulate one: with it
         /// off the product is the pre-existing Godot fog and ambient, unchanged.
         /// </summary>
         public static bool ModernModel
@@ -383,9 +383,9 @@ namespace Peldelix.Lighting
 
         /// <summary>
         /// Product default: Godot DirectionalLight3D shadows on;
-        /// `sun_shadows 0` remains the A/B regression choice.
-        /// Native <c>sun.shadow</c> is deliberately not the source: speckled land
-        /// shadows proved it was the cost of RULE-178, not the lighting rule.
+        /// `sun_shadows 0` turns them off.
+        /// Native <c>sun.shadow</c> is deliberately not the source: it gives speckled land
+        /// shadows.
         /// </summary>
         private static bool SunShadowsModernized
         {
@@ -672,7 +672,7 @@ namespace Peldelix.Lighting
     /// What a level resolved its lighting theme to.
     ///
     /// Every field is the uncompressed 0..1 colour a platform header carries,
-    /// so the semantics are exact rather than approximated (CS-059 §4.3).
+    /// so the semantics are exact rather than approximated.
     /// </summary>
     public sealed class LightingTheme
     {
