@@ -160,7 +160,7 @@ public sealed partial class Engine_GmdSkeleton
         if (nodeCount != 0 && !TryReadTransforms(bytes, ref at, locals, nodeScales, nodePads))
             return null;
 
-        var names2 = Array.Empty<GmdAttachment>();
+        var attachments = Array.Empty<GmdAttachment>();
         if (!TryFindAttachmentCount(bytes, at, out var attachCount, out int after))
         {
             int trailingFrom = at;
@@ -172,14 +172,14 @@ public sealed partial class Engine_GmdSkeleton
             if (trailingFrom + 4 <= bytes.Length && ReadU32(bytes, trailingFrom) == 0)
                 trailingFrom += 4;
             var trailing = trailingFrom <= bytes.Length ? bytes[trailingFrom..] : (byte[])DefaultTrailingBytes.Clone();
-            return new Engine_GmdSkeleton(names, parents, locals, names2, hashes, false, headerBytes, nodeScales, nodePads, trailing);
+            return new Engine_GmdSkeleton(names, parents, locals, attachments, hashes, false, headerBytes, nodeScales, nodePads, trailing);
         }
         at = after;
 
-        if (!TryReadAttachments(bytes, ref at, attachCount, out names2))
+        if (!TryReadAttachments(bytes, ref at, attachCount, out attachments))
             return null;
         var trailingBytes = at <= bytes.Length ? bytes[at..] : (byte[])DefaultTrailingBytes.Clone();
-        return new Engine_GmdSkeleton(names, parents, locals, names2, hashes, false, headerBytes, nodeScales, nodePads, trailingBytes);
+        return new Engine_GmdSkeleton(names, parents, locals, attachments, hashes, false, headerBytes, nodeScales, nodePads, trailingBytes);
     }
 
     /// <summary>GAME/GMD2: node and attachment wrappers carry 32-bit counts,
@@ -194,37 +194,37 @@ public sealed partial class Engine_GmdSkeleton
             return null;
         // The header length is 13 plus 8 bytes per entry counted in byte 12. For example, a value
         // of 2 gives a 29-byte header.
-        int a = 13 + bytes[12] * 8;
-        if (a + 4 > bytes.Length) return null;
-        var headerBytes = bytes[..a];
+        int at = 13 + bytes[12] * 8;
+        if (at + 4 > bytes.Length) return null;
+        var headerBytes = bytes[..at];
 
-        uint nodeCount = ReadU32(bytes, a); a += 4;
+        uint nodeCount = ReadU32(bytes, at); at += 4;
         // Widened to ulong so a large count cannot overflow the bounds check.
-        if (nodeCount > MaxNodes || (ulong)a + nodeCount * 8ul > (ulong)bytes.Length) return null;
+        if (nodeCount > MaxNodes || (ulong)at + nodeCount * 8ul > (ulong)bytes.Length) return null;
         var names = new string[nodeCount];
         var hashes = new uint[nodeCount];
         var parents = new int[nodeCount];
         for (uint i = 0; i < nodeCount; i++)
         {
-            hashes[i] = ReadU32(bytes, a);
-            parents[i] = (int)ReadU32(bytes, a + 4);
+            hashes[i] = ReadU32(bytes, at);
+            parents[i] = (int)ReadU32(bytes, at + 4);
             names[i] = HashedNodeName(hashes[i]);
-            a += 8;
+            at += 8;
         }
 
         var locals = new Transform3D[nodeCount];
         var nodeScales = new Vector3[nodeCount];
         var nodePads = new float[nodeCount];
-        if (!TryReadTransforms(bytes, ref a, locals, nodeScales, nodePads) || a + 4 > bytes.Length)
+        if (!TryReadTransforms(bytes, ref at, locals, nodeScales, nodePads) || at + 4 > bytes.Length)
             return null;
-        uint attachCount = ReadU32(bytes, a); a += 4;
+        uint attachCount = ReadU32(bytes, at); at += 4;
         // The hashed layout stores the count directly, with no probing. More than 64 attachments
         // rejects the record.
-        if (attachCount > MaxAttachments || !TryReadAttachments(bytes, ref a, attachCount, out var attachments))
+        if (attachCount > MaxAttachments || !TryReadAttachments(bytes, ref at, attachCount, out var attachments))
             return null;
 
         return new Engine_GmdSkeleton(names, parents, locals, attachments, hashes, true,
-            headerBytes, nodeScales, nodePads, bytes[a..]);
+            headerBytes, nodeScales, nodePads, bytes[at..]);
     }
 
     private static bool TryReadTransforms(

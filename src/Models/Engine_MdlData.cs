@@ -329,13 +329,13 @@ namespace Peldelix.Models
                     byte c = r[i];
                     if (c == 0) { foundNul = i > r.Position; break; }
                     bool letter = c >= 'A' && c <= 'Z' || c >= 'a' && c <= 'z';
-                    bool ok2 = letter || (c >= '0' && c <= '9') || c == '_';
+                    bool wordChar = letter || (c >= '0' && c <= '9') || c == '_';
                     if (i == r.Position)
                     {
                         if (!letter) { foundNul = false; break; }
                         continue;
                     }
-                    if (!ok2) { foundNul = false; break; }
+                    if (!wordChar) { foundNul = false; break; }
                 }
                 if (!foundNul) { ok = false; break; }
                 if (!r.Strz(out var tag, 64)) { ok = false; break; }

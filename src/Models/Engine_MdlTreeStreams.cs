@@ -37,8 +37,8 @@ namespace Peldelix.Models
             // Models with no tree buffer return before anything is allocated.
             if (!anyTree) return false;
             var outPivot = new float[sourceVertices.Length * 4];
-            var out1 = new float[sourceVertices.Length * 4];
-            var out2 = new float[sourceVertices.Length * 4];
+            var outColour1 = new float[sourceVertices.Length * 4];
+            var outColour2 = new float[sourceVertices.Length * 4];
             var cursor = 0;
             for (var src = 0; src < sourceVertices.Length; src++)
             {
@@ -57,12 +57,12 @@ namespace Peldelix.Models
                 outPivot[src * 4 + 1] = Half(data, vertex + 20);
                 outPivot[src * 4 + 2] = Half(data, vertex + 22);
                 outPivot[src * 4 + 3] = Half(data, vertex + 24);
-                Colour(data, vertex + 28, out1, src * 4);
-                Colour(data, vertex + 32, out2, src * 4);
+                Colour(data, vertex + 28, outColour1, src * 4);
+                Colour(data, vertex + 32, outColour2, src * 4);
             }
             pivots = outPivot;
-            colour1 = out1;
-            colour2 = out2;
+            colour1 = outColour1;
+            colour2 = outColour2;
             return true;
         }
 

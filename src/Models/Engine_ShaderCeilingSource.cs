@@ -220,10 +220,10 @@ internal static class Engine_ShaderCeilingSource
 
         HashSet<string> reached = Reached(referenced, functions, macros);
 
-        var code2 = new StringBuilder();
+        var output = new StringBuilder();
         // The header names the variant: flatvs with kept varyings, flatcut when an alpha test is
         // rebuilt, flat otherwise.
-        code2.Append("// shaderCeiling: ").Append(keepVaryings ? "flatvs" : cut && cutTest ? "flatcut" : "flat")
+        output.Append("// shaderCeiling: ").Append(keepVaryings ? "flatvs" : cut && cutTest ? "flatcut" : "flat")
             .Append(" of ").Append(path.Length > 0 ? path : "an unnamed shader")
             .Append(keptVertex ? ", its vertex kept" : ", plain vertex")
             .Append('\n');
@@ -251,20 +251,20 @@ internal static class Engine_ShaderCeilingSource
                     break;
             }
 
-            code2.Append(item.Text.Trim()).Append('\n');
+            output.Append(item.Text.Trim()).Append('\n');
             // Split keeps the `;` on terminated declarations, so the added one only matters for a
             // trailing statement without one. The merged render_mode goes right after the first
             // spatial declaration, because every original render_mode statement is skipped above.
             if (modesWritten is false && item.Kind is ItemKind.Declaration &&
                 SpatialType.IsMatch(item.Text + ';'))
             {
-                code2.Append(RenderMode(modes, keptVertex)).Append('\n');
+                output.Append(RenderMode(modes, keptVertex)).Append('\n');
                 modesWritten = true;
             }
         }
-        code2.Append(fragment);
+        output.Append(fragment);
 
-        return new Built(code2.ToString(), keptVertex, cutTest, cut && cutTest, writesAlpha);
+        return new Built(output.ToString(), keptVertex, cutTest, cut && cutTest, writesAlpha);
     }
 
     /// <summary>
@@ -321,7 +321,7 @@ internal static class Engine_ShaderCeilingSource
 
         // Include paths are resolved against the shader's own path, so the rewritten source names
         // each include absolutely.
-        string code2 = Regex.Replace(StripComments(code), "(?m)^(\\s*#\\s*include\\s+\")([^\"]+)(\")",
+        string edited = Regex.Replace(StripComments(code), "(?m)^(\\s*#\\s*include\\s+\")([^\"]+)(\")",
             m => m.Groups[1].Value + Resolve(path, m.Groups[2].Value) + m.Groups[3].Value, RegexOptions.CultureInvariant);
 
         if (words.Count > 0)
@@ -331,17 +331,17 @@ internal static class Engine_ShaderCeilingSource
             // result. Only the file's first render_mode statement is extended. When the stated
             // modes come only from an include, the file has none, and a new statement follows its
             // spatial declaration, which SpatialEnd requires the file itself to state.
-            Match existing = Regex.Match(code2, @"\brender_mode\b([^;]*);", RegexOptions.CultureInvariant);
+            Match existing = Regex.Match(edited, @"\brender_mode\b([^;]*);", RegexOptions.CultureInvariant);
             if (existing.Success)
             {
                 string before = existing.Groups[1].Value.Trim();
-                code2 = code2[..existing.Index] + "render_mode " + (before.Length > 0 ? before + ", " : "") +
-                        list + ";" + code2[(existing.Index + existing.Length)..];
+                edited = edited[..existing.Index] + "render_mode " + (before.Length > 0 ? before + ", " : "") +
+                        list + ";" + edited[(existing.Index + existing.Length)..];
             }
             else
             {
-                int spatial = SpatialEnd(code2);
-                code2 = code2[..spatial] + "\nrender_mode " + list + ";" + code2[spatial..];
+                int spatial = SpatialEnd(edited);
+                edited = edited[..spatial] + "\nrender_mode " + list + ";" + edited[spatial..];
             }
         }
         if (forcedDefines.Count > 0)
@@ -352,20 +352,20 @@ internal static class Engine_ShaderCeilingSource
 
             // The defines go before the first include, so the included code sees them; without an
             // include they follow the `render_mode` statement, or the spatial declaration.
-            Match include = Regex.Match(code2, @"(?m)^[ \t]*#[ \t]*include\b", RegexOptions.CultureInvariant);
+            Match include = Regex.Match(edited, @"(?m)^[ \t]*#[ \t]*include\b", RegexOptions.CultureInvariant);
             if (include.Success)
             {
-                code2 = code2[..include.Index] + block + code2[include.Index..];
+                edited = edited[..include.Index] + block + edited[include.Index..];
             }
             else
             {
-                Match render = Regex.Match(code2, @"\brender_mode\b[^;]*;", RegexOptions.CultureInvariant);
+                Match render = Regex.Match(edited, @"\brender_mode\b[^;]*;", RegexOptions.CultureInvariant);
                 // When words were added above, this finds the statement just written or extended.
-                int insertAt = render.Success ? render.Index + render.Length : SpatialEnd(code2);
-                code2 = code2[..insertAt] + "\n" + block + code2[insertAt..];
+                int insertAt = render.Success ? render.Index + render.Length : SpatialEnd(edited);
+                edited = edited[..insertAt] + "\n" + block + edited[insertAt..];
             }
         }
-        return code2;
+        return edited;
     }
 
     private static int SpatialEnd(string source)
