@@ -58,7 +58,7 @@ public sealed partial class Engine_GmdSkeleton
 
     private static byte[] CreateDefaultHeaderBytes()
     {
-        var bytes = new byte[NodeTransformStride];
+        var bytes = new byte[44];
         Encoding.ASCII.GetBytes("GameMesh", 0, 8, bytes, 0);
         bytes[11] = 3;
         return bytes;
@@ -136,8 +136,8 @@ public sealed partial class Engine_GmdSkeleton
 
         uint nodeCount = ReadU32(bytes, 44);
         if (nodeCount > MaxNodes) return null;
-        var headerBytes = new byte[NodeTransformStride];
-        Array.Copy(bytes, 0, headerBytes, 0, NodeTransformStride);
+        var headerBytes = new byte[44];
+        Array.Copy(bytes, 0, headerBytes, 0, 44);
 
         var names       = new string[nodeCount];
         var hashes      = new uint[nodeCount];
