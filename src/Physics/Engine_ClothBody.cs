@@ -199,10 +199,10 @@ public partial class Engine_ClothBody : MeshInstance3D
     private static Plane[] FrameFrustum(Camera3D camera, int view)
     {
         ulong frame = Engine.GetProcessFrames();
-        ulong camera_id = camera.GetInstanceId();
+        ulong cameraId = camera.GetInstanceId();
         // The planes are rebuilt once per frame and camera for each of the two view slots; every
         // body in that frame shares them.
-        if (frame != _frustumFrame[view] || camera_id != _frustumCamera[view])
+        if (frame != _frustumFrame[view] || cameraId != _frustumCamera[view])
         {
             // get_frustum allocates on every call and rebuilds six planes.
             Godot.Collections.Array<Plane> planes = camera.GetFrustum();
@@ -212,7 +212,7 @@ public partial class Engine_ClothBody : MeshInstance3D
             for (int plane = 0; plane < planes.Count; plane++)
                 _frustum[view][plane] = planes[plane];
             _frustumFrame[view] = frame;
-            _frustumCamera[view] = camera_id;
+            _frustumCamera[view] = cameraId;
         }
         return _frustum[view];
     }
@@ -236,8 +236,8 @@ public partial class Engine_ClothBody : MeshInstance3D
         // With no camera to measure from, the cloth stays at full weight and counts as in view.
         if (cameras.Count == 0)
             return 1;
-        float max_distance = EffectiveMaxDistance(StatedMaxDistance(parent), scale);
-        if (max_distance <= 0)
+        float maxDistance = EffectiveMaxDistance(StatedMaxDistance(parent), scale);
+        if (maxDistance <= 0)
         {
             inView = false;
             return 0;
@@ -251,7 +251,7 @@ public partial class Engine_ClothBody : MeshInstance3D
 
         // Past the range plus a 6 m pad no view needs the cloth, so the frustum test below only runs
         // near a camera.
-        float pad = max_distance + 6;
+        float pad = maxDistance + 6;
         // Compared squared to skip a square root on far bodies: a 20 m range gives a 26 m pad and
         // a 676 bound.
         if (nearest >= pad * pad)
@@ -262,14 +262,14 @@ public partial class Engine_ClothBody : MeshInstance3D
 
         float distance = Mathf.Sqrt(nearest);
         inView = InView(cameras, views, parent);
-        if (!inView || distance >= max_distance)
+        if (!inView || distance >= maxDistance)
             return 0;
-        float solid = max_distance * FadeStart;
+        float solid = maxDistance * FadeStart;
         if (distance <= solid)
             return 1;
         // Linear between the solid radius and the range: at a 20 m range the solid radius is 17 m,
         // so 18.5 m gives (20 - 18.5) / 3 = 0.5.
-        return (max_distance - distance) / (max_distance - solid);
+        return (maxDistance - distance) / (maxDistance - solid);
     }
 
     /// <summary>
@@ -282,7 +282,7 @@ public partial class Engine_ClothBody : MeshInstance3D
         // The basis scale length is the root of the summed squared axis scales, so dividing by the
         // square root of 3 gives their root mean square: scales (1, 2, 2) have length 3, and 3 x
         // 0.577 = 1.73 = sqrt((1 + 4 + 4) / 3).
-        float max_scale = transform.Basis.Scale.Length() * 0.57735026f; // root mean square of the axis scales
+        float maxScale = transform.Basis.Scale.Length() * 0.57735026f; // root mean square of the axis scales
         bool visible = false;
         for (int view = 0; view < views; view++)
         {
@@ -292,15 +292,15 @@ public partial class Engine_ClothBody : MeshInstance3D
                 PhysVec4 sphere = instance.BoundsSphere;
                 Vector3 center = transform * new Vector3(sphere.X, sphere.Y, sphere.Z);
                 // A 0.5 m floor keeps tiny or zero-scaled pieces from being culled too eagerly.
-                float radius = Mathf.Max(sphere.W * max_scale, 0.5f);
-                bool planes_see = true;
+                float radius = Mathf.Max(sphere.W * maxScale, 0.5f);
+                bool planesSee = true;
                 for (int plane = 0; plane < planes.Length; plane++)
                     if (planes[plane].DistanceTo(center) > radius)
                     {
-                        planes_see = false;
+                        planesSee = false;
                         break;
                     }
-                if (planes_see)
+                if (planesSee)
                     visible = true;
             }
         }
@@ -317,14 +317,14 @@ public partial class Engine_ClothBody : MeshInstance3D
     /// <summary>Removes and frees the cloth body under a mesh instance, clearing its cloth surfaces.</summary>
     public static void Detach(MeshInstance3D node)
     {
-        Engine_ClothBody? cloth_body = Of(node);
-        if (cloth_body == null)
+        Engine_ClothBody? clothBody = Of(node);
+        if (clothBody == null)
             return;
         Engine_HiddenClusters.SetClothSurfaces(node, UInt128.Zero, false);
         // Any solve still in flight is finished before the node leaves the tree and is freed.
-        cloth_body.Collect();
-        node.RemoveChild(cloth_body);
-        cloth_body.QueueFree();
+        clothBody.Collect();
+        node.RemoveChild(clothBody);
+        clothBody.QueueFree();
     }
 
     /// <summary>
@@ -382,14 +382,14 @@ public partial class Engine_ClothBody : MeshInstance3D
         {
             foreach (ClothPiece piece in pieces)
             {
-                int vertex_count = piece.Asset.VertexCount;
+                int vertexCount = piece.Asset.VertexCount;
                 _pieces.Add(piece);
                 _statedPoses.Add(new StatedPose
                 {
                     Model = Engine_PropModelIndex.PathHash(piece.ModelPath),
-                    Positions = new PhysVec4[vertex_count],
-                    Normals = new PhysVec4[vertex_count],
-                    Tangents = new PhysVec4[vertex_count],
+                    Positions = new PhysVec4[vertexCount],
+                    Normals = new PhysVec4[vertexCount],
+                    Tangents = new PhysVec4[vertexCount],
                 });
             }
             Mesh = patch.Built;
@@ -494,11 +494,11 @@ public partial class Engine_ClothBody : MeshInstance3D
         if (!_solveGate.TryConsumeUpload())
             return;
 
-        long upload_start = Stopwatch.GetTimestamp();
+        long uploadStart = Stopwatch.GetTimestamp();
         _patch.Upload();
         ApplyBounds();
         SyncCollapse();
-        _lastUploadTicks = Stopwatch.GetTimestamp() - upload_start;
+        _lastUploadTicks = Stopwatch.GetTimestamp() - uploadStart;
         Interlocked.Add(ref _uploadTicks, _lastUploadTicks);
     }
 
@@ -530,13 +530,13 @@ public partial class Engine_ClothBody : MeshInstance3D
 
     public override void _Process(double delta)
     {
-        long frame_start = Stopwatch.GetTimestamp();
+        long frameStart = Stopwatch.GetTimestamp();
 
         // _stated: the guest supplies the poses; this side only draws them.
         if (_stated)
         {
-            if (_patch != null && GetParent() is MeshInstance3D stated_parent)
-                DrawStated(stated_parent);
+            if (_patch != null && GetParent() is MeshInstance3D statedParent)
+                DrawStated(statedParent);
             return;
         }
 
@@ -571,11 +571,11 @@ public partial class Engine_ClothBody : MeshInstance3D
         bool candidate = true;
         // With Simulate off the weight is 0 but the body still counts as a candidate, so it is
         // refreshed on the faded schedule.
-        float lod_weight = Simulate ? FadeWeight(parent, out candidate) : 0;
+        float lodWeight = Simulate ? FadeWeight(parent, out candidate) : 0;
 
         // A faded body only refreshes every FarRefreshFrames frames, and not at all when it has no
         // skeleton or is out of view.
-        bool bent = lod_weight > 0;
+        bool bent = lodWeight > 0;
         if (!bent)
         {
             if (_skeleton == null || !candidate)
@@ -590,12 +590,12 @@ public partial class Engine_ClothBody : MeshInstance3D
             _farFrames = 0;
         }
 
-        PhysMat4 parent_world = Engine_PhysicsMatrix.FromTransform3D(parent.GlobalTransform);
+        PhysMat4 parentWorld = Engine_PhysicsMatrix.FromTransform3D(parent.GlobalTransform);
         Vector3 wind = Engine_Weather.WindWorld;
 
         if (_sleeping)
         {
-            if (!Woken(parent_world, wind))
+            if (!Woken(parentWorld, wind))
             {
                 Interlocked.Increment(ref _slept);
                 return;
@@ -603,34 +603,34 @@ public partial class Engine_ClothBody : MeshInstance3D
             _sleeping = false;
         }
 
-        float frame_dt = Math.Clamp((float)delta, 0, FrameDtClamp);
-        // At least one substep even at a zero delta, so sub_dt never exceeds 1 / SubstepRate =
+        float frameDt = Math.Clamp((float)delta, 0, FrameDtClamp);
+        // At least one substep even at a zero delta, so subDt never exceeds 1 / SubstepRate =
         // 0.05 s: 0.016 s gives 1 step of 0.016 s, 0.1 s gives 2 steps of 0.05 s, and a 0.5 s
         // hitch clamps to 0.2 s, giving 4 steps of 0.05 s.
-        float steps = MathF.Max(1, MathF.Ceiling(frame_dt * SubstepRate));
-        float sub_dt = frame_dt / steps;
+        float steps = MathF.Max(1, MathF.Ceiling(frameDt * SubstepRate));
+        float subDt = frameDt / steps;
 
         for (int index = 0; index < _instances.Count; index++)
         {
             ClothInstance instance = _instances[index];
-            instance.LodWeight = lod_weight;
+            instance.LodWeight = lodWeight;
             instance.WindDirWorld = PhysVec4.FromVector3(wind, 0);
             // The previous transform is saved before the new one is written, since Solve compares
             // the two for its teleport test.
             instance.XformPrev = instance.XformCur;
-            instance.XformCur = parent_world;
+            instance.XformCur = parentWorld;
 
             FillPalette(index);
         }
 
         // A faded body still runs the solver with a zero step so its pose is repacked, but with
         // _jobStepped false it can never fall asleep.
-        _jobDt = bent ? sub_dt : 0;
+        _jobDt = bent ? subDt : 0;
         _jobSteps = bent ? (int)steps : 1;
         _jobStepped = bent;
         (_solveGate ??= new ClothSolveGate(Solve)).Schedule();
         Interlocked.Increment(ref _stepped);
-        Interlocked.Add(ref _mainTicks, Stopwatch.GetTimestamp() - frame_start);
+        Interlocked.Add(ref _mainTicks, Stopwatch.GetTimestamp() - frameStart);
     }
 
     //
@@ -646,9 +646,9 @@ public partial class Engine_ClothBody : MeshInstance3D
         // Each pose takes 12 floats per vertex, so 500 vertices need 6000; buffers only grow and
         // are reused across publishes.
         int needed = stated.VertexCount * 12;
-        int poses_out = Math.Min(stated.PoseCount, pose.Poses.Length);
+        int posesOut = Math.Min(stated.PoseCount, pose.Poses.Length);
         int count = 0;
-        for (int index = 0; index < poses_out; index++)
+        for (int index = 0; index < posesOut; index++)
         {
             if (pose.Poses[index].Length < needed)
                 pose.Poses[index] = new float[needed];
@@ -684,7 +684,7 @@ public partial class Engine_ClothBody : MeshInstance3D
             ? (uint)parent.GetMeta(EntityAddressMeta).AsInt64()
             : 0;
         int rows = HostBridge.GetEntityClothPieces(entity, _statedRows);
-        double draw_tick = Engine_DrawnFrame.DrawTick;
+        double drawTick = Engine_DrawnFrame.DrawTick;
         Span<double> stamps = stackalloc double[4];
         UInt128 drawn = UInt128.Zero;
         bool packed = false;
@@ -696,9 +696,9 @@ public partial class Engine_ClothBody : MeshInstance3D
             int row = -1;
             for (int candidate = 0; candidate < rows; candidate++)
             {
-                HostBridge.GuestClothPiece stated_row = _statedRows[candidate];
-                if (stated_row.Model == pose.Model
-                    && Engine_ClothStated.Record(stated_row.Skinned, stated_row.Slot, piece.RigidRecords) == piece.Record)
+                HostBridge.GuestClothPiece statedRow = _statedRows[candidate];
+                if (statedRow.Model == pose.Model
+                    && Engine_ClothStated.Record(statedRow.Skinned, statedRow.Slot, piece.RigidRecords) == piece.Record)
                 {
                     row = candidate;
                     break;
@@ -727,7 +727,7 @@ public partial class Engine_ClothBody : MeshInstance3D
 
             for (int slot = 0; slot < pose.PoseCount; slot++)
                 stamps[slot] = pose.Frames[slot];
-            var (older, newer, fraction) = Engine_ClothStated.Locate(stamps[..pose.PoseCount], draw_tick);
+            var (older, newer, fraction) = Engine_ClothStated.Locate(stamps[..pose.PoseCount], drawTick);
             if (older == pose.Older && newer == pose.Newer && fraction == pose.Fraction)
                 continue;
             pose.Older = older;
@@ -739,14 +739,14 @@ public partial class Engine_ClothBody : MeshInstance3D
             packed = true;
         }
 
-        bool shown_changed = drawn != _statedDrawn;
+        bool shownChanged = drawn != _statedDrawn;
         _statedDrawn = drawn;
         if (packed)
         {
             _patch!.Upload();
             ApplyStatedBounds();
         }
-        if (packed || shown_changed)
+        if (packed || shownChanged)
             SyncCollapse();
         Visible = drawn != UInt128.Zero && parent.IsVisibleInTree();
         if (drawn != UInt128.Zero && !_statedLogged)
@@ -762,8 +762,8 @@ public partial class Engine_ClothBody : MeshInstance3D
     private void ApplyStatedBounds()
     {
         bool any = false;
-        Vector3 union_min = Vector3.Zero;
-        Vector3 union_max = Vector3.Zero;
+        Vector3 unionMin = Vector3.Zero;
+        Vector3 unionMax = Vector3.Zero;
         foreach (StatedPose pose in _statedPoses)
         {
             if (!pose.Drawn)
@@ -773,14 +773,14 @@ public partial class Engine_ClothBody : MeshInstance3D
             // Skips non-finite corners and inverted boxes whose minimum exceeds the maximum.
             if (!lo.IsFinite() || !hi.IsFinite() || lo.X > hi.X)
                 continue;
-            union_min = any ? union_min.Min(lo) : lo;
-            union_max = any ? union_max.Max(hi) : hi;
+            unionMin = any ? unionMin.Min(lo) : lo;
+            unionMax = any ? unionMax.Max(hi) : hi;
             any = true;
         }
         if (!any)
             return;
         // Each side is at least 0.01 m, so a flat pose still has a volume.
-        Aabb bounds = new(union_min, (union_max - union_min).Max(new Vector3(0.01f, 0.01f, 0.01f)));
+        Aabb bounds = new(unionMin, (unionMax - unionMin).Max(new Vector3(0.01f, 0.01f, 0.01f)));
         // A zero size means no box has been set yet; a box that still holds the new one skips the
         // CustomAabb write.
         if (_bounds.Size != Vector3.Zero && _bounds.Encloses(bounds))
@@ -793,10 +793,10 @@ public partial class Engine_ClothBody : MeshInstance3D
 
     private void Solve()
     {
-        long solve_start = Stopwatch.GetTimestamp();
+        long solveStart = Stopwatch.GetTimestamp();
 
         // Allocated bytes of this solve, for the GC frame statistics.
-        long cloth_bytes0 = GC.GetAllocatedBytesForCurrentThread();
+        long clothBytes0 = GC.GetAllocatedBytesForCurrentThread();
 
         // Only a stepped body with no skeleton may fall asleep, once every instance has stayed
         // still for SleepAfterSteps steps.
@@ -848,11 +848,11 @@ public partial class Engine_ClothBody : MeshInstance3D
             _sleptWind = new Vector3(_instances[0].WindDirWorld.X, _instances[0].WindDirWorld.Y, _instances[0].WindDirWorld.Z);
         }
 
-        _lastSolveTicks = Stopwatch.GetTimestamp() - solve_start;
+        _lastSolveTicks = Stopwatch.GetTimestamp() - solveStart;
         Interlocked.Add(ref _solveTicks, _lastSolveTicks);
 
         Core.Engine_GcFrames.Note(ref Core.Engine_GcFrames.ClothBytes,
-            System.GC.GetAllocatedBytesForCurrentThread() - cloth_bytes0);
+            System.GC.GetAllocatedBytesForCurrentThread() - clothBytes0);
     }
 
     /// <summary>The parent's transform or the wind moved since the body fell asleep, so it owes another step.</summary>
@@ -889,20 +889,20 @@ public partial class Engine_ClothBody : MeshInstance3D
     private void ApplyBounds()
     {
         bool any = false;
-        Vector3 union_min = Vector3.Zero;
-        Vector3 union_max = Vector3.Zero;
+        Vector3 unionMin = Vector3.Zero;
+        Vector3 unionMax = Vector3.Zero;
         foreach (ClothInstance instance in _instances)
         {
             Vector3 lo = new(instance.BoundsMin.X, instance.BoundsMin.Y, instance.BoundsMin.Z);
             Vector3 hi = new(instance.BoundsMax.X, instance.BoundsMax.Y, instance.BoundsMax.Z);
             if (!lo.IsFinite() || !hi.IsFinite())
                 continue;
-            if (!any) { union_min = lo; union_max = hi; any = true; }
-            else { union_min = union_min.Min(lo); union_max = union_max.Max(hi); }
+            if (!any) { unionMin = lo; unionMax = hi; any = true; }
+            else { unionMin = unionMin.Min(lo); unionMax = unionMax.Max(hi); }
         }
         if (!any)
             return;
-        Aabb bounds = new(union_min, (union_max - union_min).Max(new Vector3(0.01f, 0.01f, 0.01f)));
+        Aabb bounds = new(unionMin, (unionMax - unionMin).Max(new Vector3(0.01f, 0.01f, 0.01f)));
         if (_bounds.Size != Vector3.Zero && _bounds.Encloses(bounds))
             return;
         _bounds = bounds.Grow(0.25f);
@@ -962,14 +962,14 @@ public partial class Engine_ClothBody : MeshInstance3D
 
         // UsedBones returns the set sorted, so the last entry is the highest bone: used {2, 5, 9}
         // sizes BonePoses to 10 and BoneMatrices to 30 rows.
-        int bone_count = used[used.Length - 1] + 1;
-        if (instance.BonePoses.Length != bone_count)
+        int boneCount = used[used.Length - 1] + 1;
+        if (instance.BonePoses.Length != boneCount)
         {
             // Fresh arrays start as identity, so bone slots no collider or driver uses stay
             // identity, never zero matrices.
-            instance.BonePoses = new PhysMat4[bone_count];
-            instance.BoneMatrices = new PhysVec4[bone_count * 3];
-            for (int bone = 0; bone < bone_count; bone++)
+            instance.BonePoses = new PhysMat4[boneCount];
+            instance.BoneMatrices = new PhysVec4[boneCount * 3];
+            for (int bone = 0; bone < boneCount; bone++)
             {
                 Engine_PhysicsMatrix.LoadIdentity(ref instance.BonePoses[bone]);
                 Engine_PhysicsMatrix.SkinRows(in instance.BonePoses[bone],
@@ -979,28 +979,28 @@ public partial class Engine_ClothBody : MeshInstance3D
 
         // The skin's bind pose is used where one exists for this bone; otherwise the inverse
         // global rest stands in. Both are cached per instance until the skeleton changes.
-        Transform3D[] inverse_rest = _inverseRest[index];
-        if (inverse_rest.Length != bone_count)
+        Transform3D[] inverseRest = _inverseRest[index];
+        if (inverseRest.Length != boneCount)
         {
-            inverse_rest = new Transform3D[bone_count];
+            inverseRest = new Transform3D[boneCount];
             Skin? skin = _skin;
-            int bind_count = skin?.GetBindCount() ?? 0;
+            int bindCount = skin?.GetBindCount() ?? 0;
             foreach (int bone in used)
             {
-                int skeleton_bone = SkeletonBone(piece, bone, skeleton);
-                int bind_index = skeleton_bone >= 0 && skin != null ? BindIndex(skin, bind_count, skeleton, skeleton_bone) : -1;
-                inverse_rest[bone] = bind_index >= 0 ? skin!.GetBindPose(bind_index)
-                    : skeleton_bone >= 0 ? skeleton.GetBoneGlobalRest(skeleton_bone).AffineInverse() : Transform3D.Identity;
+                int skeletonBone = SkeletonBone(piece, bone, skeleton);
+                int bindIndex = skeletonBone >= 0 && skin != null ? BindIndex(skin, bindCount, skeleton, skeletonBone) : -1;
+                inverseRest[bone] = bindIndex >= 0 ? skin!.GetBindPose(bindIndex)
+                    : skeletonBone >= 0 ? skeleton.GetBoneGlobalRest(skeletonBone).AffineInverse() : Transform3D.Identity;
             }
-            _inverseRest[index] = inverse_rest;
+            _inverseRest[index] = inverseRest;
         }
 
         foreach (int bone in used)
         {
-            int skeleton_bone = SkeletonBone(piece, bone, skeleton);
-            Transform3D pose = skeleton_bone >= 0 ? skeleton.GetBoneGlobalPose(skeleton_bone) : Transform3D.Identity;
-            Transform3D bind = inverse_rest[bone];
-            Transform3D skinning = skeleton_bone >= 0 ? pose * bind : Transform3D.Identity;
+            int skeletonBone = SkeletonBone(piece, bone, skeleton);
+            Transform3D pose = skeletonBone >= 0 ? skeleton.GetBoneGlobalPose(skeletonBone) : Transform3D.Identity;
+            Transform3D bind = inverseRest[bone];
+            Transform3D skinning = skeletonBone >= 0 ? pose * bind : Transform3D.Identity;
             instance.BonePoses[bone] = Engine_PhysicsMatrix.FromTransform3D(pose);
             PhysMat4 rows = Engine_PhysicsMatrix.FromTransform3D(skinning);
             Engine_PhysicsMatrix.SkinRows(in rows,
@@ -1098,7 +1098,7 @@ public partial class Engine_ClothBody : MeshInstance3D
     public static Dictionary<string, object> Describe()
     {
         List<Dictionary<string, object>> rows = new();
-        double ticks_to_ms = 1000.0 / Stopwatch.Frequency;
+        double ticksToMs = 1000.0 / Stopwatch.Frequency;
         int sleeping = 0, vertices = 0;
 
         lock (Registry)
@@ -1108,24 +1108,24 @@ public partial class Engine_ClothBody : MeshInstance3D
                 if (!reference.TryGetTarget(out Engine_ClothBody? body) || !GodotObject.IsInstanceValid(body))
                     continue;
 
-                int body_vertices = 0, collided = 0, iterations = 0;
+                int bodyVertices = 0, collided = 0, iterations = 0;
                 float residual = 0, weight = 0;
-                List<string> mesh_names = new();
-                int stated_drawn = 0;
+                List<string> meshNames = new();
+                int statedDrawn = 0;
                 // Only stated bodies fill _statedPoses and only simulated ones fill _instances, so
                 // each body is counted by one of these loops.
                 for (int index = 0; index < body._statedPoses.Count; index++)
                 {
-                    body_vertices += body._pieces[index].Asset.VertexCount;
-                    stated_drawn += body._statedPoses[index].Drawn ? 1 : 0;
+                    bodyVertices += body._pieces[index].Asset.VertexCount;
+                    statedDrawn += body._statedPoses[index].Drawn ? 1 : 0;
                     string path = body._pieces[index].ModelPath;
                     int slash = path.LastIndexOf('/');
-                    mesh_names.Add(slash < 0 ? path : path[(slash + 1)..]);
+                    meshNames.Add(slash < 0 ? path : path[(slash + 1)..]);
                 }
                 for (int index = 0; index < body._instances.Count; index++)
                 {
                     ClothInstance instance = body._instances[index];
-                    body_vertices += instance.PosCur.Length;
+                    bodyVertices += instance.PosCur.Length;
                     collided += instance.CollidedVertices;
                     iterations = Math.Max(iterations, instance.RelaxIterations);
                     residual = Math.Max(residual, instance.Residual);
@@ -1134,20 +1134,20 @@ public partial class Engine_ClothBody : MeshInstance3D
                     weight = instance.LodWeight;
                     string path = body._pieces[index].ModelPath;
                     int slash = path.LastIndexOf('/');
-                    mesh_names.Add(slash < 0 ? path : path[(slash + 1)..]);
+                    meshNames.Add(slash < 0 ? path : path[(slash + 1)..]);
                 }
-                vertices += body_vertices;
+                vertices += bodyVertices;
                 if (body._sleeping)
                     sleeping++;
 
                 rows.Add(new Dictionary<string, object>
                 {
                     ["node"] = body.GetParent()?.Name.ToString() ?? string.Empty,
-                    ["models"] = mesh_names,
+                    ["models"] = meshNames,
                     ["pieces"] = body._pieces.Count,
                     ["stated"] = body._stated,
-                    ["statedDrawn"] = stated_drawn,
-                    ["vertices"] = body_vertices,
+                    ["statedDrawn"] = statedDrawn,
+                    ["vertices"] = bodyVertices,
                     ["visible"] = body.Visible,
                     ["rigged"] = body._skeleton != null,
                     ["weight"] = weight,
@@ -1155,8 +1155,8 @@ public partial class Engine_ClothBody : MeshInstance3D
                     ["residual"] = residual,
                     ["collided"] = collided,
                     ["sleeping"] = body._sleeping,
-                    ["solveMs"] = body._lastSolveTicks * ticks_to_ms,
-                    ["uploadMs"] = body._lastUploadTicks * ticks_to_ms,
+                    ["solveMs"] = body._lastSolveTicks * ticksToMs,
+                    ["uploadMs"] = body._lastUploadTicks * ticksToMs,
                     ["position"] = body.GlobalPosition.ToString(),
                     ["aabb"] = body._bounds.ToString(),
                 });
@@ -1171,9 +1171,9 @@ public partial class Engine_ClothBody : MeshInstance3D
             ["sleeping"] = sleeping,
             ["vertices"] = vertices,
             ["framesSampled"] = frames,
-            ["solveMsPerFrame"] = (_solveTicks * ticks_to_ms) / frames,
-            ["uploadMsPerFrame"] = (_uploadTicks * ticks_to_ms) / frames,
-            ["mainPrepMsPerFrame"] = (_mainTicks * ticks_to_ms) / frames,
+            ["solveMsPerFrame"] = (_solveTicks * ticksToMs) / frames,
+            ["uploadMsPerFrame"] = (_uploadTicks * ticksToMs) / frames,
+            ["mainPrepMsPerFrame"] = (_mainTicks * ticksToMs) / frames,
             ["stepsPerFrame"] = _stepped / (double)frames,
             ["sleptPerFrame"] = _slept / (double)frames,
             ["laggedPerFrame"] = _lagged / (double)frames,
@@ -1224,10 +1224,10 @@ public partial class Engine_ClothBody : MeshInstance3D
         ClothAsset asset = _pieces[piece - 1].Asset;
         if (_stated)
         {
-            StatedPose stated_pose = _statedPoses[piece - 1];
+            StatedPose statedPose = _statedPoses[piece - 1];
             return $"{asset.VertexCount} verts, record {_pieces[piece - 1].Record}, stated by the guest, "
-                + (stated_pose.Drawn
-                    ? $"drawn as cloth (publish {stated_pose.Sequence}, {stated_pose.PoseCount} pose(s), newest at guest frame {stated_pose.Frames[0]:0.00})"
+                + (statedPose.Drawn
+                    ? $"drawn as cloth (publish {statedPose.Sequence}, {statedPose.PoseCount} pose(s), newest at guest frame {statedPose.Frames[0]:0.00})"
                     : "drawn skinned by the body");
         }
         ClothInstance instance = _instances[piece - 1];
