@@ -268,15 +268,15 @@ public static class Engine_Clouds
         {
             return null;
         }
-        (byte[] source_alpha, int source_width, int source_height) = AlphaOf(source);
-        alphaBytes = source_alpha;
-        alphaSize = new Vector2I(source_width, source_height);
+        (byte[] sourceAlpha, int sourceWidth, int sourceHeight) = AlphaOf(source);
+        alphaBytes = sourceAlpha;
+        alphaSize = new Vector2I(sourceWidth, sourceHeight);
         Texture2D texture = Engine_TextureUpload.CreateTexture(source, false);
         // The same alpha array is also kept under the texture's instance id until TakeDensityAlpha
         // removes it. The lock guards the shared dictionary.
         lock (DensityAlpha)
         {
-            DensityAlpha[texture.GetInstanceId()] = (source_alpha, source_width, source_height);
+            DensityAlpha[texture.GetInstanceId()] = (sourceAlpha, sourceWidth, sourceHeight);
         }
         return texture;
     }

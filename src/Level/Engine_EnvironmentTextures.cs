@@ -43,11 +43,11 @@ public static class Engine_EnvironmentTextures
         {
             // Each char is cut to its low byte, so characters above U+00FF can share a hash with
             // others. '/' is hashed as '\' so both separator styles match.
-            byte value_byte = (byte)(character == '/' ? '\\' : character);
+            byte valueByte = (byte)(character == '/' ? '\\' : character);
             // Multiply comes before XOR. Swapping the two steps yields different hashes that no
             // longer match those stored in zones.
             hash *= 16777619u;
-            hash ^= value_byte;
+            hash ^= valueByte;
         }
         return hash;
     }

@@ -141,12 +141,12 @@ public static class Engine_RoofCut
         Engine_ClassicRoofs.Build(eye - half, eye + half, eye);
 
         int written = from;
-        int of_the_first = 0;
+        int added = 0;
 
         foreach (Engine_ClassicRoofs.Roof roof in Engine_ClassicRoofs.Roofs)
         {
             // Each reference adds at most 32 roofs; skipped repeats do not count against that.
-            if (of_the_first >= Slots)
+            if (added >= Slots)
             {
                 // The reference's own cap.
                 break;
@@ -172,7 +172,7 @@ public static class Engine_RoofCut
             _texels[written * 12 + 7] = roof.C3.Y;
             _texels[written * 12 + 8] = roof.Top;
             written++;
-            of_the_first++;
+            added++;
         }
 
         return written;
