@@ -194,12 +194,12 @@ public static class Engine_GiRefresh
             {
                 // Every view's camera counts. The distance is squared, from the
                 // camera position to the nearest point of the box.
-                foreach (var near_camera in Peldelix.Core.Engine_Views.Cameras(camera))
+                foreach (var nearCamera in Peldelix.Core.Engine_Views.Cameras(camera))
                 {
                     // Clamping the eye into the box gives the box's nearest point, at zero
                     // distance when the eye is inside. Comparing squares against 50 * 50 = 2500
                     // avoids a square root.
-                    var eye = near_camera.GlobalPosition;
+                    var eye = nearCamera.GlobalPosition;
                     foreach (var arrived in _arrived)
                         if (eye.Clamp(arrived.Position, arrived.End).DistanceSquaredTo(eye) <= NearMetres * NearMetres)
                         {

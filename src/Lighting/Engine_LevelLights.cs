@@ -88,24 +88,24 @@ public static class Engine_LevelLights
 	public static bool TryRead(uint entity, List<GdbView> views, out LightPlacement light)
 	{
 		light = default;
-		GdbField? light_ref = Engine_LevelFx.Inherited(views, entity, GraphicAppearanceLightComponent, GdbFieldType.Reference);
+		GdbField? lightRef = Engine_LevelFx.Inherited(views, entity, GraphicAppearanceLightComponent, GdbFieldType.Reference);
 		// Both a zero reference and NullHash count as "no light component", so such records never
 		// produce a light.
-		if (light_ref is not { Raw: not 0u and not NullHash }) return false;
-		uint light_record = light_ref.Value.Raw;
-		int type = ReadInt(views, light_record, LightType, 0);
+		if (lightRef is not { Raw: not 0u and not NullHash }) return false;
+		uint lightRecord = lightRef.Value.Raw;
+		int type = ReadInt(views, lightRecord, LightType, 0);
 		// A missing type field reads as 0, so an untyped light is rejected along with anything
 		// that is neither point nor spot.
 		if (type != LightTypePoint && type != LightTypeSpot) return false;   // area light: not a point fixture
 
-		float range = ReadFloat(views, light_record, Range, 0f);
+		float range = ReadFloat(views, lightRecord, Range, 0f);
 		// A non-finite or non-positive range makes the record lightless. Every light that passes
 		// therefore has a usable positive reach.
 		if (!float.IsFinite(range) || range <= 0f) return false;
 
 		Vector3 colour = new(1f, 1f, 1f);
-		GdbField? colour_ref = Engine_LevelFx.Inherited(views, light_record, Colour, GdbFieldType.Reference);
-		if (colour_ref is { Raw: not 0u and not NullHash } field)
+		GdbField? colourRef = Engine_LevelFx.Inherited(views, lightRecord, Colour, GdbFieldType.Reference);
+		if (colourRef is { Raw: not 0u and not NullHash } field)
 		{
 			// A missing channel defaults to 255, so a partial colour record keeps full strength on
 			// the absent channels. For example, a red of 128 becomes 128/255 ≈ 0.502.
@@ -117,25 +117,25 @@ public static class Engine_LevelLights
 
 		// An attached light gets an empty Dummy. ResolvePlacements then emits it at the placement
 		// transform without searching the model.
-		bool attach = ReadBool(views, light_record, AttachToEntityPosition, false);
+		bool attach = ReadBool(views, lightRecord, AttachToEntityPosition, false);
 		// The fallback intensity depends on the lighting model active when the record is read, not
 		// when the light is built.
 		float defaultIntensity = Engine_LightingFrame.ModernModel ? DefaultModernIntensity : DefaultIntensity;
 		light = new LightPlacement(
 			colour,
-			ReadFloat(views, light_record, Intensity, defaultIntensity),
+			ReadFloat(views, lightRecord, Intensity, defaultIntensity),
 			range,
 			type,
-			ReadFloat(views, light_record, HalfAngleDegrees, 0f) * MathF.PI / 180f,
-			ReadFloat(views, light_record, FadeDistance, 0f),
-			ReadFloat(views, light_record, FadeRange, 0f),
-			type == LightTypeSpot && ReadBool(views, light_record, CastShadows, false),
-			ReadBool(views, light_record, InitialActive, true),
+			ReadFloat(views, lightRecord, HalfAngleDegrees, 0f) * MathF.PI / 180f,
+			ReadFloat(views, lightRecord, FadeDistance, 0f),
+			ReadFloat(views, lightRecord, FadeRange, 0f),
+			type == LightTypeSpot && ReadBool(views, lightRecord, CastShadows, false),
+			ReadBool(views, lightRecord, InitialActive, true),
 			attach ? string.Empty : LightDummy,
-			ReadFloat(views, light_record, FlickeringRate, 0f),
-			ReadFloat(views, light_record, FlickeringBrightnessRange, 0f),
-			ReadFloat(views, light_record, FlickeringRadiusRange, 0f),
-			ReadBool(views, light_record, IgnoreZoning, false));
+			ReadFloat(views, lightRecord, FlickeringRate, 0f),
+			ReadFloat(views, lightRecord, FlickeringBrightnessRange, 0f),
+			ReadFloat(views, lightRecord, FlickeringRadiusRange, 0f),
+			ReadBool(views, lightRecord, IgnoreZoning, false));
 		return true;
 	}
 
@@ -258,43 +258,43 @@ public static class Engine_LevelLights
 			return;
 		}
 		// Without an authored fade distance, Modern applies the placed-light range setting instead.
-		bool authored_fade = rawFadeDistance > 0f;
+		bool authoredFade = rawFadeDistance > 0f;
 		// Classic only fades when a fade distance is authored; Modern always fades while the
 		// setting is on.
-		if (!authored_fade && !(Engine_LightingFrame.ModernModel && PlacedFadeEnabled))
+		if (!authoredFade && !(Engine_LightingFrame.ModernModel && PlacedFadeEnabled))
 		{
 			node.DistanceFadeEnabled = false;
 			return;
 		}
 
 		// At the default 60 m setting this factor is 1, and at 300 m it is 5.
-		float native_range_scale = PlacedLightRange() / 60f;
+		float nativeRangeScale = PlacedLightRange() / 60f;
 		// Example: Modern, authored 20, reach 1, setting 60 → 40. Classic keeps 20, and an
 		// unauthored Modern light uses the setting itself.
-		float fade_distance = authored_fade
+		float fadeDistance = authoredFade
 			? (Engine_LightingFrame.ModernModel
-				? rawFadeDistance * 2f * PlacedRange * native_range_scale
+				? rawFadeDistance * 2f * PlacedRange * nativeRangeScale
 				: rawFadeDistance)
 			: PlacedLightRange();
-		fade_distance = AndroidLeanModern.LampFadeCutoff(fade_distance, authored_fade);
+		fadeDistance = AndroidLeanModern.LampFadeCutoff(fadeDistance, authoredFade);
 		// An authored band is at least 0.01, so the fade length is never zero. An unauthored one
 		// starts at 15.
-		float fade_range = authored_fade ? MathF.Max(rawFadeRange, 0.01f) : 15f;
+		float fadeRange = authoredFade ? MathF.Max(rawFadeRange, 0.01f) : 15f;
 		if (Engine_LightingFrame.ModernModel)
 		{
 			// The transition band widens with the reach so a generous (300 m) setting dims GRADUALLY across
 			// that span instead of fading over the last short band.
-			fade_range = MathF.Max(fade_range * 2f, fade_distance * 0.5f);
+			fadeRange = MathF.Max(fadeRange * 2f, fadeDistance * 0.5f);
 		}
-		fade_range = AndroidLeanModern.LampFadeRamp(fade_distance, fade_range);
+		fadeRange = AndroidLeanModern.LampFadeRamp(fadeDistance, fadeRange);
 		node.DistanceFadeEnabled = true;
 		// The start is clamped at 0 when the band is longer than the fade distance.
-		node.DistanceFadeBegin = MathF.Max(fade_distance - fade_range, 0f);
-		node.DistanceFadeLength = fade_range;
+		node.DistanceFadeBegin = MathF.Max(fadeDistance - fadeRange, 0f);
+		node.DistanceFadeLength = fadeRange;
 		// Modern keeps the shadow fade inside the placed shadow range.
 		node.DistanceFadeShadow = Engine_LightingFrame.ModernModel
-			? MathF.Min(fade_distance, PlacedShadowRange())
-			: fade_distance;
+			? MathF.Min(fadeDistance, PlacedShadowRange())
+			: fadeDistance;
 	}
 
 	public static void RefreshAllLightScales()
@@ -353,12 +353,12 @@ public static class Engine_LevelLights
 	public static void AddLightsAt(Vector3 world, float[] lit)
 	{
 		// The test host samples on every call and never reuses a cache.
-		bool immediate_sample = Engine_AppRoot.IsTestHost;
-		ulong now = immediate_sample ? ulong.MaxValue : Godot.Engine.GetProcessFrames();
+		bool immediateSample = Engine_AppRoot.IsTestHost;
+		ulong now = immediateSample ? ulong.MaxValue : Godot.Engine.GetProcessFrames();
 		lock (FxRegistry)
 		{
 			// Samples are rebuilt at most every four frames; the test host rebuilds them on every call.
-			if (immediate_sample || _fxLightCacheFrame == ulong.MaxValue || now - _fxLightCacheFrame >= 4UL)
+			if (immediateSample || _fxLightCacheFrame == ulong.MaxValue || now - _fxLightCacheFrame >= 4UL)
 			{
 				// The buffer grows to at least double its size, so it is reallocated rarely as
 				// lights are added.
@@ -371,8 +371,8 @@ public static class Engine_LevelLights
 					var light = FxRegistry[i];
 					if (!GodotObject.IsInstanceValid(light)) { FxRegistry.RemoveAt(i); continue; }
 					// Prefer the light table's cached sample; otherwise read the live node.
-					var v_not_cached = !Engine_LightTable.TryGetCachedLightSample(light, out var cached_position, out float range);
-					if (v_not_cached)
+					var notCached = !Engine_LightTable.TryGetCachedLightSample(light, out var cachedPosition, out float range);
+					if (notCached)
 					{
 						// Only the uncached path drops nodes that have left the tree. Cached
 						// samples are used regardless.
@@ -383,20 +383,20 @@ public static class Engine_LevelLights
 						if (range <= 0f) continue;
 						range = Engine_LightTable.StatedRangeOf(light, range);
 					}
-					float resolved_energy = light.LightEnergy;
+					float resolvedEnergy = light.LightEnergy;
 					// Cached samples can also carry zero range. Zero or negative energy adds
 					// nothing, so both are skipped.
-					if (range <= 0f || resolved_energy <= 0f) continue;
+					if (range <= 0f || resolvedEnergy <= 0f) continue;
 					Color colour = Engine_LightColour.Linear(light);
-					if (v_not_cached) cached_position = light.GlobalPosition;
+					if (notCached) cachedPosition = light.GlobalPosition;
 					_fxLightSamples[p++] = new FxLightSample(
-						cached_position,
+						cachedPosition,
 						range,
 						range * range,
 						new Vector3(
-							colour.R * resolved_energy,
-							colour.G * resolved_energy,
-							colour.B * resolved_energy));
+							colour.R * resolvedEnergy,
+							colour.G * resolvedEnergy,
+							colour.B * resolvedEnergy));
 				}
 				_fxLightCacheCount = p;
 				_fxLightCacheFrame = now;

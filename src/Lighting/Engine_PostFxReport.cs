@@ -84,12 +84,12 @@ public static class Engine_PostFxReport
                     $"mean_cut={(lit > 0 ? cutMean / lit : 0):0.0000} " +
                     $"peak_cut={(cut > 0 ? cutMean / cut : 0):0.0000}").Append('\n');
 
-        long total = 0; double total_value = 0;
+        long total = 0; double totalValue = 0;
         var scene = Math.Min(bins.Length, 512);
         for (var index = 0; index < scene; index++)
         {
             total += bins[index];
-            total_value += bins[index] * (double)index;
+            totalValue += bins[index] * (double)index;
         }
         // The overflow bin stays out of total, so the mean, the percentiles and the bars describe
         // only [0, 4.0). It is shown as a share of all pixels.
@@ -101,7 +101,7 @@ public static class Engine_PostFxReport
         }
 
         // A mean bin index of 64 becomes a luminance of 0.5.
-        var mean = (float)(total_value / total) * BucketWidth;
+        var mean = (float)(totalValue / total) * BucketWidth;
         var p1 = Percentile(bins, total, 0.01f) * BucketWidth;
         var p50 = Percentile(bins, total, 0.50f) * BucketWidth;
         var p99 = Percentile(bins, total, 0.99f) * BucketWidth;
