@@ -574,8 +574,8 @@ public static class Engine_GmdWriter
                 // the scene transform but still records that index.
                 if (parentBone >= 0 && templateGmd != null && parentBone < templateGmd.Locals.Length)
                 {
-                    var bone_world = templateGmd.ComposeNode(parentBone);
-                    sceneTrans = bone_world.AffineInverse() * roundTripCandidate;
+                    var boneWorld = templateGmd.ComposeNode(parentBone);
+                    sceneTrans = boneWorld.AffineInverse() * roundTripCandidate;
                     sceneTrans = new Transform3D(sceneTrans.Basis.Orthonormalized(), sceneTrans.Origin);
                 }
 

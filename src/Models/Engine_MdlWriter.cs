@@ -566,11 +566,11 @@ public static class Engine_MdlWriter
                 }
                 else
                 {
-                    ComputeSectionBounds(positions, triangleIndices, spec.StartIndex, spec.TriangleCount, out var local_min, out var local_max);
+                    ComputeSectionBounds(positions, triangleIndices, spec.StartIndex, spec.TriangleCount, out var localMin, out var localMax);
                     for (var a = 0; a < 3; a++)
                     {
-                        WriteU32(next, w + 17 + a * 4, (uint)BitConverter.SingleToInt32Bits(local_min[a]));
-                        WriteU32(next, w + 29 + a * 4, (uint)BitConverter.SingleToInt32Bits(local_max[a]));
+                        WriteU32(next, w + 17 + a * 4, (uint)BitConverter.SingleToInt32Bits(localMin[a]));
+                        WriteU32(next, w + 29 + a * 4, (uint)BitConverter.SingleToInt32Bits(localMax[a]));
                     }
                 }
             }

@@ -194,13 +194,13 @@ public static class Engine_PipelineWarmup
                     hasOmni = true;
                     _lights.Add(omni);
                     continue;
-                case MeshInstance3D { Mesh: { } mesh } mesh_instance:
-                    Consider(mesh_instance, mesh, null, kinds, sources, null);
-                    ConsiderFar(mesh_instance, mesh, null, kinds, sources);
+                case MeshInstance3D { Mesh: { } mesh } meshInstance:
+                    Consider(meshInstance, mesh, null, kinds, sources, null);
+                    ConsiderFar(meshInstance, mesh, null, kinds, sources);
                     continue;
-                case MultiMeshInstance3D { Multimesh: { Mesh: { } mesh } } multimesh_instance:
-                    Consider(multimesh_instance, mesh, multimesh_instance.Multimesh, kinds, sources, null);
-                    ConsiderFar(multimesh_instance, mesh, multimesh_instance.Multimesh, kinds, sources);
+                case MultiMeshInstance3D { Multimesh: { Mesh: { } mesh } } multimeshInstance:
+                    Consider(multimeshInstance, mesh, multimeshInstance.Multimesh, kinds, sources, null);
+                    ConsiderFar(multimeshInstance, mesh, multimeshInstance.Multimesh, kinds, sources);
                     break;
             }
         }
@@ -208,8 +208,8 @@ public static class Engine_PipelineWarmup
         // The tree cards are considered apart from the walk, so they are added even when not under
         // world.
         var cards = AndroidTreeCards.WarmCards;
-        if (cards?.Multimesh is { Mesh: { } card_mesh } card_body)
-            Consider(cards, card_mesh, card_body, kinds, sources, null);
+        if (cards?.Multimesh is { Mesh: { } cardMesh } cardBody)
+            Consider(cards, cardMesh, cardBody, kinds, sources, null);
         _kinds = kinds.Count;
         // Combinations are the outer loop, so a capped list still covers every source unlit first.
         // Example: 120 sources × 9 combinations = 1080, capped at 1024, and only (2, 2) loses 56
@@ -294,16 +294,16 @@ public static class Engine_PipelineWarmup
         for (var i = 0; i < surfaces.Length; i++)
         {
             // Only MeshInstance3D offers the active material, which already folds in overrides.
-            var material = instance is MeshInstance3D mesh_instance
-                ? mesh_instance.GetActiveMaterial(i)
+            var material = instance is MeshInstance3D meshInstance
+                ? meshInstance.GetActiveMaterial(i)
                 : instance.MaterialOverride ?? mesh.SurfaceGetMaterial(i);
             if (map != null) material = map(material);
             surfaces[i] = material;
-            var format_private = mesh is ArrayMesh array_mesh ? (long)array_mesh.SurfaceGetFormat(i) : -1;
-            var primitive = mesh is ArrayMesh primitive_array_mesh
-                ? (int)primitive_array_mesh.SurfaceGetPrimitiveType(i)
+            var surfaceFormat = mesh is ArrayMesh arrayMesh ? (long)arrayMesh.SurfaceGetFormat(i) : -1;
+            var primitive = mesh is ArrayMesh primitiveArrayMesh
+                ? (int)primitiveArrayMesh.SurfaceGetPrimitiveType(i)
                 : -1;
-            var key = HashCode.Combine(ChainKey(material), format_private, primitive, skin != null, mirror, behind,
+            var key = HashCode.Combine(ChainKey(material), surfaceFormat, primitive, skin != null, mirror, behind,
                 format, overlay);
             // Recorded if any surface is new. The whole instance is then drawn, including surfaces
             // already seen.
