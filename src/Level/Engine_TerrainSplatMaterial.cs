@@ -16,7 +16,7 @@ namespace Peldelix.Level
         public delegate byte[] ReadAsset(string virtualPath);
         public delegate string FindByName(string fileName);
 
-        // Every level's one splat shader, straight off disk — the build no longer carries a
+        // Every level's one splat shader, straight off disk — the build carries no
         // per-export copy beside each level.
         internal const string ActiveMaterialMaskParameter = "terrain_active_material_mask";
         public const string ShaderPath = "res://src/Engine/level/terrain/terrain_splat.gdshader";
