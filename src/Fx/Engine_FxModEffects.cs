@@ -267,25 +267,25 @@ public static class Engine_FxModEffects
             }
             // Tint is cloned so the bank does not hold the mod's array. Pieces go into the new
             // effect's own list.
-            var e2 = new FxEffect { NameHash = nameHash, Name = effect.Name, ZSortEmitters = effect.ZSortEmitters, UpdateFrequency = effect.UpdateFrequency, Scale = effect.Scale, Tint = (float[])effect.Tint.Clone() };
-            e2.Pieces.AddRange(effect.Pieces);
+            var copy = new FxEffect { NameHash = nameHash, Name = effect.Name, ZSortEmitters = effect.ZSortEmitters, UpdateFrequency = effect.UpdateFrequency, Scale = effect.Scale, Tint = (float[])effect.Tint.Clone() };
+            copy.Pieces.AddRange(effect.Pieces);
             foreach (var p in effect.Parts)
             {
                 var emitterIndex = Map(emitter, p.Emitter);
                 if (emitterIndex < 0) continue;
-                e2.Parts.Add(new FxEffectPart(emitterIndex, Map(system, p.System), p.Group, p.Vector, Map(system, p.TrailSystem)));
+                copy.Parts.Add(new FxEffectPart(emitterIndex, Map(system, p.System), p.Group, p.Vector, Map(system, p.TrailSystem)));
                 // The first effect to claim a type id keeps it.
                 bank.TypeToEffect.TryAdd(bank.Emitters[emitterIndex].EntityId, nameHash);
             }
             if (byName.TryGetValue(nameHash, out var atName))
             {
-                bank.Effects[atName] = e2; // the later mod's version of the same name
+                bank.Effects[atName] = copy; // the later mod's version of the same name
                 if (statedName.Contains(nameHash)) result.EffectsReplaced++;
             }
             else
             {
                 byName[nameHash] = bank.Effects.Count;
-                bank.Effects.Add(e2);
+                bank.Effects.Add(copy);
                 result.EffectsAdded++;
             }
             result.StatedEffects.Add(nameHash);

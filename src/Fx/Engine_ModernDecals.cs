@@ -135,17 +135,17 @@ public partial class Engine_ModernDecals : Node3D
         {
             return null;
         }
-        bool alpha2 = slot.Alpha;
+        bool hasAlpha = slot.Alpha;
         return new Decal
         {
             // Decals are top-level: they are placed in global space.
             TopLevel = true,
-            TextureAlbedo = alpha2 ? slot.Texture : null,
-            TextureEmission = alpha2 ? null : slot.Texture,
-            AlbedoMix = alpha2 ? 1f : 0f,
+            TextureAlbedo = hasAlpha ? slot.Texture : null,
+            TextureEmission = hasAlpha ? null : slot.Texture,
+            AlbedoMix = hasAlpha ? 1f : 0f,
             // Textures with alpha draw as albedo; the rest glow additively
             // through the emission term.
-            EmissionEnergy = alpha2 ? 1f : 1.5f,
+            EmissionEnergy = hasAlpha ? 1f : 1.5f,
             // No normal fade: the decal projects on footprint overlap alone.
             NormalFade = 0f,
             DistanceFadeEnabled = true,

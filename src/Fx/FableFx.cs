@@ -879,14 +879,14 @@ public partial class FableFx : Node3D
 			} finally { meta.Dispose(); }
 		}
 		if (_probeFolded) {
-			float r2 = _probeBand[0], g2 = _probeBand[1], b2 = _probeBand[2];
+			float bandR = _probeBand[0], bandG = _probeBand[1], bandB = _probeBand[2];
 			LightingFrame? lighting = Engine_SkyEnvironmentNode.Current?.Lighting;
 			float[] tint = lighting?.LightmapColour ?? White;
 			float ar = 0f, ag = 0f, ab = 0f;
 			if (lighting is not null && lighting.HasAmbient) { ar = lighting.AmbientColour[0] * lighting.AmbientEnergy; ag = lighting.AmbientColour[1] * lighting.AmbientEnergy; ab = lighting.AmbientColour[2] * lighting.AmbientEnergy; }
 			// Ambient is band * lightmap colour + ambient colour * energy. For example, 0.5 * 0.8
 			// + 0.1 * 2 = 0.6. White stands in when there is no lighting.
-			r = r2 * tint[0] + ar; g = g2 * tint[1] + ag; b = b2 * tint[2] + ab;
+			r = bandR * tint[0] + ar; g = bandG * tint[1] + ag; b = bandB * tint[2] + ab;
 		}
 		_system.SetAmbient(r, g, b);
 	}
