@@ -85,13 +85,13 @@ public partial class Engine_ClassicParticles : Node
 				["key"] = group.Key,
 				["world"] = (float[])group.World.Clone(),
 				["textures"] = TexturesResolved(group),
-				["records"] = group.SnapshotLength > 340 ? (group.SnapshotLength - 340) / 12 : 0,
+				["records"] = group.SnapshotLength > Header ? (group.SnapshotLength - Header) / Record : 0,
 				["allocatedQuads"] = group.Allocated,
 				["inPlace"] = group.InPlace,
 				["layers"] = inTree ? group.Node.Layers : 0u,
 				["material"] = inTree && group.Node.GetSurfaceOverrideMaterial(0) is ShaderMaterial sm && sm.Shader != null,
 				["aabb"] = inTree ? group.Node.CustomAabb.ToString() : null,
-				["firstRecord"] = group.SnapshotLength >= 340 + 12 ? new[] { s[340], s[341], s[342], s[344], s[345], s[346], s[347] } : null,
+				["firstRecord"] = group.SnapshotLength >= Header + Record ? new[] { s[340], s[341], s[342], s[344], s[345], s[346], s[347] } : null,
 				// What the mesh actually holds for its first vertex.
 				["drawn"] = inTree ? DrawnFirstVertex(group) : null
 			});
@@ -244,18 +244,18 @@ public partial class Engine_ClassicParticles : Node
 		int displacing = 0;
 		// A record needs its 340-float header before its count can be read. The walk stops at the
 		// first record that the drained length does not fully cover.
-		for (int r = 0; r < records && at + 340 <= used; r++)
+		for (int r = 0; r < records && at + Header <= used; r++)
 		{
 			int count = (int)_buffer[at + 2];
 			// A record spans 340 + count * 12 floats, so an emitter with 3 particles spans 376.
-			if (at + 340 + count * 12 > used) break;
+			if (at + Header + count * Record > used) break;
 			// The address is the float's bit pattern, not its value, and it keys the emitter
 			// across pumps.
 			uint address = BitConverter.SingleToUInt32Bits(_buffer[at]);
 			bool displacement = _buffer[at + 43] != 0;
 			// Without a displacement pass the record is counted as skipped, but its length still
 			// advances the walk.
-			if (displacement && Engine_ClassicDisplacement.Instance == null) { _skippedDisplacement++; at += 340 + count * 12; continue; }
+			if (displacement && Engine_ClassicDisplacement.Instance == null) { _skippedDisplacement++; at += Header + count * Record; continue; }
 			if (!_groups.TryGetValue(address, out var group)) { group = Create(address); _groups[address] = group; }
 			// A mode flip rebuilds the material.
 			if (group.Displacement != displacement)
@@ -270,7 +270,7 @@ public partial class Engine_ClassicParticles : Node
 			}
 			group.Seen = _frames;
 			// The host repeats an unchanged emitter byte-for-byte; then the mesh stays as it is.
-			int snap = 340 + count * 12;
+			int snap = Header + count * Record;
 			bool firstFrame = reshape;
 			// Same compares the retained copy with the new record float by float. A match skips
 			// the copy, Fill and the static constants.
@@ -286,13 +286,13 @@ public partial class Engine_ClassicParticles : Node
 			}
 			// An emitter without a material gets no constants and is not counted among the drawn
 			// particles.
-			if (!Compose(group, at, !unchanged)) { at += 340 + count * 12; continue; }
+			if (!Compose(group, at, !unchanged)) { at += Header + count * Record; continue; }
 			uint owner = BitConverter.SingleToUInt32Bits(_buffer[at + 7]);
 			Constants(address, group, owner, at, viewport, !unchanged);
 			_particles += count;
 			if (reshape && mClassic && owner != 0 && count > 0 && !group.Displacement) DrawnOwners.Add(owner);
 			if (group.Displacement) displacing++;
-			at += 340 + count * 12;
+			at += Header + count * Record;
 		}
 		// An emitter the host retired since the last pump.
 		if (reshape)
@@ -363,10 +363,10 @@ public partial class Engine_ClassicParticles : Node
 				group.Indices[i + 5] = v + 3;
 			}
 		}
-		int at0 = at + 340;
+		int at0 = at + Header;
 		for (int i = 0; i < count; i++)
 		{
-			int record = at0 + i * 12;
+			int record = at0 + i * Record;
 			var pos = new Vector3(_buffer[record + 4], _buffer[record + 5], _buffer[record + 6]);
 			// The alpha key count is capped at 19 so it stays inside the 20-key tables.
 			float alphaKeys = Math.Min(_buffer[record], 19f);

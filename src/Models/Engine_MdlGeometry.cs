@@ -402,7 +402,7 @@ public static class Engine_MdlGeometry
         bool skinned = mb.IsEngineSkinned;
         bool tree = mb.IsEngineTree;
         int positionStride = skinned ? VertexStride : tree ? 36 : RigidStride;
-        int uvAt = skinned ? 20 : 12;
+        int uvAt = skinned ? UvOffset : 12;
         int tangentAt = skinned ? 24 : 16;
         positions = Array.Empty<float>();
         uvs = Array.Empty<float>();
