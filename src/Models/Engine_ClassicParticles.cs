@@ -363,10 +363,10 @@ public partial class Engine_ClassicParticles : Node
 				group.Indices[i + 5] = v + 3;
 			}
 		}
-		int at0 = at + Header;
+		int firstRecord = at + Header;
 		for (int i = 0; i < count; i++)
 		{
-			int record = at0 + i * Record;
+			int record = firstRecord + i * Record;
 			var pos = new Vector3(_buffer[record + 4], _buffer[record + 5], _buffer[record + 6]);
 			// The alpha key count is capped at 19 so it stays inside the 20-key tables.
 			float alphaKeys = Math.Min(_buffer[record], 19f);
