@@ -229,27 +229,27 @@ public partial class Engine_UiTextEntry : Control
         }
 
         // The else-if chain handles at most one button per frame, in this order of priority.
-        if ((pressed & 0x1000u) != 0)
+        if ((pressed & GameInput.PadA) != 0)
         {
             Press(_row, _column);
         }
-        else if ((pressed & 0x4000u) != 0)
+        else if ((pressed & GameInput.PadX) != 0)
         {
             Delete();
         }
-        else if ((pressed & 0x8000u) != 0)
+        else if ((pressed & GameInput.PadY) != 0)
         {
             Type(" ");
         }
-        else if ((pressed & 0x100u) != 0)
+        else if ((pressed & GameInput.PadLeftShoulder) != 0)
         {
             Shift();
         }
-        else if ((pressed & 0x10u) != 0)
+        else if ((pressed & GameInput.PadStart) != 0)
         {
             Accept();
         }
-        else if ((pressed & 0x2000u) != 0)
+        else if ((pressed & GameInput.PadB) != 0)
         {
             Cancel();
         }
@@ -259,11 +259,11 @@ public partial class Engine_UiTextEntry : Control
     {
         // The d-pad and the stick both count. When both sides are active, left wins over right and
         // up wins over down. A positive stick Y moves up.
-        var horizontal = (buttons & 0x4u) != 0 || stickX < -StickDeadZone ? -1
-            : (buttons & 0x8u) != 0 || stickX > StickDeadZone ? 1
+        var horizontal = (buttons & GameInput.PadLeft) != 0 || stickX < -StickDeadZone ? -1
+            : (buttons & GameInput.PadRight) != 0 || stickX > StickDeadZone ? 1
             : 0;
-        var vertical = (buttons & 0x1u) != 0 || stickY > StickDeadZone ? -1
-            : (buttons & 0x2u) != 0 || stickY < -StickDeadZone ? 1
+        var vertical = (buttons & GameInput.PadUp) != 0 || stickY > StickDeadZone ? -1
+            : (buttons & GameInput.PadDown) != 0 || stickY < -StickDeadZone ? 1
             : 0;
         return new Vector2I(horizontal, vertical);
     }
