@@ -136,10 +136,10 @@ public partial class Fable3Options : Fable3ListScreen
         var pad = GameInput.Pad0;
         // The game's own menu cut, through the shared answer table.
         var action = Fable3BoxAnswers.OptionsAction(new Fable3BoxAnswers.Press(
-            (pressed & 0x1000u) != 0,
-            (pressed & 0x2000u) != 0,
+            (pressed & GameInput.PadA) != 0,
+            (pressed & GameInput.PadB) != 0,
             false,
-            (pressed & 0x8000u) != 0,
+            (pressed & GameInput.PadY) != 0,
             false,
             false,
             false,
@@ -155,13 +155,13 @@ public partial class Fable3Options : Fable3ListScreen
 
         // The first match wins, d-pad bit or stick past the dead zone. 29 and 30 are the codes
         // Walk sends to move toward a lower and a higher row.
-        var direction = (buttons & 0x1u) != 0
+        var direction = (buttons & GameInput.PadUp) != 0
             || pad.LeftY > StickDeadZone ? 29
-            : (buttons & 0x2u) != 0 || pad.LeftY < -StickDeadZone
+            : (buttons & GameInput.PadDown) != 0 || pad.LeftY < -StickDeadZone
             ? 30
-            : (buttons & 0x4u) != 0 || pad.LeftX < -StickDeadZone
+            : (buttons & GameInput.PadLeft) != 0 || pad.LeftX < -StickDeadZone
             ? 31
-            : (buttons & 0x8u) != 0 || pad.LeftX > StickDeadZone
+            : (buttons & GameInput.PadRight) != 0 || pad.LeftX > StickDeadZone
             ? 32
             : 0;
 
@@ -218,7 +218,7 @@ public partial class Fable3Options : Fable3ListScreen
             {
                 // The accept goes out only for a click, and only once the cursor stands on the
                 // row.
-                Send(74);
+                Send(Fable3BoxAnswers.OptionsAccept);
             }
             _walkTarget = -1;
             return;

@@ -190,7 +190,7 @@ public sealed class Fable3Title : Engine_TitleGame
     public override bool HandleBusLine(int kind, string fields)
     {
         // Only kind 1007 is claimed. A false return leaves every other kind unhandled here.
-        if (kind != 1007)
+        if (kind != Fable3Splash.StateKind)
         {
             return false;
         }
