@@ -94,8 +94,8 @@ public static class Fable3ScreenModel
                 continue;
             // Unlike section 1, the bar length is the state itself rather than a fixed six pips. A
             // state of 0 or no state shows the title without a bar.
-            if (value is { } vv && vv.State is { } state && state > 0)
-                rows.Add(new Fable3ScreenPage.Row(id, t.Text + Gap + new string((char)9632, vv.State!.Value), false, ""));
+            if (value is { } stat && stat.State is { } state && state > 0)
+                rows.Add(new Fable3ScreenPage.Row(id, t.Text + Gap + new string((char)9632, stat.State!.Value), false, ""));
             else
                 rows.Add(new Fable3ScreenPage.Row(id, t.Text, false, ""));
         }
