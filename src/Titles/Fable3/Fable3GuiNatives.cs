@@ -138,7 +138,7 @@ public partial class Fable3GuiNatives : Node
         Fable3Elements.Register(_router);
         // The mission-report screens: Speak-held continues, key bitmaps.
         Fable3UiStatements.Register(_router);
-        // The box-manager screens the Audit 2 lint left to the native back's state
+        // The box-manager screens left to the native back's state
         // (heroscreen, kingsSchedule, promise, quests summary, options, mini-save, friend
         // picker): queued at 0x7007, their own screen presented meanwhile.
         Fable3ScreenStatements.Register(_router);
