@@ -101,14 +101,14 @@ public static class AndroidSwfCache
 
         if (!name.EndsWith("_shapes.bin", StringComparison.Ordinal) &&
             !name.EndsWith(".res", StringComparison.Ordinal)) return null;
-        // The bound keeps name[h2 + 8], which is name[i + 26], inside the name. The first matching
+        // The bound keeps name[stamp + 8], which is name[i + 26], inside the name. The first matching
         // _hash_stamp_ run wins.
         for (int i = 0; i + HashDigits + StampDigits + 3 <= name.Length; i++)
         {
-            int h2 = i + 1 + HashDigits + 1;
-            if (name[i] != '_' || name[h2 - 1] != '_' || name[h2 + StampDigits] != '_' ||
-                !IsHex(name.AsSpan(i + 1, HashDigits)) || !IsHex(name.AsSpan(h2, StampDigits))) continue;
-            return name[h2..(h2 + StampDigits)];
+            int stamp = i + 1 + HashDigits + 1;
+            if (name[i] != '_' || name[stamp - 1] != '_' || name[stamp + StampDigits] != '_' ||
+                !IsHex(name.AsSpan(i + 1, HashDigits)) || !IsHex(name.AsSpan(stamp, StampDigits))) continue;
+            return name[stamp..(stamp + StampDigits)];
         }
         return null;
     }
