@@ -96,18 +96,18 @@ namespace Peldelix.Audio
                 }
 
                 // A corrupt length is clamped rather than trusted into a read past the end.
-                var length64 = System.Math.Min(payload + (long)length, bytes.Length);
+                var chunkEnd = System.Math.Min(payload + (long)length, bytes.Length);
                 // For example, a length of 0xFFFFFFFF at payload 100 in a 500-byte file gives a
                 // 400-byte chunk.
                 if (tag == 0x20746D66) // "fmt "
                 {
                     fmtPos = payload;
-                    fmtLen = (int)(length64 - payload);
+                    fmtLen = (int)(chunkEnd - payload);
                 }
                 else if (tag == 0x61746164) // "data"
                 {
                     dataPos = payload;
-                    dataLen = (int)(length64 - payload);
+                    dataLen = (int)(chunkEnd - payload);
                 }
 
                 // Chunks are padded to an even size: payload 20 with length 3 gives next 24. A
