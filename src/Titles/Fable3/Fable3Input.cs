@@ -202,7 +202,7 @@ public sealed class Fable3Input : GameTitleInput
             // Bit 12 is ORed in after the hold mask, so the pointer's confirm is never masked by a
             // hold.
             if (confirm)
-                guest.Buttons |= 0x1000u;
+                guest.Buttons |= GameInput.PadA;
         }
 
         return base.PublishPad(pad, connected, seen, guest);
