@@ -147,12 +147,12 @@ public sealed class Engine_UiGuiBoxes
 
     /// <summary>TurnJobMultiplierOff: hides the multiplier, animated as
     /// enough gold arrived (true) or as gold left (false).</summary>
-    public void TurnJobMultiplierOff(bool flag)
+    public void TurnJobMultiplierOff(bool goldArrived)
     {
         if (JobMultiplier == 0) return;
         // JobMultiplierText keeps its old value here; only ResetJobMultiplier empties it.
         JobMultiplier = 0;
-        JobMultiplierSlide = flag ? 4 : 5;
+        JobMultiplierSlide = goldArrived ? 4 : 5;
         JobMultiplierMoves++;
         Generation++;
     }
