@@ -560,8 +560,7 @@ public sealed partial class Engine_HudView : Node3D, IEvaluatedExpressionHud
                     var twin = act;
                     twin.Id = alt.Id;
                     twin.Offset = act.Offset + alt.Offset;
-                    var twinPiece = twin;
-                    var twinBuilt = BuildPiece(twinPiece, expressions, source);
+                    var twinBuilt = BuildPiece(twin, expressions, source);
                     if (twinBuilt == null) continue;
                     // Origin must be set before ApplyClone, which reads it to detect a group
                     // clone.

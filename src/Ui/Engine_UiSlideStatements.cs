@@ -267,9 +267,8 @@ public static class Engine_UiSlideStatements
 
     public static void ApplyText(uint presentation, uint root, uint ordinalWord, string text)
     {
-        var inner = ordinalWord;
-        if (!KeyOf(presentation, root, inner, false, out var tree, out var ordinal)) return;
-        HeldFor(presentation, tree, SerialOf(root, inner)).Texts[ordinal] = (text, Stamp());
+        if (!KeyOf(presentation, root, ordinalWord, false, out var tree, out var ordinal)) return;
+        HeldFor(presentation, tree, SerialOf(root, ordinalWord)).Texts[ordinal] = (text, Stamp());
     }
 
     /// <summary>
