@@ -113,9 +113,8 @@ public sealed partial class Engine_HudView : Node3D, Peldelix.Ui.IEvaluatedExpre
             built.OwnSubtree = [];
             foreach (var (track, overridden) in own)
             {
-                var first = track;
                 for (var ordinal = 0; ordinal < count; ordinal++)
-                    if (ordinal == first || InSubtree(Screen, ordinal, first))
+                    if (ordinal == track || InSubtree(Screen, ordinal, track))
                         built.OwnSubtree.Add(ordinal);
             }
         }
