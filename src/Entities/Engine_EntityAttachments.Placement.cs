@@ -16,7 +16,7 @@ public sealed partial class Engine_EntityAttachments
     /// </summary>
     public bool TryPlace(uint child, Transform3D childStated, Transform3D parentStated,
         Transform3D parentPlacement, Engine_EntitySkeleton? parentRig, string[] parentParts,
-        out Transform3D placed, bool isFurniture = false, string? childModelPath = null)
+        out Transform3D placed, bool? isFurniture = null, string? childModelPath = null)
     {
         placed = childStated;
         if (!_byChild.TryGetValue(child, out var record)) return false;

@@ -39,4 +39,20 @@ public sealed class EntitiesCorpseTests
         index.AddDrawn(records, new List<(uint Address, string Key)>());
         Assert.Equal(new[] { 42u }, records);
     }
+
+    [Fact]
+    public void AFurnitureModelOnAHandDummyIsNotPlacedWhenNoFlagIsGiven()
+    {
+        var attachments = new Engine_EntityAttachments();
+        var byChild = (Dictionary<uint, Engine_EntityAttachments.Record>)typeof(Engine_EntityAttachments)
+            .GetField("_byChild", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .GetValue(attachments)!;
+        byChild[1u] = new Engine_EntityAttachments.Record
+        {
+            Child = 1u, HaveGrip = true, DummyResolved = true, DummyFound = true, Dummy = "Character.Carry.Hand.R",
+        };
+
+        Assert.False(attachments.TryPlace(1u, Transform3D.Identity, Transform3D.Identity, Transform3D.Identity,
+            null, [], out _, childModelPath: "Props/Chair01"));
+    }
 }
