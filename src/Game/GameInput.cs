@@ -512,14 +512,12 @@ public partial class GameInput : Node
 
         Engine_UiKeyGlyphs.StyleSetting = Engine_PeldelixConfig.String(values, "glyph_style", "auto");
         string pack = Engine_PeldelixConfig.String(values, "glyph_pack", string.Empty).Trim();
-        // A changed pack name is only stored; an unchanged one makes the loaded pack be forgotten
-        // instead.
+        // A changed pack name is stored and the loaded pack forgotten; an unchanged one keeps it.
         if (pack != Engine_UiKeyGlyphs.PackName)
         {
             Engine_UiKeyGlyphs.PackName = pack;
-            return;
+            Engine_UiGlyphPack.Forget();
         }
-        Engine_UiGlyphPack.Forget();
     }
 
     /// <summary>The player and controller the prompts follow: in split view the player the menu

@@ -118,4 +118,20 @@ public sealed class GameTests : IDisposable
                 if (action.Name == shell.Name)
                     Assert.True(action.IsDefault(shell.Defaults), shell.Name);
     }
+
+    [Fact]
+    public void GlyphPackSettingForgetsTheLoadedPackOnlyWhenItChanges()
+    {
+        var read = typeof(GameInput).GetMethod("ReadControllerSettings",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        void Read(string pack) => read.Invoke(null, new object[] { new Dictionary<string, string> { ["glyph_pack"] = pack } });
+
+        Read("first");
+        int generation = Peldelix.Ui.Engine_UiGlyphPack.Generation;
+        Read("first");
+        Assert.Equal(generation, Peldelix.Ui.Engine_UiGlyphPack.Generation);
+        Read("second");
+        Assert.Equal(generation + 1, Peldelix.Ui.Engine_UiGlyphPack.Generation);
+        Read(string.Empty);
+    }
 }
