@@ -373,11 +373,11 @@ public partial class GameInput : Node
     public const float TouchPitchPerScreen = 120f;
 
     /// <summary>Posts a touch drag, measured in screens, as guest mouse look; returns what was posted.
-    /// The pitch sign follows whether Y is held on pad 0.</summary>
+    /// The pitch is posted negated; as for the mouse and the stick, vertical inversion is the game's own.</summary>
     public static Vector2 PostTouchLook(Vector2 screens, float sensitivity)
     {
-        // With Y held on pad 0 the pitch sign is flipped from its usual negative.
-        float invert = (GuestPad0Buttons & ButtonY) != 0 ? 1f : -1f;
+        // The pitch sign is always negative, whatever buttons are held.
+        float invert = -1f;
         var delta = new Vector2(
             screens.X * TouchYawPerScreen * sensitivity * (InvertCameraX ? -1f : 1f),
             invert * screens.Y * TouchPitchPerScreen * sensitivity);
