@@ -109,4 +109,17 @@ public class DataKoreTests
         Assert.False(Engine_KoreDecompiler.TryDecompile(chunk[..^4], out _, out error));
         Assert.NotEmpty(error);
     }
+
+    [Fact]
+    public void TryRead_NameRecorded_FollowsTheName()
+    {
+        // A nested function keeps its name but leaves its source name out; a sibling is unnamed.
+        var main = new Engine_KoreChunk.Proto { Source = "@test.lua", Name = "main" };
+        main.Protos.Add(new Engine_KoreChunk.Proto { Source = null, Name = "f" });
+        main.Protos.Add(new Engine_KoreChunk.Proto { Source = "@test.lua", Name = null });
+
+        Assert.True(Engine_KoreChunk.TryRead(Engine_KoreChunk.Write(main), out var chunk, out string error), error);
+        Assert.True(chunk.Main.Protos[0].NameRecorded);
+        Assert.False(chunk.Main.Protos[1].NameRecorded);
+    }
 }

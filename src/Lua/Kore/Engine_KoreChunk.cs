@@ -58,9 +58,9 @@ public sealed class Engine_KoreChunk
         if (depth > 128) throw new FormatException("code too deep");
         var p = new Proto();
         p.Source = r.String();
-        // NameRecorded follows Source, not Name. It is false whenever the source name was stored
-        // with size 0.
-        if (chunk.Format == 2) { p.Name = r.String(); p.NameRecorded = p.Source != null; }
+        // NameRecorded follows Name, not Source. It is false whenever the name was stored with
+        // size 0.
+        if (chunk.Format == 2) { p.Name = r.String(); p.NameRecorded = p.Name != null; }
         p.LineDefined = r.Int();
         p.LastLineDefined = r.Int();
         p.Nups = r.Byte();
