@@ -661,20 +661,25 @@ public static class Engine_GltfReader
             return false;
         }
 
-        // The node's transform, with normals and tangents carried along by
-        // the inverse transpose of the same matrix.
+        // The node's transform, with normals carried along by the inverse
+        // transpose of the same matrix and tangents by its upper 3x3.
         if (!Mat4.IsIdentity(xform))
         {
             Mat4.ApplyPoints(xform, parts.Positions);
             double[] normal = Mat4.NormalMatrix(xform);
             Mat4.ApplyDirections(normal, parts.Normals, 3);
-            // Tangents have stride 4; only their xyz is changed and w is kept.
-            Mat4.ApplyDirections(normal, parts.Tangents, 4);
+            // Tangents have stride 4; their xyz goes through the upper 3x3, read as rows.
+            Mat4.ApplyDirections(new[] { xform[0], xform[4], xform[8], xform[1], xform[5], xform[9], xform[2], xform[6], xform[10] }, parts.Tangents, 4);
             // A reflection turns the winding inside out: flip it, or the
-            // faces are back-face culled by every importer.
+            // faces are back-face culled by every importer. It flips the
+            // tangents' handedness (their w) too.
             if (Mat4.Determinant3(xform) < 0)
+            {
                 for (int t = 0; t + 2 < parts.Indices.Length; t += 3)
                     (parts.Indices[t + 1], parts.Indices[t + 2]) = (parts.Indices[t + 2], parts.Indices[t + 1]);
+                for (int t = 3; t < parts.Tangents.Length; t += 4)
+                    parts.Tangents[t] = -parts.Tangents[t];
+            }
         }
 
         model.Primitives.Add(parts);
@@ -838,7 +843,7 @@ public static class Engine_GltfReader
             + m[8] * (m[1] * m[6] - m[5] * m[2]);
 
         /// The inverse transpose of a matrix's upper 3x3 - what carries
-        /// normals and tangents through a transform. Singular matrices give
+        /// normals through a transform. Singular matrices give
         /// the identity rather than raising.
         public static double[] NormalMatrix(double[] m)
         {

@@ -212,4 +212,24 @@ public class ModelsTests
         Assert.Equal(("Weapon.Weapon.Hold", 1, 0), ((string)nodes[1]!["name"]!, (int)nodes[1]!["extras"]!["gmd_index"]!, (int)nodes[1]!["extras"]!["gmd_parent_node"]!));
         Assert.Equal(("Prop.Layout.Light", 2, 1), ((string)nodes[2]!["name"]!, (int)nodes[2]!["extras"]!["gmd_index"]!, (int)nodes[2]!["extras"]!["gmd_parent_node"]!));
     }
+
+    [Fact]
+    public void GltfTangentsFollowTheNodeMatrixAndFlipUnderAReflection()
+    {
+        // One triangle with tangent (1, 1, 0, +1) under a node scaled by (-2, 1, 1).
+        var floats = new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0, 1, 1, 0, 1, 1, 1, 0, 1, 1, 1, 0, 1 };
+        var bytes = new byte[floats.Length * 4];
+        Buffer.BlockCopy(floats, 0, bytes, 0, bytes.Length);
+        string json = "{\"buffers\":[{\"byteLength\":84,\"uri\":\"data:application/octet-stream;base64," + Convert.ToBase64String(bytes) + "\"}],"
+            + "\"bufferViews\":[{\"buffer\":0,\"byteLength\":36},{\"buffer\":0,\"byteOffset\":36,\"byteLength\":48}],"
+            + "\"accessors\":[{\"bufferView\":0,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\"},{\"bufferView\":1,\"componentType\":5126,\"count\":3,\"type\":\"VEC4\"}],"
+            + "\"nodes\":[{\"mesh\":0,\"scale\":[-2,1,1]}],\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":0,\"TANGENT\":1}}]}]}";
+
+        Assert.True(Engine_GltfReader.TryRead(System.Text.Encoding.UTF8.GetBytes(json), out var model, out string error), error);
+        float[] t = model.Primitives[0].Tangents;
+        // The model matrix gives (-2, 1, 0) normalized; the inverse transpose would give (-0.5, 1, 0).
+        Assert.Equal(-2 / MathF.Sqrt(5), t[0], 4);
+        Assert.Equal(1 / MathF.Sqrt(5), t[1], 4);
+        Assert.Equal(-1f, t[3]);
+    }
 }
