@@ -132,9 +132,10 @@ namespace Peldelix.Models
             const int sampleStride = 4;
             // Each probe holds a base block, then one block per weight, each of components × 4
             // floats, channel after channel. With four weights and three components that is 60
-            // floats per probe, probeStride is 4, and probes 0–2 fill rows 0–3, 4–7 and 8–11.
+            // floats per probe. Every probe fills at least four rows, a DC row and one per channel,
+            // so probeStride is 4 and probes 0–2 fill rows 0–3, 4–7 and 8–11.
             var length = (weights + 1) * components * bands;
-            var probeStride = (weights * components + 4) / 4;
+            var probeStride = Math.Max(4, (weights * components + 4) / 4);
             (Vector4 ch, Vector4 light)[] channels = { (lr, lr), (lg, lg), (lb, lb) };
             for (var probe = 0; probe < rays; probe++)
             {
@@ -188,7 +189,7 @@ namespace Peldelix.Models
             // The block layout is the same as in Constants, and the table must hold all rays
             // probes.
             if (info.ShProbeData.Length < rays * probeLength) return false;
-            var probeStride = (selected * components + 4) / 4;
+            var probeStride = Math.Max(4, (selected * components + 4) / 4);
             var table = info.ShProbeData;
             var buffers = info.MeshBuffers;
             var starts = new int[buffers.Count];

@@ -232,4 +232,18 @@ public class ModelsTests
         Assert.Equal(1 / MathF.Sqrt(5), t[1], 4);
         Assert.Equal(-1f, t[3]);
     }
+
+    [Fact]
+    public void TransferWithOneWeightFindsTheSecondProbeFourRowsOn()
+    {
+        // One weight, two probes: each probe fills four constant rows, so probe 1 starts at row 4.
+        var info = new MdlInfo { ShDescriptor = new uint[] { 2, 3, 2, 1, 1 }, ShProbeData = new float[48] };
+        info.ShProbeData[24] = 7f; // probe 1, red, first coefficient
+        info.MeshBuffers.Add(new MdlMeshBuffer { VertexCount = 1, VertexOffset = 0, FaceOffset = 20, IsEngineRigid = true });
+        var data = new byte[24];
+        BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(6), 0x4400); // half 4.0: the cluster's first row
+
+        Assert.True(Engine_MdlTransfer.TryExpand(data, info, new[] { 0 }, out float[] red, out _, out _));
+        Assert.Equal(7f, red[0]);
+    }
 }
