@@ -63,13 +63,15 @@ public static class ModSettings {
 	// Change a setting in the fold and on disk, for the player's hand.
 	public static void Persist(string key, float value) {
 		_ = Player; // make sure the player layer is loaded before editing it
+		// Set runs before the layers take the value, so it still sees the old one and tells
+		// listeners of the change.
+		Set(key, value);
 		_player[key] = value;
 		// If the fold is not loaded yet, the next Load picks this value up from the player layer.
 		if (_values != null) {
 			_values[key] = value;
 		}
 
-		Set(key, value);
 		SavePlayer();
 	}
 
