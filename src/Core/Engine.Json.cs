@@ -408,6 +408,13 @@ public static class Engine_Json
             _writer.WriteStartObject();
             foreach (MemberInfo member in Members(contract, _options.IncludeFields))
             {
+                // A member's own [JsonIgnore] condition stands in for the options' one; Always
+                // leaves it out.
+                JsonIgnoreCondition? ignore = member.GetCustomAttribute<JsonIgnoreAttribute>(inherit: false)?.Condition;
+                if (ignore == JsonIgnoreCondition.Always)
+                {
+                    continue;
+                }
                 object? memberValue;
                 Type declared;
                 if (member is PropertyInfo property)
@@ -434,7 +441,7 @@ public static class Engine_Json
                 // written as null.
                 if (
                     memberValue is null
-                    && _options.DefaultIgnoreCondition
+                    && (ignore ?? _options.DefaultIgnoreCondition)
                         == JsonIgnoreCondition.WhenWritingNull
                 )
                 {
@@ -442,9 +449,11 @@ public static class Engine_Json
                 }
 
                 string name = member.Name;
-                // PropertyNamingPolicy is the only thing that changes a member's name.
+                // A [JsonPropertyName] is written as given; otherwise PropertyNamingPolicy may change
+                // the member's name.
                 _writer.WritePropertyName(
-                    _options.PropertyNamingPolicy?.ConvertName(name) ?? name
+                    member.GetCustomAttribute<JsonPropertyNameAttribute>(inherit: false)?.Name
+                        ?? _options.PropertyNamingPolicy?.ConvertName(name) ?? name
                 );
                 Write(memberValue, declared, depth + 1);
             }

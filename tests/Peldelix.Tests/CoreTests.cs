@@ -106,6 +106,20 @@ public sealed class CoreTests : IDisposable
             Engine_ArrivalFit.Return(fit);
         }
     }
+
+    private sealed class Tagged
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("hp")] public int Health { get; set; } = 3;
+        [System.Text.Json.Serialization.JsonIgnore] public Tagged? Back { get; set; }
+    }
+
+    [Fact]
+    public void SerializeGraph_honours_the_name_and_ignore_attributes()
+    {
+        var tagged = new Tagged();
+        tagged.Back = tagged;
+        Assert.Equal("{\"hp\":3}", Engine_Json.SerializeGraph(tagged, typeof(Tagged)));
+    }
 }
 
 /// <summary>
