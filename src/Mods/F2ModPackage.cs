@@ -402,9 +402,10 @@ public sealed class F2ModPackage : IDisposable
 
     /// <summary>
     /// In-place incremental sync: new metadata, payloads and the entry table
-    /// are written where the old entry table began, then the header is
-    /// updated. Bytes no longer referenced stay until the next
-    /// <see cref="Defragment"/>. A missing package is created fresh.
+    /// are written past the old entry table, then the header is updated, so
+    /// the old table stays valid until the new one is in place. Bytes no
+    /// longer referenced stay until the next <see cref="Defragment"/>. A
+    /// missing package is created fresh.
     /// </summary>
     /// <param name="updatedMeta">null keeps the existing metadata blob.</param>
     public static bool IncrementalSync(string packagePath,
@@ -473,12 +474,14 @@ public sealed class F2ModPackage : IDisposable
                     }
                 }
 
-                // 2. Append new payloads where the old entry table began.
-                fs.Seek((long)tableOffset, SeekOrigin.Begin);
+                // 2. Append new payloads past the old entry table. Once the table is read, the
+                // stream stands just past it.
+                fs.Seek(Math.Max((long)tableOffset, fs.Position), SeekOrigin.Begin);
 
-                // Writing starts over the old table. Everything before it, including unchanged
-                // payloads and the old metadata blob, keeps its offsets, so null metadata leaves
-                // the header pointing at the old blob.
+                // Writing starts after the old table, so a failure before the header is updated
+                // leaves the package as it was. Everything up to the table's end, including
+                // unchanged payloads and the old metadata blob, keeps its offsets, so null
+                // metadata leaves the header pointing at the old blob.
                 if (updatedMeta != null)
                 {
                     string tomlStr = ModWorkspace.FormatModToml(updatedMeta);
@@ -541,8 +544,8 @@ public sealed class F2ModPackage : IDisposable
 
                 // 3b. Cut off any bytes left behind the new table
                 long finalPosition = fs.Position;
-                // New content can be shorter than the old table it overwrote; truncating drops the
-                // leftover tail so nothing sits after the table.
+                // New content can be shorter than bytes an earlier failed sync left past the old
+                // table; truncating drops the leftover tail so nothing sits after the table.
                 fs.SetLength(finalPosition);
 
                 // 4. Update Header

@@ -279,4 +279,19 @@ public sealed class ModBundledTests : IDisposable
         Assert.Equal("Package file is truncated.", error);
         Assert.Empty(ModWorkspace.DiscoverModInstalls(_root, ".f2mod"));
     }
+
+    [Fact]
+    public void FailedSyncLeavesThePackageReadable()
+    {
+        var package = Path.Combine(_root, "kept.f2mod");
+        Assert.True(F2ModPackage.Create(package, new ModMetadata { Title = "Kept", Version = "1.0" },
+            new[] { ("a.txt", new byte[] { 1, 2, 3 }) }, out var error), error);
+        // The second update has no data, so the sync throws after writing the first one.
+        Assert.False(F2ModPackage.IncrementalSync(package, new[] { ("b.txt", Enumerable.Repeat((byte)0xFF, 64).ToArray()), ("c.txt", (byte[])null!) }));
+        Assert.True(F2ModPackage.TryOpen(package, out var opened, out error), error);
+        using (opened)
+        {
+            Assert.Equal(new byte[] { 1, 2, 3 }, opened!.ReadEntryBytes(opened.Entries.Single(e => e.Path == "a.txt")));
+        }
+    }
 }
