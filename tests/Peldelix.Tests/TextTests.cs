@@ -188,4 +188,28 @@ public sealed class TextTests
 
         Assert.Null(TextBank.FromBytes(book));
     }
+
+    [Fact]
+    public void Culture_chosen_from_an_install_is_announced()
+    {
+        string game = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(game, "language", "de-de", "text"));
+        File.WriteAllText(Path.Combine(game, "language", "cultures.txt"), "de-de,German\n");
+        var heard = new List<string>();
+        Action<string> listen = heard.Add;
+        Engine_GameCulture.ResetForTests();
+        Engine_GameCulture.Changed += listen;
+        try
+        {
+            Engine_GameCulture.UseInstall(game);
+
+            Assert.Equal(new[] { "de-de" }, heard);
+        }
+        finally
+        {
+            Engine_GameCulture.Changed -= listen;
+            Engine_GameCulture.ResetForTests();
+            Directory.Delete(game, true);
+        }
+    }
 }
