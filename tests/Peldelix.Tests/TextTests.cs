@@ -212,4 +212,13 @@ public sealed class TextTests
             Directory.Delete(game, true);
         }
     }
+
+    [Fact]
+    public void Culture_list_saved_with_a_utf8_mark_keeps_its_first_culture()
+    {
+        var cultures = Engine_GameCulture.ParseCultures(
+            Engine_GameCulture.DecodeCulturesText([0xEF, 0xBB, 0xBF, .. "de-de,German\n"u8]));
+
+        Assert.True(cultures.ContainsKey("de-de"));
+    }
 }
