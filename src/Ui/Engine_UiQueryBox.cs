@@ -158,7 +158,7 @@ public partial class Engine_UiQueryBox : Node3D, IUiSurfaceView
 
     /// <summary>Hit = the painted answer in the visible row. The Yes/No and reload
     /// rows return 1 for their first answer and -1 for their second; the equip row
-    /// returns 0 for equip-and-continue and 1 for continue. A miss returns 0.</summary>
+    /// returns -1 for equip-and-continue and 1 for continue. A miss returns 0.</summary>
     public int AnswerAt(Vector2 at)
     {
         // Only visible rows are tested, and the first row whose answer covers the point decides.
@@ -167,9 +167,9 @@ public partial class Engine_UiQueryBox : Node3D, IUiSurfaceView
             var node = _box?.GetNodeOrNull<Node3D>(row.Name);
             if (node == null || !node.Visible) continue;
             // The equip row is recognised by its place in ChoiceRows, so reordering that array
-            // changes which row returns 0 and 1.
+            // changes which row returns -1 and 1.
             bool equipRow = row.Name == ChoiceRows[1].Name;
-            if (Covers(node.GetNodeOrNull<Node3D>(row.First), at)) return equipRow ? 0 : 1;
+            if (Covers(node.GetNodeOrNull<Node3D>(row.First), at)) return equipRow ? -1 : 1;
             if (Covers(node.GetNodeOrNull<Node3D>(row.Second), at))
                 return equipRow ? 1 : -1;
         }
