@@ -194,8 +194,8 @@ public partial class GameUi : Node, IAndroidMenuPrebuild, IGameTitleUi
         {
             if (Input.IsMouseButtonPressed(MouseButton.Left))
             {
-                // Off the track, the nullable's default value is used.
-                book.ScrollRegionTo(book.ScrollBarAt(canvasPoint, anyHeight: false).GetValueOrDefault());
+                // Past the track the drag follows the pointer, clamped to the track's ends.
+                book.ScrollRegionTo(book.ScrollBarAt(canvasPoint, anyHeight: true).GetValueOrDefault());
                 return;
             }
             _pageDrag = null;
