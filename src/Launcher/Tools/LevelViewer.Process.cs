@@ -588,11 +588,10 @@ public partial class LevelViewer : Node3D
                         case ArrayMesh am:
                             long meshBytes = 0;
                             for (int s = 0; s < am.GetSurfaceCount(); s++)
-                                foreach (Godot.Collections.Array array in am.SurfaceGetArrays(s))
-                                    foreach (Variant entry in array)
-                                        meshBytes += entry.VariantType == Variant.Type.PackedFloat32Array ? ((float[])entry).Length * 4L
-                                            : entry.VariantType == Variant.Type.PackedInt32Array ? ((int[])entry).Length * 4L
-                                            : 0;
+                                foreach (Variant entry in am.SurfaceGetArrays(s))
+                                    meshBytes += entry.VariantType == Variant.Type.PackedFloat32Array ? ((float[])entry).Length * 4L
+                                        : entry.VariantType == Variant.Type.PackedInt32Array ? ((int[])entry).Length * 4L
+                                        : 0;
                             Tally("ArrayMesh", meshBytes);
                             break;
                         default:
