@@ -376,11 +376,9 @@ public partial class GameInput : Node
     /// The pitch is posted negated; as for the mouse and the stick, vertical inversion is the game's own.</summary>
     public static Vector2 PostTouchLook(Vector2 screens, float sensitivity)
     {
-        // The pitch sign is always negative, whatever buttons are held.
-        float invert = -1f;
         var delta = new Vector2(
             screens.X * TouchYawPerScreen * sensitivity * (InvertCameraX ? -1f : 1f),
-            invert * screens.Y * TouchPitchPerScreen * sensitivity);
+            -screens.Y * TouchPitchPerScreen * sensitivity);
         // Nothing is posted for a zero delta or while the host bridge reports no ABI version; the
         // caller then sees a zero.
         if (delta == Vector2.Zero || HostBridge.TryGetAbiVersion() is null) return Vector2.Zero;
